@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Allalin.UI.Views;
+
+public partial class SnippetsView : UserControl
+{
+}

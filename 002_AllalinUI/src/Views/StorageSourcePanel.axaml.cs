@@ -1,0 +1,125 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Allalin.UI.ViewModels;
+using System;
+
+namespace Allalin.UI.Views
+{
+    public partial class Sidebar : UserControl
+    {
+        private partial class XamlClosure_27
+        {
+            /// <summary>
+            /// Builds one shared-source card. Every binding resolves against the data context the
+            /// card inherits, and the root border is returned.
+            /// </summary>
+            public static object Build_6(IServiceProvider d)
+            {
+                var border = new Border();
+                border.Classes.Add("sharedCard");
+                border.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+
+                var stackPanel = new StackPanel();
+                border.Child = stackPanel;
+                stackPanel.Spacing = 4.0;
+
+                var grid = new Grid();
+                stackPanel.Children.Add(grid);
+                // The middle column takes whatever width the icon and marker leave. That limited
+                // width is where the title and caption trimming takes effect.
+                grid.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
+
+                // Both icons sit in this one fixed panel, and their visibility bindings choose
+                // which one draws. If both flags are true they overlap. If neither is true, the 14
+                // px slot plus its 6 px margin stays reserved.
+                var iconPanel = new Panel();
+                grid.Children.Add(iconPanel);
+                iconPanel.Width = 14.0;
+                iconPanel.Height = 14.0;
+                iconPanel.Margin = new Thickness(0.0, 0.0, 6.0, 0.0);
+                iconPanel.VerticalAlignment = VerticalAlignment.Center;
+
+                var workspaceIcon = new PathIcon();
+                iconPanel.Children.Add(workspaceIcon);
+                workspaceIcon.Data = StorageIconGeometry.WorkspaceFolder;
+                workspaceIcon.Width = 14.0;
+                workspaceIcon.Height = 14.0;
+                workspaceIcon.Bind(TemplatedControl.ForegroundProperty, workspaceIcon.GetResourceObservable("SystemControlForegroundAccentBrush"));
+                workspaceIcon.Bind(Visual.IsVisibleProperty, new Binding("IsWorkspace"));
+
+                var providerIcon = new PathIcon();
+                iconPanel.Children.Add(providerIcon);
+                providerIcon.Bind(PathIcon.DataProperty, new Binding("ProviderType") { Converter = ProviderTypeIconConverter.Instance });
+                providerIcon.Width = 14.0;
+                providerIcon.Height = 14.0;
+                providerIcon.Bind(Visual.IsVisibleProperty, new Binding("IsProviderSource"));
+
+                var textPanel = new StackPanel();
+                grid.Children.Add(textPanel);
+                Grid.SetColumn(textPanel, 1);
+                textPanel.VerticalAlignment = VerticalAlignment.Center;
+
+                var titleBlock = new TextBlock();
+                textPanel.Children.Add(titleBlock);
+                // Provider sources show their name in the "mono" style.
+                titleBlock.BindClass("mono", new Binding("IsProviderSource"), null);
+                titleBlock.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+                titleBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+                // The tooltip carries the full name because the text above may be cut short with
+                // an ellipsis.
+                titleBlock.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+
+                var captionBlock = new TextBlock();
+                textPanel.Children.Add(captionBlock);
+                captionBlock.Classes.Add("caption");
+                captionBlock.Classes.Add("muted");
+                captionBlock.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+                captionBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+
+                var outgoingMarker = new PathIcon();
+                grid.Children.Add(outgoingMarker);
+                Grid.SetColumn(outgoingMarker, 2);
+                outgoingMarker.Classes.Add("outgoingMarker");
+                outgoingMarker.Data = StorageIconGeometry.Shared;
+                outgoingMarker.Width = 12.0;
+                outgoingMarker.Height = 12.0;
+                outgoingMarker.Margin = new Thickness(6.0, 0.0, 0.0, 0.0);
+                // Keeps the marker level with the title instead of centred across both text lines.
+                outgoingMarker.VerticalAlignment = VerticalAlignment.Top;
+                outgoingMarker.Bind(TemplatedControl.ForegroundProperty, outgoingMarker.GetResourceObservable("SystemControlForegroundAccentBrush"));
+                outgoingMarker.Bind(ToolTip.TipProperty, new Binding("OutgoingShareTooltip"));
+                outgoingMarker.Bind(AutomationProperties.NameProperty, new Binding("OutgoingShareTooltip"));
+
+                var itemsControl = new ItemsControl();
+                stackPanel.Children.Add(itemsControl);
+                itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Recipients"));
+                // 20 = 14 px icon + 6 px margin. This indent lines recipients up under the title
+                // text, and the manage button below uses the same value.
+                itemsControl.Margin = new Thickness(20.0, 0.0, 0.0, 0.0);
+                itemsControl.Bind(AutomationProperties.NameProperty, new Binding("RecipientsAccessibleName"));
+                // Each row comes from Build_7 and ignores the item and scope arguments. Row
+                // bindings take the recipient from the container's data context.
+                itemsControl.ItemTemplate = new FuncDataTemplate<SharedRecipientRowViewModel>((item, scope) => (Control)Build_7(d));
+
+                var manageButton = new Button();
+                stackPanel.Children.Add(manageButton);
+                manageButton.Classes.Add("manageShared");
+                manageButton.HorizontalAlignment = HorizontalAlignment.Left;
+                manageButton.Margin = new Thickness(20.0, 0.0, 0.0, 0.0);
+                manageButton.Bind(ContentControl.ContentProperty, new Binding("ManageLabel"));
+                manageButton.Bind(Button.CommandProperty, new Binding("ManageCommand"));
+                manageButton.Bind(AutomationProperties.NameProperty, new Binding("ManageAccessibleName"));
+                // The tooltip repeats the accessible name, not the shorter button label.
+                manageButton.Bind(ToolTip.TipProperty, new Binding("ManageAccessibleName"));
+
+                return border;
+            }
+        }
+    }
+}
