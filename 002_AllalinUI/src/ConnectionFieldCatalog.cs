@@ -106,7 +106,7 @@ public static class ConnectionFieldCatalog
                 Localized.Of("Leave empty to open the whole bucket, or give a prefix such as photos/2026."))
         };
 
-        return new ConnectionProviderForm(ProviderType.S3, "S3-compatible", Localized.Of("Amazon S3, Wasabi, Backblaze B2, MinIO or DigitalOcean Spaces."), fields);
+        return new ConnectionProviderForm(ProviderType.AmazonS3, "S3-compatible", Localized.Of("Amazon S3, Wasabi, Backblaze B2, MinIO or DigitalOcean Spaces."), fields);
     }
 
     private static ConnectionProviderForm AzureBlobForm()

@@ -134,14 +134,14 @@ public static class PlanLimitText
 {
     /// <summary>The name a person sees for a Plan.
     ///
-    /// Free and Professional have fixed display names; any other Plan keeps its own name.</summary>
+    /// Free and Unlimited have fixed display names; any other Plan keeps its own name.</summary>
     public static string NameOf(LicensePlan plan)
     {
         ArgumentNullException.ThrowIfNull(plan);
         return plan.Id switch
         {
             LicensePlanId.Free => Localized.Of("Free"),
-            LicensePlanId.Professional => Localized.Of("Unlimited"),
+            LicensePlanId.Unlimited => Localized.Of("Unlimited"),
             _ => plan.Name,
         };
     }

@@ -117,6 +117,50 @@ public readonly partial record struct AppVersion : IComparable<AppVersion>
     }
 
     /// <summary>
+    /// Reads a version written as <c>Major.Minor.Patch</c>, optionally with a fourth revision part and a
+    /// <c>-label</c> pre-release; build text after a <c>+</c> is ignored, as it plays no part in ordering.
+    /// </summary>
+    /// <returns><see langword="false"/> for null, over-long or malformed text.</returns>
+    public static bool TryParse([NotNullWhen(true)] string? text, out AppVersion version)
+    {
+        version = default;
+        if (string.IsNullOrEmpty(text) || text.Length > MaximumLength)
+        {
+            return false;
+        }
+
+        var plus = text.IndexOf('+');
+        var withoutBuild = plus >= 0 ? text[..plus] : text;
+        var dash = withoutBuild.IndexOf('-');
+        var numbers = dash >= 0 ? withoutBuild[..dash] : withoutBuild;
+        var preRelease = dash >= 0 ? withoutBuild[(dash + 1)..] : null;
+        if (preRelease is not null && !IsPreReleaseShaped(preRelease))
+        {
+            return false;
+        }
+
+        var parts = numbers.Split('.');
+        if (parts.Length is < 3 or > 4)
+        {
+            return false;
+        }
+
+        var values = new int[4];
+        for (var index = 0; index < parts.Length; index++)
+        {
+            // Digits only: no sign, no spaces, and nothing that overflows an int.
+            if (!IsNumeric(parts[index]) ||
+                !int.TryParse(parts[index], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out values[index]))
+            {
+                return false;
+            }
+        }
+
+        version = new AppVersion(values[0], values[1], values[2], values[3], preRelease);
+        return true;
+    }
+
+    /// <summary>
     /// Compares this version to another by numeric parts, so <c>1.10.0</c> is newer than <c>1.9.0</c>.
     /// </summary>
     public int CompareTo(AppVersion other)

@@ -82,6 +82,9 @@ public sealed partial class BandwidthLimiter
         }
     }
 
+    /// <summary>Whether a ceiling is set at all.</summary>
+    public bool IsLimited => BytesPerSecond is not null;
+
     /// <summary>
     /// Collapses the two ways of writing no ceiling — <see langword="null"/> and any non-positive number — to one,
     /// so a persisted <c>0</c> round-trips as "unlimited" and a limiter never divides by it.

@@ -80,9 +80,7 @@ public sealed class Connection
 
     /// <summary>Whether a Connection of this provider type can ever be rendered as a mounted drive letter, regardless of its <see cref="MountAsDrive"/> setting.</summary>
     public static bool CanMountAsDrive(ProviderType providerType)
-        => providerType is ProviderType.AzureStorageAccount or ProviderType.AzureStorageAccountGov
-            or ProviderType.AwsS3 or ProviderType.AwsS3Gov
-            or ProviderType.AzureDataLakeStorageGen2;
+        => providerType is ProviderType.AzureBlob or ProviderType.AmazonS3;
 
     /// <summary>Sets whether this connection's <see cref="RootPath"/> should be mounted as its own drive; throws for a <see cref="ProviderType"/> <see cref="CanMountAsDrive"/> reports unsupported, so a caller can never enable mounting where it can't apply.</summary>
     public void ChangeMountAsDrive(bool mountAsDrive)

@@ -11,7 +11,7 @@ namespace Allalin.Core;
 public sealed class LicensePlan
 {
     /// <summary>
-    /// Feature.None is never stored, so Includes(None) is always false; duplicates in the input
+    /// Feature.Unknown is never stored, so Includes(Unknown) is always false; duplicates in the input
     /// collapse.
     /// </summary>
     private readonly HashSet<Feature> _features;
@@ -35,7 +35,7 @@ public sealed class LicensePlan
         Id = id;
         Name = name;
         Limits = limits;
-        _features = features.Where(feature => feature != Feature.None).ToHashSet();
+        _features = features.Where(feature => feature != Feature.Unknown).ToHashSet();
     }
 
     public LicensePlanId Id { get; }

@@ -18,7 +18,7 @@ public static class LicensePlans
 
     // The editions differ only in numeric limits, so they share one feature set.
     private static readonly Feature[] EveryFeature = Enum.GetValues<Feature>()
-        .Where(feature => feature != Feature.None)
+        .Where(feature => feature != Feature.Unknown)
         .ToArray();
 
     public static LicensePlan Free { get; } = new(

@@ -21,8 +21,8 @@ public sealed class LicensedFeatureGate : IFeatureGate
     /// </summary>
     public FeatureAccess Check(Feature feature)
     {
-        // None and values the enum does not define are not gated.
-        if (feature == Feature.None || !Enum.IsDefined(feature))
+        // Unknown and values the enum does not define are not gated.
+        if (feature == Feature.Unknown || !Enum.IsDefined(feature))
         {
             return FeatureAccess.Allowed(feature);
         }

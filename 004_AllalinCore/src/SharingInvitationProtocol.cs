@@ -276,7 +276,11 @@ public sealed partial record SharingInvitationMessage(
     ProviderType ProviderType,
     SharingPermissions Permissions,
     Guid? WorkspaceId = null,
-    string? WorkspaceName = null);
+    string? WorkspaceName = null)
+{
+    /// <summary>Whether the Connection is offered as part of a Workspace, so the Workspace's id and name travel with it.</summary>
+    public bool IsPartOfAWorkspace => WorkspaceId is not null;
+}
 
 /// <summary>A device's accept or decline of one invitation, sent back to its owner.</summary>
 public sealed record SharingInvitationResponse(Guid ConnectionId, SharingInvitationAnswer Answer, SharingPermissions PermissionsSeen);

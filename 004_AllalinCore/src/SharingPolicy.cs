@@ -23,7 +23,7 @@ public static class SharingPolicy
 
         var workspace = grants.WorkspaceGrant;
         if (workspace == null || !workspace.AppliesTo(peer) ||
-            workspace.Scope != SharingGrantScope.Workspace)
+            workspace.Scope != SharingScope.Workspace)
             return SharingPermissions.None;
         return SharingRoles.Normalize(workspace.Permissions);
     }

@@ -25,7 +25,7 @@ public static class SshTunnelRules
 
     /// <summary>Whether the tunnel's <em>destination</em> fields mean anything at all.</summary>
     public static bool NeedsDestination(SshTunnelKind kind) =>
-        kind is SshTunnelKind.LocalPort or SshTunnelKind.RemotePort;
+        kind is SshTunnelKind.Local or SshTunnelKind.Remote;
 
     /// <summary>Whether a port number is one a socket can actually use.</summary>
     public static bool IsValidPort(int port) => port >= MinPort && port <= MaxPort;

@@ -197,24 +197,29 @@ public sealed partial class TransferQueueItem
     public RemoteFileExpectation? ExpectedRemote => RemoteFileExpectation.TryCreate(ExpectedRemoteSize, ExpectedRemoteModifiedAt);
 
     /// <summary>
+    /// A failed Transfer with a retry scheduled; dismissing it or dropping the retry ends the wait.
+    /// </summary>
+    public bool IsWaitingToBeRetried => State == TransferState.Failed && NextAttemptAt is not null;
+
+    /// <summary>
     /// When NextAttemptAt is null the lifted comparison is false, so a row with no scheduled moment
     /// is never due.
     /// </summary>
     public bool IsDueForRetry(DateTimeOffset now) => IsWaitingToBeRetried && NextAttemptAt <= now;
 
     public void Start(TimeProvider? timeProvider = null) =>
-        TransitionTo(TransferState.InProgress, timeProvider, TransferState.Queued);
+        TransitionTo(TransferState.Active, timeProvider, TransferState.Queued);
 
     public void MarkCompleted(TimeProvider? timeProvider = null) =>
-        TransitionTo(TransferState.Completed, timeProvider, TransferState.InProgress);
+        TransitionTo(TransferState.Completed, timeProvider, TransferState.Active);
 
     /// <param name="reason">What kind of failure this is, for <see cref="LastErrorReason"/>; <see langword="null"/> when the kind is not known.</param>
     /// <param name="errorMessage">The text that goes with the reason, or <see langword="null"/>. It is trimmed and cut to <see cref="MaximumErrorMessageLength"/> before it is kept.</param>
     public void MarkFailed(TimeProvider? timeProvider = null, DateTimeOffset? retryAt = null, ErrorReason? reason = null, string? errorMessage = null)
     {
-        // The state change comes first, so if the row is not InProgress it throws before the retry
+        // The state change comes first, so if the row is not Active it throws before the retry
         // moment or the error is touched.
-        TransitionTo(TransferState.Failed, timeProvider, TransferState.InProgress);
+        TransitionTo(TransferState.Failed, timeProvider, TransferState.Active);
         // The retry moment is stored in UTC. For example, 10:00 at +02:00 is kept as 08:00 at
         // +00:00. A null retryAt clears any earlier moment.
         NextAttemptAt = retryAt?.ToUniversalTime();
@@ -251,7 +256,7 @@ public sealed partial class TransferQueueItem
             throw new ArgumentOutOfRangeException(nameof(attemptsSpent), attemptsSpent, $"Transfer {Id} has already spent {AttemptCount} attempts, and that number never goes down.");
         }
 
-        if (State is not (TransferState.InProgress or TransferState.Failed))
+        if (State is not (TransferState.Active or TransferState.Failed))
         {
             throw new InvalidOperationException($"Transfer {Id} is {State}; attempts are only spent while it runs or as it fails.");
         }
@@ -348,21 +353,21 @@ public sealed partial class TransferQueueItem
     {
         // The error is recorded only after the transition succeeds, so a refused transition leaves
         // the previous error in place.
-        TransitionTo(TransferState.Conflicted, timeProvider, TransferState.InProgress);
+        TransitionTo(TransferState.Conflicted, timeProvider, TransferState.Active);
         RecordError(reason, errorMessage);
     }
 
     /// <summary>
-    /// A finished row cannot be cancelled: only Queued and InProgress rows are accepted.
+    /// A finished row cannot be cancelled: only Queued and Active rows are accepted.
     /// </summary>
     public void MarkCancelled(TimeProvider? timeProvider = null) =>
-        TransitionTo(TransferState.Cancelled, timeProvider, TransferState.Queued, TransferState.InProgress);
+        TransitionTo(TransferState.Cancelled, timeProvider, TransferState.Queued, TransferState.Active);
 
     /// <summary>
     /// Returns a Transfer that is in progress to <see cref="TransferState.Queued"/>. A Failed Transfer uses <see cref="RequeueAfterFailure"/> instead.
     /// </summary>
     public void Requeue(TimeProvider? timeProvider = null) =>
-        TransitionTo(TransferState.Queued, timeProvider, TransferState.InProgress);
+        TransitionTo(TransferState.Queued, timeProvider, TransferState.Active);
 
     /// <summary>
     /// Marks a Completed, Failed or Conflicted Transfer as <see cref="TransferState.Resolved"/> and drops any scheduled retry.

@@ -40,7 +40,7 @@ public sealed partial record TransferStatus(
 
     /// <summary>Whether the transfer has stopped running for good.</summary>
     public bool IsFinished => RuntimeState is
-        TransferRuntimeState.Completed or TransferRuntimeState.Errored or
+        TransferRuntimeState.Completed or TransferRuntimeState.Failed or
         TransferRuntimeState.Discarded or TransferRuntimeState.Cancelled;
 
     /// <summary>

@@ -96,8 +96,8 @@ public sealed class ProviderOptionViewModel : ViewModelBase
     /// </remarks>
     public static ProviderCategory CategoryOf(ProviderType providerType) => providerType switch
     {
-        ProviderType.AmazonS3 or ProviderType.Azure or ProviderType.GoogleCloudStorage => ProviderCategory.ObjectStorage,
-        ProviderType.FtpsServer or ProviderType.Sftp or ProviderType.WebDav => ProviderCategory.RemoteProtocol,
+        ProviderType.AmazonS3 or ProviderType.AzureBlob or ProviderType.GoogleCloudStorage => ProviderCategory.ObjectStorage,
+        ProviderType.Ftp or ProviderType.Sftp or ProviderType.WebDav => ProviderCategory.RemoteProtocol,
         _ => ProviderCategory.CloudDrive,
     };
 

@@ -112,9 +112,9 @@ public static class StorageIcons
     /// </summary>
     public static string PathDataFor(ProviderType providerType) => providerType switch
     {
-        ProviderType.S3Compatible => S3CompatiblePathData,
+        ProviderType.AmazonS3 => S3CompatiblePathData,
         ProviderType.AzureBlob => AzureBlobPathData,
-        ProviderType.Gcs => GoogleCloudStoragePathData,
+        ProviderType.GoogleCloudStorage => GoogleCloudStoragePathData,
         ProviderType.Sftp => SftpPathData,
         ProviderType.Ftp => FtpPathData,
         ProviderType.Ssh => SshPathData,
