@@ -308,6 +308,80 @@ public sealed partial class LanDiscovery : IDisposable, IAsyncDisposable
 		await SendAllAsync(transport, outgoing, cancellationToken).ConfigureAwait(false);
 	}
 
+	/// <summary>
+	/// Opens the transport on the interfaces that are on an allowed network now, unless they are the ones it
+	/// already runs on. Addresses that went away are retracted first; with no eligible interface left the
+	/// state becomes <see cref="LanDiscoveryState.NoPrivateNetwork"/>, and a transport that cannot be opened is
+	/// retried later.
+	/// </summary>
+	private async Task ReopenAsync(CancellationToken cancellationToken)
+	{
+		IReadOnlyList<LanInterface> next = EligibleInterfaces(_network.GetInterfaces());
+		string signature = string.Join(';', next.Select(i => i.Signature).Order(StringComparer.Ordinal));
+		IMdnsTransport? previous;
+		List<(LanInterface Interface, byte[] Packet)> goodbyes;
+		lock (_sync)
+		{
+			_networkChangedAt = null;
+			_retryOpenAt = null;
+			// The same interfaces on a transport that still receives need nothing done.
+			if (signature == _interfacesSignature && _transport is not null && !_receive.IsCompleted)
+				return;
+			previous = _transport;
+			(goodbyes, _deferredGoodbyes) = _phase is AdvertisingPhase.Silent ? ([], []) : RetiredAddressGoodbyes(next);
+		}
+		// Goodbyes for interfaces that are gone go out on the old transport, while it still exists.
+		await SendAllAsync(previous, goodbyes, cancellationToken).ConfigureAwait(false);
+		await CloseTransportAsync().ConfigureAwait(false);
+		IReadOnlyList<LanDeviceChangedEventArgs> forgotten;
+		lock (_sync)
+		{
+			_interfaces = next;
+			_interfacesSignature = signature;
+			forgotten = _table.ForgetInterfacesExcept(next.Select(i => i.Id).ToHashSet(StringComparer.Ordinal), _time.GetUtcNow());
+		}
+		Raise(forgotten);
+		if (next.Count == 0)
+		{
+			SetState(LanDiscoveryState.NoPrivateNetwork, null);
+			return;
+		}
+
+		IMdnsTransport transport = _createTransport();
+		try
+		{
+			transport.Open(next);
+		}
+		catch (Exception exception) when (exception is SocketException or InvalidOperationException)
+		{
+			await transport.DisposeAsync().ConfigureAwait(false);
+			await ReopenLaterAsync(exception).ConfigureAwait(false);
+			return;
+		}
+
+		lock (_sync)
+		{
+			DateTimeOffset now = _time.GetUtcNow();
+			var receiving = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+			_transport = transport;
+			_receiving = receiving;
+			_receive = Task.Run(() => ReceiveAsync(transport, receiving.Token), CancellationToken.None);
+			// A new transport claims the name again from the start and browses at once.
+			BeginProbing(now);
+			_browseInterval = _options.FirstBrowseInterval;
+			_nextBrowse = now;
+		}
+		SetState(LanDiscoveryState.Running, null);
+	}
+
+	/// <summary>
+	/// The interfaces with at least one address the policy allows, each keeping only those addresses.
+	/// </summary>
+	private IReadOnlyList<LanInterface> EligibleInterfaces(IReadOnlyList<LanInterface> interfaces) =>
+		[.. interfaces
+			.Select(i => i with { Addresses = [.. i.Addresses.Where(a => LanAddressPolicy.IsAllowed(a, _options.AllowNonPrivateNetworks))] })
+			.Where(i => i.CarriesIPv4 || i.CarriesIPv6)];
+
 	/// <summary>Discards a failed transport and asks maintenance to retry after the configured interval.</summary>
 	private async Task ReopenLaterAsync(Exception exception)
 	{

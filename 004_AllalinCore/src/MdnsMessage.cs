@@ -53,13 +53,13 @@ internal sealed class MdnsMessage
     public bool IsTruncated { get; init; }
 
     /// <summary>The question section, in packet order (Section 5.1).</summary>
-    public IReadOnlyList<MdnsQuestion> Questions { get; init; } = [];
+    public IReadOnlyList<MdnsQuestion> Questions { get; set; } = [];
 
     /// <summary>Answer section: what a question matched, and a question's Known Answers (Section 18.3).</summary>
     public IReadOnlyList<MdnsRecord> Answers { get; init; } = [];
 
     /// <summary>Authority section (Section 18.3).</summary>
-    public IReadOnlyList<MdnsRecord> Authorities { get; init; } = [];
+    public IReadOnlyList<MdnsRecord> Authorities { get; set; } = [];
 
     /// <summary>
     /// Additional section: what the Answers point at, carried with them rather than asked for (Section 6).

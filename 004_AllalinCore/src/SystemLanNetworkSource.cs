@@ -1,5 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 
 namespace Allalin.Core;
 
@@ -61,6 +62,39 @@ internal sealed class SystemLanNetworkSource : ILanNetworkSource, IDisposable
         _subscribed = false;
         NetworkChange.NetworkAddressChanged -= OnNetworkChanged;
         NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+    }
+
+    /// <summary>
+    /// The adapters that are up, are not loopback and can carry multicast, each with its indices and
+    /// unicast addresses. An adapter the platform cannot describe is left out.
+    /// </summary>
+    public IReadOnlyList<LanInterface> GetInterfaces()
+    {
+        var interfaces = new List<LanInterface>();
+        foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            if (adapter.OperationalStatus != OperationalStatus.Up ||
+                adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback ||
+                !adapter.SupportsMulticast)
+            {
+                continue;
+            }
+
+            try
+            {
+                var properties = adapter.GetIPProperties();
+                var addresses = properties.UnicastAddresses
+                    .Select(unicast => unicast.Address)
+                    .Where(address => address.AddressFamily is AddressFamily.InterNetwork or AddressFamily.InterNetworkV6)
+                    .ToArray();
+                interfaces.Add(new LanInterface(adapter.Id, IPv4Index(adapter, properties), IPv6Index(adapter, properties), addresses));
+            }
+            catch (Exception e) when (e is NetworkInformationException or PlatformNotSupportedException)
+            {
+            }
+        }
+
+        return interfaces;
     }
 
     /// <summary>
