@@ -80,7 +80,9 @@ public sealed class Connection
 
     /// <summary>Whether a Connection of this provider type can ever be rendered as a mounted drive letter, regardless of its <see cref="MountAsDrive"/> setting.</summary>
     public static bool CanMountAsDrive(ProviderType providerType)
-        => providerType is ProviderType.AzureBlob or ProviderType.AmazonS3;
+        => providerType is ProviderType.AmazonS3 or ProviderType.AzureBlob or ProviderType.GoogleCloudStorage
+            or ProviderType.Sftp or ProviderType.Ssh
+            or ProviderType.GoogleDrive or ProviderType.Dropbox or ProviderType.OneDrive;
 
     /// <summary>Sets whether this connection's <see cref="RootPath"/> should be mounted as its own drive; throws for a <see cref="ProviderType"/> <see cref="CanMountAsDrive"/> reports unsupported, so a caller can never enable mounting where it can't apply.</summary>
     public void ChangeMountAsDrive(bool mountAsDrive)

@@ -38,6 +38,9 @@ public sealed partial record TransferStatus(
     public bool IsWaitingBetweenAttempts =>
         RetryWait is not null && !IsFinished;
 
+    /// <summary>Whether this transfer failed and another attempt is scheduled or waits for the network.</summary>
+    public bool IsWaitingToBeRetried => RuntimeState == TransferRuntimeState.Failed && RetryWait is not null;
+
     /// <summary>Whether the transfer has stopped running for good.</summary>
     public bool IsFinished => RuntimeState is
         TransferRuntimeState.Completed or TransferRuntimeState.Failed or
