@@ -35,7 +35,7 @@ public sealed class DeviceLinkAttempt
     /// The socket-level error behind the failure, where there was a socket to fail on.
     /// </summary>
     /// <remarks>
-    /// <see cref="DeviceLinkFailure.TlsFailed"/> in particular is unactionable without this: it
+    /// <see cref="DeviceLinkFailure.SecureLinkFailed"/> in particular is unactionable without this: it
     /// reports only that the handshake stopped, not why.
     /// </remarks>
     public SocketError? SocketError { get; }

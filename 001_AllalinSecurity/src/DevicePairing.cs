@@ -697,8 +697,8 @@ public sealed partial class DevicePairing : IDisposable, IAsyncDisposable
             // be tried.
             if (!IsDiallable(endpoint))
             {
-                attempts.Add(new DeviceLinkAttempt(endpoint, DeviceLinkFailure.InvalidEndpoint, SocketError: null,
-                    Duration: TimeSpan.Zero));
+                attempts.Add(new DeviceLinkAttempt(endpoint, DeviceLinkFailure.InvalidEndpoint, socketError: null,
+                    elapsed: TimeSpan.Zero));
                 continue;
             }
 
@@ -1002,7 +1002,7 @@ public sealed partial class DevicePairing : IDisposable, IAsyncDisposable
         var trusted = await _trusted.FindAsync(link.Peer.DeviceId, cancellationToken).ConfigureAwait(false);
         return new DevicePairingRequest(direction, peerName, link.Peer.Fingerprint,
             link.VerificationCode ?? throw new DeviceLinkException(DeviceLinkFailure.VerificationFailed, null),
-            Replaces: trusted is not null && !trusted.Identity.HasSameKeysAs(link.Peer));
+            replacesTrustedKeys: trusted is not null && !trusted.Identity.HasSameKeysAs(link.Peer));
     }
 
     private async Task<bool> AskAsync(DevicePairingRequest request, CancellationToken cancellationToken)

@@ -672,7 +672,7 @@ public static partial class EncryptedVaultFile
 
         // The lock is held across the write, so two saves to one path do not interleave their
         // swaps.
-        using var fileLock = await VaultFileLock.AcquireAsync(path, debounce: null, cancellationToken).ConfigureAwait(false);
+        using var fileLock = await VaultFileLock.AcquireAsync(path, timeout: null, cancellationToken).ConfigureAwait(false);
         await WriteAsync(path, file, cancellationToken).ConfigureAwait(false);
     }
 
@@ -695,7 +695,7 @@ public static partial class EncryptedVaultFile
 
         byte[] file = Protect(credentials, masterPassword);
 
-        using var fileLock = await VaultFileLock.AcquireAsync(path, debounce: null, cancellationToken).ConfigureAwait(false);
+        using var fileLock = await VaultFileLock.AcquireAsync(path, timeout: null, cancellationToken).ConfigureAwait(false);
         await WriteAsync(path, file, cancellationToken).ConfigureAwait(false);
     }
 
@@ -708,7 +708,7 @@ public static partial class EncryptedVaultFile
 
         // The lock is taken before the read, so no other save can replace the file between reading
         // it and writing the resealed copy.
-        using var fileLock = await VaultFileLock.AcquireAsync(path, debounce: null, cancellationToken).ConfigureAwait(false);
+        using var fileLock = await VaultFileLock.AcquireAsync(path, timeout: null, cancellationToken).ConfigureAwait(false);
 
         byte[] file = await System.IO.File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
         // Resealing happens under the lock, after the read. A wrong password or damaged file
@@ -724,7 +724,7 @@ public static partial class EncryptedVaultFile
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         ArgumentNullException.ThrowIfNull(recoveryKey);
 
-        using var fileLock = await VaultFileLock.AcquireAsync(path, debounce: null, cancellationToken).ConfigureAwait(false);
+        using var fileLock = await VaultFileLock.AcquireAsync(path, timeout: null, cancellationToken).ConfigureAwait(false);
 
         byte[] file = await System.IO.File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false);
         await WriteAsync(path, Reseal(file, recoveryKey, credentials), cancellationToken).ConfigureAwait(false);
@@ -1304,6 +1304,27 @@ public static partial class EncryptedVaultFile
         }
 
         return options;
+    }
+
+    /// <summary>
+    /// Swaps the finished temporary into place in one rename, so the vault is either the old file or
+    /// the new one. On Windows a briefly held target is tried again a few times.
+    /// </summary>
+    private static void Replace(string temporaryPath, string path)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                File.Move(temporaryPath, path, overwrite: true);
+                return;
+            }
+            catch (Exception exception) when (OperatingSystem.IsWindows() && attempt < ReplaceAttemptsOnWindows
+                && exception is IOException or UnauthorizedAccessException)
+            {
+                Thread.Sleep(50 * attempt);
+            }
+        }
     }
 
     private static void TryDelete(string path)

@@ -8,7 +8,7 @@ namespace Allalin.Security;
 /// (which it is built on, and which is the easiest way to hand it a small
 /// dictionary describing a query).
 /// </summary>
-internal static class MacKeychainNativeMethods
+internal static partial class MacKeychainNativeMethods
 {
     /// <summary>
     /// Loaded by absolute path because the system frameworks live at these fixed locations on
@@ -45,37 +45,32 @@ internal static class MacKeychainNativeMethods
 
     // CoreFoundation ------------------------------------------------------------
 
-    [DllImport(CoreFoundationFramework, ExactSpelling = true, EntryPoint = "CFStringCreateWithCString")]
     [LibraryImport(CoreFoundationFramework)]
-    internal static extern unsafe nint CFStringCreateWithCString(nint allocator, byte* text, uint encoding);
+    internal static unsafe partial nint CFStringCreateWithCString(nint allocator, byte* text, uint encoding);
 
     /// <summary>
     /// Returns an owned reference that the caller must pass to CFRelease; the bytes are copied in,
     /// so the managed buffer need only stay pinned for the call.
     /// </summary>
-    [DllImport(CoreFoundationFramework, ExactSpelling = true, EntryPoint = "CFDataCreate")]
     [LibraryImport(CoreFoundationFramework)]
-    internal static extern unsafe nint CFDataCreate(nint allocator, byte* bytes, nint length);
+    internal static unsafe partial nint CFDataCreate(nint allocator, byte* bytes, nint length);
 
     /// <summary>
     /// The pointer is borrowed from the CFData object and is valid only until that object is
     /// released, so copy out before calling CFRelease.
     /// </summary>
-    [DllImport(CoreFoundationFramework, ExactSpelling = true, EntryPoint = "CFDataGetBytePtr")]
     [LibraryImport(CoreFoundationFramework)]
-    internal static extern unsafe byte* CFDataGetBytePtr(nint data);
+    internal static unsafe partial byte* CFDataGetBytePtr(nint data);
 
-    [DllImport(CoreFoundationFramework, ExactSpelling = true, EntryPoint = "CFDataGetLength")]
     [LibraryImport(CoreFoundationFramework)]
-    internal static extern nint CFDataGetLength(nint data);
+    internal static partial nint CFDataGetLength(nint data);
 
     /// <summary>
     /// Passing zero for the callbacks means keys and values are neither retained nor released by
     /// the dictionary, so they must outlive it.
     /// </summary>
-    [DllImport(CoreFoundationFramework, ExactSpelling = true, EntryPoint = "CFDictionaryCreate")]
     [LibraryImport(CoreFoundationFramework)]
-    internal static extern unsafe nint CFDictionaryCreate(
+    internal static unsafe partial nint CFDictionaryCreate(
         nint allocator,
         nint* keys,
         nint* values,
@@ -86,29 +81,24 @@ internal static class MacKeychainNativeMethods
     /// <summary>
     /// Must not be called with zero, and each owned reference must be released exactly once.
     /// </summary>
-    [DllImport(CoreFoundationFramework, ExactSpelling = true, EntryPoint = "CFRelease")]
     [LibraryImport(CoreFoundationFramework)]
-    internal static extern void CFRelease(nint value);
+    internal static partial void CFRelease(nint value);
 
     // Security.framework --------------------------------------------------------
 
-    [DllImport(SecurityFramework, ExactSpelling = true, EntryPoint = "SecItemAdd")]
     [LibraryImport(SecurityFramework)]
-    internal static extern int SecItemAdd(nint attributes, nint result);
+    internal static partial int SecItemAdd(nint attributes, nint result);
 
     /// <summary>
     /// On success the out result is a new reference the caller owns; on failure it is left unset
     /// and must not be released.
     /// </summary>
-    [DllImport(SecurityFramework, ExactSpelling = true, EntryPoint = "SecItemCopyMatching")]
     [LibraryImport(SecurityFramework)]
-    internal static extern unsafe int SecItemCopyMatching(nint query, nint* result);
+    internal static unsafe partial int SecItemCopyMatching(nint query, nint* result);
 
-    [DllImport(SecurityFramework, ExactSpelling = true, EntryPoint = "SecItemUpdate")]
     [LibraryImport(SecurityFramework)]
-    internal static extern int SecItemUpdate(nint query, nint attributesToUpdate);
+    internal static partial int SecItemUpdate(nint query, nint attributesToUpdate);
 
-    [DllImport(SecurityFramework, ExactSpelling = true, EntryPoint = "SecItemDelete")]
     [LibraryImport(SecurityFramework)]
-    internal static extern int SecItemDelete(nint query);
+    internal static partial int SecItemDelete(nint query);
 }

@@ -29,7 +29,7 @@ namespace Allalin.Security;
 /// is really broken.
 /// </para>
 /// </remarks>
-public sealed class NativeCredentialStore : ICredentialStore, IDisposable
+public sealed partial class NativeCredentialStore : ICredentialStore, IDisposable
 {
     /// <summary>
     /// The main entry holds this ASCII prefix followed by generation, part count and total byte

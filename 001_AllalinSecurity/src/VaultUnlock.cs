@@ -243,8 +243,8 @@ public static class VaultUnlock
         // A wrong key and a tampered file cannot be told apart; which is reported depends on what was typed.
         EncryptedVaultFileFailure.Tampered =>
             method == VaultUnlockMethod.RecoveryKey
-                ? VaultUnlockFailure.UnrecognisedRecoveryKey
-                : VaultUnlockFailure.WrongPassword,
+                ? VaultUnlockFailure.WrongRecoveryKey
+                : VaultUnlockFailure.WrongMasterPassword,
         EncryptedVaultFileFailure.NoRecoveryKey => VaultUnlockFailure.NoRecoveryKey,
         EncryptedVaultFileFailure.NotAAllalinVaultFile => VaultUnlockFailure.NotAVaultFile,
         EncryptedVaultFileFailure.Truncated => VaultUnlockFailure.DamagedVaultFile,
