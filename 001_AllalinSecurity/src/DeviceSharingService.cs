@@ -44,7 +44,7 @@ public sealed class DeviceSharingService : IDisposable, IAsyncDisposable
     /// <summary>Creates the service over trust that is already established.</summary>
     public DeviceSharingService(DevicePairing pairing, DeviceIdentityStore identities,
         TrustedDeviceStore trusted, DeviceSessionOptions? options = null,
-        IDeviceRequestAuthorizer? authorizer = null)
+        IDeviceRequestAuthorizer? requestAuthorizer = null)
     {
         ArgumentNullException.ThrowIfNull(pairing);
         ArgumentNullException.ThrowIfNull(identities);
@@ -56,7 +56,7 @@ public sealed class DeviceSharingService : IDisposable, IAsyncDisposable
         // The delegate is stored once so Dispose can compare it with the pairing's handler and
         // clear only a handler that is still this service's.
         _serve = ServeAsync;
-        _authorizer = authorizer;
+        _authorizer = requestAuthorizer;
         _trusted.Removed += OnTrustedDeviceRemoved;
     }
 

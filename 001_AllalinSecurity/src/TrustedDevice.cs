@@ -27,6 +27,9 @@ public sealed class TrustedDevice
 
     public DateTimeOffset PairedAt { get; }
 
+    /// <summary>The fingerprint of the device's signing key, to compare by hand.</summary>
+    public string Fingerprint => Identity.Fingerprint;
+
     /// <summary>The same pairing under a newer identity of the same device.</summary>
     internal TrustedDevice WithIdentity(DevicePublicIdentity identity) => new(identity, Name, PairedAt);
 

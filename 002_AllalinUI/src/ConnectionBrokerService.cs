@@ -78,15 +78,15 @@ public sealed class ConnectionBrokerService : IDisposable, IAsyncDisposable
     /// </summary>
     public static SharedConnectionHealth? HealthShownBy(Exception failure)
     {
-        // Permission and session failures ask for review. Rejection or a lost pairing means access
-        // is revoked. Any other session failure, and any link failure, shows the device as
+        // A request the other device refused asks for review. A lost pairing means access is
+        // revoked. Any other session failure, and any link failure, shows the device as
         // unreachable.
         if (failure is DeviceSessionException session)
             return session.Failure switch
             {
-                DeviceSessionFailure.PermissionDenied or DeviceSessionFailure.SessionRequired
+                DeviceSessionFailure.Rejected
                     => SharedConnectionHealth.NeedsReview,
-                DeviceSessionFailure.DeviceRejected or DeviceSessionFailure.DeviceNotPaired
+                DeviceSessionFailure.NotTrusted
                     => SharedConnectionHealth.Revoked,
                 _ => SharedConnectionHealth.Unreachable,
             };

@@ -148,33 +148,33 @@ public static class DevicePairingText
     /// The translated form of a verdict, for the screen.
     /// </summary>
     public static string FailureText(DeviceLinkFailure failure, int? port = null) => failure switch {
-        DeviceLinkFailure.DeviceUnauthenticated => Localized.Of(
+        DeviceLinkFailure.VerificationFailed => Localized.Of(
             "That device could not prove its identity, so Allalin closed the connection."),
-        DeviceLinkFailure.NotYetPaired => Localized.Of(
+        DeviceLinkFailure.NotTrusted => Localized.Of(
             "That device does not trust this one. Pair the two devices again."),
-        DeviceLinkFailure.AlreadyBusy => Localized.Of(
+        DeviceLinkFailure.PeerBusy => Localized.Of(
             "That device is busy with another pairing request. Try again in a moment."),
-        DeviceLinkFailure.UnsupportedDeviceLinkVersion => Localized.Of(
+        DeviceLinkFailure.IncompatibleVersion => Localized.Of(
             "That device runs a version of Allalin that cannot pair with this one."),
-        DeviceLinkFailure.PairingRejected => Localized.Of(
+        DeviceLinkFailure.TimedOut => Localized.Of(
             "The pairing timed out before both devices approved it."),
-        DeviceLinkFailure.CannotPairWithItself => Localized.Of(
+        DeviceLinkFailure.SameDevice => Localized.Of(
             "That is this device."),
-        DeviceLinkFailure.NotListening => Localized.Of(
+        DeviceLinkFailure.Unavailable => Localized.Of(
             "That device is not accepting connections right now."),
         DeviceLinkFailure.ConnectionRefused => Localized.Of(
             "That device is on the network, but Allalin is not accepting connections there. "
             + "Make sure Allalin is open on that device, then try again."),
-        DeviceLinkFailure.TimedOut => Localized.Format(
+        DeviceLinkFailure.ConnectTimedOut => Localized.Format(
             "That device did not answer. Its firewall may be blocking Allalin: on that device, "
             + "allow Allalin on private networks (TCP port {0}), then try again.",
             (port ?? 47827).ToString(CultureInfo.InvariantCulture)),
-        DeviceLinkFailure.ConnectionClosed => Localized.Of(
+        DeviceLinkFailure.ClosedByPeer => Localized.Of(
             "That device closed the connection before a secure link was set up. Make sure both "
             + "devices run the same version of Allalin and are on the same private network."),
-        DeviceLinkFailure.NoRouteToDevice => Localized.Of(
+        DeviceLinkFailure.InvalidEndpoint => Localized.Of(
             "Allalin has no usable network address for that device. Search again, then try again."),
-        DeviceLinkFailure.TlsHandshakeFailed => Localized.Of(
+        DeviceLinkFailure.SecureLinkFailed => Localized.Of(
             "Allalin and that device could not set up a secure TLS 1.3 connection. One of the "
             + "two systems may not support TLS 1.3."),
         _ => Localized.Of("Allalin could not reach that device on the local network.")

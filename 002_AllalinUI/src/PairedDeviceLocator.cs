@@ -125,7 +125,7 @@ public sealed class PairedDeviceLocator : ISharingInvitationTransport
         // Unreachable is reported as a link failure rather than a null result, so a send never
         // proceeds without addresses.
         var addresses = await LocateAsync(deviceId, cancellationToken).ConfigureAwait(false)
-            ?? throw new DeviceLinkException(DeviceLinkFailure.NetworkUnavailable);
+            ?? throw new DeviceLinkException(DeviceLinkFailure.Unreachable);
         // The caller's token is passed unchanged; the per-attempt timeout applies only to
         // locating, not to the send itself.
         return await _send(deviceId, addresses, operation, body, cancellationToken).ConfigureAwait(false);

@@ -1089,7 +1089,7 @@ internal sealed class Program
         var migration = store.Migration;
         // A migration that found everything already in the store is not logged, which keeps
         // routine launches quiet.
-        if (migration is not null && migration.Outcome != CredentialMigrationOutcome.AlreadyInStore)
+        if (migration is not null && migration.Outcome != CredentialMigrationOutcome.NothingToMove)
         {
             Log.Information("Credential vault migration: {MigrationOutcome}, {Moved} moved, {AlreadyThere} already there, {KeptInFile} kept in the file",
                 migration.Outcome, migration.Moved, migration.AlreadyThere, migration.KeptInFile);

@@ -406,7 +406,7 @@ public sealed partial class MasterPasswordSettingsViewModel : ViewModelBase, IDi
     public string RemoveText => RemoveLabel;
 
     public bool ShowsRemoveKeyringNotice =>
-        ShowsRemove && _vault.Migration?.Outcome == CredentialMigrationOutcome.KeyringRequired;
+        ShowsRemove && _vault.Migration?.Outcome == CredentialMigrationOutcome.KeptPasswordProtectedFile;
 
     public bool ShowsWeakVaultNotice =>
         State == MasterPasswordState.Set && _store is not null && VaultNeedsUpgrade(_store);
@@ -448,7 +448,7 @@ public sealed partial class MasterPasswordSettingsViewModel : ViewModelBase, IDi
 
             if (result.Pending is not { } pending)
             {
-                Fail(result.Outcome == MasterPasswordOutcome.WrongPassword
+                Fail(result.Outcome == MasterPasswordOutcome.WrongMasterPassword
                     ? WrongPasswordText
                     : result.Message ?? FailureText);
 
@@ -515,7 +515,7 @@ public sealed partial class MasterPasswordSettingsViewModel : ViewModelBase, IDi
 
             if (!result.Succeeded)
             {
-                Fail(result.Outcome == MasterPasswordOutcome.WrongPassword
+                Fail(result.Outcome == MasterPasswordOutcome.WrongMasterPassword
                     ? WrongPasswordText
                     : result.Message ?? FailureText);
 
@@ -716,7 +716,7 @@ public sealed partial class MasterPasswordSettingsViewModel : ViewModelBase, IDi
                     CurrentPassword = string.Empty;
                 }
 
-                Fail(result.Outcome == MasterPasswordOutcome.WrongPassword
+                Fail(result.Outcome == MasterPasswordOutcome.WrongMasterPassword
                     ? WrongPasswordText
                     : result.Message ?? FailureText);
 
@@ -752,7 +752,7 @@ public sealed partial class MasterPasswordSettingsViewModel : ViewModelBase, IDi
                 return;
             }
 
-            Fail(result.Outcome == MasterPasswordOutcome.WrongPassword
+            Fail(result.Outcome == MasterPasswordOutcome.WrongMasterPassword
                 ? WrongPasswordText
                 : result.Message ?? FailureText);
         }).ConfigureAwait(false);
@@ -856,7 +856,7 @@ public sealed partial class MasterPasswordSettingsViewModel : ViewModelBase, IDi
     {
         // The keyring case is tested first: when the keyring is in use the master password does
         // not apply, whatever the file store reports.
-        if (_vault.Kind == CredentialVaultKind.Keyring)
+        if (_vault.Kind == CredentialVaultKind.OsNative)
         {
             return MasterPasswordState.NotApplicable;
         }
