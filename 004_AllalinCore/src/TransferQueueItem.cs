@@ -175,6 +175,11 @@ public sealed partial class TransferQueueItem
     public DateTimeOffset? DismissedAt { get; private set; }
 
     /// <summary>
+    /// Whether the user dismissed this finished Transfer; see <see cref="DismissedAt"/>.
+    /// </summary>
+    public bool IsDismissed => DismissedAt is not null;
+
+    /// <summary>
     /// Failed counts as finished even while a retry is scheduled, so a failed row can be dismissed;
     /// Dismiss then drops the retry.
     /// </summary>

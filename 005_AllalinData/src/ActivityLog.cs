@@ -206,7 +206,7 @@ public class ActivityLogStore
             var pattern = $"%{EscapeLike(query.Search)}%";
             entries = entries.Where(entry =>
                 EF.Functions.Like(entry.Subject, pattern, LikeEscape.ToString())
-                || EF.Functions.Like(entry.Detail, pattern, LikeEscape.ToString()));
+                || EF.Functions.Like(entry.Message, pattern, LikeEscape.ToString()));
         }
 
         // The caller's limit, never more than the cap. EF.Constant turns it into a

@@ -7,7 +7,7 @@ namespace Allalin.Data;
 /// Maps the app's entities onto the SQLite schema. Every key is assigned by the application, and
 /// related rows are removed by cascading foreign keys rather than by application code.
 /// </summary>
-public sealed class AppDbContext : DbContext
+public sealed partial class AppDbContext : DbContext
 {
 	public AppDbContext(DbContextOptions<AppDbContext> options) : base(options)
 	{
@@ -27,7 +27,6 @@ public sealed class AppDbContext : DbContext
 	public DbSet<SshTunnel> SshTunnels => Set<SshTunnel>();
 	public DbSet<SharingInvitation> SharingInvitations => Set<SharingInvitation>();
 	public DbSet<SharedConnectionReference> SharedConnectionReferences => Set<SharedConnectionReference>();
-	public DbSet<SharedConnectionAccess> SharedConnectionAccesses => Set<SharedConnectionAccess>();
 
 	protected override void OnModelCreating(ModelBuilder modelBuilder)
 	{

@@ -220,7 +220,7 @@ public partial class ApplicationLogStore
 		// Non-time sorts break ties newest first and then by Id, so rows that share a sort value
 		// keep a fixed order from page to page. A time sort breaks ties by Id alone, in the same
 		// direction as the time sort.
-		return query.SortBy != ApplicationLogSortField.Time
+		return query.SortBy != ApplicationLogSortField.Timestamp
 			? ordered.ThenByDescending(entry => entry.OccurredAtUtcTicks).ThenByDescending(entry => entry.Id)
 			: descending
 				? ordered.ThenByDescending(entry => entry.Id)

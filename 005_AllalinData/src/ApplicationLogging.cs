@@ -102,7 +102,7 @@ public sealed class ApplicationLogEntry
     {
         // None and undefined numeric values are rejected, so stored entries always carry a real
         // severity.
-        if (severity == ApplicationLogSeverity.None || !Enum.IsDefined(severity))
+        if (severity == ApplicationLogSeverity.Unknown || !Enum.IsDefined(severity))
         {
             throw new ArgumentOutOfRangeException(
                 nameof(severity),
@@ -110,7 +110,7 @@ public sealed class ApplicationLogEntry
                 "A log entry must say how serious it is.");
         }
 
-        if (category == ApplicationLogCategory.None || !Enum.IsDefined(category))
+        if (category == ApplicationLogCategory.Unknown || !Enum.IsDefined(category))
         {
             throw new ArgumentOutOfRangeException(
                 nameof(category),
@@ -237,7 +237,7 @@ public sealed record ApplicationLogQuery
     /// details, connection label and exception type.</summary>
     public string? Search { get; init; }
 
-    public ApplicationLogSortField SortBy { get; init; } = ApplicationLogSortField.OccurredAt;
+    public ApplicationLogSortField SortBy { get; init; } = ApplicationLogSortField.Timestamp;
 
     /// <summary>Newest first by default, because a diagnostic viewer opens on what just happened.</summary>
     public bool Descending { get; init; } = true;

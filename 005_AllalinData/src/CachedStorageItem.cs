@@ -105,6 +105,9 @@ public sealed partial class CachedStorageItem
 	/// </summary>
 	public DateTimeOffset? SyncedRemoteTimeVerifiedAt { get; private set; }
 
+	/// <summary>Whether a sync has recorded a baseline for this row; see <see cref="LastSyncedAt"/>.</summary>
+	public bool HasSyncBaseline => LastSyncedAt is not null;
+
 	/// <summary>
 	/// The provider bookkeeping <see cref="SyncedSize"/>/<see cref="SyncedModifiedAt"/>/
 	/// <see cref="SyncedContentHash"/>/<see cref="SyncedRemoteTag"/> assembled into one value, or
@@ -303,6 +306,39 @@ public sealed partial class CachedStorageItem
 		SyncedRemoteTag = null;
 		SyncedRemoteTimeVerifiedAt = null;
 		LastSyncedAt = (timeProvider ?? TimeProvider.System).GetUtcNow();
+	}
+
+	/// <summary>
+	/// Remembers a remote version the sync found already reconciled with this row's baseline: the
+	/// baseline takes the remote's modification time and version tag, so the next comparison does not
+	/// read them as a change. <paramref name="exactTimeReadAt"/> is when the provider's exact time was
+	/// read, or null for a provider without one; <paramref name="localContentHash"/>, when given, is
+	/// the sha256 fingerprint of the local content. True when anything recorded changed.
+	/// </summary>
+	public bool AdoptRemoteVersion(
+		DateTimeOffset? modifiedAt,
+		string versionTag,
+		DateTimeOffset? exactTimeReadAt,
+		string? localContentHash)
+	{
+		var time = ToUtc(modifiedAt);
+		var tag = IsFolder ? null : StorageItem.NormalizeTag(versionTag);
+		var verifiedAt = ToUtc(exactTimeReadAt);
+		var hash = NullIfBlank(localContentHash) ?? SyncedContentHash;
+		var algorithm = hash == SyncedContentHash ? SyncedHashAlgorithm : "sha256";
+
+		if (time == SyncedModifiedAt && tag == SyncedRemoteTag && verifiedAt == SyncedRemoteTimeVerifiedAt
+			&& hash == SyncedContentHash && algorithm == SyncedHashAlgorithm)
+		{
+			return false;
+		}
+
+		SyncedModifiedAt = time;
+		SyncedRemoteTag = tag;
+		SyncedRemoteTimeVerifiedAt = verifiedAt;
+		SyncedContentHash = hash;
+		SyncedHashAlgorithm = algorithm;
+		return true;
 	}
 
 	/// <summary>

@@ -19,8 +19,8 @@ public sealed record ConflictDetectionResult(
     /// <summary>Both sides changed since their last agreement.</summary>
     public bool IsConflict => Verdict == ConflictVerdict.Conflict;
 
-    /// <summary><see langword="true"/> when the finding is unknown, a recreation or a conflict, so someone has to decide what to keep.</summary>
-    public bool NeedsSomeoneToDecide => Verdict is ConflictVerdict.Unknown or ConflictVerdict.Recreated or ConflictVerdict.Conflict;
+    /// <summary><see langword="true"/> when the finding is unknown, diverged without a baseline or a conflict, so someone has to decide what to keep.</summary>
+    public bool NeedsSomeoneToDecide => Verdict is ConflictVerdict.Unknown or ConflictVerdict.DivergedWithoutBaseline or ConflictVerdict.Conflict;
 
     /// <summary>
     /// <see langword="true"/> when one side deleted an item the other still holds.

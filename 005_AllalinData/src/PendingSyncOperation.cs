@@ -75,7 +75,7 @@ public sealed record PendingSyncOperation
     {
         // This is the same kind test Move demands, so a true result means the Source properties
         // are set.
-        get => this.Kind is SyncOperationKind.RenameLocal or SyncOperationKind.RenameRemote;
+        get => this.Kind is SyncOperationKind.MoveLocal or SyncOperationKind.MoveRemote;
     }
 
     public Guid ConnectionId { get; }
@@ -90,8 +90,8 @@ public sealed record PendingSyncOperation
     /// <summary>
     /// Plans a rename, carrying where the pair was renamed from.
     /// </summary>
-    /// <param name="kind">Which side of the pair was renamed: <see cref="SyncOperationKind.RenameLocal"/> or
-    /// <see cref="SyncOperationKind.RenameRemote"/>, and nothing else.</param>
+    /// <param name="kind">Which side of the pair was renamed: <see cref="SyncOperationKind.MoveLocal"/> or
+    /// <see cref="SyncOperationKind.MoveRemote"/>, and nothing else.</param>
     /// <param name="remotePath">Where the pair ends up on the drive, as <see cref="Create"/>.</param>
     /// <param name="localPath">Where the pair ends up on this computer, as <see cref="Create"/>.</param>
     /// <param name="finding">The disagreement the renamed file has with what was last agreed, under its
@@ -103,7 +103,7 @@ public sealed record PendingSyncOperation
     {
         // Only the two rename kinds get here, so IsMove and the Source fields always agree: a
         // rename always has all three set, any other kind never has them.
-        if (kind is not (SyncOperationKind.RenameLocal or SyncOperationKind.RenameRemote))
+        if (kind is not (SyncOperationKind.MoveLocal or SyncOperationKind.MoveRemote))
         {
             throw new ArgumentOutOfRangeException(nameof(kind), kind, "Only a rename on one side can carry where it was renamed from.");
         }
@@ -162,7 +162,7 @@ public sealed record PendingSyncOperation
     {
         // The rule mirrors Move: a rename made here would have null source fields, and ToString
         // would print an empty From.
-        if (kind is SyncOperationKind.RenameLocal or SyncOperationKind.RenameRemote)
+        if (kind is SyncOperationKind.MoveLocal or SyncOperationKind.MoveRemote)
         {
             throw new ArgumentOutOfRangeException(nameof(kind), kind, "A rename on one side must be planned with where it was renamed from.");
         }
@@ -177,9 +177,9 @@ public sealed record PendingSyncOperation
         {
             throw new ArgumentException("Connection id must not be empty.", nameof(connectionId));
         }
-        // Enum.IsDefined turns away values cast from out-of-range integers, and None is turned
+        // Enum.IsDefined turns away values cast from out-of-range integers, and Unknown is turned
         // away separately because it names no work.
-        if (!Enum.IsDefined(kind) || kind == SyncOperationKind.None)
+        if (!Enum.IsDefined(kind) || kind == SyncOperationKind.Unknown)
         {
             throw new ArgumentOutOfRangeException(nameof(kind), kind, "A pending operation must say what it is: an upload, a download, a deletion, or something a person has to decide.");
         }

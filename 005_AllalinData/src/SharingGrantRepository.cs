@@ -185,7 +185,7 @@ public class SharingGrantRepository : ISharingGrantStore, ISharingGrantChanges
 					deviceGrants.FirstOrDefault(grant => grant.ConnectionId == connection.Id),
 					deviceGrants.FirstOrDefault(
 						grant => grant.WorkspaceId == connection.WorkspaceId)));
-				if (SharingRoles.Grants(effective, SharingPermissions.View))
+				if (SharingRoles.Grants(effective, SharingPermissions.Browse))
 				{
 					// Only connections with at least one viewing device get a key. A missing key
 					// means zero.
@@ -233,15 +233,15 @@ public class SharingGrantRepository : ISharingGrantStore, ISharingGrantChanges
 			// This check runs inside the loop, before SaveChangesAsync. When it throws, none of
 			// the batch is saved, including stale removals and earlier updates.
 			if (update.Scope == SharingScope.Workspace
-				&& update.Role == SharingRole.Inherit)
+				&& update.Role == SharingRole.SameAsWorkspace)
 			{
 				throw new ArgumentException(
 					"Only a Connection can follow its Workspace.",
 					nameof(updates));
 			}
-			// A null role and None both mean that no row is wanted. An update that has no matching
+			// A null role and NoAccess both mean that no row is wanted. An update that has no matching
 			// row is skipped.
-			if (update.Role is null or SharingRole.None)
+			if (update.Role is null or SharingRole.NoAccess)
 			{
 				if (row is not null)
 				{
@@ -350,7 +350,7 @@ public class SharingGrantRepository : ISharingGrantStore, ISharingGrantChanges
 			return [];
 		}
 		var grants = await context.SharingGrants.AsNoTracking()
-			.Where(grant => grant.WorkspaceId == owner.Id && grant.Role != SharingRole.None)
+			.Where(grant => grant.WorkspaceId == owner.Id && grant.Role != SharingRole.NoAccess)
 			.ToListAsync(cancellationToken).ConfigureAwait(false);
 		var alreadyGranted = await context.SharingGrants.AsNoTracking()
 			.Where(grant => grant.ConnectionId == connectionId)
@@ -359,7 +359,7 @@ public class SharingGrantRepository : ISharingGrantStore, ISharingGrantChanges
 		var now = _time.GetUtcNow();
 		var peers = new List<SharingPeer>();
 		// Devices that already hold a connection-scope row for this connection, from any pairing,
-		// are skipped. A manual or earlier grant is never replaced by Inherit.
+		// are skipped. A manual or earlier grant is never replaced by SameAsWorkspace.
 		foreach (var grant in grants.Where(grant => !alreadyGranted.Contains(grant.DeviceId)))
 		{
 			// The new row is tied to the same pairing generation as the workspace grant it
@@ -371,7 +371,7 @@ public class SharingGrantRepository : ISharingGrantStore, ISharingGrantChanges
 				peer,
 				SharingScope.Connection,
 				connectionId,
-				SharingRole.Inherit,
+				SharingRole.SameAsWorkspace,
 				SharingPermissions.None,
 				now));
 			peers.Add(peer);

@@ -156,7 +156,7 @@ public sealed record SyncFileState
 
         // A directory is recorded as present with no size, time or tag, so only its existence is
         // compared.
-        return item.Kind == StorageItemKind.Directory
+        return item.Kind == StorageItemKind.Folder
             ? Present()
             : Present(size: item.SizeInBytes, modifiedAt: item.LastModifiedAt) with { VersionTag = StorageItem.NormalizeTag(item.ContentTag) };
     }

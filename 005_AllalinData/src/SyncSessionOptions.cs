@@ -127,9 +127,9 @@ public sealed record SyncSessionOptions
         }
 
         // An explicit policy wins; otherwise the boolean chooses between
-        // propagating deletions after review and never propagating them.
+        // propagating deletions both ways and never propagating them.
         var policy = deletions ?? (propagateDeletions
-            ? SyncDeletionPolicy.AfterReview
+            ? SyncDeletionPolicy.BothWays
             : SyncDeletionPolicy.Never);
 
         // The boolean path always yields a valid policy, so only an explicit deletions value can
@@ -155,13 +155,13 @@ public sealed record SyncSessionOptions
     /// <summary>
     /// The options a Session uses when nothing else was chosen: recursive,
     /// unlimited depth, the default item limit, default conflict detection,
-    /// deletions after review and renames detected.
+    /// deletions both ways and renames detected.
     /// </summary>
     public static SyncSessionOptions Default { get; } = new SyncSessionOptions(
         true,
         UnlimitedDepth,
         DefaultMaxItemsPlanned,
         ConflictDetectionOptions.Default,
-        SyncDeletionPolicy.AfterReview,
+        SyncDeletionPolicy.BothWays,
         true);
 }

@@ -27,7 +27,7 @@ public sealed record SyncSessionResult(
     /// </summary>
     public static SyncSessionResult HeldBecauseOffline() => new(
         Ran: false,
-        Connectivity: ConnectivityState.Unavailable,
+        Connectivity: ConnectivityState.Offline,
         ItemsExamined: Array.Empty<string>(),
         Conflicts: Array.Empty<ConflictDetectedEventArgs>(),
         ItemsNeedingSomeoneToDecide: Array.Empty<string>(),
