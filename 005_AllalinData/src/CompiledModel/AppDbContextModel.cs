@@ -45,7 +45,7 @@ namespace Allalin.Data.CompiledModel
         }
 
         private AppDbContextModel()
-            : base(skipDetectChanges: false, modelId: new Guid("4683a0a2-f172-4dd2-8ca0-c6b8313cd5b3"), entityTypeCount: 12, typeConfigurationCount: 0)
+            : base(skipDetectChanges: false, modelId: new Guid("4683a0a2-f172-4dd2-8ca0-c6b8313cd5b3"), entityTypeCount: 15, typeConfigurationCount: 0)
         {
         }
 
