@@ -405,6 +405,39 @@ public class TransferQueueRepository
     }
 
     /// <summary>
+    /// Deletes the finished rows that have been finished for longer than <paramref name="retention"/> keeps them
+    /// and may be pruned, keeping both legs of a copy between Connections while either must stay. Returns how
+    /// many rows went.
+    /// </summary>
+    public virtual async Task<int> EvictFinishedAsync(
+        TransferQueueRetention retention,
+        TimeProvider? timeProvider = null,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(retention);
+
+        var cutoff = retention.CutoffAt((timeProvider ?? TimeProvider.System).GetUtcNow());
+
+        await using var context = _contextFactory.CreateDbContext();
+        var finished = await FinishedRows(context).ToListAsync(cancellationToken);
+        var existingConnections = (await context.Connections.Select(connection => connection.Id)
+                                                .ToListAsync(cancellationToken)).ToHashSet();
+
+        var doomed = finished.Where(row => row.UpdatedAt < cutoff && MayBePruned(row, existingConnections))
+                             .Select(row => row.Id)
+                             .ToHashSet();
+        KeepCopyPairsWhole(finished, doomed);
+        if (doomed.Count == 0)
+        {
+            return 0;
+        }
+
+        var ids = doomed.ToList();
+        return await context.TransferQueueItems.Where(row => ids.Contains(row.Id))
+                            .ExecuteDeleteAsync(cancellationToken);
+    }
+
+    /// <summary>
     /// A finished row may be pruned when it completed, was resolved or cancelled, was dismissed, or names a
     /// Connection that no longer exists.
     /// </summary>
