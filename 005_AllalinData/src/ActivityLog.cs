@@ -209,8 +209,7 @@ public class ActivityLogStore
                 || EF.Functions.Like(entry.Message, pattern, LikeEscape.ToString()));
         }
 
-        // The caller's limit, never more than the cap. EF.Constant turns it into a
-        // literal instead of a bound parameter; the filters above stay parameterised.
+        // The caller's limit, never more than the cap.
         var limit = Math.Min(query.Limit, ActivityLogQuery.MaximumLimit);
 
         // The Id tie-break gives entries sharing a timestamp a stable order, so the same query
@@ -218,7 +217,7 @@ public class ActivityLogStore
         return await entries
             .OrderByDescending(entry => entry.OccurredAtUtcTicks)
             .ThenByDescending(entry => entry.Id)
-            .Take(EF.Constant(limit))
+            .Take(limit)
             .ToListAsync(cancellationToken);
     }
 
