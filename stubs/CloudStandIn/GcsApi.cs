@@ -263,7 +263,12 @@ internal sealed class GcsApi
         }
 
         var headers = context.Response.Headers;
-        headers["x-goog-hash"] = $"crc32c={stored.Crc32C},md5={stored.Md5}";
+        // As Cloud Storage does, the whole object's hashes go with a whole download only.
+        if (context.Request.Headers.Range.Count == 0)
+        {
+            headers["x-goog-hash"] = $"crc32c={stored.Crc32C},md5={stored.Md5}";
+        }
+
         headers["x-goog-generation"] = stored.Generation.ToString();
         headers["x-goog-metageneration"] = stored.Metageneration.ToString();
         headers["x-goog-stored-content-length"] = stored.Size.ToString();

@@ -20,7 +20,10 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     kestrel.Limits.MaxRequestBodySize = null;
     kestrel.Listen(IPAddress.Parse(settings.Address), settings.Port, listen => listen.UseHttps(certificate));
 });
+// Google's client libraries send their JSON gzipped.
+builder.Services.AddRequestDecompression();
 var app = builder.Build();
+app.UseRequestDecompression();
 
 var oauth = new OAuthServer(settings);
 var drive = new DriveApi(settings, oauth);
@@ -57,6 +60,11 @@ app.Run(async context =>
     catch (BadHttpRequestException bad)
     {
         await Reply.Text(context, bad.StatusCode, bad.Message);
+    }
+    catch (Exception exception) when (!context.Response.HasStarted)
+    {
+        Console.WriteLine(exception);
+        await Reply.Text(context, 500, "The stand-in failed: " + exception.Message);
     }
     finally
     {
