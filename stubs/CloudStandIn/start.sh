@@ -52,7 +52,7 @@ fi
 
 # Sign-in opens the browser through xdg-open; a headless machine without one gets the stand-in.
 if ! command -v xdg-open >/dev/null || grep -qs 'Stands in for xdg-open' "$(command -v xdg-open)"; then
-  install -m 755 "$here/../bin/xdg-open" /usr/local/bin/xdg-open
+  install -m 755 "$here/../xdg-open" /usr/local/bin/xdg-open
 fi
 
 answers || { echo "The cloud stand-in does not answer at https://www.googleapis.com/ (see $data/standin.log)." >&2; exit 1; }
