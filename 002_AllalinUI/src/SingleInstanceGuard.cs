@@ -117,9 +117,9 @@ public sealed class SingleInstanceGuard : IDisposable
         TimeSpan timeout,
         CancellationToken cancellationToken = default)
     {
-        // None, undefined values and unusable paths return false at once, with no retries, so the
+        // Unknown, undefined values and unusable paths return false at once, with no retries, so the
         // caller takes over straight away.
-        if (!Enum.IsDefined(command) || command == InstanceCommand.None || !CanUseChannel(channelPath))
+        if (!Enum.IsDefined(command) || command == InstanceCommand.Unknown || !CanUseChannel(channelPath))
         {
             return false;
         }
@@ -250,13 +250,13 @@ public sealed class SingleInstanceGuard : IDisposable
                 string? line = await ReadLineAsync(stream, bounded.Token).ConfigureAwait(false);
 
                 // A null line, for example a peer that closed at once, fails TryParse and becomes
-                // None.
+                // Unknown.
                 InstanceCommand command = Enum.TryParse(line, ignoreCase: false, out InstanceCommand parsed)
-                    && Enum.IsDefined(parsed) && parsed != InstanceCommand.None
+                    && Enum.IsDefined(parsed) && parsed != InstanceCommand.Unknown
                     ? parsed
-                    : InstanceCommand.None;
+                    : InstanceCommand.Unknown;
 
-                if (command != InstanceCommand.None)
+                if (command != InstanceCommand.Unknown)
                 {
                     // The event is raised on this socket task, not on the UI thread. Handlers have
                     // to marshal onto the UI thread themselves.
@@ -265,7 +265,7 @@ public sealed class SingleInstanceGuard : IDisposable
 
                 // Unknown lines get a refusal rather than silence, so the peer
                 // does not wait for an answer.
-                string reply = command == InstanceCommand.None ? "unknown\n" : Acknowledgement + "\n";
+                string reply = command == InstanceCommand.Unknown ? "unknown\n" : Acknowledgement + "\n";
                 await stream.WriteAsync(Encoding.UTF8.GetBytes(reply), bounded.Token).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or ObjectDisposedException)
