@@ -88,12 +88,12 @@ public sealed class ConnectionBrokerService : IDisposable, IAsyncDisposable
                     => SharedConnectionHealth.NeedsReview,
                 DeviceSessionFailure.NotTrusted
                     => SharedConnectionHealth.Revoked,
-                _ => SharedConnectionHealth.Unreachable,
+                _ => SharedConnectionHealth.Unavailable,
             };
 
         // Any other exception says nothing about the device's health, so null is returned and the
         // health stays as it was.
-        return failure is DeviceLinkException ? SharedConnectionHealth.Unreachable : null;
+        return failure is DeviceLinkException ? SharedConnectionHealth.Unavailable : null;
     }
 
     /// <summary>

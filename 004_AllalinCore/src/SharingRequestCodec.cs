@@ -98,6 +98,27 @@ public static class SharingRequestCodec
     }
 
     /// <summary>
+    /// The body <see cref="TryDecode"/> reads back as <paramref name="request"/> followed by
+    /// <paramref name="payload"/>.
+    /// </summary>
+    public static byte[] Encode(SharingAccessRequest request, ReadOnlySpan<byte> payload)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var hasTarget = request.TargetConnectionId is not null;
+        var headerBytes = FixedHeaderBytes + (hasTarget ? GuidBytes : 0);
+        var body = new byte[headerBytes + payload.Length];
+        body[0] = FormatVersion;
+        WriteGuid(body.AsSpan(1), request.ConnectionId);
+        body[17] = (byte)((request.ReplacesExisting ? ReplacesExistingFlag : 0)
+            | (request.CreatesFolders ? CreatesFoldersFlag : 0)
+            | (hasTarget ? HasTargetFlag : 0));
+        if (request.TargetConnectionId is { } target)
+            WriteGuid(body.AsSpan(FixedHeaderBytes), target);
+        payload.CopyTo(body.AsSpan(headerBytes));
+        return body;
+    }
+
+    /// <summary>
     /// Writes exactly 16 bytes in the same big-endian order ReadGuid reads, so ids round-trip.
     /// </summary>
     private static void WriteGuid(Span<byte> destination, Guid value)

@@ -88,6 +88,29 @@ public class SharedConnectionReferenceRepository
         return new SharedConnectionWithdrawal(reference, previous);
     }
 
+    /// <summary>
+    /// Applies <paramref name="change"/> (an answer, a changed offer) to the stored reference and
+    /// saves it; null when no such reference is stored.
+    /// </summary>
+    public virtual async Task<SharedConnectionReference?> ChangeAsync(
+        Guid referenceId,
+        Action<SharedConnectionReference> change,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(change);
+        await using var context = _contextFactory.CreateDbContext();
+        var reference = await context.SharedConnectionReferences
+            .FirstOrDefaultAsync(candidate => candidate.Id == referenceId, cancellationToken).ConfigureAwait(false);
+        if (reference is null)
+        {
+            return null;
+        }
+
+        change(reference);
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return reference;
+    }
+
     /// <summary>Every stored reference, untracked.</summary>
     public virtual async Task<IReadOnlyList<SharedConnectionReference>> ListAsync(
         CancellationToken cancellationToken = default)
