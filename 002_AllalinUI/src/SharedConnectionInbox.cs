@@ -69,10 +69,9 @@ public sealed class SharedConnectionInbox
     }
 
     /// <summary>Accepts an invitation once its owner confirms the access it still offers.</summary>
-    public async Task<SharingInvitationResult> AcceptAsync(SharedConnectionReference invitation, CancellationToken cancellationToken = default)
+    public async Task<SharingInvitationResult> AcceptAsync(Guid invitationId, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(invitation);
-        var current = await FindAsync(invitation.Id, cancellationToken).ConfigureAwait(false);
+        var current = await FindAsync(invitationId, cancellationToken).ConfigureAwait(false);
         if (current is null || !current.IsInvited)
             return SharingInvitationResult.NotWaiting;
         if (current.IsExpiredAt(Now))
@@ -128,11 +127,10 @@ public sealed class SharedConnectionInbox
     }
 
     /// <summary>Declines an invitation here at once, and tells its owner when it can be reached.</summary>
-    public async Task<SharingInvitationResult> DeclineAsync(SharedConnectionReference invitation, CancellationToken cancellationToken = default)
+    public async Task<SharingInvitationResult> DeclineAsync(Guid invitationId, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(invitation);
         var now = Now;
-        var declined = await _references.ChangeAsync(invitation.Id, reference =>
+        var declined = await _references.ChangeAsync(invitationId, reference =>
         {
             if (reference.IsInvited)
                 reference.Decline(now);

@@ -24,10 +24,10 @@ public static class SharingPermissionsText
 	public static string RoleLabel(SharingRole? role, SharingScope scope) => role switch
 	{
 		null => NotSharedText,
-		SharingRole.None => NotSharedText,
-		SharingRole.Read => ReadOnlyText,
+		SharingRole.NoAccess => NotSharedText,
+		SharingRole.ReadOnly => ReadOnlyText,
 		SharingRole.ReadWrite => ReadWriteText,
-		SharingRole.Default => SameAsWorkspaceText,
+		SharingRole.SameAsWorkspace => SameAsWorkspaceText,
 		_ => CustomText
 	};
 
@@ -66,10 +66,10 @@ public static class SharingPermissionsText
 	/// <summary>The accessible name of one permission's checkbox.</summary>
 	public static string PermissionNameFor(SharingPermissions permission, string scope) => permission switch
 	{
-		SharingPermissions.ListContents => Localization.Localized.Format("Allow browsing {0}", scope),
-		SharingPermissions.DownloadFiles => Localization.Localized.Format("Allow downloading from {0}", scope),
-		SharingPermissions.UploadFiles => Localization.Localized.Format("Allow uploading to {0}", scope),
-		SharingPermissions.CreateFolders => Localization.Localized.Format("Allow creating folders in {0}", scope),
+		SharingPermissions.Browse => Localization.Localized.Format("Allow browsing {0}", scope),
+		SharingPermissions.Download => Localization.Localized.Format("Allow downloading from {0}", scope),
+		SharingPermissions.Upload => Localization.Localized.Format("Allow uploading to {0}", scope),
+		SharingPermissions.CreateFolder => Localization.Localized.Format("Allow creating folders in {0}", scope),
 		SharingPermissions.Rename => Localization.Localized.Format("Allow renaming in {0}", scope),
 		SharingPermissions.Move => Localization.Localized.Format("Allow moving in {0}", scope),
 		_ => Localization.Localized.Format("Allow deleting in {0}", scope)

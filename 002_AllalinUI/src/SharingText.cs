@@ -197,12 +197,12 @@ public static class SharingText
 	{
 		// The two presets are matched exactly first, so a set equal to one of them reads as its
 		// plain name rather than a list of its parts.
-		if (permissions == SharingPermissions.ReadOnly)
+		if (permissions == SharingRoles.ReadOnly)
 		{
 			return SharingPermissionsText.ReadOnlyText;
 		}
 
-		if (permissions == SharingPermissions.ReadWrite)
+		if (permissions == SharingRoles.All)
 		{
 			return SharingPermissionsText.ReadWriteText;
 		}
@@ -215,10 +215,10 @@ public static class SharingText
 		// they are named in; a flag not listed here is never shown.
 		foreach (var (permission, name) in new (SharingPermissions Permission, string Name)[]
 		{
-			(SharingPermissions.ListContents, SharingPermissionsText.BrowseText),
-			(SharingPermissions.DownloadFiles, SharingPermissionsText.DownloadText),
-			(SharingPermissions.UploadFiles, SharingPermissionsText.UploadText),
-			(SharingPermissions.CreateFolders, SharingPermissionsText.CreateFolderText),
+			(SharingPermissions.Browse, SharingPermissionsText.BrowseText),
+			(SharingPermissions.Download, SharingPermissionsText.DownloadText),
+			(SharingPermissions.Upload, SharingPermissionsText.UploadText),
+			(SharingPermissions.CreateFolder, SharingPermissionsText.CreateFolderText),
 			(SharingPermissions.Rename, SharingPermissionsText.RenameText),
 			(SharingPermissions.Move, SharingPermissionsText.MoveText),
 			(SharingPermissions.Delete, SharingPermissionsText.DeleteText)

@@ -77,7 +77,7 @@ public sealed class WorkspaceSharingService : INewConnectionSharing
                 grant.WorkspaceId == workspaceId && grant.AppliesTo(peer));
             // Devices with no Workspace default, or with a None default, are left out, so the list
             // only holds devices that have some access.
-            if (defaultGrant is null || defaultGrant.Role == SharingRole.None)
+            if (defaultGrant is null || defaultGrant.Role == SharingRole.NoAccess)
             {
                 continue;
             }
@@ -115,7 +115,7 @@ public sealed class WorkspaceSharingService : INewConnectionSharing
         var inWorkspace = await ConnectionIdsInAsync(workspaceId, cancellationToken).ConfigureAwait(false);
         // Only entries with a role other than None are kept here. ChangeAsync passes its list
         // unfiltered, so entries with a null or None role reach ApplyAsync there.
-        var chosen = connections.Where(access => access.Role is not null and not SharingRole.None)
+        var chosen = connections.Where(access => access.Role is not null and not SharingRole.NoAccess)
             .ToList();
         // Checked before any device is touched, so a Connection from outside the Workspace throws
         // before anything is applied.

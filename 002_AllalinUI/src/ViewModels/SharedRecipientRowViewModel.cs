@@ -1,5 +1,3 @@
-using Allalin.Sharing;
-
 namespace Allalin.UI.ViewModels;
 
 /// <summary>
@@ -57,8 +55,8 @@ public sealed class SharedRecipientRowViewModel
     public string StatusText => SharedResourcesText.StatusText(_recipient.Status, _kind, _recipient.ConnectionCount);
 
     /// <summary>Gets a value indicating whether the row sits in the NeedsAttention group.</summary>
-    public bool NeedsAttention => _recipient.Status is SharedRecipientStatus.NotSynced
-        or SharedRecipientStatus.NotReachable;
+    public bool NeedsAttention => _recipient.Status is SharedRecipientStatus.Waiting
+        or SharedRecipientStatus.Expired;
 
     /// <summary>Gets a value indicating whether the recipient has live connections to show.</summary>
     /// <remarks>Only ever true for a Workspace recipient.</remarks>

@@ -436,7 +436,7 @@ public sealed partial class SharedResourcesViewModel : ViewModelBase, IDisposabl
             // The check time is stamped before asking, so loads arriving while a probe is out do
             // not start a second one for the same owner.
             owner.CheckedAt = now;
-            if (recheck || owner.Presence == OwnerPresence.Unknown)
+            if (recheck || owner.Presence == OwnerPresence.Checking)
             {
                 // A routine recheck keeps the last known answer on screen; only an explicit
                 // refresh or a never-answered owner shows as checking.

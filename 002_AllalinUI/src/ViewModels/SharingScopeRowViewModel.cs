@@ -20,19 +20,17 @@ public sealed partial class SharingScopeRowViewModel : ViewModelBase
     private SharingPermissions _custom;
     public static readonly IReadOnlyList<SharingRole> OfferedRoles =
     [
-        SharingRole.Viewer,
-        SharingRole.UploadOnly,
-        SharingRole.CollaboratorNoDelete,
-        SharingRole.Collaborator,
+        SharingRole.ReadOnly,
+        SharingRole.ReadWrite,
         SharingRole.Custom,
     ];
 
     /// <summary>
-    /// The null entry lets a connection follow the workspace default instead of holding its own
-    /// role.
+    /// The null entry leaves a connection unshared; SameAsWorkspace lets it follow the workspace
+    /// default instead of holding its own role.
     /// </summary>
     public static readonly IReadOnlyList<SharingRole?> ConnectionRoles =
-        [null, .. OfferedRoles];
+        [null, SharingRole.SameAsWorkspace, .. OfferedRoles];
 
     public static SharingScopeRowViewModel ForWorkspaceDefault(
         Guid workspaceId,
@@ -40,11 +38,11 @@ public sealed partial class SharingScopeRowViewModel : ViewModelBase
         SharingRole role,
         SharingPermissions permissions = SharingPermissions.None) =>
         new(
-            SharingScope.WorkspaceDefault, workspaceId, name,
+            SharingScope.Workspace, workspaceId, name,
             [
                 .. OfferedRoles.Select(offered => (SharingRole?)offered),
             ],
-            OfferedRoles.Contains(role) ? role : SharingRole.Collaborator,
+            OfferedRoles.Contains(role) ? role : SharingRole.ReadWrite,
             permissions);
 
     public static SharingScopeRowViewModel ForWorkspaceConnection(
@@ -53,8 +51,18 @@ public sealed partial class SharingScopeRowViewModel : ViewModelBase
         SharingRole? role,
         SharingPermissions permissions = SharingPermissions.None) =>
         new(
-            SharingScope.WorkspaceConnection, connectionId, name, ConnectionRoles,
-            role == SharingRole.None ? null : role, permissions);
+            SharingScope.Connection, connectionId, name, ConnectionRoles,
+            role == SharingRole.NoAccess ? null : role, permissions);
+
+    /// <summary>A workspace a paired device may be given or not, as its permissions list it.</summary>
+    public static SharingScopeRowViewModel ForWorkspace(
+        Guid workspaceId,
+        string name,
+        SharingRole? role,
+        SharingPermissions permissions = SharingPermissions.None) =>
+        new(
+            SharingScope.Workspace, workspaceId, name, [null, .. OfferedRoles],
+            role == SharingRole.NoAccess ? null : role, permissions);
     public ObservableCollection<SharingScopeRowViewModel> Connections { get; } = [];
 
     private SharingScopeRowViewModel(
@@ -85,10 +93,10 @@ public sealed partial class SharingScopeRowViewModel : ViewModelBase
     public SharingScope Scope { get; }
     public Guid Id { get; }
     public string Name { get; }
-    public bool IsWorkspace => Scope == SharingScope.WorkspaceDefault;
+    public bool IsWorkspace => Scope == SharingScope.Workspace;
     public IReadOnlyList<SharingRoleOption> RoleOptions { get; }
     public bool IsCustom => SelectedRole?.Role == SharingRole.Custom;
-    public bool IsShared => SelectedRole?.Role is SharingRole role && role != SharingRole.None;
+    public bool IsShared => SelectedRole?.Role is SharingRole role && role != SharingRole.NoAccess;
 
     public SharingPermissions CustomPermissions => _custom;
     /// <summary>
@@ -220,9 +228,9 @@ public sealed partial class SharingScopeRowViewModel : ViewModelBase
             oldValue?.Role == SharingRole.Custom ||
             _custom != SharingPermissions.None)
             return;
-        // Owner is never copied into custom permissions, and a null (inherit) or None predecessor
-        // contributes nothing, so the seed falls back to Browse alone.
-        var inherited = oldValue?.Role is SharingRole role and not SharingRole.Owner
+        // A null (not shared), None or SameAsWorkspace predecessor contributes nothing, so the seed
+        // falls back to Browse alone.
+        var inherited = oldValue?.Role is SharingRole role
             ? SharingRoles.PermissionsOf(role, SharingPermissions.None)
             : SharingPermissions.None;
         _custom = inherited == SharingPermissions.None

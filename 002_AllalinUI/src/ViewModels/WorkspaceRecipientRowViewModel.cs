@@ -79,7 +79,7 @@ public sealed class WorkspaceRecipientRowViewModel : ViewModelBase
         // Share all gives every connection full access; Share none clears every choice by passing
         // no role.
         ShareAllCommand = new RelayCommand(
-            () => WorkspaceSharingViewModel.SetAll(Connections, SharingRole.FullAccess));
+            () => WorkspaceSharingViewModel.SetAll(Connections, SharingRole.ReadWrite));
         ShareNoneCommand = new RelayCommand(
             () => WorkspaceSharingViewModel.SetAll(Connections, null));
     }
