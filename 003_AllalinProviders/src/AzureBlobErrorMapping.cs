@@ -24,14 +24,14 @@ public static class AzureBlobErrorMapping
         {
             if (IsTransportFailure(current))
             {
-                return FailureScope.Connection;
+                return FailureScope.Endpoint;
             }
 
             if (current is RequestFailedException requestFailed)
             {
                 if (HasServiceResponse(requestFailed))
                 {
-                    return FailureScope.Service;
+                    return FailureScope.Provider;
                 }
 
                 // With no response and no inner exception there is nothing deeper to inspect, so
@@ -39,7 +39,7 @@ public static class AzureBlobErrorMapping
                 // exception.
                 if (requestFailed.InnerException is null)
                 {
-                    return FailureScope.Connection;
+                    return FailureScope.Endpoint;
                 }
             }
         }
@@ -56,7 +56,7 @@ public static class AzureBlobErrorMapping
         {
             if (IsTransportFailure(current))
             {
-                return ErrorReason.Transient;
+                return ErrorReason.NetworkFailure;
             }
 
             if (current is RequestFailedException requestFailed)
@@ -68,7 +68,7 @@ public static class AzureBlobErrorMapping
 
                 if (requestFailed.InnerException is null)
                 {
-                    return ErrorReason.Transient;
+                    return ErrorReason.NetworkFailure;
                 }
             }
         }
@@ -103,11 +103,11 @@ public static class AzureBlobErrorMapping
         {
             case HttpStatusCode.BadRequest when AuthErrorCodes.Contains(code):
             case HttpStatusCode.Unauthorized:
-                return ErrorReason.AuthenticationFailed;
+                return ErrorReason.AuthFailure;
 
             // Must stay ahead of the plain Forbidden case, which would otherwise catch every 403.
             case HttpStatusCode.Forbidden when AuthErrorCodes.Contains(code):
-                return ErrorReason.AuthenticationFailed;
+                return ErrorReason.AuthFailure;
 
             case HttpStatusCode.Forbidden:
                 return ErrorReason.PermissionDenied;
@@ -116,7 +116,7 @@ public static class AzureBlobErrorMapping
                 return ErrorReason.NotFound;
 
             case HttpStatusCode.RequestedRangeNotSatisfiable:
-                return ErrorReason.InvalidRange;
+                return ErrorReason.RangeNotSatisfiable;
 
             case HttpStatusCode.RequestTimeout:
             case HttpStatusCode.TooManyRequests:
@@ -125,16 +125,16 @@ public static class AzureBlobErrorMapping
             case HttpStatusCode.BadGateway:
             case HttpStatusCode.ServiceUnavailable:
             case HttpStatusCode.GatewayTimeout:
-                return ErrorReason.Transient;
+                return ErrorReason.NetworkFailure;
         }
 
         // Reached for statuses not matched above, such as 409, or a 400 without an auth code; then
         // the error code alone decides.
-        if (AuthErrorCodes.Contains(code)) return ErrorReason.AuthenticationFailed;
+        if (AuthErrorCodes.Contains(code)) return ErrorReason.AuthFailure;
         if (PermissionErrorCodes.Contains(code)) return ErrorReason.PermissionDenied;
         if (NotFoundErrorCodes.Contains(code)) return ErrorReason.NotFound;
-        if (code == "InvalidRange") return ErrorReason.InvalidRange;
-        if (TransientErrorCodes.Contains(code)) return ErrorReason.Transient;
+        if (code == "InvalidRange") return ErrorReason.RangeNotSatisfiable;
+        if (TransientErrorCodes.Contains(code)) return ErrorReason.NetworkFailure;
 
         return ErrorReason.Unknown;
     }

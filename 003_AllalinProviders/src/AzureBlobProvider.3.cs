@@ -1,8 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using Azure;
-using Azure.Storage.Blobs;
-using Azure.Storage.Blobs.Models;
 using Allalin.Core;
 
 namespace Allalin.Providers;
@@ -13,7 +8,7 @@ namespace Allalin.Providers;
 public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable, IDisposable
 {
     /// <inheritdoc />
-    public async ValueTask<VersionHistoryResult> GetVersionHistoryAsync(string path, CancellationToken cancellationToken = default)
+    public async Task<VersionHistoryResult> ListVersionsAsync(string path, CancellationToken cancellationToken = default)
     {
         using var operationScope = _lifetime.Begin(cancellationToken);
         cancellationToken = operationScope.Token;
@@ -60,7 +55,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
 
         try
         {
-            var listingRequest = ListVersionItemsAsync(containerClient, blobName, cancellationToken);
+            var listingRequest = GetBlobsWithExactNameAsync(containerClient, blobName, cancellationToken);
             var configuredListing = listingRequest.ConfigureAwait(false);
 
             await foreach (var item in configuredListing)
@@ -112,96 +107,8 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
         // Without a version id on the current blob, the listed versions are still returned, but
         // the state is reported as unavailable.
         return VersionHistoryResult.Listed(
-            currentVersionId is null ? VersioningState.Unavailable : VersioningState.Enabled,
+            currentVersionId is null ? VersioningState.Unknown : VersioningState.Enabled,
             versions,
             truncated);
-    }
-
-    /// <summary>
-    /// Hashes only the block's byte range with MD5, reading it as a stream rather than loading it
-    /// into memory.
-    /// </summary>
-    private static async Task<byte[]> HashBlockAsync(
-        IRangeReadable source,
-        ContentBlock block,
-        CancellationToken cancellationToken)
-    {
-        var stream = await source.OpenRangeAsync(block.Offset, block.Length, cancellationToken).ConfigureAwait(false);
-
-        // The range stream is disposed even when hashing throws or is cancelled.
-        await using (stream.ConfigureAwait(false))
-        {
-            return await MD5.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
-        }
-    }
-
-    /// <inheritdoc />
-    public async ValueTask<Result> MoveAsync(
-        string sourcePath,
-        string destinationPath,
-        bool overwrite = false,
-        CancellationToken cancellationToken = default)
-    {
-        using var operationScope = _lifetime.Begin(cancellationToken);
-        cancellationToken = operationScope.Token;
-        var (containerClient, config) = RequireConnection();
-        ArgumentNullException.ThrowIfNull(sourcePath, nameof(sourcePath));
-        ArgumentNullException.ThrowIfNull(destinationPath, nameof(destinationPath));
-
-        var sourceBlobName = ToBlobName(sourcePath, nameof(sourcePath));
-        var destinationBlobName = ToBlobName(destinationPath, nameof(destinationPath));
-        cancellationToken.ThrowIfCancellationRequested();
-
-        // Moving a blob onto its own name would copy it over itself and then delete it. Returning
-        // success early keeps the data.
-        if (string.Equals(sourceBlobName, destinationBlobName, StringComparison.Ordinal))
-            return Result.Success();
-
-        // Each step names what it was doing rather than merely that "a move" failed, because this one operation
-        // is a copy followed by a separate delete, the two steps can fail apart, for different reasons,
-        // and a caller deciding whether to retry or report needs each one told apart.
-
-        var sourceBlob = containerClient.GetBlobClient(sourceBlobName);
-
-        // If the copy fails, nothing has been deleted, so the source stays where it was.
-        try
-        {
-            // WaitForCompletionAsync lets the service finish the copy before the source is deleted.
-
-            var copyOperation = await containerClient
-                .GetBlobClient(destinationBlobName)
-                .StartCopyFromUriAsync(sourceBlob.Uri, cancellationToken: cancellationToken)
-                .ConfigureAwait(false);
-
-            await copyOperation.WaitForCompletionAsync(cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception exception)
-        {
-            if (exception is OperationCanceledException && cancellationToken.IsCancellationRequested)
-                throw;
-
-            return Result.Failure(
-                AzureBlobErrorMapping.ToErrorReason(exception),
-                DescribeMoveCopyFailure(config, sourceBlobName, destinationBlobName, exception));
-        }
-
-        // If this delete fails, the copy is already complete, so the file now exists under both
-        // names.
-        try
-        {
-            // A source that is already gone does not count as a failed move.
-            await sourceBlob.DeleteIfExistsAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception exception)
-        {
-            if (exception is OperationCanceledException && cancellationToken.IsCancellationRequested)
-                throw;
-
-            return Result.Failure(
-                AzureBlobErrorMapping.ToErrorReason(exception),
-                DescribeMoveDeleteFailure(config, sourceBlobName, destinationBlobName, exception));
-        }
-
-        return Result.Success();
     }
 }

@@ -1,10 +1,6 @@
-using System.Linq;
 using System.Runtime.ExceptionServices;
-using Azure;
-using Azure.Storage;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
-using Azure.Storage.Blobs.Specialized;
 using Allalin.Core;
 
 namespace Allalin.Providers;
@@ -34,7 +30,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
         try
         {
             var stillAvailable = false;
-            await foreach (var item in ListVersionItemsAsync(containerClient, blobName, cancellationToken).ConfigureAwait(false))
+            await foreach (var item in GetBlobsWithExactNameAsync(containerClient, blobName, cancellationToken).ConfigureAwait(false))
             {
                 // Version ids are opaque, so they are compared exactly, with no case folding.
                 if (string.Equals(item.VersionId, versionId, StringComparison.Ordinal))
@@ -98,63 +94,5 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
             ExceptionDispatchInfo.Capture(exception).Throw();
             throw;
         }
-    }
-
-    public async Task<TransferResult> UploadAsync(
-        Stream source,
-        string destinationPath,
-        IProgress<long>? progress = null,
-        CancellationToken cancellationToken = default)
-    {
-        using var operation = _lifetime.Begin(cancellationToken);
-        cancellationToken = operation.Token;
-
-        var (containerClient, config) = RequireConnection();
-        ArgumentNullException.ThrowIfNull(source);
-        ArgumentNullException.ThrowIfNull(destinationPath);
-
-        var blobName = ToBlobName(destinationPath, nameof(destinationPath));
-        cancellationToken.ThrowIfCancellationRequested();
-
-        // Work out how much we are actually sending before we start. Azure may
-        // report the stream's full length on every progress call and not via the
-        // underlying stream, which would make the bar run past 100% and then sit.
-        var totalBytes = RemainingLengthOf(source);
-        var progressReporter = new CumulativeProgressReporter(progress, totalBytes);
-
-        var options = new BlobUploadOptions
-        {
-            ProgressHandler = new ByteCountProgress(progressReporter),
-            TransferOptions = new StorageTransferOptions
-            {
-                InitialTransferSize = _transferOptions.BlockSizeBytes,
-                MaximumTransferSize = _transferOptions.BlockSizeBytes,
-                MaximumConcurrency = _transferOptions.MaximumConcurrency
-            }
-        };
-
-        // Uploading to a blob name that already exists overwrites it. Because the
-        // container has blob versioning on, the thing that was there is kept and
-        // can still be reached by its version id - the overwrite is recoverable.
-        try
-        {
-            await containerClient.GetBlobClient(blobName).UploadAsync(source, options, cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
-        {
-            return TransferResult.Failed(
-                AzureBlobErrorMapping.ToErrorReason(exception),
-                DescribeUploadFailure(config, blobName, exception),
-                progressReporter.BytesTransferred);
-        }
-
-        // totalBytes is null when the remaining length can't be known. Then the summed progress
-        // count is the only measure of what was sent.
-        var bytesTransferred = totalBytes ?? progressReporter.BytesTransferred;
-        // This last report makes the progress value land exactly on the total, even if the
-        // handler's final callback was skipped or fell short.
-        progressReporter.Report(bytesTransferred);
-
-        return TransferResult.Completed(bytesTransferred);
     }
 }

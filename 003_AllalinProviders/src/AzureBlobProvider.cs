@@ -134,6 +134,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
             prefix: prefix,
             delimiter: "/",
             traits: BlobTraits.None,
+            states: BlobStates.None,
             cancellationToken: cancellationToken);
 
         // A null page size leaves the choice to the service; the constructor rejects zero and
@@ -158,7 +159,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
                     AzureBlobErrorMapping.ToErrorReason(exception),
                     DescribeListFailure(config, path, exception),
                     exception,
-                    AzureBlobErrorMapping.ToFailureScope(exception, path));
+                    AzureBlobErrorMapping.ToFailureScope(exception));
             }
 
             if (!hasPage)
@@ -391,7 +392,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
             if (source.CanBeResumed && !await source.IsUnchangedAsync(cancellationToken).ConfigureAwait(false))
             {
                 await journal.ClearAsync(CancellationToken.None).ConfigureAwait(false);
-                return TransferResult.Failed(ErrorReason.Other, SourceChangedText);
+                return TransferResult.Failed(ErrorReason.Unknown, SourceChangedText);
             }
 
             // The commit names every block ID in plan order; it is this call, not the stages, that
@@ -437,7 +438,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
         // Nothing is deleted on the service here; only the state's origin is checked, and
         // uncommitted blocks are left to the service to discard.
         return Task.FromResult(UploadSessionStates.ReadAzure(sessionState) is null
-            ? Result.Failure(ErrorReason.Other, "That upload session was not started by the Azure Blob provider.")
+            ? Result.Failure(ErrorReason.Unknown, "That upload session was not started by the Azure Blob provider.")
             : Result.Success());
     }
 
@@ -675,7 +676,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
         // A blob "copied onto itself" changes nothing and costs a copy, so it is a success.
         if (string.Equals(sourceName, destinationName, StringComparison.Ordinal))
         {
-            return CopyResult.Complete(0);
+            return CopyResult.Copied(true, 0);
         }
 
         // Checked only when something turned on it: a container that vanished between the two
@@ -687,7 +688,8 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
             // escapes in place of the copy's failure.
             if (!await container.ExistsAsync(cancellationToken).ConfigureAwait(false))
             {
-                return CopyResult.ConnectionLost(
+                return CopyResult.Failed(
+                    ErrorReason.NetworkFailure,
                     $"Container '{config.ContainerName}' no longer exists at {EndpointOf(config)}, so nothing " +
                     "was copied. Disconnect and reconnect to Azure Blob Storage, then try again.");
             }
@@ -749,12 +751,12 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
         {
             case "success":
                 // copy.Value is the number of bytes the service reports as copied.
-                return CopyResult.Complete(copy.Value);
+                return CopyResult.Copied(true, copy.Value);
 
             case "aborted":
                 // Another operation against the destination aborted ours; nothing was written.
                 return CopyResult.Failed(
-                    ErrorReason.Other,
+                    ErrorReason.Unknown,
                     $"Copying '{sourceName}' to '{destinationName}' in container '{config.ContainerName}' at " +
                     $"{EndpointOf(config)} was aborted while it was in progress, so no file was copied. Try " +
                     "again.");
@@ -764,7 +766,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
                 // must not be left behind as a zero-length object presented as the result.
                 await AbandonCopyQuietlyAsync(destination, copyId, removeDestination: true).ConfigureAwait(false);
                 return CopyResult.Failed(
-                    ErrorReason.Other,
+                    ErrorReason.Unknown,
                     $"Copying '{sourceName}' to '{destinationName}' in container '{config.ContainerName}' at " +
                     $"{EndpointOf(config)} did not complete, so the file was not copied.");
         }
@@ -799,18 +801,18 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
         var endpoint = EndpointOf(config);
         return AzureBlobErrorMapping.ToErrorReason(exception) switch
         {
-            ErrorReason.Authentication =>
+            ErrorReason.AuthFailure =>
                 $"The credentials for container '{config.ContainerName}' at {endpoint} were rejected " +
                 $"while copying '{sourceName}' to '{destinationName}'. Nothing was copied; reconnect " +
                 "and try again.",
-            ErrorReason.Authorization =>
+            ErrorReason.PermissionDenied =>
                 $"Copying '{sourceName}' to '{destinationName}' in container '{config.ContainerName}' was " +
                 $"refused. The credentials are valid but not allowed to read the source or write the " +
                 $"destination. Nothing was copied.",
             ErrorReason.NotFound =>
                 $"'{sourceName}' was not found in container '{config.ContainerName}' at {endpoint}, " +
                 $"so it could not be copied. Either the blob or the container itself is gone.",
-            ErrorReason.Network =>
+            ErrorReason.NetworkFailure =>
                 $"Could not reach {endpoint} to copy '{sourceName}' to '{destinationName}' in " +
                 $"container '{config.ContainerName}'. Nothing was copied. Check the network " +
                 "connection, then try again.",
@@ -885,7 +887,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
                 return isAFolderMarker
                     ? FolderCreationResult.AlreadyExists()
                     : FolderCreationResult.Failed(
-                        ErrorReason.Other,
+                        ErrorReason.Unknown,
                         $"A file named '{name}' is already in container '{config.ContainerName}', so a folder " +
                         "cannot be created there.");
             }

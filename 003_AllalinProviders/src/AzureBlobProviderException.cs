@@ -14,7 +14,7 @@ public sealed class AzureBlobProviderException : ProviderException
         ErrorReason reason,
         string message,
         Exception? innerException = null,
-        FailureScope scope = FailureScope.Operation
+        FailureScope scope = FailureScope.Provider
     )
         : base(reason, message, innerException, scope)
     {

@@ -9,6 +9,15 @@ namespace Allalin.Providers;
 
 public sealed class DropboxProvider : OAuthDriveProvider
 {
+    /// <summary>Dropbox's RPC endpoints, which take JSON.</summary>
+    internal const string ApiBase = "https://api.dropboxapi.com/2/";
+
+    /// <summary>Dropbox's content endpoints, which take and give file bytes.</summary>
+    internal const string ContentBase = "https://content.dropboxapi.com/2/";
+
+    /// <summary>The header a content request carries its arguments in.</summary>
+    internal const string ArgumentHeader = "Dropbox-API-Arg";
+
     public DropboxProvider()
         : this(null, null, null, 8 * 1024 * 1024, null)
     {
@@ -126,7 +135,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
             // A success response without a session id cannot be continued, so it is treated as a
             // refusal.
             sessionId = StringOf(document.RootElement, "session_id")
-                ?? throw new DriveRefusalException(ErrorReason.ProviderRefused,
+                ?? throw new DriveRefusalException(ErrorReason.Unknown,
                     "Dropbox did not open an upload session.");
         }
 
@@ -190,7 +199,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
                 {
                     if (opening > 1)
                     {
-                        throw new DriveRefusalException(ErrorReason.RateLimited,
+                        throw new DriveRefusalException(ErrorReason.NetworkFailure,
                             SessionExpiredText(path));
                     }
 
@@ -200,7 +209,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
                     await EnsureSuccessAsync(start, cancellationToken).ConfigureAwait(false);
                     using JsonDocument document = await ReadJsonAsync(start, cancellationToken).ConfigureAwait(false);
                     string sessionId = StringOf(document.RootElement, "session_id") ??
-                        throw new DriveRefusalException(ErrorReason.ProviderRefused,
+                        throw new DriveRefusalException(ErrorReason.Unknown,
                             "Dropbox did not open an upload session.");
 
                     stored = new DriveUploadSession(UploadSessionKind, path, sessionId,
@@ -232,7 +241,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
                     if (lastChunk && source.CanBeResumed && !await source.IsUnchangedAsync(cancellationToken).ConfigureAwait(false))
                     {
                         await journal!.ClearAsync(CancellationToken.None).ConfigureAwait(false);
-                        throw new DriveRefusalException(ErrorReason.ProviderRefused,
+                        throw new DriveRefusalException(ErrorReason.Unknown,
                             "The file changed on this computer while it was being uploaded, so the upload will start over.");
                     }
 
@@ -336,7 +345,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
         // The size is compared only when the response reports one.
         if (size is { } bytes && bytes != source.Length)
         {
-            throw new DriveRefusalException(ErrorReason.ProviderRefused, ChecksumMismatchText);
+            throw new DriveRefusalException(ErrorReason.Unknown, ChecksumMismatchText);
         }
 
         // Without a content hash from the server, the size check is the only check.
@@ -347,7 +356,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
 
         if (!string.Equals(await LocalHashAsync(source, cancellationToken).ConfigureAwait(false), contentHash, StringComparison.OrdinalIgnoreCase))
         {
-            throw new DriveRefusalException(ErrorReason.ProviderRefused, ChecksumMismatchText);
+            throw new DriveRefusalException(ErrorReason.Unknown, ChecksumMismatchText);
         }
     }
 
@@ -448,7 +457,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
         }
         if (code is not null && code.StartsWith("path/conflict", StringComparison.Ordinal))
         {
-            throw new DriveRefusalException(ErrorReason.ProviderRefused,
+            throw new DriveRefusalException(ErrorReason.Unknown,
                 $"Dropbox already has a file at '{path}', so a folder cannot be created there.");
         }
 
@@ -492,7 +501,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
                 if (code is not null && code.StartsWith("from_lookup/not_found", StringComparison.Ordinal))
                 {
                     throw new DriveRefusalException(
-                        ErrorReason.PathNotFound,
+                        ErrorReason.NotFound,
                         $"Dropbox has no item at '{from}' to move.");
                 }
 
@@ -588,7 +597,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
             string? next = more ? StringOf(root, "cursor") : null;
             if (more && next is null)
             {
-                throw new DriveRefusalException(ErrorReason.ProviderRefused,
+                throw new DriveRefusalException(ErrorReason.Unknown,
                     $"Dropbox said '{folder}' has more entries but gave no way to fetch them.");
             }
 
@@ -700,23 +709,23 @@ public sealed class DropboxProvider : OAuthDriveProvider
         {
             if (code.Contains("not_found", StringComparison.Ordinal))
             {
-                return ErrorReason.PathNotFound;
+                return ErrorReason.NotFound;
             }
             if (code.Contains("no_write_permission", StringComparison.Ordinal)
                 || code.Contains("insufficient_space", StringComparison.Ordinal)
                 || code.Contains("disallowed_name", StringComparison.Ordinal))
             {
-                return ErrorReason.AccessDenied;
+                return ErrorReason.PermissionDenied;
             }
             if (code.Contains("too_many_write_operations", StringComparison.Ordinal))
             {
-                return ErrorReason.RateLimited;
+                return ErrorReason.NetworkFailure;
             }
         }
 
         // A 400 with no readable error code is treated as a refusal by the provider.
         return status == HttpStatusCode.BadRequest && code is null
-            ? ErrorReason.ProviderRefused
+            ? ErrorReason.Unknown
             : base.ReasonFor(status, code);
     }
 

@@ -47,7 +47,7 @@ public static class FtpErrorMapping
             // still classed as the operation failing.
             if (IsTransportFailure(current))
             {
-                return FailureScope.Operation;
+                return FailureScope.Provider;
             }
 
             if (current is FtpCommandException or FtpSecurityNotAvailableException
@@ -55,17 +55,17 @@ public static class FtpErrorMapping
             {
                 // A command's reply, a TLS mode the server does not offer, or an invalid server
                 // certificate are all the server answering.
-                return FailureScope.Response;
+                return FailureScope.Provider;
             }
 
             if (current is FtpMissingSocketException)
             {
                 // Missing the server's data socket is a service/resource issue.
-                return FailureScope.Service;
+                return FailureScope.Provider;
             }
         }
 
-        return FailureScope.Operation;
+        return FailureScope.Provider;
     }
 
     /// <summary>The portable reason for <paramref name="exception"/>, found by walking its inner exceptions.</summary>
@@ -80,12 +80,12 @@ public static class FtpErrorMapping
             // out Transient and not AuthenticationFailed, which is kept for the FTP login itself.
             if (IsTransportFailure(current))
             {
-                return ErrorReason.Transient;
+                return ErrorReason.NetworkFailure;
             }
 
             if (current is FtpAuthenticationException)
             {
-                return ErrorReason.AuthenticationFailed;
+                return ErrorReason.AuthFailure;
             }
 
             if (current is FtpCommandException commandException)
@@ -104,7 +104,7 @@ public static class FtpErrorMapping
             {
                 // Cannot reach the path to do the work — a service or resource availability
                 // problem.
-                return ErrorReason.Transient;
+                return ErrorReason.NetworkFailure;
             }
         }
 
@@ -142,7 +142,7 @@ public static class FtpErrorMapping
 
         if (AuthCodes.Contains(code))
         {
-            return ErrorReason.AuthenticationFailed;
+            return ErrorReason.AuthFailure;
         }
 
         // Checked before the permission codes, so 550 always maps to NotFound even though it may
@@ -162,7 +162,7 @@ public static class FtpErrorMapping
         // whose type was not set.
         if (exception.ResponseType == FtpResponseType.TransientNegativeCompletion)
         {
-            return ErrorReason.Transient;
+            return ErrorReason.NetworkFailure;
         }
 
         if (!IsTransientCode(code))
@@ -174,7 +174,7 @@ public static class FtpErrorMapping
 
         // A transient reply (4xx): try again after a delay. 421 (service not available, closing
         // control connection) is the closest thing FTP has to "the remote needs a moment".
-        return ErrorReason.Transient;
+        return ErrorReason.NetworkFailure;
     }
 
     /// <summary>

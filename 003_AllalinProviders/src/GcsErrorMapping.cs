@@ -80,9 +80,9 @@ public static class GcsErrorMapping
     };
 
     /// <summary>
-    /// Classifies what to say about a failure: <see cref="FailureScope.Connection"/> for a failure to
-    /// reach Google, <see cref="FailureScope.Network"/> for a request that ended without an answer from
-    /// the service, and <see cref="FailureScope.Operation"/> for one of the service's answers, a failed
+    /// Classifies what to say about a failure: <see cref="FailureScope.Endpoint"/> for a failure to
+    /// reach Google, <see cref="FailureScope.Endpoint"/> for a request that ended without an answer from
+    /// the service, and <see cref="FailureScope.Provider"/> for one of the service's answers, a failed
     /// upload check or a refused token.
     /// </summary>
     /// <param name="exception">The exception to classify.</param>
@@ -102,14 +102,14 @@ public static class GcsErrorMapping
             {
                 // The service's own check disagreed with what was sent: a report that belongs with the
                 // operation.
-                return FailureScope.Operation;
+                return FailureScope.Provider;
             }
 
             // Transport types are tested before GoogleApiException, so a wrapper of either kind is
             // judged by whichever appears first in the chain.
             if (IsTransportFailure(current))
             {
-                return FailureScope.Connection;
+                return FailureScope.Endpoint;
             }
 
             if (current is GoogleApiException apiException)
@@ -117,19 +117,19 @@ public static class GcsErrorMapping
                 // A GoogleApiException with no status and no parsed error means no answer came
                 // back, which is a network matter rather than the operation's.
                 return HasServiceResponse(apiException)
-                    ? FailureScope.Operation
-                    : FailureScope.Network;
+                    ? FailureScope.Provider
+                    : FailureScope.Endpoint;
             }
 
             if (current is TokenResponseException)
             {
-                return FailureScope.Operation;
+                return FailureScope.Provider;
             }
         }
 
         // An unrecognised chain, or one longer than ChainDepthLimit, is treated as a failure to
         // reach the service.
-        return FailureScope.Connection;
+        return FailureScope.Endpoint;
     }
 
     /// <summary>
@@ -151,12 +151,12 @@ public static class GcsErrorMapping
             {
                 // An upload check failure is reported as temporary, so callers treat it as
                 // retryable.
-                return ErrorReason.ServiceTemporarilyUnavailable;
+                return ErrorReason.NetworkFailure;
             }
 
             if (IsTransportFailure(current))
             {
-                return ErrorReason.ServiceTemporarilyUnavailable;
+                return ErrorReason.NetworkFailure;
             }
 
             if (current is GoogleApiException apiException)
@@ -165,12 +165,12 @@ public static class GcsErrorMapping
                 // counts as temporary like a transport failure.
                 return HasServiceResponse(apiException)
                     ? FromApiException(apiException)
-                    : ErrorReason.ServiceTemporarilyUnavailable;
+                    : ErrorReason.NetworkFailure;
             }
 
             if (current is TokenResponseException)
             {
-                return ErrorReason.AuthenticationFailed;
+                return ErrorReason.AuthFailure;
             }
         }
 
@@ -215,22 +215,22 @@ public static class GcsErrorMapping
             // A 400 is only an authentication failure when the reason says so; any other 400 falls
             // through to the reason clusters below.
             case HttpStatusCode.BadRequest when AuthReasons.Contains(reason):
-                return ErrorReason.AuthenticationFailed;
+                return ErrorReason.AuthFailure;
             case HttpStatusCode.Unauthorized:
-                return ErrorReason.AuthenticationFailed;
+                return ErrorReason.AuthFailure;
             // Case order matters for 403: auth reasons first, then transient ones, and only then
             // the plain PermissionDenied catch-all.
             case HttpStatusCode.Forbidden when AuthReasons.Contains(reason):
-                return ErrorReason.AuthenticationFailed;
+                return ErrorReason.AuthFailure;
             case HttpStatusCode.Forbidden when TransientReasons.Contains(reason):
-                return ErrorReason.ServiceTemporarilyUnavailable;
+                return ErrorReason.NetworkFailure;
             // Any 403 not caught above ends here, so PermissionReasons is never reached for a 403.
             case HttpStatusCode.Forbidden:
                 return ErrorReason.PermissionDenied;
             case HttpStatusCode.NotFound:
-                return ErrorReason.ResourceNotFound;
+                return ErrorReason.NotFound;
             case HttpStatusCode.RequestedRangeNotSatisfiable:
-                return ErrorReason.RequestRejectedByService;
+                return ErrorReason.RangeNotSatisfiable;
             case HttpStatusCode.RequestTimeout:
             case HttpStatusCode.TooManyRequests:
             case HttpStatusCode.InternalServerError:
@@ -238,14 +238,14 @@ public static class GcsErrorMapping
             case HttpStatusCode.BadGateway:
             case HttpStatusCode.ServiceUnavailable:
             case HttpStatusCode.GatewayTimeout:
-                return ErrorReason.ServiceTemporarilyUnavailable;
+                return ErrorReason.NetworkFailure;
         }
 
         // Reached for statuses the switch leaves open, such as an unmatched 400 or a 409, where
         // the reason alone decides.
         if (AuthReasons.Contains(reason))
         {
-            return ErrorReason.AuthenticationFailed;
+            return ErrorReason.AuthFailure;
         }
 
         if (PermissionReasons.Contains(reason))
@@ -255,18 +255,18 @@ public static class GcsErrorMapping
 
         if (NotFoundReasons.Contains(reason))
         {
-            return ErrorReason.ResourceNotFound;
+            return ErrorReason.NotFound;
         }
 
         if (TransientReasons.Contains(reason))
         {
-            return ErrorReason.ServiceTemporarilyUnavailable;
+            return ErrorReason.NetworkFailure;
         }
 
         // The range reason is matched by name here because a 416 status is already settled by the
         // switch; this catches it under other statuses.
         return reason == "requestedRangeNotSatisfiable"
-            ? ErrorReason.RequestRejectedByService
+            ? ErrorReason.RangeNotSatisfiable
             : ErrorReason.Unknown;
     }
 

@@ -24,7 +24,7 @@ public sealed class GcsProviderException : ProviderException
         ErrorReason reason,
         string message,
         Exception? innerException = null,
-        FailureScope scope = FailureScope.Connection)
+        FailureScope scope = FailureScope.Endpoint)
         : base(reason, message, innerException, scope)
     {
     }

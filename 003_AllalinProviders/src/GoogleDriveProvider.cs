@@ -31,7 +31,32 @@ namespace Allalin.Providers;
 /// </remarks>
 public sealed partial class GoogleDriveProvider : OAuthDriveProvider
 {
+    /// <summary>Drive's v3 API.</summary>
+    internal const string ApiBase = "https://www.googleapis.com/drive/v3/";
+
+    /// <summary>Where Drive takes file contents.</summary>
+    internal const string UploadBase = "https://www.googleapis.com/upload/drive/v3/files";
+
+    /// <summary>The type Drive gives a folder.</summary>
+    internal const string FolderMimeType = "application/vnd.google-apps.folder";
+
+    /// <summary>The types of Docs, Sheets, Slides and the other files Drive keeps in its own formats.</summary>
+    internal const string WorkspaceMimePrefix = "application/vnd.google-apps.";
+
+    /// <summary>The ids of the folders found so far, by path.</summary>
+    private readonly Dictionary<string, string> _folderIds = new(StringComparer.Ordinal);
+
     public GoogleDriveProvider() : this(null, null, null, 8 * 1024 * 1024, null) { }
+
+    public GoogleDriveProvider(
+        HttpMessageHandler? handler,
+        TimeProvider? timeProvider = null,
+        int? pageSize = null,
+        int uploadChunkBytes = 8 * 1024 * 1024,
+        OAuthTimeouts? timeouts = null)
+        : base(ProviderType.GoogleDrive, OAuthServices.GoogleDrive, handler, timeProvider, pageSize, uploadChunkBytes, timeouts)
+    {
+    }
 
     /// <summary>Puts a name inside the quotes Drive's query language uses.</summary>
     public static string QuoteName(string name) => "'" + name.Replace(@"\", @"\\").Replace("'", @"\'") + "'";
@@ -83,7 +108,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
 
         if (existing is { IsFolder: true })
         {
-            throw new DriveRefusalException(ErrorReason.Conflict, "Google Drive already has a folder at '" + path + "', so a file cannot be uploaded there.");
+            throw new DriveRefusalException(ErrorReason.Unknown, "Google Drive already has a folder at '" + path + "', so a file cannot be uploaded there.");
         }
 
         // The name and the parent are fixed when the session is opened, so the session names the
@@ -134,7 +159,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
             {
                 if (last)
                 {
-                    throw new DriveRefusalException(ErrorReason.Network, $"Google Drive asked for more of '{path}' after all {offset} bytes had been sent.");
+                    throw new DriveRefusalException(ErrorReason.NetworkFailure, $"Google Drive asked for more of '{path}' after all {offset} bytes had been sent.");
                 }
 
                 continue;
@@ -161,7 +186,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
 
         if (existing is { IsFolder: true })
         {
-            throw new DriveRefusalException(ErrorReason.Conflict, "Google Drive already has a folder at '" + path + "', so a file cannot be uploaded there.");
+            throw new DriveRefusalException(ErrorReason.Unknown, "Google Drive already has a folder at '" + path + "', so a file cannot be uploaded there.");
         }
 
         var attempt = 0;
@@ -207,7 +232,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
                 // session dropped after that is reported as expired instead of looping for ever.
                 if (attempt > 1)
                 {
-                    throw new DriveRefusalException(ErrorReason.Timeout, SessionExpiredText(path));
+                    throw new DriveRefusalException(ErrorReason.NetworkFailure, SessionExpiredText(path));
                 }
 
                 var sessionUri = await StartResumableAsync(session, parentId, name, existing?.Id, "id,size,md5Checksum", cancellationToken).ConfigureAwait(false);
@@ -276,7 +301,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
                 {
                     await AbandonQuietlyAsync(session, stored).ConfigureAwait(false);
                     await journal.ClearAsync(CancellationToken.None).ConfigureAwait(false);
-                    throw new DriveRefusalException(ErrorReason.Network, "The file changed on this computer while it was being uploaded, so the upload will start over.");
+                    throw new DriveRefusalException(ErrorReason.NetworkFailure, "The file changed on this computer while it was being uploaded, so the upload will start over.");
                 }
 
                 using var response = await session.SendAsync(() =>
@@ -298,7 +323,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
                     var received = ReceivedFrom(response);
                     if (received >= length)
                     {
-                        throw new DriveRefusalException(ErrorReason.Network, $"Google Drive asked for more of '{path}' after all {length} bytes had been sent.");
+                        throw new DriveRefusalException(ErrorReason.NetworkFailure, $"Google Drive asked for more of '{path}' after all {length} bytes had been sent.");
                     }
 
                     offset = received;
@@ -359,7 +384,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
         // and that differs fails the upload.
         if (file.Size is { } size && size != source.Length)
         {
-            throw new DriveRefusalException(ErrorReason.Network, ChecksumMismatchText);
+            throw new DriveRefusalException(ErrorReason.NetworkFailure, ChecksumMismatchText);
         }
 
         if (file.Md5 is { } expected)
@@ -371,7 +396,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
 
             if (!string.Equals(hash, expected, StringComparison.OrdinalIgnoreCase))
             {
-                throw new DriveRefusalException(ErrorReason.Network, ChecksumMismatchText);
+                throw new DriveRefusalException(ErrorReason.NetworkFailure, ChecksumMismatchText);
             }
         }
 
@@ -442,7 +467,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
         // says what actually stops the download.
         if (file.MimeType is { } kind && kind.StartsWith(WorkspaceMimePrefix, StringComparison.Ordinal))
         {
-            throw new DriveRefusalException(ErrorReason.Conflict, "'" + path + "' is a Google Docs, Sheets or Slides file, which has no bytes of its own to download. Export it from Google Drive instead.");
+            throw new DriveRefusalException(ErrorReason.Unknown, "'" + path + "' is a Google Docs, Sheets or Slides file, which has no bytes of its own to download. Export it from Google Drive instead.");
         }
 
         return await session.SendAsync(() =>
@@ -498,7 +523,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
         {
             if (occupant.IsFolder)
             {
-                throw new DriveRefusalException(ErrorReason.Conflict, "Google Drive already has a folder at '" + to + "'.");
+                throw new DriveRefusalException(ErrorReason.Unknown, "Google Drive already has a folder at '" + to + "'.");
             }
 
             // Drive keeps two items with one name in one folder, and a path then cannot say which
@@ -541,7 +566,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
 
         // The root has an empty path and so an empty name.
         var name = path.Length == 0 ? string.Empty : NameOf(path);
-        return new StorageItemMetadata(path, name, file.IsFolder ? StorageItemKind.Directory : StorageItemKind.File,
+        return new StorageItemMetadata(path, name, file.IsFolder ? StorageItemKind.Folder : StorageItemKind.File,
             file.IsFolder ? null : file.Size,
             file.ModifiedAt, file.CreatedAt, file.IsFolder ? null : file.MimeType)
         {
@@ -772,7 +797,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
             }
             else if (existing is not null)
             {
-                throw new DriveRefusalException(ErrorReason.Conflict, "Google Drive has a file at '" + built + "', so it cannot be used as a folder.");
+                throw new DriveRefusalException(ErrorReason.Unknown, "Google Drive has a file at '" + built + "', so it cannot be used as a folder.");
             }
             else
             {
@@ -798,7 +823,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
         await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
         using var document = await ReadJsonAsync(response, cancellationToken).ConfigureAwait(false);
         return StringOf(document.RootElement, "id")
-               ?? throw new DriveRefusalException(ErrorReason.Network, "Google Drive did not create the folder '" + name + "'.");
+               ?? throw new DriveRefusalException(ErrorReason.NetworkFailure, "Google Drive did not create the folder '" + name + "'.");
     }
 
     /// <returns>The session a resumable upload should be sent to.</returns>
@@ -830,7 +855,7 @@ public sealed partial class GoogleDriveProvider : OAuthDriveProvider
         // that are stored.
         if (location is null || !location.IsAbsoluteUri || location.Scheme != Uri.UriSchemeHttps)
         {
-            throw new DriveRefusalException(ErrorReason.Network, "Google Drive did not open an upload session.");
+            throw new DriveRefusalException(ErrorReason.NetworkFailure, "Google Drive did not open an upload session.");
         }
 
         return location;

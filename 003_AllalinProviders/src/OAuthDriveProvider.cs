@@ -20,8 +20,8 @@ public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRe
 	{
 		CapabilityFlag.ResumableUpload,
 		CapabilityFlag.ResumableDownload,
-		CapabilityFlag.Move,
-		CapabilityFlag.CreateFolder,
+		CapabilityFlag.ServerSideMove,
+		CapabilityFlag.Folders,
 	};
 
 	/// <summary>
@@ -167,7 +167,7 @@ public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRe
 			var failure = Classify(caught);
 			// A precondition failure here comes from a 416 range refusal; outside a resumed
 			// session it carries no meaning for the caller, so it is reported as unknown.
-			if (failure.Reason == ErrorReason.PreconditionFailed)
+			if (failure.Reason == ErrorReason.RangeNotSatisfiable)
 			{
 				failure = failure with { Reason = ErrorReason.Unknown };
 			}
@@ -239,7 +239,7 @@ public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRe
 			var failure = Classify(caught);
 			// Same mapping as the plain upload: a range refusal left over after the session
 			// handling is reported as unknown rather than as a precondition failure.
-			if (failure.Reason == ErrorReason.PreconditionFailed)
+			if (failure.Reason == ErrorReason.RangeNotSatisfiable)
 			{
 				failure = failure with { Reason = ErrorReason.Unknown };
 			}
@@ -675,34 +675,34 @@ public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRe
 
 	/// <summary>How a service's refusal reads in this library's vocabulary.</summary>
 	internal virtual ErrorReason ReasonFor(HttpStatusCode status, string? code) => code is "rateLimitExceeded" or "userRateLimitExceeded" or "activityLimitReached"
-		? ErrorReason.Unavailable
+		? ErrorReason.NetworkFailure
 		: status switch
 		{
-			HttpStatusCode.Unauthorized => ErrorReason.Unauthorized,
-			HttpStatusCode.Forbidden => ErrorReason.Denied,
+			HttpStatusCode.Unauthorized => ErrorReason.AuthFailure,
+			HttpStatusCode.Forbidden => ErrorReason.PermissionDenied,
 			HttpStatusCode.NotFound or HttpStatusCode.Gone => ErrorReason.NotFound,
-			HttpStatusCode.RequestedRangeNotSatisfiable => ErrorReason.PreconditionFailed,
-			HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests => ErrorReason.Unavailable,
-			_ when (int)status >= 500 => ErrorReason.Unavailable,
+			HttpStatusCode.RequestedRangeNotSatisfiable => ErrorReason.RangeNotSatisfiable,
+			HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests => ErrorReason.NetworkFailure,
+			_ when (int)status >= 500 => ErrorReason.NetworkFailure,
 			_ => ErrorReason.Unknown,
 		};
 
 	internal DriveFailure Classify(Exception exception) => exception switch
 	{
-		DriveRequestException refusal => new(ReasonFor(refusal.Status, refusal.Code), FailureScope.Item, refusal.Code is null ? $"HTTP {(int)refusal.Status}" : $"HTTP {(int)refusal.Status}, {refusal.Code}"),
-		DriveRefusalException refusal => new(refusal.Reason, FailureScope.Item, refusal.Message, IsComplete: true),
+		DriveRequestException refusal => new(ReasonFor(refusal.Status, refusal.Code), FailureScope.Provider, refusal.Code is null ? $"HTTP {(int)refusal.Status}" : $"HTTP {(int)refusal.Status}, {refusal.Code}"),
+		DriveRefusalException refusal => new(refusal.Reason, FailureScope.Provider, refusal.Message, IsComplete: true),
 		// The provider's own sign-in refusal, which knows its own scope:
 		OAuthException oauth => new(oauth.Reason, oauth.Scope, oauth.Message, IsComplete: true),
-		OAuthRequestTimeoutException timedOut => new(ErrorReason.Unavailable, FailureScope.Request, timedOut.BodyStalled
+		OAuthRequestTimeoutException timedOut => new(ErrorReason.NetworkFailure, FailureScope.Endpoint, timedOut.BodyStalled
 			? $"the connection stalled with no data for {OAuthRequestTimeoutException.Seconds(timedOut.Timeout)} seconds"
 			: $"the service did not answer within {OAuthRequestTimeoutException.Seconds(timedOut.Timeout)} seconds"),
 		HttpRequestException transport when transport.InnerException is OAuthRequestTimeoutException timedOut => Classify(timedOut),
-		HttpRequestException transport when transport.StatusCode is { } status => new(ReasonFor(status, null), FailureScope.Item, $"HTTP {(int)status}"),
-		HttpRequestException => new(ErrorReason.Unavailable, FailureScope.Connection, "the service could not be reached"),
-		TaskCanceledException or TimeoutException => new(ErrorReason.Unavailable, FailureScope.Request, "the service did not answer in time"),
-		IOException => new(ErrorReason.Unavailable, FailureScope.Connection, "the connection broke part way through"),
-		JsonException => new(ErrorReason.Unknown, FailureScope.Item, "the service answered with something Allalin could not read"),
-		_ => new(ErrorReason.Unknown, FailureScope.Connection, exception.GetType().Name),
+		HttpRequestException transport when transport.StatusCode is { } status => new(ReasonFor(status, null), FailureScope.Provider, $"HTTP {(int)status}"),
+		HttpRequestException => new(ErrorReason.NetworkFailure, FailureScope.Endpoint, "the service could not be reached"),
+		TaskCanceledException or TimeoutException => new(ErrorReason.NetworkFailure, FailureScope.Endpoint, "the service did not answer in time"),
+		IOException => new(ErrorReason.NetworkFailure, FailureScope.Endpoint, "the connection broke part way through"),
+		JsonException => new(ErrorReason.Unknown, FailureScope.Provider, "the service answered with something Allalin could not read"),
+		_ => new(ErrorReason.Unknown, FailureScope.Endpoint, exception.GetType().Name),
 	};
 
 	/// <summary>
@@ -719,7 +719,7 @@ public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRe
 		var failure = Classify(exception);
 		// The sign-in's account check carries no path, so it gets its own wording.
 		var message = action == "sign in to" && !failure.IsComplete
-			? $"{ServiceName} refused the sign-in for this connection ({failure.Detail}).{(failure.Reason is ErrorReason.Unauthorized ? " Open the connection's Edit screen and use Sign in again." : string.Empty)}"
+			? $"{ServiceName} refused the sign-in for this connection ({failure.Detail}).{(failure.Reason is ErrorReason.AuthFailure ? " Open the connection's Edit screen and use Sign in again." : string.Empty)}"
 			: Describe(action, path, failure);
 		return new(failure.Reason, message, exception, failure.Scope);
 	}
@@ -752,7 +752,7 @@ public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRe
 		}
 	}
 
-	private static bool IsWorthAskingAgain(CloudDriveProviderException exception) => exception.Reason is ErrorReason.Unavailable;
+	private static bool IsWorthAskingAgain(CloudDriveProviderException exception) => exception.Reason is ErrorReason.NetworkFailure;
 
 	protected static bool IsCallersCancellation(Exception exception, CancellationToken cancellationToken) => exception is OperationCanceledException && cancellationToken.IsCancellationRequested;
 

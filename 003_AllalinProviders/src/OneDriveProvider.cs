@@ -19,10 +19,35 @@ namespace Allalin.Providers;
 /// </summary>
 public sealed partial class OneDriveProvider : OAuthDriveProvider
 {
+    /// <summary>Microsoft Graph's v1.0 API.</summary>
+    internal const string ApiBase = "https://graph.microsoft.com/v1.0/";
+
+    /// <summary>The item properties a listing asks for.</summary>
+    internal const string ItemFields = "id,name,size,folder,file,lastModifiedDateTime,cTag";
+
+    /// <summary>The largest file Graph takes in one PUT; anything larger goes through an upload session.</summary>
+    internal const int SimpleUploadLimit = 4 * 1024 * 1024;
+
     public OneDriveProvider()
         : this(null, null, null, 10 * 1024 * 1024, null)
     {
     }
+
+    public OneDriveProvider(
+        HttpMessageHandler? handler,
+        TimeProvider? timeProvider = null,
+        int? pageSize = null,
+        int uploadChunkBytes = 10 * 1024 * 1024,
+        OAuthTimeouts? timeouts = null)
+        : base(ProviderType.OneDrive, OAuthServices.OneDrive, handler, timeProvider, pageSize, uploadChunkBytes, timeouts)
+    {
+    }
+
+    /// <summary>The id of the drive the account opened, once connected; a mount names it.</summary>
+    public string? DriveId { get; private set; }
+
+    /// <summary>The kind of that drive: personal, business or documentLibrary.</summary>
+    public string? DriveType { get; private set; }
 
     public static string ItemAddress(string normalized)
     {
@@ -176,7 +201,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
         // Only a source that filled the first buffer and reports no remaining length reaches this
         // throw, because a session needs the total in every Content-Range.
         long length = total
-            ?? throw new DriveRefusalException(ErrorReason.TemporaryFailure,
+            ?? throw new DriveRefusalException(ErrorReason.NetworkFailure,
                 $"OneDrive needs to know how large '{path}' is before it can be uploaded in parts.");
         Uri uploadUrl = await CreateUploadSessionAsync(session, path, cancellationToken).ConfigureAwait(false);
         long offset = 0;
@@ -204,7 +229,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
             // The source held fewer bytes than its declared length, so the session cannot be
             // completed.
             if (read == 0)
-                throw new DriveRefusalException(ErrorReason.TemporaryFailure,
+                throw new DriveRefusalException(ErrorReason.NetworkFailure,
                     $"'{path}' ended after {offset} of the {length} bytes it was meant to hold.");
         }
     }
@@ -233,7 +258,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
                 StringOf(document.RootElement, "uploadUrl"),
                 UriKind.Absolute,
                 out Uri? uploadUrl) || uploadUrl.Scheme != Uri.UriSchemeHttps)
-            throw new DriveRefusalException(ErrorReason.TemporaryFailure, "OneDrive did not open an upload session.");
+            throw new DriveRefusalException(ErrorReason.NetworkFailure, "OneDrive did not open an upload session.");
         return uploadUrl;
     }
 
@@ -279,7 +304,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
                     // Attempts 0 and 1 may open a new session and attempt 2 throws, so one call
                     // opens at most two fresh sessions.
                     if (attempt > 1)
-                        throw new DriveRefusalException(ErrorReason.SessionExpired, SessionExpiredText(path));
+                        throw new DriveRefusalException(ErrorReason.NetworkFailure, SessionExpiredText(path));
                     Uri uploadUrl = await CreateUploadSessionAsync(session, path, cancellationToken).ConfigureAwait(false);
                     stored = new DriveUploadSession("onedrive-session", path, uploadUrl.AbsoluteUri, total, source.Version, null, 0);
                     await SaveSessionAsync(journal, source, stored).ConfigureAwait(false);
@@ -333,7 +358,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
                 ? await reader.ReadAtAsync(offset, cancellationToken).ConfigureAwait(false)
                 : 0;
             if (count == 0)
-                throw new DriveRefusalException(ErrorReason.TemporaryFailure,
+                throw new DriveRefusalException(ErrorReason.NetworkFailure,
                     $"OneDrive is still waiting for bytes past the end of the {total} bytes '{stored.Path}' holds.");
             // The file changed while this session was being fed from it, so the upload cannot finish as it stands.
             if (offset + count >= total && source.CanBeResumed && !await source.IsUnchangedAsync(cancellationToken).ConfigureAwait(false))
@@ -344,7 +369,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
                 await AbandonQuietlyAsync(session, stored).ConfigureAwait(false);
                 // With the session taken down, a stored handle would point at nothing.
                 await journal.ClearAsync(CancellationToken.None).ConfigureAwait(false);
-                throw new DriveRefusalException(ErrorReason.TemporaryFailure, SourceChangedText);
+                throw new DriveRefusalException(ErrorReason.NetworkFailure, SourceChangedText);
             }
             using HttpRequestMessage chunk = new(HttpMethod.Put, uploadUrl)
             {
@@ -360,7 +385,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
                 using JsonDocument finished = await ReadJsonAsync(response, cancellationToken).ConfigureAwait(false);
                 // A finished item that reports no size is accepted without the check.
                 if (ParseSize(finished.RootElement, "size") is { } checkedSize && checkedSize != total)
-                    throw new DriveRefusalException(ErrorReason.TemporaryFailure,
+                    throw new DriveRefusalException(ErrorReason.NetworkFailure,
                         "The uploaded copy did not match the file on this computer, so the upload will start over.");
                 reporter.Report(total);
                 return true;
@@ -562,7 +587,7 @@ public sealed partial class OneDriveProvider : OAuthDriveProvider
         return new StorageItemMetadata(
             path,
             path.Length == 0 ? string.Empty : NameOf(path),
-            directory ? StorageItemKind.Directory : StorageItemKind.File,
+            directory ? StorageItemKind.Folder : StorageItemKind.File,
             directory ? null : ParseSize(item, "size"),
             ParseTimestamp(item, "lastModifiedDateTime"),
             ParseTimestamp(item, "createdDateTime"),

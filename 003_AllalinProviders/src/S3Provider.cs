@@ -13,8 +13,8 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   /// SupportsCapability reports exactly this set.
   /// </summary>
   private static readonly HashSet<CapabilityFlag> Capabilities = [
-    CapabilityFlag.Move, CapabilityFlag.Copy, CapabilityFlag.CreateFolder,
-    CapabilityFlag.Versioning, CapabilityFlag.ShareLink, CapabilityFlag.ChecksumVerification
+    CapabilityFlag.ServerSideMove, CapabilityFlag.ServerSideCopy, CapabilityFlag.Folders,
+    CapabilityFlag.VersionHistory, CapabilityFlag.ShareLinks
   ];
 
   private readonly Func<S3ProviderConfig, IAmazonS3> _clientFactory;
@@ -177,9 +177,10 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
 
     var key = ToObjectKey(destinationPath, nameof(destinationPath));
     var reporter = new CumulativeProgressReporter(progress, source.Length);
+    IReadOnlyList<UploadPart> parts = [];
     // The number of parts. The part with this number is the one flagged as last.
-    var lastPart = source.Parts.Count;
-    var partProgress = new PartProgress(reporter, key);
+    var lastPart = 0;
+    PartProgress partProgress = null!;
     // etags holds what completion will send. uploaded holds what the service reported before this
     // attempt.
     var etags = new Dictionary<int, PartETag>();
@@ -198,7 +199,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
         PartSize = part.Length,
         InputStream = partStream,
         IsLastPart = part.Number == lastPart,
-        ChecksumAlgorithm = ChecksumAlgorithm.CRC32
+        ChecksumAlgorithm = Amazon.S3.ChecksumAlgorithm.CRC32
       };
       // Reported as the byte offset within the part.
       request.StreamTransferProgress += (_, args) => partProgress.Sent(part.Number, args.TransferredBytes);
@@ -221,17 +222,17 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
     }
 
     try {
-      string? savedState = await journal.LoadAsync(ProviderType.AmazonS3, destinationPath, cancellationToken).ConfigureAwait(false);
+      string? savedState = await journal.LoadAsync(cancellationToken).ConfigureAwait(false);
       // No saved state, or state that does not read as an S3 session, means a new multipart upload
       // is started.
       session = savedState is null ? null : UploadSessionStates.ReadS3(savedState);
 
       // A journaled upload of a different source under this destination cannot be resumed.
-      if (session is not null && (session.Length != source.Length || !Equals(session.ChecksumSignature, source.ChecksumSignature))) {
+      if (session is not null && (session.Bucket != config.Bucket || session.Key != key || !UploadSessionStates.IsForThisFile(session.Length, session.SourceVersion, source))) {
         // The stale upload is aborted and its journal entry removed before a new one is started,
         // so the journal never points at an upload for different content.
         await AbortQuietlyAsync(client, session).ConfigureAwait(false);
-        await journal.DeleteAsync(ProviderType.AmazonS3, destinationPath, session.ChecksumSignature, session.UploadId, cancellationToken).ConfigureAwait(false);
+        await journal.ClearAsync(CancellationToken.None).ConfigureAwait(false);
         session = null;
       }
 
@@ -243,7 +244,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
           // A session that no longer exists cannot be resumed and the journal must not keep it.
           bool complete = await IsAlreadyCompleteAsync(client, session, cancellationToken).ConfigureAwait(false);
           // The entry is deleted in both outcomes, because its upload id can no longer be used.
-          await journal.DeleteAsync(ProviderType.AmazonS3, destinationPath, session.ChecksumSignature, session.UploadId, cancellationToken).ConfigureAwait(false);
+          await journal.ClearAsync(CancellationToken.None).ConfigureAwait(false);
           if (complete) {
             reporter.Report(session.Length);
             return TransferResult.Completed(session.Length);
@@ -258,29 +259,30 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
           Key = key
         }, cancellationToken).ConfigureAwait(false);
 
-        session = new S3UploadSession {
-          ProviderType = ProviderType.AmazonS3,
-          Bucket = config.Bucket,
-          EndpointUrl = config.ServiceUrl,
-          DestinationPath = destinationPath,
-          UploadId = response.UploadId,
-          Length = source.Length,
-          ChecksumSignature = source.ChecksumSignature
-        };
+        session = new S3UploadSession(S3UploadSession.KindName, config.Bucket, key, response.UploadId,
+            _transferOptions.SessionPartSizeFor(source.Length), source.Length, source.Version ?? string.Empty);
         // The journal is written before any part goes up. If the process stops after this point,
         // the next attempt finds the upload id and resumes it instead of starting an unreferenced
         // second upload.
-        await journal.SaveAsync(session, cancellationToken).ConfigureAwait(false);
+        if (source.CanBeResumed) {
+          await journal.SaveAsync(UploadSessionStates.Write(session), cancellationToken).ConfigureAwait(false);
+        }
       }
+
+      parts = UploadSessionParts.Plan(source.Length, session.PartSize);
+      lastPart = parts.Count;
+      // The bytes of the parts the service already holds count as done from the start.
+      partProgress = new PartProgress(reporter, parts.Where(part => uploaded.ContainsKey(part.Number)).Sum(part => part.Length));
+      partProgress.Start();
 
       // Parts the service already holds are put into the completion list first, so the final
       // request names every part, whether it was uploaded now or in an earlier attempt.
-      foreach (var part in source.Parts.Where(part => uploaded.ContainsKey(part.Number))) {
+      foreach (var part in parts.Where(part => uploaded.ContainsKey(part.Number))) {
         etags[part.Number] = uploaded[part.Number];
       }
 
       // A part the service holds is trusted only at the length this source gives it.
-      foreach (var part in source.Parts.Where(part => !(uploaded.TryGetValue(part.Number, out var etag) && etag is PartDetail detail
+      foreach (var part in parts.Where(part => !(uploaded.TryGetValue(part.Number, out var etag) && etag is PartDetail detail
           ? detail.Size == part.Length
           : uploaded.ContainsKey(part.Number)))) {
         // A part is uploaded again when the service does not hold it, or holds it at a size other
@@ -302,7 +304,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
 
       // The journal entry is removed only after the service has accepted the completion. A failure
       // anywhere before this leaves it in place, so the upload can be resumed.
-      await journal.DeleteAsync(ProviderType.AmazonS3, destinationPath, session.ChecksumSignature, session.UploadId, cancellationToken).ConfigureAwait(false);
+      await journal.ClearAsync(CancellationToken.None).ConfigureAwait(false);
     } catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested) {
       return TransferResult.Failed(S3ErrorMapping.ToErrorReason(exception), DescribeUploadFailure(config, key, exception), reporter.BytesTransferred);
     }
@@ -320,7 +322,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
     // Null from ReadS3 means the state was not written by this provider, so there is nothing here
     // to abort.
     if (session is null) {
-      return Result.Failure(ErrorReason.Other, "That upload session was not started by the S3 provider.");
+      return Result.Failure(ErrorReason.Unknown, "That upload session was not started by the S3 provider.");
     }
 
     try {
@@ -605,13 +607,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeCopyFailure(S3ProviderConfig config, string sourceKey, string destinationKey, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while copying " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while copying " +
           $"'{sourceKey}' to '{destinationKey}'. Nothing was copied; reconnect and try again.",
-      ErrorReason.Authorization => $"Copying '{sourceKey}' to '{destinationKey}' in bucket '{config.Bucket}' was refused. " +
+      ErrorReason.PermissionDenied => $"Copying '{sourceKey}' to '{destinationKey}' in bucket '{config.Bucket}' was refused. " +
           "The credentials are valid but not allowed to read the source or write the destination. Nothing was copied.",
       ErrorReason.NotFound => $"'{sourceKey}' was not found in bucket '{config.Bucket}' at {endpoint}, so it could not " +
           "be copied. Either the object or the bucket itself is gone.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to copy '{sourceKey}' to '{destinationKey}' in bucket " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to copy '{sourceKey}' to '{destinationKey}' in bucket " +
           $"'{config.Bucket}'. Nothing was copied. Check the network connection, then try again.",
       _ => $"Copying '{sourceKey}' to '{destinationKey}' in bucket '{config.Bucket}' at {endpoint} " +
           $"failed, so nothing was copied: {exception.Message}",
@@ -658,12 +660,12 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeCreateFolderFailure(S3ProviderConfig config, string key, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
           $"creating folder '{key}'. The session may have expired — reconnect and try again.",
-      ErrorReason.Authorization => $"Creating folder '{key}' in bucket '{config.Bucket}' was refused. The credentials are " +
+      ErrorReason.PermissionDenied => $"Creating folder '{key}' in bucket '{config.Bucket}' was refused. The credentials are " +
           "valid but not allowed to write to this location.",
       ErrorReason.NotFound => $"Bucket '{config.Bucket}' was not found at {endpoint}, so folder '{key}' could not be created.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to create folder '{key}' in bucket '{config.Bucket}'. Check " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to create folder '{key}' in bucket '{config.Bucket}'. Check " +
           "the network connection, then try again.",
       _ => $"Creating folder '{key}' in bucket '{config.Bucket}' at {endpoint} failed: {exception.Message}",
     };
@@ -697,7 +699,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
     }
 
     return new StorageItemMetadata(key, LastSegmentOf(key), StorageItemKind.File, ContentLengthOf(response), ToUtc(response.LastModified),
-        Created: null, NullIfBlank(response.ContentType)) {
+        CreatedAt: null, NullIfBlank(response.ContentType)) {
       ContentTag = StorageItem.NormalizeTag(response.ETag),
       Checksums = S3Checksums.From(response, config.ServiceUrl is null)
     };
@@ -737,7 +739,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
       }).ConfigureAwait(false);
       return ShareLinkResult.Created(new Uri(url, UriKind.Absolute), expiresAt);
     } catch (Exception exception) when (exception is not OperationCanceledException) {
-      return ShareLinkResult.Failed(ErrorReason.Other,
+      return ShareLinkResult.Failed(ErrorReason.Unknown,
           $"Allalin could not sign a share link for '{key}' in bucket '{config.Bucket}' " +
           $"({exception.GetType().Name}).");
     }
@@ -751,11 +753,11 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
     return S3ErrorMapping.ToErrorReason(exception) switch {
       ErrorReason.NotFound => $"'{key}' is not in bucket '{config.Bucket}' at {endpoint}, so there is nothing to share.",
       // The presigner signs with what it holds — it never asks.
-      ErrorReason.Authorization => $"This connection's credentials may not read '{key}' in bucket '{config.Bucket}' at {endpoint}, " +
+      ErrorReason.PermissionDenied => $"This connection's credentials may not read '{key}' in bucket '{config.Bucket}' at {endpoint}, " +
           "so a link signed with them would be refused. Grant s3:GetObject on it, or share it from a connection that can read it.",
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected, so they cannot sign " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected, so they cannot sign " +
           "a share link. Check the access key and secret key.",
-      ErrorReason.Connection => $"Allalin could not reach {endpoint} to check '{key}' before sharing it. Check the network " +
+      ErrorReason.NetworkFailure => $"Allalin could not reach {endpoint} to check '{key}' before sharing it. Check the network " +
           "connection, then try again.",
       _ => $"Allalin could not check '{key}' in bucket '{config.Bucket}' at {endpoint} before sharing it " +
           $"({exception.GetType().Name}).",
@@ -868,7 +870,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
 
     // A single copy request is limited in size; a larger version would need a multipart copy.
     if (size > MaximumSingleCopyBytes) {
-      return Result.Failure(ErrorReason.Other,
+      return Result.Failure(ErrorReason.Unknown,
           $"This version of '{key}' is larger than the 5 GB S3 " +
           "copies in one request, so it cannot be restored in place. Download that version and upload it instead.");
     }
@@ -919,11 +921,11 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeVersionHistoryFailure(S3ProviderConfig config, string key, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authorization => $"This connection's credentials may not list the versions in bucket '{config.Bucket}' at {endpoint}. Grant s3:ListBucketVersions on the bucket to see earlier versions of '{key}'.",
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected. Check the access key " +
+      ErrorReason.PermissionDenied => $"This connection's credentials may not list the versions in bucket '{config.Bucket}' at {endpoint}. Grant s3:ListBucketVersions on the bucket to see earlier versions of '{key}'.",
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected. Check the access key " +
           "and secret key.",
       ErrorReason.NotFound => $"Bucket '{config.Bucket}' was not found at {endpoint}, so '{key}' has no versions to show.",
-      ErrorReason.Connection => $"Allalin could not reach {endpoint} to list the versions of '{key}'. Check the network " +
+      ErrorReason.NetworkFailure => $"Allalin could not reach {endpoint} to list the versions of '{key}'. Check the network " +
           "connection, then try again.",
       _ => $"Allalin could not list the versions of '{key}' in bucket '{config.Bucket}' at {endpoint}; " +
           $"the storage may not support object versioning ({exception.GetType().Name}).",
@@ -938,21 +940,21 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
     // "That version is gone" and "the object is gone" both surface as NotFound and are told apart
     // by what was being read.
     ErrorReason.NotFound when readingTheVersion => $"That version of '{key}' is no longer kept in bucket '{config.Bucket}', so it cannot be restored.",
-    ErrorReason.Authorization when readingTheVersion => $"This connection's credentials may not read earlier versions of '{key}' in bucket " +
+    ErrorReason.PermissionDenied when readingTheVersion => $"This connection's credentials may not read earlier versions of '{key}' in bucket " +
         $"'{config.Bucket}' at {EndpointOf(config)}, so nothing was changed. Grant s3:GetObjectVersion to restore it.",
     // Restore is a copy, which needs PutObject on the destination (the current object).
-    ErrorReason.Authorization => $"This connection's credentials may not write '{key}' in bucket '{config.Bucket}' at {EndpointOf(config)}, " +
+    ErrorReason.PermissionDenied => $"This connection's credentials may not write '{key}' in bucket '{config.Bucket}' at {EndpointOf(config)}, " +
         "so the version was not restored and nothing was changed. Grant s3:PutObject to restore it.",
-    ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {EndpointOf(config)} were rejected. Check the access key " +
+    ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {EndpointOf(config)} were rejected. Check the access key " +
         "and secret key.",
-    ErrorReason.Connection => $"Allalin could not reach {EndpointOf(config)} to restore '{key}'. Check the network connection, " +
+    ErrorReason.NetworkFailure => $"Allalin could not reach {EndpointOf(config)} to restore '{key}'. Check the network connection, " +
         "then try again.",
     _ => $"Restoring a version of '{key}' in bucket '{config.Bucket}' at {EndpointOf(config)} failed " +
         $"({exception.GetType().Name}).",
   };
 
   /// <summary>The checksum algorithms the bucket returns for an object.</summary>
-  public IReadOnlyCollection<ChecksumAlgorithm> ChecksumAlgorithms => S3Checksums.Algorithms;
+  public IReadOnlyCollection<Allalin.Core.ChecksumAlgorithm> ChecksumAlgorithms => S3Checksums.Algorithms;
 
   public bool SupportsCapability(CapabilityFlag capability) => Capabilities.Contains(capability);
 
@@ -989,13 +991,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeConnectFailure(S3ProviderConfig config, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected. " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected. " +
           "Check the access key and secret key, and that the machine clock is correct.",
-      ErrorReason.Authorization => $"Access to bucket '{config.Bucket}' at {endpoint} was refused. Either the " +
+      ErrorReason.PermissionDenied => $"Access to bucket '{config.Bucket}' at {endpoint} was refused. Either the " +
           "credentials are wrong, or they are valid but not allowed to access this bucket.",
       ErrorReason.NotFound => $"Bucket '{config.Bucket}' was not found at {endpoint}. Check the bucket name and " +
           "the region.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to verify bucket '{config.Bucket}'. Check the network " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to verify bucket '{config.Bucket}'. Check the network " +
           "connection and the endpoint address, then try again.",
       _ => $"Connecting to bucket '{config.Bucket}' at {endpoint} failed: {exception.Message}",
     };
@@ -1068,13 +1070,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeUploadFailure(S3ProviderConfig config, string key, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
           $"uploading '{key}'. The session may have expired — reconnect and try again.",
-      ErrorReason.Authorization => $"Uploading '{key}' to bucket '{config.Bucket}' was refused. The credentials are valid " +
+      ErrorReason.PermissionDenied => $"Uploading '{key}' to bucket '{config.Bucket}' was refused. The credentials are valid " +
           "but not allowed to write to this location.",
       ErrorReason.NotFound => $"Bucket '{config.Bucket}' was not found at {endpoint}, so '{key}' could not be " +
           "uploaded. It may have been deleted since this connection was established.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to upload '{key}' to bucket '{config.Bucket}'. Check the " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to upload '{key}' to bucket '{config.Bucket}'. Check the " +
           "network connection, then retry the transfer.",
       _ => $"Uploading '{key}' to bucket '{config.Bucket}' at {endpoint} failed: {exception.Message}",
     };
@@ -1083,13 +1085,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeDownloadFailure(S3ProviderConfig config, string key, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
           $"downloading '{key}'. The session may have expired — reconnect and try again.",
-      ErrorReason.Authorization => $"Downloading '{key}' from bucket '{config.Bucket}' was refused. The credentials are " +
+      ErrorReason.PermissionDenied => $"Downloading '{key}' from bucket '{config.Bucket}' was refused. The credentials are " +
           "valid but not allowed to read this location.",
       ErrorReason.NotFound => $"'{key}' was not found in bucket '{config.Bucket}' at {endpoint}. Either the object " +
           "or the bucket itself is gone.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to download '{key}' from bucket '{config.Bucket}'. Check " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to download '{key}' from bucket '{config.Bucket}'. Check " +
           "the network connection, then retry the transfer.",
       _ => $"Downloading '{key}' from bucket '{config.Bucket}' at {endpoint} failed: {exception.Message}",
     };
@@ -1110,13 +1112,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeDeleteFailure(S3ProviderConfig config, string key, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
           $"deleting '{key}'. The session may have expired — reconnect and try again.",
-      ErrorReason.Authorization => $"Deleting '{key}' from bucket '{config.Bucket}' was refused. The credentials are valid " +
+      ErrorReason.PermissionDenied => $"Deleting '{key}' from bucket '{config.Bucket}' was refused. The credentials are valid " +
           "but not allowed to delete from this location.",
       ErrorReason.NotFound => $"Bucket '{config.Bucket}' was not found at {endpoint}, so '{key}' could not be " +
           "deleted. It may have been deleted since this connection was established.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to delete '{key}' from bucket '{config.Bucket}'. Check the " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to delete '{key}' from bucket '{config.Bucket}'. Check the " +
           "network connection, then try again.",
       _ => $"Deleting '{key}' from bucket '{config.Bucket}' at {endpoint} failed: {exception.Message}",
     };
@@ -1125,13 +1127,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeMoveCopyFailure(S3ProviderConfig config, string sourceKey, string destinationKey, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while copying " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while copying " +
           $"'{sourceKey}' to '{destinationKey}'. Nothing was moved — reconnect and try again.",
-      ErrorReason.Authorization => $"Copying '{sourceKey}' to '{destinationKey}' in bucket '{config.Bucket}' was refused. " +
+      ErrorReason.PermissionDenied => $"Copying '{sourceKey}' to '{destinationKey}' in bucket '{config.Bucket}' was refused. " +
           "The credentials are valid but not allowed to read the source or write the destination. Nothing was moved.",
       ErrorReason.NotFound => $"'{sourceKey}' was not found in bucket '{config.Bucket}' at {endpoint}, so it could not " +
           "be moved. Either the object or the bucket itself is gone.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to copy '{sourceKey}' to '{destinationKey}' in bucket " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to copy '{sourceKey}' to '{destinationKey}' in bucket " +
           $"'{config.Bucket}'. Nothing was moved. Check the network connection, then try again.",
       _ => $"Copying '{sourceKey}' to '{destinationKey}' in bucket '{config.Bucket}' at {endpoint} " +
           $"failed, so nothing was moved: {exception.Message}",
@@ -1143,13 +1145,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
     string remainder = $"'{destinationKey}' now holds a complete copy, but '{sourceKey}' is still there, so the " +
         "move finished half-done. Delete the original once the cause is fixed.";
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while removing " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while removing " +
           $"'{sourceKey}' after the copy succeeded. {remainder}",
-      ErrorReason.Authorization => $"Removing '{sourceKey}' from bucket '{config.Bucket}' after the copy succeeded was " +
+      ErrorReason.PermissionDenied => $"Removing '{sourceKey}' from bucket '{config.Bucket}' after the copy succeeded was " +
           $"refused. The credentials are valid but not allowed to delete from this location. {remainder}",
       ErrorReason.NotFound => $"Bucket '{config.Bucket}' was not found at {endpoint} while removing '{sourceKey}' after " +
           $"the copy succeeded. {remainder}",
-      ErrorReason.Connection => $"Could not reach {endpoint} to remove '{sourceKey}' from bucket '{config.Bucket}' after " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to remove '{sourceKey}' from bucket '{config.Bucket}' after " +
           $"the copy succeeded. {remainder}",
       _ => $"Removing '{sourceKey}' from bucket '{config.Bucket}' at {endpoint} after the copy " +
           $"succeeded failed: {exception.Message} {remainder}",
@@ -1159,13 +1161,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
   private static string DescribeMetadataFailure(S3ProviderConfig config, string key, Exception exception) {
     string endpoint = EndpointOf(config);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while reading " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while reading " +
           $"the details of '{key}'. The session may have expired — reconnect and try again.",
-      ErrorReason.Authorization => $"Reading the details of '{key}' in bucket '{config.Bucket}' was refused. Either the " +
+      ErrorReason.PermissionDenied => $"Reading the details of '{key}' in bucket '{config.Bucket}' was refused. Either the " +
           "credentials are not allowed to read this location, or the object does not exist and the credentials are not allowed to list the bucket.",
       ErrorReason.NotFound => $"'{key}' was not found in bucket '{config.Bucket}' at {endpoint}. Either the object or " +
           "the bucket itself is gone. Note that an S3 folder is a key prefix rather than an object, so a folder path has no details to read.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to read the details of '{key}' in bucket " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to read the details of '{key}' in bucket " +
           $"'{config.Bucket}'. Check the network connection, then try again.",
       _ => $"Reading the details of '{key}' in bucket '{config.Bucket}' at {endpoint} failed: {exception.Message}",
     };
@@ -1196,7 +1198,7 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
       return null;
     }
     if (string.IsNullOrEmpty(page.NextContinuationToken)) {
-      throw new S3ProviderException(ErrorReason.Other,
+      throw new S3ProviderException(ErrorReason.Unknown,
           $"Listing '{DescribeFolder(prefix)}' in bucket '{config.Bucket}' returned a truncated " +
           "page with no continuation token, so the rest of the folder cannot be read. The endpoint is not behaving like S3.");
     }
@@ -1238,13 +1240,13 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
     string endpoint = EndpointOf(config);
     string location = DescribeFolder(prefix);
     return S3ErrorMapping.ToErrorReason(exception) switch {
-      ErrorReason.Authentication => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
+      ErrorReason.AuthFailure => $"The credentials for bucket '{config.Bucket}' at {endpoint} were rejected while " +
           $"listing '{location}'. The session may have expired — reconnect and try again.",
-      ErrorReason.Authorization => $"Listing '{location}' in bucket '{config.Bucket}' was refused. The credentials are " +
+      ErrorReason.PermissionDenied => $"Listing '{location}' in bucket '{config.Bucket}' was refused. The credentials are " +
           "valid but not allowed to list this bucket.",
       ErrorReason.NotFound => $"Bucket '{config.Bucket}' was not found at {endpoint}. It may have been deleted " +
           "since this connection was established.",
-      ErrorReason.Connection => $"Could not reach {endpoint} to list '{location}' in bucket '{config.Bucket}'. Check " +
+      ErrorReason.NetworkFailure => $"Could not reach {endpoint} to list '{location}' in bucket '{config.Bucket}'. Check " +
           "the network connection, then try again.",
       _ => $"Listing '{location}' in bucket '{config.Bucket}' at {endpoint} failed: {exception.Message}",
     };

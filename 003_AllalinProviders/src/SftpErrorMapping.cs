@@ -39,7 +39,7 @@ public static class SftpErrorMapping
 			{
 				// This comes before IsTransportFailure because this exception is a
 				// TimeoutException, which would otherwise yield Unknown.
-				return FailureScope.Connection;
+				return FailureScope.Endpoint;
 			}
 			if (IsTransportFailure(current))
 			{
@@ -51,17 +51,17 @@ public static class SftpErrorMapping
 			// answers the operation that asked.
 			if (current is SftpException sftp)
 			{
-				return LostTheConnection(sftp.StatusCode) ? FailureScope.Connection : FailureScope.Operation;
+				return LostTheConnection(sftp.StatusCode) ? FailureScope.Endpoint : FailureScope.Provider;
 			}
 			if (current is SshAuthenticationException)
 			{
-				return FailureScope.Operation;
+				return FailureScope.Provider;
 			}
 			// Remembered at the outermost depth, but the walk keeps reading on
 			// in case a more specific failure lies deeper in the chain.
 			if (current is SshConnectionException or SshOperationTimeoutException or ProxyException)
 			{
-				reading ??= FailureScope.Connection;
+				reading ??= FailureScope.Endpoint;
 			}
 		}
 		// Unknown when nothing matched within the depth limit, including for a chain whose only
@@ -81,16 +81,16 @@ public static class SftpErrorMapping
 		for (var depth = 0; current is not null && depth < ChainDepthLimit; current = current.InnerException, depth++)
 		{
 			if (IsTransportFailure(current))
-				return ErrorReason.TransientFailure;
+				return ErrorReason.NetworkFailure;
 			if (current is SftpException sftp)
 				return FromStatusCode(sftp.StatusCode);
 			if (current is SshAuthenticationException)
-				return ErrorReason.AuthenticationFailed;
+				return ErrorReason.AuthFailure;
 			// Connection, timeout and proxy failures of the SSH layer are
 			// transient: the channel is gone or never answered. Remembered,
 			// while the walk keeps looking for a more specific failure.
 			if (current is SshConnectionException or SshOperationTimeoutException or ProxyException)
-				reading ??= ErrorReason.TransientFailure;
+				reading ??= ErrorReason.NetworkFailure;
 		}
 		return reading ?? ErrorReason.Unknown;
 	}
@@ -102,7 +102,7 @@ public static class SftpErrorMapping
 	{
 		StatusCode.NoSuchFile => ErrorReason.NotFound,
 		StatusCode.PermissionDenied => ErrorReason.PermissionDenied,
-		StatusCode.NoConnection or StatusCode.ConnectionLost => ErrorReason.TransientFailure,
+		StatusCode.NoConnection or StatusCode.ConnectionLost => ErrorReason.NetworkFailure,
 		_ => ErrorReason.Unknown
 	};
 

@@ -371,10 +371,10 @@ public sealed class SshHostKeyException : ProviderException
     /// <param name="check">Why the connection was not made. Its presented key's fingerprint, never its bytes, is in the message.</param>
     public SshHostKeyException(SshHostKeyCheck check, Exception? innerException = null)
         : base(
-            reason: ErrorReason.AuthenticationFailed,
-            description: DescribeFor(check),
+            reason: ErrorReason.AuthFailure,
+            message: DescribeFor(check),
             innerException: innerException,
-            failureScope: FailureScope.Connection)
+            scope: FailureScope.Endpoint)
     {
         Check = check;
     }

@@ -15,4 +15,7 @@ public enum CapabilityFlag
     CoarseListingTimes = 8,
     ShareLinks = 9,
     VersionHistory = 10,
+
+    /// <summary>Folders are items of their own: one can be created empty, and it stays when emptied.</summary>
+    Folders = 11,
 }
