@@ -85,7 +85,7 @@ internal sealed class OAuthTimeoutHandler : DelegatingHandler
         // A supplied inner handler belongs to whoever supplied it.
         if (disposing && !_ownsInner)
         {
-            InnerHandler = null;
+            InnerHandler = null!;
         }
 
         base.Dispose(disposing);

@@ -69,49 +69,69 @@ public abstract class ResumableUploadSource
             $"{file.Length}-{file.LastWriteTimeUtc.Ticks}";
     }
 
-    /// <summary>At most a given number of bytes of an inner stream, which it owns.</summary>
-    private sealed class RangeStream(Stream inner, long length) : Stream
+    /// <summary>
+    /// The bytes of a file from an offset on, for a length: a seekable window, as the storage SDKs
+    /// rewind a part they send again.
+    /// </summary>
+    private sealed class RangeStream : Stream
     {
-        private long _left = length;
+        private readonly Stream _inner;
+        private readonly long _start;
+        private readonly long _length;
+
+        public RangeStream(Stream inner, long length)
+        {
+            _inner = inner;
+            _start = inner.Position;
+            _length = Math.Min(length, Math.Max(0, inner.Length - _start));
+        }
 
         public override bool CanRead => true;
-        public override bool CanSeek => false;
+        public override bool CanSeek => true;
         public override bool CanWrite => false;
-        public override long Length => length;
-        public override long Position { get => length - _left; set => throw new NotSupportedException(); }
+        public override long Length => _length;
 
-        public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
-
-        public override int Read(Span<byte> buffer)
+        public override long Position
         {
-            if (_left <= 0) return 0;
-            var read = inner.Read(buffer[..(int)Math.Min(buffer.Length, _left)]);
-            _left -= read;
-            return read;
+            get => _inner.Position - _start;
+            set => Seek(value, SeekOrigin.Begin);
         }
 
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
-        {
-            if (_left <= 0) return 0;
-            var read = await inner.ReadAsync(buffer[..(int)Math.Min(buffer.Length, _left)], cancellationToken).ConfigureAwait(false);
-            _left -= read;
-            return read;
-        }
+        private int Allowed(int requested) => (int)Math.Max(0, Math.Min(requested, _length - Position));
+
+        public override int Read(byte[] buffer, int offset, int count) => _inner.Read(buffer, offset, Allowed(count));
+
+        public override int Read(Span<byte> buffer) => _inner.Read(buffer[..Allowed(buffer.Length)]);
+
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) =>
+            _inner.ReadAsync(buffer[..Allowed(buffer.Length)], cancellationToken);
 
         public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
-            ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+            _inner.ReadAsync(buffer, offset, Allowed(count), cancellationToken);
+
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            var target = origin switch
+            {
+                SeekOrigin.Begin => offset,
+                SeekOrigin.Current => Position + offset,
+                _ => _length + offset,
+            };
+            ArgumentOutOfRangeException.ThrowIfNegative(target, nameof(offset));
+            _inner.Position = _start + Math.Min(target, _length);
+            return Position;
+        }
 
         public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) inner.Dispose();
+            if (disposing) _inner.Dispose();
             base.Dispose(disposing);
         }
 
-        public override ValueTask DisposeAsync() => inner.DisposeAsync();
+        public override ValueTask DisposeAsync() => _inner.DisposeAsync();
     }
 }

@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# moto_server (on the machine image) on 127.0.0.1:5000, for the S3 tests.
+set -euo pipefail
+port=5000
+if ! curl -s -o /dev/null "http://127.0.0.1:$port/"; then
+  nohup moto_server -H 127.0.0.1 -p $port >/tmp/allalin-moto.log 2>&1 &
+fi
+for _ in $(seq 100); do
+  curl -s -o /dev/null "http://127.0.0.1:$port/" && exit 0
+  sleep 0.2
+done
+echo "moto_server did not answer on 127.0.0.1:$port" >&2
+exit 1

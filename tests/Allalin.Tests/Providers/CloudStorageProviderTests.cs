@@ -1,0 +1,190 @@
+using System.Security.Cryptography;
+using Amazon.S3;
+using Amazon.S3.Model;
+using Allalin.Core;
+using Allalin.Providers;
+using Xunit;
+
+namespace Allalin.Tests.Providers;
+
+/// <summary>What the session-upload tests share: a file on disk and an upload interrupted part way.</summary>
+internal static class SessionUploads
+{
+    public static string WriteFile(int length)
+    {
+        var path = Path.Combine(Path.GetTempPath(), "allalin-upload-" + Guid.NewGuid().ToString("N"));
+        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(length));
+        return path;
+    }
+
+    /// <summary>The same file, which cannot be read past <paramref name="readableBytes"/>: the upload breaks off there.</summary>
+    public sealed class BreaksOffAt(ResumableUploadSource file, long readableBytes) : ResumableUploadSource
+    {
+        public override long Length => file.Length;
+
+        public override string? Version => file.Version;
+
+        public override Task<Stream> OpenRangeAsync(long offset, long length, CancellationToken cancellationToken) =>
+            offset >= readableBytes
+                ? throw new IOException("The disk went away.")
+                : file.OpenRangeAsync(offset, length, cancellationToken);
+
+        public override Task<bool> IsUnchangedAsync(CancellationToken cancellationToken) => file.IsUnchangedAsync(cancellationToken);
+    }
+}
+
+public class S3ProviderTests : ProviderJobTests
+{
+    private const string Endpoint = "http://127.0.0.1:5000";
+    private static readonly string Bucket = "allalin-" + Guid.NewGuid().ToString("N")[..12];
+
+    static S3ProviderTests()
+    {
+        // moto answers for every region; the SDK must not look for an instance profile.
+        Environment.SetEnvironmentVariable("AWS_EC2_METADATA_DISABLED", "true");
+    }
+
+    private static Dictionary<string, string> Settings() => new()
+    {
+        ["AccessKey"] = "testing", ["SecretKey"] = "testing", ["Bucket"] = Bucket, ["Region"] = "us-east-1", ["ServiceUrl"] = Endpoint,
+    };
+
+    protected override async Task<ICloudProvider> ConnectAsync()
+    {
+        var credentials = Credentials(ProviderType.AmazonS3, Settings());
+        using (var admin = S3ProviderConfig.FromCredentials(credentials).CreateClient())
+        {
+            await admin.PutBucketAsync(new PutBucketRequest { BucketName = Bucket }, Token);
+            await admin.PutBucketVersioningAsync(new PutBucketVersioningRequest
+            {
+                BucketName = Bucket,
+                VersioningConfig = new S3BucketVersioningConfig { Status = VersionStatus.Enabled },
+            }, Token);
+        }
+
+        var provider = new S3Provider(config => config.CreateClient());
+        await provider.ConnectAsync(credentials, Token);
+        return provider;
+    }
+
+    private S3Provider S3 => (S3Provider)Provider;
+
+    [Fact]
+    public async Task An_earlier_version_is_listed_and_restored()
+    {
+        await UploadTextAsync(Folder + "/draft.txt", "first");
+        await UploadTextAsync(Folder + "/draft.txt", "second");
+
+        var history = await S3.ListVersionsAsync(Folder + "/draft.txt", Token);
+        Assert.True(history.IsSuccess, history.ErrorMessage);
+        Assert.Equal(2, history.Versions.Count);
+        var first = history.Versions.Single(version => !version.IsCurrent);
+
+        var restored = await S3.RestoreVersionAsync(Folder + "/draft.txt", first.VersionId!, Token);
+
+        Assert.True(restored.IsSuccess, restored.ErrorMessage);
+        Assert.Equal("first", await DownloadTextAsync(Folder + "/draft.txt"));
+    }
+
+    [Fact]
+    public async Task A_share_link_reads_the_file_without_the_keys()
+    {
+        await UploadTextAsync(Folder + "/shared.txt", "for anyone");
+
+        var link = await Provider.CreateShareLinkAsync(Folder + "/shared.txt", TimeSpan.FromHours(1), Token);
+
+        Assert.True(link.IsSuccess, link.ErrorMessage);
+        using var http = new HttpClient();
+        Assert.Equal("for anyone", await http.GetStringAsync(link.GetUrl(), Token));
+    }
+
+    [Fact]
+    public async Task An_interrupted_session_upload_resumes_from_the_parts_already_stored()
+    {
+        var file = SessionUploads.WriteFile(11 * 1024 * 1024);
+        var journal = new MemoryJournal();
+        var source = ResumableUploadSource.ForFile(file);
+
+        var broken = await S3.UploadInSessionAsync(new SessionUploads.BreaksOffAt(source, 8 * 1024 * 1024), Folder + "/big.bin", journal, cancellationToken: Token);
+        Assert.False(broken.IsSuccess);
+        Assert.NotNull(journal.State);
+
+        var resumed = await S3.UploadInSessionAsync(source, Folder + "/big.bin", journal, cancellationToken: Token);
+
+        Assert.True(resumed.IsSuccess, resumed.ErrorMessage);
+        Assert.Null(journal.State);
+        Assert.Single(journal.Saved);
+        var into = new MemoryStream();
+        await Provider.DownloadAsync(Folder + "/big.bin", into, cancellationToken: Token);
+        Assert.Equal(File.ReadAllBytes(file), into.ToArray());
+    }
+
+    [Fact]
+    public async Task A_bucket_that_is_not_there_fails_the_connect_as_not_found()
+    {
+        var settings = Settings();
+        settings["Bucket"] = "allalin-missing-" + Guid.NewGuid().ToString("N")[..8];
+        using var provider = new S3Provider(config => config.CreateClient());
+
+        var failure = await Assert.ThrowsAsync<S3ProviderException>(() => provider.ConnectAsync(Credentials(ProviderType.AmazonS3, settings), Token));
+
+        Assert.Equal(ErrorReason.NotFound, failure.Reason);
+    }
+}
+
+public class AzureBlobProviderTests : ProviderJobTests
+{
+    private static readonly string Container = "allalin-" + Guid.NewGuid().ToString("N")[..12];
+
+    private static Dictionary<string, string> Settings() => new()
+    {
+        ["AccountName"] = AzureBlobProviderConfig.EmulatorAccountName,
+        ["AccountKey"] = AzureBlobProviderConfig.EmulatorAccountKey,
+        ["Container"] = Container,
+        ["ServiceUrl"] = AzureBlobProviderConfig.DefaultEmulatorServiceUrl,
+    };
+
+    protected override async Task<ICloudProvider> ConnectAsync()
+    {
+        var credentials = Credentials(ProviderType.AzureBlob, Settings());
+        await AzureBlobProviderConfig.FromCredentials(credentials).CreateContainerClient().CreateIfNotExistsAsync(cancellationToken: Token);
+        var provider = new AzureBlobProvider(config => config.CreateContainerClient(),
+            transferOptions: AzureBlobTransferOptions.Create(blockSizeBytes: 256 * 1024, maxParallelUploads: 1));
+        await provider.ConnectAsync(credentials, Token);
+        return provider;
+    }
+
+    [Fact]
+    public async Task An_interrupted_session_upload_stages_only_the_blocks_it_lacks()
+    {
+        var file = SessionUploads.WriteFile(2 * 1024 * 1024);
+        var journal = new MemoryJournal();
+        var source = ResumableUploadSource.ForFile(file);
+        var azure = (AzureBlobProvider)Provider;
+
+        var broken = await azure.UploadInSessionAsync(new SessionUploads.BreaksOffAt(source, 1024 * 1024), Folder + "/big.bin", journal, cancellationToken: Token);
+        Assert.False(broken.IsSuccess);
+        Assert.NotNull(journal.State);
+
+        var resumed = await azure.UploadInSessionAsync(source, Folder + "/big.bin", journal, cancellationToken: Token);
+
+        Assert.True(resumed.IsSuccess, resumed.ErrorMessage);
+        Assert.Null(journal.State);
+        Assert.Single(journal.Saved);
+        var into = new MemoryStream();
+        await Provider.DownloadAsync(Folder + "/big.bin", into, cancellationToken: Token);
+        Assert.Equal(File.ReadAllBytes(file), into.ToArray());
+    }
+
+    [Fact]
+    public async Task A_wrong_account_key_fails_the_connect_as_an_authentication_failure()
+    {
+        var settings = Settings();
+        settings["AccountKey"] = Convert.ToBase64String(new byte[64]);
+        using var provider = new AzureBlobProvider(config => config.CreateContainerClient());
+
+        var failure = await Assert.ThrowsAsync<AzureBlobProviderException>(() => provider.ConnectAsync(Credentials(ProviderType.AzureBlob, settings), Token));
+
+        Assert.Equal(ErrorReason.AuthFailure, failure.Reason);
+    }
+}
