@@ -45,9 +45,8 @@ public sealed record StyleDefinition
 {
     public StyleDefinition(AppearanceStyle style, string storedValue, string englishName, AppearanceStyle baseVariant)
     {
-        // System is refused because it only follows another style, so it has no identity of its
-        // own; an undefined enum value is refused too.
-        if (style == AppearanceStyle.System || !Enum.IsDefined(style))
+        // An undefined enum value is refused: it has no identity of its own.
+        if (!Enum.IsDefined(style))
         {
             throw new ArgumentOutOfRangeException(nameof(style), style, "A style needs an identity of its own.");
         }

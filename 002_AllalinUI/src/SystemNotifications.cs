@@ -479,7 +479,7 @@ public sealed class SystemNotifications : IDisposable
         /// What the pending delivery says, computed when it was <em>asked for</em>
         /// rather than when it is sent.
         /// </summary>
-        public NotificationSummary? LatestSummary { get; set; }
+        public NotificationSummary LatestSummary { get; set; }
 
         /// <summary>
         /// How the group words itself once it holds more than one, carried from the

@@ -56,7 +56,7 @@ public static class TelemetrySession
 
         if (OperatingSystem.IsMacOS())
         {
-            return TelemetryOsPlatform.Macos;
+            return TelemetryOsPlatform.MacOs;
         }
 
         // Everything that is neither Windows nor macOS, FreeBSD included, is reported as Linux.

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using Allalin.UI.Commands;
 using Allalin.UI.Localization;
 
 namespace Allalin.UI.Drives;
@@ -163,7 +162,7 @@ public sealed class RcloneDriveMounter : DriveMounter
 
     public override string? WhyUnavailable()
     {
-        if (_platform == DrivePlatform.Unsupported)
+        if (_platform == DrivePlatform.Unknown)
             return UnsupportedPlatformText;
 
         if (_platform == DrivePlatform.Linux && _inFlatpak)
