@@ -17,7 +17,7 @@ namespace Allalin.Providers;
 /// MD5-validated blocks and committed at the end, so an interrupted upload can be resumed.
 /// Downloads are ranged, so they can resume from an offset.
 /// </summary>
-public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable, IDisposable
+public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUploadProvider, IAsyncDisposable, IDisposable
 {
     private readonly Func<AzureBlobProviderConfig, BlobContainerClient> _containerFactory;
     private readonly int? _maxResultsPerPage;
@@ -352,7 +352,8 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
                     // The MD5 is computed from its own opened range before the stage opens a
                     // second one, so hashing does not consume the stream being sent.
                     var checksum = await Md5OfRangeAsync(source, block, token).ConfigureAwait(false);
-                    var part = await source.OpenRangeAsync(block.Offset, block.Length, token)
+                    // The SDK rewinds a block it sends again, so the block is held in memory.
+                    var part = await UploadSessionParts.ReadPartAsync(source, block, token)
                         .ConfigureAwait(false);
                     await using var disposePart = part.ConfigureAwait(false);
                     try

@@ -11,7 +11,7 @@ namespace Allalin.Providers;
 /// <remarks>
 /// A derived provider supplies its name, its settings and the service-specific requests.
 /// </remarks>
-public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRefreshingProvider
+public abstract partial class OAuthDriveProvider : ICloudProvider, IResumableUploadProvider, ICredentialRefreshingProvider
 {
 	/// <summary>
 	/// Shared by every instance; each provider reports the same four abilities.
@@ -19,6 +19,7 @@ public abstract partial class OAuthDriveProvider : ICloudProvider, ICredentialRe
 	private static readonly HashSet<CapabilityFlag> Capabilities = new()
 	{
 		CapabilityFlag.ResumableUpload,
+		CapabilityFlag.ResumableUploadSession,
 		CapabilityFlag.ResumableDownload,
 		CapabilityFlag.ServerSideMove,
 		CapabilityFlag.Folders,

@@ -8,13 +8,13 @@ using Allalin.Core;
 namespace Allalin.Providers;
 
 /// <summary>A cloud provider that stores files as objects in an AWS S3 bucket or any service that implements the same API.</summary>
-public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisposable {
+public sealed partial class S3Provider : ICloudProvider, IResumableUploadProvider, IAsyncDisposable, IDisposable {
   /// <summary>
   /// SupportsCapability reports exactly this set.
   /// </summary>
   private static readonly HashSet<CapabilityFlag> Capabilities = [
     CapabilityFlag.ServerSideMove, CapabilityFlag.ServerSideCopy, CapabilityFlag.Folders,
-    CapabilityFlag.VersionHistory, CapabilityFlag.ShareLinks
+    CapabilityFlag.VersionHistory, CapabilityFlag.ShareLinks, CapabilityFlag.ResumableDownload, CapabilityFlag.ResumableUploadSession
   ];
 
   private readonly Func<S3ProviderConfig, IAmazonS3> _clientFactory;
@@ -189,7 +189,8 @@ public sealed partial class S3Provider : ICloudProvider, IAsyncDisposable, IDisp
 
     // A part goes up as a live stream, so the SDK's progress callback reports movement inside the part.
     async Task UploadPartAsync(UploadPart part, CancellationToken token) {
-      var partStream = await source.OpenRangeAsync(part.Offset, part.Length, token).ConfigureAwait(false);
+      // The SDK rewinds a part it sends again, so the part is read into memory first.
+      var partStream = await UploadSessionParts.ReadPartAsync(source, part, token).ConfigureAwait(false);
       await using var partStreamLease = partStream.ConfigureAwait(false);
       var request = new UploadPartRequest {
         BucketName = session!.Bucket,

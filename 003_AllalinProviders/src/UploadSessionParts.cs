@@ -1,7 +1,9 @@
+using Allalin.Core;
+
 namespace Allalin.Providers;
 
 /// <summary>One part of a session upload: its 1-based number and its byte range in the source.</summary>
-public sealed record UploadPart(int Number, long Offset, long Length);
+internal sealed record UploadPart(int Number, long Offset, long Length);
 
 /// <summary>How a session upload is cut into parts, and how the parts are sent.</summary>
 internal static class UploadSessionParts
@@ -37,6 +39,19 @@ internal static class UploadSessionParts
         }
 
         return parts;
+    }
+
+    /// <summary>The bytes of one part, read into memory, as the SDKs take a part they can rewind.</summary>
+    public static async Task<MemoryStream> ReadPartAsync(ResumableUploadSource source, UploadPart part, CancellationToken cancellationToken)
+    {
+        var stream = await source.OpenRangeAsync(part.Offset, part.Length, cancellationToken).ConfigureAwait(false);
+        await using (stream.ConfigureAwait(false))
+        {
+            var buffer = new MemoryStream(checked((int)part.Length));
+            await stream.CopyToAsync(buffer, cancellationToken).ConfigureAwait(false);
+            buffer.Position = 0;
+            return buffer;
+        }
     }
 
     /// <summary>Sends <paramref name="parts"/>, at most <paramref name="maximumParallel"/> at once; the first failure ends the run.</summary>

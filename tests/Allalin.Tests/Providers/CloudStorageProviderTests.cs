@@ -17,19 +17,14 @@ internal static class SessionUploads
         return path;
     }
 
-    /// <summary>The same file, which cannot be read past <paramref name="readableBytes"/>: the upload breaks off there.</summary>
-    public sealed class BreaksOffAt(ResumableUploadSource file, long readableBytes) : ResumableUploadSource
+    /// <summary>The file as the transfer engine hands it to a provider.</summary>
+    public static async Task<ResumableUploadSource> SourceAsync(string path, int breakAtRange = int.MaxValue)
     {
-        public override long Length => file.Length;
-
-        public override string? Version => file.Version;
-
-        public override Task<Stream> OpenRangeAsync(long offset, long length, CancellationToken cancellationToken) =>
-            offset >= readableBytes
-                ? throw new IOException("The disk went away.")
-                : file.OpenRangeAsync(offset, length, cancellationToken);
-
-        public override Task<bool> IsUnchangedAsync(CancellationToken cancellationToken) => file.IsUnchangedAsync(cancellationToken);
+        var files = new LocalTransferFileStore();
+        var opened = 0;
+        // Past the given number of ranges, reading breaks off, as when the disk goes away mid-upload.
+        return new ResumableUploadSource(files, path, await files.DescribeSourceAsync(path, TestContext.Current.CancellationToken),
+            (stream, _) => ++opened >= breakAtRange ? throw new IOException("The disk went away.") : stream);
     }
 }
 
@@ -103,9 +98,9 @@ public class S3ProviderTests : ProviderJobTests
     {
         var file = SessionUploads.WriteFile(11 * 1024 * 1024);
         var journal = new MemoryJournal();
-        var source = ResumableUploadSource.ForFile(file);
+        var source = await SessionUploads.SourceAsync(file);
 
-        var broken = await S3.UploadInSessionAsync(new SessionUploads.BreaksOffAt(source, 8 * 1024 * 1024), Folder + "/big.bin", journal, cancellationToken: Token);
+        var broken = await S3.UploadInSessionAsync(await SessionUploads.SourceAsync(file, breakAtRange: 2), Folder + "/big.bin", journal, cancellationToken: Token);
         Assert.False(broken.IsSuccess);
         Assert.NotNull(journal.State);
 
@@ -159,10 +154,10 @@ public class AzureBlobProviderTests : ProviderJobTests
     {
         var file = SessionUploads.WriteFile(2 * 1024 * 1024);
         var journal = new MemoryJournal();
-        var source = ResumableUploadSource.ForFile(file);
+        var source = await SessionUploads.SourceAsync(file);
         var azure = (AzureBlobProvider)Provider;
 
-        var broken = await azure.UploadInSessionAsync(new SessionUploads.BreaksOffAt(source, 1024 * 1024), Folder + "/big.bin", journal, cancellationToken: Token);
+        var broken = await azure.UploadInSessionAsync(await SessionUploads.SourceAsync(file, breakAtRange: 5), Folder + "/big.bin", journal, cancellationToken: Token);
         Assert.False(broken.IsSuccess);
         Assert.NotNull(journal.State);
 
