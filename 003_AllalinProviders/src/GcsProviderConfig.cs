@@ -20,7 +20,7 @@ namespace Allalin.Providers;
 /// </para>
 /// </remarks>
 /// <seealso cref="GcsErrorMapping"/>
-public sealed class GcsProviderConfig
+public sealed partial class GcsProviderConfig
 {
     /// <summary>
     /// The credential bag key holding the path to the service account key file.

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -17,14 +18,60 @@ internal static class SessionUploads
         return path;
     }
 
-    /// <summary>The file as the transfer engine hands it to a provider.</summary>
-    public static async Task<ResumableUploadSource> SourceAsync(string path, int breakAtRange = int.MaxValue)
+    /// <summary>
+    /// The file as the transfer engine hands it to a provider; past <paramref name="breakAfterBytes"/>
+    /// read, reading breaks off, as when the disk goes away mid-upload.
+    /// </summary>
+    public static async Task<ResumableUploadSource> SourceAsync(string path, long breakAfterBytes = long.MaxValue)
     {
         var files = new LocalTransferFileStore();
-        var opened = 0;
-        // Past the given number of ranges, reading breaks off, as when the disk goes away mid-upload.
+        var read = new StrongBox<long>();
         return new ResumableUploadSource(files, path, await files.DescribeSourceAsync(path, TestContext.Current.CancellationToken),
-            (stream, _) => ++opened >= breakAtRange ? throw new IOException("The disk went away.") : stream);
+            (stream, _) => new BreakingStream(stream, read, breakAfterBytes));
+    }
+
+    private sealed class BreakingStream(Stream inner, StrongBox<long> read, long limit) : Stream
+    {
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => inner.Length;
+        public override long Position { get => inner.Position; set => throw new NotSupportedException(); }
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            if (read.Value >= limit) throw new IOException("The disk went away.");
+            var count = await inner.ReadAsync(buffer, cancellationToken);
+            read.Value += count;
+            return count;
+        }
+
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+            ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+
+        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count, default).GetAwaiter().GetResult();
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) inner.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>Breaks an upload of <paramref name="file"/> off after <paramref name="breakAfterBytes"/>, then runs it again to the end.</summary>
+    public static async Task<(TransferResult Broken, TransferResult Resumed)> BreakAndResumeAsync(
+        IResumableUploadProvider provider, string file, string destination, MemoryJournal journal, long breakAfterBytes)
+    {
+        var broken = await provider.UploadInSessionAsync(await SourceAsync(file, breakAfterBytes), destination, journal,
+            cancellationToken: TestContext.Current.CancellationToken);
+        Assert.NotNull(journal.State);
+        var resumed = await provider.UploadInSessionAsync(await SourceAsync(file), destination, journal,
+            cancellationToken: TestContext.Current.CancellationToken);
+        return (broken, resumed);
     }
 }
 
@@ -98,14 +145,10 @@ public class S3ProviderTests : ProviderJobTests
     {
         var file = SessionUploads.WriteFile(11 * 1024 * 1024);
         var journal = new MemoryJournal();
-        var source = await SessionUploads.SourceAsync(file);
 
-        var broken = await S3.UploadInSessionAsync(await SessionUploads.SourceAsync(file, breakAtRange: 2), Folder + "/big.bin", journal, cancellationToken: Token);
+        var (broken, resumed) = await SessionUploads.BreakAndResumeAsync(S3, file, Folder + "/big.bin", journal, 7 * 1024 * 1024);
+
         Assert.False(broken.IsSuccess);
-        Assert.NotNull(journal.State);
-
-        var resumed = await S3.UploadInSessionAsync(source, Folder + "/big.bin", journal, cancellationToken: Token);
-
         Assert.True(resumed.IsSuccess, resumed.ErrorMessage);
         Assert.Null(journal.State);
         Assert.Single(journal.Saved);
@@ -154,15 +197,10 @@ public class AzureBlobProviderTests : ProviderJobTests
     {
         var file = SessionUploads.WriteFile(2 * 1024 * 1024);
         var journal = new MemoryJournal();
-        var source = await SessionUploads.SourceAsync(file);
-        var azure = (AzureBlobProvider)Provider;
 
-        var broken = await azure.UploadInSessionAsync(await SessionUploads.SourceAsync(file, breakAtRange: 5), Folder + "/big.bin", journal, cancellationToken: Token);
+        var (broken, resumed) = await SessionUploads.BreakAndResumeAsync((AzureBlobProvider)Provider, file, Folder + "/big.bin", journal, 1024 * 1024);
+
         Assert.False(broken.IsSuccess);
-        Assert.NotNull(journal.State);
-
-        var resumed = await azure.UploadInSessionAsync(source, Folder + "/big.bin", journal, cancellationToken: Token);
-
         Assert.True(resumed.IsSuccess, resumed.ErrorMessage);
         Assert.Null(journal.State);
         Assert.Single(journal.Saved);
@@ -181,5 +219,51 @@ public class AzureBlobProviderTests : ProviderJobTests
         var failure = await Assert.ThrowsAsync<AzureBlobProviderException>(() => provider.ConnectAsync(Credentials(ProviderType.AzureBlob, settings), Token));
 
         Assert.Equal(ErrorReason.AuthFailure, failure.Reason);
+    }
+}
+
+public class GcsProviderTests : ProviderJobTests
+{
+    /// <summary>The bucket and service account key the cloud stand-in (.ci/services/cloud.sh) serves.</summary>
+    private static Dictionary<string, string> Settings() => new()
+    {
+        ["Bucket"] = "allalin-tests",
+        ["AuthMethod"] = nameof(GcsAuthMethod.KeyFile),
+        ["ServiceAccountKeyPath"] = "/var/lib/allalin-cloud-standin/service-account.json",
+    };
+
+    protected override async Task<ICloudProvider> ConnectAsync()
+    {
+        var provider = new GcsProvider(GcsTransferOptions.Create(uploadChunkBytes: GcsTransferOptions.ChunkGranularityBytes));
+        await provider.ConnectAsync(Credentials(ProviderType.GoogleCloudStorage, Settings()), Token);
+        return provider;
+    }
+
+    [Fact]
+    public async Task An_interrupted_session_upload_carries_on_in_the_same_session()
+    {
+        var file = SessionUploads.WriteFile(1024 * 1024 + 100);
+        var journal = new MemoryJournal();
+
+        var (broken, resumed) = await SessionUploads.BreakAndResumeAsync((GcsProvider)Provider, file, Folder + "/big.bin", journal, 600 * 1024);
+
+        Assert.False(broken.IsSuccess);
+        Assert.True(resumed.IsSuccess, resumed.ErrorMessage);
+        Assert.Single(journal.Saved);
+        var into = new MemoryStream();
+        await Provider.DownloadAsync(Folder + "/big.bin", into, cancellationToken: Token);
+        Assert.Equal(File.ReadAllBytes(file), into.ToArray());
+    }
+
+    [Fact]
+    public async Task A_bucket_that_is_not_there_fails_the_connect_as_not_found()
+    {
+        var settings = Settings();
+        settings["Bucket"] = "allalin-missing";
+        using var provider = new GcsProvider();
+
+        var failure = await Assert.ThrowsAsync<GcsProviderException>(() => provider.ConnectAsync(Credentials(ProviderType.GoogleCloudStorage, settings), Token));
+
+        Assert.Equal(ErrorReason.NotFound, failure.Reason);
     }
 }
