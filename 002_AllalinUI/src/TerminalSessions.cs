@@ -1,4 +1,3 @@
-using Iciclecreek.Avalonia.Terminal;
 using Porta.Pty;
 
 namespace Allalin.UI;

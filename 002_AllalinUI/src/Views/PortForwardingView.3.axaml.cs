@@ -18,9 +18,9 @@ public partial class PortForwardingView : UserControl
     {
         var card = new Border { Margin = new Thickness(0, 0, 0, 10) };
         card.Classes.Add("card");
-        // Screen readers announce the whole card by the view model's AutomationName; the child
+        // Screen readers announce the whole card by the view model's AccessibleName; the child
         // texts are not combined into it here.
-        card.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+        card.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
         var grid = new Grid
         {
@@ -38,7 +38,7 @@ public partial class PortForwardingView : UserControl
         // The "stopped" class is on whenever IsActive is false, so a busy or failed tunnel styles
         // its tile the same as a stopped one.
         kindTile.BindClass("stopped", new Binding("!IsActive"), null);
-        kindTile.Child = BoundText<TextBlock>("KindShort", "h3");
+        kindTile.Child = BoundText<TextBlock>("KindLetter", "h3");
         grid.Children.Add(kindTile);
 
         // Title, badges and details
@@ -63,7 +63,7 @@ public partial class PortForwardingView : UserControl
         kindBadge.Classes.Add("kindBadge");
         kindBadge.BindClass("remote", new Binding("IsRemote"), null);
         kindBadge.BindClass("dynamic", new Binding("IsDynamic"), null);
-        kindBadge.Child = BoundText<TextBlock>("KindLabel", "caption");
+        kindBadge.Child = BoundText<TextBlock>("KindText", "caption");
         titleRow.Children.Add(kindBadge);
 
         var statusPill = new Border();
@@ -96,10 +96,7 @@ public partial class PortForwardingView : UserControl
         hostPanel.Children.Add(host);
         detailRow.Children.Add(hostPanel);
 
-        var summaryText = BoundText<TextBlock>("Summary", "caption", "muted");
-        // Hidden rather than left empty so the WrapPanel does not reserve spacing for a missing
-        // summary.
-        summaryText.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
+        var summaryText = BoundText<TextBlock>("RouteCaption", "caption", "muted");
         detailRow.Children.Add(summaryText);
 
         // Actions
@@ -160,7 +157,7 @@ public partial class PortForwardingView : UserControl
         var startItem = MenuAction(TunnelCardViewModel.StartText, "StartCommand", "startMenu");
         // The menu's start item follows ShowStartInMenu rather than CanStart, so it can be shown
         // or hidden independently of the visible start button.
-        startItem.Bind(Visual.IsVisibleProperty, new Binding("ShowStartInMenu"));
+        startItem.Bind(Visual.IsVisibleProperty, new Binding("CanStart"));
         moreMenu.Items.Add(startItem);
         var stopItem = MenuAction(TunnelCardViewModel.StopText, "StopCommand", "stopMenu");
         // The menu's stop item and the stop button share CanStop, so they always appear and
@@ -202,7 +199,7 @@ public partial class PortForwardingView : UserControl
         };
         Grid.SetColumn(endpoints, 0);
         // Endpoints use SelectableTextBlock so source and destination addresses can be copied.
-        endpoints.Children.Add(BoundText<SelectableTextBlock>("SourceText", "mono"));
+        endpoints.Children.Add(BoundText<SelectableTextBlock>("ListeningText", "mono"));
         var arrow = ResourceIcon("ConnectionManagerArrowRightIcon");
         arrow.Width = 12;
         arrow.Height = 12;
@@ -219,12 +216,12 @@ public partial class PortForwardingView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(routeInfo, 1);
-        var connection = BoundText<TextBlock>("ConnectionText", "caption", "accentText");
+        var connection = BoundText<TextBlock>("TrafficText", "caption", "accentText");
         // The connection text shows only while the tunnel is active; the route detail beside it is
         // always shown.
         connection.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
         routeInfo.Children.Add(connection);
-        routeInfo.Children.Add(BoundText<TextBlock>("RouteDetailText", "caption", "muted"));
+        routeInfo.Children.Add(BoundText<TextBlock>("TotalText", "caption", "muted"));
         routeGrid.Children.Add(routeInfo);
 
         // Status line
@@ -235,9 +232,9 @@ public partial class PortForwardingView : UserControl
         statusLine.Classes.Add("caption");
         statusLine.Classes.Add("statusLine");
         statusLine.BindClass("failed", new Binding("IsFailed"), null);
-        // The status line's "busy" class follows IsPending, while the status pill's "busy" follows
-        // IsBusy, so the two can differ.
-        statusLine.BindClass("busy", new Binding("IsPending"), null);
+        // The status line's "busy" class follows IsReconnecting, while the status pill's "busy"
+        // follows IsBusy, so the two can differ.
+        statusLine.BindClass("busy", new Binding("IsReconnecting"), null);
         statusLine.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
         // The status line is collapsed without a message, so row 2 takes no height.
         statusLine.Bind(Visual.IsVisibleProperty, new Binding("HasStatusMessage"));
@@ -278,8 +275,8 @@ public partial class PortForwardingView : UserControl
 
     private static void BindToggleText(Button button)
     {
-        button.Bind(AutomationProperties.NameProperty, new Binding("ToggleActionText"));
-        button.Bind(ToolTip.TipProperty, new Binding("ToggleActionText"));
+        button.Bind(AutomationProperties.NameProperty, new Binding("ToggleText"));
+        button.Bind(ToolTip.TipProperty, new Binding("ToggleText"));
     }
 
     /// <summary>

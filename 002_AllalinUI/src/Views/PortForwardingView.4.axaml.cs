@@ -26,17 +26,17 @@ namespace Allalin.UI.Views {
                 Ellipse dot = new Ellipse();
                 panel.Children.Add(dot);
                 dot.Classes.Add("onlineDot");
-                // The dot is hidden rather than removed, so its layout slot follows IsActive.
-                dot.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
+                // The dot is hidden rather than removed, so its layout slot follows IsConnected.
+                dot.Bind(Visual.IsVisibleProperty, new Binding("IsConnected"));
                 dot.VerticalAlignment = VerticalAlignment.Center;
 
                 TextBlock name = new TextBlock();
                 panel.Children.Add(name);
-                name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+                name.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
                 name.TextTrimming = TextTrimming.CharacterEllipsis;
-                // The tooltip shows the same DisplayName, so a name cut off by the ellipsis can
+                // The tooltip shows the same DisplayText, so a name cut off by the ellipsis can
                 // still be read in full.
-                name.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+                name.Bind(ToolTip.TipProperty, new Binding("DisplayText"));
 
                 return panel;
             }

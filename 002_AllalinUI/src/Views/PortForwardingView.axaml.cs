@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Threading;
 using Allalin.UI.ViewModels;
 
@@ -17,6 +18,9 @@ public partial class PortForwardingView : UserControl
 	public PortForwardingView()
 	{
 		InitializeComponent();
+		TunnelList.ItemTemplate = CreateTunnelCardTemplate();
+		HostBox.ItemTemplate = new FuncDataTemplate<TunnelHostChoice>((_, _) => (Control)XamlClosure_21.Build_3(null));
+		LogList.ItemTemplate = new FuncDataTemplate<TunnelLogRow>((_, _) => (Control)XamlClosure_21.Build_4(null));
 		DataContextChanged += OnDataContextChanged;
 	}
 

@@ -18,11 +18,6 @@ namespace Allalin.UI.Views;
 /// </summary>
 public partial class RunSnippetDialog : Window
 {
-    public RunSnippetDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Each access builds a new template. The factory ignores the item because every value in the
     /// row comes from bindings against its DataContext.
@@ -35,11 +30,11 @@ public partial class RunSnippetDialog : Window
         var row = new Button();
         row.Classes.Add("destRow");
         row.BindClass("chosen", new Binding("IsChosen"), null!);
-        row.Bind(InputElement.IsEnabledProperty, new Binding("IsSelectable"));
+        row.Bind(InputElement.IsEnabledProperty, new Binding("IsAvailable"));
         // Each row's DataContext is its destination item, so the toggle command is taken from the
         // enclosing ItemsControl's DataContext, the dialog's view model. Until that ancestor is
         // found, the command stays null and the row does nothing.
-        row.Bind(Button.CommandProperty, new Binding("DataContext.ToggleDestinationCommand")
+        row.Bind(Button.CommandProperty, new Binding("DataContext.ChooseCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
             FallbackValue = null,
@@ -65,12 +60,12 @@ public partial class RunSnippetDialog : Window
         // which one shows.
         var radio = new Ellipse();
         radio.Classes.Add("radio");
-        radio.Bind(IsVisibleProperty, new Binding("ShowRadio"));
+        radio.Bind(IsVisibleProperty, new Binding("IsSingle"));
         marker.Children.Add(radio);
 
         var checkMark = new Border();
         checkMark.Classes.Add("checkMark");
-        checkMark.Bind(IsVisibleProperty, new Binding("ShowCheck"));
+        checkMark.Bind(IsVisibleProperty, new Binding("IsBroadcast"));
         checkMark.Child = new PathIcon
         {
             Width = 9,
@@ -94,26 +89,26 @@ public partial class RunSnippetDialog : Window
             VerticalAlignment = VerticalAlignment.Center,
         };
         title.Classes.Add("h3");
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         header.Children.Add(title);
 
         var onlineBadge = new Border();
         onlineBadge.Classes.Add("onlineBadge");
-        onlineBadge.Bind(IsVisibleProperty, new Binding("IsConnected"));
+        onlineBadge.Bind(IsVisibleProperty, new Binding("Tab.IsLive"));
         var onlineText = new TextBlock();
         onlineText.Classes.Add("caption");
-        onlineText.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        onlineText.Bind(TextBlock.TextProperty, new Binding("StateText"));
         onlineBadge.Child = onlineText;
         header.Children.Add(onlineBadge);
 
         var statusChip = new Border();
         statusChip.Classes.Add("chip");
         // This is the negation of the badge's binding, so exactly one of the online badge and the
-        // status chip shows the same StatusLabel.
-        statusChip.Bind(IsVisibleProperty, new Binding("!IsConnected"));
+        // status chip shows the same StateText.
+        statusChip.Bind(IsVisibleProperty, new Binding("!Tab.IsLive"));
         var statusText = new TextBlock();
         statusText.Classes.Add("caption");
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StateText"));
         statusChip.Child = statusText;
         header.Children.Add(statusChip);
 
@@ -121,14 +116,14 @@ public partial class RunSnippetDialog : Window
         protocolChip.Classes.Add("chip");
         var protocolText = new TextBlock();
         protocolText.Classes.Add("caption");
-        protocolText.Bind(TextBlock.TextProperty, new Binding("ProtocolLabel"));
+        protocolText.Bind(TextBlock.TextProperty, new Binding("KindText"));
         protocolChip.Child = protocolText;
         header.Children.Add(protocolChip);
 
         var subtitle = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         subtitle.Classes.Add("caption");
         subtitle.Classes.Add("muted");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
         details.Children.Add(subtitle);
 
         // Kind icon: host or open tab.
@@ -142,7 +137,7 @@ public partial class RunSnippetDialog : Window
             Height = 14,
             Data = this.FindResource("ConnectionManagerHostsIcon") as Geometry,
         };
-        hostIcon.Bind(IsVisibleProperty, new Binding("IsHost"));
+        hostIcon.Bind(IsVisibleProperty, new Binding("IsRemote"));
         // A resource observable lets the icon colour follow theme changes instead of keeping the
         // brush found at build time.
         hostIcon.Bind(TemplatedControl.ForegroundProperty, hostIcon.GetResourceObservable("SystemControlForegroundBaseMediumBrush"));
@@ -154,7 +149,7 @@ public partial class RunSnippetDialog : Window
             Height = 14,
             Data = this.FindResource("ConnectionManagerSidebarIcon") as Geometry,
         };
-        tabIcon.Bind(IsVisibleProperty, new Binding("IsOpenTab"));
+        tabIcon.Bind(IsVisibleProperty, new Binding("IsLocal"));
         tabIcon.Bind(TemplatedControl.ForegroundProperty, tabIcon.GetResourceObservable("SystemControlForegroundBaseMediumBrush"));
         kind.Children.Add(tabIcon);
 

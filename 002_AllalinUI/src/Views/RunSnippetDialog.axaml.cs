@@ -22,6 +22,7 @@ public partial class RunSnippetDialog : Window
     public RunSnippetDialog()
     {
         InitializeComponent();
+        DestinationList.ItemTemplate = DestinationRowTemplate;
 
         // Run is the primary action, but only while it is enabled; otherwise
         // Cancel holds focus instead.

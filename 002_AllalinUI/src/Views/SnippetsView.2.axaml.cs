@@ -16,8 +16,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Allalin.Core;
-using Allalin.Core.Snippets;
-using Allalin.Core.Security;
 using Allalin.Data;
 using Allalin.UI.ViewModels;
 using Serilog;
@@ -33,7 +31,7 @@ public partial class SnippetsView : UserControl
     {
         var card = new Border();
         card.Classes.Add("card");
-        card.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+        card.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
         // The four Auto rows match the Grid.SetRow indices 0 to 3 set by the header, description,
         // code block and footer builders. Adding a part means adding a row here.
@@ -73,10 +71,8 @@ public partial class SnippetsView : UserControl
         Grid.SetColumn(titleRow, 0);
         header.Children.Add(titleRow);
 
-        // The favourite and danger dots come first so they lead the title when visible. Both can
-        // show at once.
-        titleRow.Children.Add(CreateStatusDot("SystemControlForegroundAccentBrush", "IsFavorite"));
-        titleRow.Children.Add(CreateStatusDot("AllalinStatusErrorBrush", "IsDangerous"));
+        // The danger dot comes first so it leads the title when visible.
+        titleRow.Children.Add(CreateStatusDot("AllalinStatusErrorBrush", "RequiresConfirmation"));
 
         // MaxWidth with ellipsis keeps a long name from pushing the badge and chips off the line.
         // The tooltip carries the full name.
@@ -93,20 +89,20 @@ public partial class SnippetsView : UserControl
 
         var badge = new Border();
         badge.Classes.Add("badge");
-        badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("HasCategory"));
         var badgeText = new TextBlock
         {
             MaxWidth = 180,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         badgeText.Classes.Add("caption");
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Category"));
         badge.Child = badgeText;
         titleRow.Children.Add(badge);
 
         var folderChip = new Border();
         folderChip.Classes.Add("chip");
-        folderChip.Bind(Visual.IsVisibleProperty, new Binding("HasFolder"));
+        folderChip.Bind(Visual.IsVisibleProperty, new Binding("ShowsPackageChip"));
         // The chip's tooltip uses the move-to text, not the folder name.
         ToolTip.SetTip(folderChip, SnippetsViewModel.MoveToText);
         var folderContent = new StackPanel
@@ -123,14 +119,14 @@ public partial class SnippetsView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         folderText.Classes.Add("caption");
-        folderText.Bind(TextBlock.TextProperty, new Binding("FolderName"));
+        folderText.Bind(TextBlock.TextProperty, new Binding("PackageName"));
         folderContent.Children.Add(folderText);
         folderChip.Child = folderContent;
         titleRow.Children.Add(folderChip);
 
         var dangerBadge = new Border();
         dangerBadge.Classes.Add("dangerBadge");
-        dangerBadge.Bind(Visual.IsVisibleProperty, new Binding("IsDangerous"));
+        dangerBadge.Bind(Visual.IsVisibleProperty, new Binding("RequiresConfirmation"));
         var dangerContent = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -139,7 +135,7 @@ public partial class SnippetsView : UserControl
         dangerContent.Children.Add(CreateIcon("ConnectionManagerWarningIcon", 10));
         var dangerText = new TextBlock();
         dangerText.Classes.Add("caption");
-        dangerText.Bind(TextBlock.TextProperty, new Binding("DangerText"));
+        dangerText.Bind(TextBlock.TextProperty, new Binding("DestructiveText"));
         dangerContent.Children.Add(dangerText);
         dangerBadge.Child = dangerContent;
         titleRow.Children.Add(dangerBadge);
@@ -162,15 +158,15 @@ public partial class SnippetsView : UserControl
         var copyButton = new Button();
         copyButton.Classes.Add("outlined");
         copyButton.Classes.Add("cardAction");
-        copyButton.Bind(Button.CommandProperty, ViewModelBinding("CopySnippetCommand", null));
+        copyButton.Bind(Button.CommandProperty, ViewModelBinding("CopyCommand", null));
         // An empty Binding passes the card's own DataContext, the snippet card, as the parameter.
         // That is how one view-level command knows which snippet it is acting on.
         copyButton.Bind(Button.CommandParameterProperty, new Binding());
         // With fallback false, the copy button stays hidden until the view model is reachable and
         // says it should show.
-        copyButton.Bind(Visual.IsVisibleProperty, ViewModelBinding("IsCopyButtonVisible", false));
-        copyButton.Bind(AutomationProperties.NameProperty, new Binding("CopyAutomationName"));
-        copyButton.Bind(ToolTip.TipProperty, new Binding("CopyAutomationName"));
+        copyButton.Bind(Visual.IsVisibleProperty, ViewModelBinding("CanCopy", false));
+        copyButton.Bind(AutomationProperties.NameProperty, new Binding("CopyName"));
+        copyButton.Bind(ToolTip.TipProperty, new Binding("CopyName"));
         copyButton.Content = CreateActionContent(
             CreateIcon("ConnectionManagerCopyIcon", 12),
             CreateActionLabel(SnippetsViewModel.CopyText));
@@ -179,7 +175,7 @@ public partial class SnippetsView : UserControl
         var editButton = new Button();
         editButton.Classes.Add("outlined");
         editButton.Classes.Add("cardAction");
-        editButton.Bind(Button.CommandProperty, ViewModelBinding("EditSnippetCommand", null));
+        editButton.Bind(Button.CommandProperty, ViewModelBinding("EditCommand", null));
         editButton.Bind(Button.CommandParameterProperty, new Binding());
         AutomationProperties.SetName(editButton, SnippetsViewModel.EditText);
         ToolTip.SetTip(editButton, SnippetsViewModel.EditText);
@@ -189,18 +185,18 @@ public partial class SnippetsView : UserControl
         actions.Children.Add(editButton);
 
         var runButton = new Button();
-        runButton.Bind(Button.CommandProperty, ViewModelBinding("RunSnippetCommand", null));
+        runButton.Bind(Button.CommandProperty, ViewModelBinding("RunCommand", null));
         runButton.Bind(Button.CommandParameterProperty, new Binding());
         runButton.Classes.Add("runButton");
-        // The accent and danger classes toggle independently, so a favourite dangerous snippet
-        // carries both. Whichever style wins is decided by the style sheet.
-        runButton.BindClass("accent", new Binding("IsFavorite"), null);
-        runButton.BindClass("danger", new Binding("IsDangerous"), null);
-        runButton.Bind(AutomationProperties.NameProperty, new Binding("RunAutomationName"));
-        runButton.Bind(ToolTip.TipProperty, new Binding("RunAutomationName"));
+        // The accent class marks a snippet that runs at once, the danger class one that asks
+        // first, so a card carries exactly one of them.
+        runButton.BindClass("accent", new Binding("RunsWithoutAsking"), null);
+        runButton.BindClass("danger", new Binding("RequiresConfirmation"), null);
+        runButton.Bind(AutomationProperties.NameProperty, new Binding("RunName"));
+        runButton.Bind(ToolTip.TipProperty, new Binding("RunName"));
         var runLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         runLabel.Classes.Add("actionLabel");
-        runLabel.Bind(TextBlock.TextProperty, new Binding("RunLabel"));
+        runLabel.Bind(TextBlock.TextProperty, new Binding("RunText"));
         runButton.Content = CreateActionContent(
             CreateIcon("ConnectionManagerPlayIcon", 10),
             runLabel);
@@ -209,8 +205,8 @@ public partial class SnippetsView : UserControl
         var moreButton = new Button();
         moreButton.Classes.Add("quiet");
         moreButton.Classes.Add("moreButton");
-        moreButton.Bind(AutomationProperties.NameProperty, new Binding("MoreAutomationName"));
-        moreButton.Bind(ToolTip.TipProperty, new Binding("MoreAutomationName"));
+        moreButton.Bind(AutomationProperties.NameProperty, new Binding("MoreName"));
+        moreButton.Bind(ToolTip.TipProperty, new Binding("MoreName"));
         // Each card builds its own flyout, so the menu item bindings resolve against that card's
         // DataContext.
         moreButton.Flyout = BuildCardMenu();
@@ -260,8 +256,8 @@ public partial class SnippetsView : UserControl
         // These setters are evaluated per container, so each binding resolves against one move
         // target, not against the card.
         moveTargetTheme.Setters.Add(new Setter(MenuItem.HeaderProperty, new Binding("Name")));
-        moveTargetTheme.Setters.Add(new Setter(MenuItem.CommandProperty, new Binding("Command")));
-        moveTargetTheme.Setters.Add(new Setter(InputElement.IsEnabledProperty, new Binding("IsEnabled")));
+        moveTargetTheme.Setters.Add(new Setter(MenuItem.CommandProperty, new Binding("MoveCommand")));
+        moveTargetTheme.Setters.Add(new Setter(InputElement.IsEnabledProperty, new Binding("CanMove")));
         // Radio toggling marks the snippet's current folder as the one checked entry among the
         // targets.
         moveTargetTheme.Setters.Add(new Setter(MenuItem.ToggleTypeProperty, MenuItemToggleType.Radio));
@@ -280,7 +276,7 @@ public partial class SnippetsView : UserControl
         alwaysAskItem.Classes.Add("alwaysAskAction");
         // OneWay for the same reason: clicking does not write AlwaysAsk directly.
         // ToggleAlwaysAskCommand changes it, and the check mark then reflects the new value.
-        alwaysAskItem.Bind(MenuItem.IsCheckedProperty, new Binding("AlwaysAsk") { Mode = BindingMode.OneWay });
+        alwaysAskItem.Bind(MenuItem.IsCheckedProperty, new Binding("AlwaysAsks") { Mode = BindingMode.OneWay });
         alwaysAskItem.Bind(MenuItem.CommandProperty, new Binding("ToggleAlwaysAskCommand"));
         menu.Items.Add(alwaysAskItem);
 
@@ -322,7 +318,7 @@ public partial class SnippetsView : UserControl
         // button.
         var code = new SelectableTextBlock();
         code.Classes.Add("mono");
-        code.Bind(TextBlock.TextProperty, new Binding("CommandText"));
+        code.Bind(TextBlock.TextProperty, new Binding("CommandPreview"));
         scroller.Content = code;
 
         return codeBlock;
@@ -363,7 +359,6 @@ public partial class SnippetsView : UserControl
         lastUsed.Classes.Add("caption");
         lastUsed.Classes.Add("muted");
         lastUsed.Bind(TextBlock.TextProperty, new Binding("LastUsedText"));
-        lastUsed.Bind(Visual.IsVisibleProperty, new Binding("HasLastUsed"));
         details.Children.Add(lastUsed);
 
         // Only the metadata trims. The last-used text sits beside it in an auto-sized column and
@@ -374,7 +369,7 @@ public partial class SnippetsView : UserControl
         };
         meta.Classes.Add("caption");
         meta.Classes.Add("muted");
-        meta.Bind(TextBlock.TextProperty, new Binding("MetaText"));
+        meta.Bind(TextBlock.TextProperty, new Binding("RunCountText"));
         details.Children.Add(meta);
 
         footer.Children.Add(details);

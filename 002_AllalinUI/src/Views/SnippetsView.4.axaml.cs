@@ -9,21 +9,15 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Microsoft.Extensions.DependencyInjection;
-using Allalin.UI.Services;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;
 
 public partial class SnippetsView : UserControl
 {
-    public SnippetsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
-    /// Expects a scope item as DataContext exposing IsSelected, Name, CountText, CanEdit,
-    /// AutomationName and MoreActionsLabel.
+    /// Expects a scope item as DataContext exposing IsSelected, Name, CountText, IsPackage,
+    /// AccessibleName and MoreName.
     /// </summary>
     private Control BuildScopeRow()
     {
@@ -41,14 +35,14 @@ public partial class SnippetsView : UserControl
         // An empty binding passes the row's own scope item as the parameter, so the shared command
         // knows which scope was picked.
         scopeButton.Bind(Button.CommandParameterProperty, new Binding());
-        scopeButton.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+        scopeButton.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
         var contextMenu = new ContextMenu();
-        // Both edit entry points follow CanEdit, so a scope that cannot be edited offers neither
+        // Both edit entry points follow IsPackage, so a scope that cannot be edited offers neither
         // rename nor delete.
-        contextMenu.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
-        contextMenu.Items.Add(CreateScopeMenuItem("RenameHeader", "RenameScopeCommand"));
-        contextMenu.Items.Add(CreateScopeMenuItem("DeleteHeader", "DeleteScopeCommand"));
+        contextMenu.Bind(Visual.IsVisibleProperty, new Binding("IsPackage"));
+        contextMenu.Items.Add(CreateScopeMenuItem("RenameText", "RenamePackageCommand"));
+        contextMenu.Items.Add(CreateScopeMenuItem("DeleteText", "DeletePackageCommand"));
         scopeButton.ContextMenu = contextMenu;
 
         var content = new Grid
@@ -96,9 +90,9 @@ public partial class SnippetsView : UserControl
         };
         Grid.SetColumn(moreButton, 1);
         moreButton.Classes.Add("quiet");
-        moreButton.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
-        moreButton.Bind(AutomationProperties.NameProperty, new Binding("MoreActionsLabel"));
-        moreButton.Bind(ToolTip.TipProperty, new Binding("MoreActionsLabel"));
+        moreButton.Bind(Visual.IsVisibleProperty, new Binding("IsPackage"));
+        moreButton.Bind(AutomationProperties.NameProperty, new Binding("MoreName"));
+        moreButton.Bind(ToolTip.TipProperty, new Binding("MoreName"));
 
         var moreFlyout = new MenuFlyout
         {
@@ -106,8 +100,8 @@ public partial class SnippetsView : UserControl
         };
         // These need their own MenuItem instances, because one control cannot sit in both the
         // context menu and the flyout.
-        moreFlyout.Items.Add(CreateScopeMenuItem("RenameHeader", "RenameScopeCommand"));
-        moreFlyout.Items.Add(CreateScopeMenuItem("DeleteHeader", "DeleteScopeCommand"));
+        moreFlyout.Items.Add(CreateScopeMenuItem("RenameText", "RenamePackageCommand"));
+        moreFlyout.Items.Add(CreateScopeMenuItem("DeleteText", "DeletePackageCommand"));
         moreButton.Flyout = moreFlyout;
 
         moreButton.Content = new PathIcon

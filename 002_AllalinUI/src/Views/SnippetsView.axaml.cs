@@ -6,9 +6,4 @@ namespace Allalin.UI.Views;
 
 public partial class SnippetsView : UserControl
 {
-    public SnippetsView()
-    {
-        // Loads the AXAML layout; named controls stay null until this runs.
-        InitializeComponent();
-    }
 }

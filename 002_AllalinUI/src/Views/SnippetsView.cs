@@ -13,7 +13,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-using Allalin.UI.Controls;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;
@@ -285,7 +284,7 @@ public partial class SnippetsView : UserControl
         });
         view.Styles.Add(narrowPage);
 
-        ((ResourceDictionary)view.Resources).AddDeferred("SnippetCardTemplate", provider => XamlClosure_29.Build_1(provider ?? serviceProvider));
+        ((ResourceDictionary)view.Resources).AddDeferred("SnippetCardTemplate", _ => new FuncDataTemplate<SnippetCardViewModel>((_, _) => view.BuildSnippetCard()));
 
         // Disabling horizontal scrolling passes a finite width down to the page. Without it, the
         // width container query and the column layouts would be measured against unbounded width.
@@ -419,7 +418,7 @@ public partial class SnippetsView : UserControl
 
         var categoryChips = new ItemsControl { VerticalAlignment = VerticalAlignment.Center };
         Register(categoryChips, "CategoryChips");
-        categoryChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("CategoryFilters"));
+        categoryChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Categories"));
         AutomationProperties.SetName(categoryChips, SnippetsViewModel.CategoriesName);
         categoryChips.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_29.Build_5(serviceProvider));
         categoryChips.ItemTemplate = new FuncDataTemplate<SnippetCategoryFilter>((_, _) => (Control)XamlClosure_29.Build_6(serviceProvider));
@@ -467,7 +466,7 @@ public partial class SnippetsView : UserControl
         // Adds or removes the selected class as IsListLayout changes. That class drives the
         // highlighted segment style.
         listLayoutButton.BindClass("selected", new Binding("IsListLayout"), null!);
-        listLayoutButton.Bind(Button.CommandProperty, new Binding("ListLayoutCommand"));
+        listLayoutButton.Bind(Button.CommandProperty, new Binding("ShowListCommand"));
         AutomationProperties.SetName(listLayoutButton, SnippetsViewModel.ListText);
         ToolTip.SetTip(listLayoutButton, SnippetsViewModel.ListText);
         listLayoutButton.Content = new PathIcon
@@ -482,7 +481,7 @@ public partial class SnippetsView : UserControl
         Register(gridLayoutButton, "GridLayoutButton");
         // Same class binding as the list button, driven by IsGridLayout.
         gridLayoutButton.BindClass("selected", new Binding("IsGridLayout"), null!);
-        gridLayoutButton.Bind(Button.CommandProperty, new Binding("GridLayoutCommand"));
+        gridLayoutButton.Bind(Button.CommandProperty, new Binding("ShowGridCommand"));
         AutomationProperties.SetName(gridLayoutButton, SnippetsViewModel.GridText);
         ToolTip.SetTip(gridLayoutButton, SnippetsViewModel.GridText);
         gridLayoutButton.Content = new PathIcon
@@ -497,7 +496,7 @@ public partial class SnippetsView : UserControl
         var statusBar = new Border { Classes = { "inset" } };
         Register(statusBar, "StatusBar");
         // Toggles the error class that the two StatusBar error styles match on.
-        statusBar.BindClass("error", new Binding("IsStatusError"), null!);
+        statusBar.BindClass("error", new Binding("StatusIsError"), null!);
         // The status bar is shown only while HasStatus is true.
         statusBar.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
         page.Children.Add(statusBar);
@@ -512,7 +511,7 @@ public partial class SnippetsView : UserControl
         };
         Register(statusText, "StatusText");
         Grid.SetColumn(statusText, 0);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
         // Polite live region: changes to the status text are announced without interrupting
         // current speech.
         AutomationProperties.SetLiveSetting(statusText, AutomationLiveSetting.Polite);
@@ -582,13 +581,13 @@ public partial class SnippetsView : UserControl
         var scopeList = new ItemsControl();
         Register(scopeList, "ScopeList");
         scopeList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Scopes"));
-        scopeList.ItemTemplate = new FuncDataTemplate<SnippetScope>((_, _) => (Control)XamlClosure_29.Build_8(serviceProvider));
+        scopeList.ItemTemplate = new FuncDataTemplate<SnippetScope>((_, _) => view.BuildScopeRow());
         scopeStack.Children.Add(scopeList);
 
         var tagCard = new Border { Classes = { "sideCard" } };
         Register(tagCard, "TagCard");
         // The whole tag card is hidden while HasTags is false.
-        tagCard.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
+        tagCard.Bind(Visual.IsVisibleProperty, new Binding("HasTagFilters"));
         side.Children.Add(tagCard);
 
         var tagStack = new StackPanel { Spacing = 8 };
@@ -617,7 +616,7 @@ public partial class SnippetsView : UserControl
         Register(clearTagsButton, "ClearTagsButton");
         clearTagsButton.Bind(Button.CommandProperty, new Binding("ClearTagsCommand"));
         // Clear is shown only while at least one tag is selected, as reported by HasSelectedTags.
-        clearTagsButton.Bind(Visual.IsVisibleProperty, new Binding("HasSelectedTags"));
+        clearTagsButton.Bind(Visual.IsVisibleProperty, new Binding("IsFilteringByTags"));
         ToolTip.SetTip(clearTagsButton, SnippetsViewModel.ClearTagsHint);
         tagHeader.Children.Add(clearTagsButton);
 
@@ -653,11 +652,11 @@ public partial class SnippetsView : UserControl
         libraryStack.Children.Add(packageCountText);
 
         var tagCountText = new TextBlock();
-        tagCountText.Bind(TextBlock.TextProperty, new Binding("TagCountText"));
+        tagCountText.Bind(TextBlock.TextProperty, new Binding("TotalRunsText"));
         libraryStack.Children.Add(tagCountText);
 
         var libraryDetailText = new TextBlock();
-        libraryDetailText.Bind(TextBlock.TextProperty, new Binding("LibraryDetailText"));
+        libraryDetailText.Bind(TextBlock.TextProperty, new Binding("AskFirstCountText"));
         libraryStack.Children.Add(libraryDetailText);
 
         libraryStack.Children.Add(new TextBlock
@@ -714,7 +713,7 @@ public partial class SnippetsView : UserControl
 
         var noMatchState = new Border { Classes = { "card" } };
         Register(noMatchState, "NoMatchState");
-        noMatchState.Bind(Visual.IsVisibleProperty, new Binding("HasNoMatches"));
+        noMatchState.Bind(Visual.IsVisibleProperty, new Binding("HasNoMatch"));
         main.Children.Add(noMatchState);
 
         var noMatchStack = new StackPanel { Spacing = 8 };
@@ -790,9 +789,9 @@ public partial class SnippetsView : UserControl
         footer.Children.Add(footerCountText);
 
         var footerFilterText = new TextBlock { Classes = { "caption", "muted" } };
-        footerFilterText.Bind(TextBlock.TextProperty, new Binding("FilterSummaryText"));
+        footerFilterText.Bind(TextBlock.TextProperty, new Binding("ShowingText"));
         // The filter summary is shown only while HasFilterSummary is true.
-        footerFilterText.Bind(Visual.IsVisibleProperty, new Binding("HasFilterSummary"));
+        footerFilterText.Bind(Visual.IsVisibleProperty, new Binding("IsFiltered"));
         footer.Children.Add(footerFilterText);
 
         // The scope is attached only after every element is registered, so name lookups on the

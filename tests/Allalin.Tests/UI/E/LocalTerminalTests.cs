@@ -1,0 +1,65 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using Allalin.UI;
+using Allalin.UI.Terminal;
+using Allalin.UI.ViewModels;
+using Xunit;
+
+namespace Allalin.Tests.UI.E;
+
+public sealed class LocalTerminalTests
+{
+    [Fact]
+    public async Task A_local_terminal_echoes_a_snippet_through_the_pty()
+    {
+        var sessions = new PtyTerminalSessions(new TerminalPreferences(), NullLogger<PtyTerminalSessions>.Instance);
+        using var tab = new TerminalTabViewModel("bash", "bash",
+            (columns, rows, token) => sessions.StartAsync(sessions.LaunchForANewTab(), columns, rows, token),
+            remoteConnectionId: null, scrollback: 100, new InlineDispatcher(), _ => { }, _ => { });
+
+        await tab.StartAsync();
+        Assert.True(tab.IsLive, tab.Problem);
+
+        Assert.Equal(SnippetSendResult.Sent, await tab.SendSnippetAsync("echo allalin-$((6 * 7))", runNow: true));
+        await Eventually(() => tab.Output.Contains("allalin-42"));
+    }
+
+    [Fact]
+    public async Task A_shell_that_has_exited_takes_no_more_snippets()
+    {
+        var sessions = new PtyTerminalSessions(new TerminalPreferences(), NullLogger<PtyTerminalSessions>.Instance);
+        using var tab = new TerminalTabViewModel("sh", "sh",
+            (columns, rows, token) => sessions.StartAsync(new TerminalLaunch("/bin/sh", [], Path.GetTempPath(), "sh"), columns, rows, token),
+            remoteConnectionId: null, scrollback: 100, new InlineDispatcher(), _ => { }, _ => { });
+        await tab.StartAsync();
+
+        await tab.SendSnippetAsync("exit 3", runNow: true);
+        await Eventually(() => tab.State == TerminalTabState.Exited);
+
+        Assert.Equal(SnippetSendResult.NotConnected, await tab.SendSnippetAsync("ls", runNow: true));
+    }
+
+    internal static async Task Eventually(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 200 && !condition(); wait++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.True(condition());
+    }
+
+    internal sealed class InlineDispatcher : IUiDispatcher
+    {
+        private readonly Lock _sync = new();
+
+        public bool IsOnUiThread => true;
+
+        public void Post(Action action)
+        {
+            lock (_sync)
+            {
+                action();
+            }
+        }
+    }
+}
