@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Allalin.Security;
 using Allalin.UI.Localization;
-using Allalin.UI.Services;
 
 namespace Allalin.UI.ViewModels;
 
