@@ -19,8 +19,6 @@ namespace Allalin.UI.Views;
 
 public partial class WorkspacesDialog : Window
 {
-    private void OnClose(object? sender, RoutedEventArgs e) => Close();
-
     private void BuildLayout()
     {
         var nameScope = new NameScope();
@@ -86,7 +84,7 @@ public partial class WorkspacesDialog : Window
         };
         nameScope.Register("ExplanationText", explanationText);
         Grid.SetColumn(explanationText, 1);
-        BindTo(explanationText, TextBlock.TextProperty, "Explanation");
+        BindTo(explanationText, TextBlock.TextProperty, "ExplanationText");
         infoGrid.Children.Add(explanationText);
 
         // Create section
@@ -94,7 +92,7 @@ public partial class WorkspacesDialog : Window
         pageBody.Children.Add(createSection);
 
         var createHeading = new TextBlock { Classes = { "h3" } };
-        BindTo(createHeading, TextBlock.TextProperty, "CreateHeading");
+        BindTo(createHeading, TextBlock.TextProperty, "NewWorkspaceLabelText");
         createSection.Children.Add(createHeading);
 
         var createGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
@@ -108,11 +106,11 @@ public partial class WorkspacesDialog : Window
         };
         nameScope.Register("NewWorkspaceBox", newWorkspaceBox);
         Grid.SetColumn(newWorkspaceBox, 0);
-        BindTo(newWorkspaceBox, TextBox.PlaceholderTextProperty, "NewWorkspacePlaceholder");
+        BindTo(newWorkspaceBox, TextBox.PlaceholderTextProperty, "NewWorkspacePlaceholderText");
         // The text box has no visible label of its own, so screen readers get the create heading
         // as its name and the Enter hint as help text.
-        BindTo(newWorkspaceBox, AutomationProperties.NameProperty, "CreateHeading");
-        BindTo(newWorkspaceBox, AutomationProperties.HelpTextProperty, "NewWorkspaceHint");
+        BindTo(newWorkspaceBox, AutomationProperties.NameProperty, "NewWorkspaceLabelText");
+        BindTo(newWorkspaceBox, AutomationProperties.HelpTextProperty, "CreateOnEnterHintText");
         newWorkspaceBox.Bind(TextBox.TextProperty, new Binding("NewWorkspaceName") { Mode = BindingMode.TwoWay });
 
         // Enter in the text box runs the same CreateCommand as the button, so its CanExecute
@@ -122,9 +120,9 @@ public partial class WorkspacesDialog : Window
         newWorkspaceBox.KeyBindings.Add(enterBinding);
 
         var keycap = new Border { Classes = { "keycap" } };
-        BindTo(keycap, ToolTip.TipProperty, "NewWorkspaceHint");
+        BindTo(keycap, ToolTip.TipProperty, "CreateOnEnterHintText");
         var keycapText = new TextBlock { Classes = { "caption", "muted" } };
-        BindTo(keycapText, TextBlock.TextProperty, "EnterKeyLabel");
+        BindTo(keycapText, TextBlock.TextProperty, "EnterKeyText");
         keycap.Child = keycapText;
         // The keycap sits inside the text box on the right. Its tooltip repeats the hint for
         // pointer users.
@@ -142,7 +140,7 @@ public partial class WorkspacesDialog : Window
         nameScope.Register("CreateButton", createButton);
         Grid.SetColumn(createButton, 1);
         BindTo(createButton, Button.CommandProperty, "CreateCommand");
-        BindTo(createButton, AutomationProperties.NameProperty, "CreateLabel");
+        BindTo(createButton, AutomationProperties.NameProperty, "CreateLabelText");
 
         var createContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         createContent.Children.Add(new PathIcon
@@ -151,7 +149,7 @@ public partial class WorkspacesDialog : Window
             Data = this.FindResource("ConnectionManagerAddIcon") as Geometry,
         });
         var createLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        BindTo(createLabel, TextBlock.TextProperty, "CreateLabel");
+        BindTo(createLabel, TextBlock.TextProperty, "CreateLabelText");
         createContent.Children.Add(createLabel);
         createButton.Content = createContent;
         createGrid.Children.Add(createButton);
@@ -165,7 +163,7 @@ public partial class WorkspacesDialog : Window
 
         var listHeading = new TextBlock { Classes = { "h3" }, VerticalAlignment = VerticalAlignment.Bottom };
         Grid.SetColumn(listHeading, 0);
-        BindTo(listHeading, TextBlock.TextProperty, "ListHeading");
+        BindTo(listHeading, TextBlock.TextProperty, "ExistingWorkspacesText");
         listHeader.Children.Add(listHeading);
 
         var listHint = new TextBlock
@@ -176,7 +174,7 @@ public partial class WorkspacesDialog : Window
             TextWrapping = TextWrapping.Wrap,
         };
         Grid.SetColumn(listHint, 1);
-        BindTo(listHint, TextBlock.TextProperty, "ListHint");
+        BindTo(listHint, TextBlock.TextProperty, "OrderHintText");
         listHeader.Children.Add(listHint);
 
         var listPane = new Border { Classes = { "pane" } };
@@ -188,11 +186,11 @@ public partial class WorkspacesDialog : Window
         var workspaceList = new ItemsControl
         {
             Name = "WorkspaceList",
-            ItemTemplate = new FuncDataTemplate<WorkspaceRowViewModel>((_, _) => BuildWorkspaceRow()),
+            ItemTemplate = new FuncDataTemplate<WorkspaceRowViewModel>((_, rowScope) => BuildWorkspaceRow(rowScope)),
         };
         nameScope.Register("WorkspaceList", workspaceList);
         BindTo(workspaceList, ItemsControl.ItemsSourceProperty, "Workspaces");
-        BindTo(workspaceList, AutomationProperties.NameProperty, "WorkspaceListName");
+        BindTo(workspaceList, AutomationProperties.NameProperty, "ListNameText");
         listPane.Child = workspaceList;
 
         var loadingText = new TextBlock
@@ -202,7 +200,7 @@ public partial class WorkspacesDialog : Window
             TextWrapping = TextWrapping.Wrap,
         };
         nameScope.Register("LoadingText", loadingText);
-        BindTo(loadingText, TextBlock.TextProperty, "LoadingMessage");
+        BindTo(loadingText, TextBlock.TextProperty, "LoadingNoticeText");
         AutomationProperties.SetLiveSetting(loadingText, AutomationLiveSetting.Polite);
         // Loading, empty and failure states each have their own flag. More than one panel can be
         // visible at a time if the view model sets more than one.
@@ -210,7 +208,7 @@ public partial class WorkspacesDialog : Window
         listSection.Children.Add(loadingText);
 
         var emptyPanel = new Border { Classes = { "inset" }, Padding = new Thickness(16, 20, 16, 20) };
-        BindTo(emptyPanel, Visual.IsVisibleProperty, "IsEmpty");
+        BindTo(emptyPanel, Visual.IsVisibleProperty, "HasNoWorkspaces");
         listSection.Children.Add(emptyPanel);
 
         var emptyContent = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center };
@@ -231,7 +229,7 @@ public partial class WorkspacesDialog : Window
             TextWrapping = TextWrapping.Wrap,
         };
         nameScope.Register("EmptyText", emptyText);
-        BindTo(emptyText, TextBlock.TextProperty, "EmptyMessage");
+        BindTo(emptyText, TextBlock.TextProperty, "EmptyNoticeText");
         AutomationProperties.SetLiveSetting(emptyText, AutomationLiveSetting.Polite);
         emptyContent.Children.Add(emptyText);
 
@@ -264,8 +262,8 @@ public partial class WorkspacesDialog : Window
 
         var retryButton = new Button { Classes = { "outlined" }, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(retryButton, 1);
-        BindTo(retryButton, ContentControl.ContentProperty, "RetryLabel");
-        BindTo(retryButton, Button.CommandProperty, "RetryCommand");
+        BindTo(retryButton, ContentControl.ContentProperty, "DismissLabelText");
+        BindTo(retryButton, Button.CommandProperty, "DismissFailureCommand");
         failureGrid.Children.Add(retryButton);
 
         // Footer
@@ -302,9 +300,9 @@ public partial class WorkspacesDialog : Window
         };
         nameScope.Register("SummaryText", summaryText);
         Grid.SetColumn(summaryText, 1);
-        BindTo(summaryText, TextBlock.TextProperty, "Summary");
+        BindTo(summaryText, TextBlock.TextProperty, "SummaryText");
         // The summary trims with an ellipsis on one line, so the tooltip carries the full text.
-        BindTo(summaryText, ToolTip.TipProperty, "Summary");
+        BindTo(summaryText, ToolTip.TipProperty, "SummaryText");
         summaryGrid.Children.Add(summaryText);
 
         var closeButton = new Button
@@ -317,7 +315,7 @@ public partial class WorkspacesDialog : Window
         };
         nameScope.Register("CloseButton", closeButton);
         Grid.SetColumn(closeButton, 1);
-        BindTo(closeButton, ContentControl.ContentProperty, "CloseLabel");
+        BindTo(closeButton, ContentControl.ContentProperty, "CloseLabelText");
         closeButton.Click += OnClose;
         footerGrid.Children.Add(closeButton);
 

@@ -12,11 +12,6 @@ namespace Allalin.UI.Views;
 
 public partial class WorkspacesDialog : Window
 {
-    public WorkspacesDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one workspace row from bindings alone; every binding path resolves against the row's
     /// DataContext, so the same tree works for any item and holds no per-item state itself.
@@ -45,7 +40,7 @@ public partial class WorkspacesDialog : Window
         nameScope.Register("NameRow", nameRow);
         // Display and rename rows are bound to the paired IsNotRenaming and IsRenaming flags, so
         // exactly one of them shows as long as the view model keeps those two values opposite.
-        nameRow.Bind(Visual.IsVisibleProperty, new Binding("IsNotRenaming"));
+        nameRow.Bind(Visual.IsVisibleProperty, new Binding("IsShowingItsName"));
         content.Children.Add(nameRow);
 
         var header = new Grid
@@ -100,14 +95,14 @@ public partial class WorkspacesDialog : Window
         activeBadge.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
         var activeBadgeText = new TextBlock();
         activeBadgeText.Classes.Add("caption");
-        activeBadgeText.Bind(TextBlock.TextProperty, new Binding("ActiveBadgeText"));
+        activeBadgeText.Bind(TextBlock.TextProperty, new Binding("ActiveText"));
         activeBadge.Child = activeBadgeText;
         titleLine.Children.Add(activeBadge);
 
         var summaryText = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         summaryText.Classes.Add("caption");
         summaryText.Classes.Add("muted");
-        summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("ConnectionCountText"));
         details.Children.Add(summaryText);
 
         var rowActions = new WrapPanel();
@@ -126,8 +121,8 @@ public partial class WorkspacesDialog : Window
         var moveUpButton = new Button { Name = "MoveUpButton" };
         nameScope.Register("MoveUpButton", moveUpButton);
         moveUpButton.Bind(Button.CommandProperty, new Binding("MoveUpCommand"));
-        moveUpButton.Bind(ToolTip.TipProperty, new Binding("MoveUpToolTip"));
-        moveUpButton.Bind(AutomationProperties.NameProperty, new Binding("MoveUpAutomationName"));
+        moveUpButton.Bind(ToolTip.TipProperty, new Binding("MoveUpHintText"));
+        moveUpButton.Bind(AutomationProperties.NameProperty, new Binding("MoveUpActionName"));
         // The label path is bound inside the button content, which inherits the row's DataContext,
         // so "MoveUpLabel" resolves against the same item.
         moveUpButton.Content = BuildReorderContent("ConnectionManagerChevronUpIcon", "MoveUpLabel");
@@ -140,26 +135,26 @@ public partial class WorkspacesDialog : Window
         var moveDownButton = new Button { Name = "MoveDownButton" };
         nameScope.Register("MoveDownButton", moveDownButton);
         moveDownButton.Bind(Button.CommandProperty, new Binding("MoveDownCommand"));
-        moveDownButton.Bind(ToolTip.TipProperty, new Binding("MoveDownToolTip"));
-        moveDownButton.Bind(AutomationProperties.NameProperty, new Binding("MoveDownAutomationName"));
+        moveDownButton.Bind(ToolTip.TipProperty, new Binding("MoveDownHintText"));
+        moveDownButton.Bind(AutomationProperties.NameProperty, new Binding("MoveDownActionName"));
         moveDownButton.Content = BuildReorderContent("ConnectionManagerChevronDownIcon", "MoveDownLabel");
         reorderButtons.Children.Add(moveDownButton);
 
         var renameButton = new Button { Name = "RenameButton" };
         nameScope.Register("RenameButton", renameButton);
         renameButton.Classes.Add("outlined");
-        renameButton.Bind(ContentControl.ContentProperty, new Binding("RenameLabel"));
+        renameButton.Bind(ContentControl.ContentProperty, new Binding("RenameText"));
         renameButton.Bind(Button.CommandProperty, new Binding("BeginRenameCommand"));
-        renameButton.Bind(AutomationProperties.NameProperty, new Binding("RenameAutomationName"));
+        renameButton.Bind(AutomationProperties.NameProperty, new Binding("RenameActionName"));
         rowActions.Children.Add(renameButton);
 
         var deleteButton = new Button { Name = "DeleteButton" };
         nameScope.Register("DeleteButton", deleteButton);
         deleteButton.Classes.Add("outlined");
         deleteButton.Classes.Add("danger");
-        deleteButton.Bind(ContentControl.ContentProperty, new Binding("DeleteLabel"));
+        deleteButton.Bind(ContentControl.ContentProperty, new Binding("DeleteText"));
         deleteButton.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
-        deleteButton.Bind(AutomationProperties.NameProperty, new Binding("DeleteAutomationName"));
+        deleteButton.Bind(AutomationProperties.NameProperty, new Binding("DeleteActionName"));
         rowActions.Children.Add(deleteButton);
 
         // Rename mode: name box with save and cancel
@@ -182,12 +177,12 @@ public partial class WorkspacesDialog : Window
         nameScope.Register("DraftNameBox", draftNameBox);
         draftNameBox.Classes.Add("field");
         draftNameBox.Bind(TextBox.TextProperty, new Binding("DraftName") { Mode = BindingMode.TwoWay });
-        draftNameBox.Bind(AutomationProperties.NameProperty, new Binding("DraftNameAutomationName"));
+        draftNameBox.Bind(AutomationProperties.NameProperty, new Binding("DraftNameLabel"));
         var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
         // The key binding sits on the TextBox rather than the row's button, so the command path
         // goes through the box's DataContext explicitly; this resolves to the same row view model
         // the Save button uses, and Enter only saves while the box has focus.
-        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.SaveNameCommand") { Source = draftNameBox });
+        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.CommitRenameCommand") { Source = draftNameBox });
         draftNameBox.KeyBindings.Add(enterBinding);
         renameRow.Children.Add(draftNameBox);
 
@@ -200,8 +195,8 @@ public partial class WorkspacesDialog : Window
         Grid.SetColumn(saveNameButton, 1);
         nameScope.Register("SaveNameButton", saveNameButton);
         saveNameButton.Classes.Add("accent");
-        saveNameButton.Bind(ContentControl.ContentProperty, new Binding("SaveLabel"));
-        saveNameButton.Bind(Button.CommandProperty, new Binding("SaveNameCommand"));
+        saveNameButton.Bind(ContentControl.ContentProperty, new Binding("SaveNameText"));
+        saveNameButton.Bind(Button.CommandProperty, new Binding("CommitRenameCommand"));
         renameRow.Children.Add(saveNameButton);
 
         var cancelRenameButton = new Button
@@ -213,7 +208,7 @@ public partial class WorkspacesDialog : Window
         Grid.SetColumn(cancelRenameButton, 2);
         nameScope.Register("CancelRenameButton", cancelRenameButton);
         cancelRenameButton.Classes.Add("outlined");
-        cancelRenameButton.Bind(ContentControl.ContentProperty, new Binding("CancelLabel"));
+        cancelRenameButton.Bind(ContentControl.ContentProperty, new Binding("CancelRenameText"));
         cancelRenameButton.Bind(Button.CommandProperty, new Binding("CancelRenameCommand"));
         renameRow.Children.Add(cancelRenameButton);
 

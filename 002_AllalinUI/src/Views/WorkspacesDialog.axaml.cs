@@ -17,6 +17,12 @@ public partial class WorkspacesDialog : Window
         DialogKeyboard.FocusWhenOpened(this, () => NewWorkspaceBox);
     }
 
+    /// <summary>The box a new workspace's name is typed in, registered by <see cref="BuildLayout"/>.</summary>
+    private TextBox NewWorkspaceBox => this.FindControl<TextBox>(nameof(NewWorkspaceBox))!;
+
+    /// <summary>This dialog has no markup: its layout is built in code.</summary>
+    private void InitializeComponent() => BuildLayout();
+
     public static WorkspacesDialog For(WorkspacesViewModel viewModel)
     {
         // A null view model fails here, not later through bindings.
