@@ -11,11 +11,6 @@ namespace Allalin.UI.Views;
 
 public partial class AddConnectionDialog : Window
 {
-    public AddConnectionDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the template for one connection setting; every binding path resolves against the
     /// field's data context. Only one of the three inputs shows at a time, chosen by IsPlainText,

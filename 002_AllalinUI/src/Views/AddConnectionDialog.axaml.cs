@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Allalin.UI.Resources;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;
@@ -20,20 +19,6 @@ namespace Allalin.UI.Views;
 /// </summary>
 public partial class AddConnectionDialog : Window
 {
-    public AddConnectionDialog()
-    {
-        // InitializeComponent must run first: the card-row templates are looked up as resources
-        // reached from this window, and the lookup happens only after the controls exist. If
-        // either resource is missing or is not a CardRowTemplate, the double-tap handler is
-        // skipped without any error.
-        InitializeComponent();
-        if (this.FindResource("AddConnectionWizardCategoryTemplate") is CardRowTemplate categoryRowTemplate)
-            CardRowTemplateExtension.InstallDoubleTapToAccept(categoryRowTemplate);
-
-        if (this.FindResource("AddConnectionWizardProviderTemplate") is CardRowTemplate providerRowTemplate)
-            CardRowTemplateExtension.InstallDoubleTapToAccept(providerRowTemplate);
-    }
-
     /// <summary>
     /// The whole visual tree is built in code. Every control that needs a name is registered
     /// through Named into one shared scope. That scope is attached to the window and sealed only
@@ -410,11 +395,11 @@ public partial class AddConnectionDialog : Window
         cardContent.Children.Add(signInNotice);
 
         var fieldList = Named(nameScope, new ItemsControl(), "FieldList");
-        // One entry per provider field, each laid out by CreateFieldItemTemplate. An empty Fields
+        // One entry per provider field, each laid out by BuildConnectionField. An empty Fields
         // collection simply renders nothing.
         fieldList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
         fieldList.Bind(AutomationProperties.NameProperty, new Binding("FieldListLabel"));
-        fieldList.ItemTemplate = CreateFieldItemTemplate();
+        fieldList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ConnectionFieldViewModel>((_, _) => BuildConnectionField());
         cardContent.Children.Add(fieldList);
 
         var mountPanel = Named(nameScope, new StackPanel
@@ -620,15 +605,4 @@ public partial class AddConnectionDialog : Window
     /// simply drawn empty.
     /// </summary>
     private Geometry? FindIcon(string key) => this.FindResource(key) as Geometry;
-
-    /// <summary>
-    /// Cancel button handler; hands the cancellation to the view-model.
-    /// </summary>
-    private void OnCancel(object? sender, RoutedEventArgs e)
-    {
-        // Does nothing if the DataContext is not an AddConnectionViewModel. Closing the window is
-        // left to the view-model.
-        if (DataContext is AddConnectionViewModel vm)
-            vm.Cancel();
-    }
 }
