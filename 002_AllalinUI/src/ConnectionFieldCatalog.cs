@@ -114,14 +114,14 @@ public static class ConnectionFieldCatalog
         var fields = new[]
         {
             ConnectionFieldDefinition.Text(
-                nameof(AzureProviderConfig.AccountName), Localized.Of("Storage account name"), isRequired: true),
+                nameof(AzureBlobProviderConfig.AccountName), Localized.Of("Storage account name"), isRequired: true),
             ConnectionFieldDefinition.Secret(
-                nameof(AzureProviderConfig.AccountKey), Localized.Of("Account key"), isRequired: true),
+                nameof(AzureBlobProviderConfig.AccountKey), Localized.Of("Account key"), isRequired: true),
             ConnectionFieldDefinition.Text(
-                nameof(AzureProviderConfig.Container), Localized.Of("Container"), isRequired: true,
+                AzureBlobProviderConfig.ContainerNameKey, Localized.Of("Container"), isRequired: true,
                 rejectedCharacters: "/\\"),
             ConnectionFieldDefinition.Text(
-                nameof(AzureProviderConfig.ServiceUrl), Localized.Of("Blob service URL"),
+                nameof(AzureBlobProviderConfig.ServiceUrl), Localized.Of("Blob service URL"),
                 helperText: Localized.Format("Leave empty for the public Azure endpoint. For Azurite give {0}, or a sovereign cloud's own URL.", "http://127.0.0.1:10000")),
             ConnectionFieldDefinition.RootPath(
                 Localized.Of("Folder path"),
@@ -291,5 +291,5 @@ public static class ConnectionFieldCatalog
 
     private static ConnectionProviderForm OAuthForm(ProviderType providerType, string displayName, string description) =>
         // Its settings come from signing in through the browser rather than being entered here, so the form has no fields.
-        new(providerType, displayName, description, System.Array.Empty<ConnectionFieldDefinition>(), authenticatesInBrowser: true);
+        new(providerType, displayName, description, System.Array.Empty<ConnectionFieldDefinition>(), signsInThroughBrowser: true);
 }
