@@ -206,11 +206,10 @@ public class ActivityLogStore
             var pattern = $"%{EscapeLike(query.Search)}%";
             entries = entries.Where(entry =>
                 EF.Functions.Like(entry.Subject, pattern, LikeEscape.ToString())
-                || EF.Functions.Like(entry.Detail, pattern, LikeEscape.ToString()));
+                || EF.Functions.Like(entry.Message, pattern, LikeEscape.ToString()));
         }
 
-        // The caller's limit, never more than the cap. EF.Constant turns it into a
-        // literal instead of a bound parameter; the filters above stay parameterised.
+        // The caller's limit, never more than the cap.
         var limit = Math.Min(query.Limit, ActivityLogQuery.MaximumLimit);
 
         // The Id tie-break gives entries sharing a timestamp a stable order, so the same query
@@ -218,7 +217,7 @@ public class ActivityLogStore
         return await entries
             .OrderByDescending(entry => entry.OccurredAtUtcTicks)
             .ThenByDescending(entry => entry.Id)
-            .Take(EF.Constant(limit))
+            .Take(limit)
             .ToListAsync(cancellationToken);
     }
 
