@@ -31,7 +31,7 @@ public sealed class DialogHostKeyPrompts : HostKeyPrompts
 
         // Only an unknown or changed key is asked about in a window; any other status is refused
         // without one.
-        if (check.Status is not (SshHostKeyStatus.Unknown or SshHostKeyStatus.Changed))
+        if (check.Status is not (SshHostKeyStatus.New or SshHostKeyStatus.Changed))
         {
             return Task.FromResult(HostKeyDecision.Refuse);
         }

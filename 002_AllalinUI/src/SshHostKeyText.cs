@@ -129,7 +129,7 @@ public static class SshHostKeyText
 
             // An unknown key only needs trusting, so the user is told to connect again and answer
             // the prompt.
-            case SshHostKeyStatus.Unknown:
+            case SshHostKeyStatus.New:
                 return Localization.Localized.Format(
                     "Allalin did not connect because the host key of {0} ({1}) has not been trusted. Connect again and check the fingerprint when Allalin asks.",
                     check.Presented.HostPattern,

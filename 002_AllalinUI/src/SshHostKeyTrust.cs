@@ -187,7 +187,7 @@ public sealed class SshHostKeyTrust(KnownHostsFile hostKeys, HostKeyPrompts prom
             {
                 // Trust is only applied to an unknown key and Replace only to a changed one; a
                 // mismatched decision falls to the refusal below.
-                case HostKeyDecision.Trust when current.Status == SshHostKeyStatus.Unknown:
+                case HostKeyDecision.Trust when current.Status == SshHostKeyStatus.New:
                     HostKeys.Trust(presented);
                     _logger.LogInformation(
                         "Trusted the new SSH host key of {Host}: {Fingerprint}",

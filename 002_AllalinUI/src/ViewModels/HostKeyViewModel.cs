@@ -16,7 +16,7 @@ public sealed partial class HostKeyViewModel : ViewModelBase
         ArgumentNullException.ThrowIfNull(check);
         // A known matching key needs no answer, so only the Unknown and Changed statuses are
         // accepted.
-        if(check.Status is not (SshHostKeyStatus.Unknown or SshHostKeyStatus.Changed))
+        if(check.Status is not (SshHostKeyStatus.New or SshHostKeyStatus.Changed))
         {
             throw new ArgumentException("Only a new or changed host key can be put to a person.", nameof(check));
         }
