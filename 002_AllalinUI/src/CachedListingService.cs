@@ -285,7 +285,7 @@ public sealed class CachedListingService : IDisposable
             var inner = provider.Provider.ListAsync(folder, cancellationToken).GetAsyncEnumerator(cancellationToken);
 
             return new FolderListingHandle(
-                FolderListingSource.Live,
+                FolderListingSource.Provider,
                 cacheWhatIsListed
                     ? new WriteThroughEnumerator(this, connection.ConnectionId, folder, inner, StampOf(connection.ConnectionId, folder))
                     : inner,

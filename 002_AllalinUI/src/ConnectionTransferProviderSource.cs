@@ -41,11 +41,11 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
     /// discarded; <see langword="null"/> uses the defaults.</param>
     /// <param name="timeProvider">Schedules the idle sweep; <see langword="null"/>
     /// uses the system clock.</param>
-    /// <param name="credentials">Tells the source when the credentials its
+    /// <param name="credentialReadiness">Tells the source when the credentials its
     /// providers were built from stop being usable.
     /// <see langword="null"/> leaves the source with no opinion.</param>
     public ConnectionTransferProviderSource(ConnectionRepository connections, ConnectionProviderFactory providerFactory, TransferProviderReuseOptions? reuse = null, TimeProvider? timeProvider = null,
-        CredentialReadiness? credentials = null)
+        CredentialReadiness? credentialReadiness = null)
     {
         ArgumentNullException.ThrowIfNull(connections);
         ArgumentNullException.ThrowIfNull(providerFactory);
@@ -56,7 +56,7 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
         // checked again.
         _reuse.Validate();
         _clock = timeProvider ?? TimeProvider.System;
-        _credentials = credentials ?? CredentialReadiness.AlwaysReady;
+        _credentials = credentialReadiness ?? CredentialReadiness.AlwaysReady;
         // The shared ready instance never locks, so it is not subscribed to; Dispose still
         // unsubscribes, which does nothing when no handler was added.
         if (!ReferenceEquals(_credentials, CredentialReadiness.AlwaysReady))
@@ -442,7 +442,7 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
     /// not the connection; a null reason, like any other reason, discards it.
     /// </summary>
     private static bool LeavesTheConnectionUsable(ErrorReason? reason) => reason
-        is ErrorReason.AuthenticationRequired or ErrorReason.PermissionDenied;
+        is ErrorReason.AuthFailure or ErrorReason.PermissionDenied;
 
     private sealed class Entry
     {

@@ -589,7 +589,7 @@ public sealed partial class CrossConnectionTransfers : IDisposable
         }
 
         var succeeded = status.RuntimeState == TransferRuntimeState.Completed;
-        var failed = status.RuntimeState == TransferRuntimeState.Error;
+        var failed = status.RuntimeState == TransferRuntimeState.Failed;
         // Only Completed and Error end a staged leg here. Any other finished state leaves the
         // staged copy and the tracking entries as they are.
         if (!succeeded && !failed)
@@ -803,9 +803,9 @@ public sealed partial class CrossConnectionTransfers : IDisposable
                 status.DestPath == copy.DestinationPath)
             .ToList();
 
-        // Only WaitingToRetry and Completed uploads in this process are recognised here. Anything
-        // else falls through to the persisted queue rows.
-        if (uploadsThisCopy.Any(status => status.RuntimeState == TransferRuntimeState.WaitingToRetry))
+        // Only uploads waiting to be retried and Completed uploads in this process are recognised
+        // here. Anything else falls through to the persisted queue rows.
+        if (uploadsThisCopy.Any(status => status.IsWaitingToBeRetried))
         {
             return UploadAlready.Waiting;
         }
@@ -826,9 +826,9 @@ public sealed partial class CrossConnectionTransfers : IDisposable
             return UploadAlready.Waiting;
         }
 
-        // Allowed counts as landed together with Completed. The staged copy is then removed
+        // Resolved counts as landed together with Completed. The staged copy is then removed
         // instead of uploaded again.
-        return queued.Any(row => row.State is TransferState.Completed or TransferState.Allowed)
+        return queued.Any(row => row.State is TransferState.Completed or TransferState.Resolved)
             ? UploadAlready.Landed
             : UploadAlready.None;
     }
@@ -898,7 +898,7 @@ public sealed partial class CrossConnectionTransfers : IDisposable
     private static bool IsUnsettled(Allalin.Core.TransferQueueItem row)
     {
         // A row waiting to be retried still counts as unsettled, so its staged copy is kept.
-        return row.State is TransferState.Pending or TransferState.Queued
+        return row.State is TransferState.Active or TransferState.Queued
             || row.IsWaitingToBeRetried;
     }
 

@@ -112,7 +112,7 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
         if (!IsUnder(root, candidate))
         {
             throw new ProviderException(
-                ErrorReason.AccessDenied,
+                ErrorReason.PermissionDenied,
                 $"\"{virtualPath}\" is outside the folder this pane is showing.",
                 scope: FailureScope.Item);
         }
@@ -418,7 +418,7 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
 
         if (Directory.Exists(to))
         {
-            return CopyResult.Failed(ErrorReason.AccessDenied, ProviderCopy.FolderInTheWayText(destinationPath));
+            return CopyResult.Failed(ErrorReason.PermissionDenied, ProviderCopy.FolderInTheWayText(destinationPath));
         }
 
         // Checked before anything is written rather than left to the final rename.
@@ -660,7 +660,7 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
     private static ErrorReason ReasonFor(Exception exception)
     {
         // Only a permission failure gets a specific reason. Every other I/O failure is Unknown.
-        return exception is UnauthorizedAccessException ? ErrorReason.AccessDenied : ErrorReason.Unknown;
+        return exception is UnauthorizedAccessException ? ErrorReason.PermissionDenied : ErrorReason.Unknown;
     }
 
     private static string Describe(Exception exception, string local)

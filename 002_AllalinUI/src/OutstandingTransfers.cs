@@ -35,7 +35,7 @@ internal sealed class OutstandingTransfers
     public static bool IsOutstanding(TransferStatus status)
     {
         TransferRuntimeState state = status.RuntimeState;
-        return state is TransferRuntimeState.Queued or TransferRuntimeState.Started or TransferRuntimeState.Progressing
+        return state is TransferRuntimeState.Queued or TransferRuntimeState.Active
             || status.IsWaitingToBeRetried;
     }
 

@@ -114,8 +114,8 @@ public class RemovedConnectionTransfers
                     {
                         // Treated as running if either the runtime or the queue says so; only
                         // those are waited for, while every unfinished one is cancelled.
-                        var running = status.RuntimeState is TransferRuntimeState.Running or TransferRuntimeState.Stopping
-                            || status.QueueState == TransferState.InProgress;
+                        var running = status.RuntimeState is TransferRuntimeState.Active
+                            || status.QueueState == TransferState.Active;
                         if (SafelyCancel(status.TransferId))
                         {
                             cancelled.Add(status.TransferId);

@@ -110,7 +110,7 @@ public sealed class ShareLinks
 
 		if (connection.IsLocal)
 		{
-			return ShareLinkResult.Failed(ErrorReason.Unsupported, LocalFileText);
+			return ShareLinkResult.Failed(ErrorReason.Unknown, LocalFileText);
 		}
 
 		// This is only the cached hint; the opened provider is asked again below, and that answer
@@ -118,7 +118,7 @@ public sealed class ShareLinks
 		if (!IsOfferedFor(connection))
 		{
 			return ShareLinkResult.Failed(
-				ErrorReason.Unsupported,
+				ErrorReason.Unknown,
 				UnsupportedText(ConnectionProviderLabel(connection.ProviderType)));
 		}
 
@@ -130,7 +130,7 @@ public sealed class ShareLinks
 				if (!opened.Provider.SupportsCapability(CapabilityFlag.ShareLinks))
 				{
 					return ShareLinkResult.Failed(
-						ErrorReason.Unsupported,
+						ErrorReason.Unknown,
 						UnsupportedText(ConnectionProviderLabel(connection.ProviderType)));
 				}
 
@@ -179,7 +179,7 @@ public sealed class ShareLinks
 		catch (NotSupportedException)
 		{
 			return ShareLinkResult.Failed(
-				ErrorReason.Unsupported,
+				ErrorReason.Unknown,
 				UnsupportedText(ConnectionProviderLabel(connection.ProviderType)));
 		}
 		catch (Exception ex)

@@ -28,13 +28,13 @@ public sealed partial class TransferEngineQueueController : TransferQueueControl
     public TransferEngineQueueController(
         TransferEngine engine,
         TimeProvider? timeProvider = null,
-        TransferQueueRepository? history = null)
+        TransferQueueRepository? queueRepository = null)
     {
         ArgumentNullException.ThrowIfNull(engine);
         _engine = engine;
         // Every queued item and dismissal reads "now" from this one source, so tests can pin time.
         _timeProvider = timeProvider ?? TimeProvider.System;
-        _history = history;
+        _history = queueRepository;
 
         // Every engine event goes through Forward, so retired-connection cleanup also runs for
         // Transfers that settle later. Dispose must remove exactly these handlers.
@@ -209,6 +209,53 @@ public sealed partial class TransferEngineQueueController : TransferQueueControl
         TransferStatus queued = await _engine.EnqueueAsync(
             TransferRequest.Create(fresh, current.Operation), cancellationToken).ConfigureAwait(false);
 
+        await SetAsideAsync(transferId).ConfigureAwait(false);
+        return queued;
+    }
+
+    /// <summary>
+    /// Retries a Transfer the engine no longer holds, from its stored row: a failed one is brought back and
+    /// put on the queue in place, a cancelled or conflicted one is queued again as a fresh Transfer.
+    /// </summary>
+    private async Task<TransferStatus> RetryFromHistoryAsync(Guid transferId, CancellationToken cancellationToken)
+    {
+        TransferQueueItem? stored = _history is null
+            ? null
+            : await _history.FindAsync(transferId, cancellationToken).ConfigureAwait(false);
+        if (stored is not { Operation: { } operation } || stored.DismissedAt is not null)
+        {
+            throw new TransferQueueUnavailableException(NoLongerOnTheQueueText);
+        }
+
+        if (!stored.IsFinished)
+        {
+            throw new TransferQueueUnavailableException(AlreadyBackOnTheQueueText);
+        }
+
+        if (stored.State is TransferState.Completed or TransferState.Resolved)
+        {
+            throw new TransferQueueUnavailableException(NothingToRetryText);
+        }
+
+        RefuseIfRetired(stored.ConnectionId);
+        if (stored.State == TransferState.Failed)
+        {
+            _engine.Restore([stored]);
+            try
+            {
+                return await _engine.RequeueFailedAsync(transferId, true, cancellationToken).ConfigureAwait(false)
+                       ?? throw new TransferQueueUnavailableException(AlreadyBackOnTheQueueText);
+            }
+            catch (InvalidOperationException)
+            {
+                throw new TransferQueueUnavailableException(AlreadyBackOnTheQueueText);
+            }
+        }
+
+        var fresh = TransferQueueItem.Create(stored.ConnectionId, stored.SourcePath, stored.DestPath, _timeProvider,
+                                             operation, stored.ExpectedRemote, followUp: null);
+        TransferStatus queued = await _engine.EnqueueAsync(TransferRequest.Create(fresh, operation), cancellationToken)
+                                             .ConfigureAwait(false);
         await SetAsideAsync(transferId).ConfigureAwait(false);
         return queued;
     }

@@ -118,11 +118,10 @@ public abstract class TransferQueueController : ITransferProgressSource
         // to Running.
         var runtime = stored.State switch
         {
-            TransferState.Failed or TransferState.Abandoned => TransferRuntimeState.Failed,
+            TransferState.Failed => TransferRuntimeState.Failed,
             TransferState.Cancelled => TransferRuntimeState.Cancelled,
-            TransferState.Succeeded => TransferRuntimeState.Completed,
-            TransferState.SucceededUnverified => TransferRuntimeState.CompletedUnverified,
-            _ => TransferRuntimeState.Running
+            TransferState.Completed => TransferRuntimeState.Completed,
+            _ => TransferRuntimeState.Active
         };
 
         return new TransferStatus(

@@ -18,7 +18,6 @@ using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
 using OpenMcdf;
 using SkiaSharp;
-using Allalin.Core.Source;
 
 namespace Allalin.UI.Previews;
 

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Allalin.Core;
 using Allalin.Data;
-using Allalin.Resilience;
 using Allalin.UI.Previews;
 
 namespace Allalin.UI.ViewModels;

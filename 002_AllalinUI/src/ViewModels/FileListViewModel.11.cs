@@ -8,8 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Data;
-using Allalin.Data.Repositories;
-using Allalin.Dialogs;
 using Allalin.Providers;
 using Allalin.Security;
 
@@ -28,7 +26,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
     }
 
     // Moves or renames a folder by moving each file in it, through the transfer queue when that is on.
-    public async Task<bool> MoveAsync(StorageItemViewModel item, string verb, ActionScope scope, string destinationPath)
+    private async Task<bool> MoveAsync(StorageItemViewModel item, string verb, ActionScope scope, string destinationPath)
     {
         // A folder cannot be moved under itself; the check runs before connecting so nothing is
         // touched.

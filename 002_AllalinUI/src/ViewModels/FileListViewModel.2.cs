@@ -3,11 +3,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 using Allalin.Data;
-using Allalin.Data.Local;
 using Allalin.Providers;
 using Allalin.Security;
-using Allalin.Core.Diagnostics;
-using Allalin.UI.Services;
 
 namespace Allalin.UI.ViewModels;
 

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Data;
 using Allalin.UI.Localization;
-using Allalin.UI.Services;
 
 namespace Allalin.UI.ViewModels
 {

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Providers;
-using Allalin.UI.Folders;
 using Allalin.UI.Previews;
 
 namespace Allalin.UI.ViewModels;
@@ -985,8 +984,8 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         TransferStatus status = args.Status;
 
         // A finished move or delete took its item away from where it was.
-        if (status.RuntimeState == TransferRuntimeState.Succeeded &&
-            (status.Operation == TransferOperation.Move || status.Operation == TransferOperation.Delete))
+        if (status.RuntimeState == TransferRuntimeState.Completed &&
+            (status.Operation == TransferOperation.Move || status.Operation == TransferOperation.DeleteRemote))
         {
             // Done before the checks below, so a finished move or delete hides its source even
             // when this pane did not queue it.
@@ -1014,7 +1013,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             watched = _watchedTransfers.Remove(status.TransferId, out uploadedFrom);
         }
 
-        if (status.RuntimeState == TransferRuntimeState.Succeeded &&
+        if (status.RuntimeState == TransferRuntimeState.Completed &&
             status.Operation == TransferOperation.Move)
         {
             // The moved item shows up where it went.
@@ -1028,7 +1027,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             return;
         }
 
-        if (status.RuntimeState != TransferRuntimeState.Succeeded ||
+        if (status.RuntimeState != TransferRuntimeState.Completed ||
             status.Operation != TransferOperation.Put)
         {
             return;

@@ -1,5 +1,4 @@
 using Allalin.Core;
-using Allalin.UI.Services;
 using Microsoft.Extensions.Logging;
 using Allalin.UI.Localization;
 using Allalin.Data;
@@ -73,10 +72,9 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
     {
         return status.RuntimeState switch
         {
-            TransferRuntimeState.Succeeded => QueuedEditState.Succeeded,
-            TransferRuntimeState.Retrying when status.NextAttemptAt is not null => QueuedEditState.RetryScheduled,
-            // A retry with nothing scheduled behind it counts as failed.
-            TransferRuntimeState.Retrying => QueuedEditState.Failed,
+            TransferRuntimeState.Completed => QueuedEditState.Succeeded,
+            TransferRuntimeState.Failed when status.NextAttemptAt is not null => QueuedEditState.RetryScheduled,
+            // A failure with no retry scheduled behind it counts as failed.
             TransferRuntimeState.Failed => QueuedEditState.Failed,
             TransferRuntimeState.Cancelled => QueuedEditState.Cancelled,
             var _ => QueuedEditState.Pending
@@ -581,7 +579,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
 
             // Success accumulates across the batch. The pane re-lists only when the last watched
             // download ends and at least one download succeeded.
-            _localDownloadLanded |= status.RuntimeState == TransferRuntimeState.Succeeded;
+            _localDownloadLanded |= status.RuntimeState == TransferRuntimeState.Completed;
             landed = _localDownloadLanded && _watchedTransfers.Count == 0;
             if (landed)
             {

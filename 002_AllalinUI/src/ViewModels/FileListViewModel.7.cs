@@ -1,7 +1,6 @@
 using System.Globalization;
 using Microsoft.Extensions.Logging;
 using Allalin.Core;
-using Allalin.Core.Resilience;
 using Allalin.Data;
 using Allalin.UI.Localization;
 

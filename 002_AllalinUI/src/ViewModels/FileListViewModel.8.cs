@@ -16,7 +16,6 @@ using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Data;
 using Allalin.Providers;
-using Allalin.Resilience;
 
 namespace Allalin.UI.ViewModels;
 

@@ -146,7 +146,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             await QueueEditsAsync(
                 scope,
                 item,
-                [.. contents.Files.Select(file => (TransferOperation.Delete, file.Path, file.Path))],
+                [.. contents.Files.Select(file => (TransferOperation.DeleteRemote, file.Path, file.Path))],
                 "deleted",
                 null,
                 contents.StoppedAtTheItemLimit,

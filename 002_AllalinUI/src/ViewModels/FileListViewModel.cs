@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Data;
-using Allalin.UI.Diagnostics;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 

@@ -444,11 +444,11 @@ public sealed partial class TransferQueueItemViewModel : ViewModelBase, IProgres
 
     public bool IsFailed => Tab == TransferQueueTab.Failed;
 
-    public bool IsFaulted => RuntimeState == TransferRuntimeState.Faulted;
+    public bool IsFaulted => RuntimeState == TransferRuntimeState.Failed;
 
     /// <summary>True for the terminal states (Completed, Failed, Cancelled, Conflicted).</summary>
     public bool IsFinished => RuntimeState is TransferRuntimeState.Completed
-        or TransferRuntimeState.Faulted
+        or TransferRuntimeState.Failed
         or TransferRuntimeState.Cancelled
         or TransferRuntimeState.Conflicted;
 
@@ -886,7 +886,7 @@ public sealed partial class TransferQueueItemViewModel : ViewModelBase, IProgres
         TransferRuntimeState.Active => Localized.Of("Active"),
         TransferRuntimeState.Paused => Localized.Of("Paused"),
         TransferRuntimeState.Completed => Localized.Of("Completed"),
-        TransferRuntimeState.Faulted => Localized.Of("Failed"),
+        TransferRuntimeState.Failed => Localized.Of("Failed"),
         TransferRuntimeState.Cancelled => Localized.Of("Cancelled"),
         TransferRuntimeState.Conflicted => Localized.Of("Conflicted"),
         _ => state.ToString()

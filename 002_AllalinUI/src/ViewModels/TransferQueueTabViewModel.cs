@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Allalin.Data.Queue;
 using Allalin.UI.Localization;
 
 namespace Allalin.UI.ViewModels;

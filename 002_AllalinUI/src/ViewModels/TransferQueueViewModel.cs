@@ -989,7 +989,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             && (workspace is null || workspace.Contains(status.ConnectionId)))
         .OrderBy(status => status.RuntimeState switch
         {
-            TransferRuntimeState.Transferring => 0,
+            TransferRuntimeState.Active => 0,
             TransferRuntimeState.Paused => 1,
             _ => 2,
         });

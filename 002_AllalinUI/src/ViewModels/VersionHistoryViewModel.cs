@@ -304,12 +304,12 @@ public sealed partial class VersionHistoryViewModel : ViewModelBase
                 Versions.Add(new VersionHistoryRow(version));
             }
 
-            // Only VersioningState.On suppresses the warning; any state other than Unknown or On
+            // Only VersioningState.Enabled suppresses the warning; any state other than Unknown or Enabled
             // is treated as "not kept".
             var versioning = result.Versioning switch
             {
                 VersioningState.Unknown => KeepingUnknownText,
-                VersioningState.On => null,
+                VersioningState.Enabled => null,
                 _ => NotKeptText,
             };
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
-using Allalin.UI.Helpers;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;

@@ -5,19 +5,12 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Allalin.Core;
-using Allalin.UI.Dialogs;
-using Allalin.UI.IconChooser;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;
 
 public partial class ContentView : UserControl
 {
-    public ContentView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one list row in code; each row gets its own NameScope so the registered names
     /// (SizeCell, TypeCell, RowActions and so on) can be looked up per row without clashing between
