@@ -440,6 +440,110 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         => item.IsFolder
             ? StorageItemProperties.FolderNotLookedIntoNote
             : StorageItemProperties.GoneNote;
+
+    /// <summary>
+    /// Opens the properties panel on <paramref name="item"/>: what the listing says at once, then the
+    /// provider's latest word on a file with its preview, or a folder's size and contents from a walk.
+    /// A newer open or a close drops what this one was still reading.
+    /// </summary>
+    private async Task PropertiesCoreAsync(StorageItemViewModel item, ActionScope scope)
+    {
+        int generation = Interlocked.Increment(ref _propertiesGeneration);
+        string connectionName = scope.Connection.Label;
+        _propertiesPath = item.Path;
+        PropertiesPreview = null;
+        PropertiesPreviewNote = null;
+        ShowDocumentPreview(null);
+        _propertiesBuild = () => StorageItemProperties.For(item.Item, connectionName, folderDetails: item.FolderDetails);
+        Properties = _propertiesBuild();
+        IsReadingProperties = true;
+        try
+        {
+            await using ConnectionProvider provider = await _providerFactory.ConnectAsync(scope.Connection, scope.Token);
+            if (item.IsFolder)
+            {
+                FolderDetails? details = item.FolderDetails;
+                string? folderNote = null;
+                if (details is null)
+                {
+                    try
+                    {
+                        RemoteFolderContents contents = await RemoteFolderWalk.ReadAsync(provider.Provider, item.Path, FolderDetailBudget, scope.Token);
+                        details = contents.ToDetails();
+                        RememberFolderDetails(item.Path, details, item);
+                    }
+                    catch (Exception exception) when (exception is not OperationCanceledException)
+                    {
+                        _logger.LogDebug(exception, "File list could not look inside {Path} for its properties", item.Path);
+                        folderNote = GoneOrUnreadableNote(item);
+                    }
+                }
+
+                if (IsCurrentProperties(generation))
+                {
+                    _propertiesBuild = () => StorageItemProperties.For(item.Item, connectionName, folderDetails: details, note: folderNote);
+                    Properties = _propertiesBuild();
+                }
+
+                return;
+            }
+
+            StorageItemMetadata metadata;
+            try
+            {
+                metadata = await provider.Provider.GetMetadataAsync(item.Path, scope.Token);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                _logger.LogDebug(exception, "File list could not read the latest details of {Path}", item.Path);
+                string note = exception is ProviderException { Reason: ErrorReason.NotFound } or FileNotFoundException
+                    ? GoneOrUnreadableNote(item)
+                    : StorageItemProperties.ProviderUnreachableNote;
+                if (IsCurrentProperties(generation))
+                {
+                    _propertiesBuild = () => StorageItemProperties.For(item.Item, connectionName, note: note);
+                    Properties = _propertiesBuild();
+                }
+
+                return;
+            }
+
+            if (!IsCurrentProperties(generation))
+            {
+                return;
+            }
+
+            _propertiesBuild = () => StorageItemProperties.For(item.Item, connectionName, metadata);
+            Properties = _propertiesBuild();
+
+            FilePreviewKind kind = FilePreviewFormats.KindOf(item.Item);
+            if (kind == FilePreviewKind.Image)
+            {
+                StorageItemPreview.PreviewRead read = await ReadPreviewAsync(provider.Provider, item, metadata, scope);
+                if (IsCurrentProperties(generation))
+                {
+                    PropertiesPreview = read.Bytes;
+                    PropertiesPreviewNote = read.Note;
+                }
+            }
+            else if (kind == FilePreviewKind.Unsupported || FilePreviews.IsDocumentPreview(kind))
+            {
+                FilePreviewRead read = await ReadDocumentPreviewAsync(provider.Provider, item, metadata, scope);
+                if (IsCurrentProperties(generation))
+                {
+                    ShowDocumentPreview(read.Content is null ? null : FilePreviewViewModel.For(read.Content, _logger));
+                    PropertiesPreviewNote = read.Note;
+                }
+            }
+        }
+        finally
+        {
+            if (IsCurrentProperties(generation))
+            {
+                IsReadingProperties = false;
+            }
+        }
+    }
     private async Task UploadCoreAsync(ActionScope scope)
     {
         // The folder the list is on, or the connection's root when nothing is open. Where the files go.
@@ -590,7 +694,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             // therefore never rely on this handle.
             await using (connection)
             {
-                if (!await OverwriteWasAcceptedAsync(connection, uploads, folder, scope).ConfigureAwait(true))
+                if (!await UploadOverwriteWasAcceptedAsync(connection, uploads, folder, scope).ConfigureAwait(true))
                 {
                     return;
                 }

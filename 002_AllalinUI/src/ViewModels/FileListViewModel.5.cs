@@ -654,9 +654,16 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         {
             // Each read-back starts now, but the chain completes only after the earlier ones, in
             // announcement order.
-            _removals = ChainAfter(_removals, ReadBackRemovalAsync(connectionId, path, announcementId));
+            _removals = Serialized(_removals, ReadBackRemovalAsync(connectionId, path, announcementId));
         }
     }
+
+    /// <summary>
+    /// Has the listing cache forget what was removed; the cache then tells every pane showing it
+    /// through <see cref="CachedListingService.ItemsRemoved"/>.
+    /// </summary>
+    private Task ReadBackRemovalAsync(Guid connectionId, string path, Guid? announcementId) =>
+        _listings.ForgetRemovedAsync(connectionId, path, announcementId, _actionCancellation.Token);
 
     private void OnRemoteItemRemoved(object? sender, RemoteItemRemovedEventArgs args)
     {
@@ -1011,7 +1018,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
                 _pendingReadBacks.Clear();
                 _pendingFolderLooks.Clear();
 
-                await ReadBackBatchAsync(current, paths, folders);
+                await RefreshUploadedRowsAsync(current, paths, folders);
             }
         }
         catch (OperationCanceledException)

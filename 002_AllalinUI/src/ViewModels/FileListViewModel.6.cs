@@ -358,7 +358,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
     {
         if (item.IsFolder)
         {
-            await FolderDeleteCoreAsync(item, scope);
+            await DeleteFolderAsync(item, scope);
             return;
         }
 
@@ -376,7 +376,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
             await QueueEditsAsync(
                 scope,
                 item,
-                new[] { (TransferOperation.Delete, item.Path, item.Path) },
+                new[] { (TransferOperation.DeleteRemote, item.Path, item.Path) },
                 "deleted",
                 null,
                 false,
@@ -445,7 +445,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
             return;
         }
 
-        await MoveFileToAsync(item, Join(folder, item.Name), scope);
+        await MoveRemoteItemAsync(item, Join(folder, item.Name), scope);
     }
 
     /// <summary>Puts up a way to name a folder and moves it there on confirmation.</summary>
@@ -473,7 +473,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
             return;
         }
 
-        await RelocateFolderAsync(item, Join(ParentOf(item.Path), newName.Trim()), "renamed", scope);
+        await MoveAsync(item, "renamed", scope, Join(ParentOf(item.Path), newName.Trim()));
     }
 
     /// <summary>Puts up a way to name a destination folder and moves it there on confirmation.</summary>
@@ -493,7 +493,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
             return;
         }
 
-        await RelocateFolderAsync(item, Join(folder, item.Name), "moved", scope);
+        await MoveAsync(item, "moved", scope, Join(folder, item.Name));
     }
 
     /// <summary>
@@ -914,8 +914,8 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
                 string destinationPath = Join(folder, row.Name);
 
                 bool relocated = row.IsFolder
-                    ? await RelocateFolderAsync(row, destinationPath, verb: "moved", scope)
-                    : await MoveFileToAsync(row, destinationPath, scope);
+                    ? await MoveAsync(row, "moved", scope, destinationPath)
+                    : await MoveRemoteItemAsync(row, destinationPath, scope);
 
                 // A failed relocation stops the batch. The count covers only what moved before it.
                 if (!relocated)
@@ -1035,7 +1035,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
                 {
                     // Asked before queueing or sending, so nothing is transferred until every
                     // overwrite has been accepted.
-                    if (!await OverwriteWasAcceptedAsync(destinationProvider, uploads, folder, scope))
+                    if (!await UploadOverwriteWasAcceptedAsync(destinationProvider, uploads, folder, scope))
                     {
                         return;
                     }
