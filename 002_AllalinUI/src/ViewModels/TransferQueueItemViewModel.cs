@@ -92,7 +92,7 @@ public sealed partial class TransferQueueItemViewModel : ViewModelBase, IProgres
     /// folder path ending in a separator still yields the folder's own name.
     /// </summary>
     public string DisplayName => LastSegmentOf(
-        Operation is TransferOperation.Upload or TransferOperation.UploadFolder ? DestPath : SourcePath);
+        Operation is TransferOperation.Upload ? DestPath : SourcePath);
 
     /// <summary>
     /// Both ends of the movement, with a one-way arrow — a copy reads

@@ -26,15 +26,15 @@ public partial class ContentView : UserControl
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         // Column widths come from the list's view model, so every row shares the same widths and
         // resizing one column moves it in all rows at once.
-        row.ColumnDefinitions.Add(BoundColumn("NameColumnWidth"));
-        row.ColumnDefinitions.Add(BoundColumn("SizeColumnWidth"));
-        row.ColumnDefinitions.Add(BoundColumn("ModifiedColumnWidth"));
-        row.ColumnDefinitions.Add(BoundColumn("TypeColumnWidth"));
-        row.ColumnDefinitions.Add(BoundColumn("ItemCountColumnWidth"));
+        row.ColumnDefinitions.Add(BoundColumn("NameColumn"));
+        row.ColumnDefinitions.Add(BoundColumn("SizeColumn"));
+        row.ColumnDefinitions.Add(BoundColumn("ModifiedColumn"));
+        row.ColumnDefinitions.Add(BoundColumn("TypeColumn"));
+        row.ColumnDefinitions.Add(BoundColumn("ItemsColumn"));
         // Star column absorbs leftover width so the actions column stays pinned to the right edge;
         // column 6 holds no cell, and the action panel goes in column 7.
         row.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
-        row.ColumnDefinitions.Add(BoundColumn("ActionsColumnWidth"));
+        row.ColumnDefinitions.Add(BoundColumn("ActionsColumn"));
 
         var icon = new PathIcon();
         row.Children.Add(icon);
@@ -49,7 +49,7 @@ public partial class ContentView : UserControl
         icon.Width = 14;
         icon.Height = 14;
         icon.VerticalAlignment = VerticalAlignment.Center;
-        icon.Bind(ToolTip.TipProperty, new Binding("KindDescription"));
+        icon.Bind(ToolTip.TipProperty, new Binding("TypeText"));
 
         var nameText = new TextBlock();
         row.Children.Add(nameText);
@@ -57,7 +57,7 @@ public partial class ContentView : UserControl
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         nameText.VerticalAlignment = VerticalAlignment.Center;
         nameText.TextTrimming = TextTrimming.CharacterEllipsis;
-        nameText.Bind(ToolTip.TipProperty, new Binding("FullPath"));
+        nameText.Bind(ToolTip.TipProperty, new Binding("Path"));
 
         var sizeCell = new TextBlock();
         row.Children.Add(sizeCell);
@@ -65,10 +65,10 @@ public partial class ContentView : UserControl
         sizeCell.Name = "SizeCell";
         scope.Register("SizeCell", sizeCell);
         sizeCell.Classes.Add("caption");
-        sizeCell.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+        sizeCell.Bind(TextBlock.TextProperty, new Binding("DisplaySize"));
         sizeCell.VerticalAlignment = VerticalAlignment.Center;
         sizeCell.HorizontalAlignment = HorizontalAlignment.Right;
-        sizeCell.Bind(ToolTip.TipProperty, new Binding("DetailsToolTip"));
+        sizeCell.Bind(ToolTip.TipProperty, new Binding("SizeTooltip"));
 
         var modifiedCell = new TextBlock();
         row.Children.Add(modifiedCell);
@@ -77,7 +77,7 @@ public partial class ContentView : UserControl
         scope.Register("ModifiedCell", modifiedCell);
         modifiedCell.Classes.Add("caption");
         modifiedCell.Classes.Add("cell");
-        modifiedCell.Bind(TextBlock.TextProperty, new Binding("ModifiedText"));
+        modifiedCell.Bind(TextBlock.TextProperty, new Binding("DisplayLastModifiedAt"));
         modifiedCell.TextTrimming = TextTrimming.CharacterEllipsis;
         modifiedCell.VerticalAlignment = VerticalAlignment.Center;
 
@@ -88,7 +88,7 @@ public partial class ContentView : UserControl
         scope.Register("TypeCell", typeCell);
         // Visibility is read from the enclosing ListBox's data context, not the row item, because
         // showing or hiding a column applies to the whole list.
-        typeCell.Bind(IsVisibleProperty, FromList("Columns.ShowTypeColumn"));
+        typeCell.Bind(IsVisibleProperty, FromList("Columns.ShowsType"));
         typeCell.Classes.Add("caption");
         typeCell.Classes.Add("cell");
         typeCell.Bind(TextBlock.TextProperty, new Binding("TypeText"));
@@ -100,14 +100,14 @@ public partial class ContentView : UserControl
         Grid.SetColumn(itemCountCell, 5);
         itemCountCell.Name = "ItemCountCell";
         scope.Register("ItemCountCell", itemCountCell);
-        itemCountCell.Bind(IsVisibleProperty, FromList("Columns.ShowItemCountColumn"));
+        itemCountCell.Bind(IsVisibleProperty, FromList("Columns.ShowsItems"));
         itemCountCell.Classes.Add("caption");
         itemCountCell.Classes.Add("cell");
-        itemCountCell.Bind(TextBlock.TextProperty, new Binding("ItemCountText"));
+        itemCountCell.Bind(TextBlock.TextProperty, new Binding("DisplayItemCount"));
         itemCountCell.VerticalAlignment = VerticalAlignment.Center;
         itemCountCell.HorizontalAlignment = HorizontalAlignment.Right;
         itemCountCell.TextTrimming = TextTrimming.CharacterEllipsis;
-        itemCountCell.Bind(ToolTip.TipProperty, new Binding("DetailsToolTip"));
+        itemCountCell.Bind(ToolTip.TipProperty, new Binding("SizeTooltip"));
 
         var actions = new StackPanel();
         row.Children.Add(actions);
@@ -121,20 +121,20 @@ public partial class ContentView : UserControl
         actions.VerticalAlignment = VerticalAlignment.Center;
         // The row's own ShowActions hides the whole button strip at once; individual buttons can
         // also hide, as the upload one does.
-        actions.Bind(IsVisibleProperty, new Binding("ShowActions"));
+        actions.Bind(IsVisibleProperty, new Binding("CanAct"));
 
-        actions.Children.Add(ActionButton("DownloadCommand", "DownloadLabel", "DownloadToolTip", StorageIconGeometry.DownloadAction));
+        actions.Children.Add(ActionButton("DownloadCommand", "DownloadActionName", "DownloadHint", StorageIconGeometry.DownloadAction));
 
-        var uploadButton = ActionButton("UploadIntoCommand", "UploadIntoLabel", "UploadIntoToolTip", StorageIconGeometry.UploadIntoAction);
+        var uploadButton = ActionButton("UploadIntoCommand", "UploadIntoActionName", "UploadIntoHint", StorageIconGeometry.UploadIntoAction);
         uploadButton.Name = "UploadIntoRowButton";
         scope.Register("UploadIntoRowButton", uploadButton);
         // Uploading only makes sense into a folder, so this button shows only for folder rows.
         uploadButton.Bind(IsVisibleProperty, new Binding("IsFolder"));
         actions.Children.Add(uploadButton);
 
-        actions.Children.Add(ActionButton("RenameCommand", "RenameLabel", "RenameToolTip", StorageIconGeometry.RenameAction));
-        actions.Children.Add(ActionButton("MoveCommand", "MoveLabel", "MoveToolTip", StorageIconGeometry.MoveAction));
-        actions.Children.Add(ActionButton("DeleteCommand", "DeleteLabel", "DeleteToolTip", StorageIconGeometry.DeleteAction));
+        actions.Children.Add(ActionButton("RenameCommand", "RenameActionName", "RenameHint", StorageIconGeometry.RenameAction));
+        actions.Children.Add(ActionButton("MoveCommand", "MoveActionName", "MoveHint", StorageIconGeometry.MoveAction));
+        actions.Children.Add(ActionButton("DeleteCommand", "DeleteActionName", "DeleteHint", StorageIconGeometry.DeleteAction));
 
         return row;
     }

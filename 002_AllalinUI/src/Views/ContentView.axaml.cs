@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -86,6 +87,7 @@ public partial class ContentView : UserControl
     public ContentView()
     {
         InitializeComponent();
+        FileRows.ItemTemplate = new FuncDataTemplate<StorageItemViewModel>((_, _) => BuildItemRow(), supportsRecycling: true);
 
         AddHandler(InputElement.PointerPressedEvent, OnPanePointerPressed,
             RoutingStrategies.Tunnel, handledEventsToo: true);

@@ -34,9 +34,9 @@ public partial class TransferQueueDrawer : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         label.Classes.Add("label");
-        // Binding paths are plain strings resolved against the DataContext, so renaming Header or
+        // Binding paths are plain strings resolved against the DataContext, so renaming Name or
         // Count only surfaces as a binding error at runtime.
-        label.Bind(TextBlock.TextProperty, new Binding("Header"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
         header.Children.Add(label);
 
         var pill = new Border();

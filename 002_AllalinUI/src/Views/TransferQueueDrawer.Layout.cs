@@ -223,8 +223,8 @@ namespace Allalin.UI.Views
             tabStrip.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tabs"));
             // The binding is two-way, so picking a tab writes ActiveTab back to the view model,
             // and setting ActiveTab in code moves the selection.
-            tabStrip.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ActiveTab") { Mode = BindingMode.TwoWay });
-            tabStrip.Bind(AutomationProperties.NameProperty, new Binding("TabStripLabel"));
+            tabStrip.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedTabItem") { Mode = BindingMode.TwoWay });
+            tabStrip.Bind(AutomationProperties.NameProperty, new Binding("TabsName"));
             // The tabs scroll sideways when they overflow, and vertical scrolling is disabled so
             // the strip stays a single row.
             ScrollViewer.SetHorizontalScrollBarVisibility(tabStrip, ScrollBarVisibility.Auto);
@@ -236,13 +236,13 @@ namespace Allalin.UI.Views
             {
                 Setters =
                 {
-                    new Setter(AutomationProperties.NameProperty, new Binding("Summary"))
+                    new Setter(AutomationProperties.NameProperty, new Binding("Label"))
                 }
             });
-            tabStrip.ItemsPanel = new FuncTemplate<Panel?>(CreateTabStripItemsPanel);
+            tabStrip.ItemsPanel = new FuncTemplate<Panel?>(CreateHorizontalItemsPanel);
             // The data template is typed, so it builds a header only for TransferQueueTabViewModel
             // items.
-            tabStrip.ItemTemplate = new FuncDataTemplate<TransferQueueTabViewModel>((_, _) => CreateTabHeader());
+            tabStrip.ItemTemplate = new FuncDataTemplate<TransferQueueTabViewModel>((_, _) => CreateGroupHeader());
             header.Children.Add(tabStrip);
 
             var failedSearchPanel = new StackPanel
@@ -256,7 +256,7 @@ namespace Allalin.UI.Views
             Grid.SetColumn(failedSearchPanel, 1);
             // The search box and its clear button live in one panel, and hiding the panel hides
             // both.
-            failedSearchPanel.Bind(IsVisibleProperty, new Binding("ShowFailedSearch"));
+            failedSearchPanel.Bind(IsVisibleProperty, new Binding("IsFailedTabSelected"));
 
             var failedSearchBox = new TextBox
             {
@@ -268,13 +268,13 @@ namespace Allalin.UI.Views
             failedSearchBox.Classes.Add("field");
             // The binding is two-way, so typing updates FailedSearchQuery, and clearing the query
             // in the view model empties the box.
-            failedSearchBox.Bind(TextBox.TextProperty, new Binding("FailedSearchQuery") { Mode = BindingMode.TwoWay });
-            failedSearchBox.Bind(TextBox.PlaceholderTextProperty, new Binding("FailedSearchPlaceholder"));
+            failedSearchBox.Bind(TextBox.TextProperty, new Binding("FailedSearchTerm") { Mode = BindingMode.TwoWay });
+            failedSearchBox.Bind(TextBox.PlaceholderTextProperty, new Binding("SearchFailedPlaceholder"));
             // The placeholder text also serves as the accessible name and the tooltip, so the
             // field stays labelled when it holds text and the placeholder is hidden.
-            failedSearchBox.Bind(AutomationProperties.NameProperty, new Binding("FailedSearchPlaceholder"));
+            failedSearchBox.Bind(AutomationProperties.NameProperty, new Binding("SearchFailedPlaceholder"));
             AutomationProperties.SetLandmarkType(failedSearchBox, AutomationLandmarkType.Search);
-            failedSearchBox.Bind(ToolTip.TipProperty, new Binding("FailedSearchPlaceholder"));
+            failedSearchBox.Bind(ToolTip.TipProperty, new Binding("SearchFailedPlaceholder"));
 
             var searchIcon = new PathIcon
             {
@@ -291,12 +291,12 @@ namespace Allalin.UI.Views
             var clearFailedSearchButton = new Button { Name = "ClearFailedSearchButton" };
             nameScope.Register("ClearFailedSearchButton", clearFailedSearchButton);
             clearFailedSearchButton.Classes.Add("quiet");
-            clearFailedSearchButton.Bind(AutomationProperties.NameProperty, new Binding("ClearFailedSearchLabel"));
-            clearFailedSearchButton.Bind(ToolTip.TipProperty, new Binding("ClearFailedSearchLabel"));
+            clearFailedSearchButton.Bind(AutomationProperties.NameProperty, new Binding("ClearSearchName"));
+            clearFailedSearchButton.Bind(ToolTip.TipProperty, new Binding("ClearSearchName"));
             clearFailedSearchButton.Bind(Button.CommandProperty, new Binding("ClearFailedSearchCommand"));
             // The clear button has its own visibility binding, so it can be hidden while the
             // search panel itself is still shown.
-            clearFailedSearchButton.Bind(IsVisibleProperty, new Binding("ShowClearFailedSearch"));
+            clearFailedSearchButton.Bind(IsVisibleProperty, new Binding("IsSearchingFailed"));
             var clearSearchIcon = new PathIcon
             {
                 Data = FindStaticResource("ConnectionManagerCloseIcon") as Geometry
@@ -308,11 +308,11 @@ namespace Allalin.UI.Views
             header.Children.Add(failedSearchPanel);
 
             header.Children.Add(CreateHeaderButton(nameScope, "CancelAllButton", 2,
-                "CancelAllButtonText", "CancelAllCommand", "CancelAllTooltip"));
+                "CancelAllText", "CancelAllCommand", "CancelAllHint"));
             header.Children.Add(CreateHeaderButton(nameScope, "ClearCompletedButton", 3,
-                "ClearCompletedButtonText", "ClearCompletedCommand", "ClearCompletedTooltip"));
+                "ClearCompletedText", "ClearCompletedCommand", "ClearCompletedHint"));
             header.Children.Add(CreateHeaderButton(nameScope, "ClearFailedButton", 4,
-                "ClearFailedButtonText", "ClearFailedTransfersCommand", "ClearFailedTransfersTooltip"));
+                "ClearFailedText", "ClearFailedCommand", "ClearFailedHint"));
 
             return header;
         }
@@ -376,9 +376,9 @@ namespace Allalin.UI.Views
             Grid.SetColumn(showFailedButton, 1);
             showFailedButton.Classes.Add("outlined");
             showFailedButton.Classes.Add("compact");
-            showFailedButton.Bind(ContentControl.ContentProperty, new Binding("ShowFailedButtonText"));
+            showFailedButton.Bind(ContentControl.ContentProperty, new Binding("ShowFailedText"));
             showFailedButton.Bind(Button.CommandProperty, new Binding("ShowFailedCommand"));
-            showFailedButton.Bind(ToolTip.TipProperty, new Binding("ShowFailedTooltip"));
+            showFailedButton.Bind(ToolTip.TipProperty, new Binding("ShowFailedHint"));
             grid.Children.Add(showFailedButton);
 
             // The dismiss buttons are neither named nor registered, so they cannot be found by
@@ -387,12 +387,12 @@ namespace Allalin.UI.Views
             Grid.SetColumn(dismissButton, 2);
             dismissButton.Classes.Add("quiet");
             dismissButton.Classes.Add("compact");
-            dismissButton.Bind(ContentControl.ContentProperty, new Binding("DismissButtonText"));
+            dismissButton.Bind(ContentControl.ContentProperty, new Binding("DismissText"));
             // The visible content is the shared DismissButtonText. The accessible name and tooltip
             // are bound separately so that each bar's dismiss button can be told apart.
-            dismissButton.Bind(AutomationProperties.NameProperty, new Binding("DismissFailureNoticeLabel"));
+            dismissButton.Bind(AutomationProperties.NameProperty, new Binding("DismissFailureNoticeName"));
             dismissButton.Bind(Button.CommandProperty, new Binding("DismissFailureNoticeCommand"));
-            dismissButton.Bind(ToolTip.TipProperty, new Binding("DismissFailureNoticeTooltip"));
+            dismissButton.Bind(ToolTip.TipProperty, new Binding("DismissFailureNoticeHint"));
             grid.Children.Add(dismissButton);
 
             return bar;
@@ -429,8 +429,8 @@ namespace Allalin.UI.Views
             Grid.SetColumn(dismissButton, 1);
             dismissButton.Classes.Add("quiet");
             dismissButton.Classes.Add("compact");
-            dismissButton.Bind(ContentControl.ContentProperty, new Binding("DismissButtonText"));
-            dismissButton.Bind(AutomationProperties.NameProperty, new Binding("DismissActionMessageLabel"));
+            dismissButton.Bind(ContentControl.ContentProperty, new Binding("DismissText"));
+            dismissButton.Bind(AutomationProperties.NameProperty, new Binding("DismissMessageName"));
             dismissButton.Bind(Button.CommandProperty, new Binding("DismissActionMessageCommand"));
             grid.Children.Add(dismissButton);
 
@@ -459,7 +459,7 @@ namespace Allalin.UI.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             nameScope.Register("EmptyStatePanel", emptyStatePanel);
-            emptyStatePanel.Bind(IsVisibleProperty, new Binding("IsEmpty"));
+            emptyStatePanel.Bind(IsVisibleProperty, new Binding("IsSelectedTabEmpty"));
 
             // The corner radius is set here in the initializer.
             var iconTile = new Border
@@ -483,7 +483,7 @@ namespace Allalin.UI.Views
             };
             nameScope.Register("EmptyState", emptyState);
             emptyState.Classes.Add("muted");
-            emptyState.Bind(TextBlock.TextProperty, new Binding("EmptyQueueMessage"));
+            emptyState.Bind(TextBlock.TextProperty, new Binding("EmptyStateText"));
             // Making the empty-state text a polite live region lets its message be announced when
             // it appears or changes.
             AutomationProperties.SetLiveSetting(emptyState, AutomationLiveSetting.Polite);
@@ -494,8 +494,8 @@ namespace Allalin.UI.Views
             var queueRows = new ListBox { Name = "QueueRows" };
             nameScope.Register("QueueRows", queueRows);
             queueRows.Classes.Add("explorerRows");
-            queueRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("QueueItems"));
-            queueRows.Bind(AutomationProperties.NameProperty, new Binding("QueueRowsLabel"));
+            queueRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleItems"));
+            queueRows.Bind(AutomationProperties.NameProperty, new Binding("TransfersName"));
             ScrollViewer.SetAllowAutoHide(queueRows, true);
             ScrollViewer.SetHorizontalScrollBarVisibility(queueRows, ScrollBarVisibility.Disabled);
             // Contained navigation keeps Tab focus cycling among the rows. Without it, focus would
@@ -503,8 +503,8 @@ namespace Allalin.UI.Views
             KeyboardNavigation.SetTabNavigation(queueRows, KeyboardNavigationMode.Contained);
             // The leading "!" negates the bound value. Both visibility bindings therefore read the
             // same IsEmpty property and cannot disagree.
-            queueRows.Bind(IsVisibleProperty, new Binding("!IsEmpty"));
-            queueRows.ItemsPanel = new FuncTemplate<Panel?>(CreateQueueRowsItemsPanel);
+            queueRows.Bind(IsVisibleProperty, new Binding("!IsSelectedTabEmpty"));
+            queueRows.ItemsPanel = new FuncTemplate<Panel?>(CreateVirtualizingItemsPanel);
             // As with the tab strip, these bindings read each row's own view model, so each row
             // gets its own accessible name and description.
             queueRows.Styles.Add(new Style(x => x.OfType<ListBoxItem>())
@@ -512,7 +512,7 @@ namespace Allalin.UI.Views
                 Setters =
                 {
                     new Setter(AutomationProperties.NameProperty, new Binding("AccessibleName")),
-                    new Setter(AutomationProperties.HelpTextProperty, new Binding("AccessibleDescription"))
+                    new Setter(AutomationProperties.HelpTextProperty, new Binding("DisplayProgressDetail"))
                 }
             });
             queueRows.ItemTemplate = new FuncDataTemplate<TransferQueueItemViewModel>((_, _) => CreateQueueRow());

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -14,6 +15,10 @@ namespace Allalin.UI.Views
         {
             // Loads the XAML layout; named controls are unavailable until this call completes.
             InitializeComponent();
+            BuildLayout();
         }
+
+        /// <summary>One queue row, from the row template the XAML keeps.</summary>
+        private Control CreateQueueRow() => ((IDataTemplate)Resources["QueueRow"]!).Build(null)!;
     }
 }
