@@ -1,5 +1,4 @@
 using Allalin.Core;
-using Allalin.UI.Services;
 using Microsoft.Extensions.Logging;
 using Allalin.UI.Localization;
 using Allalin.Data;
@@ -73,10 +72,9 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
     {
         return status.RuntimeState switch
         {
-            TransferRuntimeState.Succeeded => QueuedEditState.Succeeded,
-            TransferRuntimeState.Retrying when status.NextAttemptAt is not null => QueuedEditState.RetryScheduled,
-            // A retry with nothing scheduled behind it counts as failed.
-            TransferRuntimeState.Retrying => QueuedEditState.Failed,
+            TransferRuntimeState.Completed => QueuedEditState.Succeeded,
+            TransferRuntimeState.Failed when status.NextAttemptAt is not null => QueuedEditState.RetryScheduled,
+            // A failure with no retry scheduled behind it counts as failed.
             TransferRuntimeState.Failed => QueuedEditState.Failed,
             TransferRuntimeState.Cancelled => QueuedEditState.Cancelled,
             var _ => QueuedEditState.Pending
@@ -581,7 +579,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
 
             // Success accumulates across the batch. The pane re-lists only when the last watched
             // download ends and at least one download succeeded.
-            _localDownloadLanded |= status.RuntimeState == TransferRuntimeState.Succeeded;
+            _localDownloadLanded |= status.RuntimeState == TransferRuntimeState.Completed;
             landed = _localDownloadLanded && _watchedTransfers.Count == 0;
             if (landed)
             {
@@ -656,9 +654,16 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         {
             // Each read-back starts now, but the chain completes only after the earlier ones, in
             // announcement order.
-            _removals = ChainAfter(_removals, ReadBackRemovalAsync(connectionId, path, announcementId));
+            _removals = Serialized(_removals, ReadBackRemovalAsync(connectionId, path, announcementId));
         }
     }
+
+    /// <summary>
+    /// Has the listing cache forget what was removed; the cache then tells every pane showing it
+    /// through <see cref="CachedListingService.ItemsRemoved"/>.
+    /// </summary>
+    private Task ReadBackRemovalAsync(Guid connectionId, string path, Guid? announcementId) =>
+        _listings.ForgetRemovedAsync(connectionId, path, announcementId, _actionCancellation.Token);
 
     private void OnRemoteItemRemoved(object? sender, RemoteItemRemovedEventArgs args)
     {
@@ -1013,7 +1018,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
                 _pendingReadBacks.Clear();
                 _pendingFolderLooks.Clear();
 
-                await ReadBackBatchAsync(current, paths, folders);
+                await RefreshUploadedRowsAsync(current, paths, folders);
             }
         }
         catch (OperationCanceledException)
