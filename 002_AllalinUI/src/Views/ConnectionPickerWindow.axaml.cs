@@ -11,9 +11,17 @@ namespace Allalin.UI.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// Loads the window's markup with its names, then puts the picker's code-built list into its
+    /// scroller.
+    /// </summary>
     private void InitializeComponent()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent(loadXaml: true);
+        var pickerNames = new NameScope();
+        var pickerList = BuildConnectionPickerPanel(pickerNames);
+        NameScope.SetNameScope(pickerList, pickerNames);
+        ConnectionPickerScroller.Content = pickerList;
     }
 
     private StackPanel BuildConnectionPickerPanel(INameScope nameScope)
@@ -74,5 +82,56 @@ public partial class MainWindow : Window
         root.Children.Add(entries);
 
         return root;
+    }
+
+    /// <summary>
+    /// One picker row: a button that opens its connection, showing the connection's name, where it
+    /// is kept and whether it is open; the divider entry is a separator.
+    /// </summary>
+    private static Control BuildConnectionPickerEntryTemplate(ConnectionPickerEntry entry, INameScope nameScope)
+    {
+        if (entry?.IsSeparator == true)
+        {
+            return new Separator();
+        }
+
+        var row = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
+        // MainWindow finds the rows by this class for the picker's keyboard and click handling.
+        row.Classes.Add("connectionPickerRow");
+        row.Classes.Add("quiet");
+        row.Bind(Button.CommandProperty, new Binding("Command"));
+        row.Bind(Button.CommandParameterProperty, new Binding("ConnectionId"));
+        row.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding("AccessibleName"));
+
+        var content = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 8 };
+        row.Content = content;
+
+        var icon = new PathIcon { Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Center };
+        icon.Bind(PathIcon.DataProperty, new Binding("ProviderType") { Converter = ProviderTypeIconConverter.Instance });
+        content.Children.Add(icon);
+
+        var names = new StackPanel();
+        Grid.SetColumn(names, 1);
+        content.Children.Add(names);
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        name.Bind(TextBlock.TextProperty, new Binding("ConnectionName"));
+        names.Children.Add(name);
+        var provider = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        provider.Classes.Add("caption");
+        provider.Classes.Add("muted");
+        provider.Bind(TextBlock.TextProperty, new Binding("ProviderLabel"));
+        names.Children.Add(provider);
+
+        var status = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        status.Classes.Add("caption");
+        status.Bind(TextBlock.TextProperty, new Binding("Status"));
+        Grid.SetColumn(status, 2);
+        content.Children.Add(status);
+
+        return row;
     }
 }

@@ -8,10 +8,6 @@ using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Serilog;
-using Allalin.Core.Data;
-using Allalin.Core.FileOperations;
-using Allalin.Core.Models;
-using Allalin.Core.Navigation;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;
@@ -461,7 +457,7 @@ public partial class MainWindow : Window
         var command = shell.Shortcuts.CommandFor(args);
         // These two run before the terminal check, so they also work while a terminal is showing
         // unless it holds focus.
-        if (command is ShortcutCommand.AddConnection or ShortcutCommand.Settings)
+        if (command is ShortcutCommand.AddConnection or ShortcutCommand.OpenSettings)
         {
             RunShellCommand(command, args);
             return;

@@ -9,10 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Allalin.Core.Domain;
-using Allalin.Core.DataPortability.Imports;
-using Allalin.UI.ViewModels.Pages;
-using Allalin.UI.ViewModels.Shell;
 
 namespace Allalin.UI.Views;
 

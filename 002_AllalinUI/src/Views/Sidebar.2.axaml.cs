@@ -3,14 +3,14 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace Allalin.UI.Views;
 
 public partial class Sidebar : UserControl
 {
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+    /// <summary>The sidebar has no markup: its layout is built in code.</summary>
+    private void InitializeComponent() => BuildLayout(this);
 
     /// <summary>
     /// Builds the workspace entry in code; every binding is relative, so the caller must set
@@ -30,19 +30,19 @@ public partial class Sidebar : UserControl
 
         var editItem = new MenuItem { Name = "EditWorkspaceItem" };
         scope.Register("EditWorkspaceItem", editItem);
-        editItem.Bind(MenuItem.HeaderProperty, new Binding("EditLabel"));
+        editItem.Bind(MenuItem.HeaderProperty, new Binding("EditMenuLabel"));
         editItem.Bind(MenuItem.CommandProperty, new Binding("EditCommand"));
         menu.Items.Add(editItem);
 
         var shareItem = new MenuItem { Name = "ShareWorkspaceItem" };
         scope.Register("ShareWorkspaceItem", shareItem);
-        shareItem.Bind(MenuItem.HeaderProperty, new Binding("ShareLabel"));
+        shareItem.Bind(MenuItem.HeaderProperty, new Binding("ShareMenuLabel"));
         shareItem.Bind(MenuItem.CommandProperty, new Binding("ShareCommand"));
         menu.Items.Add(shareItem);
 
         var removeItem = new MenuItem { Name = "RemoveWorkspaceItem" };
         scope.Register("RemoveWorkspaceItem", removeItem);
-        removeItem.Bind(MenuItem.HeaderProperty, new Binding("RemoveLabel"));
+        removeItem.Bind(MenuItem.HeaderProperty, new Binding("RemoveMenuLabel"));
         removeItem.Bind(MenuItem.CommandProperty, new Binding("RemoveCommand"));
         menu.Items.Add(removeItem);
 
@@ -86,13 +86,13 @@ public partial class Sidebar : UserControl
         var marker = new TextBlock { Name = "ActiveWorkspaceMarker" };
         scope.Register("ActiveWorkspaceMarker", marker);
         marker.Classes.Add("caption");
-        marker.Bind(TextBlock.TextProperty, new Binding("ActiveMarker"));
+        marker.Bind(TextBlock.TextProperty, new Binding("ActiveText"));
         marker.VerticalAlignment = VerticalAlignment.Center;
         marker.Bind(TextBlock.ForegroundProperty, marker.GetResourceObservable("SystemControlForegroundAccentBrush"));
         // The marker is hidden unless IsActive is true, so ActiveMarker text only shows for the
         // active workspace.
         marker.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
-        marker.Bind(ToolTip.TipProperty, new Binding("ActiveMarkerToolTip"));
+        marker.Bind(ToolTip.TipProperty, new Binding("ActiveHint"));
         details.Children.Add(marker);
 
         var chip = new Border { Padding = new Thickness(5, 0, 5, 0) };

@@ -26,19 +26,19 @@ public partial class Sidebar : UserControl
         // needs its own scope, and these names cannot repeat within it.
         nameScope.Register("ConnectionMenu", connectionMenu);
 
-        AddConnectionMenuItem(connectionMenu, nameScope, "OpenConnectionItem", "OpenLabel", "OpenCommand");
+        AddConnectionMenuItem(connectionMenu, nameScope, "OpenConnectionItem", "OpenMenuLabel", "OpenCommand");
 
-        var openTerminalItem = AddConnectionMenuItem(connectionMenu, nameScope, "OpenTerminalItem", "OpenTerminalLabel", "OpenTerminalCommand");
+        var openTerminalItem = AddConnectionMenuItem(connectionMenu, nameScope, "OpenTerminalItem", "OpenTerminalMenuLabel", "OpenTerminalCommand");
         // Only this item has a visibility binding. It stays in the menu but is hidden while
         // CanOpenTerminal is false.
         openTerminalItem.Bind(Visual.IsVisibleProperty, new Binding("CanOpenTerminal"));
 
-        AddConnectionMenuItem(connectionMenu, nameScope, "EditConnectionItem", "EditLabel", "EditCommand");
-        AddConnectionMenuItem(connectionMenu, nameScope, "ChangeCredentialsItem", "ChangeCredentialsLabel", "ChangeCredentialsCommand");
-        AddConnectionMenuItem(connectionMenu, nameScope, "ShareConnectionItem", "ShareLabel", "ShareCommand");
-        AddConnectionMenuItem(connectionMenu, nameScope, "ManageSharingItem", "ManageSharingLabel", "ManageSharingCommand");
-        AddConnectionMenuItem(connectionMenu, nameScope, "RemoveConnectionItem", "RemoveLabel", "RemoveCommand");
-        AddConnectionMenuItem(connectionMenu, nameScope, "SyncConnectionItem", "SyncLabel", "SyncCommand");
+        AddConnectionMenuItem(connectionMenu, nameScope, "EditConnectionItem", "EditMenuLabel", "EditCommand");
+        AddConnectionMenuItem(connectionMenu, nameScope, "ChangeCredentialsItem", "ChangeCredentialsMenuLabel", "ChangeCredentialsCommand");
+        AddConnectionMenuItem(connectionMenu, nameScope, "ShareConnectionItem", "ShareMenuLabel", "ShareCommand");
+        AddConnectionMenuItem(connectionMenu, nameScope, "ManageSharingItem", "ManageSharingMenuLabel", "ManageSharingCommand");
+        AddConnectionMenuItem(connectionMenu, nameScope, "RemoveConnectionItem", "RemoveMenuLabel", "RemoveCommand");
+        AddConnectionMenuItem(connectionMenu, nameScope, "SyncConnectionItem", "SyncMenuLabel", "SyncCommand");
 
         var providerIcon = new PathIcon
         {
@@ -81,10 +81,10 @@ public partial class Sidebar : UserControl
         // changes to the accent brush, such as a theme switch.
         sharedMarker.Bind(TemplatedControl.ForegroundProperty, sharedMarker.GetResourceObservable("SystemControlForegroundAccentBrush"));
         sharedMarker.Bind(Visual.IsVisibleProperty, new Binding("IsShared"));
-        sharedMarker.Bind(ToolTip.TipProperty, new Binding("SharedTooltip"));
+        sharedMarker.Bind(ToolTip.TipProperty, new Binding("SharedWithText"));
         // The marker has no text of its own. Giving it the tooltip text as its automation name
         // lets screen readers announce it.
-        sharedMarker.Bind(AutomationProperties.NameProperty, new Binding("SharedTooltip"));
+        sharedMarker.Bind(AutomationProperties.NameProperty, new Binding("SharedWithText"));
 
         return row;
     }

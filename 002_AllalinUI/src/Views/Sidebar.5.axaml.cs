@@ -6,16 +6,12 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Messaging;
-using Allalin.UI.Services;
 using Allalin.UI.ViewModels;
-using Allalin.UI.ViewModels.Messages;
 
 namespace Allalin.UI.Views;
 
 public partial class Sidebar : UserControl
 {
-    public Sidebar() { InitializeComponent(); }
-
     // Item layout for a connection entry: provider icon on the left, name and caption stacked on the right.
     internal static Control BuildConnectionItem()
     {

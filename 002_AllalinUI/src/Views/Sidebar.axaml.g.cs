@@ -188,7 +188,7 @@ namespace Allalin.UI.Views
             }, "SectionHeaderText");
             Grid.SetColumn(sectionHeaderText, 0);
             AutomationProperties.SetHeadingLevel(sectionHeaderText, 2);
-            sectionHeaderText.Bind(TextBlock.TextProperty, new Binding("HeaderText"));
+            sectionHeaderText.Bind(TextBlock.TextProperty, new Binding("ActiveWorkspaceName"));
             sectionHeader.Children.Add(sectionHeaderText);
 
             var sectionAddConnectionButton = Named(new Button
@@ -197,8 +197,8 @@ namespace Allalin.UI.Views
                 Content = CreateIcon(root, "ConnectionManagerAddIcon", 10),
             }, "SectionAddConnectionButton");
             sectionAddConnectionButton.Bind(Button.CommandProperty, new Binding("AddConnectionCommand"));
-            sectionAddConnectionButton.Bind(AutomationProperties.NameProperty, new Binding("AddConnectionAutomationName"));
-            sectionAddConnectionButton.Bind(ToolTip.TipProperty, new Binding("AddConnectionToolTip"));
+            sectionAddConnectionButton.Bind(AutomationProperties.NameProperty, new Binding("AddConnectionText"));
+            sectionAddConnectionButton.Bind(ToolTip.TipProperty, new Binding("AddConnectionHint"));
             sectionHeader.Children.Add(sectionAddConnectionButton);
 
             var collapseSidebarButton = Named(new Button
@@ -207,9 +207,9 @@ namespace Allalin.UI.Views
                 Content = CreateIcon(root, "ConnectionManagerSidebarIcon", 14),
             }, "CollapseSidebarButton");
             Grid.SetColumn(collapseSidebarButton, 2);
-            collapseSidebarButton.Bind(Button.CommandProperty, new Binding("ToggleCollapseCommand"));
-            collapseSidebarButton.Bind(AutomationProperties.NameProperty, new Binding("ToggleCollapseText"));
-            collapseSidebarButton.Bind(ToolTip.TipProperty, new Binding("ToggleCollapseText"));
+            collapseSidebarButton.Bind(Button.CommandProperty, new Binding("ToggleCollapsedCommand"));
+            collapseSidebarButton.Bind(AutomationProperties.NameProperty, new Binding("CollapseToggleText"));
+            collapseSidebarButton.Bind(ToolTip.TipProperty, new Binding("CollapseToggleText"));
             sectionHeader.Children.Add(collapseSidebarButton);
 
             // Empty state
@@ -218,7 +218,7 @@ namespace Allalin.UI.Views
             sidebarRoot.Children.Add(emptyStateHost);
 
             var emptyStatePanel = Named(new StackPanel { Margin = new Thickness(12), Spacing = 8 }, "EmptyStatePanel");
-            emptyStatePanel.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
+            emptyStatePanel.Bind(Visual.IsVisibleProperty, new Binding("ShowsEmptyState"));
             emptyStateHost.Children.Add(emptyStatePanel);
 
             var emptyStateIllustration = Named(new EmptyStateIllustration
@@ -226,7 +226,7 @@ namespace Allalin.UI.Views
                 MaxWidth = 120,
                 HorizontalAlignment = HorizontalAlignment.Left,
             }, "EmptyStateIllustration");
-            emptyStateIllustration.Bind(EmptyStateIllustration.KindProperty, new Binding("EmptyStateKind"));
+            emptyStateIllustration.Bind(EmptyStateIllustration.KindProperty, new Binding("EmptyStateIllustration"));
             emptyStatePanel.Children.Add(emptyStateIllustration);
 
             var emptyStateText = Named(new TextBlock { TextWrapping = TextWrapping.Wrap }, "EmptyStateText");
@@ -235,9 +235,9 @@ namespace Allalin.UI.Views
             emptyStatePanel.Children.Add(emptyStateText);
 
             var emptyStateAddConnectionButton = Named(new Button { HorizontalAlignment = HorizontalAlignment.Left }, "EmptyStateAddConnectionButton");
-            emptyStateAddConnectionButton.Bind(ContentControl.ContentProperty, new Binding("AddConnectionAutomationName"));
+            emptyStateAddConnectionButton.Bind(ContentControl.ContentProperty, new Binding("AddConnectionText"));
             emptyStateAddConnectionButton.Bind(Button.CommandProperty, new Binding("AddConnectionCommand"));
-            emptyStateAddConnectionButton.Bind(ToolTip.TipProperty, new Binding("AddConnectionToolTip"));
+            emptyStateAddConnectionButton.Bind(ToolTip.TipProperty, new Binding("AddConnectionHint"));
             emptyStatePanel.Children.Add(emptyStateAddConnectionButton);
 
             // Workspace tree and shared sections
@@ -267,22 +267,22 @@ namespace Allalin.UI.Views
                 Spacing = 8,
                 VerticalAlignment = VerticalAlignment.Top,
             };
-            loadFailurePanel.Bind(Visual.IsVisibleProperty, new Binding("LoadFailureText") { Converter = StringConverters.IsNotNullOrEmpty });
+            loadFailurePanel.Bind(Visual.IsVisibleProperty, new Binding("LoadFailureMessage") { Converter = StringConverters.IsNotNullOrEmpty });
             treeHost.Children.Add(loadFailurePanel);
 
             var loadFailureText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            loadFailureText.Bind(TextBlock.TextProperty, new Binding("LoadFailureText"));
+            loadFailureText.Bind(TextBlock.TextProperty, new Binding("LoadFailureMessage"));
             AutomationProperties.SetLiveSetting(loadFailureText, AutomationLiveSetting.Assertive);
             loadFailurePanel.Children.Add(loadFailureText);
 
             var loadRetryButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
-            loadRetryButton.Bind(ContentControl.ContentProperty, new Binding("LoadRetryLabel"));
-            loadRetryButton.Bind(Button.CommandProperty, new Binding("LoadRetryCommand"));
+            loadRetryButton.Bind(ContentControl.ContentProperty, new Binding("RetryText"));
+            loadRetryButton.Bind(Button.CommandProperty, new Binding("LoadCommand"));
             loadFailurePanel.Children.Add(loadRetryButton);
 
             var workspaceTree = Named(new AccessibleTreeView { Padding = new Thickness(6) }, "WorkspaceTree");
             workspaceTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Workspaces"));
-            workspaceTree.Bind(AutomationProperties.NameProperty, new Binding("WorkspaceTreeAutomationName"));
+            workspaceTree.Bind(AutomationProperties.NameProperty, new Binding("TreeName"));
             workspaceTree.Bind(TreeView.SelectedItemProperty, new Binding("SelectedNode") { Mode = BindingMode.TwoWay });
             workspaceTree.Bind(Visual.IsVisibleProperty, new Binding("!IsLoading"));
             workspaceTree.Styles.Add(new Style(x => x.OfType<TreeViewItem>())
@@ -293,8 +293,8 @@ namespace Allalin.UI.Views
                     new Setter(AutomationProperties.NameProperty, new Binding("TooltipText")),
                 }
             });
-            workspaceTree.DataTemplates.Add(new FuncTreeDataTemplate<WorkspaceNodeViewModel>((_, _) => BuildWorkspaceNodeItem(), node => node.Children));
-            workspaceTree.DataTemplates.Add(new FuncDataTemplate<ConnectionNodeViewModel>((_, _) => BuildConnectionNodeItem()));
+            workspaceTree.DataTemplates.Add(new FuncTreeDataTemplate<WorkspaceNodeViewModel>((_, _) => BuildWorkspaceHeader(), node => node.Connections));
+            workspaceTree.DataTemplates.Add(new FuncDataTemplate<ConnectionNodeViewModel>((_, scope) => BuildConnectionRow(scope)));
             treeHost.Children.Add(workspaceTree);
 
             var sharedHost = new Panel { Classes = { "expandedOnly" } };
@@ -307,7 +307,7 @@ namespace Allalin.UI.Views
                 Margin = new Thickness(10, 2, 10, 0),
             }, "SharedSectionsFrame");
             sharedSectionsFrame.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("AllalinCardBorderBrush"));
-            sharedSectionsFrame.Bind(Visual.IsVisibleProperty, new Binding("IsSharingAvailable"));
+            sharedSectionsFrame.Bind(Visual.IsVisibleProperty, new Binding("ShowsSharedResources"));
             sharedHost.Children.Add(sharedSectionsFrame);
 
             var sharedSections = Named(new ScrollViewer
@@ -318,7 +318,7 @@ namespace Allalin.UI.Views
             sharedSectionsFrame.Child = sharedSections;
 
             var sharedContent = new StackPanel { Margin = new Thickness(0, 3, 0, 4), Spacing = 1 };
-            sharedContent.Bind(StyledElement.DataContextProperty, new Binding("SharedWorkspaces"));
+            sharedContent.Bind(StyledElement.DataContextProperty, new Binding("SharedResources"));
             sharedSections.Content = sharedContent;
 
             // Shared with me header
@@ -327,7 +327,7 @@ namespace Allalin.UI.Views
 
             var sharedWithMeToggle = Named(new Button { Classes = { "quiet", "sharedHeader" } }, "SharedWithMeToggle");
             sharedWithMeToggle.Bind(Button.CommandProperty, new Binding("ToggleSharedWithMeCommand"));
-            sharedWithMeToggle.Bind(AutomationProperties.NameProperty, new Binding("ExpandReviewSharedWorkspacesTitle"));
+            sharedWithMeToggle.Bind(AutomationProperties.NameProperty, new Binding("SharedWithMeToggleName"));
             sharedWithMeHeaderRow.Children.Add(sharedWithMeToggle);
 
             var sharedWithMeToggleContent = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto") };
@@ -354,14 +354,14 @@ namespace Allalin.UI.Views
             }, "InvitationsWaitingBadge");
             Grid.SetColumn(invitationsWaitingBadge, 2);
             invitationsWaitingBadge.Bind(ToolTip.TipProperty, new Binding("InvitationsWaitingText"));
-            invitationsWaitingBadge.Bind(Visual.IsVisibleProperty, new Binding("HasInvitationsWaiting"));
+            invitationsWaitingBadge.Bind(Visual.IsVisibleProperty, new Binding("ShowsInvitations"));
             sharedWithMeToggleContent.Children.Add(invitationsWaitingBadge);
 
             var invitationsBadgeContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
             invitationsWaitingBadge.Child = invitationsBadgeContent;
             invitationsBadgeContent.Children.Add(new Ellipse { Classes = { "invitationDot" } });
             var invitationsWaitingCount = new TextBlock { Classes = { "caption", "attention" } };
-            invitationsWaitingCount.Bind(TextBlock.TextProperty, new Binding("InvitationsWaitingCount"));
+            invitationsWaitingCount.Bind(TextBlock.TextProperty, new Binding("InvitationsWaitingCountText"));
             invitationsBadgeContent.Children.Add(invitationsWaitingCount);
 
             var sharedWithMeCountChip = new Border
@@ -372,7 +372,7 @@ namespace Allalin.UI.Views
             };
             Grid.SetColumn(sharedWithMeCountChip, 3);
             var sharedWithMeCount = new TextBlock { Classes = { "caption", "muted" } };
-            sharedWithMeCount.Bind(TextBlock.TextProperty, new Binding("SharedWithMeCount"));
+            sharedWithMeCount.Bind(TextBlock.TextProperty, new Binding("SharedWithMeCountText"));
             sharedWithMeCountChip.Child = sharedWithMeCount;
             sharedWithMeToggleContent.Children.Add(sharedWithMeCountChip);
 
@@ -382,9 +382,9 @@ namespace Allalin.UI.Views
                 Content = CreateIcon(root, "ConnectionManagerRetryIcon", 12),
             }, "RefreshSharedButton");
             Grid.SetColumn(refreshSharedButton, 1);
-            refreshSharedButton.Bind(Button.CommandProperty, new Binding("RefreshSharedCommand"));
-            refreshSharedButton.Bind(AutomationProperties.NameProperty, new Binding("RefreshSharedAutomationName"));
-            refreshSharedButton.Bind(ToolTip.TipProperty, new Binding("RefreshSharedAutomationName"));
+            refreshSharedButton.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
+            refreshSharedButton.Bind(AutomationProperties.NameProperty, new Binding("RefreshText"));
+            refreshSharedButton.Bind(ToolTip.TipProperty, new Binding("RefreshText"));
             sharedWithMeHeaderRow.Children.Add(refreshSharedButton);
 
             // Shared with me body
@@ -399,17 +399,17 @@ namespace Allalin.UI.Views
                 TextWrapping = TextWrapping.Wrap,
             }, "NothingSharedWithMeText");
             nothingSharedWithMeText.Bind(TextBlock.TextProperty, new Binding("NothingSharedWithMeText"));
-            nothingSharedWithMeText.Bind(Visual.IsVisibleProperty, new Binding("IsNothingSharedWithMe"));
+            nothingSharedWithMeText.Bind(Visual.IsVisibleProperty, new Binding("ShowsNothingSharedWithMe"));
             sharedWithMeBody.Children.Add(nothingSharedWithMeText);
 
-            sharedWithMeBody.Children.Add(CreateErrorText("SharedWithMeErrorText"));
+            sharedWithMeBody.Children.Add(CreateErrorText("SharedWithMeFailure"));
 
             var invitationsWaitingRow = Named(new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                 Margin = new Thickness(8, 2, 8, 2),
             }, "InvitationsWaitingRow");
-            invitationsWaitingRow.Bind(Visual.IsVisibleProperty, new Binding("HasInvitationsWaiting"));
+            invitationsWaitingRow.Bind(Visual.IsVisibleProperty, new Binding("ShowsInvitations"));
             sharedWithMeBody.Children.Add(invitationsWaitingRow);
 
             var invitationsWaitingText = new TextBlock
@@ -424,14 +424,14 @@ namespace Allalin.UI.Views
 
             var reviewInvitationsButton = Named(new Button { Margin = new Thickness(6, 0, 0, 0) }, "ReviewInvitationsButton");
             Grid.SetColumn(reviewInvitationsButton, 1);
-            reviewInvitationsButton.Bind(ContentControl.ContentProperty, new Binding("ReviewInvitationsText"));
+            reviewInvitationsButton.Bind(ContentControl.ContentProperty, new Binding("ReviewText"));
             reviewInvitationsButton.Bind(Button.CommandProperty, new Binding("ReviewInvitationsCommand"));
             reviewInvitationsButton.Bind(Visual.IsVisibleProperty, new Binding("CanReviewInvitations"));
             invitationsWaitingRow.Children.Add(reviewInvitationsButton);
 
             var sharedWithMeList = Named(new ItemsControl(), "SharedWithMeList");
             sharedWithMeList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SharedWithMe"));
-            sharedWithMeList.Bind(AutomationProperties.NameProperty, new Binding("SharedWithMeAutomationName"));
+            sharedWithMeList.Bind(AutomationProperties.NameProperty, new Binding("SharedWithMeListName"));
             sharedWithMeList.DataTemplates.Add(new FuncDataTemplate<SharedWorkspaceEntryViewModel>((_, _) => BuildSharedWorkspaceEntry()));
             sharedWithMeList.DataTemplates.Add(new FuncDataTemplate<SharedConnectionEntryViewModel>((_, _) => BuildSharedConnectionEntry()));
             sharedWithMeBody.Children.Add(sharedWithMeList);
@@ -439,7 +439,7 @@ namespace Allalin.UI.Views
             // Shared by me header
             var sharedByMeToggle = Named(new Button { Classes = { "quiet", "sharedHeader" } }, "SharedByMeToggle");
             sharedByMeToggle.Bind(Button.CommandProperty, new Binding("ToggleSharedByMeCommand"));
-            sharedByMeToggle.Bind(AutomationProperties.NameProperty, new Binding("SharedByMeToggleAutomationName"));
+            sharedByMeToggle.Bind(AutomationProperties.NameProperty, new Binding("SharedByMeToggleName"));
             sharedContent.Children.Add(sharedByMeToggle);
 
             var sharedByMeToggleContent = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
@@ -466,7 +466,7 @@ namespace Allalin.UI.Views
             };
             Grid.SetColumn(sharedByMeCountChip, 2);
             var sharedByMeCount = new TextBlock { Classes = { "caption", "muted" } };
-            sharedByMeCount.Bind(TextBlock.TextProperty, new Binding("SharedByMeCount"));
+            sharedByMeCount.Bind(TextBlock.TextProperty, new Binding("SharedByMeCountText"));
             sharedByMeCountChip.Child = sharedByMeCount;
             sharedByMeToggleContent.Children.Add(sharedByMeCountChip);
 
@@ -482,7 +482,7 @@ namespace Allalin.UI.Views
                 TextWrapping = TextWrapping.Wrap,
             }, "NothingSharedByMeText");
             nothingSharedByMeText.Bind(TextBlock.TextProperty, new Binding("NothingSharedByMeText"));
-            nothingSharedByMeText.Bind(Visual.IsVisibleProperty, new Binding("IsNothingSharedByMe"));
+            nothingSharedByMeText.Bind(Visual.IsVisibleProperty, new Binding("ShowsNothingSharedByMe"));
             sharedByMeBody.Children.Add(nothingSharedByMeText);
 
             var recipientsUnreadableText = Named(new TextBlock
@@ -492,17 +492,17 @@ namespace Allalin.UI.Views
                 TextWrapping = TextWrapping.Wrap,
             }, "RecipientsUnreadableText");
             recipientsUnreadableText.Bind(TextBlock.TextProperty, new Binding("RecipientsUnreadableText"));
-            recipientsUnreadableText.Bind(Visual.IsVisibleProperty, new Binding("HasUnreadableRecipients"));
+            recipientsUnreadableText.Bind(Visual.IsVisibleProperty, new Binding("RecipientsUnreadable"));
             sharedByMeBody.Children.Add(recipientsUnreadableText);
 
-            sharedByMeBody.Children.Add(CreateErrorText("SharedByMeErrorText"));
+            sharedByMeBody.Children.Add(CreateErrorText("SharedByMeFailure"));
 
             var sharedByMeList = Named(new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<SharedByMeEntryViewModel>((_, _) => BuildSharedByMeEntry()),
             }, "SharedByMeList");
             sharedByMeList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SharedByMe"));
-            sharedByMeList.Bind(AutomationProperties.NameProperty, new Binding("SharedByMeAutomationName"));
+            sharedByMeList.Bind(AutomationProperties.NameProperty, new Binding("SharedByMeListName"));
             sharedByMeBody.Children.Add(sharedByMeList);
 
             // Action failure
@@ -512,18 +512,18 @@ namespace Allalin.UI.Views
                 Spacing = 4,
             }, "ActionFailurePanel");
             Grid.SetRow(actionFailurePanel, 3);
-            actionFailurePanel.Bind(Visual.IsVisibleProperty, new Binding("ActionFailureText") { Converter = StringConverters.IsNotNullOrEmpty });
+            actionFailurePanel.Bind(Visual.IsVisibleProperty, new Binding("ActionFailureMessage") { Converter = StringConverters.IsNotNullOrEmpty });
             sidebarRoot.Children.Add(actionFailurePanel);
 
             var actionFailureText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            actionFailureText.Bind(TextBlock.TextProperty, new Binding("ActionFailureText"));
+            actionFailureText.Bind(TextBlock.TextProperty, new Binding("ActionFailureMessage"));
             AutomationProperties.SetLiveSetting(actionFailureText, AutomationLiveSetting.Assertive);
             actionFailureText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("SystemControlErrorTextForegroundBrush"));
             actionFailurePanel.Children.Add(actionFailureText);
 
             var actionRetryButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
-            actionRetryButton.Bind(ContentControl.ContentProperty, new Binding("ActionRetryLabel"));
-            actionRetryButton.Bind(Button.CommandProperty, new Binding("ActionRetryCommand"));
+            actionRetryButton.Bind(ContentControl.ContentProperty, new Binding("DismissText"));
+            actionRetryButton.Bind(Button.CommandProperty, new Binding("DismissActionFailureCommand"));
             actionFailurePanel.Children.Add(actionRetryButton);
 
             NameScope.SetNameScope(root, nameScope);
