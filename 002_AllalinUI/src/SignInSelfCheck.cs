@@ -64,7 +64,12 @@ public static class SignInSelfCheck
         bool providerUnreachable = false;
         foreach (ProviderType providerType in BuiltInOAuthClients.Providers)
         {
-            OAuthServiceDefinition service = OAuthServices.For(providerType);
+            // A provider with no sign-in definition in this build has no sign-in to check.
+            if (OAuthServices.For(providerType) is not { } service)
+            {
+                continue;
+            }
+
             // A method is required only if it appears in Required; any other method counts as
             // optional.
             bool required = Required.Contains(providerType);
