@@ -63,7 +63,7 @@ public sealed class WorkspaceStorageDetector : IDisposable
                             connection.Name ?? connection.RootPath,
                             string.IsNullOrWhiteSpace(connection.LocalFolderPath) ? null : connection.LocalFolderPath)),
                 ],
-                HasLocalStorage: Directory.Exists(LocalBrowsing.HomeFolder()));
+                HasLocalStorage: Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)));
         }
 
         if (detection != Volatile.Read(ref _detections) || storage == Current)
