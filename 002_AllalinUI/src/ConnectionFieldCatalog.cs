@@ -136,7 +136,7 @@ public static class ConnectionFieldCatalog
         var fields = new[]
         {
             ConnectionFieldDefinition.Text(
-                nameof(GcsProviderConfig.Bucket), Localized.Of("Bucket"), isRequired: true,
+                GcsProviderConfig.BucketNameKey, Localized.Of("Bucket"), isRequired: true,
                 rejectedCharacters: "/\\"),
             ConnectionFieldDefinition.Choice(
                 GoogleAuthMethodKey, Localized.Of("Authenticate with"),
@@ -225,11 +225,11 @@ public static class ConnectionFieldCatalog
                 nameof(FtpProviderConfig.EncryptionMode), Localized.Of("Encryption"),
                 new[]
                 {
-                    new ConnectionFieldChoice(nameof(FtpTlsMode.Explicit), Localized.Of("FTPS (explicit TLS)")),
-                    new ConnectionFieldChoice(nameof(FtpTlsMode.Implicit), Localized.Of("FTPS (implicit TLS)")),
-                    new ConnectionFieldChoice(nameof(FtpTlsMode.None), Localized.Of("Plain FTP (no encryption)"))
+                    new ConnectionFieldChoice(nameof(FtpEncryption.Explicit), Localized.Of("FTPS (explicit TLS)")),
+                    new ConnectionFieldChoice(nameof(FtpEncryption.Implicit), Localized.Of("FTPS (implicit TLS)")),
+                    new ConnectionFieldChoice(nameof(FtpEncryption.None), Localized.Of("Plain FTP (no encryption)"))
                 },
-                defaultValue: nameof(FtpTlsMode.Explicit),
+                defaultValue: nameof(FtpEncryption.Explicit),
                 helperText: Localized.Of("Plain FTP sends the password and every byte in the clear.")),
             ConnectionFieldDefinition.RootPath(
                 Localized.Of("Remote directory"),

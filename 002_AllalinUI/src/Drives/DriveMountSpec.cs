@@ -667,7 +667,7 @@ public sealed class DriveMountSpec
             settings["key_file"] = privateKeyPath;
 
             // An empty passphrase is left out, so rclone treats the key as unencrypted.
-            if (sftp.Passphrase is { Length: > 0 } passphrase)
+            if (sftp.PrivateKeyPassphrase is { Length: > 0 } passphrase)
             {
                 var obscured = RcloneObscure.Obscure(passphrase);
                 settings["key_file_pass"] = obscured;
