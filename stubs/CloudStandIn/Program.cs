@@ -12,6 +12,11 @@ using Microsoft.AspNetCore.Http.Features;
 var settings = Settings.FromEnvironment();
 Directory.CreateDirectory(settings.DataDirectory);
 var certificate = Certificates.ServerCertificate(settings.DataDirectory, Hosts.All);
+// Upload sessions live only as long as the program, so bytes left over from an earlier run are dropped.
+foreach (var leftover in Directory.EnumerateFiles(settings.Folder("sessions"), "*.part"))
+{
+    File.Delete(leftover);
+}
 
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.Logging.ClearProviders();
