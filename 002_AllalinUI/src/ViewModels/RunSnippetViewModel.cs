@@ -511,7 +511,7 @@ public sealed partial class RunSnippetViewModel : ViewModelBase
         // name is logged only for remote tabs.
         _activity.Record(
             ActivityKind.SnippetRun,
-            outcome.Succeeded ? ActivityOutcome.Completed : ActivityOutcome.Failed,
+            outcome.Succeeded ? ActivityOutcome.Success : ActivityOutcome.Failure,
             summary,
             tab.RemoteConnectionId,
             tab.IsRemote ? tab.Title : null,

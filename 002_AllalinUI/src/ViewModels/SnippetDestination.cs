@@ -61,7 +61,7 @@ public sealed class SnippetDestination
             // Connecting is checked only when not live; any other state reads as not connected.
             return tab.IsLive
                 ? Localized.Format("{0} · connected", tab.ShellName)
-                : tab.State == ConnectionState.Connecting
+                : tab.State == TerminalTabState.Starting
                     ? Localized.Format("{0} · connecting", tab.ShellName)
                     : Localized.Format("{0} · not connected", tab.ShellName);
         }

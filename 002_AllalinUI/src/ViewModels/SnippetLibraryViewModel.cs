@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Allalin.Core;
 using Allalin.UI.Localization;
-using Allalin.UI.Services;
 using Microsoft.Extensions.Logging;
 
 namespace Allalin.UI.ViewModels;

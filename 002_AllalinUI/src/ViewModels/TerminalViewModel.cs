@@ -1,8 +1,4 @@
-using Allalin.Data.Models;
-using Allalin.Data.Repositories;
 using Allalin.Security;
-using Allalin.UI.Services;
-using Allalin.UI.Services.Snippets;
 
 namespace Allalin.UI.ViewModels;
 
