@@ -210,6 +210,17 @@ public class AzureBlobProviderTests : ProviderJobTests
     }
 
     [Fact]
+    public async Task Version_history_where_the_account_keeps_none_says_so()
+    {
+        await UploadTextAsync(Folder + "/draft.txt", "first");
+
+        var history = await ((AzureBlobProvider)Provider).ListVersionsAsync(Folder + "/draft.txt", Token);
+
+        Assert.True(history.IsUnavailable, history.ErrorMessage);
+        Assert.Contains("versioning is not turned on", history.ErrorMessage);
+    }
+
+    [Fact]
     public async Task A_wrong_account_key_fails_the_connect_as_an_authentication_failure()
     {
         var settings = Settings();
