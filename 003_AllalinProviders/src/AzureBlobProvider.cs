@@ -17,7 +17,7 @@ namespace Allalin.Providers;
 /// MD5-validated blocks and committed at the end, so an interrupted upload can be resumed.
 /// Downloads are ranged, so they can resume from an offset.
 /// </summary>
-public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUploadProvider, IAsyncDisposable, IDisposable
+public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUploadProvider, IVersionHistoryProvider, IAsyncDisposable, IDisposable
 {
     private readonly Func<AzureBlobProviderConfig, BlobContainerClient> _containerFactory;
     private readonly int? _maxResultsPerPage;

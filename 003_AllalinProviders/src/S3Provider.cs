@@ -8,7 +8,7 @@ using Allalin.Core;
 namespace Allalin.Providers;
 
 /// <summary>A cloud provider that stores files as objects in an AWS S3 bucket or any service that implements the same API.</summary>
-public sealed partial class S3Provider : ICloudProvider, IResumableUploadProvider, IAsyncDisposable, IDisposable {
+public sealed partial class S3Provider : ICloudProvider, IResumableUploadProvider, IVersionHistoryProvider, IAsyncDisposable, IDisposable {
   /// <summary>
   /// SupportsCapability reports exactly this set.
   /// </summary>

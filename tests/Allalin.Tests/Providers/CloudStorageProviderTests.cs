@@ -117,12 +117,12 @@ public class S3ProviderTests : ProviderJobTests
         await UploadTextAsync(Folder + "/draft.txt", "first");
         await UploadTextAsync(Folder + "/draft.txt", "second");
 
-        var history = await S3.ListVersionsAsync(Folder + "/draft.txt", Token);
+        var history = await ((IVersionHistoryProvider)Provider).ListVersionsAsync(Folder + "/draft.txt", Token);
         Assert.True(history.IsSuccess, history.ErrorMessage);
         Assert.Equal(2, history.Versions.Count);
         var first = history.Versions.Single(version => !version.IsCurrent);
 
-        var restored = await S3.RestoreVersionAsync(Folder + "/draft.txt", first.VersionId!, Token);
+        var restored = await ((IVersionHistoryProvider)Provider).RestoreVersionAsync(Folder + "/draft.txt", first.VersionId!, Token);
 
         Assert.True(restored.IsSuccess, restored.ErrorMessage);
         Assert.Equal("first", await DownloadTextAsync(Folder + "/draft.txt"));
@@ -214,7 +214,7 @@ public class AzureBlobProviderTests : ProviderJobTests
     {
         await UploadTextAsync(Folder + "/draft.txt", "first");
 
-        var history = await ((AzureBlobProvider)Provider).ListVersionsAsync(Folder + "/draft.txt", Token);
+        var history = await ((IVersionHistoryProvider)Provider).ListVersionsAsync(Folder + "/draft.txt", Token);
 
         Assert.True(history.IsUnavailable, history.ErrorMessage);
         Assert.Contains("versioning is not turned on", history.ErrorMessage);
