@@ -1,11 +1,11 @@
-namespace Allalin.Providers;
+namespace Allalin.Core;
 
 /// <summary>
 /// The life of one provider instance: every public call runs as an operation whose token also ends
 /// when the provider is disposed, and disposal waits for the operations still running before it
 /// releases what the provider holds.
 /// </summary>
-internal sealed class ProviderLifetime
+public sealed class ProviderLifetime
 {
     /// <summary>How long disposal waits for running operations when the owner does not say.</summary>
     private static readonly TimeSpan DefaultDrainTimeout = TimeSpan.FromSeconds(10);
@@ -40,7 +40,7 @@ internal sealed class ProviderLifetime
     /// Starts an operation. Its token ends with <paramref name="cancellationToken"/> or with the
     /// provider's disposal, whichever comes first; disposing the operation ends it.
     /// </summary>
-    public Operation Begin(CancellationToken cancellationToken)
+    public ProviderOperation Begin(CancellationToken cancellationToken)
     {
         lock (_sync)
         {
@@ -48,7 +48,7 @@ internal sealed class ProviderLifetime
             _running++;
         }
 
-        return new Operation(this, CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _disposing.Token));
+        return new ProviderOperation(this, CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _disposing.Token));
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ internal sealed class ProviderLifetime
         }
     }
 
-    private void End()
+    internal void End()
     {
         lock (_sync)
         {
@@ -124,32 +124,32 @@ internal sealed class ProviderLifetime
             }
         }
     }
+}
 
-    /// <summary>One running call of the provider.</summary>
-    public sealed class Operation : IDisposable
+/// <summary>One running call of the provider.</summary>
+public sealed class ProviderOperation : IDisposable
+{
+    private readonly ProviderLifetime _lifetime;
+    private readonly CancellationTokenSource _linked;
+    private int _ended;
+
+    internal ProviderOperation(ProviderLifetime lifetime, CancellationTokenSource linked)
     {
-        private readonly ProviderLifetime _lifetime;
-        private readonly CancellationTokenSource _linked;
-        private int _ended;
+        _lifetime = lifetime;
+        _linked = linked;
+    }
 
-        internal Operation(ProviderLifetime lifetime, CancellationTokenSource linked)
+    /// <summary>Ends with the caller's token or with the provider's disposal.</summary>
+    public CancellationToken Token => _linked.Token;
+
+    public void Dispose()
+    {
+        if (Interlocked.Exchange(ref _ended, 1) != 0)
         {
-            _lifetime = lifetime;
-            _linked = linked;
+            return;
         }
 
-        /// <summary>Ends with the caller's token or with the provider's disposal.</summary>
-        public CancellationToken Token => _linked.Token;
-
-        public void Dispose()
-        {
-            if (Interlocked.Exchange(ref _ended, 1) != 0)
-            {
-                return;
-            }
-
-            _linked.Dispose();
-            _lifetime.End();
-        }
+        _linked.Dispose();
+        _lifetime.End();
     }
 }
