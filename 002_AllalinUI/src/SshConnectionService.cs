@@ -354,7 +354,7 @@ public sealed class SshConnectionService : IDisposable
 			var saved = await _connections.FindConnectionAsync(connectionId, token).ConfigureAwait(false);
 			if (saved is null)
 			{
-				return Fail(entry, ConnectionGoneText, ErrorReason.PathNotFound);
+				return Fail(entry, ConnectionGoneText, ErrorReason.NotFound);
 			}
 
 			if (saved.ProviderType is not ProviderType.Ssh)
@@ -408,7 +408,7 @@ public sealed class SshConnectionService : IDisposable
 					// failure.
 					token.ThrowIfCancellationRequested();
 					_logger.LogInformation("The SSH connection {ConnectionId} did not answer within {Timeout}", connectionId, ConnectTimeout);
-					return Fail(entry, TimedOutTextFor(ConnectTimeout), ErrorReason.Unavailable);
+					return Fail(entry, TimedOutTextFor(ConnectTimeout), ErrorReason.NetworkFailure);
 				}
 				catch (ProviderUnavailableException ex)
 				{
@@ -447,14 +447,14 @@ public sealed class SshConnectionService : IDisposable
 						// Each failure path disposes the provider before reporting, because
 						// nothing else holds it yet and the session would otherwise stay open.
 						await provider.DisposeAsync().ConfigureAwait(false);
-						return Fail(entry, missing, ErrorReason.PathNotFound, server);
+						return Fail(entry, missing, ErrorReason.NotFound, server);
 					}
 				}
 				catch (OperationCanceledException)
 				{
 					await provider.DisposeAsync().ConfigureAwait(false);
 					token.ThrowIfCancellationRequested();
-					return Fail(entry, TimedOutTextFor(ConnectTimeout), ErrorReason.Unavailable, server);
+					return Fail(entry, TimedOutTextFor(ConnectTimeout), ErrorReason.NetworkFailure, server);
 				}
 				catch (ProviderException ex)
 				{
@@ -593,7 +593,7 @@ public sealed class SshConnectionService : IDisposable
 				State = SshConnectionState.ConnectionLost,
 				Since = _clock.GetUtcNow(),
 				Message = ConnectionLostText,
-				Reason = ErrorReason.Unavailable,
+				Reason = ErrorReason.NetworkFailure,
 			});
 		}
 

@@ -1,30 +1,6 @@
 namespace Allalin.UI;
 
 /// <summary>
-/// The lifecycle state of a single SSH connection managed by <see cref="SshConnectionManager"/>.
-/// </summary>
-public enum SshConnectionState
-{
-    /// <summary>Not connected and idle. The initial state and the state after a clean disconnect.</summary>
-    Disconnected = 0,
-
-    /// <summary>Establishing the SSH (and chained SFTP) session. Blocking work in flight.</summary>
-    Connecting = 1,
-
-    /// <summary>The session is established and ready for administration operations.</summary>
-    Connected = 2,
-
-    /// <summary>Tearing the session down. Blocking work in flight.</summary>
-    Disconnecting = 3,
-
-    /// <summary>The last attempt failed; the message and reason describe why.</summary>
-    Failed = 4,
-
-    /// <summary>The session ended without being asked to; it can be connected again.</summary>
-    Lost = 5,
-}
-
-/// <summary>
 /// Carries the previous and current status of an SSH connection to state-changed subscribers.
 /// </summary>
 /// <param name="previous">the status before the change.</param>
@@ -72,5 +48,5 @@ public sealed record SshConnectionStatus(
     public bool IsBusy => State is SshConnectionState.Connecting or SshConnectionState.Disconnecting;
 
     /// <summary>Gets a value indicating whether <b>Connect</b> is meaningful from this state.</summary>
-    public bool CanConnect => State is SshConnectionState.Disconnected or SshConnectionState.Failed or SshConnectionState.Lost;
+    public bool CanConnect => State is SshConnectionState.Disconnected or SshConnectionState.Failed or SshConnectionState.ConnectionLost;
 }

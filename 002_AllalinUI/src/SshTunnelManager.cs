@@ -95,10 +95,10 @@ public class SshTunnelManager : IDisposable, IAsyncDisposable
     public static string FailureTextFor(SshForwardFailure failure, SshTunnel tunnel, string? server, string? detail) => failure switch
     {
         SshForwardFailure.PortInUse => Localized.Format("Port {0} is already in use on {1}. Stop the program using it or choose another port.", tunnel.BindPort, tunnel.BindAddress),
-        SshForwardFailure.PrivilegedPort => Localized.Format("This computer does not allow listening on port {0}. Ports below 1024 usually need administrator rights, so choose a higher port.", tunnel.BindPort),
-        SshForwardFailure.AddressNotLocal => Localized.Format("{0} is not an address of this computer. Use 127.0.0.1 to listen only on this computer.", tunnel.BindAddress),
-        SshForwardFailure.Rejected => Localized.Format("The SSH server at {0} refused to listen on {1}:{2}. The port may be taken or below 1024 there, or the server may not allow port forwarding.", server ?? string.Empty, tunnel.BindAddress, tunnel.BindPort),
-        SshForwardFailure.ConnectionLost => Localized.Of("The SSH connection closed while the tunnel was starting."),
+        SshForwardFailure.PermissionDenied => Localized.Format("This computer does not allow listening on port {0}. Ports below 1024 usually need administrator rights, so choose a higher port.", tunnel.BindPort),
+        SshForwardFailure.AddressUnavailable => Localized.Format("{0} is not an address of this computer. Use 127.0.0.1 to listen only on this computer.", tunnel.BindAddress),
+        SshForwardFailure.ServerRefused => Localized.Format("The SSH server at {0} refused to listen on {1}:{2}. The port may be taken or below 1024 there, or the server may not allow port forwarding.", server ?? string.Empty, tunnel.BindAddress, tunnel.BindPort),
+        SshForwardFailure.SessionEnded => Localized.Of("The SSH connection closed while the tunnel was starting."),
         _ => detail is null ? UnexpectedFailureText : Localized.Format("The tunnel could not start: {0}", detail),
     };
 
@@ -659,11 +659,11 @@ public class SshTunnelManager : IDisposable, IAsyncDisposable
         if (session is null)
         {
             // A connection problem or a dropped session is worth retrying; other sign-in failures are final.
-            var retryable = status.Reason == ErrorReason.Connection || status.State is SshConnectionState.ConnectionLost;
-            // A validation failure with no server means the saved connection itself is gone, and
+            var retryable = status.Reason == ErrorReason.NetworkFailure || status.State is SshConnectionState.ConnectionLost;
+            // A not-found failure with no server means the saved connection itself is gone, and
             // that has its own wording. Otherwise the connection service's message is preferred
             // over the generic sign-in text.
-            var reason = status.Reason == ErrorReason.Validation && status.Server is null ? HostGoneText : status.Message ?? NotConnectedText;
+            var reason = status.Reason == ErrorReason.NotFound && status.Server is null ? HostGoneText : status.Message ?? NotConnectedText;
             return retryable ? Outcome.Retry(reason) : Outcome.Fatal(reason, null);
         }
 
@@ -700,7 +700,7 @@ public class SshTunnelManager : IDisposable, IAsyncDisposable
             // Only a connection that dropped mid-open is retried. A port in use, a privileged
             // port, a non-local address or a server refusal would fail the same way again, so they
             // are final and keep their `SshForwardFailure` for the status.
-            return exception.Failure is SshForwardFailure.ConnectionLost ? Outcome.Retry(text) : Outcome.Fatal(text, exception.Failure);
+            return exception.Failure is SshForwardFailure.SessionEnded ? Outcome.Retry(text) : Outcome.Fatal(text, exception.Failure);
         }
         catch (Exception exception) when (exception is ProviderException or InvalidOperationException)
         {
@@ -709,7 +709,7 @@ public class SshTunnelManager : IDisposable, IAsyncDisposable
             // An `InvalidOperationException` from `OpenForwardAsync` is treated as a session that
             // closed under the request and is retried. A `ProviderException` is retried only when
             // its reason is `Connection`.
-            return exception is ProviderException { Reason: ErrorReason.Connection } or InvalidOperationException ? Outcome.Retry(text) : Outcome.Fatal(text, null);
+            return exception is ProviderException { Reason: ErrorReason.NetworkFailure } or InvalidOperationException ? Outcome.Retry(text) : Outcome.Fatal(text, null);
         }
 
         lock (_sync)

@@ -24,9 +24,9 @@ public sealed record SshTunnelStatus(
 	public bool CanStart => State is SshTunnelState.Stopped or SshTunnelState.Failed;
 
 	/// <summary>
-	/// True when the last attempt failed because <c>SshForwardFailure.AddressInUse</c> — the
+	/// True when the last attempt failed because <c>SshForwardFailure.PortInUse</c> — the
 	/// only failure the user can fix by changing the Tunnel's local port.
 	/// </summary>
 	public bool IsPortConflict => State == SshTunnelState.Failed
-		&& Failure == SshForwardFailure.AddressInUse;
+		&& Failure == SshForwardFailure.PortInUse;
 }

@@ -271,9 +271,7 @@ public sealed class SshSession
 
         try
         {
-            var channel = _client.OpenForward(request.Kind, request.BindAddress, request.BindPort,
-                request.DestinationHost ?? string.Empty, request.DestinationPort ?? 0);
-            var forward = new SshPortForward(channel);
+            var forward = SshPortForward.Open(_client, request);
             lock (_forwards)
             {
                 _forwards.Add(forward);
@@ -281,7 +279,7 @@ public sealed class SshSession
 
             if (WasLost)
             {
-                forward.End();
+                forward.End(connectionLost: true);
             }
 
             return Task.FromResult(forward);
@@ -313,7 +311,7 @@ public sealed class SshSession
     internal void Close()
     {
         _client.ConnectionLost -= OnConnectionLost;
-        EndForwards();
+        EndForwards(connectionLost: false);
         _client.Dispose();
     }
 
@@ -325,11 +323,11 @@ public sealed class SshSession
         }
 
         LossCause = cause;
-        EndForwards();
+        EndForwards(connectionLost: true);
         ConnectionLost?.Invoke(this, EventArgs.Empty);
     }
 
-    private void EndForwards()
+    private void EndForwards(bool connectionLost)
     {
         SshPortForward[] forwards;
         lock (_forwards)
@@ -340,7 +338,7 @@ public sealed class SshSession
 
         foreach (var forward in forwards)
         {
-            forward.End();
+            forward.End(connectionLost);
         }
     }
 
@@ -354,19 +352,40 @@ public sealed class SshSession
 }
 
 /// <summary>One running port forward of an <see cref="SshSession"/>.</summary>
+/// <remarks>
+/// Every connection passes through a relay of the forward's own, because the forward the SSH client
+/// opens reports nothing of what it carries. For a local or SOCKS tunnel the relay listens where the
+/// tunnel does and hands each connection to the client's forward on a loopback port; for a remote
+/// tunnel the server's connections come to the relay on a loopback port and go on to the destination.
+/// </remarks>
 public sealed class SshPortForward : IDisposable
 {
+    private const int BufferSize = 16 * 1024;
+
     private readonly ISshPortForwardChannel _channel;
+    private readonly TcpListener _relay;
+    private readonly string _onwardHost;
+    private readonly int _onwardPort;
+    private readonly bool _remote;
+    private readonly CancellationTokenSource _stopping = new();
+    private long _bytes;
+    private long _connections;
+    private int _active;
     private int _ended;
 
-    internal SshPortForward(ISshPortForwardChannel channel)
+    private SshPortForward(ISshPortForwardChannel channel, TcpListener relay, string onwardHost, int onwardPort, bool remote)
     {
         _channel = channel;
+        _relay = relay;
+        _onwardHost = onwardHost;
+        _onwardPort = onwardPort;
+        _remote = remote;
         _channel.RequestFailed += OnRequestFailed;
+        _ = AcceptAsync();
     }
 
     /// <summary>The port the forward listens on, which the system picks when 0 was asked for.</summary>
-    public int ListeningPort => _channel.BoundPort;
+    public int ListeningPort => _remote ? _channel.BoundPort : ((IPEndPoint)_relay.LocalEndpoint).Port;
 
     /// <summary>Raised once when the forward stops because its session ended.</summary>
     public event EventHandler? Ended;
@@ -376,6 +395,18 @@ public sealed class SshPortForward : IDisposable
 
     /// <summary>Whether the forward has ended; read after subscribing, for an end that came first.</summary>
     public bool HasEnded => Volatile.Read(ref _ended) != 0;
+
+    /// <summary>Whether it ended because its session was lost rather than closed.</summary>
+    public bool WasConnectionLost { get; private set; }
+
+    /// <summary>The bytes carried both ways, across every connection.</summary>
+    public long BytesTransferred => Interlocked.Read(ref _bytes);
+
+    /// <summary>The connections open through the forward now.</summary>
+    public int ActiveConnections => Volatile.Read(ref _active);
+
+    /// <summary>The connections made through the forward since it started.</summary>
+    public long ConnectionCount => Interlocked.Read(ref _connections);
 
     /// <summary>Whether this computer can listen on <paramref name="bindPort"/> of <paramref name="bindAddress"/> now.</summary>
     public static bool IsLocalPortFree(string bindAddress, int bindPort)
@@ -399,22 +430,51 @@ public sealed class SshPortForward : IDisposable
         }
     }
 
+    /// <summary>Starts the relay and the client's forward behind it.</summary>
+    internal static SshPortForward Open(ISshSessionClient client, SshForwardRequest request)
+    {
+        var remote = request.Kind is SshTunnelKind.Remote;
+        var relay = remote
+            ? new TcpListener(IPAddress.Loopback, 0)
+            : new TcpListener(request.BindAddress == "localhost" ? IPAddress.Loopback : IPAddress.Parse(request.BindAddress), request.BindPort);
+        relay.Start();
+        try
+        {
+            var relayPort = ((IPEndPoint)relay.LocalEndpoint).Port;
+            if (remote)
+            {
+                var channel = client.OpenForward(request.Kind, request.BindAddress, request.BindPort, IPAddress.Loopback.ToString(), relayPort);
+                return new SshPortForward(channel, relay, request.DestinationHost ?? string.Empty, request.DestinationPort ?? 0, remote);
+            }
+
+            var forward = client.OpenForward(request.Kind, IPAddress.Loopback.ToString(), 0,
+                request.DestinationHost ?? string.Empty, request.DestinationPort ?? 0);
+            return new SshPortForward(forward, relay, IPAddress.Loopback.ToString(), forward.BoundPort, remote);
+        }
+        catch
+        {
+            relay.Stop();
+            throw;
+        }
+    }
+
     /// <summary>Stops the forward; it does not count as ended by its session.</summary>
     public void Dispose()
     {
         Interlocked.Exchange(ref _ended, 1);
-        _channel.RequestFailed -= OnRequestFailed;
+        Stop();
         _channel.Dispose();
     }
 
-    internal void End()
+    internal void End(bool connectionLost)
     {
         if (Interlocked.Exchange(ref _ended, 1) != 0)
         {
             return;
         }
 
-        _channel.RequestFailed -= OnRequestFailed;
+        WasConnectionLost = connectionLost;
+        Stop();
         try
         {
             _channel.Dispose();
@@ -425,6 +485,84 @@ public sealed class SshPortForward : IDisposable
         }
 
         Ended?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void Stop()
+    {
+        _channel.RequestFailed -= OnRequestFailed;
+        _stopping.Cancel();
+        _relay.Stop();
+    }
+
+    private async Task AcceptAsync()
+    {
+        try
+        {
+            while (true)
+            {
+                _ = CarryAsync(await _relay.AcceptTcpClientAsync(_stopping.Token).ConfigureAwait(false));
+            }
+        }
+        catch (Exception exception) when (exception is OperationCanceledException or SocketException or ObjectDisposedException)
+        {
+            // The relay was stopped.
+        }
+    }
+
+    /// <summary>Carries one connection both ways until each side has finished sending.</summary>
+    private async Task CarryAsync(TcpClient incoming)
+    {
+        Interlocked.Increment(ref _connections);
+        Interlocked.Increment(ref _active);
+        try
+        {
+            using (incoming)
+            using (var onward = new TcpClient())
+            {
+                try
+                {
+                    await onward.ConnectAsync(_onwardHost, _onwardPort, _stopping.Token).ConfigureAwait(false);
+                }
+                catch (SocketException exception)
+                {
+                    ConnectionFailed?.Invoke(this, exception);
+                    return;
+                }
+
+                await Task.WhenAll(Pump(incoming.Client, onward.Client), Pump(onward.Client, incoming.Client)).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // The forward stopped while the connection was open.
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _active);
+        }
+    }
+
+    private async Task Pump(Socket from, Socket to)
+    {
+        var buffer = new byte[BufferSize];
+        try
+        {
+            int read;
+            while ((read = await from.ReceiveAsync(buffer, SocketFlags.None, _stopping.Token).ConfigureAwait(false)) > 0)
+            {
+                await to.SendAsync(buffer.AsMemory(0, read), SocketFlags.None, _stopping.Token).ConfigureAwait(false);
+                Interlocked.Add(ref _bytes, read);
+            }
+
+            // The sender has finished; the other side hears so, and may still answer.
+            to.Shutdown(SocketShutdown.Send);
+        }
+        catch (Exception exception) when (exception is SocketException or ObjectDisposedException)
+        {
+            // One side reset the connection, so neither way carries anything more.
+            from.Dispose();
+            to.Dispose();
+        }
     }
 
     private void OnRequestFailed(object? sender, Exception exception) => ConnectionFailed?.Invoke(this, exception);
