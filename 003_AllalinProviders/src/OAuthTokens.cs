@@ -111,7 +111,7 @@ public sealed class OAuthException(ErrorReason reason, string message, FailureSc
 }
 
 /// <summary>Talks to a service's token endpoint: redeems a sign-in's code and renews access tokens.</summary>
-internal sealed class OAuthTokenClient(HttpClient http, OAuthServiceDefinition service, TimeProvider time)
+public sealed class OAuthTokenClient(HttpClient http, OAuthServiceDefinition service, TimeProvider time)
 {
     /// <summary>Redeems the code a sign-in came back with, proving it with the PKCE verifier.</summary>
     public Task<OAuthTokenSet> ExchangeCodeAsync(

@@ -77,7 +77,7 @@ public class FtpProviderTests : ProviderJobTests
         await provider.ConnectAsync(Credentials(ProviderType.Ftp, new Dictionary<string, string>
         {
             ["Host"] = TestSshServer.Host, ["Port"] = "2121", ["Username"] = TestSshServer.User,
-            ["Password"] = TestSshServer.Password, ["EncryptionMode"] = "None",
+            ["Password"] = TestSshServer.Password, ["EncryptionMode"] = "Explicit",
         }), Token);
         return provider;
     }
