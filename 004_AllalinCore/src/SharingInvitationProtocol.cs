@@ -47,7 +47,7 @@ public static class SharingInvitationProtocol
         ArgumentNullException.ThrowIfNull(invitation);
         if (!IsValid(invitation)) throw new ArgumentException("The invitation is not one a paired device would accept.", nameof(invitation));
 
-        var writer = new BrokerWriter();
+        var writer = new BrokerWriter(status: null);
         // The format byte says whether the Workspace id and name follow, so a Connection outside
         // any Workspace is still sent in format 1.
         writer.WriteByte(invitation.IsPartOfAWorkspace ? WorkspaceInvitationFormatVersion : FormatVersion);
@@ -110,7 +110,7 @@ public static class SharingInvitationProtocol
     {
         if (connectionId == Guid.Empty) throw new ArgumentException("A withdrawal needs a Connection.", nameof(connectionId));
 
-        var writer = new BrokerWriter();
+        var writer = new BrokerWriter(status: null);
         writer.WriteByte(FormatVersion);
         writer.WriteGuid(connectionId);
         return writer.ToArray();
@@ -166,7 +166,7 @@ public static class SharingInvitationProtocol
         ArgumentNullException.ThrowIfNull(response);
         if (!IsValid(response)) throw new ArgumentException("The answer is not one an owner would accept.", nameof(response));
 
-        var writer = new BrokerWriter();
+        var writer = new BrokerWriter(status: null);
         writer.WriteByte(FormatVersion);
         writer.WriteGuid(response.ConnectionId);
         writer.WriteByte((byte)response.Answer);
@@ -207,7 +207,7 @@ public static class SharingInvitationProtocol
         ArgumentNullException.ThrowIfNull(reply);
         if (!IsValid(reply)) throw new ArgumentException("The reply is not one a paired device would accept.", nameof(reply));
 
-        var writer = new BrokerWriter();
+        var writer = new BrokerWriter(status: null);
         writer.WriteByte(FormatVersion);
         writer.WriteByte((byte)reply.Outcome);
         writer.WriteInt32((int)reply.Permissions);

@@ -115,29 +115,3 @@ public class LanDeviceTableTests
         Assert.Equal(LanDeviceChangeKind.Lost, Assert.Single(expired.Changes).Kind);
     }
 }
-
-public class LanDiscoveryOnSocketsTests
-{
-    [Fact]
-    public async Task Two_instances_find_each_other_over_multicast()
-    {
-        // Any network is allowed so the test does not depend on this machine's addressing.
-        var options = (string name) => new LanDiscoveryOptions { DeviceName = name, AllowNonPrivateNetworks = true };
-        await using var desk = new LanDiscovery(options("Desk"));
-        await using var laptop = new LanDiscovery(options("Laptop"));
-        var found = new TaskCompletionSource<LanDevice>(TaskCreationOptions.RunContinuationsAsynchronously);
-        desk.DeviceChanged += (_, change) =>
-        {
-            if (change.Kind == LanDeviceChangeKind.Appeared && change.Device.Name == "Laptop")
-                found.TrySetResult(change.Device);
-        };
-
-        await desk.StartAsync(TestContext.Current.CancellationToken);
-        await laptop.StartAsync(TestContext.Current.CancellationToken);
-
-        Assert.Equal(LanDiscoveryState.Running, desk.State);
-        var device = await found.Task.WaitAsync(TimeSpan.FromSeconds(15), TestContext.Current.CancellationToken);
-        Assert.Equal(LanSharingProtocol.DefaultPort, device.Port);
-        Assert.NotEmpty(device.Addresses);
-    }
-}

@@ -1,0 +1,258 @@
+using System.Net;
+using System.Text;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Serilog;
+using Allalin.Core;
+using Allalin.Data;
+using Allalin.Security;
+using Allalin.UI;
+
+namespace Allalin.PeerHost;
+
+/// <summary>
+/// One Allalin's pairing, LAN discovery and sharing, joined as AppServices joins them and started
+/// as the program starts them, driven line by line on standard input by the tests that run two of
+/// these side by side, each in its own network namespace. Each command answers one line:
+/// "ok ..." or "error ...".
+/// </summary>
+public static class Program
+{
+    public static async Task<int> Main()
+    {
+        AppDataPaths.EnsureApplicationDataDirectoryExists();
+        await using var services = Services().BuildServiceProvider();
+        AppDatabase.Migrate(services);
+        var host = new Peer(services);
+        string? line;
+        while ((line = await Console.In.ReadLineAsync()) is not null)
+        {
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+                continue;
+            if (words[0] == "quit")
+                break;
+            try
+            {
+                Console.WriteLine("ok " + await host.RunAsync(words[0], words[1..]));
+            }
+            catch (Exception failure)
+            {
+                Console.WriteLine($"error {failure.GetType().Name}: {failure.Message}".ReplaceLineEndings(" "));
+            }
+        }
+
+        return 0;
+    }
+
+    /// <summary>The services AppServices registers for pairing, discovery and sharing, registered the same way.</summary>
+    private static IServiceCollection Services()
+    {
+        var services = new ServiceCollection();
+        // Each side's log goes to its own data folder, where a failing test's reader finds it.
+        services.AddLogging(builder => builder.SetMinimumLevel(LogLevel.Trace).AddSerilog(new Serilog.LoggerConfiguration()
+            .MinimumLevel.Debug()
+            .WriteTo.File(Path.Combine(AppDataPaths.EnsureLogsDirectoryExists(), "peer.log"))
+            .CreateLogger(), dispose: true));
+        services.AddDbContextFactory<AppDbContext>(options => options.UseAllalinSqlite(), ServiceLifetime.Singleton);
+        services.AddSingleton(_ => CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath()));
+        services.AddSingleton<ICredentialStore>(provider => provider.GetRequiredService<CredentialVault>().Store);
+        services.AddSingleton(provider => new CredentialReadiness(provider.GetRequiredService<CredentialVault>()));
+        services.AddSingleton<ConnectionRepository>();
+        services.AddSingleton(provider => new DeviceIdentityStore(provider.GetRequiredService<ICredentialStore>()));
+        services.AddSingleton(provider => new TrustedDeviceStore(provider.GetRequiredService<ICredentialStore>()));
+        services.AddSingleton<DevicePairingPrompts, ApprovingPairingPrompts>();
+        services.AddSingleton(provider => new DevicePairing(
+            provider.GetRequiredService<DeviceIdentityStore>(),
+            provider.GetRequiredService<TrustedDeviceStore>(),
+            new DevicePairingOptions
+            {
+                DeviceName = Environment.GetEnvironmentVariable("ALLALIN_PEER_NAME") ?? Environment.MachineName,
+                AcceptConnectionsFrom = address => LanAddressPolicy.IsAllowed(address),
+                Port = 47827
+            },
+            approver: provider.GetRequiredService<DevicePairingPrompts>()));
+        services.AddSingleton<SharingGrantRepository>();
+        services.AddSingleton<ISharingGrantStore>(provider => provider.GetRequiredService<SharingGrantRepository>());
+        services.AddSingleton<SharingAuthorizer>();
+        services.AddSingleton<SharingRequestAuthorizer>();
+        services.AddSingleton<SharingInvitationRepository>();
+        services.AddSingleton<SharedConnectionReferenceRepository>();
+        services.AddSingleton<SharedConnectionAccessRepository>();
+        services.AddSingleton(provider => new PairedDeviceLocator(
+            () => provider.GetRequiredService<DeviceSharingService>(),
+            () => provider.GetRequiredService<LanDiscovery>()));
+        services.AddSingleton<ISharingInvitationTransport>(provider => provider.GetRequiredService<PairedDeviceLocator>());
+        services.AddSingleton<ConnectionSharingService>();
+        services.AddSingleton(provider => new SharedConnectionInbox(
+            provider.GetRequiredService<SharedConnectionReferenceRepository>(),
+            provider.GetRequiredService<ILogger<SharedConnectionInbox>>(),
+            notice => Console.Error.WriteLine($"notice: {notice.Title}: {notice.Message}"),
+            provider.GetRequiredService<PairedDeviceLocator>()));
+        services.AddSingleton(provider => new DeviceSharingService(
+            provider.GetRequiredService<DevicePairing>(),
+            provider.GetRequiredService<DeviceIdentityStore>(),
+            provider.GetRequiredService<TrustedDeviceStore>(),
+            requestAuthorizer: provider.GetRequiredService<SharingRequestAuthorizer>()));
+        services.AddSingleton(provider => new LanDiscovery(new LanDiscoveryOptions
+        {
+            DeviceName = Environment.GetEnvironmentVariable("ALLALIN_PEER_NAME") ?? Environment.MachineName,
+            Port = provider.GetRequiredService<DevicePairing>().ListeningPort ?? 47827
+        }));
+        return services;
+    }
+
+    /// <summary>The person in front of this device, who confirms every pairing code shown.</summary>
+    private sealed class ApprovingPairingPrompts : DevicePairingPrompts
+    {
+        public override Task<bool> ApproveAsync(DevicePairingRequest request, CancellationToken cancellationToken)
+            => Task.FromResult(true);
+    }
+
+    /// <summary>The jobs, each as the program starts it.</summary>
+    private sealed class Peer(IServiceProvider services)
+    {
+        private static readonly TimeSpan Patience = TimeSpan.FromSeconds(30);
+
+        private T Get<T>() where T : notnull => services.GetRequiredService<T>();
+
+        public async Task<string> RunAsync(string command, string[] arguments)
+        {
+            using var timeout = new CancellationTokenSource(Patience);
+            var token = timeout.Token;
+            switch (command)
+            {
+                case "start":
+                {
+                    // As Program.StartDevicePairing and Program.StartLanDiscovery do.
+                    var pairing = Get<DevicePairing>();
+                    pairing.StartListening();
+                    var sharing = Get<DeviceSharingService>();
+                    Get<SharedConnectionInbox>().Attach(sharing);
+                    Get<ConnectionSharingService>().Attach(sharing);
+                    sharing.Start();
+                    var discovery = Get<LanDiscovery>();
+                    var connectionSharing = Get<ConnectionSharingService>();
+                    discovery.DeviceChanged += (_, change) =>
+                    {
+                        if (change.Kind != LanDeviceChangeKind.Lost)
+                            _ = Task.Run(() => connectionSharing.DeliverPendingAsync());
+                    };
+                    await discovery.StartAsync(token);
+                    var identity = await Get<DeviceIdentityStore>().GetPublicIdentityAsync(token);
+                    return $"{identity.DeviceId} {discovery.State}";
+                }
+                case "nearby":
+                {
+                    // Searches until a device of the given name answers, as the Devices page's search does.
+                    var discovery = Get<LanDiscovery>();
+                    while (true)
+                    {
+                        var devices = await discovery.DiscoverAsync(TimeSpan.FromSeconds(3), token);
+                        var found = devices.FirstOrDefault(device => device.Name == arguments[0] && device.IsCompatible);
+                        if (found is not null)
+                            return string.Join(' ', found.Addresses.Select(address => $"{address}:{found.Port}"));
+                    }
+                }
+                case "pair":
+                {
+                    var device = Get<LanDiscovery>().Devices.First(device => device.Name == arguments[0]);
+                    var result = await Get<DevicePairing>().PairAsync(
+                        [.. device.Addresses.Select(address => new IPEndPoint(address, device.Port))], token);
+                    return $"{result.Outcome} {result.Device?.Name}";
+                }
+                case "trusted":
+                    return string.Join(',', (await Get<TrustedDeviceStore>().ListAsync(token)).Select(device => device.Name));
+                case "add-connection":
+                {
+                    var connections = Get<ConnectionRepository>();
+                    var workspaceId = await connections.FindFirstWorkspaceIdAsync(token)
+                        ?? await connections.AddWorkspaceAsync("Work", token);
+                    var connection = Connection.Create(ProviderType.AmazonS3, "vault", arguments[1]);
+                    await connections.AddConnectionAsync(workspaceId, connection, token);
+                    await connections.UpdateDetailsAsync(connection.Id, connection.RootPath, arguments[0], token);
+                    return connection.Id.ToString();
+                }
+                case "share":
+                {
+                    var device = (await Get<TrustedDeviceStore>().ListAsync(token)).First(device => device.Name == arguments[1]);
+                    var deliveries = await Get<ConnectionSharingService>().ShareAsync(
+                        await ConnectionIdAsync(arguments[0], token), [device], Enum.Parse<SharingRole>(arguments[2]),
+                        SharingPermissions.None, token);
+                    return deliveries.Single().Delivered ? "delivered" : "waiting";
+                }
+                case "stop-sharing":
+                {
+                    var device = (await Get<TrustedDeviceStore>().ListAsync(token)).First(device => device.Name == arguments[1]);
+                    await Get<ConnectionSharingService>().StopSharingAsync(await ConnectionIdAsync(arguments[0], token), device, token);
+                    return "stopped";
+                }
+                case "shared-by-me":
+                {
+                    var reader = SharedResources();
+                    var byMe = await reader.ReadSharedByMeAsync(token);
+                    return string.Join(',', byMe.Resources.Select(resource =>
+                        $"{resource.Name}:{string.Join('+', resource.Recipients.Select(recipient => $"{recipient.DeviceName}/{recipient.Status}"))}"));
+                }
+                case "invitations":
+                    return string.Join(',', (await Get<SharedConnectionInbox>().ListInvitationsAsync(token))
+                        .Select(reference => $"{reference.Name}/{reference.Permissions}"));
+                case "accept":
+                {
+                    var inbox = Get<SharedConnectionInbox>();
+                    var invitation = (await inbox.ListInvitationsAsync(token)).First(reference => reference.Name == arguments[0]);
+                    return (await inbox.AcceptAsync(invitation.Id, token)).ToString();
+                }
+                case "shared-with-me":
+                {
+                    var withMe = await SharedResources().ReadSharedWithMeAsync(token);
+                    return string.Join(',', withMe.Connections.Select(reference => $"{reference.Name}/{reference.State}"))
+                        + $" waiting={withMe.InvitationsWaiting}";
+                }
+                case "list":
+                {
+                    var (client, reference) = await SharedAsync(arguments[0], token);
+                    var names = new List<string>();
+                    await foreach (var item in client.ListAsync(reference.RemoteConnectionId, arguments.Length > 1 ? arguments[1] : "", token))
+                        names.Add(item.Name);
+                    return string.Join(',', names);
+                }
+                case "download":
+                {
+                    var (client, reference) = await SharedAsync(arguments[0], token);
+                    using var file = new MemoryStream();
+                    await client.DownloadAsync(reference.RemoteConnectionId, arguments[1], file, cancellationToken: token);
+                    return Encoding.UTF8.GetString(file.ToArray());
+                }
+                default:
+                    throw new ArgumentException($"No command {command}.");
+            }
+        }
+
+        private async Task<Guid> ConnectionIdAsync(string name, CancellationToken token)
+            => (await Get<ConnectionRepository>().ListConnectionsAsync(token)).First(connection => connection.Name == name).Id;
+
+        /// <summary>The client for a Connection shared with this device, through its owner's device.</summary>
+        private async Task<(SharedConnectionClient Client, SharedConnectionReference Reference)> SharedAsync(string name, CancellationToken token)
+        {
+            var reference = (await Get<SharedConnectionReferenceRepository>().ListAsync(token))
+                .First(reference => reference.Name == name && reference.IsActive);
+            var client = await Get<PairedDeviceLocator>().ClientForOwnerAsync(reference.OwnerDeviceId, token)
+                ?? throw new InvalidOperationException("The owner cannot be reached.");
+            return (client, reference);
+        }
+
+        private SharedResourcesReader SharedResources() => new(
+            Get<SharedConnectionReferenceRepository>(),
+            Get<SharingGrantRepository>(),
+            Get<SharingInvitationRepository>(),
+            Get<ConnectionRepository>(),
+            Get<TrustedDeviceStore>(),
+            Get<ILogger<SharedResourcesReader>>(),
+            Get<SharedConnectionAccessRepository>(),
+            Get<PairedDeviceLocator>(),
+            () => [],
+            Get<ConnectionSharingService>());
+    }
+}
