@@ -115,7 +115,7 @@ public sealed class BuiltInOAuthClients
     /// </summary>
     public IReadOnlyList<string> Problems { get; }
 
-    public static IReadOnlyList<ProviderType> Providers { get; } = [ProviderType.Box, ProviderType.GoogleDrive, ProviderType.Dropbox];
+    public static IReadOnlyList<ProviderType> Providers { get; } = [ProviderType.GoogleDrive, ProviderType.Dropbox, ProviderType.OneDrive];
 
     /// <summary>
     /// No source supplies anything, so Configured is empty and every provider is Missing.
