@@ -76,7 +76,7 @@ public sealed class SnippetRunTests : IDisposable
     }
 
     /// <summary>Answers the run confirmation as told, and remembers what it was asked.</summary>
-    private sealed class Prompts(bool confirm) : SnippetPrompts
+    internal sealed class Prompts(bool confirm) : SnippetPrompts
     {
         public List<SnippetRunConfirmation> Asked { get; } = [];
 
