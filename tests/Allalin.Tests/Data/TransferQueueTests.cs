@@ -64,6 +64,7 @@ public sealed class TransferQueueTests : IDisposable
     {
         var (_, connections) = await _data.WorkspaceWithAsync(DataFolder.Sftp());
         var running = await QueuedAsync(connections[0].Id, "a.txt");
+        _clock.Now += TimeSpan.FromSeconds(1);
         var waiting = await QueuedAsync(connections[0].Id, "b.txt");
         await Repository.UpdateStateAsync(running.Id, TransferState.Active, _clock);
 
