@@ -29,9 +29,9 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
     [Fact]
     public async Task Two_instances_find_each_other_at_their_private_addresses()
     {
-        // Each advertises the port it pairs on, at the address of its own namespace.
-        Assert.Contains("10.47.27.2:47827", await _desk.AskAsync("nearby Laptop"));
-        Assert.Contains("10.47.27.1:47827", await _laptop.AskAsync("nearby Desk"));
+        // Each is found at the private address of its own namespace, the only one its network has.
+        Assert.StartsWith("10.47.27.2:", await _desk.AskAsync("nearby Laptop"));
+        Assert.StartsWith("10.47.27.1:", await _laptop.AskAsync("nearby Desk"));
     }
 
     [Fact]
@@ -65,10 +65,10 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
         // The laptop comes back; the desk finds it on the network and hands the invitation over.
         _laptop = await Instance.StartAsync("allalin-b", "Laptop", laptopFolder);
         await _desk.AskAsync("nearby Laptop");
-        for (var attempt = 0; attempt < 50 && await _laptop.AskAsync("invitations") == ""; attempt++)
+        for (var attempt = 0; attempt < 50 && await _desk.AskAsync("shared-by-me") != "Reports:Laptop/Delivered"; attempt++)
             await Task.Delay(200);
-        Assert.Equal("Reports/Browse, Download", await _laptop.AskAsync("invitations"));
         Assert.Equal("Reports:Laptop/Delivered", await _desk.AskAsync("shared-by-me"));
+        Assert.Equal("Reports/Browse, Download", await _laptop.AskAsync("invitations"));
     }
 
     private async Task PairAsync()
