@@ -163,7 +163,7 @@ public static class Program
                     return $"{result.Outcome} {result.Device?.Name}";
                 }
                 case "trusted":
-                    return string.Join(',', (await Get<TrustedDeviceStore>().ListAsync(token)).Select(device => device.Name));
+                    return string.Join(",", (await Get<TrustedDeviceStore>().ListAsync(token)).Select(device => device.Name + (arguments.Length > 0 ? "/" + device.DeviceId : "")));
                 case "add-connection":
                 {
                     var connections = Get<ConnectionRepository>();

@@ -15,8 +15,10 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
-        _desk = await Instance.StartAsync("allalin-a", "Desk", Path.Combine(_folder, "desk"));
-        _laptop = await Instance.StartAsync("allalin-b", "Laptop", Path.Combine(_folder, "laptop"));
+        // Names of their own, so that no other run's instances are ever mistaken for these.
+        var run = Guid.NewGuid().ToString("N")[..8];
+        _desk = await Instance.StartAsync("allalin-a", "Desk-" + run, Path.Combine(_folder, "desk"));
+        _laptop = await Instance.StartAsync("allalin-b", "Laptop-" + run, Path.Combine(_folder, "laptop"));
     }
 
     public async ValueTask DisposeAsync()
@@ -30,8 +32,8 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
     public async Task Two_instances_find_each_other_at_their_private_addresses()
     {
         // Each is found at the private address of its own namespace, the only one its network has.
-        Assert.StartsWith("10.47.27.2:", await _desk.AskAsync("nearby Laptop"));
-        Assert.StartsWith("10.47.27.1:", await _laptop.AskAsync("nearby Desk"));
+        Assert.StartsWith("10.47.27.2:", await _desk.AskAsync($"nearby {_laptop.Name}"));
+        Assert.StartsWith("10.47.27.1:", await _laptop.AskAsync($"nearby {_desk.Name}"));
     }
 
     [Fact]
@@ -40,13 +42,13 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
         await PairAsync();
         await _desk.AskAsync("add-connection Reports allalin-shared");
 
-        Assert.Equal("delivered", await _desk.AskAsync("share Reports Laptop ReadOnly"));
+        Assert.Equal("delivered", await _desk.AskAsync($"share Reports {_laptop.Name} ReadOnly"));
         Assert.Equal("Reports/Browse, Download", await _laptop.AskAsync("invitations"));
         Assert.Equal("Accepted", await _laptop.AskAsync("accept Reports"));
         Assert.Equal("Reports/Active waiting=0", await _laptop.AskAsync("shared-with-me"));
-        Assert.Equal("Reports:Laptop/Accepted", await _desk.AskAsync("shared-by-me"));
+        Assert.Equal($"Reports:{_laptop.Name}/Accepted", await _desk.AskAsync("shared-by-me"));
 
-        await _desk.AskAsync("stop-sharing Reports Laptop");
+        await _desk.AskAsync($"stop-sharing Reports {_laptop.Name}");
         Assert.Equal(" waiting=0", await _laptop.AskAsync("shared-with-me"));
         Assert.Equal("", await _desk.AskAsync("shared-by-me"));
     }
@@ -56,25 +58,25 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
     {
         await PairAsync();
         await _desk.AskAsync("add-connection Reports allalin-shared");
-        var laptopFolder = _laptop.DataFolder;
+        var (laptopName, laptopFolder) = (_laptop.Name, _laptop.DataFolder);
         await _laptop.DisposeAsync();
 
-        Assert.Equal("waiting", await _desk.AskAsync("share Reports Laptop ReadOnly"));
-        Assert.Equal("Reports:Laptop/Waiting", await _desk.AskAsync("shared-by-me"));
+        Assert.Equal("waiting", await _desk.AskAsync($"share Reports {_laptop.Name} ReadOnly"));
+        Assert.Equal($"Reports:{_laptop.Name}/Waiting", await _desk.AskAsync("shared-by-me"));
 
         // The laptop comes back; the desk finds it on the network and hands the invitation over.
-        _laptop = await Instance.StartAsync("allalin-b", "Laptop", laptopFolder);
-        await _desk.AskAsync("nearby Laptop");
-        for (var attempt = 0; attempt < 50 && await _desk.AskAsync("shared-by-me") != "Reports:Laptop/Delivered"; attempt++)
+        _laptop = await Instance.StartAsync("allalin-b", laptopName, laptopFolder);
+        await _desk.AskAsync($"nearby {_laptop.Name}");
+        for (var attempt = 0; attempt < 50 && await _desk.AskAsync("shared-by-me") != $"Reports:{_laptop.Name}/Delivered"; attempt++)
             await Task.Delay(200);
-        Assert.Equal("Reports:Laptop/Delivered", await _desk.AskAsync("shared-by-me"));
+        Assert.Equal($"Reports:{_laptop.Name}/Delivered", await _desk.AskAsync("shared-by-me"));
         Assert.Equal("Reports/Browse, Download", await _laptop.AskAsync("invitations"));
     }
 
     private async Task PairAsync()
     {
-        await _laptop.AskAsync("nearby Desk");
-        Assert.Equal("Trusted Desk", await _laptop.AskAsync("pair Desk"));
-        Assert.Equal("Laptop", await _desk.AskAsync("trusted"));
+        await _laptop.AskAsync($"nearby {_desk.Name}");
+        Assert.Equal($"Trusted {_desk.Name}", await _laptop.AskAsync($"pair {_desk.Name}"));
+        Assert.Equal($"{_laptop.Name}/{_laptop.DeviceId}", await _desk.AskAsync("trusted ids"));
     }
 }

@@ -5,12 +5,38 @@ namespace Allalin.Tests.UI.F;
 
 /// <summary>
 /// The tests between two Allalin instances each take port 47827 in the network namespaces
-/// .ci/services/netns.sh makes, so none of them runs beside another.
+/// .ci/services/netns.sh makes, so none of them runs beside another, in this run or another one.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class TwoInstancesCollection
+public sealed class TwoInstancesCollection : ICollectionFixture<NamespacesInUse>
 {
     public const string Name = "Two instances";
+}
+
+/// <summary>Holds the namespaces for one test run at a time, through an exclusive lock on a file beside them.</summary>
+public sealed class NamespacesInUse : IDisposable
+{
+    private readonly FileStream _lock;
+
+    public NamespacesInUse()
+    {
+        var waited = Stopwatch.StartNew();
+        while (true)
+        {
+            try
+            {
+                _lock = new FileStream(Path.Combine(Path.GetTempPath(), "allalin-netns.lock"), FileMode.OpenOrCreate,
+                    FileAccess.ReadWrite, FileShare.None);
+                return;
+            }
+            catch (IOException) when (waited.Elapsed < TimeSpan.FromMinutes(10))
+            {
+                Thread.Sleep(500);
+            }
+        }
+    }
+
+    public void Dispose() => _lock.Dispose();
 }
 
 /// <summary>
@@ -32,6 +58,9 @@ public sealed class Instance : IAsyncDisposable
 
     public string DataFolder { get; }
 
+    /// <summary>The id this instance's device identity has.</summary>
+    public string DeviceId { get; private set; } = "";
+
     /// <summary>Starts the program in <paramref name="space"/> (allalin-a or allalin-b) over <paramref name="dataFolder"/>.</summary>
     public static async Task<Instance> StartAsync(string space, string name, string dataFolder)
     {
@@ -46,7 +75,7 @@ public sealed class Instance : IAsyncDisposable
         start.Environment["ALLALIN_CREDENTIAL_STORE"] = "file";
         start.Environment["ALLALIN_PEER_NAME"] = name;
         var instance = new Instance(Process.Start(start)!, name, dataFolder);
-        await instance.AskAsync("start");
+        instance.DeviceId = (await instance.AskAsync("start")).Split(' ')[0];
         return instance;
     }
 
