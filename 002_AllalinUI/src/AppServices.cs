@@ -261,7 +261,7 @@ public static class AppServices
             provider.GetRequiredService<ConnectionRepository>(),
             provider.GetRequiredService<ICredentialStore>(),
             provider.GetRequiredService<ILoggerFactory>(),
-            trust: provider.GetRequiredService<SshHostKeyTrust>()));
+            hostKeyTrust: provider.GetRequiredService<SshHostKeyTrust>()));
         services.AddSingleton<SshTerminalSessions>();
         services.AddSingleton<SshTunnelRepository>();
         services.AddSingleton<SshTunnelManager>();

@@ -79,7 +79,7 @@ public sealed class SshConnectionService : IDisposable
 		_factoryLogger = loggers.CreateLogger<VaultConnectionProviderFactory>();
 		_hostKeyTrust = hostKeyTrust;
 
-		var hostKeys = hostKeyTrust?.HostKeys ?? NoTrustedHostKeys.Instance;
+		ISshHostKeyVerifier hostKeys = (ISshHostKeyVerifier?)hostKeyTrust?.HostKeys ?? NoTrustedHostKeys.Instance;
 		_createProvider = createProvider ?? (() => new SshProvider(hostKeys));
 		_clock = clock ?? TimeProvider.System;
 	}
@@ -554,7 +554,7 @@ public sealed class SshConnectionService : IDisposable
 		{
 			var metadata = await ssh.GetMetadataAsync(remoteDirectory, cancellationToken).ConfigureAwait(false);
 
-			return metadata.Kind is StorageItemKind.Directory ? null : RemoteDirectoryIsAFileTextFor(server, remoteDirectory);
+			return metadata.Kind is StorageItemKind.Folder ? null : RemoteDirectoryIsAFileTextFor(server, remoteDirectory);
 		}
 		catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
 		{

@@ -386,7 +386,7 @@ public sealed partial class TunnelEditorViewModel : ViewModelBase
         NameError = problems.Contains(SshTunnelProblem.NameMissing) ? Localized.Of("Give the tunnel a name.")
             : problems.Contains(SshTunnelProblem.NameTooLong) ? Localized.Format("A tunnel name can be at most {0} characters on one line.", 120)
             : null;
-        HostError = problems.Contains(SshTunnelProblem.HostMissing) ? Localized.Of("Choose the SSH host to tunnel through.") : null;
+        HostError = problems.Contains(SshTunnelProblem.ConnectionMissing) ? Localized.Of("Choose the SSH host to tunnel through.") : null;
         BindAddressError = problems.Contains(SshTunnelProblem.BindAddressMissing) ? Localized.Of("Enter the address to listen on, such as 127.0.0.1.")
             : problems.Contains(SshTunnelProblem.BindAddressInvalid) ? Localized.Of("This is not an IP address or host name.")
             : null;
