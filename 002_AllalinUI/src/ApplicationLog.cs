@@ -692,7 +692,7 @@ public sealed class ApplicationLog : IDisposable, IAsyncDisposable
         }
 
         return ApplicationLogEntry.Create(
-            at: pending.OccurredAt,
+            occurredAt: pending.OccurredAt,
             severity: logEvent.Severity,
             category: logEvent.Category,
             source: logEvent.Source,
@@ -703,10 +703,10 @@ public sealed class ApplicationLog : IDisposable, IAsyncDisposable
             connectionId: logEvent.ConnectionId,
             connectionLabel: label,
             exceptionType: failure?.GetType().FullName,
-            exception: failure?.ToString(),
+            stackTrace: failure?.ToString(),
             processId: Environment.ProcessId,
             threadId: pending.ThreadId,
-            extraSecrets: logEvent.Secrets);
+            knownSecrets: logEvent.Secrets);
     }
 
     /// <summary>
@@ -772,7 +772,7 @@ public sealed class ApplicationLog : IDisposable, IAsyncDisposable
         // same count repeats within the window.
         Record(
             ApplicationLogSeverity.Warning,
-            ApplicationLogCategory.Operation,
+            ApplicationLogCategory.System,
             "Application Logs",
             "logs.dropped",
             $"{dropped.ToString("N0", CultureInfo.InvariantCulture)} log entries were not kept because events arrived faster than they could be written.");

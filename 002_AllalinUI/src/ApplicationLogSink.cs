@@ -48,16 +48,16 @@ public sealed class ApplicationLogSink : ILogEventSink
     /// </summary>
     private static readonly (string Keyword, ApplicationLogCategory Category)[] CategoryKeywords =
     [
-        ("Tunnel", ApplicationLogCategory.PortForwards),
-        ("PortForward", ApplicationLogCategory.PortForwards),
-        ("TcpRelay", ApplicationLogCategory.PortForwards),
+        ("Tunnel", ApplicationLogCategory.PortForwarding),
+        ("PortForward", ApplicationLogCategory.PortForwarding),
+        ("TcpRelay", ApplicationLogCategory.PortForwarding),
 
-        ("Ssh", ApplicationLogCategory.Terminals),
-        ("Terminal", ApplicationLogCategory.Terminals),
-        ("Pty", ApplicationLogCategory.Terminals),
-        ("Snippet", ApplicationLogCategory.Terminals),
-        ("HostKey", ApplicationLogCategory.Terminals),
-        ("KnownHosts", ApplicationLogCategory.Terminals),
+        ("Ssh", ApplicationLogCategory.Ssh),
+        ("Terminal", ApplicationLogCategory.Ssh),
+        ("Pty", ApplicationLogCategory.Ssh),
+        ("Snippet", ApplicationLogCategory.Ssh),
+        ("HostKey", ApplicationLogCategory.Ssh),
+        ("KnownHosts", ApplicationLogCategory.Ssh),
 
         ("Vault", ApplicationLogCategory.Security),
         ("Credential", ApplicationLogCategory.Security),

@@ -122,7 +122,7 @@ public sealed class ConflictResolutions
             // CancellationToken.None is used here because the resolution has already been carried
             // out. Cancelling now would leave Transfers held for a conflict that no longer exists.
             var held = await _transfers.ListAsync(
-                    TransferState.Conflict, conflict.ConnectionId, CancellationToken.None)
+                    TransferState.Conflicted, conflict.ConnectionId, CancellationToken.None)
                 .ConfigureAwait(false);
 
             foreach (var queued in held.Where(queued => IsAbout(queued, conflict)))

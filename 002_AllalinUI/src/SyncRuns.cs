@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Allalin.Core;
+using Allalin.Core.Paths;
 using Allalin.Data;
 
 namespace Allalin.UI;
@@ -494,11 +495,11 @@ public class SyncRuns
         {
             // Pending and Running rows still owe their work, and a Waiting one does while it is
             // to be retried. Finished rows stay on the queue for history and say nothing.
-            foreach (var state in new[] { TransferState.Pending, TransferState.Running, TransferState.Waiting })
+            foreach (var state in new[] { TransferState.Queued, TransferState.Active, TransferState.Failed })
             {
                 foreach (var row in await _queueRows.ListAsync(state, connectionId, cancellationToken))
                 {
-                    if (row.State != TransferState.Waiting || row.IsWaitingToBeRetried)
+                    if (row.State != TransferState.Failed || row.IsWaitingToBeRetried)
                     {
                         AddRemoteEnds(owed, row.Operation, row.SourcePath, row.DestPath);
                     }
@@ -603,9 +604,8 @@ public class SyncRuns
     {
         SyncOperationKind.Download => TransferOperation.Download,
         SyncOperationKind.Upload => TransferOperation.Upload,
-        SyncOperationKind.Delete => TransferOperation.DeleteRemote,
-        SyncOperationKind.Move => TransferOperation.Move,
-        SyncOperationKind.Movedown => TransferOperation.Movedown,
+        SyncOperationKind.DeleteRemote => TransferOperation.DeleteRemote,
+        SyncOperationKind.MoveRemote => TransferOperation.Move,
         _ => null,
     };
 
@@ -655,7 +655,7 @@ public class SyncRuns
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (operation.Kind != SyncOperationKind.Rename
+            if (operation.Kind != SyncOperationKind.MoveLocal
                 || operation.SourceRemotePath is not { } fromRemote
                 || operation.SourceLocalPath is not { } fromLocal
                 || outstanding.Touches(fromRemote, fromLocal)
@@ -741,7 +741,7 @@ public class SyncRuns
     {
         // Only the two unsynced both-changed verdicts go through a rule. Every other kind of
         // conflict is always put to a person.
-        if (finding.Verdict is not (ConflictVerdict.UnsyncedBothChanged or ConflictVerdict.UnsyncedBothDiverged))
+        if (finding.Verdict is not (ConflictVerdict.Conflict or ConflictVerdict.DivergedWithoutBaseline))
         {
             return null;
         }
@@ -754,8 +754,8 @@ public class SyncRuns
             // "Prefer this one": that side's copy is what every device keeps, and the
             // other side's is replaced — whether or not it was newer. When the preferred
             // side's copy has gone, the rule steps aside and the conflict is put to a person.
-            SyncConflictPolicy.LocalWins => local.Exists ? ConflictResolutionChoice.KeepLocal : null,
-            SyncConflictPolicy.RemoteWins => remote.Exists ? ConflictResolutionChoice.KeepRemote : null,
+            SyncConflictPolicy.KeepLocal => local.Exists ? ConflictResolutionChoice.KeepLocal : null,
+            SyncConflictPolicy.KeepRemote => remote.Exists ? ConflictResolutionChoice.KeepRemote : null,
 
             // Both copies are kept under a new name on each side — the one neither side
             // loses.
@@ -763,7 +763,7 @@ public class SyncRuns
 
             // Only when the two copies' modified times clearly differ; when they are inside
             // the threshold, or either one has no time at all, the conflict is put to a person.
-            SyncConflictPolicy.PreferNewer when local.Exists && remote.Exists
+            SyncConflictPolicy.KeepNewer when local.Exists && remote.Exists
                 && local.ModifiedAt is { } localModified && remote.ModifiedAt is { } remoteModified
                 && (localModified - remoteModified).Duration() > NewerByAtLeast =>
                 localModified > remoteModified ? ConflictResolutionChoice.KeepLocal : ConflictResolutionChoice.KeepRemote,
@@ -781,7 +781,7 @@ public class SyncRuns
         var settled = new HashSet<string>(StringComparer.Ordinal);
         // Under Unspecified or Ask the settled set comes back empty, so every KeepBoth conflict
         // goes on to be asked.
-        if (policy is SyncConflictPolicy.Unspecified or SyncConflictPolicy.Ask)
+        if (policy is SyncConflictPolicy.Unknown or SyncConflictPolicy.Ask)
         {
             return settled;
         }
@@ -790,7 +790,7 @@ public class SyncRuns
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (operation.Kind != SyncOperationKind.KeepBoth)
+            if (operation.Kind != SyncOperationKind.Conflict)
             {
                 continue;
             }
@@ -840,7 +840,7 @@ public class SyncRuns
         {
             // There is no cancellation check in this loop. It only posts questions, and it is
             // counted the same whether or not the run was cancelled.
-            if (operation.Kind != SyncOperationKind.KeepBoth || settled.Contains(operation.RemotePath))
+            if (operation.Kind != SyncOperationKind.Conflict || settled.Contains(operation.RemotePath))
             {
                 continue;
             }

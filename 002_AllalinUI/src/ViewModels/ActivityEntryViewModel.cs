@@ -67,22 +67,21 @@ public sealed class ActivityEntryViewModel : ViewModelBase
 
     // The next five colour the badge by the row's own kind rather than by
     // its outcome.
-    public bool IsErrorKind => Entry.Kind is ActivityKind.ErrorNoted
-        or ActivityKind.SyncFailed or ActivityKind.TransferFailed;
+    public bool IsErrorKind => Entry.Kind is ActivityKind.AuthenticationFailure
+        or ActivityKind.TransferError;
 
     /// <summary>
     /// These flags give the badge its colour from the kind alone, so a row with a Success outcome
     /// can still carry a warning or error badge.
     /// </summary>
-    public bool IsWarningKind => Entry.Kind is ActivityKind.ProviderChecked or ActivityKind.DeletionConfirmed;
+    public bool IsWarningKind => Entry.Kind is ActivityKind.SyncConflict or ActivityKind.Deletion;
 
-    public bool IsSuccessKind => Entry.Kind == ActivityKind.TransferDone;
+    public bool IsSuccessKind => Entry.Kind is ActivityKind.Upload or ActivityKind.Download;
 
-    public bool IsInformationKind => Entry.Kind is ActivityKind.VaultRegistered or ActivityKind.DriveMounted
-        or ActivityKind.DriveUnmounted;
+    public bool IsInformationKind => Entry.Kind is ActivityKind.ConnectionChange or ActivityKind.FolderCreation;
 
-    /// <summary>Only a CopyOut.</summary>
-    public bool IsAccentKind => Entry.Kind == ActivityKind.CopyOut;
+    /// <summary>Only a Copy.</summary>
+    public bool IsAccentKind => Entry.Kind == ActivityKind.Copy;
 
     /// <summary>Announced as one unit, so a screen reader never meets an unnamed glyph.</summary>
     public string AccessibleName =>

@@ -75,7 +75,7 @@ public sealed partial class ApplicationLogsViewModel : ViewModelBase, System.IDi
         [
             new ActivityChoice<ApplicationLogCategory?>(() => Localized.Of("All categories"), value: null),
             .. System.Enum.GetValues<ApplicationLogCategory>()
-                .Where(category => category != ApplicationLogCategory.Unspecified)
+                .Where(category => category != ApplicationLogCategory.Unknown)
                 .Select(category => new ActivityChoice<ApplicationLogCategory?>(() => ApplicationLogText.CategoryOf(category), category)),
         ]);
         PeriodChoices = new ReadOnlyCollection<ActivityChoice<System.TimeSpan?>>(
@@ -1125,7 +1125,7 @@ public sealed partial class ApplicationLogsViewModel : ViewModelBase, System.IDi
                 count = await ApplicationLogExporter.WriteAsync(format, _log.StreamAsync(query, cancellationToken), stream, cancellationToken));
             _log.Record(
                 ApplicationLogSeverity.Success,
-                ApplicationLogCategory.Logs,
+                ApplicationLogCategory.System,
                 "Application Logs",
                 "logs.exported",
                 $"Exported {count} log entries as {format.ToString().ToUpperInvariant()}",

@@ -141,8 +141,8 @@ public sealed partial class ConflictResolutionViewModel : ViewModelBase
     {
         // A one-sided deletion is said first, whatever the verdict.
         _ when _conflict.Finding.IsOneSidedDeletion => DeletedOnOneSideHeadline,
-        ConflictVerdict.BothSidesMoved => BothSidesMovedHeadline,
-        ConflictVerdict.Diverged => DivergedHeadline,
+        ConflictVerdict.Conflict => BothSidesMovedHeadline,
+        ConflictVerdict.DivergedWithoutBaseline => DivergedHeadline,
         _ => UndecidableHeadline
     };
 
@@ -600,7 +600,7 @@ public sealed partial class ConflictSideViewModel : ViewModelBase
     /// <see cref="NoBaselineSummary"/> where there is no record to compare against.</summary>
     public string ChangeSummary => Change switch
     {
-        SyncSideChange.Gone => GoneSummary,
+        SyncSideChange.Deleted => GoneSummary,
         SyncSideChange.Changed => ChangedSummary,
         SyncSideChange.Unchanged => UnchangedSummary,
         SyncSideChange.NoBaseline => NoBaselineSummary,

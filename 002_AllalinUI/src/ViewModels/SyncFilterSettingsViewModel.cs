@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Allalin.Core;
+using Allalin.Core.Paths;
 using Allalin.Data;
 using Allalin.UI.Localization;
 using Microsoft.Extensions.Logging;
@@ -44,18 +45,18 @@ public partial class SyncFilterSettingsViewModel : ViewModelBase, IDisposable
         // what unmatched stored values fall back to.
         DeletionChoices =
         [
-            new SyncRuleChoice(SyncDeletionPolicy.Both, () => DeleteBothWaysLabel),
-            new SyncRuleChoice(SyncDeletionPolicy.LocalToRemote, () => DeleteToRemoteLabel),
-            new SyncRuleChoice(SyncDeletionPolicy.RemoteToLocal, () => DeleteToLocalLabel),
-            new SyncRuleChoice(SyncDeletionPolicy.Neither, () => DeleteNeverLabel)
+            new SyncRuleChoice(SyncDeletionPolicy.BothWays, () => DeleteBothWaysLabel),
+            new SyncRuleChoice(SyncDeletionPolicy.ToRemoteOnly, () => DeleteToRemoteLabel),
+            new SyncRuleChoice(SyncDeletionPolicy.ToLocalOnly, () => DeleteToLocalLabel),
+            new SyncRuleChoice(SyncDeletionPolicy.Never, () => DeleteNeverLabel)
         ];
         ConflictChoices =
         [
             new SyncRuleChoice(SyncConflictPolicy.Ask, () => ConflictAskLabel),
             new SyncRuleChoice(SyncConflictPolicy.KeepBoth, () => ConflictKeepBothLabel),
-            new SyncRuleChoice(SyncConflictPolicy.NewerWins, () => ConflictKeepNewerLabel),
-            new SyncRuleChoice(SyncConflictPolicy.LocalWins, () => ConflictKeepLocalLabel),
-            new SyncRuleChoice(SyncConflictPolicy.RemoteWins, () => ConflictKeepRemoteLabel)
+            new SyncRuleChoice(SyncConflictPolicy.KeepNewer, () => ConflictKeepNewerLabel),
+            new SyncRuleChoice(SyncConflictPolicy.KeepLocal, () => ConflictKeepLocalLabel),
+            new SyncRuleChoice(SyncConflictPolicy.KeepRemote, () => ConflictKeepRemoteLabel)
         ];
         SelectedDeletion = DeletionChoices[0];
         SelectedConflict = ConflictChoices[0];
@@ -448,7 +449,7 @@ public partial class SyncFilterSettingsViewModel : ViewModelBase, IDisposable
         // A null selection falls back to the same defaults the constructor picks: deletions both
         // ways and asking on conflict.
         settings = built.WithBehaviour(
-            SelectedDeletion?.Value is SyncDeletionPolicy deletions ? deletions : SyncDeletionPolicy.Both,
+            SelectedDeletion?.Value is SyncDeletionPolicy deletions ? deletions : SyncDeletionPolicy.BothWays,
             SelectedConflict?.Value is SyncConflictPolicy conflicts ? conflicts : SyncConflictPolicy.Ask,
             DetectRenames);
         return true;

@@ -196,7 +196,7 @@ public partial class SyncStatusViewModel : ViewModelBase, IDisposable
 
             // The outcome itself, not its detail, is what chooses the line the indicator names: an
             // offline pass ran no loop to learn anything with.
-            var offline = announced.Outcome == Allalin.Data.SyncSessionOutcome.SkippedBecauseOffline;
+            var offline = announced.Outcome == Allalin.Data.SyncSessionOutcome.HeldBecauseOffline;
             IndicatorText = offline ? OfflineText : IdleText;
 
             // A completion with no result falls back to the idle detail rather than keeping the

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Allalin.UI.ViewModels;
@@ -71,6 +72,7 @@ public partial class ApplicationLogsView : UserControl
     public ApplicationLogsView()
     {
         InitializeComponent();
+        LogRows.ItemTemplate = new FuncDataTemplate<ApplicationLogEntryViewModel>((_, _) => BuildLogRow());
 
         // Starting height until the first layout pass fits the page.
         PageRoot.Height = 640;

@@ -6,8 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
-using Allalin.Core.ErrorReporting;
-using Allalin.Data.Repositories;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;
