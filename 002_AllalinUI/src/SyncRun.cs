@@ -124,9 +124,9 @@ public sealed class SyncRun
             throw new System.ArgumentException("Connection id must not be empty.", nameof(connectionId));
         }
 
-        // IsDefined rejects values cast from integers outside the enum, and None is rejected
+        // IsDefined rejects values cast from integers outside the enum, and Unknown is rejected
         // separately. Every run therefore states a real ending.
-        if (!System.Enum.IsDefined(outcome) || outcome == SyncOutcome.None)
+        if (!System.Enum.IsDefined(outcome) || outcome == SyncOutcome.Unknown)
         {
             throw new System.ArgumentOutOfRangeException(
                 nameof(outcome),
