@@ -259,8 +259,8 @@ public sealed partial class ActivityViewModel : ViewModelBase, IDisposable
         var now = _time.GetUtcNow();
         return new ActivityLogQuery
         {
-            Kinds = SelectedKind?.Value is { } kind ? new[] { kind } : null,
-            Outcomes = SelectedOutcome?.Value is { } outcome ? new[] { outcome } : null,
+            Kinds = SelectedKind?.Value is { } kind ? new[] { kind } : [],
+            Outcomes = SelectedOutcome?.Value is { } outcome ? new[] { outcome } : [],
             Since = SelectedPeriod?.Value is { } period ? now - period : null,
             Search = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim(),
             Limit = 500,

@@ -19,7 +19,7 @@ public sealed class HeadlessApp : Application
         Styles.Add(new FluentTheme());
         Styles.Add(new StyleInclude(new Uri("avares://Allalin.Tests/"))
         {
-            Source = new Uri("avares://Allalin.UI/Styles/AllalinTheme.axaml"),
+            Source = new Uri("avares://Allalin.UI/src/Styles/AllalinTheme.axaml"),
         });
     }
 }

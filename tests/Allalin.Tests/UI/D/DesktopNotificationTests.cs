@@ -5,14 +5,11 @@ using Xunit;
 
 namespace Allalin.Tests.UI.D;
 
-[CollectionDefinition(nameof(DesktopNotificationTests), DisableParallelization = true)]
-public sealed class DesktopNotificationCollection;
-
 /// <summary>
 /// Desktop notifications as Allalin shows them on Linux: through the Freedesktop notification
 /// service on the session bus, here a dunst of the tests' own.
 /// </summary>
-[Collection(nameof(DesktopNotificationTests))]
+[Collection(ProcessWideCollection.Name)]
 public sealed class DesktopNotificationTests(DesktopNotificationTests.NotificationDaemon daemon)
     : IClassFixture<DesktopNotificationTests.NotificationDaemon>
 {
@@ -53,13 +50,6 @@ public sealed class DesktopNotificationTests(DesktopNotificationTests.Notificati
 
         Assert.Equal("1", daemon.Control("count displayed"));
         daemon.Control("close-all");
-    }
-
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public bool IsOnUiThread => true;
-
-        public void Post(Action action) => action();
     }
 
     /// <summary>

@@ -1,0 +1,21 @@
+using Xunit;
+
+namespace Allalin.Tests.UI.D;
+
+/// <summary>
+/// The area-D tests that change process-wide state (ALLALIN_APP_DATA_DIR, the session bus address,
+/// the language Allalin speaks) run beside no other test.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class ProcessWideCollection
+{
+    public const string Name = "UI D process-wide";
+}
+
+/// <summary>A dispatcher that runs what is posted at once, on the caller's thread.</summary>
+internal sealed class InlineDispatcher : Allalin.UI.IUiDispatcher
+{
+    public bool IsOnUiThread => true;
+
+    public void Post(Action action) => action();
+}
