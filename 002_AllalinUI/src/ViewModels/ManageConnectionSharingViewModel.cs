@@ -272,7 +272,7 @@ public sealed class ConnectionRecipientRowViewModel : ViewModelBase
         _stop = stop;
         // Name is read here, so Recipient must already be assigned above. Otherwise Name would
         // dereference null.
-        Access = new SharingScopeRowViewModel(
+        Access = SharingScopeRowViewModel.ForWorkspaceConnection(
             connectionId,
             Name,
             recipient.Role,
@@ -305,15 +305,15 @@ public sealed class ConnectionRecipientRowViewModel : ViewModelBase
         get
         {
             SharingInvitation? invitation = Recipient.Invitation;
-            // The order of the arms matters. Acknowledged and Answered win over expiry, so an
+            // The order of the arms matters. Accepted and Declined win over expiry, so an
             // accepted invitation never reads as expired. A Delivered invitation with no delivery
             // time shows the plain delivered text, and every other state reads as waiting.
             return (invitation is not null) switch
             {
                 false => SharingText.NoInvitationText,
-                _ when invitation!.State == SharingInvitationState.Acknowledged =>
+                _ when invitation!.State == SharingInvitationState.Accepted =>
                     SharingText.InvitationAcceptedText,
-                _ when invitation!.State == SharingInvitationState.Answered =>
+                _ when invitation!.State == SharingInvitationState.Declined =>
                     SharingText.InvitationDeclinedText,
                 _ when Recipient.IsInvitationExpired =>
                     SharingText.InvitationExpiredText,
