@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.Logging.Abstractions;
 using Allalin.Core;
 using Allalin.Data;
@@ -45,7 +46,8 @@ public sealed class SettingsSectionTests : IDisposable
         Assert.Equal(AppearanceTextSize.Larger, restoredAppearance.Current.TextSize);
     }
 
-    [Fact]
+    /// <remarks>On the UI thread, where Settings changes the language: every open screen redraws there.</remarks>
+    [AvaloniaFact]
     public async Task A_language_is_spoken_at_once_and_at_the_next_start()
     {
         var preference = new LanguagePreference();
