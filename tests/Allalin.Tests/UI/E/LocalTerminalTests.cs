@@ -1,4 +1,6 @@
 using Microsoft.Extensions.Logging.Abstractions;
+using Allalin.Data;
+using Allalin.Tests.Data;
 using Allalin.UI;
 using Allalin.UI.Terminal;
 using Allalin.UI.ViewModels;
@@ -6,12 +8,19 @@ using Xunit;
 
 namespace Allalin.Tests.UI.E;
 
-public sealed class LocalTerminalTests
+[Collection(DataCollection.Name)]
+public sealed class LocalTerminalTests : IDisposable
 {
+    private readonly DataFolder _data = new();
+
+    public void Dispose() => _data.Dispose();
+
     [Fact]
-    public async Task A_local_terminal_echoes_a_snippet_through_the_pty()
+    public async Task A_local_terminal_echoes_a_snippet_through_the_pty_and_its_start_is_logged()
     {
-        var sessions = new PtyTerminalSessions(new TerminalPreferences(), NullLogger<PtyTerminalSessions>.Instance);
+        await using var log = new ApplicationLog(new ApplicationLogStore(_data.Contexts), NullLogger<ApplicationLog>.Instance);
+        TerminalSessions sessions = new LoggedTerminalSessions(
+            new PtyTerminalSessions(new TerminalPreferences(), NullLogger<PtyTerminalSessions>.Instance), log);
         using var tab = new TerminalTabViewModel("bash", "bash",
             (columns, rows, token) => sessions.StartAsync(sessions.LaunchForANewTab(), columns, rows, token),
             remoteConnectionId: null, scrollback: 100, new InlineDispatcher(), _ => { }, _ => { });
@@ -21,6 +30,9 @@ public sealed class LocalTerminalTests
 
         Assert.Equal(SnippetSendResult.Sent, await tab.SendSnippetAsync("echo allalin-$((6 * 7))", runNow: true));
         await Eventually(() => tab.Output.Contains("allalin-42"));
+        await log.FlushAsync();
+        var started = Assert.Single(await log.QueryAsync(ApplicationLogQuery.Everything));
+        Assert.Equal(("terminal.started", ApplicationLogSources.LocalTerminal), (started.EventCode, started.Source));
     }
 
     [Fact]
