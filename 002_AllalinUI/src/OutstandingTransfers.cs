@@ -47,12 +47,12 @@ internal sealed class OutstandingTransfers
         switch (operation)
         {
             // The source is the local side and the destination the remote one.
-            case TransferOperation.Upload or TransferOperation.LocalDelete:
+            case TransferOperation.Upload or TransferOperation.DeleteLocal:
                 AddLocal(sourcePath);
                 AddRemote(destPath);
                 break;
             // The source is the remote side and the destination the local one.
-            case TransferOperation.Download or TransferOperation.RemoteDelete:
+            case TransferOperation.Download or TransferOperation.DeleteRemote:
                 AddRemote(sourcePath);
                 AddLocal(destPath);
                 break;

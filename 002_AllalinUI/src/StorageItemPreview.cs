@@ -84,7 +84,7 @@ public static class StorageItemPreview
 
 		// The buffer holds at most MaximumPreviewBytes; going past that marks it overrun instead
 		// of growing.
-		using var buffer = new BoundedPreviewBuffer(MaximumPreviewBytes);
+		using var buffer = new BoundedPreviewBuffer(MaximumPreviewBytes, keepWhatFits: false);
 		TransferResult? result = null;
 		try
 		{

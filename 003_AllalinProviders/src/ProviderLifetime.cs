@@ -5,7 +5,7 @@ namespace Allalin.Providers;
 /// when the provider is disposed, and disposal waits for the operations still running before it
 /// releases what the provider holds.
 /// </summary>
-internal sealed class ProviderLifetime
+public sealed class ProviderLifetime
 {
     /// <summary>How long disposal waits for running operations when the owner does not say.</summary>
     private static readonly TimeSpan DefaultDrainTimeout = TimeSpan.FromSeconds(10);

@@ -96,7 +96,7 @@ public static class FilePreviews
             {
                 // The buffer throws PreviewLimitReachedException to stop the transfer early, so
                 // result stays null whenever the limit was hit.
-                result = await provider.DownloadAsync(item.Path, buffer, offset: 0, progress: null, cancellationToken).ConfigureAwait(false);
+                result = await provider.DownloadAsync(item.Path, buffer, startOffset: 0, progress: null, cancellationToken).ConfigureAwait(false);
             }
             catch (PreviewLimitReachedException)
             {

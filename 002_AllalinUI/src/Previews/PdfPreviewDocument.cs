@@ -146,7 +146,7 @@ public sealed class PdfPreviewDocument : IDisposable
                 {
                     // Filled white first, so a transparent page reads as paper.
                     Pdfium.FPDFBitmap_FillRect(bitmap, 0, 0, pixelWidth, pixelHeight, new CULong(uint.MaxValue));
-                    Pdfium.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, rotate: 0, Pdfium.FPDF_ANNOT);
+                    Pdfium.FPDF_RenderPageBitmap(bitmap, page, 0, 0, pixelWidth, pixelHeight, rotate: 0, Pdfium.RenderAnnotations);
 
                     // The pixels are copied out so the PDFium bitmap can be destroyed before
                     // leaving the lock.

@@ -126,32 +126,32 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         }
         catch(OperationCanceledException)
         {
-            RecordActivity(ActivityKind.TransferStopped, ActivityOutcome.Cancelled,
+            RecordActivity(ActivityKind.Move, ActivityOutcome.Cancelled,
                 $"{ongoingForm} the folder to {destinationPath} was stopped after {FilesText(movedCount)} of " +
                 $"{moves.Count}.", scope, item.Path);
             throw;
         }
         catch(Exception exception)
         {
-            RecordActivity(ActivityKind.TransferStopped, ActivityOutcome.Failed,
+            RecordActivity(ActivityKind.Move, ActivityOutcome.Failure,
                 $"{ongoingForm} the folder to {destinationPath} stopped after {FilesText(movedCount)} of " +
                 $"{moves.Count}{ActivityDetail(exception)}", scope, item.Path);
             throw;
         }
         if(inconsistency != null)
         {
-            RecordActivity(ActivityKind.TransferStopped, ActivityOutcome.Failed, inconsistency, scope, item.Path);
+            RecordActivity(ActivityKind.Move, ActivityOutcome.Failure, inconsistency, scope, item.Path);
         }
         else if(folder.StoppedAtTheItemLimit)
         {
-            RecordActivity(ActivityKind.TransferStopped, ActivityOutcome.Partial,
+            RecordActivity(ActivityKind.Move, ActivityOutcome.Warning,
                 $"{char.ToUpperInvariant(verb[0])}{verb[1..]} {FilesText(movedCount)} of the folder to " +
                 $"{destinationPath}{OnThisComputer(scope)}, but it holds more than Allalin counted, " +
                 "so some are still where they were.", scope, item.Path);
         }
         else
         {
-            RecordActivity(ActivityKind.TransferStopped, ActivityOutcome.Succeeded,
+            RecordActivity(ActivityKind.Move, ActivityOutcome.Success,
                 $"{char.ToUpperInvariant(verb[0])}{verb[1..]} the folder and the {FilesText(movedCount)} in it to " +
                 $"{destinationPath}{OnThisComputer(scope)}.", scope, item.Path);
         }

@@ -167,7 +167,7 @@ namespace Allalin.UI.ViewModels
             // Cancellation is not recorded as a failure; anything else is, and is rethrown.
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                RecordActivity(ActivityKind.FolderCreated, ActivityOutcome.Failed,
+                RecordActivity(ActivityKind.FolderCreation, ActivityOutcome.Failure,
                     "Creating the folder failed" + ActivityDetail(exception), scope, path);
                 throw;
             }
@@ -179,7 +179,7 @@ namespace Allalin.UI.ViewModels
             switch (result.Outcome)
             {
                 case Allalin.Core.FolderCreationOutcome.Created:
-                    RecordActivity(ActivityKind.FolderCreated, ActivityOutcome.Succeeded,
+                    RecordActivity(ActivityKind.FolderCreation, ActivityOutcome.Success,
                         "Created the folder" + OnThisComputer(scope) + ".", scope, path);
                     ActionNoticeMessage = FolderCreatedText(name);
                     break;
@@ -194,7 +194,7 @@ namespace Allalin.UI.ViewModels
                     _logger.LogWarning("File list could not create the folder {Path} of " +
                         "connection {ConnectionId}: {Reason}",
                         path, scope.Connection.ConnectionId, result.Reason);
-                    RecordActivity(ActivityKind.FolderCreated, ActivityOutcome.Failed,
+                    RecordActivity(ActivityKind.FolderCreation, ActivityOutcome.Failure,
                         "Creating the folder failed" + ActivityDetail(result.ErrorMessage), scope, path);
                     ActionFailureMessage = result.ErrorMessage ?? ActionFailureText;
                     // Returns before the cache eviction and refresh, because nothing was created

@@ -401,8 +401,8 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         {
             // A follow-up that failed is recorded on its own.
             _activity?.Record(
-                edit.Verb == "deleted" ? ActivityKind.Deleted : ActivityKind.Moved,
-                ActivityOutcome.Failed,
+                edit.Verb == "deleted" ? ActivityKind.Deletion : ActivityKind.Move,
+                ActivityOutcome.Failure,
                 unfinished,
                 edit.Connection.ConnectionId,
                 edit.Connection.Label,
@@ -510,9 +510,9 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
 
         var kind = edit.Verb switch
         {
-            "deleted" => ActivityKind.Deleted,
-            "copied" => ActivityKind.Copied,
-            _ => ActivityKind.Moved
+            "deleted" => ActivityKind.Deletion,
+            "copied" => ActivityKind.Copy,
+            _ => ActivityKind.Move
         };
         var action = edit.Verb switch
         {
@@ -527,7 +527,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         var (outcome, message) = counts switch
         {
             { Failed: > 0 } c =>
-                (ActivityOutcome.Failed,
+                (ActivityOutcome.Failure,
                     $"{action} the folder{destination} finished with {c.Failed} of {c.Total} files not done" +
                     (c.Cancelled > 0 ? $" and {c.Cancelled} stopped." : ".")),
             // A stopped edit records as such: someone asked for it, so a warning
@@ -539,15 +539,15 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             // Some files could not be queued, so the summary must not promise
             // that every file is there.
             var _ when edit.Incomplete =>
-                (ActivityOutcome.Failed,
+                (ActivityOutcome.Failure,
                     $"{action} the folder{destination} stopped after {FilesText(counts.Succeeded)} of {edit.Planned}, because the rest could not be queued."),
             // The folder holds more than the scan counted, so some files were
             // left untouched.
             var _ when edit.KeepRow =>
-                (ActivityOutcome.CompletedWithWarnings,
+                (ActivityOutcome.Warning,
                     $"{action} the folder{destination} finished {FilesText(counts.Succeeded)}, but it holds more than Allalin counted, so some are untouched."),
             _ =>
-                (ActivityOutcome.Succeeded,
+                (ActivityOutcome.Success,
                     $"{action} the folder{destination} finished: {FilesText(counts.Succeeded)}.")
         };
 

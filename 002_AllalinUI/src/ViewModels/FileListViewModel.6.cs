@@ -332,17 +332,17 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
         }
         catch (Exception thrown) when (thrown is not OperationCanceledException)
         {
-            RecordActivity(ActivityKind.RenamedFile, ActivityOutcome.Failed, "Renaming the file failed" + ActivityDetail(thrown), scope, item.Path);
+            RecordActivity(ActivityKind.Move, ActivityOutcome.Failure, "Renaming the file failed" + ActivityDetail(thrown), scope, item.Path);
             throw;
         }
 
         if (!Succeeded(result.IsSuccess, result.ErrorMessage, "rename", item, scope))
         {
-            RecordActivity(ActivityKind.RenamedFile, ActivityOutcome.Failed, "Renaming the file failed" + ActivityDetail(result.ErrorMessage), scope, item.Path);
+            RecordActivity(ActivityKind.Move, ActivityOutcome.Failure, "Renaming the file failed" + ActivityDetail(result.ErrorMessage), scope, item.Path);
             return;
         }
 
-        RecordActivity(ActivityKind.RenamedFile, ActivityOutcome.Completed, "Renamed the file to " + destinationPath + OnThisComputer(scope) + ".", scope, item.Path);
+        RecordActivity(ActivityKind.Move, ActivityOutcome.Success, "Renamed the file to " + destinationPath + OnThisComputer(scope) + ".", scope, item.Path);
 
         // The row is replaced in place using the old kind, size and time, so the listing updates
         // without a refresh.
@@ -403,17 +403,17 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
         }
         catch (Exception thrown) when (thrown is not OperationCanceledException)
         {
-            RecordActivity(ActivityKind.DeletedFile, ActivityOutcome.Failed, "Deleting the file failed" + ActivityDetail(thrown), scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Failure, "Deleting the file failed" + ActivityDetail(thrown), scope, item.Path);
             throw;
         }
 
         if (!Succeeded(result.IsSuccess, result.ErrorMessage, "delete", item, scope))
         {
-            RecordActivity(ActivityKind.DeletedFile, ActivityOutcome.Failed, "Deleting the file failed" + ActivityDetail(result.ErrorMessage), scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Failure, "Deleting the file failed" + ActivityDetail(result.ErrorMessage), scope, item.Path);
             return;
         }
 
-        RecordActivity(ActivityKind.DeletedFile, ActivityOutcome.Completed, "Deleted the file" + OnThisComputer(scope) + ".", scope, item.Path);
+        RecordActivity(ActivityKind.Deletion, ActivityOutcome.Success, "Deleted the file" + OnThisComputer(scope) + ".", scope, item.Path);
 
         // The row is removed only after a successful delete, so a failure leaves it showing.
         RemoveRow(item, scope);

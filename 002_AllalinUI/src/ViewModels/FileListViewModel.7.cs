@@ -479,13 +479,13 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         if (failure != null)
         {
             ActionFailureMessage = failure;
-            RecordActivity(ActivityKind.Delete, ActivityOutcome.Failed, failure, scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Failure, failure, scope, item.Path);
             return;
         }
 
         // The outcome is recorded before the row is dropped. The parent's cached listing is
         // evicted before the removal is announced, so listeners do not reread the stale listing.
-        RecordActivity(ActivityKind.Delete, ActivityOutcome.Succeeded,
+        RecordActivity(ActivityKind.Deletion, ActivityOutcome.Success,
             $"Deleted the empty folder{OnThisComputer(scope)}.", scope, item.Path);
         RemoveRow(item, scope);
         await DropCachedFolderAsync(scope.Connection.ConnectionId, ParentOf(item.Path));

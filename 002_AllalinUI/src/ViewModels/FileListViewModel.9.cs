@@ -179,12 +179,12 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         }
         catch (OperationCanceledException)
         {
-            RecordActivity(ActivityKind.Deleted, ActivityOutcome.Cancelled, $"Deleting the folder was stopped after {FilesText(deleted)} of {contents.Files.Count}.", scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Cancelled, $"Deleting the folder was stopped after {FilesText(deleted)} of {contents.Files.Count}.", scope, item.Path);
             throw;
         }
         catch (Exception exception)
         {
-            RecordActivity(ActivityKind.Deleted, ActivityOutcome.Failed, $"Deleting the folder stopped after {FilesText(deleted)} of {contents.Files.Count}{ActivityDetail(exception)}", scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Failure, $"Deleting the folder stopped after {FilesText(deleted)} of {contents.Files.Count}{ActivityDetail(exception)}", scope, item.Path);
             throw;
         }
 
@@ -207,15 +207,15 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
 
         if (failure != null)
         {
-            RecordActivity(ActivityKind.Deleted, ActivityOutcome.Failed, failure, scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Failure, failure, scope, item.Path);
         }
         else if (contents.StoppedAtTheItemLimit)
         {
-            RecordActivity(ActivityKind.Deleted, ActivityOutcome.Partial, $"Deleted {FilesText(deleted)} in the folder{OnThisComputer(scope)}, but it holds more than Allalin counted, so some are still there.", scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Warning, $"Deleted {FilesText(deleted)} in the folder{OnThisComputer(scope)}, but it holds more than Allalin counted, so some are still there.", scope, item.Path);
         }
         else
         {
-            RecordActivity(ActivityKind.Deleted, ActivityOutcome.Succeeded, $"Deleted the folder and the {FilesText(deleted)} in it{OnThisComputer(scope)}.", scope, item.Path);
+            RecordActivity(ActivityKind.Deletion, ActivityOutcome.Success, $"Deleted the folder and the {FilesText(deleted)} in it{OnThisComputer(scope)}.", scope, item.Path);
         }
 
         // Keep the row when files remain or the folder could not be removed, so the list still

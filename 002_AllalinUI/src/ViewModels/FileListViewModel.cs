@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Data;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 
 namespace Allalin.UI.ViewModels;
 
@@ -367,11 +366,11 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         if (!result.IsSuccess)
         {
             ActionFailureMessage = result.ErrorMessage ?? ActionFailureText;
-            RecordActivity(ActivityKind.Copy, ActivityOutcome.Failed,
+            RecordActivity(ActivityKind.Copy, ActivityOutcome.Failure,
                 "Copying the file to " + destinationPath + " failed" + ActivityDetail(result.ErrorMessage), scope, item.Path);
             return false;
         }
-        RecordActivity(ActivityKind.Copy, ActivityOutcome.Succeeded,
+        RecordActivity(ActivityKind.Copy, ActivityOutcome.Success,
             $"Copied the file to {destinationPath}{OnThisComputer(scope)}{(result.ServerSide ? " on the server" : string.Empty)}.",
             scope, item.Path);
         // The destination's parent listing is evicted only after success. A failed or cancelled
@@ -451,17 +450,17 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         }
         if (refusal is not null)
         {
-            RecordActivity(ActivityKind.Copy, ActivityOutcome.Failed, refusal, scope, item.Path);
+            RecordActivity(ActivityKind.Copy, ActivityOutcome.Failure, refusal, scope, item.Path);
         }
         else if (contents.StoppedAtTheItemLimit)
         {
-            RecordActivity(ActivityKind.Copy, ActivityOutcome.Partial,
+            RecordActivity(ActivityKind.Copy, ActivityOutcome.Warning,
                 $"Copied {FilesText(done)} of the folder to {destinationPath}{OnThisComputer(scope)}, but it holds more than Allalin counted, so some were not copied.",
                 scope, item.Path);
         }
         else
         {
-            RecordActivity(ActivityKind.Copy, ActivityOutcome.Succeeded,
+            RecordActivity(ActivityKind.Copy, ActivityOutcome.Success,
                 $"Copied the folder and the {FilesText(done)} in it to {destinationPath}{OnThisComputer(scope)}.",
                 scope, item.Path);
         }
