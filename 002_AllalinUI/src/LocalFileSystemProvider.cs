@@ -6,8 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Allalin.Core;
-using Allalin.Providers;
-using ProviderOperation = Allalin.Providers.ProviderLifetime.Operation;
 using Allalin.UI.Localization;
 
 namespace Allalin.UI;
