@@ -126,9 +126,7 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
             connection.Id,
             connection.ProviderType,
             connection.RootPath,
-            ConnectionName.LabelFor(connection),
-            DiagnosticLoggingEnabled: false,
-            DiagnosticLogPath: null);
+            ConnectionName.LabelFor(connection));
 
         // Provider types that are not reused get a provider of their own, which the lease disposes
         // when it is returned.

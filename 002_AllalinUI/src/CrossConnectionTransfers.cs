@@ -874,6 +874,44 @@ public sealed partial class CrossConnectionTransfers : IDisposable
     }
 
     /// <summary>
+    /// Removes the staged copies under <see cref="StagingRoot"/> that no queue row still needs, once they
+    /// are older than <see cref="MinimumStagingAge"/>, and returns how many files went.
+    /// </summary>
+    private async Task<int> CleanUpStagingAsync(CancellationToken cancellationToken)
+    {
+        if (_queue is null || !Directory.Exists(StagingRoot))
+        {
+            return 0;
+        }
+
+        var now = _timeProvider.GetUtcNow();
+        var legs = await _queue.ListStagedCopyLegsAsync(StagingRoot, cancellationToken).ConfigureAwait(false);
+        var needed = legs.Where(row => IsStillNeeded(row, now))
+                         .Select(row => Path.GetFullPath(IsStagedDownload(row) ? row.DestPath : row.SourcePath))
+                         .ToHashSet(PathComparer);
+
+        var removed = 0;
+        foreach (var file in Directory.GetFiles(StagingRoot, "*", SearchOption.AllDirectories))
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            // A partial belongs to the staged copy it is becoming.
+            var staged = file.EndsWith(LocalTransferFileStore.PartialSuffix, StringComparison.Ordinal)
+                ? file[..^LocalTransferFileStore.PartialSuffix.Length]
+                : file;
+            if (needed.Contains(Path.GetFullPath(staged))
+                || now - new DateTimeOffset(File.GetLastWriteTimeUtc(file), TimeSpan.Zero) < MinimumStagingAge)
+            {
+                continue;
+            }
+
+            Discard(file);
+            removed++;
+        }
+
+        return removed;
+    }
+
+    /// <summary>
     /// Whether a row still needs its staged copy: it has not settled yet, or it failed within
     /// <see cref="FailedStagingRetention"/>.
     /// </summary>

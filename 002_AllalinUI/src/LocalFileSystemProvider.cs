@@ -29,6 +29,21 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
 
     private const string TemporarySuffix = ".allalin-copy";
 
+    /// <summary>The buffer every read and write of a file here goes through.</summary>
+    private const int CopyBufferBytes = 81920;
+
+    /// <summary>
+    /// What a folder on this computer can do: continue a download part way through, rename a folder,
+    /// and copy or move an item without the bytes leaving the folder.
+    /// </summary>
+    private static readonly CapabilityFlag[] Supported =
+    [
+        CapabilityFlag.ResumableDownload,
+        CapabilityFlag.DirectoryRename,
+        CapabilityFlag.ServerSideCopy,
+        CapabilityFlag.ServerSideMove,
+    ];
+
     private readonly string _root;
 
     private readonly ProviderLifetime _lifetime = new ProviderLifetime(nameof(LocalFileSystemProvider));
@@ -114,7 +129,7 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
             throw new ProviderException(
                 ErrorReason.PermissionDenied,
                 $"\"{virtualPath}\" is outside the folder this pane is showing.",
-                scope: FailureScope.Item);
+                scope: FailureScope.Provider);
         }
 
         return candidate;
@@ -486,7 +501,7 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
             // Set only after the rename succeeds, so the cleanup below never deletes a file that
             // now sits under the destination's name.
             placed = true;
-            return CopyResult.Copied(compared: true, bytesCopied: copied);
+            return CopyResult.Copied(serverSide: true, bytesCopied: copied);
         }
         catch (FileNotFoundException exception)
         {
@@ -578,7 +593,8 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
                 StorageItemKind.Folder,
                 new long?(),
                 new DateTimeOffset?(Utc(directory.LastWriteTimeUtc)),
-                new DateTimeOffset?(Utc(directory.CreationTimeUtc))));
+                new DateTimeOffset?(Utc(directory.CreationTimeUtc)),
+                ContentType: null));
         }
 
         FileInfo file = new FileInfo(local);
@@ -595,7 +611,8 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
             StorageItemKind.File,
             new long?(file.Length),
             new DateTimeOffset?(Utc(file.LastWriteTimeUtc)),
-            new DateTimeOffset?(Utc(file.CreationTimeUtc))));
+            new DateTimeOffset?(Utc(file.CreationTimeUtc)),
+            ContentType: null));
     }
 
     /// <inheritdoc />

@@ -34,6 +34,12 @@ public sealed partial record TransferStatus(
     /// <summary>The user-visible checksum step of an upload.</summary>
     TransferVerification? Verification = null)
 {
+    /// <summary>The first step of a copy between Connections: the download to this computer.</summary>
+    public const int CopyDownloadStep = 1;
+
+    /// <summary>The second step of a copy between Connections: the upload from this computer's staged copy.</summary>
+    public const int CopyStagingStep = 2;
+
     /// <summary>Whether this transfer is waiting between attempts.</summary>
     public bool IsWaitingBetweenAttempts =>
         RetryWait is not null && !IsFinished;

@@ -75,9 +75,8 @@ public sealed class BreadcrumbViewModel : ViewModelBase, IBreadcrumbNavigation, 
             return Task.CompletedTask;
         }
 
-        // Connection is non-null here because CanNavigateTo rejects a null one. History is left
-        // untouched by crumb clicks.
-        return _fileList.ShowAsync(segment.Connection!, segment.Path, addToHistory: false);
+        // Connection is non-null here because CanNavigateTo rejects a null one.
+        return _fileList.ShowAsync(segment.Connection!, segment.Path);
     }
 
     /// <summary>Stops observing the file list. Safe to call more than once.</summary>

@@ -34,7 +34,7 @@ public sealed class FileListSorting : ObservableObject
     public FileListSortDirection Direction { get; private set; } = FileListSortDirection.Ascending;
 
     /// <summary>Whether a column has been chosen.</summary>
-    public bool IsActive => Column != FileListSortColumn.Workspace;
+    public bool IsActive => Column != FileListSortColumn.None;
 
     /// <summary>The Name header.</summary>
     public FileListSortHeader Name { get; }
@@ -55,12 +55,12 @@ public sealed class FileListSorting : ObservableObject
     public IReadOnlyList<FileListSortHeader> Headers => [Name, Size, Modified, Type, Items];
 
     /// <summary>Choose <paramref name="column"/> ascending, or make it descending if it already is the ascending choice.</summary>
-    /// <exception cref="ArgumentOutOfRangeException"><paramref name="column"/> is <see cref="FileListSortColumn.Workspace"/> or not defined.</exception>
+    /// <exception cref="ArgumentOutOfRangeException"><paramref name="column"/> is <see cref="FileListSortColumn.None"/> or not defined.</exception>
     public void Toggle(FileListSortColumn column)
     {
-        // Workspace is the "no column chosen" value, so toggling cannot select it, though SortBy
+        // None is the "no column chosen" value, so toggling cannot select it, though SortBy
         // accepts it to clear the choice.
-        if (column == FileListSortColumn.Workspace || !Enum.IsDefined(column))
+        if (column == FileListSortColumn.None || !Enum.IsDefined(column))
             throw new ArgumentOutOfRangeException(nameof(column), column, "Only a real column can be sorted by.");
 
         // Only an ascending current column flips to descending; a descending one, or a new column,

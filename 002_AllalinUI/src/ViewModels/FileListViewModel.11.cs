@@ -39,8 +39,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
 
         // Cancellation throws here rather than returning null, so a null folder means the listing
         // could not be read and the failure is already reported.
-        RemoteFolderContents? folder = await ReadFolderAsync(provider, item, scope, requireCurrentListing: true,
-            throwOnCancellation: true);
+        RemoteFolderContents? folder = await ReadFolderAsync(provider, item, scope, true, true);
         if(folder == null)
         {
             return false;
@@ -65,7 +64,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             return false;
         }
 
-        ConnectionInfo movedConnection = scope.Connection;
+        ActiveConnection movedConnection = scope.Connection;
         // On the queue path the method returns once the edits are queued; the emptied folder is
         // removed, or its removal announced, only after the queue finishes.
         if(UseTransferQueue)
@@ -174,7 +173,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             if(LandsDirectlyIn(destinationPath, CurrentPath ?? scope.Connection.RootPath))
             {
                 ReplaceRow(item,
-                    new StorageItem(destinationPath, LastSegmentOf(destinationPath), item.Kind), scope);
+                    new StorageItem(destinationPath, LastSegmentOf(destinationPath), item.Kind, item.SizeInBytes, item.LastModifiedAt), scope);
             }
             else
             {

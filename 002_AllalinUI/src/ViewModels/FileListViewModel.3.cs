@@ -32,16 +32,16 @@ namespace Allalin.UI.ViewModels
         /// </summary>
         public static string FolderNameProblemText(FolderNameProblem problem) => problem switch
         {
-            FolderNameProblem.Empty => Localized.Of("Give the folder a name."),
+            FolderNameProblem.Blank => Localized.Of("Give the folder a name."),
             FolderNameProblem.SurroundingSpace => Localized.Of("A folder name cannot start or end with a space."),
-            FolderNameProblem.DotSegment => Localized.Of("\".\" and \"..\" cannot be used as folder names."),
+            FolderNameProblem.DotName => Localized.Of("\".\" and \"..\" cannot be used as folder names."),
             FolderNameProblem.TooLong => Localized.Format("A folder name can be at most {0} characters long.", 255),
             FolderNameProblem.Separator => Localized.Of("A folder name cannot contain / or \\. Create one folder at a time."),
             FolderNameProblem.ControlCharacter => Localized.Of("A folder name cannot contain control characters."),
-            FolderNameProblem.WindowsUnsafeCharacter =>
+            FolderNameProblem.ForbiddenCharacter =>
                 Localized.Of("A folder name cannot contain any of < > : \" | ? *, because some computers cannot hold such a name."),
             FolderNameProblem.TrailingDot => Localized.Of("A folder name cannot end with a dot."),
-            FolderNameProblem.WindowsReservedName => Localized.Of("That name is reserved by Windows, so it cannot be used for a folder."),
+            FolderNameProblem.ReservedName => Localized.Of("That name is reserved by Windows, so it cannot be used for a folder."),
             _ => Localized.Of("That name cannot be used for a folder."),
         };
 
@@ -121,10 +121,10 @@ namespace Allalin.UI.ViewModels
                 : LastSegmentOf(folder);
 
             var name = await _prompts.AskForTextAsync(new FileActionPromptRequest(
-                title: NewFolderText,
-                message: NewFolderPromptText(container),
-                acceptText: CreateFolderAcceptText,
-                initialValue: SuggestedNewFolderName())
+                Title: NewFolderText,
+                Prompt: NewFolderPromptText(container),
+                AcceptButtonText: CreateFolderAcceptText,
+                InitialValue: SuggestedNewFolderName())
             {
                 // Checked as the user types, so an unusable name stops the accept button
                 // before anyone asks the provider.

@@ -969,7 +969,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
                 {
                     TransferStatus status = await queue.EnqueueAsync(
                         scope.Connection.ConnectionId,
-                        TransferOperation.Put,
+                        TransferOperation.Upload,
                         upload.LocalPath,
                         upload.DestinationPath,
                         batch.Token).ConfigureAwait(true);
@@ -1038,7 +1038,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         {
             TransferStatus status = await _transfers.EnqueueAsync(
                 scope.Connection.ConnectionId,
-                TransferOperation.Get,
+                TransferOperation.Download,
                 remotePath,
                 localPath,
                 batchToken ?? scope.Token).ConfigureAwait(true);
@@ -1132,7 +1132,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         }
 
         if (status.RuntimeState != TransferRuntimeState.Completed ||
-            status.Operation != TransferOperation.Put)
+            status.Operation != TransferOperation.Upload)
         {
             return;
         }
@@ -1157,6 +1157,84 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             null);
 
         OnUiThread(() => ShowLanded(status.ConnectionId, status.DestPath, landed, true));
+    }
+
+    /// <summary>
+    /// Queues an edit's transfers in the order given and follows them as one edit: a progress row while
+    /// several files go, the outcome once every part has settled, and <paramref name="afterAllSucceeded"/>
+    /// once all of them have succeeded. Returns whether any part was queued.
+    /// </summary>
+    private async Task<bool> QueueEditsAsync(
+        ActionScope scope,
+        StorageItemViewModel row,
+        IReadOnlyList<(TransferOperation Operation, string SourcePath, string DestPath)> operations,
+        string verb,
+        string? newPath,
+        bool keepRow,
+        string[] foldersToEvict,
+        Func<CancellationToken, Task<string?>>? afterAllSucceeded)
+    {
+        TransferQueueController queue = _transfers!;
+        var edit = new QueuedEdit(scope.Connection, ShownFolder(), row, verb, newPath, keepRow, foldersToEvict,
+            operations.Count, _actionCancellation.Token)
+        {
+            AfterAllSucceeded = afterAllSucceeded,
+        };
+        if (operations.Count > 1)
+        {
+            edit.Progress = new QueuedEditProgressViewModel(verb, row.Name, operations.Count, () => StopQueuedEdit(edit));
+            QueuedEdits.Add(edit.Progress);
+        }
+
+        var queued = 0;
+        using (EnqueueBatch batch = queue.BeginEnqueueBatch(scope.Connection.ConnectionId, edit.Stopping.Token))
+        {
+            try
+            {
+                foreach (var (operation, sourcePath, destPath) in operations)
+                {
+                    batch.Token.ThrowIfCancellationRequested();
+                    TransferStatus status = await queue.EnqueueAsync(
+                        scope.Connection.ConnectionId, operation, sourcePath, destPath, batch.Token).ConfigureAwait(true);
+                    lock (_watchLock)
+                    {
+                        edit.Parts[status.TransferId] = new QueuedEditPart(queued, LastSegmentOf(sourcePath));
+                        _queuedEdits[status.TransferId] = edit;
+                    }
+
+                    queued++;
+                }
+            }
+            catch (TransferQueueUnavailableException exception)
+            {
+                // Parts queued before it stay queued; the rest of the edit never will be.
+                ActionFailureMessage = exception.Message;
+                edit.Incomplete = true;
+            }
+            catch (OperationCanceledException) when (edit.Stopping.IsCancellationRequested || batch.WasStopped)
+            {
+                edit.Incomplete = true;
+            }
+        }
+
+        // A part that settled before it was recorded is caught up from what the queue says now.
+        var statuses = queue.GetStatuses().Where(status => status.IsFinished).ToDictionary(status => status.TransferId);
+        lock (_watchLock)
+        {
+            edit.AllQueued = true;
+        }
+
+        foreach (var id in edit.Parts.Keys.ToList())
+        {
+            if (statuses.TryGetValue(id, out var finished))
+            {
+                UpdateQueuedEdit(finished);
+            }
+        }
+
+        ScheduleEditProgress(edit);
+        FinishEditIfDone(edit);
+        return queued > 0;
     }
 
     /// <summary>

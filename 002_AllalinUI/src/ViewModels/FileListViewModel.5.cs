@@ -787,7 +787,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
             }
 
             // The row takes the normalized path, so later lookups by path match it.
-            ShowRow(file.Value with { Path = normalized });
+            ShowRow(file with { Path = normalized });
             if (readBack)
             {
                 // Read back a moment later, so the row shows what the service

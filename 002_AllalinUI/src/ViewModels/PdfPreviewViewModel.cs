@@ -16,7 +16,6 @@ public sealed class PdfPreviewViewModel : PagedPreviewViewModel
     private readonly double _widestPage;
 
     public PdfPreviewViewModel(PdfPreviewDocument document, ILogger logger)
-        : base(PixelsPerPoint)
     {
         ArgumentNullException.ThrowIfNull(document);
         ArgumentNullException.ThrowIfNull(logger);
@@ -54,7 +53,7 @@ public sealed class PdfPreviewViewModel : PagedPreviewViewModel
             var pages = new List<PdfPageSlot>();
             // A fresh copy is made on each read, so callers never hold the live item list.
             pages.AddRange(Items.Cast<PdfPageSlot>());
-            return new FrozenList<PdfPageSlot>(pages);
+            return pages.AsReadOnly();
         }
     }
 

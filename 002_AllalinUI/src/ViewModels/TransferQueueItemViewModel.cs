@@ -145,6 +145,9 @@ public sealed partial class TransferQueueItemViewModel : ViewModelBase, IProgres
     public bool IsWaitingToRetry => RetryWait is not null &&
         RuntimeState == TransferRuntimeState.Active;
 
+    /// <summary>Whether the pending retry counts down to a moment, so the queue's countdown has to tick.</summary>
+    public bool NeedsRetryCountdown => IsWaitingToRetry && RetryWait!.RetryAt is not null;
+
     /// <summary>Whether the pending retry is waiting on the network.</summary>
     public bool IsWaitingForNetwork => IsWaitingToRetry && RetryWait!.WaitingForNetwork;
 
@@ -352,9 +355,9 @@ public sealed partial class TransferQueueItemViewModel : ViewModelBase, IProgres
         {
             ChecksumVerificationOutcome.Verified when verification.Algorithm is { } algorithm =>
                 Localized.Format("Checked: the stored copy matches this computer's ({0}).", ContentChecksum.NameOf(algorithm)),
-            ChecksumVerificationOutcome.ProviderUnavailable =>
+            ChecksumVerificationOutcome.Unavailable =>
                 Localized.Of("Not checked: the storage reports no checksum Allalin can trust for this file."),
-            ChecksumVerificationOutcome.SourceChangedDuringTransfer =>
+            ChecksumVerificationOutcome.SourceChanged =>
                 Localized.Of("Not checked: the file on this computer changed while it was being sent."),
             _ => null,
         };
@@ -786,7 +789,7 @@ public sealed partial class TransferQueueItemViewModel : ViewModelBase, IProgres
         OnPropertyChanged(nameof(RetryCountdown));
         OnPropertyChanged(nameof(IsWaitingToRetry));
         OnPropertyChanged(nameof(IsWaitingForNetwork));
-        OnPropertyChanged("NeedsRetryCountdown");
+        OnPropertyChanged(nameof(NeedsRetryCountdown));
         OnPropertyChanged(nameof(StatusText));
         OnPropertyChanged(nameof(RetryWaitText));
         OnPropertyChanged(nameof(HasRetryWaitText));

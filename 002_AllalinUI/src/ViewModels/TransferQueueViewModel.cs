@@ -607,13 +607,13 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             return together;
         }
 
-        // The other half of a copy pair is a finished upload whose destination is this download's
-        // source. A pair only exists when _copies is present and this row is marked as the
+        // The other half of a copy pair is a finished upload whose source is this download's
+        // destination. A pair only exists when _copies is present and this row is marked as the
         // download step.
         together.AddRange(Items.Where(other => !ReferenceEquals(other, row)
             && other.IsFinished
             && other.Operation == TransferOperation.Upload
-            && PathsMatch(other.DestPath, row.SourcePath)));
+            && PathsMatch(other.SourcePath, row.DestPath)));
 
         return together;
     }
@@ -795,7 +795,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         // else by its source.
         return row.Operation switch
         {
-            TransferOperation.Download or TransferOperation.DownloadFolder => Mentions(row.DisplayName) || Mentions(row.DestPath),
+            TransferOperation.Download => Mentions(row.DisplayName) || Mentions(row.DestPath),
             TransferOperation.Copy => Mentions(row.DisplayName) || Mentions(row.SourcePath) || Mentions(row.DestPath),
             _ => Mentions(row.DisplayName) || Mentions(row.SourcePath),
         };
@@ -1260,10 +1260,10 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         {
             row.MarkAsCopyStep(row.Operation switch
             {
-                // Step 1's destination is a file in this same Workspace's staging area.
-                TransferOperation.Upload when _copies.IsStagingPath(row.DestPath) => TransferStatus.CopyStagingStep,
-                // Step 2's source is one this connection staged; folders mirror files.
-                TransferOperation.Download when _copies.IsStagingPath(row.SourcePath) => TransferStatus.CopyDownloadStep,
+                // Step 1's destination is a file in this computer's staging area.
+                TransferOperation.Download when _copies.IsStagingPath(row.DestPath) => TransferStatus.CopyDownloadStep,
+                // Step 2's source is the file step 1 staged.
+                TransferOperation.Upload when _copies.IsStagingPath(row.SourcePath) => TransferStatus.CopyStagingStep,
                 _ => null,
             });
         }
@@ -1275,8 +1275,8 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     /// which is what the v0.8 review's FIX 8 caught.
     /// </remarks>
     public bool IsHiddenBehindItsNextStep(TransferQueueItemViewModel? row) =>
-        row is { CopyStep: TransferStatus.CopyStagingStep, IsCompleted: true }
-        && Items.Any(other => other.CopyStep is TransferStatus.CopyDownloadStep
+        row is { CopyStep: TransferStatus.CopyDownloadStep, IsCompleted: true }
+        && Items.Any(other => other.CopyStep is TransferStatus.CopyStagingStep
             && PathsMatch(other.SourcePath, row.DestPath));
 
     private void Refresh()

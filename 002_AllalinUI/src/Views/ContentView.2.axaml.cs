@@ -514,7 +514,7 @@ public partial class ContentView : UserControl
             data.Add(item);
 
             // So dropping the selection on the desktop hands over the files themselves.
-            foreach (var file in await LocalFilesFor(payload))
+            foreach (var file in await ResolveLocalStorageItemsAsync(payload))
             {
                 data.Add(Avalonia.Input.DataTransferItem.CreateFile(file));
             }
