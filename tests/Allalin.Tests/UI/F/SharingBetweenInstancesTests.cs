@@ -75,6 +75,8 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
 
     private async Task PairAsync()
     {
+        // Each has found the other on the network, as after a search on the Devices page.
+        await _desk.AskAsync($"nearby {_laptop.Name}");
         await _laptop.AskAsync($"nearby {_desk.Name}");
         Assert.Equal($"Trusted {_desk.Name}", await _laptop.AskAsync($"pair {_desk.Name}"));
         Assert.Equal($"{_laptop.Name}/{_laptop.DeviceId}", await _desk.AskAsync("trusted ids"));
