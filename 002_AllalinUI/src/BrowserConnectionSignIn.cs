@@ -27,6 +27,10 @@ public sealed class BrowserConnectionSignIn : ConnectionSignIn
 
     public static string UnexpectedFailureText => Localized.Of("Signing in failed unexpectedly. The reason is in the log.");
 
+    /// <summary>What to say about a provider this build has no client to sign in to.</summary>
+    public static string NotSetUpTextFor(string providerName) =>
+        Localized.Format("This build of Allalin has no way to sign in to {0}.", providerName);
+
     /// <param name="logger">Where failures are written.</param>
     /// <param name="clients">The clients Allalin signs in as when the form names none.</param>
     /// <param name="launchBrowser">Opens the authorisation address; the system browser unless a caller drives it.</param>
@@ -72,7 +76,7 @@ public sealed class BrowserConnectionSignIn : ConnectionSignIn
             : _clients.For(providerType);
         if (client is null)
         {
-            return ConnectionSignInResult.NotSignedIn(Localized.Format("This build of Allalin has no way to sign in to {0}.", service.Name));
+            return ConnectionSignInResult.NotSignedIn(NotSetUpTextFor(service.Name));
         }
 
         OAuthLoopbackListener listener;

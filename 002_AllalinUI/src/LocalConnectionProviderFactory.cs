@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Data;
-using Allalin.Providers.Local;
 
 namespace Allalin.UI;
 

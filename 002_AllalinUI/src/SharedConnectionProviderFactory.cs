@@ -230,8 +230,8 @@ public sealed class SharedConnectionProviderFactory : ConnectionProviderFactory,
             return new ConnectionProvider(
                 resolved.Provider,
                 resolved.Session,
-                release: () => Release(entry),
-                discard: () => Retire(entry));
+                returnToPool: () => Release(entry),
+                discardFromPool: () => Retire(entry));
         }
         catch (Exception)
         {
@@ -475,8 +475,8 @@ public sealed class SharedConnectionProviderFactory : ConnectionProviderFactory,
     private ConnectionProvider Lend(Session session) => new(
         session.Connected.Provider,
         session.Connected.Session,
-        release: () => Return(session),
-        discard: () => DiscardSession(session));
+        returnToPool: () => Return(session),
+        discardFromPool: () => DiscardSession(session));
 
     private void Return(Session session)
     {

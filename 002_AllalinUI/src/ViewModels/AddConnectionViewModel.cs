@@ -186,12 +186,8 @@ public sealed partial class AddConnectionViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(CanGoNext), nameof(CanGoBack), nameof(CanCreate), nameof(CanTest), nameof(CanSignIn))]
     public partial bool IsTesting { get; private set; }
 
-    /// <summary>
-    /// The first name is a plain string. A rename would go unnoticed unless a property called
-    /// HasTestResult still exists.
-    /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor("HasTestResult", nameof(ShowsTestSuccess), nameof(ShowsTestFailure), nameof(ShowsTestNotice))]
+    [NotifyPropertyChangedFor(nameof(ShowsTestSuccess), nameof(ShowsTestFailure), nameof(ShowsTestNotice))]
     public partial ConnectionTestOutcome? TestOutcome { get; private set; }
 
     [ObservableProperty]
@@ -321,7 +317,7 @@ public sealed partial class AddConnectionViewModel : ViewModelBase
     public event EventHandler? Created;
 
     /// <summary>The visible fields of the chosen provider form.</summary>
-    public IEnumerable<ConnectionFieldViewModel> VisibleFields => Fields.Where(field => field.IsVisible);
+    public IEnumerable<ConnectionFieldViewModel> VisibleFields => Fields.Where(@field => @field.IsVisible);
 
     /// <summary>
     /// Works out whether another connection is allowed for this workspace and, when it is not,

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -399,7 +400,7 @@ public partial class AddConnectionDialog : Window
         // collection simply renders nothing.
         fieldList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
         fieldList.Bind(AutomationProperties.NameProperty, new Binding("FieldListLabel"));
-        fieldList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ConnectionFieldViewModel>((_, _) => BuildConnectionField());
+        fieldList.ItemTemplate = new FuncDataTemplate<ConnectionFieldViewModel>((_, _) => BuildConnectionField());
         cardContent.Children.Add(fieldList);
 
         var mountPanel = Named(nameScope, new StackPanel
@@ -599,6 +600,61 @@ public partial class AddConnectionDialog : Window
     /// </summary>
     private static void BindResource(StyledElement target, AvaloniaProperty property, string key) =>
         target.Bind(property, target.GetResourceObservable(key));
+
+    // The controls the behaviour in AddConnectionDialog.cs reaches by name, registered by the builders above.
+    private ListBox ProviderList => this.FindControl<ListBox>(nameof(ProviderList))!;
+    private TextBlock ChooseProviderText => this.FindControl<TextBlock>(nameof(ChooseProviderText))!;
+    private TextBlock SavingText => this.FindControl<TextBlock>(nameof(SavingText))!;
+    private TextBlock NameLabelText => this.FindControl<TextBlock>(nameof(NameLabelText))!;
+    private TextBlock NameHintText => this.FindControl<TextBlock>(nameof(NameHintText))!;
+    private TextBlock TestingText => this.FindControl<TextBlock>(nameof(TestingText))!;
+    private Button BackButton => this.FindControl<Button>(nameof(BackButton))!;
+    private Button CancelButton => this.FindControl<Button>(nameof(CancelButton))!;
+    private Button NextButton => this.FindControl<Button>(nameof(NextButton))!;
+    private Button CreateButton => this.FindControl<Button>(nameof(CreateButton))!;
+    private Button TestButton => this.FindControl<Button>(nameof(TestButton))!;
+
+    /// <summary>The category pills wrap onto as many lines as they need.</summary>
+    private static ITemplate<Panel?> CreateCategoryItemsPanel() =>
+        new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal, ItemSpacing = 6, LineSpacing = 6 });
+
+    /// <summary>One pill: the category and how many providers it holds.</summary>
+    private static IDataTemplate CreateCategoryItemTemplate() =>
+        new FuncDataTemplate<ProviderCategoryFilterViewModel>((_, _) =>
+        {
+            var pill = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            var label = new TextBlock();
+            label.Bind(TextBlock.TextProperty, new Binding(nameof(ProviderCategoryFilterViewModel.Label)));
+            var count = new TextBlock();
+            count.Classes.Add("muted");
+            count.Bind(TextBlock.TextProperty, new Binding(nameof(ProviderCategoryFilterViewModel.CountText)));
+            pill.Children.Add(label);
+            pill.Children.Add(count);
+            return pill;
+        });
+
+    /// <summary>The provider cards sit in a grid that FitProviderCardColumns sizes to the width it has.</summary>
+    private static ITemplate<Panel?> CreateProviderItemsPanel() =>
+        new FuncTemplate<Panel?>(() => new CardGrid { Columns = MostProviderCardColumns });
+
+    /// <summary>One card: the provider's name, its category and what it is.</summary>
+    private static IDataTemplate CreateProviderItemTemplate() =>
+        new FuncDataTemplate<ProviderOptionViewModel>((_, _) =>
+        {
+            var card = new StackPanel { Spacing = 4, Margin = new Thickness(4) };
+            var name = new TextBlock { FontWeight = FontWeight.SemiBold };
+            name.Bind(TextBlock.TextProperty, new Binding(nameof(ProviderOptionViewModel.DisplayName)));
+            var category = new TextBlock();
+            category.Classes.Add("caption");
+            category.Bind(TextBlock.TextProperty, new Binding(nameof(ProviderOptionViewModel.CategoryLabel)));
+            var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            description.Classes.Add("muted");
+            description.Bind(TextBlock.TextProperty, new Binding(nameof(ProviderOptionViewModel.Description)));
+            card.Children.Add(name);
+            card.Children.Add(category);
+            card.Children.Add(description);
+            return card;
+        });
 
     /// <summary>
     /// Returns null when the key is missing or the resource is not a Geometry. The icon is then
