@@ -96,7 +96,8 @@ public sealed class VaultConnectionProviderFactory : ConnectionProviderFactory
     /// <summary>One attempt, with a provider of its own, so a retry never reuses a half-opened session.</summary>
     private async Task<ConnectionProvider> OpenAsync(ProviderCredentials credentials, CancellationToken cancellationToken)
     {
-        var provider = _createProvider?.Invoke(credentials.ProviderType) ?? CreateProvider(credentials.ProviderType);
+        var provider = _createProvider?.Invoke(credentials.ProviderType)
+            ?? CreateProvider(credentials.ProviderType, (ISshHostKeyVerifier?)_hostKeyTrust?.HostKeys ?? NoTrustedHostKeys.Instance);
         try
         {
             if (provider is ICredentialRefreshingProvider refreshing)
@@ -114,9 +115,9 @@ public sealed class VaultConnectionProviderFactory : ConnectionProviderFactory
         }
     }
 
-    private ICloudProvider CreateProvider(ProviderType providerType)
+    /// <summary>Allalin's own provider for a kind; an SFTP or SSH one checks host keys against <paramref name="hostKeys"/>.</summary>
+    internal static ICloudProvider CreateProvider(ProviderType providerType, ISshHostKeyVerifier hostKeys)
     {
-        ISshHostKeyVerifier hostKeys = (ISshHostKeyVerifier?)_hostKeyTrust?.HostKeys ?? NoTrustedHostKeys.Instance;
         return providerType switch
         {
             ProviderType.AmazonS3 => new S3Provider(config => config.CreateClient()),
