@@ -1,0 +1,130 @@
+using Allalin.Core;
+using Allalin.Data;
+using Allalin.Providers;
+using Allalin.Tests.Data;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Allalin.Tests.UI.B;
+
+/// <summary>
+/// Testing a connection before it is saved (ProviderConnectionTest as AppServices makes it, with the reachability
+/// check and SshHostKeyTrust over the KnownHostsFile in the data folder), against the local sshd and vsftpd, and the
+/// host-key prompt that an SFTP server meets first.
+/// </summary>
+[Collection(DataCollection.Name)]
+public sealed class ConnectionTestJobsTests : IDisposable
+{
+    private readonly DataFolder _data = new();
+    private readonly AnsweringHostKeyPrompts _prompts = new();
+    private readonly KnownHostsFile _knownHosts = new(AppDataPaths.GetKnownHostsPath());
+
+    public void Dispose() => _data.Dispose();
+
+    private ConnectionTest Test(IConnectivityProbe? probe = null) => ProviderConnectionTest.WithConnectivityCheck(
+        NullLogger<ProviderConnectionTest>.Instance,
+        new ReachabilityAssessor(probe ?? NetworkInterfaceConnectivityProbe.Instance),
+        new SshHostKeyTrust(_knownHosts, _prompts, NullLogger<SshHostKeyTrust>.Instance));
+
+    private static NewConnectionDetails Sftp(string password = "allalin-test-password") => NewConnectionDetails.Create(
+        ProviderType.Sftp, string.Empty, new Dictionary<string, string>
+        {
+            ["Host"] = "127.0.0.1", ["Port"] = "2222", ["Username"] = "allalintest",
+            [ConnectionFieldCatalog.SftpAuthMethodKey] = ConnectionFieldCatalog.SftpPasswordAuthValue, ["Password"] = password,
+        });
+
+    private static NewConnectionDetails Ftp(string password) => NewConnectionDetails.Create(
+        ProviderType.Ftp, string.Empty, new Dictionary<string, string>
+        {
+            ["Host"] = "127.0.0.1", ["Port"] = "2121", ["Username"] = "allalintest", ["Password"] = password, ["EncryptionMode"] = "Explicit",
+        });
+
+    [Fact]
+    public async Task An_sftp_server_is_tested_once_its_new_host_key_is_trusted_and_not_asked_about_again()
+    {
+        _prompts.Answer = HostKeyDecision.Trust;
+
+        var first = await Test().TestAsync(Sftp());
+        var second = await Test().TestAsync(Sftp());
+
+        Assert.True(first.Succeeded, first.Message);
+        Assert.True(second.Succeeded, second.Message);
+        Assert.Equal([SshHostKeyStatus.New], _prompts.Asked);
+        Assert.True(Assert.Single(_knownHosts.List()).IsFor("127.0.0.1", 2222));
+    }
+
+    [Fact]
+    public async Task A_refused_host_key_fails_the_test_and_is_not_trusted()
+    {
+        _prompts.Answer = HostKeyDecision.Refuse;
+
+        var result = await Test().TestAsync(Sftp());
+
+        Assert.Equal(ConnectionTestOutcome.Failed, result.Outcome);
+        Assert.Empty(_knownHosts.List());
+    }
+
+    [Fact]
+    public async Task A_changed_host_key_is_trusted_only_when_it_replaces_the_old_one()
+    {
+        _knownHosts.Trust(SshHostKey.Create("127.0.0.1", 2222, "ssh-ed25519", [0, 0, 0, 11, .. "ssh-ed25519"u8, 0, 0, 0, 32, .. new byte[32]]));
+        _prompts.Answer = HostKeyDecision.Replace;
+
+        var result = await Test().TestAsync(Sftp());
+
+        Assert.True(result.Succeeded, result.Message);
+        Assert.Equal([SshHostKeyStatus.Changed], _prompts.Asked);
+        Assert.DoesNotContain(_knownHosts.List(), key => key.KeyBase64.EndsWith("AAAA", StringComparison.Ordinal));
+    }
+
+    [Theory]
+    [InlineData("allalin-test-password", ConnectionTestOutcome.Connected)]
+    [InlineData("not the password", ConnectionTestOutcome.Failed)]
+    public async Task An_ftp_server_is_tested_with_the_details_typed(string password, ConnectionTestOutcome expected)
+    {
+        var result = await Test().TestAsync(Ftp(password));
+
+        Assert.Equal(expected, result.Outcome);
+        if (expected == ConnectionTestOutcome.Failed)
+        {
+            Assert.StartsWith(ProviderFailureText.HeadlineFor(ErrorReason.AuthFailure), result.Message);
+        }
+    }
+
+    [Fact]
+    public async Task A_computer_that_is_offline_is_told_so_rather_than_that_its_details_are_wrong()
+    {
+        var result = await Test(new OfflineProbe()).TestAsync(Ftp("not the password"));
+
+        Assert.Equal(ProviderConnectionTest.OfflineText, result.Message);
+    }
+
+    private sealed class OfflineProbe : IConnectivityProbe
+    {
+        public ConnectivityState Probe() => ConnectivityState.Offline;
+    }
+}
+
+/// <summary>The host-key question answered as a person would in HostKeyDialog, through its view model.</summary>
+internal sealed class AnsweringHostKeyPrompts : HostKeyPrompts
+{
+    public HostKeyDecision Answer { get; set; }
+
+    public List<SshHostKeyStatus> Asked { get; } = [];
+
+    public override Task<HostKeyDecision> DecideAsync(SshHostKeyCheck check, CancellationToken cancellationToken = default)
+    {
+        Asked.Add(check.Status);
+        var question = new HostKeyViewModel(check) { HasConfirmedReplacement = true };
+        var command = Answer switch
+        {
+            HostKeyDecision.Trust => question.TrustCommand,
+            HostKeyDecision.Replace => question.ReplaceCommand,
+            _ => question.RefuseCommand,
+        };
+        command.Execute(null);
+        return Task.FromResult(question.IsDecided ? question.Decision : HostKeyDecision.Refuse);
+    }
+}
