@@ -120,6 +120,54 @@ namespace Allalin.UI.Views
 
                 return border;
             }
+
+            /// <summary>
+            /// Builds one recipient line of a shared-source card: the device, what it may do, how the
+            /// share stands with it and when it last used it.
+            /// </summary>
+            public static object Build_7(IServiceProvider d)
+            {
+                var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+                row.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+
+                var textPanel = new StackPanel();
+                row.Children.Add(textPanel);
+
+                var deviceBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+                textPanel.Children.Add(deviceBlock);
+                deviceBlock.Bind(TextBlock.TextProperty, new Binding("DeviceName"));
+                deviceBlock.Bind(ToolTip.TipProperty, new Binding("DeviceName"));
+
+                var accessBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+                textPanel.Children.Add(accessBlock);
+                accessBlock.Classes.Add("caption");
+                accessBlock.Classes.Add("muted");
+                accessBlock.Bind(TextBlock.TextProperty, new Binding("AccessText"));
+
+                var statusBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+                textPanel.Children.Add(statusBlock);
+                statusBlock.Classes.Add("caption");
+                // A share that needs the person's attention is drawn in the sidebar's attention style.
+                statusBlock.BindClass("attention", new Binding("NeedsAttention"), null!);
+                statusBlock.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+
+                var countBlock = new TextBlock();
+                textPanel.Children.Add(countBlock);
+                countBlock.Classes.Add("caption");
+                countBlock.Classes.Add("muted");
+                countBlock.Bind(TextBlock.TextProperty, new Binding("ConnectionCountText"));
+                countBlock.Bind(Visual.IsVisibleProperty, new Binding("ShowsConnectionCount"));
+
+                var useBlock = new TextBlock { VerticalAlignment = VerticalAlignment.Top };
+                row.Children.Add(useBlock);
+                Grid.SetColumn(useBlock, 1);
+                useBlock.Classes.Add("caption");
+                useBlock.Classes.Add("muted");
+                useBlock.Bind(TextBlock.TextProperty, new Binding("UseText"));
+                useBlock.Bind(ToolTip.TipProperty, new Binding("UseExactText"));
+
+                return row;
+            }
         }
     }
 }
