@@ -64,12 +64,7 @@ public static class SignInSelfCheck
         bool providerUnreachable = false;
         foreach (ProviderType providerType in BuiltInOAuthClients.Providers)
         {
-            // A provider with no sign-in definition in this build has no sign-in to check.
-            if (OAuthServices.For(providerType) is not { } service)
-            {
-                continue;
-            }
-
+            OAuthServiceDefinition service = OAuthServices.For(providerType);
             // A method is required only if it appears in Required; any other method counts as
             // optional.
             bool required = Required.Contains(providerType);
