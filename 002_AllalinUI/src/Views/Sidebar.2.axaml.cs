@@ -12,6 +12,13 @@ public partial class Sidebar : UserControl
     /// <summary>The sidebar has no markup: its layout is built in code.</summary>
     private void InitializeComponent() => BuildLayout(this);
 
+    // The parts of the code-built layout the sidebar's code works with, found by the names the layout gives them.
+    private Grid SidebarRoot => this.FindControl<Grid>(nameof(SidebarRoot))!;
+
+    private AccessibleTreeView WorkspaceTree => this.FindControl<AccessibleTreeView>(nameof(WorkspaceTree))!;
+
+    private ScrollViewer SharedSections => this.FindControl<ScrollViewer>(nameof(SharedSections))!;
+
     /// <summary>
     /// Builds the workspace entry in code; every binding is relative, so the caller must set
     /// DataContext to a workspace item exposing Name, IsActive, Stats and the label and command

@@ -13,6 +13,130 @@ namespace Allalin.UI.Views
 {
     public partial class Sidebar : UserControl
     {
+        /// <summary>One thing this device shares: the shared-source card, with its recipients.</summary>
+        private static Control BuildSharedByMeEntry() => (Control)XamlClosure_27.Build_6(null!);
+
+        /// <summary>
+        /// A Connection another device shares with this one: whether its owner answers, its kind,
+        /// its name, and whose it is with what this device may do.
+        /// </summary>
+        private static Control BuildSharedConnectionEntry()
+        {
+            var border = new Border();
+            border.Classes.Add("sharedCard");
+            border.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"), ColumnSpacing = 6 };
+            border.Child = grid;
+
+            grid.Children.Add(BuildPresenceDot());
+
+            var providerIcon = new PathIcon { Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(providerIcon, 1);
+            providerIcon.Bind(PathIcon.DataProperty, new Binding("ProviderType") { Converter = ProviderTypeIconConverter.Instance });
+            grid.Children.Add(providerIcon);
+
+            var textPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(textPanel, 2);
+            grid.Children.Add(textPanel);
+
+            var nameBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            nameBlock.Classes.Add("mono");
+            nameBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
+            nameBlock.Bind(ToolTip.TipProperty, new Binding("Name"));
+            textPanel.Children.Add(nameBlock);
+
+            var ownerBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            ownerBlock.Classes.Add("caption");
+            ownerBlock.Classes.Add("muted");
+            ownerBlock.Bind(TextBlock.TextProperty, new Binding("Owner.Name"));
+            textPanel.Children.Add(ownerBlock);
+
+            var accessBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            accessBlock.Classes.Add("caption");
+            accessBlock.Classes.Add("muted");
+            accessBlock.Bind(TextBlock.TextProperty, new Binding("AccessText"));
+            textPanel.Children.Add(accessBlock);
+
+            return border;
+        }
+
+        /// <summary>
+        /// A Workspace another device shares: whether its owner answers, its name and owner, and
+        /// the Connections of it this device accepted.
+        /// </summary>
+        private static Control BuildSharedWorkspaceEntry()
+        {
+            var border = new Border();
+            border.Classes.Add("sharedCard");
+            border.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+
+            var stackPanel = new StackPanel { Spacing = 4 };
+            border.Child = stackPanel;
+
+            var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto"), ColumnSpacing = 6 };
+            stackPanel.Children.Add(header);
+
+            header.Children.Add(BuildPresenceDot());
+
+            var workspaceIcon = new PathIcon
+            {
+                Data = StorageIconGeometry.WorkspaceFolder,
+                Width = 14,
+                Height = 14,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            Grid.SetColumn(workspaceIcon, 1);
+            workspaceIcon.Bind(TemplatedControl.ForegroundProperty, workspaceIcon.GetResourceObservable("SystemControlForegroundAccentBrush"));
+            header.Children.Add(workspaceIcon);
+
+            var textPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(textPanel, 2);
+            header.Children.Add(textPanel);
+
+            var nameBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            nameBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
+            nameBlock.Bind(ToolTip.TipProperty, new Binding("Name"));
+            textPanel.Children.Add(nameBlock);
+
+            var ownerBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+            ownerBlock.Classes.Add("caption");
+            ownerBlock.Classes.Add("muted");
+            ownerBlock.Bind(TextBlock.TextProperty, new Binding("Owner.Name"));
+            textPanel.Children.Add(ownerBlock);
+
+            var countChip = new Border { Padding = new Thickness(5, 0, 5, 0), VerticalAlignment = VerticalAlignment.Top };
+            Grid.SetColumn(countChip, 3);
+            countChip.Classes.Add("chip");
+            var countBlock = new TextBlock();
+            countBlock.Classes.Add("caption");
+            countBlock.Classes.Add("muted");
+            countBlock.Bind(TextBlock.TextProperty, new Binding("ConnectionCountText"));
+            countChip.Child = countBlock;
+            header.Children.Add(countChip);
+
+            // The connections sit under the workspace's name, indented past its icons.
+            var connections = new ItemsControl
+            {
+                Margin = new Thickness(20, 0, 0, 0),
+                ItemTemplate = new FuncDataTemplate<SharedConnectionEntryViewModel>((_, _) => BuildSharedConnectionEntry()),
+            };
+            connections.Bind(ItemsControl.ItemsSourceProperty, new Binding("Connections"));
+            stackPanel.Children.Add(connections);
+
+            return border;
+        }
+
+        /// <summary>The dot that says whether a shared item's owner answers now.</summary>
+        private static Control BuildPresenceDot()
+        {
+            var dot = new Avalonia.Controls.Shapes.Ellipse();
+            dot.Classes.Add("presence");
+            dot.BindClass("online", new Binding("Owner.IsOnline"), null!);
+            dot.Bind(ToolTip.TipProperty, new Binding("Owner.PresenceText"));
+            return dot;
+        }
+
         private partial class XamlClosure_27
         {
             /// <summary>
