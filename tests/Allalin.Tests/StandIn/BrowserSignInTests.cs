@@ -7,7 +7,7 @@ using Xunit;
 namespace Allalin.Tests.StandIn;
 
 /// <summary>
-/// The browser sign-in against the cloud stand-in (.ci/services/cloud.sh), which answers
+/// The browser sign-in and <c>--check-sign-in</c> against the cloud stand-in (.ci/services/cloud.sh), which answers
 /// the services' authorize and token endpoints under their real host names; the browser is the xdg-open stand-in.
 /// </summary>
 public sealed class BrowserSignInTests
@@ -50,5 +50,20 @@ public sealed class BrowserSignInTests
             _ => new DropboxProvider(),
         };
         await provider.ConnectAsync(ProviderCredentials.Create(Guid.NewGuid(), providerType, null, result.TakeTokens()), token);
+    }
+
+    [Fact]
+    public async Task The_sign_in_check_reports_each_service_it_asks()
+    {
+        using var output = new StringWriter();
+
+        var exitCode = await SignInSelfCheck.RunAsync(output, Clients(), NullLogger<BrowserConnectionSignIn>.Instance,
+            cancellationToken: TestContext.Current.CancellationToken);
+
+        Assert.Equal(SignInSelfCheck.Passed, exitCode);
+        var report = output.ToString();
+        Assert.Contains("Google Drive: built in; accounts.google.com accepted the sign-in request (HTTP 302)", report);
+        Assert.Contains("Dropbox: built in; www.dropbox.com accepted the sign-in request (HTTP 302)", report);
+        Assert.Contains("OneDrive: built in; login.microsoftonline.com accepted the sign-in request (HTTP 302)", report);
     }
 }
