@@ -2,7 +2,8 @@
 # Two network namespaces, allalin-a and allalin-b, joined by one veth pair with private addresses
 # (10.47.27.1 and 10.47.27.2) that exist only inside them, for the tests that run two Allalin
 # instances side by side: each has its own port 47827, and mDNS reaches the other and nothing else.
-# allalin-a also runs its own moto_server on its 127.0.0.1:5000, the storage its shared Connection uses.
+# allalin-a also runs its own moto_server on its 127.0.0.1:5000 with the bucket allalin-shared, the
+# storage of the Connection its instance shares.
 set -euo pipefail
 if ! ip netns list | grep -qw allalin-a; then
   ip netns add allalin-a
@@ -21,7 +22,10 @@ if ! ip netns exec allalin-a curl -s -o /dev/null http://127.0.0.1:5000/; then
   nohup ip netns exec allalin-a moto_server -H 127.0.0.1 -p 5000 >/tmp/allalin-netns-moto.log 2>&1 &
 fi
 for _ in $(seq 100); do
-  ip netns exec allalin-a curl -s -o /dev/null http://127.0.0.1:5000/ && exit 0
+  if ip netns exec allalin-a curl -s -o /dev/null http://127.0.0.1:5000/; then
+    ip netns exec allalin-a curl -s -o /dev/null -X PUT http://127.0.0.1:5000/allalin-shared
+    exit 0
+  fi
   sleep 0.2
 done
 echo "the namespaces' storage did not answer" >&2

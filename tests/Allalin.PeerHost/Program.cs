@@ -95,6 +95,27 @@ public static class Program
             provider.GetRequiredService<DeviceIdentityStore>(),
             provider.GetRequiredService<TrustedDeviceStore>(),
             requestAuthorizer: provider.GetRequiredService<SharingRequestAuthorizer>()));
+        // The factories wrap each other from the outside in, as AppServices joins them: shared, then vault.
+        services.AddSingleton(provider => new SharedConnectionProviderFactory(
+            new VaultConnectionProviderFactory(
+                provider.GetRequiredService<ICredentialStore>(),
+                provider.GetRequiredService<ILogger<VaultConnectionProviderFactory>>()),
+            credentials: provider.GetRequiredService<CredentialReadiness>()));
+        services.AddSingleton(provider => new BrokeredConnectionProviderSource(
+            provider.GetRequiredService<ConnectionRepository>(),
+            provider.GetRequiredService<SharedConnectionProviderFactory>(),
+            provider.GetRequiredService<CredentialReadiness>()));
+        services.AddSingleton(provider => new ConnectionBroker(
+            provider.GetRequiredService<SharingAuthorizer>(),
+            provider.GetRequiredService<BrokeredConnectionProviderSource>(),
+            new RepositoryBrokeredConnectionCatalog(provider.GetRequiredService<ConnectionRepository>())));
+        services.AddSingleton(provider => new ConnectionBrokerService(
+            provider.GetRequiredService<ConnectionBroker>(),
+            provider.GetRequiredService<TrustedDeviceStore>(),
+            provider.GetRequiredService<ILogger<ConnectionBrokerService>>(),
+            provider.GetRequiredService<CredentialReadiness>(),
+            provider.GetRequiredService<SharingGrantRepository>(),
+            provider.GetRequiredService<SharedConnectionAccessRepository>()));
         services.AddSingleton(provider => new LanDiscovery(new LanDiscoveryOptions
         {
             DeviceName = Environment.GetEnvironmentVariable("ALLALIN_PEER_NAME") ?? Environment.MachineName,
@@ -129,6 +150,7 @@ public static class Program
                     var pairing = Get<DevicePairing>();
                     pairing.StartListening();
                     var sharing = Get<DeviceSharingService>();
+                    Get<ConnectionBrokerService>().Attach(sharing);
                     Get<SharedConnectionInbox>().Attach(sharing);
                     Get<ConnectionSharingService>().Attach(sharing);
                     sharing.Start();
@@ -166,13 +188,31 @@ public static class Program
                     return string.Join(",", (await Get<TrustedDeviceStore>().ListAsync(token)).Select(device => device.Name + (arguments.Length > 0 ? "/" + device.DeviceId : "")));
                 case "add-connection":
                 {
+                    // An S3 Connection to the bucket named, on the storage of this namespace, its keys in the vault.
                     var connections = Get<ConnectionRepository>();
                     var workspaceId = await connections.FindFirstWorkspaceIdAsync(token)
                         ?? await connections.AddWorkspaceAsync("Work", token);
-                    var connection = Connection.Create(ProviderType.AmazonS3, "vault", arguments[1]);
+                    var connection = Connection.Create(ProviderType.AmazonS3, "vault", "");
                     await connections.AddConnectionAsync(workspaceId, connection, token);
                     await connections.UpdateDetailsAsync(connection.Id, connection.RootPath, arguments[0], token);
+                    await Get<ICredentialStore>().SaveAsync(connection.Id, new Dictionary<string, string>
+                    {
+                        ["AccessKey"] = "allalin",
+                        ["SecretKey"] = "allalin-secret",
+                        ["Bucket"] = arguments[1],
+                        ["ServiceUrl"] = "http://127.0.0.1:5000",
+                    }, token);
                     return connection.Id.ToString();
+                }
+                case "put":
+                {
+                    // A file written into one of this device's own Connections, through the provider the broker is lent.
+                    await using var lease = await Get<BrokeredConnectionProviderSource>().LeaseAsync(
+                        await ConnectionIdAsync(arguments[0], token), token);
+                    var text = string.Join(' ', arguments[2..]);
+                    var stored = await lease.Provider.UploadAsync(new MemoryStream(Encoding.UTF8.GetBytes(text)), arguments[1],
+                        cancellationToken: token);
+                    return stored.IsSuccess ? stored.BytesTransferred.ToString() : throw new IOException(stored.ErrorMessage);
                 }
                 case "share":
                 {
@@ -236,8 +276,9 @@ public static class Program
         /// <summary>The client for a Connection shared with this device, through its owner's device.</summary>
         private async Task<(SharedConnectionClient Client, SharedConnectionReference Reference)> SharedAsync(string name, CancellationToken token)
         {
+            // The last reference of that name, in whatever state: the owner's device decides what it may still do.
             var reference = (await Get<SharedConnectionReferenceRepository>().ListAsync(token))
-                .First(reference => reference.Name == name && reference.IsActive);
+                .Last(reference => reference.Name == name);
             var client = await Get<PairedDeviceLocator>().ClientForOwnerAsync(reference.OwnerDeviceId, token)
                 ?? throw new InvalidOperationException("The owner cannot be reached.");
             return (client, reference);

@@ -12,13 +12,13 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
     private readonly string _folder = Directory.CreateTempSubdirectory("allalin-two-").FullName;
     private Instance _desk = null!;
     private Instance _laptop = null!;
+    // Names of their own, so that no other run's instances or files are ever mistaken for these.
+    private readonly string _run = Guid.NewGuid().ToString("N")[..8];
 
     public async ValueTask InitializeAsync()
     {
-        // Names of their own, so that no other run's instances are ever mistaken for these.
-        var run = Guid.NewGuid().ToString("N")[..8];
-        _desk = await Instance.StartAsync("allalin-a", "Desk-" + run, Path.Combine(_folder, "desk"));
-        _laptop = await Instance.StartAsync("allalin-b", "Laptop-" + run, Path.Combine(_folder, "laptop"));
+        _desk = await Instance.StartAsync("allalin-a", "Desk-" + _run, Path.Combine(_folder, "desk"));
+        _laptop = await Instance.StartAsync("allalin-b", "Laptop-" + _run, Path.Combine(_folder, "laptop"));
     }
 
     public async ValueTask DisposeAsync()
@@ -37,10 +37,11 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_shared_connection_is_paired_for_offered_accepted_and_revoked()
+    public async Task A_shared_connection_is_offered_accepted_used_through_its_owner_and_revoked()
     {
         await PairAsync();
         await _desk.AskAsync("add-connection Reports allalin-shared");
+        await _desk.AskAsync($"put Reports {_run}/report.txt quarterly figures");
 
         Assert.Equal("delivered", await _desk.AskAsync($"share Reports {_laptop.Name} ReadOnly"));
         Assert.Equal("Reports/Browse, Download", await _laptop.AskAsync("invitations"));
@@ -48,9 +49,16 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
         Assert.Equal("Reports/Active waiting=0", await _laptop.AskAsync("shared-with-me"));
         Assert.Equal($"Reports:{_laptop.Name}/Accepted", await _desk.AskAsync("shared-by-me"));
 
+        // The laptop browses and downloads through the desk, which holds the Connection's keys.
+        Assert.Contains(_run, (await _laptop.AskAsync("list Reports")).Split(','));
+        Assert.Equal("report.txt", await _laptop.AskAsync($"list Reports {_run}"));
+        Assert.Equal("quarterly figures", await _laptop.AskAsync($"download Reports {_run}/report.txt"));
+
         await _desk.AskAsync($"stop-sharing Reports {_laptop.Name}");
         Assert.Equal(" waiting=0", await _laptop.AskAsync("shared-with-me"));
         Assert.Equal("", await _desk.AskAsync("shared-by-me"));
+        // The desk refuses what the laptop still asks of it.
+        Assert.Contains("refused", await _laptop.RefusedAsync("list Reports"));
     }
 
     [Fact]
