@@ -34,7 +34,7 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
 
     /// <summary>
     /// What a folder on this computer can do: continue a download part way through, rename a folder,
-    /// and copy or move an item without the bytes leaving the folder.
+    /// copy or move an item without the bytes leaving the folder, and keep a folder that is empty.
     /// </summary>
     private static readonly CapabilityFlag[] Supported =
     [
@@ -42,6 +42,7 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
         CapabilityFlag.DirectoryRename,
         CapabilityFlag.ServerSideCopy,
         CapabilityFlag.ServerSideMove,
+        CapabilityFlag.Folders,
     ];
 
     private readonly string _root;

@@ -715,7 +715,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
     private bool Matches(StorageItemViewModel item) =>
         _filter == null || item.Name.Contains(_filter, StringComparison.OrdinalIgnoreCase);
 
-    internal static string ActivityDetail(string errorMessage) =>
+    internal static string ActivityDetail(string? errorMessage) =>
         string.IsNullOrWhiteSpace(errorMessage) ? "." : $": {errorMessage.Trim()}";
 
     /// <remarks>

@@ -1,0 +1,226 @@
+using Allalin.Core;
+using Allalin.Data;
+using Allalin.Providers;
+using Allalin.Resilience;
+using Allalin.Security;
+using Allalin.Tests.Data;
+using Allalin.Tests.UI.B;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace Allalin.Tests.UI.C;
+
+/// <summary>
+/// A file pane and the transfer queue joined as AppServices joins them: the encrypted-file vault in a
+/// temporary data folder, the shared, local and vault provider factories, the cached listings, the
+/// TransferEngine behind its queue controller with the database's state store, upload sessions and the
+/// retry runner, copies across Connections, recovery, share links and version history.
+/// </summary>
+internal sealed class Pane : IAsyncDisposable
+{
+    public const string SftpHost = "127.0.0.1";
+    public const int SftpPort = 2222;
+
+    private Pane(DataFolder data)
+    {
+        Data = data;
+        Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
+        Vault = CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath());
+        Connections = new ConnectionRepository(data.Contexts);
+        KnownHosts = new KnownHostsFile(AppDataPaths.GetKnownHostsPath());
+        var trust = new SshHostKeyTrust(KnownHosts, new AnsweringHostKeyPrompts { Answer = HostKeyDecision.Trust }, NullLogger<SshHostKeyTrust>.Instance);
+        Factory = new SharedConnectionProviderFactory(new LocalConnectionProviderFactory(
+            new VaultConnectionProviderFactory(Vault.Store, NullLogger<VaultConnectionProviderFactory>.Instance, trust),
+            Connections,
+            NullLogger<LocalConnectionProviderFactory>.Instance));
+        Listings = new CachedListingService(Factory, new CachedStorageItemStore(data.Contexts), NullLogger<CachedListingService>.Instance);
+        Queue = new TransferQueueRepository(data.Contexts);
+        Files = new LocalTransferFileStore();
+        Sources = new ConnectionTransferProviderSource(Connections, Factory.ForTransfers);
+        var policy = new RetryPolicy(new ReachabilityAssessor(NetworkInterfaceConnectivityProbe.Instance));
+        Engine = new TransferEngine(
+            Sources,
+            Files,
+            stateStore: new TransferQueueStateStore(Queue),
+            retryPolicy: policy,
+            retryRunner: new PollyTransferRetryRunner(policy, new ConnectivityGate(NetworkInterfaceConnectivityProbe.Instance, policy.Options.OfflineRecheckInterval)),
+            uploadSessions: new ProtectedUploadSessionStore(new UploadSessionRepository(data.Contexts), new UploadSessionProtector(Vault.Store)),
+            bandwidth: Bandwidth);
+        Transfers = new TransferEngineQueueController(Engine, queueRepository: Queue);
+        Copies = new CrossConnectionTransfers(Transfers, AppDataPaths.GetTransferStagingDirectory(),
+            NullLogger<CrossConnectionTransfers>.Instance, Listings, Queue);
+        Recovery = new TransferRecovery(Queue, Engine, NullLogger<TransferRecovery>.Instance, crossConnection: Copies, files: Files);
+        FileList = new FileListViewModel(Factory, Listings, Prompts, NullLogger<FileListViewModel>.Instance,
+            transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: new InlineDispatcher(),
+            shareLinks: new ShareLinks(Factory, NullLogger<ShareLinks>.Instance),
+            versionHistory: new VersionHistory(Factory, NullLogger<VersionHistory>.Instance));
+    }
+
+    public DataFolder Data { get; }
+    public CredentialVault Vault { get; }
+    public ConnectionRepository Connections { get; }
+    public KnownHostsFile KnownHosts { get; }
+    public SharedConnectionProviderFactory Factory { get; }
+    public CachedListingService Listings { get; }
+    public TransferQueueRepository Queue { get; }
+    public LocalTransferFileStore Files { get; }
+    public ConnectionTransferProviderSource Sources { get; }
+    public TransferBandwidth Bandwidth { get; } = new();
+    public TransferEngine Engine { get; }
+    public TransferEngineQueueController Transfers { get; }
+    public CrossConnectionTransfers Copies { get; }
+    public TransferRecovery Recovery { get; }
+    public AnsweringFilePrompts Prompts { get; } = new();
+    public FileListViewModel FileList { get; }
+
+    /// <summary>Waits for the pane's own background work: browses, row read-backs, removals and follow-ups.</summary>
+    public async Task SettleAsync()
+    {
+        for (var round = 0; round < 3; round++)
+        {
+            await FileList.BrowsesInFlight;
+            await FileList.RowUpdatesInFlight;
+            await FileList.RemovalsInFlight;
+            await FileList.EditFollowUpsInFlight;
+            await FileList.FolderDetailsInFlight;
+        }
+    }
+
+    /// <summary>Waits until every transfer in the queue has finished, one way or another.</summary>
+    public async Task<IReadOnlyList<TransferStatus>> DrainAsync(TimeSpan? limit = null)
+    {
+        var deadline = DateTime.UtcNow + (limit ?? TimeSpan.FromSeconds(60));
+        while (true)
+        {
+            var statuses = Transfers.GetStatuses();
+            if (statuses.All(status => status.IsFinished && !status.IsWaitingToBeRetried))
+            {
+                await SettleAsync();
+                return statuses;
+            }
+
+            if (DateTime.UtcNow > deadline)
+            {
+                throw new TimeoutException("The queue did not finish: " + string.Join(", ", statuses.Select(status => $"{status.SourcePath} {status.RuntimeState}")));
+            }
+
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>A pane on a fresh data folder.</summary>
+    public static Pane Open() => new(new DataFolder());
+
+    /// <summary>The same data folder as the program finds it at its next start: a new vault, engine and pane.</summary>
+    public static Pane Reopen(DataFolder data)
+    {
+        data.Restart();
+        return new Pane(data);
+    }
+
+    /// <summary>A Connection to the test sshd, its password in the vault, rooted in <paramref name="root"/> of the test account's home.</summary>
+    public async Task<ActiveConnection> SftpAsync(string root)
+    {
+        var line = File.ReadAllText("/tmp/allalin-sshd/host_ed25519.pub").Split(' ');
+        KnownHosts.Trust(SshHostKey.FromBase64(SftpHost, SftpPort, line[0], line[1]));
+        return await AddAsync(Connection.Create(ProviderType.Sftp, "sftp", root), new()
+        {
+            ["Host"] = SftpHost, ["Port"] = SftpPort.ToString(), ["Username"] = "allalintest",
+            ["AuthMethod"] = "Password", ["Password"] = "allalin-test-password",
+        });
+    }
+
+    /// <summary>A Connection to a new, versioned bucket of the test moto server.</summary>
+    public async Task<ActiveConnection> S3Async()
+    {
+        Environment.SetEnvironmentVariable("AWS_EC2_METADATA_DISABLED", "true");
+        var values = new Dictionary<string, string>
+        {
+            ["AccessKey"] = "testing", ["SecretKey"] = "testing", ["Bucket"] = "allalin-c-" + Guid.NewGuid().ToString("N")[..12],
+            ["Region"] = "us-east-1", ["ServiceUrl"] = "http://127.0.0.1:5000",
+        };
+        using (var admin = S3ProviderConfig.FromCredentials(ProviderCredentials.Create(Guid.NewGuid(), ProviderType.AmazonS3, string.Empty, values)).CreateClient())
+        {
+            await admin.PutBucketAsync(values["Bucket"]);
+            await admin.PutBucketVersioningAsync(new Amazon.S3.Model.PutBucketVersioningRequest
+            {
+                BucketName = values["Bucket"],
+                VersioningConfig = new Amazon.S3.Model.S3BucketVersioningConfig { Status = Amazon.S3.VersionStatus.Enabled },
+            });
+        }
+
+        return await AddAsync(Connection.Create(ProviderType.AmazonS3, "s3", string.Empty), values);
+    }
+
+    /// <summary>The local side of <paramref name="connection"/>, opened at <paramref name="folder"/>.</summary>
+    public static ActiveConnection LocalSideOf(ActiveConnection connection, string folder) =>
+        LocalBrowsing.LocalSideOf(connection, folder);
+
+    /// <summary>A folder on this computer of its own.</summary>
+    public string LocalFolder(string name) => Directory.CreateDirectory(Path.Combine(Data.Path, "local-" + name)).FullName;
+
+    private async Task<ActiveConnection> AddAsync(Connection connection, Dictionary<string, string> values)
+    {
+        var workspaces = await Connections.ListWorkspacesAsync();
+        var workspace = workspaces.Count > 0 ? workspaces[0].Id : await Connections.AddWorkspaceAsync("Work");
+        await Connections.AddConnectionAsync(workspace, connection);
+        await Vault.Store.SaveAsync(connection.Id, values);
+        return new ActiveConnection(connection.Id, connection.ProviderType, connection.RootPath, connection.ProviderType.ToString());
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await FileList.DisposeAsync();
+        Copies.Dispose();
+        Transfers.Dispose();
+        await Engine.DisposeAsync();
+        Sources.Dispose();
+        await Factory.DisposeAsync();
+        Listings.Dispose();
+        Vault.Dispose();
+    }
+}
+
+/// <summary>The file pane's questions, answered as a person would, in the order the test queues them.</summary>
+internal sealed class AnsweringFilePrompts : FileActionPrompts
+{
+    public Queue<string?> Texts { get; } = new();
+    public Queue<IReadOnlyList<string>?> Uploads { get; } = new();
+    public Queue<string?> Folders { get; } = new();
+    public bool Confirm { get; set; } = true;
+    public ShareLinkViewModel? ShareLink { get; private set; }
+    public VersionHistoryViewModel? Versions { get; private set; }
+
+    public override Task<bool> ConfirmDeleteAsync(string name, string path, CancellationToken cancellationToken = default) => Task.FromResult(Confirm);
+
+    public override Task<string?> AskForTextAsync(FileActionPromptRequest request, CancellationToken cancellationToken = default) => Task.FromResult(Texts.Dequeue());
+
+    public override Task<string?> AskWhereToSaveAsync(string suggestedName, CancellationToken cancellationToken = default) => Task.FromResult(Folders.Dequeue());
+
+    public override Task<IReadOnlyList<string>?> AskWhatToUploadAsync(string destinationFolder, CancellationToken cancellationToken = default) => Task.FromResult(Uploads.Dequeue());
+
+    public override Task<string?> AskWhichFolderToUploadAsync(string destinationFolder, CancellationToken cancellationToken = default) => Task.FromResult(Folders.Dequeue());
+
+    public override Task<string?> AskWhereToSaveFolderAsync(string folderName, CancellationToken cancellationToken = default) => Task.FromResult(Folders.Dequeue());
+
+    public override Task<bool> ConfirmFolderDeleteAsync(string name, string path, int fileCount, bool stoppedAtTheLimit, CancellationToken cancellationToken = default) => Task.FromResult(Confirm);
+
+    public override Task<bool> ConfirmOverwriteAsync(IReadOnlyList<string> names, string folder, CancellationToken cancellationToken = default) => Task.FromResult(Confirm);
+
+    public override Task ShowShareLinkAsync(ShareLinkViewModel shareLink, CancellationToken cancellationToken = default)
+    {
+        ShareLink = shareLink;
+        return shareLink.CreateCommand.ExecuteAsync(null);
+    }
+
+    public override async Task ShowVersionHistoryAsync(VersionHistoryViewModel versionHistory, CancellationToken cancellationToken = default)
+    {
+        Versions = versionHistory;
+        await versionHistory.LoadCommand.ExecuteAsync(null);
+        versionHistory.SelectedVersion = versionHistory.Versions.FirstOrDefault(version => !version.IsCurrent);
+        await versionHistory.RestoreCommand.ExecuteAsync(null);
+    }
+
+    public override Task<bool> ConfirmVersionRestoreAsync(VersionRestoreRequest request, CancellationToken cancellationToken = default) => Task.FromResult(Confirm);
+}
