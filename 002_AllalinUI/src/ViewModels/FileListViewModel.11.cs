@@ -25,6 +25,92 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         Cancelled
     }
 
+    /// <summary>A folder move or rename refused because something of the destination's name is already there.</summary>
+    public static string FolderDestinationTakenText(string name, string verb) =>
+        Localization.Localized.Format("Something named \"{0}\" is already there, so the folder was not {1}.", name, verb);
+
+    /// <summary>
+    /// Moves or renames a folder. A storage that renames folders itself (<see cref="CapabilityFlag.DirectoryRename"/>)
+    /// does it in one call on the server; any other storage moves each file in it, through the transfer queue when
+    /// that is on (<see cref="MoveAsync(StorageItemViewModel, string, ActionScope, string)"/>).
+    /// </summary>
+    private async Task<bool> RelocateFolderAsync(StorageItemViewModel item, string destinationPath, string verb, ActionScope scope)
+    {
+        if (IsInsideFolder(destinationPath, item.Path))
+        {
+            ActionFailureMessage = FolderIntoItselfText;
+            return false;
+        }
+
+        bool renamedOnTheServer;
+        await using (ConnectionProvider provider = await _providerFactory.ConnectAsync(scope.Connection, scope.Token))
+        {
+            if (!provider.Provider.SupportsCapability(CapabilityFlag.DirectoryRename))
+            {
+                renamedOnTheServer = false;
+            }
+            else
+            {
+                // A rename onto a name already taken would merge two folders or fail half way on the server, so it
+                // is refused before anything is touched.
+                var taken = await new RemoteExistenceCheck(provider.Provider, scope.Connection.ConnectionId, _logger)
+                    .WhichMightBeThereAsync([destinationPath], ParentOf(destinationPath), scope.Token);
+                if (taken.Contains(destinationPath))
+                {
+                    ActionFailureMessage = FolderDestinationTakenText(LastSegmentOf(destinationPath), verb);
+                    return false;
+                }
+
+                string ongoing = verb == "renamed" ? "Renaming" : "Moving";
+                ActionStatusMessage = $"{ongoing} {item.Name}...";
+                Result moved;
+                try
+                {
+                    moved = await provider.Provider.MoveAsync(item.Path, destinationPath, scope.Token);
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException)
+                {
+                    RecordActivity(ActivityKind.Move, ActivityOutcome.Failure,
+                        $"{ongoing} the folder to {destinationPath} failed{ActivityDetail(exception)}", scope, item.Path);
+                    throw;
+                }
+
+                if (!Succeeded(moved.IsSuccess, moved.ErrorMessage, verb == "renamed" ? "rename" : "move", item, scope))
+                {
+                    RecordActivity(ActivityKind.Move, ActivityOutcome.Failure,
+                        $"{ongoing} the folder to {destinationPath} failed{ActivityDetail(moved.ErrorMessage)}", scope, item.Path);
+                    return false;
+                }
+
+                renamedOnTheServer = true;
+            }
+        }
+
+        if (!renamedOnTheServer)
+        {
+            return await MoveAsync(item, verb, scope, destinationPath);
+        }
+
+        RecordActivity(ActivityKind.Move, ActivityOutcome.Success,
+            $"{char.ToUpperInvariant(verb[0])}{verb[1..]} the folder to {destinationPath}{OnThisComputer(scope)}.", scope, item.Path);
+
+        // The row stays only if the folder lands in the listing on screen.
+        if (LandsDirectlyIn(destinationPath, CurrentPath ?? scope.Connection.RootPath))
+        {
+            ReplaceRow(item, new StorageItem(destinationPath, LastSegmentOf(destinationPath), item.Kind, item.SizeInBytes, item.LastModifiedAt), scope);
+        }
+        else
+        {
+            RemoveRow(item, scope);
+        }
+
+        // Every listing under the old path is gone with it, and both parents changed.
+        await EvictCacheAsync(scope, [item.Path, ParentOf(item.Path), ParentOf(destinationPath), destinationPath]);
+        _logger.LogInformation("File list {Verb} the folder {Path} to {DestinationPath} of connection {ConnectionId} on the server",
+            verb, item.Path, destinationPath, scope.Connection.ConnectionId);
+        return true;
+    }
+
     // Moves or renames a folder by moving each file in it, through the transfer queue when that is on.
     private async Task<bool> MoveAsync(StorageItemViewModel item, string verb, ActionScope scope, string destinationPath)
     {

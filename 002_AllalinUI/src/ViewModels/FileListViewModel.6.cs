@@ -473,7 +473,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
             return;
         }
 
-        await MoveAsync(item, "renamed", scope, Join(ParentOf(item.Path), newName.Trim()));
+        await RelocateFolderAsync(item, Join(ParentOf(item.Path), newName.Trim()), "renamed", scope);
     }
 
     /// <summary>Puts up a way to name a destination folder and moves it there on confirmation.</summary>
@@ -493,7 +493,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
             return;
         }
 
-        await MoveAsync(item, "moved", scope, Join(folder, item.Name));
+        await RelocateFolderAsync(item, Join(folder, item.Name), "moved", scope);
     }
 
     /// <summary>
@@ -914,7 +914,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
                 string destinationPath = Join(folder, row.Name);
 
                 bool relocated = row.IsFolder
-                    ? await MoveAsync(row, "moved", scope, destinationPath)
+                    ? await RelocateFolderAsync(row, destinationPath, verb: "moved", scope)
                     : await MoveRemoteItemAsync(row, destinationPath, scope);
 
                 // A failed relocation stops the batch. The count covers only what moved before it.

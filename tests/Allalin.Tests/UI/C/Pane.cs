@@ -55,6 +55,8 @@ internal sealed class Pane : IAsyncDisposable
             transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: new InlineDispatcher(),
             shareLinks: new ShareLinks(Factory, NullLogger<ShareLinks>.Instance),
             versionHistory: new VersionHistory(Factory, NullLogger<VersionHistory>.Instance));
+        Drawer = new TransferQueueViewModel(Transfers, new InlineDispatcher(), NullLogger<TransferQueueViewModel>.Instance, copies: Copies);
+        Drawer.Attach();
     }
 
     public DataFolder Data { get; }
@@ -73,6 +75,7 @@ internal sealed class Pane : IAsyncDisposable
     public TransferRecovery Recovery { get; }
     public AnsweringFilePrompts Prompts { get; } = new();
     public FileListViewModel FileList { get; }
+    public TransferQueueViewModel Drawer { get; }
 
     /// <summary>Waits for the pane's own background work: browses, row read-backs, removals and follow-ups.</summary>
     public async Task SettleAsync()
@@ -131,6 +134,60 @@ internal sealed class Pane : IAsyncDisposable
         });
     }
 
+    /// <summary>
+    /// A Connection to a new folder of its own in the test account's home, and where that folder is on this
+    /// computer's disk (the server runs here) so a test can look at what arrived. The root is given as the
+    /// form's helper text asks, relative to the account's home: the pane keeps its paths without a leading
+    /// slash, which the SFTP server reads from the home folder.
+    /// </summary>
+    public async Task<(ActiveConnection Connection, string Disk)> SftpFolderAsync()
+    {
+        var name = "c-" + Guid.NewGuid().ToString("N")[..10];
+        var home = await SftpAsync(string.Empty);
+        await using (var provider = await Factory.ConnectAsync(home))
+        {
+            var made = await provider.Provider.CreateFolderAsync(name);
+            if (made.Outcome != FolderCreationOutcome.Created)
+            {
+                throw new InvalidOperationException("The test folder was not made: " + made.ErrorMessage);
+            }
+        }
+
+        return (await SftpAsync(name), "/home/allalintest/" + name);
+    }
+
+    /// <summary>Puts <paramref name="text"/> at <paramref name="path"/> below <paramref name="connection"/>'s root, as another program would.</summary>
+    public async Task PutAsync(ActiveConnection connection, string path, string text)
+    {
+        path = Below(connection, path);
+        await using var provider = await Factory.ConnectAsync(connection);
+        using var bytes = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
+        var result = await provider.Provider.UploadAsync(bytes, path);
+        if (!result.IsSuccess)
+        {
+            throw new InvalidOperationException("Could not put " + path + ": " + result.ErrorMessage);
+        }
+    }
+
+    /// <summary>What <paramref name="path"/> of <paramref name="connection"/> holds, read through its provider.</summary>
+    public async Task<string> GetAsync(ActiveConnection connection, string path)
+    {
+        path = Below(connection, path);
+        await using var provider = await Factory.ConnectAsync(connection);
+        using var bytes = new MemoryStream();
+        var result = await provider.Provider.DownloadAsync(path, bytes);
+        if (!result.IsSuccess)
+        {
+            throw new InvalidOperationException("Could not get " + path + ": " + result.ErrorMessage);
+        }
+
+        return System.Text.Encoding.UTF8.GetString(bytes.ToArray());
+    }
+
+    /// <summary><paramref name="path"/> below the root of <paramref name="connection"/>, as the pane writes paths.</summary>
+    public static string Below(ActiveConnection connection, string path) =>
+        string.Join('/', new[] { connection.RootPath.Trim('/'), path.Trim('/') }.Where(part => part.Length > 0));
+
     /// <summary>A Connection to a new, versioned bucket of the test moto server.</summary>
     public async Task<ActiveConnection> S3Async()
     {
@@ -171,6 +228,7 @@ internal sealed class Pane : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        Drawer.Dispose();
         await FileList.DisposeAsync();
         Copies.Dispose();
         Transfers.Dispose();
