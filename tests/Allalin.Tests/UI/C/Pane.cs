@@ -248,7 +248,14 @@ internal sealed class AnsweringFilePrompts : FileActionPrompts
     public Queue<string?> Folders { get; } = new();
     public bool Confirm { get; set; } = true;
     public ShareLinkViewModel? ShareLink { get; private set; }
+
+    /// <summary>The link the share dialog showed, kept after the dialog forgets it on closing.</summary>
+    public string? SharedLink { get; private set; }
+
     public VersionHistoryViewModel? Versions { get; private set; }
+
+    /// <summary>How many versions the history dialog listed before one was restored.</summary>
+    public int VersionsListed { get; private set; }
 
     public override Task<bool> ConfirmDeleteAsync(string name, string path, CancellationToken cancellationToken = default) => Task.FromResult(Confirm);
 
@@ -269,13 +276,21 @@ internal sealed class AnsweringFilePrompts : FileActionPrompts
     public override Task ShowShareLinkAsync(ShareLinkViewModel shareLink, CancellationToken cancellationToken = default)
     {
         ShareLink = shareLink;
-        return shareLink.CreateCommand.ExecuteAsync(null);
+        return CreateAsync();
+
+        async Task CreateAsync()
+        {
+            await shareLink.CreateCommand.ExecuteAsync(null);
+            SharedLink = shareLink.Link;
+        }
     }
 
     public override async Task ShowVersionHistoryAsync(VersionHistoryViewModel versionHistory, CancellationToken cancellationToken = default)
     {
         Versions = versionHistory;
-        await versionHistory.LoadCommand.ExecuteAsync(null);
+        // The pane starts reading the history as the dialog opens; the dialog waits for that read.
+        await (versionHistory.LoadCommand.ExecutionTask ?? versionHistory.LoadCommand.ExecuteAsync(null));
+        VersionsListed = versionHistory.Versions.Count;
         versionHistory.SelectedVersion = versionHistory.Versions.FirstOrDefault(version => !version.IsCurrent);
         await versionHistory.RestoreCommand.ExecuteAsync(null);
     }
