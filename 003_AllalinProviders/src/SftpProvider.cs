@@ -164,6 +164,12 @@ public sealed class SftpProvider : ICloudProvider
             return TransferResult.Failed(SftpErrorMapping.ToErrorReason(exception),
                 Describe($"upload '{destination}'", config, exception), reporter.BytesTransferred);
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled upload leaves nothing of itself on the server either.
+            await DeleteQuietlyAsync(client, temporary).ConfigureAwait(false);
+            throw;
+        }
 
         reporter.Report(reporter.BytesTransferred);
         return TransferResult.Completed(reporter.BytesTransferred);

@@ -22,7 +22,7 @@ internal sealed class Pane : IAsyncDisposable
     public const string SftpHost = "127.0.0.1";
     public const int SftpPort = 2222;
 
-    private Pane(DataFolder data)
+    private Pane(DataFolder data, TransferEngineOptions? options)
     {
         Data = data;
         Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
@@ -42,6 +42,7 @@ internal sealed class Pane : IAsyncDisposable
         Engine = new TransferEngine(
             Sources,
             Files,
+            options: options,
             stateStore: new TransferQueueStateStore(Queue),
             retryPolicy: policy,
             retryRunner: new PollyTransferRetryRunner(policy, new ConnectivityGate(NetworkInterfaceConnectivityProbe.Instance, policy.Options.OfflineRecheckInterval)),
@@ -55,6 +56,7 @@ internal sealed class Pane : IAsyncDisposable
             transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: new InlineDispatcher(),
             shareLinks: new ShareLinks(Factory, NullLogger<ShareLinks>.Instance),
             versionHistory: new VersionHistory(Factory, NullLogger<VersionHistory>.Instance));
+        StoredBandwidth = new StoredTransferBandwidth(Bandwidth, new UiStateStore(data.Contexts));
         Drawer = new TransferQueueViewModel(Transfers, new InlineDispatcher(), NullLogger<TransferQueueViewModel>.Instance, copies: Copies);
         Drawer.Attach();
     }
@@ -69,6 +71,7 @@ internal sealed class Pane : IAsyncDisposable
     public LocalTransferFileStore Files { get; }
     public ConnectionTransferProviderSource Sources { get; }
     public TransferBandwidth Bandwidth { get; } = new();
+    public StoredTransferBandwidth StoredBandwidth { get; }
     public TransferEngine Engine { get; }
     public TransferEngineQueueController Transfers { get; }
     public CrossConnectionTransfers Copies { get; }
@@ -112,14 +115,32 @@ internal sealed class Pane : IAsyncDisposable
         }
     }
 
+    /// <summary>Waits until <paramref name="condition"/> holds, or fails the test after <paramref name="limit"/>.</summary>
+    public static async Task UntilAsync(Func<bool> condition, string what, TimeSpan? limit = null)
+    {
+        var deadline = DateTime.UtcNow + (limit ?? TimeSpan.FromSeconds(30));
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+            {
+                throw new TimeoutException("Waited in vain for " + what);
+            }
+
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>The drawer's row of the transfer whose file is named <paramref name="name"/>.</summary>
+    public TransferQueueItemViewModel Row(string name) => Drawer.Items.Single(row => row.DisplayName == name);
+
     /// <summary>A pane on a fresh data folder.</summary>
-    public static Pane Open() => new(new DataFolder());
+    public static Pane Open(TransferEngineOptions? options = null) => new(new DataFolder(), options);
 
     /// <summary>The same data folder as the program finds it at its next start: a new vault, engine and pane.</summary>
-    public static Pane Reopen(DataFolder data)
+    public static Pane Reopen(DataFolder data, TransferEngineOptions? options = null)
     {
         data.Restart();
-        return new Pane(data);
+        return new Pane(data, options);
     }
 
     /// <summary>A Connection to the test sshd, its password in the vault, rooted in <paramref name="root"/> of the test account's home.</summary>
