@@ -93,16 +93,32 @@ internal sealed class Pane : IAsyncDisposable
         }
     }
 
-    /// <summary>Waits until every transfer in the queue has finished, one way or another.</summary>
+    /// <summary>
+    /// Waits until every transfer in the queue has finished, one way or another, and what follows a finished one has
+    /// run: the second leg of a copy across Connections, its staging clean-up, and the pane's read-back of the rows.
+    /// A quiet queue must stay quiet for a moment, since a finished leg queues its follower from its own event.
+    /// </summary>
     public async Task<IReadOnlyList<TransferStatus>> DrainAsync(TimeSpan? limit = null)
     {
         var deadline = DateTime.UtcNow + (limit ?? TimeSpan.FromSeconds(60));
+        var quietSince = (DateTime?)null;
         while (true)
         {
+            await Copies.ChainsInFlight;
             var statuses = Transfers.GetStatuses();
-            if (statuses.All(status => status.IsFinished && !status.IsWaitingToBeRetried))
+            var quiet = Copies.PendingCount == 0 && statuses.All(status => status.IsFinished && !status.IsWaitingToBeRetried);
+            if (!quiet)
+            {
+                quietSince = null;
+            }
+            else if (quietSince is null)
+            {
+                quietSince = DateTime.UtcNow;
+            }
+            else if (DateTime.UtcNow - quietSince > TimeSpan.FromMilliseconds(150))
             {
                 await SettleAsync();
+                await Copies.ChainsInFlight;
                 return statuses;
             }
 
@@ -111,7 +127,7 @@ internal sealed class Pane : IAsyncDisposable
                 throw new TimeoutException("The queue did not finish: " + string.Join(", ", statuses.Select(status => $"{status.SourcePath} {status.RuntimeState}")));
             }
 
-            await Task.Delay(50);
+            await Task.Delay(25);
         }
     }
 
