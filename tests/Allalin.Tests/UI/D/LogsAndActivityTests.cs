@@ -68,6 +68,23 @@ public sealed class LogsAndActivityTests : IDisposable
         Assert.Contains("notes.txt changed on both sides", Assert.Single(clipboard.Texts));
     }
 
+    [Fact]
+    public async Task Setting_changes_reach_the_logs_only_once_the_stored_ones_have_been_restored()
+    {
+        await using var log = NewApplicationLog();
+        var style = new StylePreference();
+        using var recorder = new ApplicationLogRecorder(log, new ApplicationLogFeeds { Style = style });
+
+        style.Set(AppearanceStyle.Dark);
+        recorder.StartRecordingSettingChanges();
+        style.Set(AppearanceStyle.Light);
+        await log.FlushAsync();
+
+        var entry = Assert.Single(await log.QueryAsync(ApplicationLogQuery.Everything, TestContext.Current.CancellationToken));
+        Assert.Equal("The style is now Light", entry.Message);
+        Assert.Equal(ApplicationLogCategory.Settings, entry.Category);
+    }
+
     [AvaloniaFact]
     public async Task The_activity_window_lists_what_was_done_filters_it_and_keeps_the_retention_chosen()
     {
