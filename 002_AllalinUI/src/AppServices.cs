@@ -275,7 +275,7 @@ public static class AppServices
             provider.GetRequiredService<ConnectionRepository>(),
             provider.GetRequiredService<ICredentialStore>(),
             provider.GetRequiredService<ConnectionProviderFactory>(),
-            new RcloneDriveMounter(DrivePlatforms.Current, SystemProcessLauncher.Instance, AppDataPaths.GetLogsDirectory(), locateRclone: provider.GetRequiredService<BundledRclone>().LocatePath, whyNoneCanBeUsed: provider.GetRequiredService<BundledRclone>().WhyNoneCanBeUsed),
+            new RcloneDriveMounter(DrivePlatforms.Current, SystemProcessLauncher.Instance, AppDataPaths.GetLogsDirectory(), findRclone: provider.GetRequiredService<BundledRclone>().LocatePath, whyNoRclone: provider.GetRequiredService<BundledRclone>().WhyNoneCanBeUsed),
             new DriveMountRecords(Path.Combine(AppDataPaths.GetApplicationDataDirectory(), "drives")),
             DriveMounts.DefaultMountRoot,
             provider.GetRequiredService<ILogger<DriveMounts>>(),
