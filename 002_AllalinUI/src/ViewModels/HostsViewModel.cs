@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Allalin.Core.Connections;
 using Allalin.UI.Localization;
 
 namespace Allalin.UI.ViewModels;

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -53,6 +54,12 @@ public partial class HostsView : UserControl
     public HostsView()
     {
         InitializeComponent();
+        ConnectionCards.ItemsPanel = new FuncTemplate<Panel?>(CreateCardItemsPanel);
+        ConnectionCards.ItemTemplate = new FuncDataTemplate<ConnectionNodeViewModel>((_, _) => CreateHostCard());
+        GroupPillsBar.ItemsPanel = new FuncTemplate<Panel?>(CreateHorizontalItemsPanel);
+        GroupPillsBar.ItemTemplate = new FuncDataTemplate<WorkspaceNodeViewModel>((_, _) => CreateWorkspaceItem());
+        DetailsTags.ItemsPanel = TagChipsPanel;
+        DetailsTags.ItemTemplate = TagTemplate;
 
         foreach (var region in new Control[] { ConnectionCards, ConnectionRows, GroupTree })
         {

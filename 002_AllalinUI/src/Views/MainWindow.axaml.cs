@@ -20,11 +20,11 @@ public partial class HostsView : UserControl
         card.Classes.Add("card");
 
         var contextMenu = new ContextMenu();
-        contextMenu.Items.Add(CreateActionMenuItem("PrimaryActionLabel", "PrimaryActionCommand"));
-        var secondaryMenuItem = CreateActionMenuItem("SecondaryActionLabel", "SecondaryActionCommand");
+        contextMenu.Items.Add(CreateActionMenuItem("OpenMenuLabel", "OpenCommand"));
+        var secondaryMenuItem = CreateActionMenuItem("OpenTerminalMenuLabel", "OpenTerminalCommand");
         // Uses the same flag as the footer's secondary button, so the menu and the footer show or
         // hide the secondary action together.
-        secondaryMenuItem.Bind(Visual.IsVisibleProperty, new Binding("HasSecondaryAction"));
+        secondaryMenuItem.Bind(Visual.IsVisibleProperty, new Binding("CanOpenTerminal"));
         contextMenu.Items.Add(secondaryMenuItem);
         // Every call builds new MenuItems, so the context menu and the overflow flyout each get
         // their own set. An item cannot have two parents.
@@ -88,7 +88,7 @@ public partial class HostsView : UserControl
         var subtitle = new TextBlock();
         subtitle.Classes.Add("label");
         subtitle.Classes.Add("muted");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("ProviderLabel"));
         subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
         titles.Children.Add(subtitle);
 
@@ -102,21 +102,21 @@ public partial class HostsView : UserControl
         Grid.SetRow(inset, 1);
         inset.Classes.Add("inset");
         // The panel is hidden when the address is null or empty, and the grid row then collapses.
-        inset.Bind(Visual.IsVisibleProperty, new Binding("Address") { Converter = StringConverters.IsNotNullOrEmpty });
+        inset.Bind(Visual.IsVisibleProperty, new Binding("RootPath") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var content = new StackPanel { Spacing = 2d };
 
         var label = new TextBlock();
         label.Classes.Add("label");
         label.Classes.Add("muted");
-        label.Bind(TextBlock.TextProperty, ViewModelBinding("AddressLabel"));
+        label.Bind(TextBlock.TextProperty, ViewModelBinding("RootPathLabel"));
         content.Children.Add(label);
 
         var address = new TextBlock();
         address.Classes.Add("mono");
-        address.Bind(TextBlock.TextProperty, new Binding("Address"));
+        address.Bind(TextBlock.TextProperty, new Binding("RootPath"));
         address.TextTrimming = TextTrimming.CharacterEllipsis;
-        address.Bind(ToolTip.TipProperty, new Binding("Address"));
+        address.Bind(ToolTip.TipProperty, new Binding("RootPath"));
         content.Children.Add(address);
 
         inset.Child = content;
@@ -127,25 +127,25 @@ public partial class HostsView : UserControl
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6d };
         Grid.SetRow(row, 2);
-        // The whole credential row, chip included, is hidden when there is no credential name.
-        row.Bind(Visual.IsVisibleProperty, new Binding("CredentialName") { Converter = StringConverters.IsNotNullOrEmpty });
+        // The whole credential row, chip included, is hidden for a connection nothing can act on.
+        row.Bind(Visual.IsVisibleProperty, new Binding("CanAct"));
 
         var chip = new Border();
         chip.Classes.Add("chip");
         var chipText = new TextBlock();
         chipText.Classes.Add("caption");
-        chipText.Bind(TextBlock.TextProperty, ViewModelBinding("CredentialLabel"));
+        chipText.Bind(TextBlock.TextProperty, ViewModelBinding("CredentialsLabel"));
         chip.Child = chipText;
         row.Children.Add(chip);
 
         var credential = new TextBlock();
         credential.Classes.Add("monoSmall");
         credential.Classes.Add("muted");
-        credential.Bind(TextBlock.TextProperty, new Binding("CredentialName"));
-        // Caps long credential names at 240. The tooltip still shows the full name.
+        credential.Bind(TextBlock.TextProperty, ViewModelBinding("CredentialsStoredText"));
+        // Caps the text at 240. The tooltip still shows all of it.
         credential.MaxWidth = 240d;
         credential.TextTrimming = TextTrimming.CharacterEllipsis;
-        credential.Bind(ToolTip.TipProperty, new Binding("CredentialName"));
+        credential.Bind(ToolTip.TipProperty, ViewModelBinding("CredentialsStoredText"));
         credential.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(credential);
 
@@ -158,9 +158,9 @@ public partial class HostsView : UserControl
         Grid.SetRow(tags, 3);
         tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
         tags.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
-        tags.ItemsPanel = new FuncTemplate<Panel?>(CreateTagsPanel);
+        tags.ItemsPanel = TagChipsPanel;
         // Tags are templated as strings, so Tags has to yield string items.
-        tags.ItemTemplate = new FuncDataTemplate<string>((tag, _) => CreateTagItem(tag));
+        tags.ItemTemplate = CompactTagTemplate;
         return tags;
     }
 
@@ -177,24 +177,24 @@ public partial class HostsView : UserControl
         var primary = new Button { Padding = new Thickness(10d, 4d, 10d, 4d) };
         Grid.SetColumn(primary, 0);
         primary.Classes.Add("accent");
-        primary.Bind(ContentControl.ContentProperty, new Binding("PrimaryActionLabel"));
-        primary.Bind(Button.CommandProperty, new Binding("PrimaryActionCommand"));
+        primary.Bind(ContentControl.ContentProperty, new Binding("OpenMenuLabel"));
+        primary.Bind(Button.CommandProperty, new Binding("OpenCommand"));
         footer.Children.Add(primary);
 
         var secondary = new Button { Padding = new Thickness(10d, 4d, 10d, 4d) };
         Grid.SetColumn(secondary, 1);
         secondary.Classes.Add("outlined");
-        secondary.Bind(ContentControl.ContentProperty, new Binding("SecondaryActionLabel"));
-        secondary.Bind(Button.CommandProperty, new Binding("SecondaryActionCommand"));
-        secondary.Bind(Visual.IsVisibleProperty, new Binding("HasSecondaryAction"));
+        secondary.Bind(ContentControl.ContentProperty, new Binding("OpenTerminalMenuLabel"));
+        secondary.Bind(Button.CommandProperty, new Binding("OpenTerminalCommand"));
+        secondary.Bind(Visual.IsVisibleProperty, new Binding("CanOpenTerminal"));
         footer.Children.Add(secondary);
 
         var more = new Button();
         Grid.SetColumn(more, 3);
         more.Classes.Add("quiet");
         // The button shows only an icon, so this gives assistive tools a readable name.
-        more.Bind(AutomationProperties.NameProperty, ViewModelBinding("MoreActionsLabel"));
-        more.Bind(ToolTip.TipProperty, ViewModelBinding("MoreActionsLabel"));
+        more.Bind(AutomationProperties.NameProperty, ViewModelBinding("MoreActionsName"));
+        more.Bind(ToolTip.TipProperty, ViewModelBinding("MoreActionsName"));
 
         var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
         AddSecondaryActions(flyout.Items);
@@ -217,12 +217,12 @@ public partial class HostsView : UserControl
     {
         // This order sets the menu order in both the context menu and the overflow flyout, so both
         // stay the same.
-        items.Add(CreateActionMenuItem("EditLabel", "EditCommand"));
-        items.Add(CreateActionMenuItem("DuplicateLabel", "DuplicateCommand"));
-        items.Add(CreateActionMenuItem("CopyAddressLabel", "CopyAddressCommand"));
-        items.Add(CreateActionMenuItem("ExportLabel", "ExportCommand"));
-        items.Add(CreateActionMenuItem("MoveLabel", "MoveCommand"));
-        items.Add(CreateActionMenuItem("DeleteLabel", "DeleteCommand"));
+        items.Add(CreateActionMenuItem("EditMenuLabel", "EditCommand"));
+        items.Add(CreateActionMenuItem("ChangeCredentialsMenuLabel", "ChangeCredentialsCommand"));
+        items.Add(CreateActionMenuItem("SyncMenuLabel", "SyncCommand"));
+        items.Add(CreateActionMenuItem("ShareMenuLabel", "ShareCommand"));
+        items.Add(CreateActionMenuItem("ManageSharingMenuLabel", "ManageSharingCommand"));
+        items.Add(CreateActionMenuItem("RemoveMenuLabel", "RemoveCommand"));
     }
 
     private static MenuItem CreateActionMenuItem(string headerPath, string commandPath)
