@@ -1,4 +1,5 @@
 using System.Text;
+using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Porta.Pty;
 using Allalin.UI.Localization;
@@ -15,6 +16,7 @@ public sealed partial class TerminalTabViewModel : ShellTabViewModel
     private readonly TerminalStarter _start;
     private readonly IUiDispatcher _dispatcher;
     private readonly int _scrollback;
+    private readonly TerminalPreferences? _preferences;
     private readonly CancellationTokenSource _closing = new();
     private readonly StringBuilder _output = new();
     private int _lines;
@@ -27,6 +29,7 @@ public sealed partial class TerminalTabViewModel : ShellTabViewModel
     /// <param name="remoteConnectionId">The SSH connection the shell runs on, or null for a local shell.</param>
     /// <param name="scrollback">How many lines of output are kept.</param>
     /// <param name="dispatcher">Where what the session writes is shown.</param>
+    /// <param name="preferences">The text size and colours the terminal is drawn with, followed as they change.</param>
     public TerminalTabViewModel(
         string title,
         string shellName,
@@ -36,7 +39,8 @@ public sealed partial class TerminalTabViewModel : ShellTabViewModel
         IUiDispatcher dispatcher,
         Action<ShellTabViewModel> select,
         Action<ShellTabViewModel> close,
-        Action<ShellTabViewModel, int>? move = null) : base(select, close, move)
+        Action<ShellTabViewModel, int>? move = null,
+        TerminalPreferences? preferences = null) : base(select, close, move)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(title);
         ArgumentException.ThrowIfNullOrWhiteSpace(shellName);
@@ -49,6 +53,11 @@ public sealed partial class TerminalTabViewModel : ShellTabViewModel
         RemoteConnectionId = remoteConnectionId;
         _scrollback = Math.Max(1, scrollback);
         _dispatcher = dispatcher;
+        _preferences = preferences;
+        if (_preferences is not null)
+        {
+            _preferences.Changed += OnPreferencesChanged;
+        }
     }
 
     public override string Title { get; }
@@ -77,6 +86,15 @@ public sealed partial class TerminalTabViewModel : ShellTabViewModel
     /// <summary>Why the session could not start or went away, or null while there is nothing to say.</summary>
     [ObservableProperty]
     public partial string? Problem { get; private set; }
+
+    /// <summary>The text size chosen in the settings, or null for the terminal's own.</summary>
+    public double? TextSize => _preferences?.Current.TextSize;
+
+    /// <summary>The background chosen in the settings, or null to follow the theme.</summary>
+    public Color? BackgroundColor => TerminalSettings.ToColor(_preferences?.Current.BackgroundColor);
+
+    /// <summary>The text colour chosen in the settings, or null to follow the theme.</summary>
+    public Color? TextColor => TerminalSettings.ToColor(_preferences?.Current.TextColor);
 
     /// <summary>Whether the session is running and takes input.</summary>
     public bool IsLive => State == TerminalTabState.Running && Connection is not null;
@@ -154,6 +172,11 @@ public sealed partial class TerminalTabViewModel : ShellTabViewModel
 
         _disposed = true;
         _closing.Cancel();
+        if (_preferences is not null)
+        {
+            _preferences.Changed -= OnPreferencesChanged;
+        }
+
         if (Connection is { } connection)
         {
             connection.ProcessExited -= OnProcessExited;
@@ -212,6 +235,14 @@ public sealed partial class TerminalTabViewModel : ShellTabViewModel
 
         Output = _output.ToString();
     }
+
+    /// <summary>A choice made in the settings reaches the open terminal at once.</summary>
+    private void OnPreferencesChanged(object? sender, EventArgs args) => _dispatcher.Post(() =>
+    {
+        OnPropertyChanged(nameof(TextSize));
+        OnPropertyChanged(nameof(BackgroundColor));
+        OnPropertyChanged(nameof(TextColor));
+    });
 
     private void OnProcessExited(object? sender, PtyExitedEventArgs args) => _dispatcher.Post(() =>
     {
