@@ -123,9 +123,9 @@ public sealed class StoredConnectionCreation : ViewModels.IConnectionCreation
         ConnectionCreationResult result = await CreateWithinThePlanAsync(details, cancellationToken);
         // An entry is recorded for every result, success or failure. A cancellation is thrown past
         // this line and leaves no entry.
-        _activity?.Record(ActivityKind.ConnectionSettingsChanged, result.Succeeded ? ActivityOutcome.Succeeded : ActivityOutcome.Failed,
+        _activity?.Record(ActivityKind.ConnectionChange, result.Succeeded ? ActivityOutcome.Success : ActivityOutcome.Failure,
             result.Succeeded ? "Added a " + ConnectionFieldCatalog.DisplayNameFor(details.ProviderType) + " connection." : "Adding a " + ConnectionFieldCatalog.DisplayNameFor(details.ProviderType) + " connection failed: " + result.Message,
-            connectionId: result.ConnectionId, label: label);
+            connectionId: result.ConnectionId, connectionLabel: label);
         return result;
     }
 

@@ -129,7 +129,7 @@ public sealed class StoredConnectionEditing : ViewModels.IConnectionEditing
         try
         {
             ConnectionChangeResult result = await SaveCoreAsync(connectionId, edits, cancellationToken);
-            _activity?.Record(ActivityKind.ConnectionSettingsChanged, result.Succeeded ? ActivityOutcome.Succeeded : ActivityOutcome.Failed, result.Succeeded ? "Changed the connection's details." : "Changing the connection's details failed: " + result.Message, connectionId: connectionId);
+            _activity?.Record(ActivityKind.ConnectionChange, result.Succeeded ? ActivityOutcome.Success : ActivityOutcome.Failure, result.Succeeded ? "Changed the connection's details." : "Changing the connection's details failed: " + result.Message, connectionId: connectionId);
             return result;
         }
         finally
@@ -250,7 +250,7 @@ public sealed class StoredConnectionEditing : ViewModels.IConnectionEditing
         try
         {
             ConnectionChangeResult result = await SignInAgainCoreAsync(connectionId, cancellationToken);
-            _activity?.Record(ActivityKind.ConnectionSettingsChanged, result.Succeeded ? ActivityOutcome.Succeeded : ActivityOutcome.Failed, result.Succeeded ? "Signed in to the connection again." : "Signing in to the connection again failed: " + result.Message, connectionId: connectionId);
+            _activity?.Record(ActivityKind.ConnectionChange, result.Succeeded ? ActivityOutcome.Success : ActivityOutcome.Failure, result.Succeeded ? "Signed in to the connection again." : "Signing in to the connection again failed: " + result.Message, connectionId: connectionId);
             return result;
         }
         finally
@@ -412,8 +412,8 @@ public sealed class StoredConnectionEditing : ViewModels.IConnectionEditing
         }
 
         ConnectionChangeResult result = await RemoveCoreAsync(connectionId, cancellationToken);
-        _activity.Record(ActivityKind.ConnectionSettingsChanged, result.Succeeded ? ActivityOutcome.Succeeded : ActivityOutcome.Failed,
-            result.Succeeded ? "Removed the connection and its stored credentials." : "Removing the connection failed: " + result.Message, connectionId: connectionId, label: label);
+        _activity.Record(ActivityKind.ConnectionChange, result.Succeeded ? ActivityOutcome.Success : ActivityOutcome.Failure,
+            result.Succeeded ? "Removed the connection and its stored credentials." : "Removing the connection failed: " + result.Message, connectionId: connectionId, connectionLabel: label);
         return result;
     }
 

@@ -296,7 +296,7 @@ public sealed class StoredWorkspaceManagement : IWorkspaceManagement
         {
             _logger.LogError(exception, "Deleting workspace {WorkspaceId} failed", workspaceId);
 
-            _activity?.Record(ActivityKind.WorkspaceChanged, ActivityOutcome.Failed, "Deleting a workspace failed; the details are in the log.", detail: previousName);
+            _activity?.Record(ActivityKind.ConnectionChange, ActivityOutcome.Failure, "Deleting a workspace failed; the details are in the log.", subject: previousName);
 
             return WorkspaceChangeResult.Failure(DeletionFailureText);
         }
@@ -310,9 +310,9 @@ public sealed class StoredWorkspaceManagement : IWorkspaceManagement
 
         // For example, 3 removed connections give "Deleted a workspace and the 3 connections in
         // it."
-        _activity?.Record(ActivityKind.WorkspaceChanged, ActivityOutcome.Succeeded,
+        _activity?.Record(ActivityKind.ConnectionChange, ActivityOutcome.Success,
             removed.Count == 0 ? "Deleted a workspace that held no connections." : removed.Count == 1 ? "Deleted a workspace and the 1 connection in it." : $"Deleted a workspace and the {removed.Count} connections in it.",
-            detail: previousName);
+            subject: previousName);
 
         RecordWorkspace(
             "workspace.deleted",

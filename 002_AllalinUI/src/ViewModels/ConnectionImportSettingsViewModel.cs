@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using Allalin.Core.Connections;
 using Allalin.Security;
 using Allalin.UI.Localization;
 
