@@ -26,14 +26,14 @@ public sealed class SharedConnectionProviderFactory : ConnectionProviderFactory,
         ConnectionProviderFactory inner,
         ConnectionProviderReuseOptions? reuse = null,
         TimeProvider? timeProvider = null,
-        CredentialReadiness? credentialReadiness = null)
+        CredentialReadiness? credentials = null)
     {
         ArgumentNullException.ThrowIfNull(inner);
         _inner = inner;
         _reuse = reuse ?? ConnectionProviderReuseOptions.Default;
         _reuse.Validate();
         _clock = timeProvider ?? TimeProvider.System;
-        _credentials = credentialReadiness ?? CredentialReadiness.AlwaysReady;
+        _credentials = credentials ?? CredentialReadiness.AlwaysReady;
         ForTransfers = new TransferFactory(this);
         if (_credentials != CredentialReadiness.AlwaysReady)
         {

@@ -68,7 +68,7 @@ public sealed class AddConnectionJobsTests : IDisposable
         new LocalConnectionProviderFactory(
             new VaultConnectionProviderFactory(_vault.Store, NullLogger<VaultConnectionProviderFactory>.Instance, _hostKeyTrust),
             _connections, NullLogger<LocalConnectionProviderFactory>.Instance),
-        credentialReadiness: new CredentialReadiness(_vault));
+        credentials: new CredentialReadiness(_vault));
 
     [Theory]
     [InlineData(ProviderType.AmazonS3)]
