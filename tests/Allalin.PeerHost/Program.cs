@@ -85,6 +85,8 @@ public static class Program
             () => provider.GetRequiredService<LanDiscovery>()));
         services.AddSingleton<ISharingInvitationTransport>(provider => provider.GetRequiredService<PairedDeviceLocator>());
         services.AddSingleton<ConnectionSharingService>();
+        services.AddSingleton<WorkspaceSharingService>();
+        services.AddSingleton<INewConnectionSharing>(provider => provider.GetRequiredService<WorkspaceSharingService>());
         services.AddSingleton(provider => new SharedConnectionInbox(
             provider.GetRequiredService<SharedConnectionReferenceRepository>(),
             provider.GetRequiredService<ILogger<SharedConnectionInbox>>(),
@@ -202,7 +204,27 @@ public static class Program
                         ["Bucket"] = arguments[1],
                         ["ServiceUrl"] = "http://127.0.0.1:5000",
                     }, token);
+                    // As StoredConnectionCreation does once a Connection is saved.
+                    await Get<INewConnectionSharing>().ShareNewConnectionAsync(connection.Id, CancellationToken.None);
                     return connection.Id.ToString();
+                }
+                case "share-workspace":
+                {
+                    // The Share workspace window's Add: a default role, every Connection following it.
+                    var workspaces = Get<WorkspaceSharingService>();
+                    var device = (await Get<TrustedDeviceStore>().ListAsync(token)).First(device => device.Name == arguments[0]);
+                    var workspaceId = (await Get<ConnectionRepository>().FindFirstWorkspaceIdAsync(token))!.Value;
+                    var state = await workspaces.LoadAsync(workspaceId, token);
+                    var deliveries = await workspaces.ShareAsync(workspaceId, [device], Enum.Parse<SharingRole>(arguments[1]),
+                        SharingPermissions.None,
+                        [.. state.Connections.Select(connection => new WorkspaceConnectionAccess(connection.Id, SharingRole.SameAsWorkspace))],
+                        token);
+                    return deliveries.Single().Delivered ? "delivered" : "waiting";
+                }
+                case "share-new-connections":
+                {
+                    var workspaceId = (await Get<ConnectionRepository>().FindFirstWorkspaceIdAsync(token))!.Value;
+                    return (await Get<WorkspaceSharingService>().SetSharesNewConnectionsAsync(workspaceId, true, token)).ToString();
                 }
                 case "put":
                 {
@@ -237,7 +259,9 @@ public static class Program
                 }
                 case "invitations":
                     return string.Join(',', (await Get<SharedConnectionInbox>().ListInvitationsAsync(token))
-                        .Select(reference => $"{reference.Name}/{reference.Permissions}"));
+                        .OrderBy(reference => reference.Name)
+                        .Select(reference => $"{reference.Name}/{reference.Permissions}"
+                            + (reference.WorkspaceName is null ? "" : $" in {reference.WorkspaceName}")));
                 case "accept":
                 {
                     var inbox = Get<SharedConnectionInbox>();

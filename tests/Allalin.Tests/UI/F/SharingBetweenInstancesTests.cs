@@ -81,6 +81,24 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
         Assert.Equal("Reports/Browse, Download", await _laptop.AskAsync("invitations"));
     }
 
+    [Fact]
+    public async Task A_shared_workspace_offers_its_connections_and_the_ones_added_later()
+    {
+        await PairAsync();
+        await _desk.AskAsync("add-connection Reports allalin-shared");
+
+        Assert.Equal("delivered", await _desk.AskAsync($"share-workspace {_laptop.Name} ReadWrite"));
+        Assert.Equal("Reports/Browse, Download, Upload, CreateFolder, Rename, Move, Delete in Work",
+            await _laptop.AskAsync("invitations"));
+
+        // A Connection saved in the Workspace later is offered without anyone sharing it.
+        Assert.Equal("True", await _desk.AskAsync("share-new-connections"));
+        await _desk.AskAsync("add-connection Photos allalin-shared");
+        for (var attempt = 0; attempt < 50 && !(await _laptop.AskAsync("invitations")).Contains("Photos"); attempt++)
+            await Task.Delay(200);
+        Assert.StartsWith("Photos/Browse, Download, Upload", await _laptop.AskAsync("invitations"));
+    }
+
     private async Task PairAsync()
     {
         // Each has found the other on the network, as after a search on the Devices page.
