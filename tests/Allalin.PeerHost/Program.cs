@@ -85,6 +85,8 @@ public static class Program
             () => provider.GetRequiredService<LanDiscovery>()));
         services.AddSingleton<ISharingInvitationTransport>(provider => provider.GetRequiredService<PairedDeviceLocator>());
         services.AddSingleton<ConnectionSharingService>();
+        services.AddSingleton<WorkspaceSharingService>();
+        services.AddSingleton<INewConnectionSharing>(provider => provider.GetRequiredService<WorkspaceSharingService>());
         services.AddSingleton(provider => new SharedConnectionInbox(
             provider.GetRequiredService<SharedConnectionReferenceRepository>(),
             provider.GetRequiredService<ILogger<SharedConnectionInbox>>(),
@@ -95,6 +97,27 @@ public static class Program
             provider.GetRequiredService<DeviceIdentityStore>(),
             provider.GetRequiredService<TrustedDeviceStore>(),
             requestAuthorizer: provider.GetRequiredService<SharingRequestAuthorizer>()));
+        // The factories wrap each other from the outside in, as AppServices joins them: shared, then vault.
+        services.AddSingleton(provider => new SharedConnectionProviderFactory(
+            new VaultConnectionProviderFactory(
+                provider.GetRequiredService<ICredentialStore>(),
+                provider.GetRequiredService<ILogger<VaultConnectionProviderFactory>>()),
+            credentials: provider.GetRequiredService<CredentialReadiness>()));
+        services.AddSingleton(provider => new BrokeredConnectionProviderSource(
+            provider.GetRequiredService<ConnectionRepository>(),
+            provider.GetRequiredService<SharedConnectionProviderFactory>(),
+            provider.GetRequiredService<CredentialReadiness>()));
+        services.AddSingleton(provider => new ConnectionBroker(
+            provider.GetRequiredService<SharingAuthorizer>(),
+            provider.GetRequiredService<BrokeredConnectionProviderSource>(),
+            new RepositoryBrokeredConnectionCatalog(provider.GetRequiredService<ConnectionRepository>())));
+        services.AddSingleton(provider => new ConnectionBrokerService(
+            provider.GetRequiredService<ConnectionBroker>(),
+            provider.GetRequiredService<TrustedDeviceStore>(),
+            provider.GetRequiredService<ILogger<ConnectionBrokerService>>(),
+            provider.GetRequiredService<CredentialReadiness>(),
+            provider.GetRequiredService<SharingGrantRepository>(),
+            provider.GetRequiredService<SharedConnectionAccessRepository>()));
         services.AddSingleton(provider => new LanDiscovery(new LanDiscoveryOptions
         {
             DeviceName = Environment.GetEnvironmentVariable("ALLALIN_PEER_NAME") ?? Environment.MachineName,
@@ -129,6 +152,7 @@ public static class Program
                     var pairing = Get<DevicePairing>();
                     pairing.StartListening();
                     var sharing = Get<DeviceSharingService>();
+                    Get<ConnectionBrokerService>().Attach(sharing);
                     Get<SharedConnectionInbox>().Attach(sharing);
                     Get<ConnectionSharingService>().Attach(sharing);
                     sharing.Start();
@@ -166,13 +190,51 @@ public static class Program
                     return string.Join(",", (await Get<TrustedDeviceStore>().ListAsync(token)).Select(device => device.Name + (arguments.Length > 0 ? "/" + device.DeviceId : "")));
                 case "add-connection":
                 {
+                    // An S3 Connection to the bucket named, on the storage of this namespace, its keys in the vault.
                     var connections = Get<ConnectionRepository>();
                     var workspaceId = await connections.FindFirstWorkspaceIdAsync(token)
                         ?? await connections.AddWorkspaceAsync("Work", token);
-                    var connection = Connection.Create(ProviderType.AmazonS3, "vault", arguments[1]);
+                    var connection = Connection.Create(ProviderType.AmazonS3, "vault", "");
                     await connections.AddConnectionAsync(workspaceId, connection, token);
                     await connections.UpdateDetailsAsync(connection.Id, connection.RootPath, arguments[0], token);
+                    await Get<ICredentialStore>().SaveAsync(connection.Id, new Dictionary<string, string>
+                    {
+                        ["AccessKey"] = "allalin",
+                        ["SecretKey"] = "allalin-secret",
+                        ["Bucket"] = arguments[1],
+                        ["ServiceUrl"] = "http://127.0.0.1:5000",
+                    }, token);
+                    // As StoredConnectionCreation does once a Connection is saved.
+                    await Get<INewConnectionSharing>().ShareNewConnectionAsync(connection.Id, CancellationToken.None);
                     return connection.Id.ToString();
+                }
+                case "share-workspace":
+                {
+                    // The Share workspace window's Add: a default role, every Connection following it.
+                    var workspaces = Get<WorkspaceSharingService>();
+                    var device = (await Get<TrustedDeviceStore>().ListAsync(token)).First(device => device.Name == arguments[0]);
+                    var workspaceId = (await Get<ConnectionRepository>().FindFirstWorkspaceIdAsync(token))!.Value;
+                    var state = await workspaces.LoadAsync(workspaceId, token);
+                    var deliveries = await workspaces.ShareAsync(workspaceId, [device], Enum.Parse<SharingRole>(arguments[1]),
+                        SharingPermissions.None,
+                        [.. state.Connections.Select(connection => new WorkspaceConnectionAccess(connection.Id, SharingRole.SameAsWorkspace))],
+                        token);
+                    return deliveries.Single().Delivered ? "delivered" : "waiting";
+                }
+                case "share-new-connections":
+                {
+                    var workspaceId = (await Get<ConnectionRepository>().FindFirstWorkspaceIdAsync(token))!.Value;
+                    return (await Get<WorkspaceSharingService>().SetSharesNewConnectionsAsync(workspaceId, true, token)).ToString();
+                }
+                case "put":
+                {
+                    // A file written into one of this device's own Connections, through the provider the broker is lent.
+                    await using var lease = await Get<BrokeredConnectionProviderSource>().LeaseAsync(
+                        await ConnectionIdAsync(arguments[0], token), token);
+                    var text = string.Join(' ', arguments[2..]);
+                    var stored = await lease.Provider.UploadAsync(new MemoryStream(Encoding.UTF8.GetBytes(text)), arguments[1],
+                        cancellationToken: token);
+                    return stored.IsSuccess ? stored.BytesTransferred.ToString() : throw new IOException(stored.ErrorMessage);
                 }
                 case "share":
                 {
@@ -197,7 +259,9 @@ public static class Program
                 }
                 case "invitations":
                     return string.Join(',', (await Get<SharedConnectionInbox>().ListInvitationsAsync(token))
-                        .Select(reference => $"{reference.Name}/{reference.Permissions}"));
+                        .OrderBy(reference => reference.Name)
+                        .Select(reference => $"{reference.Name}/{reference.Permissions}"
+                            + (reference.WorkspaceName is null ? "" : $" in {reference.WorkspaceName}")));
                 case "accept":
                 {
                     var inbox = Get<SharedConnectionInbox>();
@@ -236,8 +300,9 @@ public static class Program
         /// <summary>The client for a Connection shared with this device, through its owner's device.</summary>
         private async Task<(SharedConnectionClient Client, SharedConnectionReference Reference)> SharedAsync(string name, CancellationToken token)
         {
+            // The last reference of that name, in whatever state: the owner's device decides what it may still do.
             var reference = (await Get<SharedConnectionReferenceRepository>().ListAsync(token))
-                .First(reference => reference.Name == name && reference.IsActive);
+                .Last(reference => reference.Name == name);
             var client = await Get<PairedDeviceLocator>().ClientForOwnerAsync(reference.OwnerDeviceId, token)
                 ?? throw new InvalidOperationException("The owner cannot be reached.");
             return (client, reference);
