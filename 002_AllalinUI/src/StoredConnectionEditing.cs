@@ -378,7 +378,7 @@ public sealed class StoredConnectionEditing : ViewModels.IConnectionEditing
         // A mounted drive is requested again so it picks up the new sign-in.
         if (connection.MountAsDrive)
         {
-            _drives?.Request(connectionId, wantsDrive: true);
+            _drives?.Request(connectionId, remount: true);
         }
 
         return ConnectionChangeResult.Success();
@@ -446,7 +446,7 @@ public sealed class StoredConnectionEditing : ViewModels.IConnectionEditing
             await _transfers.StopAsync([connectionId]);
         }
 
-        _drives?.Request(connectionId, wantsDrive: false);
+        _drives?.Request(connectionId, remount: false);
         _providerCache?.Forget(connectionId);
         try
         {

@@ -106,7 +106,7 @@ public sealed class StoredWorkspaceManagement : IWorkspaceManagement
             source: "Workspaces",
             eventCode: eventCode,
             message: message,
-            subject: name,
+            target: name,
             details: details);
 
     /// <summary>
@@ -332,7 +332,7 @@ public sealed class StoredWorkspaceManagement : IWorkspaceManagement
         // order.
         foreach (var connectionId in removed)
         {
-            _drives?.Request(connectionId, mount: false);
+            _drives?.Request(connectionId, remount: false);
 
             _providerCache?.Forget(connectionId);
 
