@@ -70,7 +70,7 @@ public sealed class ActivityRecorder : IDisposable
         ArgumentNullException.ThrowIfNull(status);
         // Uploads and local deletions act on the destination path; every other operation acts on
         // its source path.
-        return status.Operation is TransferOperation.Upload or TransferOperation.LocalDelete
+        return status.Operation is TransferOperation.Upload or TransferOperation.DeleteLocal
             ? status.DestPath
             : status.SourcePath;
     }
@@ -83,9 +83,9 @@ public sealed class ActivityRecorder : IDisposable
     {
         TransferOperation.Upload => ActivityKind.Upload,
         TransferOperation.Download => ActivityKind.Download,
-        TransferOperation.RemoteMove => ActivityKind.Move,
-        TransferOperation.CopyLocal => ActivityKind.Copy,
-        TransferOperation.RemoteDelete or TransferOperation.LocalDelete => ActivityKind.Deletion,
+        TransferOperation.Move => ActivityKind.Move,
+        TransferOperation.Copy => ActivityKind.Copy,
+        TransferOperation.DeleteRemote or TransferOperation.DeleteLocal => ActivityKind.Deletion,
         _ => ActivityKind.TransferError,
     };
 
@@ -95,9 +95,9 @@ public sealed class ActivityRecorder : IDisposable
     /// </summary>
     public static ActivityKind FailureKindOf(TransferOperation operation) => operation switch
     {
-        TransferOperation.RemoteMove => ActivityKind.Move,
-        TransferOperation.CopyLocal => ActivityKind.Copy,
-        TransferOperation.RemoteDelete or TransferOperation.LocalDelete => ActivityKind.Deletion,
+        TransferOperation.Move => ActivityKind.Move,
+        TransferOperation.Copy => ActivityKind.Copy,
+        TransferOperation.DeleteRemote or TransferOperation.DeleteLocal => ActivityKind.Deletion,
         _ => ActivityKind.TransferError,
     };
 
@@ -105,10 +105,10 @@ public sealed class ActivityRecorder : IDisposable
     {
         TransferOperation.Upload => "Upload",
         TransferOperation.Download => "Download",
-        TransferOperation.RemoteMove => "Move",
-        TransferOperation.CopyLocal => "Copy",
-        TransferOperation.RemoteDelete => "Deletion of the remote copy",
-        TransferOperation.LocalDelete => "Deletion of the local copy",
+        TransferOperation.Move => "Move",
+        TransferOperation.Copy => "Copy",
+        TransferOperation.DeleteRemote => "Deletion of the remote copy",
+        TransferOperation.DeleteLocal => "Deletion of the local copy",
         _ => "Transfer",
     };
 
@@ -193,15 +193,15 @@ public sealed class ActivityRecorder : IDisposable
 
         switch (status.RuntimeState)
         {
-            case TransferRuntimeState.Done:
+            case TransferRuntimeState.Completed:
                 _log.Record(
                     KindOf(status.Operation),
                     ActivityOutcome.Success,
-                    status.Operation is TransferOperation.RemoteMove or TransferOperation.RemoteDelete or TransferOperation.LocalDelete
+                    status.Operation is TransferOperation.Move or TransferOperation.DeleteRemote or TransferOperation.DeleteLocal
                         ? $"{verb} completed."
                         : $"{verb} completed ({status.BytesTransferred.ToString("N0", CultureInfo.InvariantCulture)} bytes).",
                     status.ConnectionId,
-                    remotePath: remotePath);
+                    subject: remotePath);
                 break;
 
             // This relies on NextAttemptAt being set whenever a retry is pending; the time is
@@ -216,16 +216,16 @@ public sealed class ActivityRecorder : IDisposable
                         + $"{status.NextAttemptAt!.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)} UTC"
                         + Reason(status),
                     status.ConnectionId,
-                    remotePath: remotePath);
+                    subject: remotePath);
                 break;
 
             case TransferRuntimeState.Failed:
                 _log.Record(
                     FailureKindOf(status.Operation),
-                    ActivityOutcome.Failed,
+                    ActivityOutcome.Failure,
                     verb + " failed" + Reason(status),
                     status.ConnectionId,
-                    remotePath: remotePath);
+                    subject: remotePath);
                 break;
 
             case TransferRuntimeState.Cancelled:
@@ -234,17 +234,17 @@ public sealed class ActivityRecorder : IDisposable
                     ActivityOutcome.Cancelled,
                     verb + " was cancelled.",
                     status.ConnectionId,
-                    remotePath: remotePath);
+                    subject: remotePath);
                 break;
 
-            case TransferRuntimeState.AwaitingResolution:
+            case TransferRuntimeState.Conflicted:
             {
                 _log.Record(
                     ActivityKind.SyncConflict,
                     ActivityOutcome.Warning,
                     verb + " stopped because the item changed on both sides and is waiting for a decision.",
                     status.ConnectionId,
-                    remotePath: remotePath);
+                    subject: remotePath);
                 break;
             }
         }
@@ -263,7 +263,7 @@ public sealed class ActivityRecorder : IDisposable
             $"Changed on this computer ({args.Result.Local}) and on the remote ({args.Result.Remote}) "
                 + "since the last sync; waiting for a decision.",
             args.ConnectionId,
-            remotePath: args.Path);
+            subject: args.Path);
     }
 
     private void OnConflictResolved(object? sender, ConflictResolvedEventArgs args)
@@ -286,7 +286,7 @@ public sealed class ActivityRecorder : IDisposable
             ActivityOutcome.Success,
             $"Conflict resolved: {outcome}.",
             args.ConnectionId,
-            remotePath: args.Path);
+            subject: args.Path);
     }
 
     private void OnResolutionNotApplied(object? sender, ConflictResolutionNotAppliedEventArgs args)
@@ -298,12 +298,12 @@ public sealed class ActivityRecorder : IDisposable
 
         _log.Record(
             ActivityKind.SyncConflict,
-            ActivityOutcome.Failed,
+            ActivityOutcome.Failure,
             string.IsNullOrEmpty(args.Result.Message)
                 ? "Conflict not resolved."
                 : "Conflict not resolved: " + args.Result.Message,
             args.ConnectionId,
-            remotePath: args.Path);
+            subject: args.Path);
     }
 
     private bool IsDisposed()
@@ -316,9 +316,9 @@ public sealed class ActivityRecorder : IDisposable
 
     private static string Reason(TransferStatus status)
     {
-        // A reason that is None or missing adds nothing, so the text becomes "[Timeout]: message",
+        // A reason that is Unknown or missing adds nothing, so the text becomes "[Timeout]: message",
         // "[Timeout]." or just ".".
-        string reason = status.Reason is not null and not Allalin.Core.ErrorReason.None ? $" [{status.Reason}]" : string.Empty;
+        string reason = status.Reason is not null and not Allalin.Core.ErrorReason.Unknown ? $" [{status.Reason}]" : string.Empty;
         return string.IsNullOrWhiteSpace(status.ErrorMessage) ? reason + "." : reason + ": " + status.ErrorMessage;
     }
 }

@@ -161,7 +161,7 @@ public sealed class OperationNotifications : IDisposable
         // For uploads and local deletes the name comes from the destination; for everything else,
         // including moves and copies, it comes from the source. For example, an upload from
         // "C:\a\b.txt" to "/docs/b.txt" announces "b.txt" from "/docs/b.txt".
-        bool awayFromHere = operation is TransferOperation.Upload or TransferOperation.LocalDelete;
+        bool awayFromHere = operation is TransferOperation.Upload or TransferOperation.DeleteLocal;
         return LastSegmentOf(awayFromHere ? status.DestPath : status.SourcePath);
     }
 
@@ -179,8 +179,8 @@ public sealed class OperationNotifications : IDisposable
         return status.RuntimeState switch
         {
             // The download leg of a staged move is not announced; its upload leg already was.
-            TransferRuntimeState.Succeeded when staged && status.Operation is TransferOperation.Download => null,
-            TransferRuntimeState.Succeeded => Succeeded(status.Operation, staged, name),
+            TransferRuntimeState.Completed when staged && status.Operation is TransferOperation.Download => null,
+            TransferRuntimeState.Completed => Succeeded(status.Operation, staged, name),
 
             // A failed transfer that will be retried on its own says when the retry falls due.
             TransferRuntimeState.Failed when status.IsWaitingToBeRetried
@@ -456,9 +456,9 @@ public sealed class OperationNotifications : IDisposable
                 => (Localized.Of("Download complete"), Localized.Format("\"{0}\" was downloaded.", name)),
             TransferOperation.Move => (Localized.Of("Move complete"), Localized.Format("\"{0}\" was moved.", name)),
             TransferOperation.Copy => (Localized.Of("Copy complete"), Localized.Format("\"{0}\" was copied.", name)),
-            TransferOperation.RemoteDelete
+            TransferOperation.DeleteRemote
                 => (Localized.Of("Deleted"), Localized.Format("\"{0}\" was deleted from the remote storage.", name)),
-            TransferOperation.LocalDelete
+            TransferOperation.DeleteLocal
                 => (Localized.Of("Deleted"), Localized.Format("\"{0}\" was deleted from this computer.", name)),
 
             // Finished is true of any operation.
@@ -492,7 +492,7 @@ public sealed class OperationNotifications : IDisposable
             case TransferOperation.Copy:
                 failed = Localized.Format("\"{0}\" could not be copied.", name);
                 break;
-            case TransferOperation.RemoteDelete or TransferOperation.LocalDelete:
+            case TransferOperation.DeleteRemote or TransferOperation.DeleteLocal:
                 failed = Localized.Format("\"{0}\" could not be deleted.", name);
                 break;
             default:
@@ -506,7 +506,7 @@ public sealed class OperationNotifications : IDisposable
             TransferOperation.Download => Localized.Of("Download failed"),
             TransferOperation.Move => Localized.Of("Move failed"),
             TransferOperation.Copy => Localized.Of("Copy failed"),
-            TransferOperation.RemoteDelete or TransferOperation.LocalDelete => Localized.Of("Delete failed"),
+            TransferOperation.DeleteRemote or TransferOperation.DeleteLocal => Localized.Of("Delete failed"),
             _ => Localized.Of("Transfer failed"),
         };
 

@@ -321,14 +321,13 @@ public sealed class SyncBaselineRecorder : IDisposable
                     connectionId,
                     toRemotePath,
                     null,
-                    applyLocalRetentions: false,
-                    syncedSize: remoteTarget.Size ?? former?.SyncedSize,
-                    syncedRemoteModifiedAt: remoteTarget.ModifiedAt,
-                    syncedContentHash: former?.SyncedContentHash,
-                    syncedHashAlgorithm: former?.SyncedContentHash is null ? null : former.SyncedHashAlgorithm,
-                    now: _clock,
-                    CancellationToken.None,
-                    remoteTarget.VersionTag)
+                    size: remoteTarget.Size ?? former?.SyncedSize,
+                    modifiedAt: remoteTarget.ModifiedAt,
+                    contentHash: former?.SyncedContentHash,
+                    hashAlgorithm: former?.SyncedContentHash is null ? null : former.SyncedHashAlgorithm,
+                    timeProvider: _clock,
+                    cancellationToken: CancellationToken.None,
+                    remoteTag: remoteTarget.VersionTag)
                 .ConfigureAwait(false);
 
             _logger.LogInformation(
@@ -449,7 +448,7 @@ public sealed class SyncBaselineRecorder : IDisposable
             return;
         }
 
-        if (status.Operation == TransferOperation.MoveRemote)
+        if (status.Operation == TransferOperation.Move)
         {
             // A move on the remote carries the existing record along instead of recording a new one.
             if (_ignore?.Invoke(status) != true)
@@ -522,12 +521,11 @@ public sealed class SyncBaselineRecorder : IDisposable
                     status.ConnectionId,
                     remotePath,
                     null,
-                    applyLocalRetentions: false,
-                    syncedSize: status.BytesTransferred,
-                    syncedRemoteModifiedAt: null,
-                    syncedContentHash: contentHash,
-                    syncedHashAlgorithm: contentHash is null ? null : "sha256",
-                    now: _clock)
+                    size: status.BytesTransferred,
+                    modifiedAt: null,
+                    contentHash: contentHash,
+                    hashAlgorithm: contentHash is null ? null : "sha256",
+                    timeProvider: _clock)
                 .ConfigureAwait(false);
 
             _logger.LogInformation(

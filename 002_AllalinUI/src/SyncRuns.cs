@@ -541,7 +541,7 @@ public class SyncRuns
                 owed.Add(ConflictKey.Normalize(sourcePath));
                 break;
 
-            case TransferOperation.Upload or TransferOperation.Movedown or TransferOperation.Copy:
+            case TransferOperation.Upload or TransferOperation.Copy:
                 // The remote end of these is the path they name as their destination.
                 owed.Add(ConflictKey.Normalize(destPath));
                 break;
@@ -620,7 +620,7 @@ public class SyncRuns
     internal static (string Source, string Destination) SourceThenDestinationOf(
         PendingSyncOperation operation, TransferOperation queueAs) => queueAs switch
     {
-        TransferOperation.Upload or TransferOperation.Movedown => (operation.LocalPath, operation.RemotePath),
+        TransferOperation.Upload => (operation.LocalPath, operation.RemotePath),
         TransferOperation.Move => (operation.SourceRemotePath!, operation.RemotePath),
         _ => (operation.RemotePath, operation.LocalPath),
     };
