@@ -40,7 +40,7 @@ public sealed class SyncBaselineRecorder : IDisposable
     private Task _writes = Task.CompletedTask;
     private bool _disposed;
 
-    /// <param name="ignore">
+    /// <param name="isStagedLeg">
     /// Which completed transfers this recorder leaves alone, because something else records them.
     /// </param>
     public SyncBaselineRecorder(
@@ -49,7 +49,7 @@ public sealed class SyncBaselineRecorder : IDisposable
         ConnectionRepository connections,
         ILogger<SyncBaselineRecorder> logger,
         TimeProvider? timeProvider = null,
-        Func<TransferStatus, bool>? ignore = null)
+        Func<TransferStatus, bool>? isStagedLeg = null)
     {
         ArgumentNullException.ThrowIfNull(transfers);
         ArgumentNullException.ThrowIfNull(cache);
@@ -61,7 +61,7 @@ public sealed class SyncBaselineRecorder : IDisposable
         _connections = connections;
         _logger = logger;
         _clock = timeProvider ?? TimeProvider.System;
-        _ignore = ignore;
+        _ignore = isStagedLeg;
 
         // Events raised before this line are not seen. Those transfers get no baseline from this
         // instance.

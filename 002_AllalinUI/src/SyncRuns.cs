@@ -69,8 +69,8 @@ public class SyncRuns
         ILogger<SyncRuns> logger,
         TimeProvider? timeProvider = null,
         IFeatureGate? features = null,
-        TransferQueueRepository? queueRows = null,
-        SyncBaselineRecorder? recorder = null)
+        TransferQueueRepository? transferRepository = null,
+        SyncBaselineRecorder? baselineRecorder = null)
     {
         ArgumentNullException.ThrowIfNull(connections);
         ArgumentNullException.ThrowIfNull(providerFactory);
@@ -92,8 +92,8 @@ public class SyncRuns
         _clock = timeProvider ?? TimeProvider.System;
         // A null gate is treated as allow-all so tests and non-DI construction keep working.
         _features = features ?? AllowAllFeatureGate.Instance;
-        _queueRows = queueRows;
-        _recorder = recorder;
+        _queueRows = transferRepository;
+        _recorder = baselineRecorder;
     }
 
     /// <summary>

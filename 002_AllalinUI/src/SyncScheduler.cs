@@ -40,15 +40,15 @@ public sealed class SyncScheduler : IDisposable
 
     /// <param name="options">A value already checked by <see cref="SyncScheduleOptions.Create"/>.</param>
     /// <param name="timeProvider">The clock <see cref="Schedule"/>'s interval is waited on with; the system clock when left out.</param>
-    /// <param name="credentials">Left out means nothing has any credential to be locked out of, which is right for tests that never store a password: see <see cref="CredentialReadiness"/>.</param>
+    /// <param name="credentialReadiness">Left out means nothing has any credential to be locked out of, which is right for tests that never store a password: see <see cref="CredentialReadiness"/>.</param>
     public SyncScheduler(
         SyncRuns runs,
         ConnectionRepository connections,
         ILogger<SyncScheduler> logger,
         SyncScheduleOptions? options = null,
         TimeProvider? timeProvider = null,
-        CredentialReadiness? credentials = null)
-        : this(runs, connections, logger, new SyncSchedule(options), timeProvider, credentials)
+        CredentialReadiness? credentialReadiness = null)
+        : this(runs, connections, logger, new SyncSchedule(options), timeProvider, credentialReadiness)
     {
     }
 
@@ -59,7 +59,7 @@ public sealed class SyncScheduler : IDisposable
         ILogger<SyncScheduler> logger,
         SyncSchedule schedule,
         TimeProvider? timeProvider = null,
-        CredentialReadiness? credentials = null)
+        CredentialReadiness? credentialReadiness = null)
     {
         ArgumentNullException.ThrowIfNull(runs);
         ArgumentNullException.ThrowIfNull(connections);
@@ -71,7 +71,7 @@ public sealed class SyncScheduler : IDisposable
         _schedule = schedule;
         _logger = logger;
         _clock = timeProvider ?? TimeProvider.System;
-        _credentials = credentials ?? CredentialReadiness.AlwaysReady;
+        _credentials = credentialReadiness ?? CredentialReadiness.AlwaysReady;
 
         // Unsubscribed in Dispose; until then the schedule keeps a reference to this scheduler.
         _schedule.Changed += OnScheduleChanged;
