@@ -5,9 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Allalin.Core.Abstractions;
-using Allalin.Core.Security;
-using Allalin.Providers.Sharding;
 using Allalin.UI.ViewModels;
 
 namespace Allalin.UI.Views;
