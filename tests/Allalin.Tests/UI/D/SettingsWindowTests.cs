@@ -1,0 +1,62 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.Logging.Abstractions;
+using Allalin.Core;
+using Allalin.Data;
+using Allalin.Tests.Data;
+using Allalin.UI;
+using Allalin.UI.Localization;
+using Allalin.UI.ViewModels;
+using Allalin.UI.Views;
+using Xunit;
+
+namespace Allalin.Tests.UI.D;
+
+/// <summary>
+/// The Settings window over the sections DialogSettingsPrompts builds, each bound to its own store.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public sealed class SettingsWindowTests : IDisposable
+{
+    private readonly DataFolder _data = new();
+
+    [AvaloniaFact]
+    public async Task The_settings_window_shows_the_sections_it_was_given_and_their_choices_reach_their_stores()
+    {
+        var state = new UiStateStore(_data.Contexts);
+        var style = new StylePreference();
+        var schedule = new SyncSchedule();
+        var dispatcher = new InlineDispatcher();
+        var updates = new UpdateAvailability(new HttpUpdateCheck(null, UpdateCheckOptions.Default, NullLogger<HttpUpdateCheck>.Instance),
+            new StoredUpdateDismissal(state, NullLogger<StoredUpdateDismissal>.Instance), NullLogger<UpdateAvailability>.Instance);
+        // The sections DialogSettingsPrompts builds when only the Data services are at hand.
+        using var viewModel = new SettingsViewModel(
+            new TelemetrySettingsViewModel(new StoredTelemetryPreference(new TelemetryPreference(), state), NullLogger<TelemetrySettingsViewModel>.Instance),
+            new AboutViewModel(AppVersion.Create(1, 0, 0), updates, new PlatformDownloadPageLauncher(NullLogger<PlatformDownloadPageLauncher>.Instance),
+                dispatcher, NullLogger<AboutViewModel>.Instance, null),
+            new AppearanceSettingsViewModel(new StoredStylePreference(style, state), AvaloniaStyleWatcher.Instance, dispatcher,
+                NullLogger<AppearanceSettingsViewModel>.Instance, new StoredAppearancePreference(new AppearancePreference(), state)),
+            new LanguageSettingsViewModel(new StoredLanguagePreference(new LanguagePreference(), state), NullLogger<LanguageSettingsViewModel>.Instance),
+            new SyncSettingsViewModel(new StoredSyncSchedule(schedule, state), NullLogger<SyncSettingsViewModel>.Instance,
+                new SyncFilterSettingsViewModel(new ConnectionRepository(_data.Contexts), NullLogger<SyncFilterSettingsViewModel>.Instance)),
+            null, null, null, null, null, null);
+        var settings = SettingsWindow.For(viewModel);
+        settings.Show();
+
+        Assert.Equal(SettingsViewModel.Title, settings.Title);
+        Assert.False(settings.FindControl<TabItem>("TerminalTab")!.IsVisible);
+        Assert.False(settings.FindControl<TabItem>("SecurityTab")!.IsVisible);
+        Assert.True(settings.FindControl<StackPanel>("SyncFiltersPanel")!.IsVisible);
+
+        var styles = settings.FindControl<ComboBox>("AppearanceStyleCombo")!;
+        styles.SelectedItem = styles.Items.OfType<StyleChoice>().Single(choice => choice.Style == AppearanceStyle.Dark);
+        settings.FindControl<ToggleSwitch>("SyncToggle")!.IsChecked = true;
+        await viewModel.Appearance.WritesInFlight;
+
+        Assert.Equal(AppearanceStyle.Dark, style.Selected);
+        Assert.True(schedule.IsEnabled);
+        settings.Close();
+    }
+
+    public void Dispose() => _data.Dispose();
+}
