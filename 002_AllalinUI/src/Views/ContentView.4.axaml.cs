@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using Allalin.Core;
 using Allalin.UI.ViewModels;
 
@@ -27,15 +28,15 @@ public partial class ContentView : UserControl
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         // Column widths come from the list's view model, so every row shares the same widths and
         // resizing one column moves it in all rows at once.
-        row.ColumnDefinitions.Add(BoundColumn("NameColumn"));
-        row.ColumnDefinitions.Add(BoundColumn("SizeColumn"));
-        row.ColumnDefinitions.Add(BoundColumn("ModifiedColumn"));
-        row.ColumnDefinitions.Add(BoundColumn("TypeColumn"));
-        row.ColumnDefinitions.Add(BoundColumn("ItemsColumn"));
+        row.ColumnDefinitions.Add(BoundColumn(row, "NameColumn"));
+        row.ColumnDefinitions.Add(BoundColumn(row, "SizeColumn"));
+        row.ColumnDefinitions.Add(BoundColumn(row, "ModifiedColumn"));
+        row.ColumnDefinitions.Add(BoundColumn(row, "TypeColumn"));
+        row.ColumnDefinitions.Add(BoundColumn(row, "ItemsColumn"));
         // Star column absorbs leftover width so the actions column stays pinned to the right edge;
         // column 6 holds no cell, and the action panel goes in column 7.
         row.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
-        row.ColumnDefinitions.Add(BoundColumn("ActionsColumn"));
+        row.ColumnDefinitions.Add(BoundColumn(row, "ActionsColumn"));
 
         var icon = new PathIcon();
         row.Children.Add(icon);
@@ -140,10 +141,21 @@ public partial class ContentView : UserControl
         return row;
     }
 
-    private static ColumnDefinition BoundColumn(string widthProperty)
+    /// <summary>
+    /// A column whose width follows the list's shared widths. A column definition is not in the visual
+    /// tree, so it cannot look for the list itself: the row finds it once it is placed in one, and the
+    /// column binds to that list's data context from then on.
+    /// </summary>
+    private static ColumnDefinition BoundColumn(Grid row, string widthProperty)
     {
         var column = new ColumnDefinition();
-        column.Bind(ColumnDefinition.WidthProperty, FromList("Columns." + widthProperty));
+        row.AttachedToVisualTree += (_, _) =>
+        {
+            if (row.FindAncestorOfType<ListBox>() is { } list)
+            {
+                column.Bind(ColumnDefinition.WidthProperty, new Binding("DataContext.Columns." + widthProperty) { Source = list });
+            }
+        };
         return column;
     }
 

@@ -22,7 +22,7 @@ internal sealed class Pane : IAsyncDisposable
     public const string SftpHost = "127.0.0.1";
     public const int SftpPort = 2222;
 
-    private Pane(DataFolder data, TransferEngineOptions? options)
+    private Pane(DataFolder data, TransferEngineOptions? options, IUiDispatcher? dispatcher)
     {
         Data = data;
         Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
@@ -53,11 +53,11 @@ internal sealed class Pane : IAsyncDisposable
             NullLogger<CrossConnectionTransfers>.Instance, Listings, Queue);
         Recovery = new TransferRecovery(Queue, Engine, NullLogger<TransferRecovery>.Instance, crossConnection: Copies, files: Files);
         FileList = new FileListViewModel(Factory, Listings, Prompts, NullLogger<FileListViewModel>.Instance,
-            transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: new InlineDispatcher(),
+            transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: dispatcher ?? new InlineDispatcher(),
             shareLinks: new ShareLinks(Factory, NullLogger<ShareLinks>.Instance),
             versionHistory: new VersionHistory(Factory, NullLogger<VersionHistory>.Instance));
         StoredBandwidth = new StoredTransferBandwidth(Bandwidth, new UiStateStore(data.Contexts));
-        Drawer = new TransferQueueViewModel(Transfers, new InlineDispatcher(), NullLogger<TransferQueueViewModel>.Instance, copies: Copies);
+        Drawer = new TransferQueueViewModel(Transfers, dispatcher ?? new InlineDispatcher(), NullLogger<TransferQueueViewModel>.Instance, copies: Copies);
         Drawer.Attach();
     }
 
@@ -150,13 +150,14 @@ internal sealed class Pane : IAsyncDisposable
     public TransferQueueItemViewModel Row(string name) => Drawer.Items.Single(row => row.DisplayName == name);
 
     /// <summary>A pane on a fresh data folder.</summary>
-    public static Pane Open(TransferEngineOptions? options = null) => new(new DataFolder(), options);
+    /// <remarks>A pane shown in a window takes the window's dispatcher, so rows change on its thread.</remarks>
+    public static Pane Open(TransferEngineOptions? options = null, IUiDispatcher? dispatcher = null) => new(new DataFolder(), options, dispatcher);
 
     /// <summary>The same data folder as the program finds it at its next start: a new vault, engine and pane.</summary>
     public static Pane Reopen(DataFolder data, TransferEngineOptions? options = null)
     {
         data.Restart();
-        return new Pane(data, options);
+        return new Pane(data, options, null);
     }
 
     /// <summary>A Connection to the test sshd, its password in the vault, rooted in <paramref name="root"/> of the test account's home.</summary>

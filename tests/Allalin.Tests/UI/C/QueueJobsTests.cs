@@ -216,7 +216,7 @@ public sealed class QueueJobsTests : IAsyncLifetime
         string[] fillers = ["f1.bin", "f2.bin", "f3.bin", "f4.bin"];
         foreach (var filler in fillers)
         {
-            LocalFile(filler, 256 * 1024);
+            LocalFile(filler, 1024 * 1024);
         }
 
         await StartUploadAsync(fillers);

@@ -1,0 +1,89 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Allalin.Core;
+using Allalin.Tests.Data;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Allalin.UI.Views;
+using Xunit;
+
+namespace Allalin.Tests.UI.C;
+
+/// <summary>The transfer drawer in a window: its buttons reach the commands the queue's view models generate.</summary>
+[Collection(DataCollection.Name)]
+public sealed class DrawerWindowTests
+{
+    [AvaloniaFact]
+    public async Task A_failed_download_is_retried_and_cleared_from_the_drawer_window()
+    {
+        var pane = Pane.Open(dispatcher: AvaloniaUiDispatcher.Instance);
+        try
+        {
+            var (sftp, disk) = await pane.SftpFolderAsync();
+            var here = pane.LocalFolder("here");
+            await pane.PutAsync(sftp, "lost.txt", "lost");
+            await pane.FileList.ShowAsync(sftp);
+            File.Delete(Path.Combine(disk, "lost.txt"));
+
+            var drawer = pane.Drawer;
+            var view = new TransferQueueDrawer { DataContext = drawer };
+            var window = new Window { Content = view, Width = 900, Height = 400 };
+            window.Show();
+
+            pane.Prompts.Folders.Enqueue(Path.Combine(here, "lost.txt"));
+            await pane.FileList.DownloadAsync(Assert.Single(pane.FileList.Items));
+            await Until(() => drawer.FailureCount == 1);
+
+            Click(view.FindControl<Button>("ShowFailedButton")!);
+            await Until(() => drawer.VisibleItems.Count == 1);
+            await pane.PutAsync(sftp, "lost.txt", "found again");
+            Click(ButtonsOfRow(view).Single(button => Equals(button.Content, TransferQueueViewModel.RetryText)));
+            await Until(() => drawer.Items.Single().IsCompleted);
+            Assert.Equal("found again", File.ReadAllText(Path.Combine(here, "lost.txt")));
+
+            Click(view.FindControl<Button>("ClearCompletedButton")!);
+            await Until(() => drawer.Items.Count == 0);
+            window.Close();
+        }
+        finally
+        {
+            await pane.DisposeAsync();
+            pane.Data.Dispose();
+        }
+    }
+
+    /// <summary>Clicks as assistive technology does, through the button's automation peer.</summary>
+    internal static void Click(Button button)
+    {
+        Assert.True(button.IsEffectivelyEnabled, $"{button.Name ?? button.Content?.ToString()} is not enabled");
+        var peer = ControlAutomationPeer.CreatePeerForElement(button);
+        var invoke = peer.GetProvider<IInvokeProvider>();
+        Assert.NotNull(invoke);
+        invoke.Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The visible buttons of the drawer's first row.</summary>
+    private static IEnumerable<Button> ButtonsOfRow(TransferQueueDrawer view)
+    {
+        var rows = view.FindControl<ListBox>("QueueRows")!;
+        var row = Assert.IsAssignableFrom<Control>(rows.ContainerFromIndex(0));
+        return row.GetVisualDescendants().OfType<Button>().Where(button => button.IsEffectivelyVisible);
+    }
+
+    internal static async Task Until(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 500 && !condition(); wait++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(condition());
+    }
+}
