@@ -69,8 +69,8 @@ public class SyncRuns
         ILogger<SyncRuns> logger,
         TimeProvider? timeProvider = null,
         IFeatureGate? features = null,
-        TransferQueueRepository? queueRows = null,
-        SyncBaselineRecorder? recorder = null)
+        TransferQueueRepository? transferRepository = null,
+        SyncBaselineRecorder? baselineRecorder = null)
     {
         ArgumentNullException.ThrowIfNull(connections);
         ArgumentNullException.ThrowIfNull(providerFactory);
@@ -92,8 +92,8 @@ public class SyncRuns
         _clock = timeProvider ?? TimeProvider.System;
         // A null gate is treated as allow-all so tests and non-DI construction keep working.
         _features = features ?? AllowAllFeatureGate.Instance;
-        _queueRows = queueRows;
-        _recorder = recorder;
+        _queueRows = transferRepository;
+        _recorder = baselineRecorder;
     }
 
     /// <summary>
@@ -541,7 +541,7 @@ public class SyncRuns
                 owed.Add(ConflictKey.Normalize(sourcePath));
                 break;
 
-            case TransferOperation.Upload or TransferOperation.Movedown or TransferOperation.Copy:
+            case TransferOperation.Upload or TransferOperation.Copy:
                 // The remote end of these is the path they name as their destination.
                 owed.Add(ConflictKey.Normalize(destPath));
                 break;
@@ -620,7 +620,7 @@ public class SyncRuns
     internal static (string Source, string Destination) SourceThenDestinationOf(
         PendingSyncOperation operation, TransferOperation queueAs) => queueAs switch
     {
-        TransferOperation.Upload or TransferOperation.Movedown => (operation.LocalPath, operation.RemotePath),
+        TransferOperation.Upload => (operation.LocalPath, operation.RemotePath),
         TransferOperation.Move => (operation.SourceRemotePath!, operation.RemotePath),
         _ => (operation.RemotePath, operation.LocalPath),
     };
