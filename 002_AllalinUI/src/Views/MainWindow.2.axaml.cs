@@ -241,7 +241,7 @@ namespace Allalin.UI.Views
         /// center expects.
         /// </summary>
         static Task<bool> OpenFolderAsync(string folder)
-            => Task.FromResult(Allalin.UI.Views.FileManager.Open(folder));
+            => Task.FromResult(FileManager.Open(folder));
 
         // Collapsing and expanding animate their own change, so both route through
         // ApplySidebarCollapse rather than holding settings to re-apply by hand.
