@@ -12,7 +12,6 @@ using Serilog;
 using Allalin.Core;
 using Allalin.Data;
 using Allalin.Providers;
-using Allalin.Providers.Local;
 using Allalin.Resilience;
 using Allalin.Security;
 using Allalin.UI.ViewModels;
@@ -238,7 +237,7 @@ public static class AppServices
                 provider.GetRequiredService<ActivityLog>()),
                 provider.GetRequiredService<ConnectionRepository>(),
                 provider.GetRequiredService<ILogger<LocalConnectionProviderFactory>>()),
-            credentialReadiness: provider.GetRequiredService<CredentialReadiness>()));
+            credentials: provider.GetRequiredService<CredentialReadiness>()));
         // This is the same instance as SharedConnectionProviderFactory. The broker and the
         // provider caches ask for the concrete type, and both must see the cache that this
         // abstraction fills.

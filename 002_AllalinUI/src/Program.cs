@@ -142,7 +142,7 @@ internal sealed class Program
                 {
                     // The crash is recorded before it is rethrown, so the crash report and this
                     // launch's "terminated unexpectedly" line both survive.
-                    crashCapture.Capture(exception, isTerminating: true);
+                    crashCapture.Capture(exception, isFatal: true);
                     throw;
                 }
 
@@ -674,7 +674,7 @@ internal sealed class Program
                 // A device leaving the network needs nothing more. One coming back may have been
                 // unreachable while a request was waiting to be delivered, so the waiting
                 // invitations are tried again rather than sitting until the next request.
-                if (change.Kind == LanDeviceChangeKind.Removed)
+                if (change.Kind == LanDeviceChangeKind.Lost)
                 {
                     return;
                 }
@@ -705,7 +705,7 @@ internal sealed class Program
             {
                 switch (change.State)
                 {
-                    case LanDiscoveryState.Available:
+                    case LanDiscoveryState.Running:
                         Log.Information("LAN discovery: advertising and browsing on private networks");
                         ReportService(services, "LAN discovery", ApplicationServiceState.Running);
                         break;
@@ -789,7 +789,7 @@ internal sealed class Program
                 // Warning, not Error: this machine's own keyring is unavailable, which is not a
                 // failure. The reason already names what it found.
                 services.GetRequiredService<ApplicationLog>().Record(
-                    ApplicationLogSeverity.Warning, ApplicationLogCategory.Vault, "Credential Vault",
+                    ApplicationLogSeverity.Warning, ApplicationLogCategory.Security, "Credential Vault",
                     "vault.fallback",
                     "Credentials are kept in the encrypted vault file because this computer's own keyring is not available",
                     details: credentialStore.FallbackReason);
@@ -837,7 +837,7 @@ internal sealed class Program
             var services2 = services.GetRequiredService<ApplicationServiceHealth>();
             var log = services.GetRequiredService<ApplicationLog>();
             log.Record(
-                ApplicationLogSeverity.Information, ApplicationLogCategory.Session, "Allalin",
+                ApplicationLogSeverity.Information, ApplicationLogCategory.System, "Allalin",
                 "app.started",
                 $"Allalin {AppServices.CurrentVersion?.ToString() ?? "(unknown version)"} started",
                 details:
@@ -862,7 +862,7 @@ internal sealed class Program
             var log = services.GetRequiredService<ApplicationLog>();
             // Shutting down is recorded as a Warning and not as Information.
             log.Record(
-                ApplicationLogSeverity.Warning, ApplicationLogCategory.Session, "Allalin",
+                ApplicationLogSeverity.Warning, ApplicationLogCategory.System, "Allalin",
                 "app.stopping", "Allalin is shutting down");
             // What is queued is flushed before the sink lets go of the log, so anything logged
             // afterwards is only written to the file.
