@@ -1,0 +1,82 @@
+using Allalin.Data;
+using Allalin.Tests.Data;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Allalin.UI.Views;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Allalin.Tests.UI.A;
+
+/// <summary>What a launch does with a new data folder: the container AppServices builds, the
+/// database it migrates, and the main window over its view model.</summary>
+[Collection(DataCollection.Name)]
+public sealed class StartTests : IDisposable
+{
+    private readonly string? _previousFolder = Environment.GetEnvironmentVariable(AppDataPaths.ApplicationDataDirectoryVariable);
+    private readonly string? _previousStore = Environment.GetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE");
+    private readonly string _folder = Directory.CreateTempSubdirectory("allalin-start-").FullName;
+
+    public StartTests()
+    {
+        Environment.SetEnvironmentVariable(AppDataPaths.ApplicationDataDirectoryVariable, _folder);
+        Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", "file");
+    }
+
+    [Fact]
+    public async Task The_container_builds_every_service_and_the_database_migrates_on_a_new_data_folder()
+    {
+        using var services = AppServices.Build();
+        AppDatabase.Migrate(services);
+
+        foreach (var registration in AppServices.AddAllalinServices(new ServiceCollection())
+                     .Where(registration => !registration.ServiceType.IsGenericTypeDefinition))
+        {
+            Assert.NotNull(services.GetService(registration.ServiceType));
+        }
+
+        Assert.True(File.Exists(AppDataPaths.GetDatabasePath()));
+        Assert.Empty(await services.GetRequiredService<ConnectionRepository>().ListWorkspacesAsync(TestContext.Current.CancellationToken));
+    }
+
+    [AvaloniaFact]
+    public async Task The_main_window_opens_on_the_dashboard_and_keeps_its_tabs()
+    {
+        using var services = AppServices.Build();
+        AppDatabase.Migrate(services);
+        var shell = services.GetRequiredService<MainViewModel>();
+        var window = new MainWindow { DataContext = shell };
+        window.Show();
+
+        await shell.InitializeAsync(TestContext.Current.CancellationToken);
+
+        Assert.True(shell.ShowsDashboard);
+        Assert.True(shell.Sidebar.ShowsEmptyState);
+        Assert.Contains(window.GetVisualDescendants().OfType<DashboardView>(), view => view.IsEffectivelyVisible);
+
+        await shell.NewTerminalCommand.ExecuteAsync(null);
+        Assert.True(shell.ShowsTerminal);
+        Assert.Single(window.FindControl<ListBox>("ConnectionTabs")!.Items);
+
+        Assert.True(shell.CloseSelectedTab());
+        Assert.True(shell.ShowsDashboard);
+        await shell.ReopenClosedTabAsync();
+        Assert.True(shell.ShowsTerminal);
+
+        window.Close();
+        var session = await services.GetRequiredService<ShellSessionStore>().LoadAsync(TestContext.Current.CancellationToken);
+        Assert.Equal(RememberedTab.Terminal, Assert.Single(session!.Tabs));
+        shell.Dispose();
+    }
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Environment.SetEnvironmentVariable(AppDataPaths.ApplicationDataDirectoryVariable, _previousFolder);
+        Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", _previousStore);
+        Directory.Delete(_folder, recursive: true);
+    }
+}
