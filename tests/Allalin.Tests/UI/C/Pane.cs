@@ -36,6 +36,8 @@ internal sealed class Pane : IAsyncDisposable
             NullLogger<LocalConnectionProviderFactory>.Instance));
         Listings = new CachedListingService(Factory, new CachedStorageItemStore(data.Contexts), NullLogger<CachedListingService>.Instance);
         Queue = new TransferQueueRepository(data.Contexts);
+        Sessions = new UploadSessionRepository(data.Contexts);
+        Protector = new UploadSessionProtector(Vault.Store);
         Files = new LocalTransferFileStore();
         Sources = new ConnectionTransferProviderSource(Connections, Factory.ForTransfers);
         var policy = new RetryPolicy(new ReachabilityAssessor(NetworkInterfaceConnectivityProbe.Instance));
@@ -46,11 +48,12 @@ internal sealed class Pane : IAsyncDisposable
             stateStore: new TransferQueueStateStore(Queue),
             retryPolicy: policy,
             retryRunner: new PollyTransferRetryRunner(policy, new ConnectivityGate(NetworkInterfaceConnectivityProbe.Instance, policy.Options.OfflineRecheckInterval)),
-            uploadSessions: new ProtectedUploadSessionStore(new UploadSessionRepository(data.Contexts), new UploadSessionProtector(Vault.Store)),
+            uploadSessions: new ProtectedUploadSessionStore(Sessions, Protector),
             bandwidth: Bandwidth);
         Transfers = new TransferEngineQueueController(Engine, queueRepository: Queue);
         Copies = new CrossConnectionTransfers(Transfers, AppDataPaths.GetTransferStagingDirectory(),
             NullLogger<CrossConnectionTransfers>.Instance, Listings, Queue);
+        Janitor = new UploadSessionJanitor(Sessions, Protector, Sources, NullLogger<UploadSessionJanitor>.Instance);
         Recovery = new TransferRecovery(Queue, Engine, NullLogger<TransferRecovery>.Instance, crossConnection: Copies, files: Files);
         FileList = new FileListViewModel(Factory, Listings, Prompts, NullLogger<FileListViewModel>.Instance,
             transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: dispatcher ?? new InlineDispatcher(),
@@ -68,6 +71,9 @@ internal sealed class Pane : IAsyncDisposable
     public SharedConnectionProviderFactory Factory { get; }
     public CachedListingService Listings { get; }
     public TransferQueueRepository Queue { get; }
+    public UploadSessionRepository Sessions { get; }
+    public UploadSessionProtector Protector { get; }
+    public UploadSessionJanitor Janitor { get; }
     public LocalTransferFileStore Files { get; }
     public ConnectionTransferProviderSource Sources { get; }
     public TransferBandwidth Bandwidth { get; } = new();
@@ -222,6 +228,20 @@ internal sealed class Pane : IAsyncDisposable
         return System.Text.Encoding.UTF8.GetString(bytes.ToArray());
     }
 
+    /// <summary>The bytes <paramref name="path"/> of <paramref name="connection"/> holds, read through its provider.</summary>
+    public async Task<byte[]> GetBytesAsync(ActiveConnection connection, string path)
+    {
+        await using var provider = await Factory.ConnectAsync(connection);
+        using var bytes = new MemoryStream();
+        var result = await provider.Provider.DownloadAsync(Below(connection, path), bytes);
+        if (!result.IsSuccess)
+        {
+            throw new InvalidOperationException("Could not get " + path + ": " + result.ErrorMessage);
+        }
+
+        return bytes.ToArray();
+    }
+
     /// <summary><paramref name="path"/> below the root of <paramref name="connection"/>, as the pane writes paths.</summary>
     public static string Below(ActiveConnection connection, string path) =>
         string.Join('/', new[] { connection.RootPath.Trim('/'), path.Trim('/') }.Where(part => part.Length > 0));
@@ -245,7 +265,27 @@ internal sealed class Pane : IAsyncDisposable
             });
         }
 
-        return await AddAsync(Connection.Create(ProviderType.AmazonS3, "s3", string.Empty), values);
+        var connection = await AddAsync(Connection.Create(ProviderType.AmazonS3, "s3", string.Empty), values);
+        Buckets[connection.ConnectionId] = values;
+        return connection;
+    }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, Dictionary<string, string>> Buckets = new();
+
+    /// <summary>The multipart uploads the bucket of <paramref name="s3"/> holds open, each with how many parts it has stored.</summary>
+    public static async Task<IReadOnlyList<int>> OpenUploadsAsync(ActiveConnection s3)
+    {
+        var values = Buckets[s3.ConnectionId];
+        using var admin = S3ProviderConfig.FromCredentials(ProviderCredentials.Create(Guid.NewGuid(), ProviderType.AmazonS3, string.Empty, values)).CreateClient();
+        var uploads = await admin.ListMultipartUploadsAsync(values["Bucket"]);
+        var parts = new List<int>();
+        foreach (var upload in uploads.MultipartUploads ?? [])
+        {
+            var listed = await admin.ListPartsAsync(values["Bucket"], upload.Key, upload.UploadId);
+            parts.Add(listed.Parts?.Count ?? 0);
+        }
+
+        return parts;
     }
 
     /// <summary>The local side of <paramref name="connection"/>, opened at <paramref name="folder"/>.</summary>
