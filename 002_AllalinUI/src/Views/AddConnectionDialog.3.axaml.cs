@@ -39,7 +39,7 @@ public partial class AddConnectionDialog : Window
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             ColumnSpacing = 8
         };
-        inputRow.Bind(Visual.IsVisibleProperty, new Binding("IsPlainText"));
+        inputRow.Bind(Visual.IsVisibleProperty, new Binding("IsPlainEntry"));
         panel.Children.Add(inputRow);
 
         var valueBox = new TextBox();
@@ -51,17 +51,17 @@ public partial class AddConnectionDialog : Window
         // the same setting.
         valueBox.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
         valueBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-        valueBox.Bind(AutomationProperties.HelpTextProperty, new Binding("HelpText"));
+        valueBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Hint"));
         inputRow.Children.Add(valueBox);
 
         var browseButton = new Button();
         Grid.SetColumn(browseButton, 1);
         browseButton.Classes.Add("browseFile");
         browseButton.Classes.Add("outlined");
-        browseButton.Bind(ContentControl.ContentProperty, new Binding("BrowseButtonText"));
+        browseButton.Bind(ContentControl.ContentProperty, new Binding("BrowseLabel"));
         browseButton.Bind(Button.CommandProperty, new Binding("BrowseCommand"));
-        browseButton.Bind(AutomationProperties.NameProperty, new Binding("BrowseAutomationName"));
-        browseButton.Bind(ToolTip.TipProperty, new Binding("BrowseToolTip"));
+        browseButton.Bind(AutomationProperties.NameProperty, new Binding("BrowseName"));
+        browseButton.Bind(ToolTip.TipProperty, new Binding("BrowseTitle"));
         browseButton.Bind(Visual.IsVisibleProperty, new Binding("CanBrowse"));
         inputRow.Children.Add(browseButton);
 
@@ -95,12 +95,12 @@ public partial class AddConnectionDialog : Window
         secretBox.BindClass("invalid", new Binding("HasError"), null);
         secretBox.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
         secretBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-        secretBox.Bind(AutomationProperties.HelpTextProperty, new Binding("HelpText"));
+        secretBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Hint"));
         secretBox.PasswordChar = '*';
         // The mask is lifted only while the toggle is checked, and the binding reads the toggle
         // directly, so revealing a secret never passes through the view model.
         secretBox.Bind(TextBox.RevealPasswordProperty, new Binding("IsChecked") { Source = revealToggle });
-        secretBox.Bind(Visual.IsVisibleProperty, new Binding("IsSecret"));
+        secretBox.Bind(Visual.IsVisibleProperty, new Binding("IsSecretEntry"));
         // The toggle sits inside the secret box, so hiding the box for non-secret fields hides the
         // toggle as well.
         secretBox.InnerRightContent = revealToggle;
@@ -109,20 +109,20 @@ public partial class AddConnectionDialog : Window
         // Choice input
         var choiceBox = new ComboBox();
         choiceBox.Classes.Add("field");
-        choiceBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
-        choiceBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedOption") { Mode = BindingMode.TwoWay });
+        choiceBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+        choiceBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedChoice") { Mode = BindingMode.TwoWay });
         choiceBox.Bind(AutomationProperties.NameProperty, new Binding("Label"));
-        choiceBox.Bind(AutomationProperties.HelpTextProperty, new Binding("HelpText"));
+        choiceBox.Bind(AutomationProperties.HelpTextProperty, new Binding("Hint"));
         choiceBox.HorizontalAlignment = HorizontalAlignment.Stretch;
-        choiceBox.Bind(Visual.IsVisibleProperty, new Binding("IsChoice"));
+        choiceBox.Bind(Visual.IsVisibleProperty, new Binding("IsChoiceEntry"));
         panel.Children.Add(choiceBox);
 
         var helpText = new TextBlock();
         helpText.Classes.Add("caption");
         helpText.Classes.Add("muted");
-        helpText.Bind(TextBlock.TextProperty, new Binding("HelpText"));
+        helpText.Bind(TextBlock.TextProperty, new Binding("Hint"));
         helpText.TextWrapping = TextWrapping.Wrap;
-        helpText.Bind(Visual.IsVisibleProperty, new Binding("HasHelpText"));
+        helpText.Bind(Visual.IsVisibleProperty, new Binding("HasHint"));
         panel.Children.Add(helpText);
 
         var errorText = new TextBlock();

@@ -77,8 +77,8 @@ public partial class AddConnectionDialog : Window
         firstDot.Classes.Add("stepDot");
         // The first dot is "current" while choosing a provider and turns "done" once on the
         // details step. This relies on IsProviderStep and IsDetailsStep never being true at once.
-        firstDot.BindClass("current", new Binding("IsProviderStep"), null);
-        firstDot.BindClass("done", new Binding("IsDetailsStep"), null);
+        firstDot.BindClass("current", new Binding("IsChoosingProvider"), null);
+        firstDot.BindClass("done", new Binding("IsEnteringDetails"), null);
         var firstDotContent = new Panel();
         firstDot.Child = firstDotContent;
 
@@ -92,20 +92,20 @@ public partial class AddConnectionDialog : Window
         firstNumber.Classes.Add("decorative");
         // The number and the check mark share the dot's panel, and their visibility is tied to
         // opposite step flags, so exactly one shows.
-        firstNumber.Bind(IsVisibleProperty, new Binding("IsProviderStep"));
+        firstNumber.Bind(IsVisibleProperty, new Binding("IsChoosingProvider"));
         firstDotContent.Children.Add(firstNumber);
 
         var checkIcon = new PathIcon { Width = 10, Height = 10, Data = FindIcon("ConnectionManagerCheckIcon") };
-        checkIcon.Bind(IsVisibleProperty, new Binding("IsDetailsStep"));
+        checkIcon.Bind(IsVisibleProperty, new Binding("IsEnteringDetails"));
         firstDotContent.Children.Add(checkIcon);
         steps.Children.Add(firstDot);
 
         var firstLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         // Label emphasis follows the same step flags: the active step gets h3 and the other gets
         // muted.
-        firstLabel.BindClass("h3", new Binding("IsProviderStep"), null);
-        firstLabel.BindClass("muted", new Binding("IsDetailsStep"), null);
-        firstLabel.Bind(TextBlock.TextProperty, new Binding("ProviderStepLabel"));
+        firstLabel.BindClass("h3", new Binding("IsChoosingProvider"), null);
+        firstLabel.BindClass("muted", new Binding("IsEnteringDetails"), null);
+        firstLabel.Bind(TextBlock.TextProperty, new Binding("ChooseProviderStepText"));
         steps.Children.Add(firstLabel);
 
         var connector = new Border { Width = 40, Height = 1, VerticalAlignment = VerticalAlignment.Center };
@@ -114,7 +114,7 @@ public partial class AddConnectionDialog : Window
 
         var secondDot = new Border();
         secondDot.Classes.Add("stepDot");
-        secondDot.BindClass("current", new Binding("IsDetailsStep"), null);
+        secondDot.BindClass("current", new Binding("IsEnteringDetails"), null);
         var secondNumber = new TextBlock
         {
             Text = "2",
@@ -127,9 +127,9 @@ public partial class AddConnectionDialog : Window
         steps.Children.Add(secondDot);
 
         var secondLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        secondLabel.BindClass("h3", new Binding("IsDetailsStep"), null);
-        secondLabel.BindClass("muted", new Binding("IsProviderStep"), null);
-        secondLabel.Bind(TextBlock.TextProperty, new Binding("DetailsStepLabel"));
+        secondLabel.BindClass("h3", new Binding("IsEnteringDetails"), null);
+        secondLabel.BindClass("muted", new Binding("IsChoosingProvider"), null);
+        secondLabel.Bind(TextBlock.TextProperty, new Binding("EnterDetailsStepText"));
         steps.Children.Add(secondLabel);
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -139,14 +139,14 @@ public partial class AddConnectionDialog : Window
         var stepText = Named(nameScope, new TextBlock { VerticalAlignment = VerticalAlignment.Center }, "StepText");
         stepText.Classes.Add("caption");
         stepText.Classes.Add("muted");
-        stepText.Bind(TextBlock.TextProperty, new Binding("StepIndicatorText"));
+        stepText.Bind(TextBlock.TextProperty, new Binding("StepLabel"));
         actions.Children.Add(stepText);
 
         var backButton = Named(nameScope, new Button(), "BackButton");
         backButton.Classes.Add("outlined");
         // Back appears only on the details step, since there is nothing to go back to from the
         // first step.
-        backButton.Bind(IsVisibleProperty, new Binding("IsDetailsStep"));
+        backButton.Bind(IsVisibleProperty, new Binding("IsEnteringDetails"));
         backButton.Bind(Button.CommandProperty, new Binding("BackCommand"));
         actions.Children.Add(backButton);
 
@@ -166,7 +166,7 @@ public partial class AddConnectionDialog : Window
             RowSpacing = 14,
         };
         Grid.SetRow(providerStep, 1);
-        providerStep.Bind(IsVisibleProperty, new Binding("IsProviderStep"));
+        providerStep.Bind(IsVisibleProperty, new Binding("IsChoosingProvider"));
 
         var intro = new StackPanel { Spacing = 4 };
         Grid.SetRow(intro, 0);
@@ -201,10 +201,10 @@ public partial class AddConnectionDialog : Window
         };
         storageNoticeText.Classes.Add("caption");
         storageNoticeText.Classes.Add("muted");
-        storageNoticeText.Bind(TextBlock.TextProperty, new Binding("CredentialStorageNotice"));
+        storageNoticeText.Bind(TextBlock.TextProperty, new Binding("CredentialsNoticeText"));
         // The notice is trimmed to one line with an ellipsis, so the same text is also set as a
         // tooltip to keep the full wording reachable.
-        storageNoticeText.Bind(ToolTip.TipProperty, new Binding("CredentialStorageNotice"));
+        storageNoticeText.Bind(ToolTip.TipProperty, new Binding("CredentialsNoticeText"));
         storageNotice.Children.Add(storageNoticeText);
 
         var filterRow = Named(nameScope, new AdaptiveColumns
@@ -239,7 +239,7 @@ public partial class AddConnectionDialog : Window
         categoryList.Classes.Add("pills");
         categoryList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ProviderCategories"));
         categoryList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedProviderCategory") { Mode = BindingMode.TwoWay });
-        categoryList.Bind(AutomationProperties.NameProperty, new Binding("ProviderCategoryListLabel"));
+        categoryList.Bind(AutomationProperties.NameProperty, new Binding("ProviderCategoriesName"));
         // Horizontal scrolling is turned off so the items panel is given a bounded width to
         // arrange in.
         ScrollViewer.SetHorizontalScrollBarVisibility(categoryList, ScrollBarVisibility.Disabled);
@@ -262,9 +262,9 @@ public partial class AddConnectionDialog : Window
 
         var providerList = Named(nameScope, new ListBox(), "ProviderList");
         providerList.Classes.Add("cards");
-        providerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredProviders"));
+        providerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Providers"));
         providerList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedProvider") { Mode = BindingMode.TwoWay });
-        providerList.Bind(AutomationProperties.NameProperty, new Binding("ProviderListLabel"));
+        providerList.Bind(AutomationProperties.NameProperty, new Binding("ProvidersListName"));
         ScrollViewer.SetHorizontalScrollBarVisibility(providerList, ScrollBarVisibility.Disabled);
         providerList.Styles.Add(new Style(x => x.OfType<ListBoxItem>())
         {
@@ -272,7 +272,7 @@ public partial class AddConnectionDialog : Window
             {
                 new Setter(AutomationProperties.NameProperty, new Binding("DisplayName")),
                 new Setter(AutomationProperties.HelpTextProperty, new Binding("Description")),
-                new Setter(IsVisibleProperty, new Binding("IsVisible")),
+                new Setter(IsVisibleProperty, new Binding("IsShown")),
             },
         });
         providerList.ItemsPanel = CreateProviderItemsPanel();
@@ -281,11 +281,11 @@ public partial class AddConnectionDialog : Window
 
         var noMatchesText = Named(nameScope, new TextBlock { Margin = new Thickness(0, 12, 0, 12) }, "NoProviderMatchesText");
         noMatchesText.Classes.Add("muted");
-        noMatchesText.Bind(TextBlock.TextProperty, new Binding("NoProviderMatchesMessage"));
+        noMatchesText.Bind(TextBlock.TextProperty, new Binding("NoProviderMatchesText"));
         // Polite live setting, so the no-match message is announced once typing pauses and does
         // not interrupt.
         AutomationProperties.SetLiveSetting(noMatchesText, AutomationLiveSetting.Polite);
-        noMatchesText.Bind(IsVisibleProperty, new Binding("HasNoProviderMatches"));
+        noMatchesText.Bind(IsVisibleProperty, new Binding("HasNoMatchingProvider"));
         providerArea.Children.Add(noMatchesText);
 
         return providerStep;
@@ -300,7 +300,7 @@ public partial class AddConnectionDialog : Window
     {
         var detailsStep = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         Grid.SetRow(detailsStep, 1);
-        detailsStep.Bind(IsVisibleProperty, new Binding("IsDetailsStep"));
+        detailsStep.Bind(IsVisibleProperty, new Binding("IsEnteringDetails"));
 
         var content = new StackPanel
         {
@@ -339,7 +339,7 @@ public partial class AddConnectionDialog : Window
 
         var providerDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         providerDescription.Classes.Add("muted");
-        providerDescription.Bind(TextBlock.TextProperty, new Binding("SelectedProviderDescription"));
+        providerDescription.Bind(TextBlock.TextProperty, new Binding("SelectedProvider.Description"));
         titles.Children.Add(providerDescription);
 
         var card = new Border { Padding = new Thickness(20, 20, 8, 6) };
@@ -389,7 +389,7 @@ public partial class AddConnectionDialog : Window
 
         var signInNotice = new Border { Margin = new Thickness(0, 0, 12, 14) };
         signInNotice.Classes.Add("inset");
-        signInNotice.Bind(IsVisibleProperty, new Binding("ShowBuiltInSignInNotice"));
+        signInNotice.Bind(IsVisibleProperty, new Binding("ShowsBuiltInSignInNotice"));
         var signInNoticeText = Named(nameScope, new TextBlock { TextWrapping = TextWrapping.Wrap }, "BuiltInSignInNoticeText");
         signInNoticeText.Bind(TextBlock.TextProperty, new Binding("BuiltInSignInNotice"));
         signInNotice.Child = signInNoticeText;
@@ -399,7 +399,7 @@ public partial class AddConnectionDialog : Window
         // One entry per provider field, each laid out by BuildConnectionField. An empty Fields
         // collection simply renders nothing.
         fieldList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
-        fieldList.Bind(AutomationProperties.NameProperty, new Binding("FieldListLabel"));
+        fieldList.Bind(AutomationProperties.NameProperty, new Binding("FieldListName"));
         fieldList.ItemTemplate = new FuncDataTemplate<ConnectionFieldViewModel>((_, _) => BuildConnectionField());
         cardContent.Children.Add(fieldList);
 
@@ -410,7 +410,7 @@ public partial class AddConnectionDialog : Window
         }, "MountAsDrivePanel");
         // The mount option is shown only when CanMountAsDrive is true. MountAsDrive binds TwoWay
         // so that the check state goes back to the view-model.
-        mountPanel.Bind(IsVisibleProperty, new Binding("CanMountAsDrive"));
+        mountPanel.Bind(IsVisibleProperty, new Binding("OffersMountAsDrive"));
         cardContent.Children.Add(mountPanel);
 
         var mountBox = Named(nameScope, new CheckBox(), "MountAsDriveBox");
@@ -455,24 +455,24 @@ public partial class AddConnectionDialog : Window
         // The success, refusal and notice lines all display TestResultMessage. Which one appears,
         // and with which colour and urgency, depends only on IsTestSucceeded, IsTestRefused and
         // HasTestNotice.
-        testSuccessText.Bind(TextBlock.TextProperty, new Binding("TestResultMessage"));
+        testSuccessText.Bind(TextBlock.TextProperty, new Binding("TestMessage"));
         AutomationProperties.SetLiveSetting(testSuccessText, AutomationLiveSetting.Polite);
         BindResource(testSuccessText, TextBlock.ForegroundProperty, "SystemControlForegroundAccentBrush");
-        testSuccessText.Bind(IsVisibleProperty, new Binding("IsTestSucceeded"));
+        testSuccessText.Bind(IsVisibleProperty, new Binding("ShowsTestSuccess"));
         status.Children.Add(testSuccessText);
 
         var testRefusalText = Named(nameScope, new TextBlock { TextWrapping = TextWrapping.Wrap }, "TestRefusalText");
-        testRefusalText.Bind(TextBlock.TextProperty, new Binding("TestResultMessage"));
+        testRefusalText.Bind(TextBlock.TextProperty, new Binding("TestMessage"));
         AutomationProperties.SetLiveSetting(testRefusalText, AutomationLiveSetting.Assertive);
         BindResource(testRefusalText, TextBlock.ForegroundProperty, "SystemControlErrorTextForegroundBrush");
-        testRefusalText.Bind(IsVisibleProperty, new Binding("IsTestRefused"));
+        testRefusalText.Bind(IsVisibleProperty, new Binding("ShowsTestFailure"));
         status.Children.Add(testRefusalText);
 
         var testNoticeText = Named(nameScope, new TextBlock { TextWrapping = TextWrapping.Wrap }, "TestNoticeText");
-        testNoticeText.Bind(TextBlock.TextProperty, new Binding("TestResultMessage"));
+        testNoticeText.Bind(TextBlock.TextProperty, new Binding("TestMessage"));
         AutomationProperties.SetLiveSetting(testNoticeText, AutomationLiveSetting.Polite);
         BindResource(testNoticeText, TextBlock.ForegroundProperty, "SystemControlForegroundBaseMediumBrush");
-        testNoticeText.Bind(IsVisibleProperty, new Binding("HasTestNotice"));
+        testNoticeText.Bind(IsVisibleProperty, new Binding("ShowsTestNotice"));
         status.Children.Add(testNoticeText);
 
         var testingText = Named(nameScope, new TextBlock { TextWrapping = TextWrapping.Wrap }, "TestingText");
@@ -525,16 +525,16 @@ public partial class AddConnectionDialog : Window
         signInButton.Classes.Add("outlined");
         // Sign in shows only for providers with built-in sign-in. This is the same flag that hides
         // the name panel above.
-        signInButton.Bind(IsVisibleProperty, new Binding("UsesBuiltInSignIn"));
-        signInButton.Bind(ContentControl.ContentProperty, new Binding("SignInButtonLabel"));
-        signInButton.Bind(AutomationProperties.NameProperty, new Binding("SignInButtonLabel"));
+        signInButton.Bind(IsVisibleProperty, new Binding("HasBuiltInOAuthClient"));
+        signInButton.Bind(ContentControl.ContentProperty, new Binding("SignInLabel"));
+        signInButton.Bind(AutomationProperties.NameProperty, new Binding("SignInLabel"));
         signInButton.Bind(Button.CommandProperty, new Binding("SignInCommand"));
         leftActions.Children.Add(signInButton);
 
         var testButton = Named(nameScope, new Button(), "TestButton");
         testButton.Classes.Add("outlined");
-        testButton.Bind(IsVisibleProperty, new Binding("IsDetailsStep"));
-        testButton.Bind(Button.CommandProperty, new Binding("TestCommand"));
+        testButton.Bind(IsVisibleProperty, new Binding("IsEnteringDetails"));
+        testButton.Bind(Button.CommandProperty, new Binding("TestConnectionCommand"));
         leftActions.Children.Add(testButton);
 
         var rightActions = new StackPanel
@@ -553,8 +553,8 @@ public partial class AddConnectionDialog : Window
         }, "SelectedProviderText");
         selectedProviderText.Classes.Add("caption");
         selectedProviderText.Classes.Add("muted");
-        selectedProviderText.Bind(TextBlock.TextProperty, new Binding("SelectedProviderSummary"));
-        selectedProviderText.Bind(IsVisibleProperty, new Binding("IsProviderStep"));
+        selectedProviderText.Bind(TextBlock.TextProperty, new Binding("SelectedProviderText"));
+        selectedProviderText.Bind(IsVisibleProperty, new Binding("IsChoosingProvider"));
         rightActions.Children.Add(selectedProviderText);
 
         var cancelButton = Named(nameScope, new Button
@@ -570,13 +570,13 @@ public partial class AddConnectionDialog : Window
         nextButton.Classes.Add("accent");
         // Next and Create occupy the same slot and swap by step, so only one accent button is ever
         // visible.
-        nextButton.Bind(IsVisibleProperty, new Binding("IsProviderStep"));
+        nextButton.Bind(IsVisibleProperty, new Binding("IsChoosingProvider"));
         nextButton.Bind(Button.CommandProperty, new Binding("NextCommand"));
         rightActions.Children.Add(nextButton);
 
         var createButton = Named(nameScope, new Button(), "CreateButton");
         createButton.Classes.Add("accent");
-        createButton.Bind(IsVisibleProperty, new Binding("IsDetailsStep"));
+        createButton.Bind(IsVisibleProperty, new Binding("IsEnteringDetails"));
         createButton.Bind(Button.CommandProperty, new Binding("CreateCommand"));
         rightActions.Children.Add(createButton);
 

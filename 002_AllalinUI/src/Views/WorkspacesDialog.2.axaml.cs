@@ -116,7 +116,8 @@ public partial class WorkspacesDialog : Window
         // Enter in the text box runs the same CreateCommand as the button, so its CanExecute
         // governs both.
         var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        BindTo(enterBinding, KeyBinding.CommandProperty, "CreateCommand");
+        // A key binding is outside the visual tree, so it reaches the view model through the box.
+        enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.CreateCommand") { Source = newWorkspaceBox });
         newWorkspaceBox.KeyBindings.Add(enterBinding);
 
         var keycap = new Border { Classes = { "keycap" } };

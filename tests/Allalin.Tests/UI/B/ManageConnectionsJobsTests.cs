@@ -177,6 +177,43 @@ public sealed class ManageConnectionsJobsTests : IDisposable
         Assert.False(secrets.ContainsKey("Password"));
     }
 
+    [Fact]
+    public async Task First_run_onboarding_creates_the_first_workspace_and_is_not_shown_again()
+    {
+        var onboarding = new FirstRunOnboarding(_workspaces, new UiStateStore(_data.Contexts),
+            new WalkingOnboardingPrompts(_workspaces), NullLogger<FirstRunOnboarding>.Instance);
+
+        var first = await onboarding.RunIfRequiredAsync(Token);
+        var second = await onboarding.RunIfRequiredAsync(Token);
+
+        Assert.True(first.WasShown);
+        Assert.Equal("Home", Assert.Single(await _connections.ListWorkspacesAsync(Token)).Name);
+        Assert.False(second.WasShown);
+    }
+
+    /// <summary>The onboarding window walked through as a person would: name the workspace, add a connection later.</summary>
+    private sealed class WalkingOnboardingPrompts(IWorkspaceManagement workspaces) : OnboardingPrompts
+    {
+        public override async Task<OnboardingResult> RunOnboardingAsync(CancellationToken cancellationToken = default)
+        {
+            var window = new OnboardingViewModel(workspaces, new NoAddConnectionPrompts(), NullLogger<OnboardingViewModel>.Instance);
+            await window.PrimaryCommand.ExecuteAsync(null);
+            window.WorkspaceName = "Home";
+            await window.PrimaryCommand.ExecuteAsync(null);
+            window.SecondaryCommand.Execute(null);
+            await window.PrimaryCommand.ExecuteAsync(null);
+            Assert.True(window.IsFinished, window.FailureMessage);
+            return window.ToResult();
+        }
+    }
+
+    private sealed class NoAddConnectionPrompts : AddConnectionPrompts
+    {
+        public override Task<Guid?> AddConnectionAsync(CancellationToken cancellationToken = default) => Task.FromResult<Guid?>(null);
+
+        public override Task<Guid?> AddConnectionToAsync(Guid workspaceId, CancellationToken cancellationToken = default) => Task.FromResult<Guid?>(null);
+    }
+
     private sealed class ConfirmingWorkspacePrompts : WorkspacePrompts
     {
         public override Task<bool> ManageWorkspacesAsync(CancellationToken cancellationToken = default) => Task.FromResult(false);

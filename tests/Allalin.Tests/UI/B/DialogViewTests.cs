@@ -1,0 +1,90 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Allalin.Core;
+using Allalin.Data;
+using Allalin.Providers;
+using Allalin.Security;
+using Allalin.Tests.Data;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Allalin.UI.Views;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace Allalin.Tests.UI.B;
+
+/// <summary>The code-built and markup dialogs of connections, workspaces and host keys show their view models.</summary>
+[Collection(DataCollection.Name)]
+public sealed class DialogViewTests : IDisposable
+{
+    private readonly DataFolder _data = new();
+
+    public void Dispose() => _data.Dispose();
+
+    [AvaloniaFact]
+    public void The_wizard_lists_every_kind_and_moves_on_to_the_chosen_kinds_fields()
+    {
+        var store = EncryptedFileCredentialStore.OpenOrCreate(Path.Combine(_data.Path, "v.vault"), new byte[32]);
+        var connections = new ConnectionRepository(_data.Contexts);
+        var wizard = new AddConnectionViewModel(
+            new StoredConnectionCreation(connections, store, NullLogger<StoredConnectionCreation>.Instance),
+            ProviderConnectionTest.WithConnectivityCheck(NullLogger<ProviderConnectionTest>.Instance, new ReachabilityAssessor(NetworkInterfaceConnectivityProbe.Instance)),
+            NullLogger<AddConnectionViewModel>.Instance);
+        var dialog = AddConnectionDialog.For(wizard);
+        dialog.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var providers = dialog.FindControl<ListBox>("ProviderList")!;
+        Assert.Equal(9, providers.ItemCount);
+        wizard.SelectedProvider = wizard.Providers.Single(option => option.ProviderType == ProviderType.Sftp);
+        dialog.FindControl<Button>("NextButton")!.Command!.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(wizard.IsEnteringDetails);
+        Assert.Equal(wizard.Fields.Count, dialog.FindControl<ItemsControl>("FieldList")!.ItemCount);
+    }
+
+    [AvaloniaFact]
+    public async Task The_workspaces_dialog_lists_the_workspaces()
+    {
+        var connections = new ConnectionRepository(_data.Contexts);
+        await connections.AddWorkspaceAsync("Projects");
+        var store = EncryptedFileCredentialStore.OpenOrCreate(Path.Combine(_data.Path, "v.vault"), new byte[32]);
+        var screen = new WorkspacesViewModel(new StoredWorkspaceManagement(connections, store, NullLogger<StoredWorkspaceManagement>.Instance),
+            new NoWorkspacePrompts(), NullLogger<WorkspacesViewModel>.Instance);
+        await screen.LoadAsync();
+        var dialog = WorkspacesDialog.For(screen);
+        dialog.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var list = dialog.FindControl<ItemsControl>("WorkspaceList")!;
+        Assert.Equal("Projects", Assert.IsType<WorkspaceRowViewModel>(Assert.Single(list.Items)).Name);
+        Assert.NotNull(list.ContainerFromIndex(0));
+    }
+
+    [AvaloniaFact]
+    public void The_host_key_dialog_closes_with_the_answer_given()
+    {
+        var check = SshHostKeyCheck.New(SshHostKey.Create("127.0.0.1", 2222, "ssh-ed25519", [0, 0, 0, 11, .. "ssh-ed25519"u8, 0, 0, 0, 32, .. new byte[32]]));
+        var question = new HostKeyViewModel(check);
+        var dialog = HostKeyDialog.For(question);
+        var closed = false;
+        dialog.Closed += (_, _) => closed = true;
+        dialog.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        question.TrustCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(closed);
+        Assert.Equal(HostKeyDecision.Trust, question.Decision);
+    }
+
+    private sealed class NoWorkspacePrompts : WorkspacePrompts
+    {
+        public override Task<bool> ManageWorkspacesAsync(CancellationToken cancellationToken = default) => Task.FromResult(false);
+
+        public override Task<bool> ConfirmDeleteAsync(string workspaceName, int connectionCount, CancellationToken cancellationToken = default) => Task.FromResult(false);
+    }
+}
