@@ -40,7 +40,7 @@ public sealed class SyncBaselineRecorder : IDisposable
     private Task _writes = Task.CompletedTask;
     private bool _disposed;
 
-    /// <param name="ignore">
+    /// <param name="isStagedLeg">
     /// Which completed transfers this recorder leaves alone, because something else records them.
     /// </param>
     public SyncBaselineRecorder(
@@ -49,7 +49,7 @@ public sealed class SyncBaselineRecorder : IDisposable
         ConnectionRepository connections,
         ILogger<SyncBaselineRecorder> logger,
         TimeProvider? timeProvider = null,
-        Func<TransferStatus, bool>? ignore = null)
+        Func<TransferStatus, bool>? isStagedLeg = null)
     {
         ArgumentNullException.ThrowIfNull(transfers);
         ArgumentNullException.ThrowIfNull(cache);
@@ -61,7 +61,7 @@ public sealed class SyncBaselineRecorder : IDisposable
         _connections = connections;
         _logger = logger;
         _clock = timeProvider ?? TimeProvider.System;
-        _ignore = ignore;
+        _ignore = isStagedLeg;
 
         // Events raised before this line are not seen. Those transfers get no baseline from this
         // instance.
@@ -321,14 +321,13 @@ public sealed class SyncBaselineRecorder : IDisposable
                     connectionId,
                     toRemotePath,
                     null,
-                    applyLocalRetentions: false,
-                    syncedSize: remoteTarget.Size ?? former?.SyncedSize,
-                    syncedRemoteModifiedAt: remoteTarget.ModifiedAt,
-                    syncedContentHash: former?.SyncedContentHash,
-                    syncedHashAlgorithm: former?.SyncedContentHash is null ? null : former.SyncedHashAlgorithm,
-                    now: _clock,
-                    CancellationToken.None,
-                    remoteTarget.VersionTag)
+                    size: remoteTarget.Size ?? former?.SyncedSize,
+                    modifiedAt: remoteTarget.ModifiedAt,
+                    contentHash: former?.SyncedContentHash,
+                    hashAlgorithm: former?.SyncedContentHash is null ? null : former.SyncedHashAlgorithm,
+                    timeProvider: _clock,
+                    cancellationToken: CancellationToken.None,
+                    remoteTag: remoteTarget.VersionTag)
                 .ConfigureAwait(false);
 
             _logger.LogInformation(
@@ -449,7 +448,7 @@ public sealed class SyncBaselineRecorder : IDisposable
             return;
         }
 
-        if (status.Operation == TransferOperation.MoveRemote)
+        if (status.Operation == TransferOperation.Move)
         {
             // A move on the remote carries the existing record along instead of recording a new one.
             if (_ignore?.Invoke(status) != true)
@@ -522,12 +521,11 @@ public sealed class SyncBaselineRecorder : IDisposable
                     status.ConnectionId,
                     remotePath,
                     null,
-                    applyLocalRetentions: false,
-                    syncedSize: status.BytesTransferred,
-                    syncedRemoteModifiedAt: null,
-                    syncedContentHash: contentHash,
-                    syncedHashAlgorithm: contentHash is null ? null : "sha256",
-                    now: _clock)
+                    size: status.BytesTransferred,
+                    modifiedAt: null,
+                    contentHash: contentHash,
+                    hashAlgorithm: contentHash is null ? null : "sha256",
+                    timeProvider: _clock)
                 .ConfigureAwait(false);
 
             _logger.LogInformation(
