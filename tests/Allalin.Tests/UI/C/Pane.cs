@@ -246,8 +246,12 @@ internal sealed class Pane : IAsyncDisposable
     public static string Below(ActiveConnection connection, string path) =>
         string.Join('/', new[] { connection.RootPath.Trim('/'), path.Trim('/') }.Where(part => part.Length > 0));
 
-    /// <summary>A Connection to a new, versioned bucket of the test moto server.</summary>
-    public async Task<ActiveConnection> S3Async()
+    /// <summary>A Connection to a new bucket of the test moto server, versioned unless asked otherwise.</summary>
+    /// <remarks>
+    /// The moto server lists a folder whose objects were all deleted in a versioned bucket as still there (real S3
+    /// does not), so a test that empties folders asks for a bucket without versions.
+    /// </remarks>
+    public async Task<ActiveConnection> S3Async(bool versioned = true)
     {
         Environment.SetEnvironmentVariable("AWS_EC2_METADATA_DISABLED", "true");
         var values = new Dictionary<string, string>
@@ -258,11 +262,14 @@ internal sealed class Pane : IAsyncDisposable
         using (var admin = S3ProviderConfig.FromCredentials(ProviderCredentials.Create(Guid.NewGuid(), ProviderType.AmazonS3, string.Empty, values)).CreateClient())
         {
             await admin.PutBucketAsync(values["Bucket"]);
-            await admin.PutBucketVersioningAsync(new Amazon.S3.Model.PutBucketVersioningRequest
+            if (versioned)
             {
-                BucketName = values["Bucket"],
-                VersioningConfig = new Amazon.S3.Model.S3BucketVersioningConfig { Status = Amazon.S3.VersionStatus.Enabled },
-            });
+                await admin.PutBucketVersioningAsync(new Amazon.S3.Model.PutBucketVersioningRequest
+                {
+                    BucketName = values["Bucket"],
+                    VersioningConfig = new Amazon.S3.Model.S3BucketVersioningConfig { Status = Amazon.S3.VersionStatus.Enabled },
+                });
+            }
         }
 
         var connection = await AddAsync(Connection.Create(ProviderType.AmazonS3, "s3", string.Empty), values);

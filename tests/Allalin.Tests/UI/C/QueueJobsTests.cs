@@ -129,7 +129,7 @@ public sealed class QueueJobsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Failed_transfers_are_cleared_from_the_failed_tab()
+    public async Task Failed_transfers_are_searched_and_cleared_in_the_failed_tab()
     {
         await _pane.PutAsync(_sftp, "soon-gone.txt", "x");
         await _pane.FileList.ShowAsync(_sftp, forceRefresh: true);
@@ -137,6 +137,13 @@ public sealed class QueueJobsTests : IAsyncLifetime
         _pane.Prompts.Folders.Enqueue(Path.Combine(_here, "soon-gone.txt"));
         await _pane.FileList.DownloadAsync(Item("soon-gone.txt"));
         await _pane.DrainAsync();
+        _pane.Drawer.ShowTabCommand.Execute(TransferQueueTab.Failed);
+        _pane.Drawer.FailedSearchTerm = "gone";
+        Assert.Single(_pane.Drawer.VisibleItems);
+        _pane.Drawer.FailedSearchTerm = "nothing like it";
+        Assert.Empty(_pane.Drawer.VisibleItems);
+        _pane.Drawer.ClearFailedSearchCommand.Execute(null);
+        Assert.Single(_pane.Drawer.VisibleItems);
         Assert.True(_pane.Drawer.ClearFailedCommand.CanExecute(null));
 
         await _pane.Drawer.ClearFailedCommand.ExecuteAsync(null);

@@ -1,0 +1,138 @@
+using Allalin.Core;
+using Allalin.Tests.Data;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Xunit;
+
+namespace Allalin.Tests.UI.C;
+
+/// <summary>
+/// The rest of the pane's jobs on the local servers: search and sort, files dropped from this computer, rows
+/// dragged out to it, a path copied, a cut pasted into another folder, and a copy made on the server itself.
+/// </summary>
+[Collection(DataCollection.Name)]
+public sealed class MoreFileJobsTests : IAsyncLifetime
+{
+    private Pane _pane = null!;
+    private ActiveConnection _sftp = null!;
+    private string _disk = null!;
+    private string _here = null!;
+
+    public async ValueTask InitializeAsync()
+    {
+        _pane = Pane.Open();
+        (_sftp, _disk) = await _pane.SftpFolderAsync();
+        _here = _pane.LocalFolder("here");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _pane.DisposeAsync();
+        _pane.Data.Dispose();
+    }
+
+    private StorageItemViewModel Row(string name) => Assert.Single(_pane.FileList.Items, item => item.Name == name);
+
+    [Fact]
+    public async Task The_list_is_searched_and_sorted()
+    {
+        await _pane.PutAsync(_sftp, "b-report.txt", "bb");
+        await _pane.PutAsync(_sftp, "a-report.txt", "aaaa");
+        await _pane.PutAsync(_sftp, "photo.jpg", "p");
+        await _pane.FileList.ShowAsync(_sftp);
+
+        _pane.FileList.SearchTerm = "REPORT";
+        Assert.Equal(["a-report.txt", "b-report.txt"], _pane.FileList.VisibleItems.Select(item => item.Name).Order());
+
+        _pane.FileList.SearchTerm = null;
+        _pane.FileList.Sorting.SortBy(FileListSortColumn.Size, FileListSortDirection.Descending);
+        Assert.Equal(["a-report.txt", "b-report.txt", "photo.jpg"], _pane.FileList.VisibleItems.Select(item => item.Name));
+    }
+
+    [Fact]
+    public async Task Files_dropped_from_this_computer_are_uploaded_into_the_folder_they_land_on()
+    {
+        await _pane.PutAsync(_sftp, "inbox/.keep", string.Empty);
+        await _pane.FileList.ShowAsync(_sftp);
+        File.WriteAllText(Path.Combine(_here, "dropped.txt"), "dropped");
+
+        await _pane.FileList.DropLocalItemsAsync([Path.Combine(_here, "dropped.txt")], Row("inbox").Path);
+        await _pane.DrainAsync();
+
+        Assert.Equal("dropped", File.ReadAllText(Path.Combine(_disk, "inbox", "dropped.txt")));
+    }
+
+    [Fact]
+    public async Task Rows_dragged_out_are_saved_on_this_computer()
+    {
+        await _pane.PutAsync(_sftp, "one.txt", "1");
+        await _pane.PutAsync(_sftp, "two.txt", "2");
+        await _pane.FileList.ShowAsync(_sftp);
+        _pane.Prompts.Folders.Enqueue(_here);
+
+        await _pane.FileList.DragOutAsync([Row("one.txt"), Row("two.txt")]);
+        await _pane.DrainAsync();
+
+        Assert.Equal("1", File.ReadAllText(Path.Combine(_here, "one.txt")));
+        Assert.Equal("2", File.ReadAllText(Path.Combine(_here, "two.txt")));
+    }
+
+    [Fact]
+    public async Task A_cut_folder_is_pasted_into_another_folder_of_the_bucket_and_a_file_copied_on_the_server()
+    {
+        var s3 = await _pane.S3Async(versioned: false);
+        await _pane.PutAsync(s3, "drafts/a.txt", "a");
+        await _pane.PutAsync(s3, "drafts/b.txt", "b");
+        await _pane.PutAsync(s3, "archive/.keep", string.Empty);
+        await _pane.PutAsync(s3, "notes.txt", "notes");
+        await _pane.FileList.ShowAsync(s3);
+
+        await _pane.FileList.CutAsync([Row("drafts")]);
+        await _pane.FileList.OpenAsync(Row("archive"));
+        await _pane.SettleAsync();
+        await _pane.FileList.PasteAsync();
+        await _pane.DrainAsync();
+        await _pane.FileList.GoUpAsync();
+        await _pane.SettleAsync();
+        await _pane.FileList.CopyAsync([Row("notes.txt")]);
+        await _pane.FileList.PasteAsync();
+        await _pane.DrainAsync();
+
+        Assert.Equal("a", await _pane.GetAsync(s3, "archive/drafts/a.txt"));
+        Assert.Equal("b", await _pane.GetAsync(s3, "archive/drafts/b.txt"));
+        Assert.Equal("notes", await _pane.GetAsync(s3, "notes (copy).txt"));
+        await _pane.FileList.ShowAsync(s3, forceRefresh: true);
+        Assert.DoesNotContain(_pane.FileList.Items, item => item.Name == "drafts");
+    }
+
+    [Fact]
+    public async Task A_path_is_copied_to_the_system_clipboard()
+    {
+        var clipboard = new RecordingClipboard();
+        var pane = new FileListViewModel(_pane.Factory, _pane.Listings, _pane.Prompts,
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<FileListViewModel>.Instance, systemClipboard: clipboard);
+        await using (pane)
+        {
+            await _pane.PutAsync(_sftp, "where.txt", "w");
+            await pane.ShowAsync(_sftp);
+
+            await pane.CopyPathAsync(Assert.Single(pane.Items));
+
+            Assert.Equal(Pane.Below(_sftp, "where.txt"), clipboard.Text);
+        }
+    }
+
+    private sealed class RecordingClipboard : SystemClipboard
+    {
+        public string? Text { get; private set; }
+
+        public override Task<bool> SetTextAsync(string text, CancellationToken cancellationToken = default)
+        {
+            Text = text;
+            return Task.FromResult(true);
+        }
+
+        public override Task<IReadOnlyList<string>> GetLocalFilePathsAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult<IReadOnlyList<string>>([]);
+    }
+}
