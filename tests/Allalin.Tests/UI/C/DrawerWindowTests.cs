@@ -56,6 +56,62 @@ public sealed class DrawerWindowTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_download_a_shutdown_cut_off_is_resumed_from_the_dialog_at_the_next_start()
+    {
+        var quickShutdown = TransferEngineOptions.Create(shutdownTimeout: TimeSpan.FromMilliseconds(200));
+        var pane = Pane.Open(quickShutdown, AvaloniaUiDispatcher.Instance);
+        try
+        {
+            var (sftp, _) = await pane.SftpFolderAsync();
+            var here = pane.LocalFolder("here");
+            var bytes = new byte[512 * 1024];
+            Random.Shared.NextBytes(bytes);
+            await using (var provider = await pane.Factory.ConnectAsync(sftp))
+            {
+                await provider.Provider.UploadAsync(new MemoryStream(bytes), Pane.Below(sftp, "film.bin"));
+            }
+
+            await pane.FileList.ShowAsync(sftp);
+            pane.Bandwidth.Set(null, 64 * 1024);
+            pane.Prompts.Folders.Enqueue(Path.Combine(here, "film.bin"));
+            await pane.FileList.DownloadAsync(Assert.Single(pane.FileList.Items));
+            await Until(() => pane.Transfers.GetStatuses().Single().BytesTransferred > 0);
+            var data = pane.Data;
+            await pane.DisposeAsync();
+            pane = Pane.Reopen(data, quickShutdown);
+
+            var owner = new Window();
+            owner.Show();
+            var startup = new InterruptedTransfersAtStartup(pane.Recovery, new ClickingResume(owner),
+                Microsoft.Extensions.Logging.Abstractions.NullLogger<InterruptedTransfersAtStartup>.Instance);
+            Assert.Equal(InterruptedTransfersOutcome.Resumed, await startup.AskAndApplyAsync());
+            await Until(() => File.Exists(Path.Combine(here, "film.bin")));
+
+            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(here, "film.bin")));
+            owner.Close();
+        }
+        finally
+        {
+            await pane.DisposeAsync();
+            pane.Data.Dispose();
+        }
+    }
+
+    /// <summary>Shows the program's own dialog over <paramref name="owner"/> and presses its Resume button.</summary>
+    private sealed class ClickingResume(Window owner) : InterruptedTransferPrompts
+    {
+        public override async Task<InterruptedTransfersDecision> AskWhetherToResumeAsync(InterruptedTransfers interrupted, CancellationToken cancellationToken = default)
+        {
+            var dialog = InterruptedTransfersDialog.For(interrupted);
+            var answered = dialog.ShowDialog<InterruptedTransfersDecision>(owner);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("film.bin", Assert.Single(InterruptedTransfersDialog.NamesFor(interrupted)));
+            Click(dialog.FindControl<Button>("ResumeButton")!);
+            return await answered;
+        }
+    }
+
     /// <summary>Clicks as assistive technology does, through the button's automation peer.</summary>
     internal static void Click(Button button)
     {
