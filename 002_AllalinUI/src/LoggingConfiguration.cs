@@ -21,7 +21,8 @@ internal static class LoggingConfiguration
             .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
             .MinimumLevel.Override("System", LogEventLevel.Warning)
             .Enrich.FromLogContext()
-            .WriteTo.File(AppDataPaths.GetLogFilePathTemplate(), rollingInterval: RollingInterval.Day)
+            // Shared, because a second launch writes its hand-over to the same file while the first runs.
+            .WriteTo.File(AppDataPaths.GetLogFilePathTemplate(), rollingInterval: RollingInterval.Day, shared: true)
             .WriteTo.Sink(ApplicationLogSink.Shared)
             .CreateLogger();
     }

@@ -72,6 +72,40 @@ public sealed class StartTests : IDisposable
         shell.Dispose();
     }
 
+    [AvaloniaFact]
+    public async Task A_saved_connection_opens_from_the_picker_in_a_tab_with_this_computers_folder_beside_it()
+    {
+        using var services = AppServices.Build();
+        AppDatabase.Migrate(services);
+        var repository = services.GetRequiredService<ConnectionRepository>();
+        var connection = Allalin.Core.Connection.Create(Allalin.Core.ProviderType.Sftp, "vault:sftp", "/srv");
+        await repository.AddConnectionAsync(await repository.AddWorkspaceAsync("Work", TestContext.Current.CancellationToken), connection, TestContext.Current.CancellationToken);
+        var localFolder = Directory.CreateDirectory(Path.Combine(_folder, "here")).FullName;
+        await repository.UpdateLocalFolderAsync(connection.Id, localFolder, TestContext.Current.CancellationToken);
+        var shell = services.GetRequiredService<MainViewModel>();
+        var window = new MainWindow { DataContext = shell };
+        window.Show();
+        await shell.InitializeAsync(TestContext.Current.CancellationToken);
+
+        shell.RefreshConnectionPicker();
+        var entry = Assert.Single(shell.ConnectionPickerEntries);
+        entry.Command!.Execute(entry.ConnectionId);
+        var tab = Assert.IsType<ConnectionTabViewModel>(shell.SelectedTab);
+        for (var waited = 0; tab.Secondary.FileList.Connection is null && waited < 100; waited++)
+        {
+            await Task.Delay(50, TestContext.Current.CancellationToken);
+        }
+        shell.IsSplitView = true;
+
+        Assert.Equal(connection.Id, tab.ConnectionId);
+        Assert.True(tab.Secondary.FileList.Connection?.IsLocal);
+        Assert.Equal(localFolder, Path.Combine(tab.Secondary.FileList.Connection!.LocalRootFolder!, tab.Secondary.FileList.CurrentPath));
+        Assert.True(window.FindControl<Grid>("ContentPanes")!.ColumnDefinitions[2].Width.IsStar);
+        Assert.Equal(connection.Id, shell.Sidebar.SelectedConnection?.Id);
+        window.Close();
+        shell.Dispose();
+    }
+
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
