@@ -28,6 +28,9 @@ public sealed partial class ShareConnectionViewModel : ViewModelBase
 
     public static string Title => SharingText.ShareTitle;
 
+    /// <summary>The connection being shared.</summary>
+    public Guid ConnectionId => _connectionId;
+
     public string ConnectionDisplayName { get; }
 
     public string DiscoveryIntroText => SharingText.ShareIntro;
