@@ -20,13 +20,14 @@ public sealed class LocalTerminalTests : IDisposable
     {
         await using var log = new ApplicationLog(new ApplicationLogStore(_data.Contexts), NullLogger<ApplicationLog>.Instance);
         TerminalSessions sessions = new LoggedTerminalSessions(
-            new PtyTerminalSessions(new TerminalPreferences(), NullLogger<PtyTerminalSessions>.Instance), log);
-        using var tab = new TerminalTabViewModel("bash", "bash",
+            new PtyTerminalSessions(new TerminalPreferences(TerminalSettings.Default with { ShellPath = "/bin/sh" }), NullLogger<PtyTerminalSessions>.Instance), log);
+        using var tab = new TerminalTabViewModel("sh", "sh",
             (columns, rows, token) => sessions.StartAsync(sessions.LaunchForANewTab(), columns, rows, token),
             remoteConnectionId: null, scrollback: 100, new InlineDispatcher(), _ => { }, _ => { });
 
         await tab.StartAsync();
         Assert.True(tab.IsLive, tab.Problem);
+        await Eventually(() => tab.Output.Length > 0);
 
         Assert.Equal(SnippetSendResult.Sent, await tab.SendSnippetAsync("echo allalin-$((6 * 7))", runNow: true));
         await Eventually(() => tab.Output.Contains("allalin-42"));
@@ -43,6 +44,7 @@ public sealed class LocalTerminalTests : IDisposable
             (columns, rows, token) => sessions.StartAsync(new TerminalLaunch("/bin/sh", [], Path.GetTempPath(), "sh"), columns, rows, token),
             remoteConnectionId: null, scrollback: 100, new InlineDispatcher(), _ => { }, _ => { });
         await tab.StartAsync();
+        await Eventually(() => tab.Output.Length > 0);
 
         await tab.SendSnippetAsync("exit 3", runNow: true);
         await Eventually(() => tab.State == TerminalTabState.Exited);
@@ -52,7 +54,7 @@ public sealed class LocalTerminalTests : IDisposable
 
     internal static async Task Eventually(Func<bool> condition)
     {
-        for (var wait = 0; wait < 200 && !condition(); wait++)
+        for (var wait = 0; wait < 400 && !condition(); wait++)
         {
             await Task.Delay(50);
         }

@@ -72,6 +72,7 @@ public sealed class SnippetRunTests : IDisposable
         var tab = new TerminalTabViewModel("sh", "sh", (columns, rows, token) => sessions.StartAsync(launch, columns, rows, token),
             remoteConnectionId: null, scrollback: 100, new LocalTerminalTests.InlineDispatcher(), _ => { }, _ => { });
         await tab.StartAsync();
+        await LocalTerminalTests.Eventually(() => tab.Output.Length > 0);
         return tab;
     }
 

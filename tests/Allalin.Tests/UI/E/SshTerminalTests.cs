@@ -58,6 +58,7 @@ public sealed class SshTerminalTests : IAsyncDisposable
 
         Assert.True(tab.IsLive, tab.Problem);
         Assert.Single(_prompts.Asked);
+        await LocalTerminalTests.Eventually(() => tab.Output.Length > 0);
         await tab.SendSnippetAsync("whoami", runNow: true, Token);
         await LocalTerminalTests.Eventually(() => tab.Output.Contains(TestSshServer.User));
 

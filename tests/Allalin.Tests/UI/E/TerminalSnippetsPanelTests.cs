@@ -41,15 +41,21 @@ public sealed class TerminalSnippetsPanelTests : IDisposable
         Assert.True(panel.CanSend);
         Assert.Equal(1, view.FindControl<ItemsControl>("PanelSnippetList")!.ItemCount);
 
+        await Until(() => tab.Output.Length > 0);
         await panel.RunCommand.ExecuteAsync(panel.VisibleSnippets[0]);
 
         Assert.False(panel.FeedbackIsError, panel.Feedback);
-        for (var wait = 0; wait < 200 && !tab.Output.Contains("panel-42"); wait++)
+        await Until(() => tab.Output.Contains("panel-42"));
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 800 && !condition(); wait++)
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(25);
         }
 
-        Assert.Contains("panel-42", tab.Output);
+        Assert.True(condition());
     }
 }
