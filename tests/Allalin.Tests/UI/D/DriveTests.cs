@@ -1,5 +1,5 @@
 using Amazon.S3.Model;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using Allalin.Core;
 using Allalin.Data;
 using Allalin.Providers;
@@ -20,21 +20,23 @@ namespace Allalin.Tests.UI.D;
 public sealed class DriveTests : IDisposable
 {
     private const string Endpoint = "http://127.0.0.1:5000";
-    private static readonly string[] Variables = ["ALLALIN_CREDENTIAL_STORE", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "AWS_CA_BUNDLE"];
+    private static readonly string[] Variables = ["ALLALIN_CREDENTIAL_STORE", "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "AWS_CA_BUNDLE"];
 
     private readonly Dictionary<string, string?> _previous = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
     private readonly DataFolder _data = new();
     private readonly string _bucket = "drive-" + Guid.NewGuid().ToString("N")[..12];
-    private readonly CredentialVault _vault;
+    private readonly ServiceProvider _services;
 
     public DriveTests()
     {
         Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", "file");
+        Environment.SetEnvironmentVariable("HOME", _data.Path);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data.Path, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_data.Path, "share"));
         // The machine image points the AWS SDKs at its own CA bundle, which rclone's S3 client refuses.
         Environment.SetEnvironmentVariable("AWS_CA_BUNDLE", null);
-        _vault = CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath());
+        _services = AppServices.Build();
+        AppDatabase.Migrate(_services);
     }
 
     private string PlacesFile => Path.Combine(_data.Path, "share", "user-places.xbel");
@@ -48,7 +50,7 @@ public sealed class DriveTests : IDisposable
         await File.WriteAllTextAsync(PlacesFile, "<?xml version=\"1.0\"?>\n<xbel xmlns:bookmark=\"http://www.freedesktop.org/standards/desktop-bookmarks\"></xbel>\n",
             TestContext.Current.CancellationToken);
         var connection = await S3ConnectionAsync(mountAsDrive: true);
-        using var drives = Drives();
+        var drives = Drives();
 
         var mounted = await drives.ApplyAsync(connection.Id, cancellationToken: TestContext.Current.CancellationToken);
 
@@ -57,7 +59,7 @@ public sealed class DriveTests : IDisposable
         Assert.Contains(MountDrivesCommand.Switch, await File.ReadAllTextAsync(LoginItem, TestContext.Current.CancellationToken));
         Assert.Contains(DriveShortcuts.FileUri(mounted.MountPoint!), await File.ReadAllTextAsync(PlacesFile, TestContext.Current.CancellationToken));
 
-        await new ConnectionRepository(_data.Contexts).UpdateDetailsAsync(connection.Id, connection.RootPath, connection.Name,
+        await _services.GetRequiredService<ConnectionRepository>().UpdateDetailsAsync(connection.Id, connection.RootPath, connection.Name,
             TestContext.Current.CancellationToken, mountAsDrive: false);
         var unmounted = await drives.ApplyAsync(connection.Id, cancellationToken: TestContext.Current.CancellationToken);
 
@@ -70,17 +72,14 @@ public sealed class DriveTests : IDisposable
     public async Task A_drive_that_went_away_is_put_back_at_the_next_start()
     {
         var connection = await S3ConnectionAsync(mountAsDrive: true);
-        string mountPoint;
-        using (var drives = Drives())
-        {
-            mountPoint = (await drives.ApplyAsync(connection.Id, cancellationToken: TestContext.Current.CancellationToken)).MountPoint!;
-        }
+        var mountPoint = (await Drives().ApplyAsync(connection.Id, cancellationToken: TestContext.Current.CancellationToken)).MountPoint!;
 
         await SystemProcessLauncher.Instance.RunAsync(new ProcessLaunch("fusermount3", ["-u", mountPoint]), TimeSpan.FromSeconds(20),
             TestContext.Current.CancellationToken);
         Assert.False(MountTable.Contains(DrivePlatform.Linux, mountPoint));
 
-        using var afterRestart = Drives();
+        await using var nextStart = AppServices.Build();
+        var afterRestart = nextStart.GetRequiredService<DriveMounts>();
         var statuses = await afterRestart.RemountAllAsync(TestContext.Current.CancellationToken, attempts: 1);
 
         Assert.Equal(DriveMountState.Mounted, Assert.Single(statuses).State);
@@ -89,25 +88,8 @@ public sealed class DriveTests : IDisposable
         Assert.False(MountTable.Contains(DrivePlatform.Linux, mountPoint));
     }
 
-    private DriveMounts Drives()
-    {
-        var rclone = BundledRclone.ForThisInstall(NullLogger<BundledRclone>.Instance);
-        return new DriveMounts(
-            new ConnectionRepository(_data.Contexts),
-            _vault.Store,
-            new VaultConnectionProviderFactory(_vault.Store, NullLogger<VaultConnectionProviderFactory>.Instance),
-            new RcloneDriveMounter(DrivePlatforms.Current, SystemProcessLauncher.Instance, AppDataPaths.GetLogsDirectory(),
-                findRclone: rclone.LocatePath, whyNoRclone: rclone.WhyNoneCanBeUsed),
-            new DriveMountRecords(Path.Combine(AppDataPaths.GetApplicationDataDirectory(), "drives")),
-            Path.Combine(_data.Path, "Allalin Drives"),
-            NullLogger<DriveMounts>.Instance,
-            DriveAutostart.ForThisPlatform(),
-            MountDrivesCommand.ForThisProcess(),
-            new SystemNotifications(new NullSystemNotifier("the tests show none"), new InlineDispatcher()),
-            null,
-            DriveShortcuts.ForThisPlatform(),
-            AppDataPaths.GetKnownHostsPath());
-    }
+    /// <summary>The drives of one start of the program: AppServices' DriveMounts under this test's home.</summary>
+    private DriveMounts Drives() => _services.GetRequiredService<DriveMounts>();
 
     private async Task<Connection> S3ConnectionAsync(bool mountAsDrive)
     {
@@ -125,19 +107,15 @@ public sealed class DriveTests : IDisposable
         }
 
         await _data.WorkspaceWithAsync(connection);
-        await _vault.Store.SaveAsync(connection.Id, secrets, TestContext.Current.CancellationToken);
+        await _services.GetRequiredService<ICredentialStore>().SaveAsync(connection.Id, secrets, TestContext.Current.CancellationToken);
         return connection;
     }
 
     public void Dispose()
     {
         // A drive a failed test left behind would keep the data folder busy.
-        using (var drives = Drives())
-        {
-            drives.UnmountAllAsync().GetAwaiter().GetResult();
-        }
-
-        _vault.Dispose();
+        Drives().UnmountAllAsync().GetAwaiter().GetResult();
+        _services.Dispose();
         _data.Dispose();
         foreach (var (name, value) in _previous)
         {

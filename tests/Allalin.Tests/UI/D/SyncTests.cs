@@ -1,5 +1,6 @@
 using Amazon.S3;
 using Amazon.S3.Model;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Allalin.Core;
 using Allalin.Data;
@@ -14,7 +15,7 @@ namespace Allalin.Tests.UI.D;
 
 /// <summary>
 /// Sync as AppServices joins it: SyncGestures and the scheduler over SyncRuns, the SyncSession plan, the
-/// transfer engine's queue and the baseline recorder, and conflicts through ConflictResolutions — here
+/// transfer engine's queue and the baseline recorder, and conflicts settled through ConflictResolutions —
 /// for an S3 connection on the local moto server (.ci/services/s3.sh) and a folder of the test's own.
 /// </summary>
 [Collection(ProcessWideCollection.Name)]
@@ -26,15 +27,7 @@ public sealed class SyncTests : IAsyncDisposable
     private readonly DataFolder _data = new();
     private readonly string _bucket = "sync-" + Guid.NewGuid().ToString("N")[..12];
     private readonly string _folder;
-    private readonly CredentialVault _vault;
-    private readonly ConnectionRepository _connections;
-    private readonly CachedStorageItemStore _cache;
-    private readonly TransferEngine _engine;
-    private readonly TransferQueueController _transfers;
-    private readonly SyncBaselineRecorder _recorder;
-    private readonly AnsweringPrompts _prompts = new();
-    private readonly ConflictResolutions _conflicts;
-    private readonly SyncRuns _runs;
+    private readonly ServiceProvider _services;
     private readonly Dictionary<string, string> _secrets;
     private Connection _connection = null!;
 
@@ -42,26 +35,15 @@ public sealed class SyncTests : IAsyncDisposable
     {
         Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", "file");
         _folder = Directory.CreateDirectory(Path.Combine(_data.Path, "synced")).FullName;
-        _vault = CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath());
-        _connections = new ConnectionRepository(_data.Contexts);
-        _cache = new CachedStorageItemStore(_data.Contexts);
-        var providers = new VaultConnectionProviderFactory(_vault.Store, NullLogger<VaultConnectionProviderFactory>.Instance);
-        var queue = new TransferQueueRepository(_data.Contexts);
-        _engine = new TransferEngine(new ConnectionTransferProviderSource(_connections, providers), new LocalTransferFileStore());
-        _transfers = new TransferEngineQueueController(_engine, queueRepository: queue);
-        _recorder = new SyncBaselineRecorder(_transfers, _cache, _connections, NullLogger<SyncBaselineRecorder>.Instance);
-        _conflicts = new ConflictResolutions(_prompts,
-            new ProviderConflictResolutionActions(_connections, providers, _cache, NullLogger<ProviderConflictResolutionActions>.Instance),
-            NullLogger<ConflictResolutions>.Instance, queue);
-        _runs = new SyncRuns(_connections, providers,
-            new SyncSession(_cache, NetworkInterfaceConnectivityProbe.Instance, SyncSessionOptions.Default),
-            _transfers, _conflicts, new PendingConflicts(), new InlineDispatcher(), NullLogger<SyncRuns>.Instance,
-            transferRepository: queue, baselineRecorder: _recorder);
+        _services = AppServices.Build();
+        AppDatabase.Migrate(_services);
         _secrets = new()
         {
             ["AccessKey"] = "testing", ["SecretKey"] = "testing", ["Bucket"] = _bucket, ["Region"] = "us-east-1", ["ServiceUrl"] = Endpoint,
         };
     }
+
+    private T Service<T>() where T : notnull => _services.GetRequiredService<T>();
 
     private static CancellationToken Token => TestContext.Current.CancellationToken;
 
@@ -71,16 +53,24 @@ public sealed class SyncTests : IAsyncDisposable
         await ConnectionAsync();
         await File.WriteAllTextAsync(Path.Combine(_folder, "local.txt"), "from this computer", Token);
         await PutAsync("remote.txt", "from the bucket");
-        var gestures = new SyncGestures(_runs, new DialogSyncPrompts(NullLogger<DialogSyncPrompts>.Instance), _connections,
-            NullLogger<SyncGestures>.Instance);
+        var gestures = Service<SyncGestures>();
+        _ = Service<OperationNotifications>();
+        _ = Service<ActivityRecorder>();
+        var announced = new List<string>();
+        Service<SystemNotifications>().Presented += (_, args) => announced.Add(args.Summary.Title);
 
         var run = await gestures.SyncNowAsync(_connection.Id, Token);
         await FinishedAsync(run);
+        await Service<SystemNotifications>().DeliveriesInFlight;
+        await Service<ActivityLog>().WritesInFlight;
 
         Assert.Equal(SyncOutcome.Completed, run.Outcome);
         Assert.Equal("from this computer", await GetAsync("local.txt"));
         Assert.Equal("from the bucket", await File.ReadAllTextAsync(Path.Combine(_folder, "remote.txt"), Token));
-        Assert.True((await _cache.FindItemAsync(_connection.Id, "local.txt", Token))!.HasSyncBaseline);
+        Assert.True((await Service<CachedStorageItemStore>().FindItemAsync(_connection.Id, "local.txt", Token))!.HasSyncBaseline);
+        Assert.Contains(OperationNotifications.SyncFinishedTitle, announced);
+        Assert.Contains(await Service<ActivityLog>().QueryAsync(new ActivityLogQuery(), Token),
+            entry => entry.Kind == ActivityKind.Upload && entry.Outcome == ActivityOutcome.Success);
 
         var again = await gestures.SyncNowAsync(_connection.Id, Token);
         Assert.Equal(SyncOutcome.Completed, again.Outcome);
@@ -88,23 +78,20 @@ public sealed class SyncTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task A_file_changed_on_both_sides_is_put_to_the_person_and_keeping_both_loses_neither()
+    public async Task A_file_changed_on_both_sides_is_settled_by_the_connections_rule_and_keeping_both_loses_neither()
     {
         await ConnectionAsync();
+        await Service<ConnectionRepository>().UpdateSyncFiltersAsync(_connection.Id,
+            SyncFilterSettings.Default.WithBehaviour(SyncDeletionPolicy.BothWays, SyncConflictPolicy.KeepBoth, detectRenames: true), Token);
         await File.WriteAllTextAsync(Path.Combine(_folder, "notes.txt"), "agreed", Token);
-        await FinishedAsync(await _runs.RunAsync(_connection.Id, Token));
+        var runs = Service<SyncRuns>();
+        await FinishedAsync(await runs.RunAsync(_connection.Id, Token));
 
         await File.WriteAllTextAsync(Path.Combine(_folder, "notes.txt"), "mine, changed here", Token);
         await PutAsync("notes.txt", "theirs, changed there");
-        var resolved = new TaskCompletionSource<ConflictResolvedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _conflicts.ConflictResolved += (_, args) => resolved.TrySetResult(args);
-        _prompts.Answer = ConflictResolutionChoice.KeepBoth;
+        var run = await runs.RunAsync(_connection.Id, Token);
 
-        var run = await _runs.RunAsync(_connection.Id, Token);
-        await resolved.Task.WaitAsync(TimeSpan.FromSeconds(30), Token);
-
-        Assert.Equal(1, run.ConflictsPutToSomebody);
-        Assert.Equal("notes.txt", Path.GetFileName(Assert.Single(_prompts.Asked).Path));
+        Assert.Equal(0, run.ConflictsPutToSomebody);
         Assert.Equal("theirs, changed there", await File.ReadAllTextAsync(Path.Combine(_folder, "notes.txt"), Token));
         Assert.Equal("mine, changed here", await File.ReadAllTextAsync(Path.Combine(_folder, "notes (local copy).txt"), Token));
     }
@@ -115,17 +102,16 @@ public sealed class SyncTests : IAsyncDisposable
         await ConnectionAsync();
         await File.WriteAllTextAsync(Path.Combine(_folder, "keep.txt"), "wanted", Token);
         await File.WriteAllTextAsync(Path.Combine(_folder, "scratch.tmp"), "not wanted", Token);
-        var filters = new SyncFilterSettingsViewModel(_connections, NullLogger<SyncFilterSettingsViewModel>.Instance);
+        var filters = new SyncFilterSettingsViewModel(Service<ConnectionRepository>(), NullLogger<SyncFilterSettingsViewModel>.Instance);
         await filters.LoadInFlight;
         filters.SelectedConnection = Assert.Single(filters.Connections);
         await filters.SelectionInFlight;
         filters.ExcludePatterns = "*.tmp";
         await filters.SaveCommand.ExecuteAsync(null);
-        var schedule = new SyncSchedule();
-        await new StoredSyncSchedule(schedule, new UiStateStore(_data.Contexts)).SetAsync(true, schedule.Interval, Token);
-        using var scheduler = new SyncScheduler(_runs, _connections, NullLogger<SyncScheduler>.Instance, schedule);
+        var schedule = Service<SyncSchedule>();
+        await Service<StoredSyncSchedule>().SetAsync(true, schedule.Interval, Token);
 
-        var run = Assert.Single(await scheduler.SweepAsync(Token));
+        var run = Assert.Single(await Service<SyncScheduler>().SweepAsync(Token));
         await FinishedAsync(run);
 
         Assert.Equal("wanted", await GetAsync("keep.txt"));
@@ -142,7 +128,7 @@ public sealed class SyncTests : IAsyncDisposable
         }
 
         await _data.WorkspaceWithAsync(_connection);
-        await _vault.Store.SaveAsync(_connection.Id, _secrets, Token);
+        await Service<ICredentialStore>().SaveAsync(_connection.Id, _secrets, Token);
     }
 
     /// <summary>Waits for the transfers the run queued, and for the baselines they leave.</summary>
@@ -150,11 +136,11 @@ public sealed class SyncTests : IAsyncDisposable
     {
         foreach (var transfer in run.QueuedTransferIds)
         {
-            var status = await _transfers.WaitUntilFinishedAsync(transfer, Token);
+            var status = await Service<TransferQueueController>().WaitUntilFinishedAsync(transfer, Token);
             Assert.Equal(TransferRuntimeState.Completed, status!.RuntimeState);
         }
 
-        await _recorder.WritesInFlight;
+        await Service<SyncBaselineRecorder>().WritesInFlight;
     }
 
     private IAmazonS3 Admin() =>
@@ -181,25 +167,9 @@ public sealed class SyncTests : IAsyncDisposable
         }
     }
 
-    /// <summary>What the person answers in the conflict dialog.</summary>
-    private sealed class AnsweringPrompts : ConflictResolutionPrompts
-    {
-        public ConflictResolutionChoice Answer { get; set; }
-
-        public List<ConflictDetails> Asked { get; } = [];
-
-        public override Task<ConflictResolutionChoice> ResolveAsync(ConflictDetails conflict, CancellationToken cancellationToken = default)
-        {
-            Asked.Add(conflict);
-            return Task.FromResult(Answer);
-        }
-    }
-
     public async ValueTask DisposeAsync()
     {
-        _recorder.Dispose();
-        await _engine.DisposeAsync();
-        _vault.Dispose();
+        await _services.DisposeAsync();
         _data.Dispose();
         Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", _previousStore);
     }
