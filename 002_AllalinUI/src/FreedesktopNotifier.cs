@@ -91,7 +91,11 @@ public sealed class FreedesktopNotifier : SystemNotifier
                 }
             }
 
-            var address = DBusAddress.Session
+            // DBusAddress.Session is read once per process; the variable is read afresh so a bus
+            // started after the first look (a test's own, a late login session) is the one used.
+            var address = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS") is { Length: > 0 } fromEnvironment
+                ? fromEnvironment
+                : DBusAddress.Session
                 ?? throw new InvalidOperationException("No session bus address is set (DBUS_SESSION_BUS_ADDRESS).");
             var connection = new DBusConnection(address);
             try
