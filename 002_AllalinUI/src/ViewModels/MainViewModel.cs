@@ -112,8 +112,9 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     public bool ShowsDashboard => SelectedTab is null;
 
-    /// <summary>Whether the tab shortcuts have tabs to act on.</summary>
-    public bool UsesTabs => Tabs.Count > 0;
+    /// <summary>This window keeps its connections and terminals in tabs, so the tab shortcuts are its own,
+    /// including opening a tab while none is open.</summary>
+    public bool UsesTabs => true;
 
     /// <summary>The file list of the selected connection's active pane, which the search box filters.</summary>
     public FileListViewModel? ActiveFileList => SelectedConnectionTab switch
@@ -488,8 +489,6 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         {
             Tabs[index].Number = index + 1;
         }
-
-        OnPropertyChanged(nameof(UsesTabs));
     }
 
     private void ActivatePane(ConnectionTabViewModel tab, ContentViewModel pane)

@@ -4,6 +4,8 @@ using Allalin.UI;
 using Allalin.UI.ViewModels;
 using Allalin.UI.Views;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
@@ -61,14 +63,18 @@ public sealed class StartTests : IDisposable
         Assert.True(shell.ShowsTerminal);
         Assert.Single(window.FindControl<ListBox>("ConnectionTabs")!.Items);
 
-        Assert.True(shell.CloseSelectedTab());
+        // The window's shortcuts close the tab and open it again.
+        window.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.Control);
         Assert.True(shell.ShowsDashboard);
-        await shell.ReopenClosedTabAsync();
+        window.KeyPressQwerty(PhysicalKey.T, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await Task.Delay(100, TestContext.Current.CancellationToken);
         Assert.True(shell.ShowsTerminal);
 
+        // Closing reports the window's proportions, which are kept with the open tabs.
         window.Close();
         var session = await services.GetRequiredService<ShellSessionStore>().LoadAsync(TestContext.Current.CancellationToken);
         Assert.Equal(RememberedTab.Terminal, Assert.Single(session!.Tabs));
+        Assert.Equal(260, session.Layout.SidebarWidth);
         shell.Dispose();
     }
 
