@@ -43,6 +43,11 @@ public sealed class FtpProvider : ICloudProvider
         try
         {
             await client.Connect(cancellationToken).ConfigureAwait(false);
+            // Under an absolute root a path comes without its leading slash, so it is read from the top, not from the home folder.
+            if (credentials.RootPath.StartsWith('/'))
+            {
+                await client.SetWorkingDirectory("/", cancellationToken).ConfigureAwait(false);
+            }
         }
         catch (Exception exception) when (!IsCallersCancellation(exception, cancellationToken))
         {

@@ -30,6 +30,7 @@ public sealed class SftpProvider : ICloudProvider
     private readonly ProviderLifetime _lifetime = new(nameof(SftpProvider));
     private SftpClient? _client;
     private SftpProviderConfig? _config;
+    private bool _absoluteRoot;
 
     /// <param name="hostKeys">Decides whether a server's host key is trusted; an unknown key is refused.</param>
     /// <param name="openRead">Opens a file for a download; SSH.NET's own stream unless a test says otherwise.</param>
@@ -76,6 +77,7 @@ public sealed class SftpProvider : ICloudProvider
 
         _client = client;
         _config = config;
+        _absoluteRoot = credentials.RootPath.StartsWith('/');
         return ProviderSession.Create(credentials.ConnectionId, credentials.ProviderType, credentials.RootPath);
     }
 
@@ -358,7 +360,7 @@ public sealed class SftpProvider : ICloudProvider
     }
 
     /// <summary>The entry at <paramref name="path"/>, or null when the server has none.</summary>
-    private static async Task<ISftpFile?> FindAsync(SftpClient client, string path, SftpDeadline deadline)
+    private async Task<ISftpFile?> FindAsync(SftpClient client, string path, SftpDeadline deadline)
     {
         try
         {
@@ -394,7 +396,7 @@ public sealed class SftpProvider : ICloudProvider
         }
     }
 
-    private static async Task DeleteQuietlyAsync(SftpClient client, string path)
+    private async Task DeleteQuietlyAsync(SftpClient client, string path)
     {
         try
         {
@@ -410,8 +412,11 @@ public sealed class SftpProvider : ICloudProvider
     /// <summary>A call given up by its deadline may still fail later; its failure is observed so it is not reported as unobserved.</summary>
     private static void Observe(Task pending) => pending.ContinueWith(static task => _ = task.Exception, TaskScheduler.Default);
 
-    /// <summary>The path as the server reads it: the account's home for an empty path.</summary>
-    private static string ServerPath(string path) => path.Length == 0 ? "." : path;
+    /// <summary>
+    /// The path as the server reads it: the account's home for an empty path. Under an absolute root the
+    /// pane hands on paths without their leading slash, so they are read from the top.
+    /// </summary>
+    private string ServerPath(string path) => _absoluteRoot && !path.StartsWith('/') ? "/" + path : path.Length == 0 ? "." : path;
 
     private static string Shown(string path) => path.Length == 0 ? "the home folder" : path;
 

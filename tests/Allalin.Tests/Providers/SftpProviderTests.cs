@@ -31,12 +31,32 @@ internal sealed class TestSshServer : ISshHostKeyVerifier
     };
 }
 
-public class SftpProviderTests : ProviderJobTests
+/// <summary>The jobs of a server signed in to with an account, whose root is absolute or relative to the account's home.</summary>
+public abstract class ServerProviderJobTests : ProviderJobTests
 {
-    protected override async Task<ICloudProvider> ConnectAsync()
+    protected sealed override Task<ICloudProvider> ConnectAsync() => ConnectAsync(root: "");
+
+    protected abstract Task<ICloudProvider> ConnectAsync(string root);
+
+    [Fact]
+    public async Task An_absolute_root_is_read_from_the_top_and_not_from_the_home_folder()
+    {
+        await UploadTextAsync(Folder + "/here.txt", "in the home folder");
+        await using var rooted = await ConnectAsync("/home/" + TestSshServer.User);
+
+        // The pane hands on the paths under a root without their leading slash.
+        var download = await rooted.DownloadAsync($"home/{TestSshServer.User}/{Folder}/here.txt", new MemoryStream(), cancellationToken: Token);
+
+        Assert.True(download.IsSuccess, download.ErrorMessage);
+    }
+}
+
+public class SftpProviderTests : ServerProviderJobTests
+{
+    protected override async Task<ICloudProvider> ConnectAsync(string root)
     {
         var provider = new SftpProvider(TestSshServer.TrustingItsKey());
-        await provider.ConnectAsync(Credentials(ProviderType.Sftp, TestSshServer.Settings()), Token);
+        await provider.ConnectAsync(Credentials(ProviderType.Sftp, TestSshServer.Settings(), root), Token);
         return provider;
     }
 
@@ -69,16 +89,16 @@ public class SftpProviderTests : ProviderJobTests
     }
 }
 
-public class FtpProviderTests : ProviderJobTests
+public class FtpProviderTests : ServerProviderJobTests
 {
-    protected override async Task<ICloudProvider> ConnectAsync()
+    protected override async Task<ICloudProvider> ConnectAsync(string root)
     {
         var provider = new FtpProvider();
         await provider.ConnectAsync(Credentials(ProviderType.Ftp, new Dictionary<string, string>
         {
             ["Host"] = TestSshServer.Host, ["Port"] = "2121", ["Username"] = TestSshServer.User,
             ["Password"] = TestSshServer.Password, ["EncryptionMode"] = "Explicit",
-        }), Token);
+        }, root), Token);
         return provider;
     }
 }

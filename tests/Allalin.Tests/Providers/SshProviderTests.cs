@@ -8,12 +8,12 @@ using Xunit;
 namespace Allalin.Tests.Providers;
 
 /// <summary>An SSH connection to the test sshd: its files over SFTP, and its session's commands and tunnels.</summary>
-public class SshProviderTests : ProviderJobTests
+public class SshProviderTests : ServerProviderJobTests
 {
-    protected override async Task<ICloudProvider> ConnectAsync()
+    protected override async Task<ICloudProvider> ConnectAsync(string root)
     {
         var provider = new SshProvider(TestSshServer.TrustingItsKey());
-        await provider.ConnectAsync(Credentials(ProviderType.Ssh, TestSshServer.Settings()), Token);
+        await provider.ConnectAsync(Credentials(ProviderType.Ssh, TestSshServer.Settings(), root), Token);
         return provider;
     }
 
