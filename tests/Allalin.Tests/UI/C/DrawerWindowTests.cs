@@ -46,7 +46,8 @@ public sealed class DrawerWindowTests
             Assert.Equal("found again", File.ReadAllText(Path.Combine(here, "lost.txt")));
 
             Click(view.FindControl<Button>("ClearCompletedButton")!);
-            await Until(() => drawer.Items.Count == 0);
+            // The rows go at once; the command runs on until the stored queue has forgotten them too.
+            await Until(() => drawer.Items.Count == 0 && !drawer.ClearCompletedCommand.IsRunning);
             window.Close();
         }
         finally
