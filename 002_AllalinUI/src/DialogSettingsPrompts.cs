@@ -180,6 +180,16 @@ public sealed partial class DialogSettingsPrompts : SettingsPrompts
             return;
         }
 
+        // The view model is disposed only after the modal dialog closes, because `using` here ends
+        // at the end of the method, after the await.
+        using var viewModel = CreateSettings(owner);
+        await DialogKeyboard.ShowModalAsync(SettingsWindow.For(viewModel), owner);
+    }
+
+    /// <summary>The Settings window's view model with every section whose services were supplied,
+    /// confirmations asked over <paramref name="owner"/>.</summary>
+    internal SettingsViewModel CreateSettings(Window owner)
+    {
         var telemetry = new TelemetrySettingsViewModel(_telemetry, _telemetryLogger);
         // About and the four sections before sync are always present, because their services were
         // checked in the constructor.
@@ -229,10 +239,8 @@ public sealed partial class DialogSettingsPrompts : SettingsPrompts
                 invitations is null ? null : new Func<Task>(() => invitations.ShowInvitationsAsync()));
         }
 
-        // The view model is disposed only after the modal dialog closes, because `using` here ends
-        // at the end of the method, after the await.
-        using var viewModel = new SettingsViewModel(telemetry, about, appearance, language, sync, security, export, trustedHosts, import, terminal, devices);
-        await DialogKeyboard.ShowModalAsync(SettingsWindow.For(viewModel), owner);
+
+        return new SettingsViewModel(telemetry, about, appearance, language, sync, security, export, trustedHosts, import, terminal, devices);
     }
 
     /// <summary>Asks whether a trusted host key goes, over the active window,

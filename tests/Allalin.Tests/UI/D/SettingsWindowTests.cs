@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.Logging.Abstractions;
 using Allalin.Core;
@@ -56,6 +58,54 @@ public sealed class SettingsWindowTests : IDisposable
         Assert.Equal(AppearanceStyle.Dark, style.Selected);
         Assert.True(schedule.IsEnabled);
         settings.Close();
+    }
+
+    [AvaloniaFact]
+    public void Settings_built_by_AppServices_holds_every_section_and_each_tab_shows()
+    {
+        var previousStore = Environment.GetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE");
+        Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", "file");
+        try
+        {
+            using var services = AppServices.Build();
+            AppDatabase.Migrate(services);
+            var owner = new Window();
+            owner.Show();
+
+            var prompts = Assert.IsType<DialogSettingsPrompts>(services.GetRequiredService<SettingsPrompts>());
+            using var viewModel = prompts.CreateSettings(owner);
+            var settings = SettingsWindow.For(viewModel);
+            settings.Show(owner);
+
+            Assert.True(viewModel.HasTerminal);
+            Assert.True(viewModel.HasSecurity);
+            Assert.True(viewModel.HasTrustedHosts);
+            Assert.True(viewModel.HasDevices);
+            Assert.True(viewModel.HasExport);
+            Assert.True(viewModel.HasImport);
+            var tabs = settings.FindControl<TabControl>("SettingsTabs")!;
+            foreach (var tab in tabs.Items.OfType<TabItem>())
+            {
+                Assert.True(tab.IsVisible, tab.Name);
+                tabs.SelectedItem = tab;
+                Dispatcher.UIThread.RunJobs();
+                Assert.True(tab.IsSelected, tab.Name);
+            }
+
+            Assert.True(settings.FindControl<StackPanel>("TransferSpeedPanel")!.IsEffectivelyVisible);
+            Assert.Equal(viewModel.About.VersionText, settings.FindControl<TextBlock>("AboutVersionText")!.Text);
+            tabs.SelectedItem = settings.FindControl<TabItem>("SecurityTab");
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(settings.FindControl<StackPanel>("TrustedHostsPanel")!.IsEffectivelyVisible);
+            Assert.True(settings.FindControl<StackPanel>("DevicesPanel")!.IsEffectivelyVisible);
+
+            settings.Close();
+            owner.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", previousStore);
+        }
     }
 
     public void Dispose() => _data.Dispose();
