@@ -112,6 +112,34 @@ public sealed class StartTests : IDisposable
         shell.Dispose();
     }
 
+    [AvaloniaFact]
+    public async Task The_dashboard_recommends_for_the_active_workspace_and_keeps_its_widgets_for_the_next_start()
+    {
+        using var services = AppServices.Build();
+        AppDatabase.Migrate(services);
+        var repository = services.GetRequiredService<ConnectionRepository>();
+        var workspace = await repository.AddWorkspaceAsync("Work", TestContext.Current.CancellationToken);
+        await repository.AddConnectionAsync(workspace, Allalin.Core.Connection.Create(Allalin.Core.ProviderType.AmazonS3, "vault:s3", "bucket"), TestContext.Current.CancellationToken);
+        var shell = services.GetRequiredService<MainViewModel>();
+        await shell.InitializeAsync(TestContext.Current.CancellationToken);
+        for (var waited = 0; !shell.Dashboard.DetectedStorage.HasConnections && waited < 100; waited++)
+        {
+            await Task.Delay(50, TestContext.Current.CancellationToken);
+        }
+
+        shell.Dashboard.CustomizeCommand.Execute(null);
+        shell.Dashboard.Choices.Single(choice => choice.Id == DashboardWidgetLibrary.Activity.Id).IsSelected = false;
+        await shell.Dashboard.ApplyCustomizationCommand.ExecuteAsync(null);
+        var next = services.GetRequiredService<MainViewModel>();
+        await next.InitializeAsync(TestContext.Current.CancellationToken);
+
+        Assert.Contains(shell.Dashboard.Recommendations, recommendation => recommendation.Widget == DashboardWidgetLibrary.Storage);
+        Assert.DoesNotContain(next.Dashboard.Widgets, widget => widget.Id == DashboardWidgetLibrary.Activity.Id);
+        Assert.Equal(DashboardWidgetLibrary.All.Count - 1, next.Dashboard.Widgets.Count);
+        shell.Dispose();
+        next.Dispose();
+    }
+
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
