@@ -49,4 +49,50 @@ public sealed class SnippetViewTests : IDisposable
         Assert.Equal("sh", Assert.IsType<SnippetDestination>(Assert.Single(destinations.Items)).Title);
         Assert.True(dialog.FindControl<Button>("RunButton")!.IsEffectivelyEnabled);
     }
+
+    [AvaloniaFact]
+    public async Task A_snippet_made_in_the_editor_shows_on_the_page_and_goes_once_its_delete_is_confirmed()
+    {
+        var library = new SnippetLibrary(new SnippetRepository(_data.Contexts), NullLogger<SnippetLibrary>.Instance);
+        await library.LoadAsync();
+        var runner = new SnippetRunner(library, new EditingPrompts(), null, NullLogger.Instance);
+        using var page = new SnippetsViewModel(runner, AvaloniaUiDispatcher.Instance, NullLogger.Instance, () => [], (_, _, _) => { });
+
+        await page.NewSnippetCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+
+        var card = Assert.Single(page.VisibleSnippets);
+        Assert.Equal(("Disk", "df -h", "Ops"), (card.Name, card.Command, card.Category));
+        await page.DeleteCommand.ExecuteAsync(card);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(page.VisibleSnippets);
+        Assert.Empty(library.Snippets);
+    }
+
+    /// <summary>Fills in the editor dialog and saves it, and confirms deletes.</summary>
+    private sealed class EditingPrompts : SnippetPrompts
+    {
+        public override async Task<bool> EditSnippetAsync(SnippetEditorViewModel editor, CancellationToken cancellationToken = default)
+        {
+            var dialog = SnippetEditorDialog.For(editor);
+            var closed = new TaskCompletionSource<bool>();
+            dialog.Closed += (_, _) => closed.TrySetResult(true);
+            dialog.Show();
+            editor.Name = "Disk";
+            editor.Command = "df -h";
+            editor.Category = "Ops";
+            await editor.SaveCommand.ExecuteAsync(null);
+            return await closed.Task;
+        }
+
+        public override Task<bool> ConfirmSnippetDeleteAsync(string snippetName, CancellationToken cancellationToken = default) => Task.FromResult(true);
+
+        public override Task<bool> RunSnippetAsync(RunSnippetViewModel run, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public override Task<string?> AskForPackageNameAsync(FileActionPromptRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public override Task<bool> ConfirmPackageDeleteAsync(string packageName, int snippetCount, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+
+        public override Task<bool> ConfirmRunAsync(SnippetRunConfirmation confirmation, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
 }
