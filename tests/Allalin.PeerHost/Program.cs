@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Serilog;
@@ -12,7 +11,7 @@ using Allalin.UI;
 namespace Allalin.PeerHost;
 
 /// <summary>
-/// One Allalin's pairing, LAN discovery and sharing, joined as AppServices joins them and started
+/// One Allalin's pairing, LAN discovery and sharing, from the container AppServices builds and started
 /// as the program starts them, driven line by line on standard input by the tests that run two of
 /// these side by side, each in its own network namespace. Each command answers one line:
 /// "ok ..." or "error ...".
@@ -22,7 +21,15 @@ public static class Program
     public static async Task<int> Main()
     {
         AppDataPaths.EnsureApplicationDataDirectoryExists();
-        await using var services = Services().BuildServiceProvider();
+        // Each side's log goes to its own data folder, where a failing test's reader finds it.
+        await using var log = new LoggerConfiguration()
+            .MinimumLevel.Debug()
+            .WriteTo.File(Path.Combine(AppDataPaths.EnsureLogsDirectoryExists(), "peer.log"))
+            .CreateLogger();
+        // The services as AppServices joins them; only the person confirming pairing codes is this host.
+        await using var services = new ServiceCollection().AddAllalinServices(log)
+            .AddSingleton<DevicePairingPrompts, ApprovingPairingPrompts>()
+            .BuildServiceProvider();
         AppDatabase.Migrate(services);
         var host = new Peer(services);
         string? line;
@@ -44,86 +51,6 @@ public static class Program
         }
 
         return 0;
-    }
-
-    /// <summary>The services AppServices registers for pairing, discovery and sharing, registered the same way.</summary>
-    private static IServiceCollection Services()
-    {
-        var services = new ServiceCollection();
-        // Each side's log goes to its own data folder, where a failing test's reader finds it.
-        services.AddLogging(builder => builder.SetMinimumLevel(LogLevel.Trace).AddSerilog(new Serilog.LoggerConfiguration()
-            .MinimumLevel.Debug()
-            .WriteTo.File(Path.Combine(AppDataPaths.EnsureLogsDirectoryExists(), "peer.log"))
-            .CreateLogger(), dispose: true));
-        services.AddDbContextFactory<AppDbContext>(options => options.UseAllalinSqlite(), ServiceLifetime.Singleton);
-        services.AddSingleton(_ => CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath()));
-        services.AddSingleton<ICredentialStore>(provider => provider.GetRequiredService<CredentialVault>().Store);
-        services.AddSingleton(provider => new CredentialReadiness(provider.GetRequiredService<CredentialVault>()));
-        services.AddSingleton<ConnectionRepository>();
-        services.AddSingleton(provider => new DeviceIdentityStore(provider.GetRequiredService<ICredentialStore>()));
-        services.AddSingleton(provider => new TrustedDeviceStore(provider.GetRequiredService<ICredentialStore>()));
-        services.AddSingleton<DevicePairingPrompts, ApprovingPairingPrompts>();
-        services.AddSingleton(provider => new DevicePairing(
-            provider.GetRequiredService<DeviceIdentityStore>(),
-            provider.GetRequiredService<TrustedDeviceStore>(),
-            new DevicePairingOptions
-            {
-                DeviceName = Environment.GetEnvironmentVariable("ALLALIN_PEER_NAME") ?? Environment.MachineName,
-                AcceptConnectionsFrom = address => LanAddressPolicy.IsAllowed(address),
-                Port = 47827
-            },
-            approver: provider.GetRequiredService<DevicePairingPrompts>()));
-        services.AddSingleton<SharingGrantRepository>();
-        services.AddSingleton<ISharingGrantStore>(provider => provider.GetRequiredService<SharingGrantRepository>());
-        services.AddSingleton<SharingAuthorizer>();
-        services.AddSingleton<SharingRequestAuthorizer>();
-        services.AddSingleton<SharingInvitationRepository>();
-        services.AddSingleton<SharedConnectionReferenceRepository>();
-        services.AddSingleton<SharedConnectionAccessRepository>();
-        services.AddSingleton(provider => new PairedDeviceLocator(
-            () => provider.GetRequiredService<DeviceSharingService>(),
-            () => provider.GetRequiredService<LanDiscovery>()));
-        services.AddSingleton<ISharingInvitationTransport>(provider => provider.GetRequiredService<PairedDeviceLocator>());
-        services.AddSingleton<ConnectionSharingService>();
-        services.AddSingleton<WorkspaceSharingService>();
-        services.AddSingleton<INewConnectionSharing>(provider => provider.GetRequiredService<WorkspaceSharingService>());
-        services.AddSingleton(provider => new SharedConnectionInbox(
-            provider.GetRequiredService<SharedConnectionReferenceRepository>(),
-            provider.GetRequiredService<ILogger<SharedConnectionInbox>>(),
-            notice => Console.Error.WriteLine($"notice: {notice.Title}: {notice.Message}"),
-            provider.GetRequiredService<PairedDeviceLocator>()));
-        services.AddSingleton(provider => new DeviceSharingService(
-            provider.GetRequiredService<DevicePairing>(),
-            provider.GetRequiredService<DeviceIdentityStore>(),
-            provider.GetRequiredService<TrustedDeviceStore>(),
-            requestAuthorizer: provider.GetRequiredService<SharingRequestAuthorizer>()));
-        // The factories wrap each other from the outside in, as AppServices joins them: shared, then vault.
-        services.AddSingleton(provider => new SharedConnectionProviderFactory(
-            new VaultConnectionProviderFactory(
-                provider.GetRequiredService<ICredentialStore>(),
-                provider.GetRequiredService<ILogger<VaultConnectionProviderFactory>>()),
-            credentials: provider.GetRequiredService<CredentialReadiness>()));
-        services.AddSingleton(provider => new BrokeredConnectionProviderSource(
-            provider.GetRequiredService<ConnectionRepository>(),
-            provider.GetRequiredService<SharedConnectionProviderFactory>(),
-            provider.GetRequiredService<CredentialReadiness>()));
-        services.AddSingleton(provider => new ConnectionBroker(
-            provider.GetRequiredService<SharingAuthorizer>(),
-            provider.GetRequiredService<BrokeredConnectionProviderSource>(),
-            new RepositoryBrokeredConnectionCatalog(provider.GetRequiredService<ConnectionRepository>())));
-        services.AddSingleton(provider => new ConnectionBrokerService(
-            provider.GetRequiredService<ConnectionBroker>(),
-            provider.GetRequiredService<TrustedDeviceStore>(),
-            provider.GetRequiredService<ILogger<ConnectionBrokerService>>(),
-            provider.GetRequiredService<CredentialReadiness>(),
-            provider.GetRequiredService<SharingGrantRepository>(),
-            provider.GetRequiredService<SharedConnectionAccessRepository>()));
-        services.AddSingleton(provider => new LanDiscovery(new LanDiscoveryOptions
-        {
-            DeviceName = Environment.GetEnvironmentVariable("ALLALIN_PEER_NAME") ?? Environment.MachineName,
-            Port = provider.GetRequiredService<DevicePairing>().ListeningPort ?? 47827
-        }));
-        return services;
     }
 
     /// <summary>The person in front of this device, who confirms every pairing code shown.</summary>
@@ -229,7 +156,9 @@ public static class Program
                 case "put":
                 {
                     // A file written into one of this device's own Connections, through the provider the broker is lent.
-                    await using var lease = await Get<BrokeredConnectionProviderSource>().LeaseAsync(
+                    var source = new BrokeredConnectionProviderSource(Get<ConnectionRepository>(),
+                        Get<SharedConnectionProviderFactory>(), Get<CredentialReadiness>());
+                    await using var lease = await source.LeaseAsync(
                         await ConnectionIdAsync(arguments[0], token), token);
                     var text = string.Join(' ', arguments[2..]);
                     var stored = await lease.Provider.UploadAsync(new MemoryStream(Encoding.UTF8.GetBytes(text)), arguments[1],

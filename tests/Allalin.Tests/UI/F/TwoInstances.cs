@@ -66,14 +66,15 @@ public sealed class Instance : IAsyncDisposable
     {
         var start = new ProcessStartInfo("ip")
         {
-            ArgumentList = { "netns", "exec", space, "dotnet", Path.Combine(AppContext.BaseDirectory, "Allalin.PeerHost.dll") },
+            // The program names its device after the computer, so each gets a host name of its own.
+            ArgumentList = { "netns", "exec", space, "unshare", "--uts", "sh", "-c", "hostname \"$0\" && exec dotnet \"$1\"", name,
+                Path.Combine(AppContext.BaseDirectory, "Allalin.PeerHost.dll") },
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
         start.Environment["ALLALIN_APP_DATA_DIR"] = dataFolder;
         start.Environment["ALLALIN_CREDENTIAL_STORE"] = "file";
-        start.Environment["ALLALIN_PEER_NAME"] = name;
         var instance = new Instance(Process.Start(start)!, name, dataFolder);
         instance.DeviceId = (await instance.AskAsync("start")).Split(' ')[0];
         return instance;
