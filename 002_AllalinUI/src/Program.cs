@@ -90,6 +90,7 @@ internal sealed class Program
                     // Nothing is subscribed, nothing is synced, and no window ever opens.
                     RemountDrives(services);
                     Log.Information("Allalin drive remount finished");
+                    RecordShuttingDown(services);
                     return;
                 }
 

@@ -52,6 +52,8 @@ public sealed class CommandLineTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_folder, AppDataPaths.DatabaseFileName)));
         Assert.Contains("Drives: 0 of 0 mounted", Log());
         Assert.Contains("Allalin drive remount finished", Log());
+        // What it said reached Application Logs before its services went.
+        Assert.DoesNotContain("[WRN]", Log());
     }
 
     [Theory]
