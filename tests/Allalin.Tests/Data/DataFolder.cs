@@ -8,7 +8,10 @@ using Xunit;
 
 namespace Allalin.Tests.Data;
 
-/// <summary>The Data tests change ALLALIN_APP_DATA_DIR, so none of them runs beside another test.</summary>
+/// <summary>
+/// The tests that change the process's environment (ALLALIN_APP_DATA_DIR, ALLALIN_CREDENTIAL_STORE), so none
+/// of them runs beside another test. Every collection that does so disables parallelization likewise.
+/// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class DataCollection
 {

@@ -1,4 +1,5 @@
 using Allalin.Security;
+using Allalin.Tests.Data;
 using Xunit;
 
 namespace Allalin.Tests.Security;
@@ -8,6 +9,7 @@ namespace Allalin.Tests.Security;
 /// <c>ALLALIN_CREDENTIAL_STORE=file</c>): created, protected by a master password, locked, unlocked
 /// with the password or the Recovery Key, and given a new Recovery Key.
 /// </summary>
+[Collection(DataCollection.Name)]
 public sealed class CredentialVaultTests : IDisposable
 {
     private static readonly Guid Connection = Guid.NewGuid();
