@@ -1,10 +1,13 @@
+using System.Security.Cryptography;
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.Logging.Abstractions;
 using Allalin.Core;
 using Allalin.Data;
+using Allalin.Security;
 using Allalin.Tests.Data;
 using Allalin.UI;
 using Allalin.UI.Localization;
@@ -99,6 +102,48 @@ public sealed class SettingsWindowTests : IDisposable
             Assert.True(settings.FindControl<StackPanel>("TrustedHostsPanel")!.IsEffectivelyVisible);
             Assert.True(settings.FindControl<StackPanel>("DevicesPanel")!.IsEffectivelyVisible);
 
+            settings.Close();
+            owner.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", previousStore);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_paired_devices_sharing_permissions_open_under_its_row_and_what_is_chosen_is_granted()
+    {
+        var previousStore = Environment.GetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE");
+        Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", "file");
+        try
+        {
+            using var services = AppServices.Build();
+            AppDatabase.Migrate(services);
+            var (workspace, _) = await _data.WorkspaceWithAsync(Connection.Create(ProviderType.AmazonS3, "vault:s3", string.Empty));
+            using var laptopVault = EncryptedFileCredentialStore.OpenOrCreate(Path.Combine(_data.Path, "laptop.vault"), RandomNumberGenerator.GetBytes(32));
+            var laptop = await new DeviceIdentityStore(laptopVault).GetPublicIdentityAsync(TestContext.Current.CancellationToken);
+            await services.GetRequiredService<TrustedDeviceStore>().TrustAsync(laptop, "Laptop", TestContext.Current.CancellationToken);
+            var owner = new Window();
+            owner.Show();
+            using var viewModel = Assert.IsType<DialogSettingsPrompts>(services.GetRequiredService<SettingsPrompts>()).CreateSettings(owner);
+            var settings = SettingsWindow.For(viewModel);
+            settings.Show(owner);
+            settings.FindControl<TabControl>("SettingsTabs")!.SelectedItem = settings.FindControl<TabItem>("SecurityTab");
+            await viewModel.Devices!.Loading;
+
+            var row = Assert.Single(viewModel.Devices.Devices);
+            row.TogglePermissionsCommand.Execute(null);
+            await row.PermissionsLoading!;
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(2, settings.GetVisualDescendants().OfType<SharingAccessEditor>().Count(editor => editor.IsEffectivelyVisible));
+            var scope = Assert.Single(row.Permissions!.Scopes);
+            scope.SelectedRole = scope.RoleOptions.Single(option => option.Role == SharingRole.ReadOnly);
+            await row.Permissions.ApplyCommand.ExecuteAsync(null);
+
+            var grant = Assert.Single(await services.GetRequiredService<SharingGrantRepository>().ListForDeviceAsync(
+                new SharingPeer(laptop.DeviceId, row.Device.PairedAt), TestContext.Current.CancellationToken));
+            Assert.Equal((workspace, SharingRole.ReadOnly), (grant.WorkspaceId!.Value, grant.Role));
             settings.Close();
             owner.Close();
         }
