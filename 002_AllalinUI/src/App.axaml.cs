@@ -48,6 +48,7 @@ public class App : Application
             ReportStartupOnceTheWindowIsUp(window, viewModel);
             desktop.MainWindow = window;
             BringForwardWhenANotificationIsClicked(window);
+            AnnounceOperationsAndShowFailedTransfersOnRequest(window, viewModel);
             BringForwardWhenAnotherLaunchAsks(window);
             AskForTheMasterPasswordOnceTheWindowIsUp(window);
             AskAboutInterruptedTransfersOnceTheWindowIsUp(window, viewModel);
@@ -228,6 +229,24 @@ public class App : Application
         if (notifications is not null)
         {
             notifications.Activated += (_, _) => BringForward(window);
+        }
+    }
+
+    /// <summary>
+    /// Transfers, syncs and conflicts are announced from here on; a notification's "Show in Transfer
+    /// Queue" opens the drawer at its Failed tab.
+    /// </summary>
+    private void AnnounceOperationsAndShowFailedTransfersOnRequest(Avalonia.Controls.Window window, MainViewModel viewModel)
+    {
+        var operations = _services.GetService<OperationNotifications>();
+        if (operations is not null)
+        {
+            operations.ShowFailedTransfersRequested += (_, _) => Dispatcher.UIThread.Post(() =>
+            {
+                viewModel.IsTransferQueueExpanded = true;
+                viewModel.TransferQueue.SelectTab(TransferQueueTab.Failed);
+                BringForward(window);
+            });
         }
     }
 

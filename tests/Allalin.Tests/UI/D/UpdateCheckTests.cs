@@ -20,7 +20,7 @@ public sealed class UpdateCheckTests : IDisposable
     private static AppVersion ThisBuild => AppVersion.OfAssembly(typeof(UpdateCheck).Assembly)!.Value;
 
     [Fact]
-    public async Task The_release_on_offer_shows_in_the_banner_and_a_dismissal_outlasts_a_restart()
+    public async Task The_release_on_offer_shows_in_the_banner_and_in_About_and_a_dismissal_outlasts_a_restart()
     {
         var availability = Availability(UpdateCheckOptions.Default);
         using var banner = new UpdateBannerViewModel(availability, new PlatformDownloadPageLauncher(NullLogger<PlatformDownloadPageLauncher>.Instance), new InlineDispatcher(),
@@ -33,6 +33,10 @@ public sealed class UpdateCheckTests : IDisposable
         Assert.Equal(UpdateCheckOptions.Default.DownloadPage, availability.Latest.DownloadPage);
         Assert.True(banner.IsVisible);
         Assert.Contains("1.1.0", banner.Message);
+        using var about = new AboutViewModel(ThisBuild, availability, new PlatformDownloadPageLauncher(NullLogger<PlatformDownloadPageLauncher>.Instance),
+            new InlineDispatcher(), NullLogger<AboutViewModel>.Instance);
+        Assert.Equal(availability.Latest.Message, about.UpdateStatusText);
+        Assert.True(about.DownloadCommand.CanExecute(null));
 
         await banner.DismissCommand.ExecuteAsync(null);
         Assert.False(banner.IsVisible);
