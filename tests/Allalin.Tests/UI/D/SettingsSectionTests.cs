@@ -46,6 +46,23 @@ public sealed class SettingsSectionTests : IDisposable
         Assert.Equal(AppearanceTextSize.Larger, restoredAppearance.Current.TextSize);
     }
 
+    [Fact]
+    public async Task A_transfer_speed_limit_applies_at_once_and_comes_back_at_the_next_start()
+    {
+        var bandwidth = TransferBandwidth.Unlimited;
+        var section = new TransferSpeedSettingsViewModel(new StoredTransferBandwidth(bandwidth, State), NullLogger<TransferSpeedSettingsViewModel>.Instance);
+
+        section.SelectedUpload = section.UploadChoices.First(choice => choice.BytesPerSecond is not null);
+        await section.WritesInFlight;
+        Assert.Equal(section.SelectedUpload.BytesPerSecond, bandwidth.UploadBytesPerSecond);
+        Assert.Null(bandwidth.DownloadBytesPerSecond);
+
+        _data.Restart();
+        var restored = new StoredTransferBandwidth(TransferBandwidth.Unlimited, State);
+        await restored.LoadAsync(TestContext.Current.CancellationToken);
+        Assert.Equal(section.SelectedUpload.BytesPerSecond, restored.UploadBytesPerSecond);
+    }
+
     /// <remarks>On the UI thread, where Settings changes the language: every open screen redraws there.</remarks>
     [AvaloniaFact]
     public async Task A_language_is_spoken_at_once_and_at_the_next_start()
