@@ -57,7 +57,7 @@ namespace Allalin.UI.Views
             });
             root.Styles.Add(new Style(x => x.OfType<PathIcon>().Class("providerIcon"))
             {
-                Setters = { new Setter(ToolTip.TipProperty, new Binding("ResolvedIconTooltip")) }
+                Setters = { new Setter(ToolTip.TipProperty, new Binding("ProviderLabel")) }
             });
             root.Styles.Add(new Style(x => x.OfType<Button>().Name("SectionAddConnectionButton"))
             {
@@ -101,7 +101,7 @@ namespace Allalin.UI.Views
             });
             root.Styles.Add(new Style(x => x.OfType<Grid>().Class("collapsed").Descendant().OfType<TreeViewItem>().Template().OfType<Border>().Name("PART_LayoutRoot"))
             {
-                Setters = { new Setter(ToolTip.TipProperty, new Binding("TooltipText")) }
+                Setters = { new Setter(ToolTip.TipProperty, new Binding("AccessibleName")) }
             });
             root.Styles.Add(new Style(x => x.OfType<Border>().Class("sharedCard"))
             {
@@ -290,7 +290,7 @@ namespace Allalin.UI.Views
                 Setters =
                 {
                     new Setter(TreeViewItem.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay }),
-                    new Setter(AutomationProperties.NameProperty, new Binding("TooltipText")),
+                    new Setter(AutomationProperties.NameProperty, new Binding("AccessibleName")),
                 }
             });
             workspaceTree.DataTemplates.Add(new FuncTreeDataTemplate<WorkspaceNodeViewModel>((_, _) => BuildWorkspaceHeader(), node => node.Connections));
