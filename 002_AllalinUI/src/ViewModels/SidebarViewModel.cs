@@ -169,7 +169,8 @@ public partial class SidebarViewModel : ViewModelBase, IConnectionNodeActions, I
         WorkspacePrompts? workspacePrompts = null,
         IWorkspaceManagement? workspaceManagement = null,
         SharingGrantRepository? sharingGrants = null,
-        SharedResourcesViewModel? sharedResources = null)
+        SharedResourcesViewModel? sharedResources = null,
+        SyncStatusViewModel? syncStatus = null)
     {
         ArgumentNullException.ThrowIfNull(contextFactory);
         ArgumentNullException.ThrowIfNull(uiState);
@@ -190,6 +191,7 @@ public partial class SidebarViewModel : ViewModelBase, IConnectionNodeActions, I
         _workspaceManagement = workspaceManagement;
         _sharingGrants = sharingGrants;
         SharedResources = sharedResources;
+        SyncStatus = syncStatus;
 
         if (sharedResources is not null)
         {
@@ -208,6 +210,9 @@ public partial class SidebarViewModel : ViewModelBase, IConnectionNodeActions, I
     public SharedResourcesViewModel? SharedResources { get; }
 
     public bool ShowsSharedResources => SharedResources is not null;
+
+    /// <summary>The Sync line under the tree: a sync running now, or how the last one ended.</summary>
+    public SyncStatusViewModel? SyncStatus { get; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowsEmptyState), nameof(EmptyStateText), nameof(EmptyStateIllustration))]

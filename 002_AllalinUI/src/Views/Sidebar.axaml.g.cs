@@ -166,7 +166,7 @@ namespace Allalin.UI.Views
                 Setters = { new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("AllalinStatusWarningBrush")) }
             });
 
-            var sidebarRoot = Named(new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto") }, "SidebarRoot");
+            var sidebarRoot = Named(new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto,Auto") }, "SidebarRoot");
             sidebarRoot.BindClass("collapsed", new Binding("IsCollapsed"), null);
             sidebarRoot.Bind(Panel.BackgroundProperty, new DynamicResourceExtension("AllalinSidebarBackgroundBrush"));
             root.Content = sidebarRoot;
@@ -525,6 +525,14 @@ namespace Allalin.UI.Views
             actionRetryButton.Bind(ContentControl.ContentProperty, new Binding("DismissText"));
             actionRetryButton.Bind(Button.CommandProperty, new Binding("DismissActionFailureCommand"));
             actionFailurePanel.Children.Add(actionRetryButton);
+
+            // Sync status: whether a sync runs now and how the last one ended
+            var syncStatusText = Named(new TextBlock { Margin = new Thickness(14, 4, 12, 10), TextWrapping = TextWrapping.Wrap }, "SyncStatusText");
+            Grid.SetRow(syncStatusText, 4);
+            syncStatusText.Bind(TextBlock.TextProperty, new Binding("SyncStatus.IndicatorText"));
+            syncStatusText.Bind(ToolTip.TipProperty, new Binding("SyncStatus.DetailText"));
+            syncStatusText.Bind(Visual.IsVisibleProperty, new Binding("!IsCollapsed"));
+            sidebarRoot.Children.Add(syncStatusText);
 
             NameScope.SetNameScope(root, nameScope);
             nameScope.Complete();

@@ -58,6 +58,8 @@ public sealed class SyncTests : IAsyncDisposable
         _ = Service<ActivityRecorder>();
         var announced = new List<string>();
         Service<SystemNotifications>().Presented += (_, args) => announced.Add(args.Summary.Title);
+        Assert.NotNull(Service<SidebarViewModel>().SyncStatus);
+        using var status = new SyncStatusViewModel(Service<SyncSession>(), new InlineDispatcher(), Service<SyncScheduler>());
 
         var run = await gestures.SyncNowAsync(_connection.Id, Token);
         await FinishedAsync(run);
@@ -65,6 +67,8 @@ public sealed class SyncTests : IAsyncDisposable
         await Service<ActivityLog>().WritesInFlight;
 
         Assert.Equal(SyncOutcome.Completed, run.Outcome);
+        Assert.Equal((SyncStatusViewModel.IdleText, false), (status.IndicatorText, status.IsSyncing));
+        Assert.NotEqual(SyncStatusViewModel.IdleDetail, status.DetailText);
         Assert.Equal("from this computer", await GetAsync("local.txt"));
         Assert.Equal("from the bucket", await File.ReadAllTextAsync(Path.Combine(_folder, "remote.txt"), Token));
         Assert.True((await Service<CachedStorageItemStore>().FindItemAsync(_connection.Id, "local.txt", Token))!.HasSyncBaseline);
