@@ -344,6 +344,12 @@ public static class AppServices
         services.AddSingleton<SnippetRepository>();
         services.AddSingleton<SnippetLibrary>();
         services.AddSingleton<SnippetPrompts, DialogSnippetPrompts>();
+        // One runner serves the snippets page and the terminal's snippets panel.
+        services.AddSingleton(provider => new SnippetRunner(
+            provider.GetRequiredService<SnippetLibrary>(),
+            provider.GetRequiredService<SnippetPrompts>(),
+            provider.GetRequiredService<SystemClipboard>(),
+            provider.GetRequiredService<ILogger<SnippetRunner>>()));
         // This forwards to the repository singleton, so grants written through the repository are
         // the ones the authorizers read.
         services.AddSingleton<ISharingGrantStore>(provider => provider.GetRequiredService<SharingGrantRepository>());

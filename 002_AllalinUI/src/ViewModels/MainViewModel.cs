@@ -27,6 +27,9 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     private readonly TerminalSessions _terminals;
     private readonly SshTerminalSessions _sshTerminals;
     private readonly TerminalPreferences _terminalPreferences;
+    private readonly TerminalSessionStore _terminalSessions;
+    private readonly ActivityPrompts _activity;
+    private readonly WorkspacePrompts _workspaces;
     private readonly IUiDispatcher _dispatcher;
     private readonly ILogger<MainViewModel> _logger;
     private readonly Stack<RememberedTab> _closedTabs = new();
@@ -52,6 +55,12 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         TerminalSessions terminals,
         SshTerminalSessions sshTerminals,
         TerminalPreferences terminalPreferences,
+        TerminalSessionStore terminalSessions,
+        SnippetRunner snippets,
+        PortForwardingViewModel portForwarding,
+        ApplicationLogsViewModel logs,
+        ActivityPrompts activity,
+        WorkspacePrompts workspaces,
         IUiDispatcher dispatcher,
         ILogger<MainViewModel> logger)
     {
@@ -69,10 +78,20 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         _terminals = terminals;
         _sshTerminals = sshTerminals;
         _terminalPreferences = terminalPreferences;
+        _terminalSessions = terminalSessions;
+        _activity = activity;
+        _workspaces = workspaces;
         _dispatcher = dispatcher;
         _logger = logger;
         // The dashboard's recommendations follow what the active workspace holds.
         Dashboard = new DashboardViewModel(new WorkspaceStorageDetector(activeContext, connections, logger), dashboardWidgets);
+        Hosts = new HostsViewModel(sidebar, AddConnectionCommand, new AsyncRelayCommand(ManageWorkspacesAsync));
+        Snippets = new SnippetsViewModel(snippets, dispatcher, logger, SnippetTargets, OnSnippetDelivered);
+        PortForwarding = portForwarding;
+        // A tunnel's host picker adds a host through the same wizard as the sidebar.
+        PortForwarding.AddHostCommand = AddConnectionCommand;
+        Logs = logs;
+        TerminalSnippets = new TerminalSnippetsViewModel(snippets, dispatcher, logger, () => ShowPage(Snippets));
 
         Sidebar.ConnectionOpenRequested += OnConnectionOpenRequested;
         Sidebar.TerminalRequested += OnTerminalRequested;
@@ -92,17 +111,35 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     public DashboardViewModel Dashboard { get; }
 
+    public HostsViewModel Hosts { get; }
+
+    public SnippetsViewModel Snippets { get; }
+
+    public PortForwardingViewModel PortForwarding { get; }
+
+    public ApplicationLogsViewModel Logs { get; }
+
+    /// <summary>The snippets panel beside the terminal on screen.</summary>
+    public TerminalSnippetsViewModel TerminalSnippets { get; }
+
     /// <summary>The keys of the window's commands on this platform.</summary>
     public FileShortcuts Shortcuts { get; }
 
     /// <summary>The open connections and terminals, in the order of the tab strip.</summary>
     public ObservableCollection<ShellTabViewModel> Tabs { get; } = new();
 
-    /// <summary>The tab on screen, or null while the dashboard is.</summary>
+    /// <summary>The tab on screen, or null while the dashboard or a page is.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SelectedConnectionTab), nameof(ShowsTerminal), nameof(ShowsDashboard),
         nameof(ShowsConnection), nameof(ActiveFileList))]
     public partial ShellTabViewModel? SelectedTab { get; set; }
+
+    /// <summary>The page on screen in place of the dashboard (hosts, snippets, port forwarding or logs), or null.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowsDashboard), nameof(ShowsPage))]
+    public partial ViewModelBase? CurrentPage { get; private set; }
+
+    public bool ShowsPage => CurrentPage is not null;
 
     public ConnectionTabViewModel? SelectedConnectionTab => SelectedTab as ConnectionTabViewModel;
 
@@ -110,7 +147,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     public bool ShowsTerminal => SelectedTab is TerminalTabViewModel;
 
-    public bool ShowsDashboard => SelectedTab is null;
+    public bool ShowsDashboard => SelectedTab is null && CurrentPage is null;
 
     /// <summary>This window keeps its connections and terminals in tabs, so the tab shortcuts are its own,
     /// including opening a tab while none is open.</summary>
@@ -157,6 +194,16 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     public static string SettingsText => Localized.Of("Settings");
 
+    public static string HostsText => Localized.Of("Hosts");
+
+    public static string SnippetsText => Localized.Of("Snippets");
+
+    public static string PortForwardingText => PortForwardingViewModel.PageTitle;
+
+    public static string LogsText => ApplicationLogsViewModel.PageTitle;
+
+    public static string ActivityText => Localized.Of("Activity");
+
     public static string SplitViewText => Localized.Of("Show this computer beside it");
 
     public static string PropertiesText => Localized.Of("Properties");
@@ -176,8 +223,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Restores the window's proportions, reads the sidebar, runs a first launch through
-    /// onboarding, and opens again the tabs the last run left open when the terminal preference
-    /// says so.
+    /// onboarding, and opens again the tabs and SSH terminals the last run left open when the
+    /// terminal preference says so.
     /// </summary>
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
@@ -210,9 +257,23 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             _logger.LogWarning(exception, "The first-run onboarding could not be shown");
         }
 
-        if (session is not null && _terminalPreferences.Current.RestoresSessions)
+        if (_terminalPreferences.Current.RestoresSessions)
         {
-            await ReopenAsync(session);
+            if (session is not null)
+            {
+                await ReopenAsync(session);
+            }
+
+            await ReopenSshTerminalsAsync(cancellationToken);
+        }
+
+        try
+        {
+            await Snippets.LoadAsync(cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _logger.LogWarning(exception, "The snippet library could not be read");
         }
 
         await Dashboard.RestoreWidgetsAsync(cancellationToken);
@@ -295,7 +356,41 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     }
 
     [RelayCommand]
-    private void ShowDashboard() => SelectedTab = null;
+    private void ShowDashboard()
+    {
+        SelectedTab = null;
+        CurrentPage = null;
+    }
+
+    /// <summary>Shows one of the window's pages in place of the tab or the dashboard.</summary>
+    [RelayCommand]
+    private void ShowPage(ViewModelBase page)
+    {
+        SelectedTab = null;
+        CurrentPage = page;
+    }
+
+    [RelayCommand]
+    private async Task ShowActivityAsync()
+    {
+        try
+        {
+            await _activity.ShowActivityAsync();
+        }
+        catch (Exception exception)
+        {
+            _logger.LogError(exception, "The activity history could not be shown");
+        }
+    }
+
+    /// <summary>Opens the workspace manager, then reads the tree again when something changed.</summary>
+    private async Task ManageWorkspacesAsync()
+    {
+        if (await _workspaces.ManageWorkspacesAsync())
+        {
+            await Sidebar.LoadAsync();
+        }
+    }
 
     [RelayCommand]
     private void ToggleTransferQueue() => IsTransferQueueExpanded = !IsTransferQueueExpanded;
@@ -315,7 +410,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     /// <summary>Opens a local shell in a new tab.</summary>
     [RelayCommand]
-    private Task NewTerminalAsync() => OpenTerminalAsync(connection: null);
+    private Task NewTerminalAsync() => OpenTerminal(connection: null).StartAsync();
 
     /// <summary>Opens a saved connection, as the picker's rows and its Enter key do.</summary>
     [RelayCommand]
@@ -332,7 +427,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         _ = OpenConnectionTabAsync(connection, remotePath: null, localPath: null, split: false, localPaneActive: false, select: true);
 
     private void OnTerminalRequested(object? sender, ActiveConnection connection) =>
-        _ = OpenTerminalAsync(connection);
+        _ = OpenTerminal(connection).StartAsync();
 
     private void OnConnectionsChanged(object? sender, EventArgs args) =>
         _dispatcher.Post(() => _ = Sidebar.LoadAsync());
@@ -383,8 +478,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         }
     }
 
-    /// <summary>Starts a shell in a tab of its own: on this computer, or on an SSH connection.</summary>
-    private Task OpenTerminalAsync(ActiveConnection? connection)
+    /// <summary>Puts a shell in a tab of its own, on this computer or on an SSH connection; the caller starts it.</summary>
+    private TerminalTabViewModel OpenTerminal(ActiveConnection? connection)
     {
         var settings = _terminalPreferences.Current;
         TerminalTabViewModel tab;
@@ -400,7 +495,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                 _dispatcher,
                 SelectTab,
                 CloseTab,
-                MoveTab);
+                MoveTab,
+                _terminalPreferences);
         }
         else
         {
@@ -414,11 +510,46 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
                 _dispatcher,
                 SelectTab,
                 CloseTab,
-                MoveTab);
+                MoveTab,
+                _terminalPreferences);
         }
 
         AddTab(tab, select: true);
-        return tab.StartAsync();
+        return tab;
+    }
+
+    /// <summary>The open terminals a snippet can go to, then the SSH connections it can open a terminal on.</summary>
+    private IReadOnlyList<SnippetTarget> SnippetTargets() =>
+    [
+        .. Tabs.OfType<TerminalTabViewModel>().Select(tab => new SnippetTarget(tab.Title, tab.IsLive, false, _ => Task.FromResult(tab))
+        {
+            Tab = tab,
+            IsOnScreen = ReferenceEquals(tab, SelectedTab),
+            ConnectionName = tab.IsRemote ? tab.Title : null,
+        }),
+        .. Sidebar.AllConnections.Where(node => node.OffersTerminal).Select(node => new SnippetTarget(node.DisplayName, true, true, async _ =>
+        {
+            var tab = OpenTerminal(node.ToActiveConnection());
+            await tab.StartAsync();
+            return tab;
+        })
+        {
+            ConnectionName = node.DisplayName,
+        }),
+    ];
+
+    /// <summary>Says on the terminal's snippets panel what a snippet did there, bringing that terminal forward when asked.</summary>
+    private void OnSnippetDelivered(TerminalTabViewModel tab, SnippetActionOutcome outcome, bool focus)
+    {
+        if (focus)
+        {
+            SelectedTab = tab;
+        }
+
+        if (ReferenceEquals(TerminalSnippets.Target, tab))
+        {
+            TerminalSnippets.Show(outcome);
+        }
     }
 
     private void AddTab(ShellTabViewModel tab, bool select)
@@ -510,6 +641,14 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             tab.IsSelected = ReferenceEquals(tab, value);
         }
 
+        // A tab shown leaves the page, and the snippets panel follows the terminal on screen.
+        if (value is not null)
+        {
+            CurrentPage = null;
+        }
+
+        TerminalSnippets.Follow(value as TerminalTabViewModel);
+
         if (value is ConnectionTabViewModel connectionTab)
         {
             IsSplitView = connectionTab.IsSplit;
@@ -521,6 +660,14 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     }
 
     partial void OnConnectionPickerQueryChanged(string? value) => RefreshConnectionPicker();
+
+    /// <summary>Only the page on screen acts in place of the sidebar, samples its tunnels or reads the log.</summary>
+    partial void OnCurrentPageChanged(ViewModelBase? value)
+    {
+        Hosts.IsOnScreen = ReferenceEquals(value, Hosts);
+        PortForwarding.IsOnScreen = ReferenceEquals(value, PortForwarding);
+        Logs.IsOnScreen = ReferenceEquals(value, Logs);
+    }
 
     partial void OnIsSplitViewChanged(bool value)
     {
@@ -596,7 +743,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     {
         if (tab.IsTerminal)
         {
-            await OpenTerminalAsync(connection: null);
+            await OpenTerminal(connection: null).StartAsync();
             return;
         }
 
@@ -607,6 +754,38 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         }
 
         await OpenConnectionTabAsync(node.ToActiveConnection(), tab.RemotePath, tab.LocalPath, tab.Split, tab.LocalPaneActive, select);
+    }
+
+    /// <summary>Opens again the SSH terminals the last run left open, on the connections that are still there.</summary>
+    private async Task ReopenSshTerminalsAsync(CancellationToken cancellationToken)
+    {
+        TerminalSession? session;
+        try
+        {
+            session = await _terminalSessions.LoadAsync(cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            _logger.LogWarning(exception, "The last session's SSH terminals could not be read");
+            return;
+        }
+
+        // The tab shown stays shown, unless the last run had one of these terminals on screen.
+        var shown = SelectedTab;
+        _restoring = true;
+        for (var index = 0; index < (session?.Terminals.Count ?? 0); index++)
+        {
+            // Local shells come back with the other tabs; each SSH shell connects in its own time.
+            if (Sidebar.AllConnections.FirstOrDefault(connection => connection.Id == session!.Terminals[index].ConnectionId) is { } node)
+            {
+                var tab = OpenTerminal(node.ToActiveConnection());
+                _ = tab.StartAsync();
+                shown = index == session!.Selected ? tab : shown;
+            }
+        }
+
+        _restoring = false;
+        SelectedTab = shown;
     }
 
     /// <summary>What a tab reopens as: a connection at the folders it shows, or a local terminal.
@@ -638,16 +817,22 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             [.. remembered.Select(pair => pair.Remembered!)],
             selected >= 0 ? selected : null,
             _layout);
-        _sessionWrites = SaveSessionAfterAsync(_sessionWrites, session);
+        var terminals = Tabs.OfType<TerminalTabViewModel>().ToList();
+        var selectedTerminal = terminals.FindIndex(tab => ReferenceEquals(tab, SelectedTab));
+        var terminalSession = new TerminalSession(
+            [.. terminals.Select(tab => new RememberedTerminal(tab.RemoteConnectionId))],
+            selectedTerminal >= 0 ? selectedTerminal : null);
+        _sessionWrites = SaveSessionAfterAsync(_sessionWrites, session, terminalSession);
     }
 
-    private async Task SaveSessionAfterAsync(Task previousWrite, ShellSession session)
+    private async Task SaveSessionAfterAsync(Task previousWrite, ShellSession session, TerminalSession terminalSession)
     {
         // The previous save never faults: its failure is logged below.
         await previousWrite;
         try
         {
             await _sessions.SaveAsync(session);
+            await _terminalSessions.SaveAsync(terminalSession);
         }
         catch (Exception exception)
         {
@@ -666,6 +851,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         }
 
         Dashboard.Dispose();
+        Snippets.Dispose();
+        TerminalSnippets.Dispose();
+        PortForwarding.Dispose();
+        Logs.Dispose();
         StopRedrawingWhenTheLanguageChanges();
     }
 }

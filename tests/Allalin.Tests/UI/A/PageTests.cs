@@ -1,0 +1,104 @@
+using Allalin.Data;
+using Allalin.Tests.Data;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Allalin.UI.Views;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Allalin.Tests.UI.A;
+
+/// <summary>The main window's pages and the terminal's snippets panel, as the program's own container joins them.</summary>
+[Collection(DataCollection.Name)]
+public sealed class PageTests : IDisposable
+{
+    private readonly string? _previousFolder = Environment.GetEnvironmentVariable(AppDataPaths.ApplicationDataDirectoryVariable);
+    private readonly string? _previousStore = Environment.GetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE");
+    private readonly string _folder = Directory.CreateTempSubdirectory("allalin-pages-").FullName;
+    private readonly ServiceProvider _services;
+    private readonly MainViewModel _shell;
+    private readonly MainWindow _window;
+
+    public PageTests()
+    {
+        Environment.SetEnvironmentVariable(AppDataPaths.ApplicationDataDirectoryVariable, _folder);
+        Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", "file");
+        _services = AppServices.Build();
+        AppDatabase.Migrate(_services);
+        _shell = _services.GetRequiredService<MainViewModel>();
+        _window = new MainWindow { DataContext = _shell };
+        _window.Show();
+    }
+
+    [AvaloniaFact]
+    public async Task Each_page_shows_in_place_of_the_dashboard_and_a_tab_leaves_it()
+    {
+        await _shell.InitializeAsync(TestContext.Current.CancellationToken);
+
+        foreach (var (page, view) in new (ViewModelBase, Type)[]
+                 {
+                     (_shell.Hosts, typeof(HostsView)), (_shell.Snippets, typeof(SnippetsView)),
+                     (_shell.PortForwarding, typeof(PortForwardingView)), (_shell.Logs, typeof(ApplicationLogsView)),
+                 })
+        {
+            _shell.ShowPageCommand.Execute(page);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.False(_shell.ShowsDashboard);
+            Assert.Contains(_window.GetVisualDescendants(), control => control.GetType() == view && control.IsEffectivelyVisible);
+        }
+
+        Assert.True(_shell.Logs.IsOnScreen);
+        Assert.False(_shell.Hosts.IsOnScreen);
+        await _shell.NewTerminalCommand.ExecuteAsync(null);
+        Assert.False(_shell.ShowsPage);
+        Assert.False(_shell.Logs.IsOnScreen);
+    }
+
+    [AvaloniaFact]
+    public async Task The_terminal_snippets_panel_runs_a_snippet_in_the_terminal_on_screen_and_manages_on_the_snippets_page()
+    {
+        await _shell.InitializeAsync(TestContext.Current.CancellationToken);
+        await _services.GetRequiredService<SnippetLibrary>().CreateAsync(
+            new SnippetDraft("Answer", "echo shell-$((6 * 7))", "", "", [], null, false), TestContext.Current.CancellationToken);
+        await _shell.NewTerminalCommand.ExecuteAsync(null);
+        var tab = Assert.IsType<TerminalTabViewModel>(_shell.SelectedTab);
+        var panel = _shell.TerminalSnippets;
+
+        panel.ToggleCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(_window.GetVisualDescendants().OfType<TerminalSnippetsPanel>(), view => view.IsEffectivelyVisible);
+        await Until(() => tab.Output.Length > 0);
+        await panel.RunCommand.ExecuteAsync(Assert.Single(panel.VisibleSnippets));
+        await Until(() => tab.Output.Contains("shell-42"));
+
+        panel.ManageCommand.Execute(null);
+        Assert.Same(_shell.Snippets, _shell.CurrentPage);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 400 && !condition(); wait++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+
+        Assert.True(condition());
+    }
+
+    public void Dispose()
+    {
+        _window.Close();
+        _shell.Dispose();
+        _services.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Environment.SetEnvironmentVariable(AppDataPaths.ApplicationDataDirectoryVariable, _previousFolder);
+        Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", _previousStore);
+        Directory.Delete(_folder, recursive: true);
+    }
+}
