@@ -80,6 +80,21 @@ public sealed class PageTests : IDisposable
         Assert.Same(_shell.Snippets, _shell.CurrentPage);
     }
 
+    [AvaloniaFact]
+    public async Task An_ssh_terminal_left_open_reopens_at_the_next_start()
+    {
+        var repository = _services.GetRequiredService<ConnectionRepository>();
+        var connection = Allalin.Core.Connection.Create(Allalin.Core.ProviderType.Ssh, "vault:ssh", "/");
+        await repository.AddConnectionAsync(await repository.AddWorkspaceAsync("Work", TestContext.Current.CancellationToken), connection, TestContext.Current.CancellationToken);
+        await _services.GetRequiredService<TerminalSessionStore>().SaveAsync(
+            new TerminalSession([RememberedTerminal.Local, RememberedTerminal.Ssh(connection.Id)], 1), TestContext.Current.CancellationToken);
+
+        await _shell.InitializeAsync(TestContext.Current.CancellationToken);
+
+        Assert.Equal(connection.Id, Assert.IsType<TerminalTabViewModel>(Assert.Single(_shell.Tabs)).RemoteConnectionId);
+        Assert.True(_shell.ShowsTerminal);
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var wait = 0; wait < 400 && !condition(); wait++)
