@@ -57,7 +57,7 @@ namespace Allalin.UI.Views
             });
             root.Styles.Add(new Style(x => x.OfType<PathIcon>().Class("providerIcon"))
             {
-                Setters = { new Setter(ToolTip.TipProperty, new Binding("ResolvedIconTooltip")) }
+                Setters = { new Setter(ToolTip.TipProperty, new Binding("ProviderLabel")) }
             });
             root.Styles.Add(new Style(x => x.OfType<Button>().Name("SectionAddConnectionButton"))
             {
@@ -101,7 +101,7 @@ namespace Allalin.UI.Views
             });
             root.Styles.Add(new Style(x => x.OfType<Grid>().Class("collapsed").Descendant().OfType<TreeViewItem>().Template().OfType<Border>().Name("PART_LayoutRoot"))
             {
-                Setters = { new Setter(ToolTip.TipProperty, new Binding("TooltipText")) }
+                Setters = { new Setter(ToolTip.TipProperty, new Binding("AccessibleName")) }
             });
             root.Styles.Add(new Style(x => x.OfType<Border>().Class("sharedCard"))
             {
@@ -166,7 +166,7 @@ namespace Allalin.UI.Views
                 Setters = { new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("AllalinStatusWarningBrush")) }
             });
 
-            var sidebarRoot = Named(new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto") }, "SidebarRoot");
+            var sidebarRoot = Named(new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto,Auto") }, "SidebarRoot");
             sidebarRoot.BindClass("collapsed", new Binding("IsCollapsed"), null);
             sidebarRoot.Bind(Panel.BackgroundProperty, new DynamicResourceExtension("AllalinSidebarBackgroundBrush"));
             root.Content = sidebarRoot;
@@ -290,7 +290,7 @@ namespace Allalin.UI.Views
                 Setters =
                 {
                     new Setter(TreeViewItem.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay }),
-                    new Setter(AutomationProperties.NameProperty, new Binding("TooltipText")),
+                    new Setter(AutomationProperties.NameProperty, new Binding("AccessibleName")),
                 }
             });
             workspaceTree.DataTemplates.Add(new FuncTreeDataTemplate<WorkspaceNodeViewModel>((_, _) => BuildWorkspaceHeader(), node => node.Connections));
@@ -525,6 +525,14 @@ namespace Allalin.UI.Views
             actionRetryButton.Bind(ContentControl.ContentProperty, new Binding("DismissText"));
             actionRetryButton.Bind(Button.CommandProperty, new Binding("DismissActionFailureCommand"));
             actionFailurePanel.Children.Add(actionRetryButton);
+
+            // Sync status: whether a sync runs now and how the last one ended
+            var syncStatusText = Named(new TextBlock { Margin = new Thickness(14, 4, 12, 10), TextWrapping = TextWrapping.Wrap }, "SyncStatusText");
+            Grid.SetRow(syncStatusText, 4);
+            syncStatusText.Bind(TextBlock.TextProperty, new Binding("SyncStatus.IndicatorText"));
+            syncStatusText.Bind(ToolTip.TipProperty, new Binding("SyncStatus.DetailText"));
+            syncStatusText.Bind(Visual.IsVisibleProperty, new Binding("!IsCollapsed"));
+            sidebarRoot.Children.Add(syncStatusText);
 
             NameScope.SetNameScope(root, nameScope);
             nameScope.Complete();
