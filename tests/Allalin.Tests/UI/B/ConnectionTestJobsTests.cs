@@ -105,6 +105,24 @@ public sealed class ConnectionTestJobsTests : IDisposable
     {
         public ConnectivityState Probe() => ConnectivityState.Offline;
     }
+
+    [Fact]
+    public async Task A_trusted_host_key_is_removed_in_settings_only_once_the_removal_is_confirmed()
+    {
+        _prompts.Answer = HostKeyDecision.Trust;
+        Assert.True((await Test().TestAsync(Sftp())).Succeeded);
+        var confirms = false;
+        using var trustedHosts = new TrustedHostsSettingsViewModel(_knownHosts, _ => Task.FromResult(confirms),
+            new InlineDispatcher(), NullLogger<TrustedHostsSettingsViewModel>.Instance);
+
+        await trustedHosts.RemoveAsync(Assert.Single(trustedHosts.Hosts));
+        Assert.Single(_knownHosts.List());
+
+        confirms = true;
+        await trustedHosts.RemoveAsync(Assert.Single(trustedHosts.Hosts));
+        Assert.Empty(_knownHosts.List());
+        Assert.True(trustedHosts.HasNoHosts);
+    }
 }
 
 /// <summary>The host-key question answered as a person would in HostKeyDialog, through its view model.</summary>
