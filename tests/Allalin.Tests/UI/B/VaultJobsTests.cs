@@ -156,14 +156,6 @@ public sealed class VaultJobsTests : IDisposable
     }
 }
 
-/// <summary>Runs posted work at once, as the interface thread would.</summary>
-internal sealed class InlineDispatcher : IUiDispatcher
-{
-    public bool IsOnUiThread => true;
-
-    public void Post(Action action) => action();
-}
-
 /// <summary>
 /// The vault prompts answered as a person would in their dialogs: through RecoveryKeyViewModel and
 /// VaultUnlockViewModel, the view models those dialogs show.

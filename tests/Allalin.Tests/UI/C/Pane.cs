@@ -25,6 +25,8 @@ internal sealed class Pane : IAsyncDisposable
     private Pane(DataFolder data, TransferEngineOptions? options, IUiDispatcher? dispatcher)
     {
         Data = data;
+        // One interface thread for the pane and the drawer, as in the window.
+        dispatcher ??= new InlineDispatcher();
         Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
         Vault = CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath());
         Connections = new ConnectionRepository(data.Contexts);
@@ -56,11 +58,11 @@ internal sealed class Pane : IAsyncDisposable
         Janitor = new UploadSessionJanitor(Sessions, Protector, Sources, NullLogger<UploadSessionJanitor>.Instance);
         Recovery = new TransferRecovery(Queue, Engine, NullLogger<TransferRecovery>.Instance, crossConnection: Copies, files: Files);
         FileList = new FileListViewModel(Factory, Listings, Prompts, NullLogger<FileListViewModel>.Instance,
-            transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: dispatcher ?? new InlineDispatcher(),
+            transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: dispatcher,
             shareLinks: new ShareLinks(Factory, NullLogger<ShareLinks>.Instance),
             versionHistory: new VersionHistory(Factory, NullLogger<VersionHistory>.Instance));
         StoredBandwidth = new StoredTransferBandwidth(Bandwidth, new UiStateStore(data.Contexts));
-        Drawer = new TransferQueueViewModel(Transfers, dispatcher ?? new InlineDispatcher(), NullLogger<TransferQueueViewModel>.Instance, copies: Copies);
+        Drawer = new TransferQueueViewModel(Transfers, dispatcher, NullLogger<TransferQueueViewModel>.Instance, copies: Copies);
         Drawer.Attach();
     }
 

@@ -45,14 +45,17 @@ public sealed class QueueJobsTests : IAsyncLifetime
         return bytes;
     }
 
-    /// <summary>Uploads through the pane's Upload command and waits until the first bytes have gone.</summary>
+    /// <summary>
+    /// Uploads through the pane's Upload command and returns the row whose first bytes go first: the uploads share
+    /// one speed limit, which does not say which of them moves first.
+    /// </summary>
     private async Task<TransferQueueItemViewModel> StartUploadAsync(params string[] names)
     {
         _pane.Prompts.Uploads.Enqueue([.. names.Select(name => Path.Combine(_here, name))]);
         await _pane.FileList.UploadCommand.ExecuteAsync(null);
-        var row = _pane.Row(names[0]);
-        await Pane.UntilAsync(() => row.BytesTransferred > 0, "the upload to start");
-        return row;
+        var rows = names.Select(_pane.Row).ToList();
+        await Pane.UntilAsync(() => rows.Any(row => row.BytesTransferred > 0), "an upload to start");
+        return rows.First(row => row.BytesTransferred > 0);
     }
 
     [Fact]

@@ -11,11 +11,3 @@ public sealed class ProcessWideCollection
 {
     public const string Name = "UI D process-wide";
 }
-
-/// <summary>A dispatcher that runs what is posted at once, on the caller's thread.</summary>
-internal sealed class InlineDispatcher : Allalin.UI.IUiDispatcher
-{
-    public bool IsOnUiThread => true;
-
-    public void Post(Action action) => action();
-}
