@@ -46,17 +46,9 @@ namespace Allalin.UI.Views
             nameBlock.Bind(ToolTip.TipProperty, new Binding("Name"));
             textPanel.Children.Add(nameBlock);
 
-            var ownerBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-            ownerBlock.Classes.Add("caption");
-            ownerBlock.Classes.Add("muted");
-            ownerBlock.Bind(TextBlock.TextProperty, new Binding("Owner.Name"));
-            textPanel.Children.Add(ownerBlock);
+            textPanel.Children.Add(Caption("Owner.Name"));
 
-            var accessBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-            accessBlock.Classes.Add("caption");
-            accessBlock.Classes.Add("muted");
-            accessBlock.Bind(TextBlock.TextProperty, new Binding("AccessText"));
-            textPanel.Children.Add(accessBlock);
+            textPanel.Children.Add(Caption("AccessText"));
 
             return border;
         }
@@ -99,11 +91,7 @@ namespace Allalin.UI.Views
             nameBlock.Bind(ToolTip.TipProperty, new Binding("Name"));
             textPanel.Children.Add(nameBlock);
 
-            var ownerBlock = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-            ownerBlock.Classes.Add("caption");
-            ownerBlock.Classes.Add("muted");
-            ownerBlock.Bind(TextBlock.TextProperty, new Binding("Owner.Name"));
-            textPanel.Children.Add(ownerBlock);
+            textPanel.Children.Add(Caption("Owner.Name"));
 
             var countChip = new Border { Padding = new Thickness(5, 0, 5, 0), VerticalAlignment = VerticalAlignment.Top };
             Grid.SetColumn(countChip, 3);
