@@ -277,25 +277,9 @@ public sealed class ApplicationLogRecorder : IDisposable
         }
     }
 
-    private void FollowPlain(Action<EventHandler> subscribe, Action<EventHandler> unsubscribe, Action<object?, EventArgs> record)
-    {
-        EventHandler handler = (sender, args) =>
-        {
-            try
-            {
-                record(sender, args);
-            }
-            catch (Exception)
-            {
-                // As above.
-            }
-        };
-        subscribe(handler);
-        lock (_sync)
-        {
-            _unsubscribe.Add(() => unsubscribe(handler));
-        }
-    }
+    /// <summary>The same for a plain event, through the handler <see cref="Follow{T}"/> makes.</summary>
+    private void FollowPlain(Action<EventHandler> subscribe, Action<EventHandler> unsubscribe, Action<object?, EventArgs> record) =>
+        Follow<EventArgs>(handler => subscribe(handler.Invoke), handler => unsubscribe(handler.Invoke), record);
 
     private void Transfer(TransferEventArgs args, ApplicationLogSeverity severity, string eventCode, string what)
     {
