@@ -770,17 +770,22 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             return;
         }
 
+        if (session is null)
+        {
+            return;
+        }
+
         // The tab shown stays shown, unless the last run had one of these terminals on screen.
         var shown = SelectedTab;
         _restoring = true;
-        for (var index = 0; index < (session?.Terminals.Count ?? 0); index++)
+        for (var index = 0; index < session.Terminals.Count; index++)
         {
             // Local shells come back with the other tabs; each SSH shell connects in its own time.
-            if (Sidebar.AllConnections.FirstOrDefault(connection => connection.Id == session!.Terminals[index].ConnectionId) is { } node)
+            if (Sidebar.AllConnections.FirstOrDefault(connection => connection.Id == session.Terminals[index].ConnectionId) is { } node)
             {
                 var tab = OpenTerminal(node.ToActiveConnection());
                 _ = tab.StartAsync();
-                shown = index == session!.Selected ? tab : shown;
+                shown = index == session.Selected ? tab : shown;
             }
         }
 
