@@ -181,9 +181,10 @@ public sealed class ConnectionSharingService
     }
 
     /// <summary>
-    /// Brings a device's invitations in line with its grants: a Connection whose access changed is
-    /// offered again, one it lost is withdrawn. Reports whether every message reached the device;
-    /// an invitation that did not waits for the device to be found again.
+    /// Brings a device's invitations in line with its grants: a Connection whose access changed, or
+    /// whose access was never offered or has not reached the device yet, is offered again; one it
+    /// lost is withdrawn. Reports whether every message reached the device; an invitation that did
+    /// not waits for the device to be found again.
     /// </summary>
     public async Task<SharingDelivery> UpdateOffersAsync(
         TrustedDevice device,
@@ -200,7 +201,10 @@ public sealed class ConnectionSharingService
         {
             var now = await _authorizer.PermissionsAsync(peer, connectionId, cancellationToken).ConfigureAwait(false);
             var was = before.GetValueOrDefault(connectionId);
-            if (now == was)
+            // Access given elsewhere (Settings › Devices › Permissions) is unchanged by a share,
+            // yet the device has not been told of it until an invitation reached it.
+            if (now == was && (!now.Grants(SharingPermissions.Browse)
+                    || await OfferedAsync(peer, connectionId, cancellationToken).ConfigureAwait(false)))
                 continue;
 
             if (now.Grants(SharingPermissions.Browse))
@@ -218,6 +222,11 @@ public sealed class ConnectionSharingService
         Changed?.Invoke(this, EventArgs.Empty);
         return new SharingDelivery(device.DeviceId, delivered);
     }
+
+    /// <summary>Whether an invitation to <paramref name="connectionId"/> reached the device, or it answered one.</summary>
+    private async Task<bool> OfferedAsync(SharingPeer peer, Guid connectionId, CancellationToken cancellationToken)
+        => await _invitations.FindAsync(peer.DeviceId, connectionId, cancellationToken).ConfigureAwait(false) is { } invitation
+            && invitation.AppliesTo(peer) && invitation.State != SharingInvitationState.Pending;
 
     /// <summary>Sends every invitation still waiting to reach its device; returns how many arrived.</summary>
     public async Task<int> DeliverPendingAsync(CancellationToken cancellationToken = default)
