@@ -226,17 +226,21 @@ public static class AppServices
         services.AddSingleton<ISshHostKeyVerifier>(provider => provider.GetRequiredService<KnownHostsFile>());
         services.AddSingleton<HostKeyPrompts, DialogHostKeyPrompts>();
         services.AddSingleton<SshHostKeyTrust>();
-        // The factories wrap each other from the outside in: shared, then local, then vault. The
-        // vault factory sits innermost and is the only one that reaches credentials and host-key
-        // trust.
+        // The factories wrap each other from the outside in: shared, then shared with me, then
+        // local, then vault. The vault factory sits innermost and is the only one that reaches
+        // credentials and host-key trust; a Connection another device shares with this one is
+        // opened through that device instead.
         services.AddSingleton(provider => new SharedConnectionProviderFactory(
-            new LocalConnectionProviderFactory(new VaultConnectionProviderFactory(
-                provider.GetRequiredService<ICredentialStore>(),
-                provider.GetRequiredService<ILogger<VaultConnectionProviderFactory>>(),
-                provider.GetRequiredService<SshHostKeyTrust>(),
-                provider.GetRequiredService<ActivityLog>()),
-                provider.GetRequiredService<ConnectionRepository>(),
-                provider.GetRequiredService<ILogger<LocalConnectionProviderFactory>>()),
+            new SharedWithMeProviderFactory(
+                new LocalConnectionProviderFactory(new VaultConnectionProviderFactory(
+                    provider.GetRequiredService<ICredentialStore>(),
+                    provider.GetRequiredService<ILogger<VaultConnectionProviderFactory>>(),
+                    provider.GetRequiredService<SshHostKeyTrust>(),
+                    provider.GetRequiredService<ActivityLog>()),
+                    provider.GetRequiredService<ConnectionRepository>(),
+                    provider.GetRequiredService<ILogger<LocalConnectionProviderFactory>>()),
+                provider.GetRequiredService<SharedConnectionReferenceRepository>(),
+                provider.GetRequiredService<PairedDeviceLocator>()),
             credentials: provider.GetRequiredService<CredentialReadiness>()));
         // This is the same instance as SharedConnectionProviderFactory. The broker and the
         // provider caches ask for the concrete type, and both must see the cache that this
@@ -427,7 +431,8 @@ public static class AppServices
         services.AddSingleton(provider => new ConnectionTransferProviderSource(
             provider.GetRequiredService<ConnectionRepository>(),
             provider.GetRequiredService<SharedConnectionProviderFactory>().ForTransfers,
-            credentialReadiness: provider.GetRequiredService<CredentialReadiness>()));
+            credentialReadiness: provider.GetRequiredService<CredentialReadiness>(),
+            sharedWithMe: provider.GetRequiredService<SharedConnectionReferenceRepository>()));
         services.AddSingleton<ITransferProviderSource>(provider => provider.GetRequiredService<ConnectionTransferProviderSource>());
         // Invalidating through this one cache reaches both the transfer provider source and the
         // shared factory, so neither keeps a provider for a connection that has changed.
@@ -569,7 +574,8 @@ public static class AppServices
             provider.GetRequiredService<SharedConnectionAccessRepository>(),
             provider.GetRequiredService<PairedDeviceLocator>(),
             () => provider.GetRequiredService<ConnectionBrokerService>().OpenSessions,
-            provider.GetRequiredService<ConnectionSharingService>()));
+            provider.GetRequiredService<ConnectionSharingService>(),
+            provider.GetRequiredService<SharedConnectionInbox>()));
         services.AddTransient(provider => new SharedResourcesViewModel(
             provider.GetRequiredService<SharedResourcesReader>(),
             provider.GetRequiredService<IUiDispatcher>(),

@@ -24,6 +24,7 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
     private readonly TransferProviderReuseOptions _reuse;
     private readonly TimeProvider _clock;
     private readonly CredentialReadiness _credentials;
+    private readonly SharedConnectionReferenceRepository? _sharedWithMe;
     private readonly object _sync = new();
     private readonly Dictionary<Guid, Entry> _entries = [];
     private readonly CancellationTokenSource _shutdown = new();
@@ -44,8 +45,10 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
     /// <param name="credentialReadiness">Tells the source when the credentials its
     /// providers were built from stop being usable.
     /// <see langword="null"/> leaves the source with no opinion.</param>
+    /// <param name="sharedWithMe">The Connections other devices share with this one, which a Transfer
+    /// names by their reference's id; <see langword="null"/> leaves them out.</param>
     public ConnectionTransferProviderSource(ConnectionRepository connections, ConnectionProviderFactory providerFactory, TransferProviderReuseOptions? reuse = null, TimeProvider? timeProvider = null,
-        CredentialReadiness? credentialReadiness = null)
+        CredentialReadiness? credentialReadiness = null, SharedConnectionReferenceRepository? sharedWithMe = null)
     {
         ArgumentNullException.ThrowIfNull(connections);
         ArgumentNullException.ThrowIfNull(providerFactory);
@@ -57,6 +60,7 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
         _reuse.Validate();
         _clock = timeProvider ?? TimeProvider.System;
         _credentials = credentialReadiness ?? CredentialReadiness.AlwaysReady;
+        _sharedWithMe = sharedWithMe;
         // The shared ready instance never locks, so it is not subscribed to; Dispose still
         // unsubscribes, which does nothing when no handler was added.
         if (!ReferenceEquals(_credentials, CredentialReadiness.AlwaysReady))
@@ -93,7 +97,17 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
         // The Connection is looked up on every lease, so a deletion takes effect even while a
         // pooled provider for it is still open.
         Connection? connection = await _connections.FindConnectionAsync(connectionId, cancellationToken).ConfigureAwait(false);
-        if (connection is null)
+        ActiveConnection? active = connection is null
+            ? null
+            : new ActiveConnection(connection.Id, connection.ProviderType, connection.RootPath, ConnectionName.LabelFor(connection));
+        // A Connection shared with this device is opened through the device that owns it.
+        if (active is null && _sharedWithMe is not null
+            && await _sharedWithMe.FindAsync(connectionId, cancellationToken).ConfigureAwait(false) is { } reference)
+        {
+            active = SharedWithMeProviderFactory.ActiveConnectionFor(reference);
+        }
+
+        if (active is null)
         {
             // Any pooled provider is retired, so it cannot outlive the Connection it was built
             // for.
@@ -110,7 +124,7 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
             await _credentials.WaitUntilReadyAsync(cancellationToken).ConfigureAwait(false);
             try
             {
-                return await LeaseConnectedAsync(connection, cancellationToken).ConfigureAwait(false);
+                return await LeaseConnectedAsync(active, cancellationToken).ConfigureAwait(false);
             }
             catch (Exception) when (!_credentials.IsReady && !cancellationToken.IsCancellationRequested)
             {
@@ -120,17 +134,11 @@ public sealed class ConnectionTransferProviderSource : ITransferProviderSource, 
         }
     }
 
-    private async Task<ITransferProviderLease> LeaseConnectedAsync(Connection connection, CancellationToken cancellationToken)
+    private async Task<ITransferProviderLease> LeaseConnectedAsync(ActiveConnection active, CancellationToken cancellationToken)
     {
-        var active = new ActiveConnection(
-            connection.Id,
-            connection.ProviderType,
-            connection.RootPath,
-            ConnectionName.LabelFor(connection));
-
         // Provider types that are not reused get a provider of their own, which the lease disposes
         // when it is returned.
-        if (!_reuse.Reuses(connection.ProviderType))
+        if (!_reuse.Reuses(active.ProviderType))
         {
             return new Lease(await _providerFactory.ConnectAsync(active, cancellationToken).ConfigureAwait(false));
         }

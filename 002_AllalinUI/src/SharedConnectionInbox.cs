@@ -154,11 +154,8 @@ public sealed class SharedConnectionInbox
         return SharingInvitationResult.Declined;
     }
 
-    private async Task<SharedConnectionReference?> FindAsync(Guid referenceId, CancellationToken cancellationToken)
-    {
-        var references = await _references.ListAsync(cancellationToken).ConfigureAwait(false);
-        return references.FirstOrDefault(reference => reference.Id == referenceId);
-    }
+    private Task<SharedConnectionReference?> FindAsync(Guid referenceId, CancellationToken cancellationToken)
+        => _references.FindAsync(referenceId, cancellationToken);
 
     private async Task<ReadOnlyMemory<byte>> HandleInvitationAsync(DeviceRequest request, CancellationToken cancellationToken)
     {

@@ -24,6 +24,7 @@ public sealed class SharedResourcesReader
 
     /// <param name="owners">Finds the devices that own what is shared with this one, or null when none can be looked for.</param>
     /// <param name="openSessions">The sessions paired devices have open on this device's Connections now.</param>
+    /// <param name="inbox">Where invitations from other devices arrive, are withdrawn and answered.</param>
     public SharedResourcesReader(
         SharedConnectionReferenceRepository references,
         SharingGrantRepository grants,
@@ -34,7 +35,8 @@ public sealed class SharedResourcesReader
         SharedConnectionAccessRepository accessLog,
         PairedDeviceLocator? owners,
         Func<IReadOnlyList<SharedConnectionSessionInfo>> openSessions,
-        ConnectionSharingService sharing)
+        ConnectionSharingService sharing,
+        SharedConnectionInbox inbox)
     {
         ArgumentNullException.ThrowIfNull(references);
         ArgumentNullException.ThrowIfNull(grants);
@@ -45,6 +47,7 @@ public sealed class SharedResourcesReader
         ArgumentNullException.ThrowIfNull(accessLog);
         ArgumentNullException.ThrowIfNull(openSessions);
         ArgumentNullException.ThrowIfNull(sharing);
+        ArgumentNullException.ThrowIfNull(inbox);
         _references = references;
         _grants = grants;
         _invitations = invitations;
@@ -57,6 +60,7 @@ public sealed class SharedResourcesReader
         _sharing = sharing;
 
         _sharing.Changed += OnChanged;
+        inbox.Changed += OnChanged;
         _accessLog.Changed += OnChanged;
         _trusted.Changed += OnChanged;
         _grants.GrantsChanged += (_, _) => OnChanged(this, EventArgs.Empty);

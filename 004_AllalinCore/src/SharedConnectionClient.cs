@@ -189,6 +189,66 @@ public sealed class SharedConnectionClient
         }
     }
 
+    /// <summary>One item of a shared Connection, as the owner's storage describes it.</summary>
+    public async Task<StorageItem> DetailsAsync(Guid connectionId, string path, CancellationToken cancellationToken = default)
+    {
+        var reader = Read(await SendAsync(connectionId, ConnectionBrokerProtocol.Details,
+            Body(new SharingAccessRequest(SharingOperation.Browse, connectionId), writer => writer.WriteString(path)),
+            cancellationToken).ConfigureAwait(false));
+        var item = reader.ReadItem();
+        reader.EnsureEnd();
+        return item;
+    }
+
+    /// <summary>Makes a folder on a shared Connection.</summary>
+    public Task CreateFolderAsync(Guid connectionId, string path, CancellationToken cancellationToken = default)
+        => RequestAsync(new SharingAccessRequest(SharingOperation.CreateFolder, connectionId), ConnectionBrokerProtocol.CreateFolder,
+            writer => writer.WriteString(path), cancellationToken);
+
+    /// <summary>Gives an item of a shared Connection another name in the same folder.</summary>
+    public Task RenameAsync(Guid connectionId, string path, string name, CancellationToken cancellationToken = default)
+        => RequestAsync(new SharingAccessRequest(SharingOperation.Rename, connectionId), ConnectionBrokerProtocol.Rename,
+            writer =>
+            {
+                writer.WriteString(path);
+                writer.WriteString(name);
+            }, cancellationToken);
+
+    /// <summary>Moves an item to another place on the same shared Connection.</summary>
+    public Task MoveAsync(Guid connectionId, string sourcePath, string destinationPath, CancellationToken cancellationToken = default)
+        => RequestAsync(new SharingAccessRequest(SharingOperation.Move, connectionId), ConnectionBrokerProtocol.Move,
+            writer =>
+            {
+                writer.WriteString(sourcePath);
+                writer.WriteString(destinationPath);
+            }, cancellationToken);
+
+    /// <summary>Has the owner's storage copy a file to another place on the same shared Connection.</summary>
+    public Task CopyAsync(
+        Guid connectionId,
+        string sourcePath,
+        string destinationPath,
+        bool replaceExisting = false,
+        CancellationToken cancellationToken = default)
+        => RequestAsync(new SharingAccessRequest(SharingOperation.Copy, connectionId, replacesExisting: replaceExisting),
+            ConnectionBrokerProtocol.Copy,
+            writer =>
+            {
+                writer.WriteString(sourcePath);
+                writer.WriteString(destinationPath);
+            }, cancellationToken);
+
+    /// <summary>Deletes an item of a shared Connection.</summary>
+    public Task DeleteAsync(Guid connectionId, string path, CancellationToken cancellationToken = default)
+        => RequestAsync(new SharingAccessRequest(SharingOperation.Delete, connectionId), ConnectionBrokerProtocol.Delete,
+            writer => writer.WriteString(path), cancellationToken);
+
+    /// <summary>Sends one request whose Ok reply carries nothing more.</summary>
+    private async Task RequestAsync(
+        SharingAccessRequest request, string operation, Action<BrokerWriter> write, CancellationToken cancellationToken)
+        => Read(await SendAsync(request.ConnectionId, operation, Body(request, write), cancellationToken).ConfigureAwait(false))
+            .EnsureEnd();
+
     private async Task CloseQuietlyAsync(SharingAccessRequest request, Guid handle)
     {
         try

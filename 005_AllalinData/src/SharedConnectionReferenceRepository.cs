@@ -111,6 +111,18 @@ public class SharedConnectionReferenceRepository
         return reference;
     }
 
+    /// <summary>The stored reference with <paramref name="referenceId"/>, untracked; null when there is none.</summary>
+    public virtual async Task<SharedConnectionReference?> FindAsync(
+        Guid referenceId,
+        CancellationToken cancellationToken = default)
+    {
+        await using var context = _contextFactory.CreateDbContext();
+        return await context.SharedConnectionReferences
+            .AsNoTracking()
+            .FirstOrDefaultAsync(candidate => candidate.Id == referenceId, cancellationToken)
+            .ConfigureAwait(false);
+    }
+
     /// <summary>Every stored reference, untracked.</summary>
     public virtual async Task<IReadOnlyList<SharedConnectionReference>> ListAsync(
         CancellationToken cancellationToken = default)

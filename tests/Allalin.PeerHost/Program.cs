@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Serilog;
 using Allalin.Core;
 using Allalin.Data;
@@ -167,10 +166,11 @@ public static class Program
                 }
                 case "share":
                 {
+                    // A Custom role names its permissions after it, as "Custom Browse".
                     var device = (await Get<TrustedDeviceStore>().ListAsync(token)).First(device => device.Name == arguments[1]);
                     var deliveries = await Get<ConnectionSharingService>().ShareAsync(
                         await ConnectionIdAsync(arguments[0], token), [device], Enum.Parse<SharingRole>(arguments[2]),
-                        SharingPermissions.None, token);
+                        arguments.Length > 3 ? Enum.Parse<SharingPermissions>(arguments[3]) : SharingPermissions.None, token);
                     return deliveries.Single().Delivered ? "delivered" : "waiting";
                 }
                 case "stop-sharing":
@@ -181,8 +181,7 @@ public static class Program
                 }
                 case "shared-by-me":
                 {
-                    var reader = SharedResources();
-                    var byMe = await reader.ReadSharedByMeAsync(token);
+                    var byMe = await Get<SharedResourcesReader>().ReadSharedByMeAsync(token);
                     return string.Join(',', byMe.Resources.Select(resource =>
                         $"{resource.Name}:{string.Join('+', resource.Recipients.Select(recipient => $"{recipient.DeviceName}/{recipient.Status}"))}"));
                 }
@@ -199,24 +198,24 @@ public static class Program
                 }
                 case "shared-with-me":
                 {
-                    var withMe = await SharedResources().ReadSharedWithMeAsync(token);
+                    var withMe = await Get<SharedResourcesReader>().ReadSharedWithMeAsync(token);
                     return string.Join(',', withMe.Connections.Select(reference => $"{reference.Name}/{reference.State}"))
                         + $" waiting={withMe.InvitationsWaiting}";
                 }
                 case "list":
                 {
-                    var (client, reference) = await SharedAsync(arguments[0], token);
+                    await using var shared = await SharedAsync(arguments[0], token);
                     var names = new List<string>();
-                    await foreach (var item in client.ListAsync(reference.RemoteConnectionId, arguments.Length > 1 ? arguments[1] : "", token))
+                    await foreach (var item in shared.Provider.ListAsync(arguments.Length > 1 ? arguments[1] : "", token))
                         names.Add(item.Name);
                     return string.Join(',', names);
                 }
                 case "download":
                 {
-                    var (client, reference) = await SharedAsync(arguments[0], token);
+                    await using var shared = await SharedAsync(arguments[0], token);
                     using var file = new MemoryStream();
-                    await client.DownloadAsync(reference.RemoteConnectionId, arguments[1], file, cancellationToken: token);
-                    return Encoding.UTF8.GetString(file.ToArray());
+                    var received = await shared.Provider.DownloadAsync(arguments[1], file, cancellationToken: token);
+                    return received.IsSuccess ? Encoding.UTF8.GetString(file.ToArray()) : throw new IOException(received.ErrorMessage);
                 }
                 default:
                     throw new ArgumentException($"No command {command}.");
@@ -226,27 +225,16 @@ public static class Program
         private async Task<Guid> ConnectionIdAsync(string name, CancellationToken token)
             => (await Get<ConnectionRepository>().ListConnectionsAsync(token)).First(connection => connection.Name == name).Id;
 
-        /// <summary>The client for a Connection shared with this device, through its owner's device.</summary>
-        private async Task<(SharedConnectionClient Client, SharedConnectionReference Reference)> SharedAsync(string name, CancellationToken token)
+        /// <summary>
+        /// A Connection shared with this device, opened as its "Shared with me" entry opens it: through
+        /// the program's own provider factory, which reaches the owner's device.
+        /// </summary>
+        private async Task<ConnectionProvider> SharedAsync(string name, CancellationToken token)
         {
             // The last reference of that name, in whatever state: the owner's device decides what it may still do.
             var reference = (await Get<SharedConnectionReferenceRepository>().ListAsync(token))
                 .Last(reference => reference.Name == name);
-            var client = await Get<PairedDeviceLocator>().ClientForOwnerAsync(reference.OwnerDeviceId, token)
-                ?? throw new InvalidOperationException("The owner cannot be reached.");
-            return (client, reference);
+            return await Get<ConnectionProviderFactory>().ConnectAsync(SharedWithMeProviderFactory.ActiveConnectionFor(reference), token);
         }
-
-        private SharedResourcesReader SharedResources() => new(
-            Get<SharedConnectionReferenceRepository>(),
-            Get<SharingGrantRepository>(),
-            Get<SharingInvitationRepository>(),
-            Get<ConnectionRepository>(),
-            Get<TrustedDeviceStore>(),
-            Get<ILogger<SharedResourcesReader>>(),
-            Get<SharedConnectionAccessRepository>(),
-            Get<PairedDeviceLocator>(),
-            () => [],
-            Get<ConnectionSharingService>());
     }
 }

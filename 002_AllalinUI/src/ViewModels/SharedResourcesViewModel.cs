@@ -70,6 +70,9 @@ public sealed partial class SharedResourcesViewModel : ViewModelBase, IDisposabl
     /// <summary>Opens the sharing window for the chosen workspace.</summary>
     public Func<Guid, Task>? ManageWorkspace { get; set; }
 
+    /// <summary>Opens a Connection shared with this device in a tab.</summary>
+    public Action<ActiveConnection>? OpenConnection { get; set; }
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SharedWithMeToggleName))]
     public partial bool IsSharedWithMeExpanded { get; set; }
@@ -313,14 +316,14 @@ public sealed partial class SharedResourcesViewModel : ViewModelBase, IDisposabl
                     owner,
                     [.. workspaceGroup
                         .OrderBy(reference => reference.Name, StringComparer.CurrentCultureIgnoreCase)
-                        .Select(reference => new SharedConnectionEntryViewModel(reference, owner))]));
+                        .Select(reference => new SharedConnectionEntryViewModel(reference, owner, OpenCommandFor(reference)))]));
             }
 
             foreach (var reference in group
                          .Where(reference => !reference.RemoteWorkspaceId.HasValue)
                          .OrderBy(reference => reference.Name, StringComparer.CurrentCultureIgnoreCase))
             {
-                SharedWithMe.Add(new SharedConnectionEntryViewModel(reference, owner));
+                SharedWithMe.Add(new SharedConnectionEntryViewModel(reference, owner, OpenCommandFor(reference)));
             }
         }
 
@@ -372,6 +375,9 @@ public sealed partial class SharedResourcesViewModel : ViewModelBase, IDisposabl
         // feeds this property.
         OnPropertyChanged(nameof(ShowsNothingSharedByMe));
     }
+
+    private RelayCommand OpenCommandFor(SharedConnectionReference reference)
+        => new(() => OpenConnection?.Invoke(SharedWithMeProviderFactory.ActiveConnectionFor(reference)));
 
     private async Task ManageAsync(SharedByMeResource resource)
     {

@@ -199,6 +199,7 @@ public partial class SidebarViewModel : ViewModelBase, IConnectionNodeActions, I
             // through the same busy-flag and on-screen checks.
             sharedResources.ManageConnection = ManageSharedConnectionAsync;
             sharedResources.ManageWorkspace = ManageSharedWorkspaceAsync;
+            sharedResources.OpenConnection = connection => ConnectionOpenRequested?.Invoke(this, connection);
             sharedResources.PropertyChanged += OnSharedResourcesPropertyChanged;
         }
 

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Allalin.UI.ViewModels;
@@ -18,13 +19,20 @@ namespace Allalin.UI.Views
 
         /// <summary>
         /// A Connection another device shares with this one: whether its owner answers, its kind,
-        /// its name, and whose it is with what this device may do.
+        /// its name, and whose it is with what this device may do. A double-click or Enter opens it,
+        /// as they open a Connection in the tree.
         /// </summary>
         private static Control BuildSharedConnectionEntry()
         {
-            var border = new Border();
+            var border = new Border { Focusable = true };
             border.Classes.Add("sharedCard");
             border.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
+            border.DoubleTapped += (_, _) => (border.DataContext as SharedConnectionEntryViewModel)?.OpenCommand.Execute(null);
+            border.KeyDown += (_, args) =>
+            {
+                if (args.Key == Key.Enter && args.KeyModifiers == KeyModifiers.None)
+                    (border.DataContext as SharedConnectionEntryViewModel)?.OpenCommand.Execute(null);
+            };
 
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"), ColumnSpacing = 6 };
             border.Child = grid;

@@ -49,10 +49,16 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
         Assert.Equal("Reports/Active waiting=0", await _laptop.AskAsync("shared-with-me"));
         Assert.Equal($"Reports:{_laptop.Name}/Accepted", await _desk.AskAsync("shared-by-me"));
 
-        // The laptop browses and downloads through the desk, which holds the Connection's keys.
+        // The laptop browses and downloads through the desk, which holds the Connection's keys, with the
+        // provider its own factory opens for the Connection's "Shared with me" entry.
         Assert.Contains(_run, (await _laptop.AskAsync("list Reports")).Split(','));
         Assert.Equal("report.txt", await _laptop.AskAsync($"list Reports {_run}"));
         Assert.Equal("quarterly figures", await _laptop.AskAsync($"download Reports {_run}/report.txt"));
+
+        // Left only browsing, the laptop still lists the files; the desk refuses the download.
+        Assert.Equal("delivered", await _desk.AskAsync($"share Reports {_laptop.Name} Custom Browse"));
+        Assert.Equal("report.txt", await _laptop.AskAsync($"list Reports {_run}"));
+        Assert.Contains("refused", await _laptop.RefusedAsync($"download Reports {_run}/report.txt"));
 
         await _desk.AskAsync($"stop-sharing Reports {_laptop.Name}");
         Assert.Equal(" waiting=0", await _laptop.AskAsync("shared-with-me"));
