@@ -6,6 +6,7 @@ using Allalin.Core;
 using Allalin.Data;
 using Allalin.Security;
 using Allalin.UI;
+using Allalin.UI.ViewModels;
 
 namespace Allalin.PeerHost;
 
@@ -116,23 +117,17 @@ public static class Program
                     return string.Join(",", (await Get<TrustedDeviceStore>().ListAsync(token)).Select(device => device.Name + (arguments.Length > 0 ? "/" + device.DeviceId : "")));
                 case "add-connection":
                 {
-                    // An S3 Connection to the bucket named, on the storage of this namespace, its keys in the vault.
-                    var connections = Get<ConnectionRepository>();
-                    var workspaceId = await connections.FindFirstWorkspaceIdAsync(token)
-                        ?? await connections.AddWorkspaceAsync("Work", token);
-                    var connection = Connection.Create(ProviderType.AmazonS3, "vault", "");
-                    await connections.AddConnectionAsync(workspaceId, connection, token);
-                    await connections.UpdateDetailsAsync(connection.Id, connection.RootPath, arguments[0], token);
-                    await Get<ICredentialStore>().SaveAsync(connection.Id, new Dictionary<string, string>
-                    {
-                        ["AccessKey"] = "allalin",
-                        ["SecretKey"] = "allalin-secret",
-                        ["Bucket"] = arguments[1],
-                        ["ServiceUrl"] = "http://127.0.0.1:5000",
-                    }, token);
-                    // As StoredConnectionCreation does once a Connection is saved.
-                    await Get<INewConnectionSharing>().ShareNewConnectionAsync(connection.Id, CancellationToken.None);
-                    return connection.Id.ToString();
+                    // An S3 Connection to the bucket named, on the storage of this namespace, saved as the
+                    // Add connection wizard saves one: its keys in the vault.
+                    var created = await Get<IConnectionCreation>().CreateAsync(NewConnectionDetails.Create(ProviderType.AmazonS3, "",
+                        new Dictionary<string, string>
+                        {
+                            ["AccessKey"] = "allalin",
+                            ["SecretKey"] = "allalin-secret",
+                            ["Bucket"] = arguments[1],
+                            ["ServiceUrl"] = "http://127.0.0.1:5000",
+                        }, name: arguments[0]), token);
+                    return created.Succeeded ? created.ConnectionId.ToString()! : throw new InvalidOperationException(created.Message);
                 }
                 case "share-workspace":
                 {

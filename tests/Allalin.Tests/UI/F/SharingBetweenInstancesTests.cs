@@ -94,7 +94,7 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
         await _desk.AskAsync("add-connection Reports allalin-shared");
 
         Assert.Equal("delivered", await _desk.AskAsync($"share-workspace {_laptop.Name} ReadWrite"));
-        Assert.Equal("Reports/Browse, Download, Upload, CreateFolder, Rename, Move, Delete in Work",
+        Assert.Equal("Reports/Browse, Download, Upload, CreateFolder, Rename, Move, Delete in My Workspace",
             await _laptop.AskAsync("invitations"));
 
         // A Connection saved in the Workspace later is offered without anyone sharing it.
