@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Builds and starts the cloud stand-in (Program.cs: Google Drive, OneDrive/Graph, Dropbox, Cloud Storage, the
 # OAuth sign-in pages and the release document) in the background, has the system trust the certificate
-# authority it makes, maps the real host names to it in /etc/hosts, puts the xdg-open stand-in on PATH where
-# no xdg-open exists, and returns once the stand-in answers over HTTPS under those names.
+# authority it makes, maps the real host names to it in /etc/hosts, puts the xdg-open stand-in on PATH on a
+# machine without a desktop, and returns once the stand-in answers over HTTPS under those names.
 # Safe to run again: a stand-in that already answers is left running. `start.sh --restart` replaces it.
 # Needs root (port 443, /etc/hosts, the system's certificate store), curl and update-ca-certificates.
 set -euo pipefail
@@ -50,8 +50,9 @@ if ! cmp -s "$data/ca.crt" "$trusted"; then
   update-ca-certificates >/dev/null
 fi
 
-# Sign-in opens the browser through xdg-open; a headless machine without one gets the stand-in.
-if ! command -v xdg-open >/dev/null || grep -qs 'Stands in for xdg-open' "$(command -v xdg-open)"; then
+# Sign-in opens the browser through xdg-open; a machine without a desktop gets the stand-in, ahead of the
+# xdg-utils one that packages such as dunst bring, which finds no browser there.
+if [ -z "${XDG_CURRENT_DESKTOP:-}" ] || ! command -v xdg-open >/dev/null; then
   install -m 755 "$here/../xdg-open" /usr/local/bin/xdg-open
 fi
 
