@@ -33,11 +33,6 @@ public partial class ActivityWindow : Window
     /// </summary>
     private static readonly FuncTemplate<Panel?> ActivityItemsPanel = new(() => new VirtualizingStackPanel());
 
-    public ActivityWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The binding path resolves against each cell's DataContext, so a missing property leaves the
     /// cell blank instead of throwing.

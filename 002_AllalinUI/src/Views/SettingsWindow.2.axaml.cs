@@ -81,9 +81,9 @@ public partial class SettingsWindow : Window
             swatch.BorderThickness = new Thickness(1);
             swatch.Bind(Border.BorderBrushProperty, swatch.GetResourceObservable("SystemControlForegroundBaseLowBrush"));
             var swatchBrush = new SolidColorBrush();
-            // The swatch is the anchor, so "SwatchColor" resolves against the swatch's data
+            // The swatch is the source, so "SwatchColor" resolves against the swatch's data
             // context; the brush alone has no DataContext to bind through.
-            swatchBrush.Bind(SolidColorBrush.ColorProperty, new Binding("SwatchColor"), swatch);
+            swatchBrush.Bind(SolidColorBrush.ColorProperty, new Binding("DataContext.SwatchColor") { Source = swatch });
             swatch.Background = swatchBrush;
             panel.Children.Add(swatch);
 

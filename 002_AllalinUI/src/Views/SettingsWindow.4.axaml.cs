@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Allalin.Security;
 using Allalin.UI.ViewModels;
-using Allalin.UI.Services;
 using Microsoft.Extensions.Logging;
 
 namespace Allalin.UI.Views;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -23,6 +24,9 @@ public partial class SettingsWindow : Window
             this,
             () => SettingsTabs.ContainerFromIndex(Math.Max(0, SettingsTabs.SelectedIndex)));
         DialogKeyboard.CloseOnEscape(this);
+
+        // Each paired device is shown as its sharing card.
+        PairedDevicesList.ItemTemplate = new FuncDataTemplate<TrustedDeviceRowViewModel>((_, _) => BuildSharingCard());
     }
 
     /// <summary>Creates a titled settings window bound to the given view-model.</summary>

@@ -151,4 +151,23 @@ public partial class SettingsWindow : Window
 
         return card;
     }
+
+    /// <summary>One scope of the sharing panel: its access, and the access of each connection under it.</summary>
+    private static Control BuildSharingScopeRow()
+    {
+        var row = new StackPanel { Spacing = 4, Margin = new Thickness(0, 4, 0, 4) };
+        row.Children.Add(new SharingAccessEditor());
+
+        var connections = new ItemsControl
+        {
+            Margin = new Thickness(16, 0, 0, 0),
+            ItemTemplate = new FuncDataTemplate<SharingScopeRowViewModel>((_, _) =>
+                new SharingAccessEditor { Margin = new Thickness(0, 2, 0, 2) })
+        };
+        connections.Bind(ItemsControl.ItemsSourceProperty, new Binding("Connections"));
+        connections.Bind(AutomationProperties.NameProperty, new Binding("ConnectionsName"));
+        row.Children.Add(connections);
+
+        return row;
+    }
 }

@@ -133,13 +133,13 @@ public sealed class SettingsWindowTests : IDisposable
             await viewModel.Devices!.Loading;
 
             var row = Assert.Single(viewModel.Devices.Devices);
-            row.TogglePermissionsCommand.Execute(null);
+            row.ToggleSharingCommand.Execute(null);
             await row.PermissionsLoading!;
             Dispatcher.UIThread.RunJobs();
             Assert.Equal(2, settings.GetVisualDescendants().OfType<SharingAccessEditor>().Count(editor => editor.IsEffectivelyVisible));
-            var scope = Assert.Single(row.Permissions!.Scopes);
+            var scope = Assert.Single(row.Sharing!.Scopes);
             scope.SelectedRole = scope.RoleOptions.Single(option => option.Role == SharingRole.ReadOnly);
-            await row.Permissions.ApplyCommand.ExecuteAsync(null);
+            await row.Sharing.ApplyCommand.ExecuteAsync(null);
 
             var grant = Assert.Single(await services.GetRequiredService<SharingGrantRepository>().ListForDeviceAsync(
                 new SharingPeer(laptop.DeviceId, row.Device.PairedAt), TestContext.Current.CancellationToken));
