@@ -7,16 +7,16 @@ using Allalin.UI;
 using Allalin.UI.ViewModels;
 using Amazon.S3;
 using Amazon.S3.Model;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Allalin.Tests.UI.B;
 
 /// <summary>
 /// Adding a connection of every kind the wizard offers, from choosing its kind to opening it: AddConnectionViewModel
-/// over StoredConnectionCreation (the plan's caps, the vault), ProviderConnectionTest and BrowserConnectionSignIn,
-/// then the provider factory chain of AppServices (shared, local, vault). Each kind talks to its local server:
-/// moto, Azurite, sshd, vsftpd and the cloud stand-in.
+/// over what AppServices gives DialogAddConnectionPrompts (the connection creation with the plan's caps and the vault,
+/// the connection test, the sign-in), then AppServices' provider factory. The person answers the host-key question.
+/// Each kind talks to its local server: moto, Azurite, sshd, vsftpd and the cloud stand-in.
 /// </summary>
 [Collection(DataCollection.Name)]
 public sealed class AddConnectionJobsTests : IDisposable
@@ -24,10 +24,7 @@ public sealed class AddConnectionJobsTests : IDisposable
     private static readonly ProviderType[] BrowserKinds = [ProviderType.GoogleDrive, ProviderType.Dropbox, ProviderType.OneDrive];
 
     private readonly DataFolder _data = new();
-    private readonly CredentialVault _vault;
-    private readonly ConnectionRepository _connections;
-    private readonly PlanLimitEnforcer _limits;
-    private readonly SshHostKeyTrust _hostKeyTrust;
+    private readonly ServiceProvider _services;
 
     public AddConnectionJobsTests()
     {
@@ -37,11 +34,9 @@ public sealed class AddConnectionJobsTests : IDisposable
             Environment.SetEnvironmentVariable(BuiltInOAuthClients.EnvironmentNameFor(kind, "CLIENT_ID"), "allalin-test-" + kind);
         }
 
-        _vault = CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath());
-        _connections = new ConnectionRepository(_data.Contexts);
-        _limits = new PlanLimitEnforcer(_connections, FixedLicense.Free);
-        _hostKeyTrust = new SshHostKeyTrust(new KnownHostsFile(AppDataPaths.GetKnownHostsPath()),
-            new AnsweringHostKeyPrompts { Answer = HostKeyDecision.Trust }, NullLogger<SshHostKeyTrust>.Instance);
+        _services = new ServiceCollection().AddAllalinServices()
+            .AddSingleton<HostKeyPrompts>(new AnsweringHostKeyPrompts { Answer = HostKeyDecision.Trust })
+            .BuildServiceProvider();
     }
 
     public void Dispose()
@@ -51,24 +46,12 @@ public sealed class AddConnectionJobsTests : IDisposable
             Environment.SetEnvironmentVariable(BuiltInOAuthClients.EnvironmentNameFor(kind, "CLIENT_ID"), null);
         }
 
-        _limits.Dispose();
-        _vault.Dispose();
+        _services.Dispose();
         _data.Dispose();
     }
 
-    private AddConnectionViewModel Wizard() => new(
-        new StoredConnectionCreation(_connections, _vault.Store, NullLogger<StoredConnectionCreation>.Instance, limits: _limits),
-        ProviderConnectionTest.WithConnectivityCheck(NullLogger<ProviderConnectionTest>.Instance,
-            new ReachabilityAssessor(NetworkInterfaceConnectivityProbe.Instance), _hostKeyTrust),
-        NullLogger<AddConnectionViewModel>.Instance,
-        features: new LicensedFeatureGate(FixedLicense.Free),
-        signIn: new BrowserConnectionSignIn(NullLogger<BrowserConnectionSignIn>.Instance, BuiltInOAuthClients.FromThisBuild()));
-
-    private ConnectionProviderFactory Providers() => new SharedConnectionProviderFactory(
-        new LocalConnectionProviderFactory(
-            new VaultConnectionProviderFactory(_vault.Store, NullLogger<VaultConnectionProviderFactory>.Instance, _hostKeyTrust),
-            _connections, NullLogger<LocalConnectionProviderFactory>.Instance),
-        credentials: new CredentialReadiness(_vault));
+    /// <summary>The wizard with what DialogAddConnectionPrompts hands it from the container.</summary>
+    private AddConnectionViewModel Wizard() => ActivatorUtilities.CreateInstance<AddConnectionViewModel>(_services);
 
     [Theory]
     [InlineData(ProviderType.AmazonS3)]
@@ -103,9 +86,9 @@ public sealed class AddConnectionJobsTests : IDisposable
         await wizard.CreateCommand.ExecuteAsync(null);
         Assert.True(wizard.IsCreated, wizard.FailureMessage);
 
-        var saved = (await _connections.FindConnectionAsync(wizard.CreatedConnectionId!.Value, TestContext.Current.CancellationToken))!;
+        var saved = (await _services.GetRequiredService<ConnectionRepository>().FindConnectionAsync(wizard.CreatedConnectionId!.Value, TestContext.Current.CancellationToken))!;
         Assert.Equal(kind, saved.ProviderType);
-        await using var opened = await Providers().ConnectAsync(
+        await using var opened = await _services.GetRequiredService<ConnectionProviderFactory>().ConnectAsync(
             new ActiveConnection(saved.Id, saved.ProviderType, saved.RootPath, saved.Name ?? string.Empty), TestContext.Current.CancellationToken);
         await foreach (var _ in opened.Provider.ListAsync(string.Empty, TestContext.Current.CancellationToken))
         {

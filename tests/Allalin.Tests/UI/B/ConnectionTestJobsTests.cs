@@ -4,29 +4,38 @@ using Allalin.Providers;
 using Allalin.Tests.Data;
 using Allalin.UI;
 using Allalin.UI.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Allalin.Tests.UI.B;
 
 /// <summary>
-/// Testing a connection before it is saved (ProviderConnectionTest as AppServices makes it, with the reachability
-/// check and SshHostKeyTrust over the KnownHostsFile in the data folder), against the local sshd and vsftpd, and the
-/// host-key prompt that an SFTP server meets first.
+/// Testing a connection before it is saved (the ConnectionTest AppServices makes, with the reachability check and
+/// SshHostKeyTrust over the KnownHostsFile in the data folder), against the local sshd and vsftpd, and the host-key
+/// prompt that an SFTP server meets first, answered by the person.
 /// </summary>
 [Collection(DataCollection.Name)]
 public sealed class ConnectionTestJobsTests : IDisposable
 {
     private readonly DataFolder _data = new();
     private readonly AnsweringHostKeyPrompts _prompts = new();
-    private readonly KnownHostsFile _knownHosts = new(AppDataPaths.GetKnownHostsPath());
+    private readonly ServiceProvider _services;
 
-    public void Dispose() => _data.Dispose();
+    public ConnectionTestJobsTests() => _services = Services().BuildServiceProvider();
 
-    private ConnectionTest Test(IConnectivityProbe? probe = null) => ProviderConnectionTest.WithConnectivityCheck(
-        NullLogger<ProviderConnectionTest>.Instance,
-        new ReachabilityAssessor(probe ?? NetworkInterfaceConnectivityProbe.Instance),
-        new SshHostKeyTrust(_knownHosts, _prompts, NullLogger<SshHostKeyTrust>.Instance));
+    public void Dispose()
+    {
+        _services.Dispose();
+        _data.Dispose();
+    }
+
+    /// <summary>AppServices' registrations, with the person at the host-key prompt.</summary>
+    private IServiceCollection Services() => new ServiceCollection().AddAllalinServices().AddSingleton<HostKeyPrompts>(_prompts);
+
+    private ConnectionTest Test() => _services.GetRequiredService<ConnectionTest>();
+
+    private KnownHostsFile KnownHosts => _services.GetRequiredService<KnownHostsFile>();
 
     private static NewConnectionDetails Sftp(string password = "allalin-test-password") => NewConnectionDetails.Create(
         ProviderType.Sftp, string.Empty, new Dictionary<string, string>
@@ -52,7 +61,7 @@ public sealed class ConnectionTestJobsTests : IDisposable
         Assert.True(first.Succeeded, first.Message);
         Assert.True(second.Succeeded, second.Message);
         Assert.Equal([SshHostKeyStatus.New], _prompts.Asked);
-        Assert.True(Assert.Single(_knownHosts.List()).IsFor("127.0.0.1", 2222));
+        Assert.True(Assert.Single(KnownHosts.List()).IsFor("127.0.0.1", 2222));
     }
 
     [Fact]
@@ -63,20 +72,20 @@ public sealed class ConnectionTestJobsTests : IDisposable
         var result = await Test().TestAsync(Sftp());
 
         Assert.Equal(ConnectionTestOutcome.Failed, result.Outcome);
-        Assert.Empty(_knownHosts.List());
+        Assert.Empty(KnownHosts.List());
     }
 
     [Fact]
     public async Task A_changed_host_key_is_trusted_only_when_it_replaces_the_old_one()
     {
-        _knownHosts.Trust(SshHostKey.Create("127.0.0.1", 2222, "ssh-ed25519", [0, 0, 0, 11, .. "ssh-ed25519"u8, 0, 0, 0, 32, .. new byte[32]]));
+        KnownHosts.Trust(SshHostKey.Create("127.0.0.1", 2222, "ssh-ed25519", [0, 0, 0, 11, .. "ssh-ed25519"u8, 0, 0, 0, 32, .. new byte[32]]));
         _prompts.Answer = HostKeyDecision.Replace;
 
         var result = await Test().TestAsync(Sftp());
 
         Assert.True(result.Succeeded, result.Message);
         Assert.Equal([SshHostKeyStatus.Changed], _prompts.Asked);
-        Assert.DoesNotContain(_knownHosts.List(), key => key.KeyBase64.EndsWith("AAAA", StringComparison.Ordinal));
+        Assert.DoesNotContain(KnownHosts.List(), key => key.KeyBase64.EndsWith("AAAA", StringComparison.Ordinal));
     }
 
     [Theory]
@@ -96,7 +105,8 @@ public sealed class ConnectionTestJobsTests : IDisposable
     [Fact]
     public async Task A_computer_that_is_offline_is_told_so_rather_than_that_its_details_are_wrong()
     {
-        var result = await Test(new OfflineProbe()).TestAsync(Ftp("not the password"));
+        await using var offline = Services().AddSingleton<IConnectivityProbe>(new OfflineProbe()).BuildServiceProvider();
+        var result = await offline.GetRequiredService<ConnectionTest>().TestAsync(Ftp("not the password"));
 
         Assert.Equal(ProviderConnectionTest.OfflineText, result.Message);
     }
@@ -112,15 +122,15 @@ public sealed class ConnectionTestJobsTests : IDisposable
         _prompts.Answer = HostKeyDecision.Trust;
         Assert.True((await Test().TestAsync(Sftp())).Succeeded);
         var confirms = false;
-        using var trustedHosts = new TrustedHostsSettingsViewModel(_knownHosts, _ => Task.FromResult(confirms),
+        using var trustedHosts = new TrustedHostsSettingsViewModel(KnownHosts, _ => Task.FromResult(confirms),
             new InlineDispatcher(), NullLogger<TrustedHostsSettingsViewModel>.Instance);
 
         await trustedHosts.RemoveAsync(Assert.Single(trustedHosts.Hosts));
-        Assert.Single(_knownHosts.List());
+        Assert.Single(KnownHosts.List());
 
         confirms = true;
         await trustedHosts.RemoveAsync(Assert.Single(trustedHosts.Hosts));
-        Assert.Empty(_knownHosts.List());
+        Assert.Empty(KnownHosts.List());
         Assert.True(trustedHosts.HasNoHosts);
     }
 }

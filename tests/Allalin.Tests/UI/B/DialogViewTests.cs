@@ -9,6 +9,7 @@ using Allalin.Tests.Data;
 using Allalin.UI;
 using Allalin.UI.ViewModels;
 using Allalin.UI.Views;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -19,18 +20,24 @@ namespace Allalin.Tests.UI.B;
 public sealed class DialogViewTests : IDisposable
 {
     private readonly DataFolder _data = new();
+    private readonly ServiceProvider _services;
 
-    public void Dispose() => _data.Dispose();
+    public DialogViewTests()
+    {
+        Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
+        _services = AppServices.Build();
+    }
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        _data.Dispose();
+    }
 
     [AvaloniaFact]
     public void The_wizard_lists_every_kind_and_moves_on_to_the_chosen_kinds_fields()
     {
-        var store = EncryptedFileCredentialStore.OpenOrCreate(Path.Combine(_data.Path, "v.vault"), new byte[32]);
-        var connections = new ConnectionRepository(_data.Contexts);
-        var wizard = new AddConnectionViewModel(
-            new StoredConnectionCreation(connections, store, NullLogger<StoredConnectionCreation>.Instance),
-            ProviderConnectionTest.WithConnectivityCheck(NullLogger<ProviderConnectionTest>.Instance, new ReachabilityAssessor(NetworkInterfaceConnectivityProbe.Instance)),
-            NullLogger<AddConnectionViewModel>.Instance);
+        var wizard = ActivatorUtilities.CreateInstance<AddConnectionViewModel>(_services);
         var dialog = AddConnectionDialog.For(wizard);
         dialog.Show();
         Dispatcher.UIThread.RunJobs();
@@ -48,11 +55,9 @@ public sealed class DialogViewTests : IDisposable
     [AvaloniaFact]
     public async Task The_workspaces_dialog_lists_the_workspaces()
     {
-        var connections = new ConnectionRepository(_data.Contexts);
-        await connections.AddWorkspaceAsync("Projects");
-        var store = EncryptedFileCredentialStore.OpenOrCreate(Path.Combine(_data.Path, "v.vault"), new byte[32]);
-        var screen = new WorkspacesViewModel(new StoredWorkspaceManagement(connections, store, NullLogger<StoredWorkspaceManagement>.Instance),
-            new NoWorkspacePrompts(), NullLogger<WorkspacesViewModel>.Instance);
+        await _services.GetRequiredService<ConnectionRepository>().AddWorkspaceAsync("Projects");
+        var screen = new WorkspacesViewModel(_services.GetRequiredService<IWorkspaceManagement>(),
+            _services.GetRequiredService<WorkspacePrompts>(), NullLogger<WorkspacesViewModel>.Instance);
         await screen.LoadAsync();
         var dialog = WorkspacesDialog.For(screen);
         dialog.Show();
@@ -79,12 +84,5 @@ public sealed class DialogViewTests : IDisposable
 
         Assert.True(closed);
         Assert.Equal(HostKeyDecision.Trust, question.Decision);
-    }
-
-    private sealed class NoWorkspacePrompts : WorkspacePrompts
-    {
-        public override Task<bool> ManageWorkspacesAsync(CancellationToken cancellationToken = default) => Task.FromResult(false);
-
-        public override Task<bool> ConfirmDeleteAsync(string workspaceName, int connectionCount, CancellationToken cancellationToken = default) => Task.FromResult(false);
     }
 }

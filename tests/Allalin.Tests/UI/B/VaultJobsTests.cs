@@ -3,15 +3,16 @@ using Allalin.Security;
 using Allalin.Tests.Data;
 using Allalin.UI;
 using Allalin.UI.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Allalin.Tests.UI.B;
 
 /// <summary>
-/// The vault jobs of Settings › Security and the unlock at start, on the encrypted-file vault opened as AppServices
-/// opens it (ALLALIN_CREDENTIAL_STORE=file, in the data folder), through MasterPasswordSettingsViewModel,
-/// VaultUnlockAtStartup and VaultIdleLock.
+/// The vault jobs of Settings › Security and the unlock at start, on the encrypted-file vault AppServices opens
+/// (ALLALIN_CREDENTIAL_STORE=file, in the data folder), through MasterPasswordSettingsViewModel,
+/// VaultUnlockAtStartup and VaultIdleLock as AppServices joins them; the person answers the vault's prompts.
 /// </summary>
 [Collection(DataCollection.Name)]
 public sealed class VaultJobsTests : IDisposable
@@ -21,29 +22,42 @@ public sealed class VaultJobsTests : IDisposable
 
     private readonly DataFolder _data = new();
     private readonly AnsweringVaultPrompts _prompts = new();
-    private CredentialVault _vault;
+    private ServiceProvider _services;
 
     public VaultJobsTests()
     {
         Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
-        _vault = OpenVault();
+        _services = Start();
     }
 
     public void Dispose()
     {
-        _vault.Dispose();
+        _services.Dispose();
         _data.Dispose();
     }
 
-    private static CredentialVault OpenVault() =>
-        CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath());
+    /// <summary>One start of the program on the data folder.</summary>
+    private ServiceProvider Start() => new ServiceCollection().AddAllalinServices()
+        .AddSingleton<CredentialVaultPrompts>(_prompts)
+        .BuildServiceProvider();
 
-    private MasterPasswordSettingsViewModel Settings(VaultIdleLock? idleLock = null) =>
-        new(_vault, _prompts, new InlineDispatcher(), NullLogger<MasterPasswordSettingsViewModel>.Instance, idleLock);
+    private void Restart()
+    {
+        _services.Dispose();
+        _services = Start();
+    }
+
+    private T Service<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    private CredentialVault Vault => Service<CredentialVault>();
+
+    /// <summary>The Security section as Settings builds it, on this test's interface thread.</summary>
+    private MasterPasswordSettingsViewModel Settings() =>
+        ActivatorUtilities.CreateInstance<MasterPasswordSettingsViewModel>(_services, new InlineDispatcher());
 
     private async Task<MasterPasswordSettingsViewModel> WithMasterPasswordAsync()
     {
-        await _vault.Store.SaveAsync(Connection, new Dictionary<string, string> { ["Password"] = "secret" });
+        await Vault.Store.SaveAsync(Connection, new Dictionary<string, string> { ["Password"] = "secret" });
         var settings = Settings();
         settings.NewPassword = Password;
         settings.ConfirmPassword = Password;
@@ -58,16 +72,15 @@ public sealed class VaultJobsTests : IDisposable
         await WithMasterPasswordAsync();
         Assert.Equal(1, _prompts.RecoveryKeysShown);
 
-        _vault.Dispose();
-        _vault = OpenVault();
-        var atStart = new VaultUnlockAtStartup(_vault, _prompts, NullLogger<VaultUnlockAtStartup>.Instance);
+        Restart();
+        var atStart = Service<VaultUnlockAtStartup>();
         Assert.True(atStart.IsLocked);
 
         _prompts.UnlockWith = "wrong password";
         Assert.False(await atStart.PromptIfLockedAsync());
         _prompts.UnlockWith = Password;
         Assert.True(await atStart.PromptIfLockedAsync());
-        Assert.Equal("secret", (await _vault.Store.GetAsync(Connection))!["Password"]);
+        Assert.Equal("secret", (await Vault.Store.GetAsync(Connection))!["Password"]);
     }
 
     [Fact]
@@ -102,7 +115,7 @@ public sealed class VaultJobsTests : IDisposable
         settings.ConfirmPassword = "a new long password";
         await settings.ChangeCommand.ExecuteAsync(null);
         Assert.Equal(MasterPasswordSettingsViewModel.ChangedText, settings.StatusMessage);
-        Assert.True((await _vault.EncryptedFileStore!.VerifyMasterPasswordAsync("a new long password")).Succeeded);
+        Assert.True((await Vault.EncryptedFileStore!.VerifyMasterPasswordAsync("a new long password")).Succeeded);
     }
 
     [Fact]
@@ -116,9 +129,9 @@ public sealed class VaultJobsTests : IDisposable
 
         Assert.Equal(MasterPasswordSettingsViewModel.RotatedText, settings.StatusMessage);
         Assert.NotEqual(first, _prompts.LastRecoveryKey);
-        Assert.True(await _vault.EncryptedFileStore!.LockAsync());
-        Assert.False((await _vault.EncryptedFileStore.UnlockWithRecoveryKeyAsync(first!)).IsUnlocked);
-        Assert.True((await _vault.EncryptedFileStore.UnlockWithRecoveryKeyAsync(_prompts.LastRecoveryKey!)).IsUnlocked);
+        Assert.True(await Vault.EncryptedFileStore!.LockAsync());
+        Assert.False((await Vault.EncryptedFileStore.UnlockWithRecoveryKeyAsync(first!)).IsUnlocked);
+        Assert.True((await Vault.EncryptedFileStore.UnlockWithRecoveryKeyAsync(_prompts.LastRecoveryKey!)).IsUnlocked);
     }
 
     [Fact]
@@ -130,27 +143,25 @@ public sealed class VaultJobsTests : IDisposable
         await settings.RemoveMasterPasswordCommand.ExecuteAsync(null);
 
         Assert.Equal(MasterPasswordState.NotSet, settings.State);
-        _vault.Dispose();
-        _vault = OpenVault();
-        Assert.False(_vault.EncryptedFileStore!.IsLocked);
-        Assert.Equal("secret", (await _vault.Store.GetAsync(Connection))!["Password"]);
+        Restart();
+        Assert.False(Vault.EncryptedFileStore!.IsLocked);
+        Assert.Equal("secret", (await Vault.Store.GetAsync(Connection))!["Password"]);
     }
 
     [Fact]
     public async Task Lock_now_locks_the_vault_and_the_lock_after_choice_is_kept_for_the_next_start()
     {
         await WithMasterPasswordAsync();
-        var uiState = new UiStateStore(_data.Contexts);
-        using var idleLock = new VaultIdleLock(_vault, uiState, NullLogger<VaultIdleLock>.Instance);
-        var settings = Settings(idleLock);
+        var settings = Settings();
 
         settings.SelectedLockAfter = settings.LockAfterChoices.First(choice => choice.LockAfter == TimeSpan.FromMinutes(5));
         await settings.LockAfterWritesInFlight;
         await settings.LockNowCommand.ExecuteAsync(null);
 
         Assert.Equal(MasterPasswordState.Locked, settings.State);
-        Assert.True(_vault.EncryptedFileStore!.IsLocked);
-        using var nextStart = new VaultIdleLock(_vault, uiState, NullLogger<VaultIdleLock>.Instance);
+        Assert.True(Vault.EncryptedFileStore!.IsLocked);
+        Restart();
+        var nextStart = Service<VaultIdleLock>();
         await nextStart.LoadAsync();
         Assert.Equal(TimeSpan.FromMinutes(5), nextStart.LockAfter);
     }
