@@ -139,13 +139,15 @@ public class App : Application
         onOpened = async (_, _) =>
         {
             window.Opened -= onOpened;
+            // The earlier runs' history is drawn as the window opens, while the question below may
+            // still wait for the vault.
+            _ = viewModel.TransferQueue.RestoreHistoryAsync();
             try
             {
-                // Only a cancelled answer brings the history back, reloading at most 500 entries
-                // into the transfer queue.
+                // A cancelled answer has made the interrupted Transfers history too, so it is read again.
                 if (await interrupted.AskAndApplyAsync() == InterruptedTransfersOutcome.Cancelled)
                 {
-                    await viewModel.TransferQueue.RestoreHistoryAsync(500);
+                    await viewModel.TransferQueue.RestoreHistoryAsync();
                 }
             }
             catch (Exception)

@@ -66,6 +66,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     {
         Sidebar = sidebar;
         TransferQueue = transferQueue;
+        // The drawer follows the queue from the window's first moment; its history comes once the window is up.
+        TransferQueue.Attach();
         NotificationCenter = notificationCenter;
         UpdateBanner = updateBanner;
         _activeContext = activeContext;
@@ -855,6 +857,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             tab.Dispose();
         }
 
+        TransferQueue.Dispose();
         Dashboard.Dispose();
         Snippets.Dispose();
         TerminalSnippets.Dispose();
