@@ -19,7 +19,7 @@ public sealed class ContentWindowTests
     [AvaloniaFact]
     public async Task A_folder_is_made_from_the_toolbar_and_a_queued_delete_is_stopped_from_its_row()
     {
-        var pane = Pane.Open(dispatcher: AvaloniaUiDispatcher.Instance);
+        var pane = Pane.Open(AvaloniaUiDispatcher.Instance);
         try
         {
             var (sftp, disk) = await pane.SftpFolderAsync();
@@ -27,8 +27,7 @@ public sealed class ContentWindowTests
             await pane.PutAsync(sftp, "keep/a.txt", "a");
             await pane.PutAsync(sftp, "keep/b.txt", "b");
             await pane.FileList.ShowAsync(sftp);
-            using var content = new ContentViewModel(new ActiveContext(), pane.FileList);
-            var view = new ContentView { DataContext = content };
+            var view = new ContentView { DataContext = pane.Content };
             var window = new Window { Content = view, Width = 1000, Height = 600 };
             window.Show();
             var rows = view.FindControl<ListBox>("FileRows")!;

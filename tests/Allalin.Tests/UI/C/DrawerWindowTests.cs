@@ -20,7 +20,7 @@ public sealed class DrawerWindowTests
     [AvaloniaFact]
     public async Task A_failed_download_is_retried_and_cleared_from_the_drawer_window()
     {
-        var pane = Pane.Open(dispatcher: AvaloniaUiDispatcher.Instance);
+        var pane = Pane.Open(AvaloniaUiDispatcher.Instance);
         try
         {
             var (sftp, disk) = await pane.SftpFolderAsync();
@@ -29,10 +29,11 @@ public sealed class DrawerWindowTests
             await pane.FileList.ShowAsync(sftp);
             File.Delete(Path.Combine(disk, "lost.txt"));
 
+            // The main window's own drawer, which the window draws and nobody else sets up.
             var drawer = pane.Drawer;
-            var view = new TransferQueueDrawer { DataContext = drawer };
-            var window = new Window { Content = view, Width = 900, Height = 400 };
+            var window = new MainWindow { DataContext = pane.Shell };
             window.Show();
+            var view = window.GetVisualDescendants().OfType<TransferQueueDrawer>().Single();
 
             pane.Prompts.Folders.Enqueue(Path.Combine(here, "lost.txt"));
             await pane.FileList.DownloadAsync(Assert.Single(pane.FileList.Items));
@@ -60,13 +61,13 @@ public sealed class DrawerWindowTests
     [AvaloniaFact]
     public async Task A_download_a_shutdown_cut_off_is_resumed_from_the_dialog_at_the_next_start()
     {
-        var quickShutdown = TransferEngineOptions.Create(shutdownTimeout: TimeSpan.FromMilliseconds(200));
-        var pane = Pane.Open(quickShutdown, AvaloniaUiDispatcher.Instance);
+        var pane = Pane.Open(AvaloniaUiDispatcher.Instance);
         try
         {
             var (sftp, _) = await pane.SftpFolderAsync();
             var here = pane.LocalFolder("here");
-            var bytes = new byte[512 * 1024];
+            // Too slow to finish in the grace period a shutdown gives running transfers.
+            var bytes = new byte[1536 * 1024];
             Random.Shared.NextBytes(bytes);
             await using (var provider = await pane.Factory.ConnectAsync(sftp))
             {
@@ -80,13 +81,11 @@ public sealed class DrawerWindowTests
             await Until(() => pane.Transfers.GetStatuses().Single().BytesTransferred > 0);
             var data = pane.Data;
             await pane.DisposeAsync();
-            pane = Pane.Reopen(data, quickShutdown);
-
             var owner = new Window();
             owner.Show();
-            var startup = new InterruptedTransfersAtStartup(pane.Recovery, new ClickingResume(owner),
-                Microsoft.Extensions.Logging.Abstractions.NullLogger<InterruptedTransfersAtStartup>.Instance);
-            Assert.Equal(InterruptedTransfersOutcome.Resumed, await startup.AskAndApplyAsync());
+            pane = Pane.Reopen(data, new ClickingResume(owner));
+
+            Assert.Equal(InterruptedTransfersOutcome.Resumed, await pane.Service<InterruptedTransfersAtStartup>().AskAndApplyAsync());
             await Until(() => File.Exists(Path.Combine(here, "film.bin")));
 
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(here, "film.bin")));

@@ -108,31 +108,11 @@ public sealed class MoreFileJobsTests : IAsyncLifetime
     [Fact]
     public async Task A_path_is_copied_to_the_system_clipboard()
     {
-        var clipboard = new RecordingClipboard();
-        var pane = new FileListViewModel(_pane.Factory, _pane.Listings, _pane.Prompts,
-            Microsoft.Extensions.Logging.Abstractions.NullLogger<FileListViewModel>.Instance, systemClipboard: clipboard);
-        await using (pane)
-        {
-            await _pane.PutAsync(_sftp, "where.txt", "w");
-            await pane.ShowAsync(_sftp);
+        await _pane.PutAsync(_sftp, "where.txt", "w");
+        await _pane.FileList.ShowAsync(_sftp);
 
-            await pane.CopyPathAsync(Assert.Single(pane.Items));
+        await _pane.FileList.CopyPathAsync(Row("where.txt"));
 
-            Assert.Equal(Pane.Below(_sftp, "where.txt"), clipboard.Text);
-        }
-    }
-
-    private sealed class RecordingClipboard : SystemClipboard
-    {
-        public string? Text { get; private set; }
-
-        public override Task<bool> SetTextAsync(string text, CancellationToken cancellationToken = default)
-        {
-            Text = text;
-            return Task.FromResult(true);
-        }
-
-        public override Task<IReadOnlyList<string>> GetLocalFilePathsAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult<IReadOnlyList<string>>([]);
+        Assert.Equal(Pane.Below(_sftp, "where.txt"), _pane.Clipboard.Text);
     }
 }

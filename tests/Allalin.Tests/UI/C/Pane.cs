@@ -1,92 +1,60 @@
 using Allalin.Core;
 using Allalin.Data;
 using Allalin.Providers;
-using Allalin.Resilience;
 using Allalin.Security;
 using Allalin.Tests.Data;
-using Allalin.Tests.UI.B;
 using Allalin.UI;
 using Allalin.UI.ViewModels;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Allalin.Tests.UI.C;
 
 /// <summary>
-/// A file pane and the transfer queue joined as AppServices joins them: the encrypted-file vault in a
-/// temporary data folder, the shared, local and vault provider factories, the cached listings, the
-/// TransferEngine behind its queue controller with the database's state store, upload sessions and the
-/// retry runner, copies across Connections, recovery, share links and version history.
+/// A file pane and the transfer drawer as the program has them: the services AppServices joins on a temporary data
+/// folder with the encrypted-file vault, the drawer the main window's view model holds, and a pane made the way the
+/// window makes one for each tab. Only the person is stood in for: the pane's questions are answered and the system
+/// clipboard is a note.
 /// </summary>
 internal sealed class Pane : IAsyncDisposable
 {
     public const string SftpHost = "127.0.0.1";
     public const int SftpPort = 2222;
 
-    private Pane(DataFolder data, TransferEngineOptions? options, IUiDispatcher? dispatcher)
+    private Pane(DataFolder data, IUiDispatcher? dispatcher, InterruptedTransferPrompts? interrupted)
     {
         Data = data;
-        // One interface thread for the pane and the drawer, as in the window.
-        dispatcher ??= new InlineDispatcher();
         Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
-        Vault = CredentialVault.Open(AppDataPaths.GetCredentialVaultPath(), AppDataPaths.GetCredentialVaultKeyPath());
-        Connections = new ConnectionRepository(data.Contexts);
-        KnownHosts = new KnownHostsFile(AppDataPaths.GetKnownHostsPath());
-        var trust = new SshHostKeyTrust(KnownHosts, new AnsweringHostKeyPrompts { Answer = HostKeyDecision.Trust }, NullLogger<SshHostKeyTrust>.Instance);
-        Factory = new SharedConnectionProviderFactory(new LocalConnectionProviderFactory(
-            new VaultConnectionProviderFactory(Vault.Store, NullLogger<VaultConnectionProviderFactory>.Instance, trust),
-            Connections,
-            NullLogger<LocalConnectionProviderFactory>.Instance));
-        Listings = new CachedListingService(Factory, new CachedStorageItemStore(data.Contexts), NullLogger<CachedListingService>.Instance);
-        Queue = new TransferQueueRepository(data.Contexts);
-        Sessions = new UploadSessionRepository(data.Contexts);
-        Protector = new UploadSessionProtector(Vault.Store);
-        Files = new LocalTransferFileStore();
-        Sources = new ConnectionTransferProviderSource(Connections, Factory.ForTransfers);
-        var policy = new RetryPolicy(new ReachabilityAssessor(NetworkInterfaceConnectivityProbe.Instance));
-        Engine = new TransferEngine(
-            Sources,
-            Files,
-            options: options,
-            stateStore: new TransferQueueStateStore(Queue),
-            retryPolicy: policy,
-            retryRunner: new PollyTransferRetryRunner(policy, new ConnectivityGate(NetworkInterfaceConnectivityProbe.Instance, policy.Options.OfflineRecheckInterval)),
-            uploadSessions: new ProtectedUploadSessionStore(Sessions, Protector),
-            bandwidth: Bandwidth);
-        Transfers = new TransferEngineQueueController(Engine, queueRepository: Queue);
-        Copies = new CrossConnectionTransfers(Transfers, AppDataPaths.GetTransferStagingDirectory(),
-            NullLogger<CrossConnectionTransfers>.Instance, Listings, Queue);
-        Janitor = new UploadSessionJanitor(Sessions, Protector, Sources, NullLogger<UploadSessionJanitor>.Instance);
-        Recovery = new TransferRecovery(Queue, Engine, NullLogger<TransferRecovery>.Instance, crossConnection: Copies, files: Files);
-        FileList = new FileListViewModel(Factory, Listings, Prompts, NullLogger<FileListViewModel>.Instance,
-            transfers: Transfers, clipboard: new StorageClipboard(), crossConnection: Copies, dispatcher: dispatcher,
-            shareLinks: new ShareLinks(Factory, NullLogger<ShareLinks>.Instance),
-            versionHistory: new VersionHistory(Factory, NullLogger<VersionHistory>.Instance));
-        StoredBandwidth = new StoredTransferBandwidth(Bandwidth, new UiStateStore(data.Contexts));
-        Drawer = new TransferQueueViewModel(Transfers, dispatcher, NullLogger<TransferQueueViewModel>.Instance, copies: Copies);
-        Drawer.Attach();
+        var services = AppServices.AddAllalinServices(new ServiceCollection())
+            // One interface thread for the pane and the drawer, as in the window.
+            .AddSingleton<IUiDispatcher>(dispatcher ?? new InlineDispatcher())
+            .AddSingleton<FileActionPrompts>(Prompts)
+            .AddSingleton<SystemClipboard>(Clipboard);
+        if (interrupted is not null)
+        {
+            services.AddSingleton(interrupted);
+        }
+
+        Services = services.BuildServiceProvider();
+        Shell = Service<MainViewModel>();
+        Content = Service<Func<ContentViewModel>>()();
     }
 
     public DataFolder Data { get; }
-    public CredentialVault Vault { get; }
-    public ConnectionRepository Connections { get; }
-    public KnownHostsFile KnownHosts { get; }
-    public SharedConnectionProviderFactory Factory { get; }
-    public CachedListingService Listings { get; }
-    public TransferQueueRepository Queue { get; }
-    public UploadSessionRepository Sessions { get; }
-    public UploadSessionProtector Protector { get; }
-    public UploadSessionJanitor Janitor { get; }
-    public LocalTransferFileStore Files { get; }
-    public ConnectionTransferProviderSource Sources { get; }
-    public TransferBandwidth Bandwidth { get; } = new();
-    public StoredTransferBandwidth StoredBandwidth { get; }
-    public TransferEngine Engine { get; }
-    public TransferEngineQueueController Transfers { get; }
-    public CrossConnectionTransfers Copies { get; }
-    public TransferRecovery Recovery { get; }
+    public ServiceProvider Services { get; }
+    public MainViewModel Shell { get; }
+    public ContentViewModel Content { get; }
+    public FileListViewModel FileList => Content.FileList;
+    public TransferQueueViewModel Drawer => Shell.TransferQueue;
     public AnsweringFilePrompts Prompts { get; } = new();
-    public FileListViewModel FileList { get; }
-    public TransferQueueViewModel Drawer { get; }
+    public RecordingClipboard Clipboard { get; } = new();
+    public SharedConnectionProviderFactory Factory => Service<SharedConnectionProviderFactory>();
+    public TransferBandwidth Bandwidth => Service<TransferBandwidth>();
+    public StoredTransferBandwidth StoredBandwidth => Service<StoredTransferBandwidth>();
+    public TransferEngine Engine => Service<TransferEngine>();
+    public TransferQueueController Transfers => Service<TransferQueueController>();
+    public CrossConnectionTransfers Copies => Service<CrossConnectionTransfers>();
+
+    public T Service<T>() where T : notnull => Services.GetRequiredService<T>();
 
     /// <summary>Waits for the pane's own background work: browses, row read-backs, removals and follow-ups.</summary>
     public async Task SettleAsync()
@@ -159,20 +127,23 @@ internal sealed class Pane : IAsyncDisposable
 
     /// <summary>A pane on a fresh data folder.</summary>
     /// <remarks>A pane shown in a window takes the window's dispatcher, so rows change on its thread.</remarks>
-    public static Pane Open(TransferEngineOptions? options = null, IUiDispatcher? dispatcher = null) => new(new DataFolder(), options, dispatcher);
+    public static Pane Open(IUiDispatcher? dispatcher = null) => new(new DataFolder(), dispatcher, null);
 
-    /// <summary>The same data folder as the program finds it at its next start: a new vault, engine and pane.</summary>
-    public static Pane Reopen(DataFolder data, TransferEngineOptions? options = null)
+    /// <summary>
+    /// The same data folder as the program finds it at its next start: new services and pane, the question about
+    /// interrupted transfers answered by <paramref name="interrupted"/>.
+    /// </summary>
+    public static Pane Reopen(DataFolder data, InterruptedTransferPrompts? interrupted = null)
     {
         data.Restart();
-        return new Pane(data, options, null);
+        return new Pane(data, null, interrupted);
     }
 
     /// <summary>A Connection to the test sshd, its password in the vault, rooted in <paramref name="root"/> of the test account's home.</summary>
     public async Task<ActiveConnection> SftpAsync(string root)
     {
         var line = File.ReadAllText("/tmp/allalin-sshd/host_ed25519.pub").Split(' ');
-        KnownHosts.Trust(SshHostKey.FromBase64(SftpHost, SftpPort, line[0], line[1]));
+        Service<KnownHostsFile>().Trust(SshHostKey.FromBase64(SftpHost, SftpPort, line[0], line[1]));
         return await AddAsync(Connection.Create(ProviderType.Sftp, "sftp", root), new()
         {
             ["Host"] = SftpHost, ["Port"] = SftpPort.ToString(), ["Username"] = "allalintest",
@@ -306,25 +277,35 @@ internal sealed class Pane : IAsyncDisposable
 
     private async Task<ActiveConnection> AddAsync(Connection connection, Dictionary<string, string> values)
     {
-        var workspaces = await Connections.ListWorkspacesAsync();
-        var workspace = workspaces.Count > 0 ? workspaces[0].Id : await Connections.AddWorkspaceAsync("Work");
-        await Connections.AddConnectionAsync(workspace, connection);
-        await Vault.Store.SaveAsync(connection.Id, values);
+        var connections = Service<ConnectionRepository>();
+        var workspaces = await connections.ListWorkspacesAsync();
+        var workspace = workspaces.Count > 0 ? workspaces[0].Id : await connections.AddWorkspaceAsync("Work");
+        await connections.AddConnectionAsync(workspace, connection);
+        await Service<ICredentialStore>().SaveAsync(connection.Id, values);
         return new ActiveConnection(connection.Id, connection.ProviderType, connection.RootPath, connection.ProviderType.ToString());
     }
 
     public async ValueTask DisposeAsync()
     {
-        Drawer.Dispose();
-        await FileList.DisposeAsync();
-        Copies.Dispose();
-        Transfers.Dispose();
-        await Engine.DisposeAsync();
-        Sources.Dispose();
-        await Factory.DisposeAsync();
-        Listings.Dispose();
-        Vault.Dispose();
+        Shell.Dispose();
+        await Content.DisposeAsync();
+        await Services.DisposeAsync();
     }
+}
+
+/// <summary>The system clipboard, kept as a note of the text last put on it.</summary>
+internal sealed class RecordingClipboard : SystemClipboard
+{
+    public string? Text { get; private set; }
+
+    public override Task<bool> SetTextAsync(string text, CancellationToken cancellationToken = default)
+    {
+        Text = text;
+        return Task.FromResult(true);
+    }
+
+    public override Task<IReadOnlyList<string>> GetLocalFilePathsAsync(CancellationToken cancellationToken = default) =>
+        Task.FromResult<IReadOnlyList<string>>([]);
 }
 
 /// <summary>The file pane's questions, answered as a person would, in the order the test queues them.</summary>

@@ -181,10 +181,7 @@ public sealed class QueueJobsTests : IAsyncLifetime
     public async Task A_download_cut_off_by_a_shutdown_carries_on_after_the_next_start()
     {
         // A shutdown gives running transfers a grace period to finish; this one is too slow for it.
-        var quickShutdown = TransferEngineOptions.Create(shutdownTimeout: TimeSpan.FromMilliseconds(200));
-        await _pane.DisposeAsync();
-        _pane = Pane.Reopen(_pane.Data, quickShutdown);
-        var bytes = new byte[768 * 1024];
+        var bytes = new byte[1536 * 1024];
         Random.Shared.NextBytes(bytes);
         await using (var provider = await _pane.Factory.ConnectAsync(_sftp))
         {
@@ -202,11 +199,9 @@ public sealed class QueueJobsTests : IAsyncLifetime
         await _pane.DisposeAsync();
         Assert.False(File.Exists(Path.Combine(_here, "movie.bin")));
 
-        _pane = Pane.Reopen(data);
         var prompts = new AnsweringInterruptedPrompts(InterruptedTransfersDecision.Resume);
-        var startup = new InterruptedTransfersAtStartup(_pane.Recovery, prompts,
-            Microsoft.Extensions.Logging.Abstractions.NullLogger<InterruptedTransfersAtStartup>.Instance);
-        var outcome = await startup.AskAndApplyAsync(TestContext.Current.CancellationToken);
+        _pane = Pane.Reopen(data, prompts);
+        var outcome = await _pane.Service<InterruptedTransfersAtStartup>().AskAndApplyAsync(TestContext.Current.CancellationToken);
         await _pane.DrainAsync();
 
         Assert.Equal(InterruptedTransfersOutcome.Resumed, outcome);

@@ -1,7 +1,6 @@
 using Allalin.Core;
 using Allalin.Tests.Data;
 using Allalin.UI;
-using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Allalin.Tests.UI.C;
@@ -14,7 +13,6 @@ namespace Allalin.Tests.UI.C;
 public sealed class UploadSessionTests : IAsyncLifetime
 {
     private const int Length = 12 * 1024 * 1024;
-    private static readonly TransferEngineOptions QuickShutdown = TransferEngineOptions.Create(shutdownTimeout: TimeSpan.FromMilliseconds(200));
 
     private Pane _pane = null!;
     private ActiveConnection _s3 = null!;
@@ -23,7 +21,7 @@ public sealed class UploadSessionTests : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
-        _pane = Pane.Open(QuickShutdown);
+        _pane = Pane.Open();
         _s3 = await _pane.S3Async();
         _here = _pane.LocalFolder("here");
         _sent = new byte[Length];
@@ -37,31 +35,31 @@ public sealed class UploadSessionTests : IAsyncLifetime
         _pane.Data.Dispose();
     }
 
-    /// <summary>Uploads through the pane, slowly, and shuts down once the bucket holds the first part.</summary>
-    private async Task UploadUntilTheFirstPartIsStoredThenShutDownAsync()
+    /// <summary>
+    /// Uploads through the pane, slowly, and shuts down once the bucket holds the first part, too slow by then to
+    /// finish in the grace period a shutdown gives. The next start's question is answered <paramref name="answer"/>.
+    /// </summary>
+    private async Task UploadUntilTheFirstPartIsStoredThenShutDownAsync(InterruptedTransfersDecision answer)
     {
         await _pane.FileList.ShowAsync(_s3);
         _pane.Bandwidth.Set(2 * 1024 * 1024, null);
         _pane.Prompts.Uploads.Enqueue([Path.Combine(_here, "backup.bin")]);
         await _pane.FileList.UploadCommand.ExecuteAsync(null);
         await Pane.UntilAsync(() => Pane.OpenUploadsAsync(_s3).GetAwaiter().GetResult() is [> 0], "the first part to be stored");
+        _pane.Bandwidth.Set(64 * 1024, null);
 
         var data = _pane.Data;
         await _pane.DisposeAsync();
-        _pane = Pane.Reopen(data, QuickShutdown);
+        _pane = Pane.Reopen(data, new Answering(answer));
     }
 
-    private async Task<InterruptedTransfersOutcome> AnswerAtStartupAsync(InterruptedTransfersDecision answer)
-    {
-        var startup = new InterruptedTransfersAtStartup(_pane.Recovery, new Answering(answer),
-            NullLogger<InterruptedTransfersAtStartup>.Instance, janitor: _pane.Janitor);
-        return await startup.AskAndApplyAsync(TestContext.Current.CancellationToken);
-    }
+    private Task<InterruptedTransfersOutcome> AnswerAtStartupAsync() =>
+        _pane.Service<InterruptedTransfersAtStartup>().AskAndApplyAsync(TestContext.Current.CancellationToken);
 
     [Fact]
     public async Task An_upload_cut_off_by_a_shutdown_carries_on_from_the_parts_already_stored()
     {
-        await UploadUntilTheFirstPartIsStoredThenShutDownAsync();
+        await UploadUntilTheFirstPartIsStoredThenShutDownAsync(InterruptedTransfersDecision.Resume);
         Assert.Single(await Pane.OpenUploadsAsync(_s3));
         // Paced at 1 MiB/s again, so an upload started over would count no more than a part's worth of bytes for
         // eight seconds; carrying on, it counts the part the bucket holds from the start.
@@ -75,7 +73,7 @@ public sealed class UploadSessionTests : IAsyncLifetime
             }
         };
 
-        Assert.Equal(InterruptedTransfersOutcome.Resumed, await AnswerAtStartupAsync(InterruptedTransfersDecision.Resume));
+        Assert.Equal(InterruptedTransfersOutcome.Resumed, await AnswerAtStartupAsync());
         var counted = await firstCounted.Task.WaitAsync(TimeSpan.FromSeconds(2), TestContext.Current.CancellationToken);
         await _pane.DrainAsync();
 
@@ -87,9 +85,9 @@ public sealed class UploadSessionTests : IAsyncLifetime
     [Fact]
     public async Task An_upload_cancelled_at_the_next_start_leaves_no_session_open()
     {
-        await UploadUntilTheFirstPartIsStoredThenShutDownAsync();
+        await UploadUntilTheFirstPartIsStoredThenShutDownAsync(InterruptedTransfersDecision.Cancel);
 
-        Assert.Equal(InterruptedTransfersOutcome.Cancelled, await AnswerAtStartupAsync(InterruptedTransfersDecision.Cancel));
+        Assert.Equal(InterruptedTransfersOutcome.Cancelled, await AnswerAtStartupAsync());
 
         Assert.Empty(await Pane.OpenUploadsAsync(_s3));
         await _pane.FileList.ShowAsync(_s3, forceRefresh: true);
