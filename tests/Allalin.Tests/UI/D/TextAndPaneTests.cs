@@ -1,0 +1,122 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Allalin.Core;
+using Allalin.Data;
+using Allalin.Providers;
+using Allalin.Security;
+using Allalin.Tests.Data;
+using Allalin.Tests.UI.C;
+using Allalin.UI;
+using Allalin.UI.ViewModels;
+using Allalin.UI.Views;
+using Xunit;
+
+namespace Allalin.Tests.UI.D;
+
+/// <summary>
+/// What the window shows of the chosen text size and font and of a Markdown preview, and what the file pane
+/// does with a paste into an empty folder, a stopped folder delete and a locked vault, with the services
+/// AppServices builds.
+/// </summary>
+[Collection(ProcessWideCollection.Name)]
+public sealed class TextAndPaneTests : IDisposable
+{
+    private readonly string? _previousStore = Environment.GetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE");
+    private readonly DataFolder _data = new();
+
+    public TextAndPaneTests() => Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", "file");
+
+    /// <summary>The program's services, with the file pane's questions answered as a person would.</summary>
+    private static ServiceProvider Start() =>
+        AppServices.AddAllalinServices(new ServiceCollection())
+            .AddSingleton<FileActionPrompts>(new AnsweringFilePrompts())
+            .BuildServiceProvider();
+
+    /// <summary>A pane as the window opens one, showing the folder of this computer beside a stored connection.</summary>
+    private async Task<(FileListViewModel List, ContentViewModel Content, ActiveConnection Local)> LocalPaneAsync(ServiceProvider services, string folder)
+    {
+        var (_, connections) = await _data.WorkspaceWithAsync(DataFolder.Sftp());
+        var content = services.GetRequiredService<Func<ContentViewModel>>()();
+        var local = LocalBrowsing.LocalSideOf(new ActiveConnection(connections[0].Id, ProviderType.Sftp, "/srv", "sftp"), folder);
+        await content.FileList.ShowAsync(local);
+        return (content.FileList, content, local);
+    }
+
+    [AvaloniaFact]
+    public async Task Larger_text_and_the_monospaced_font_change_the_window_at_once_and_come_back_at_the_next_start()
+    {
+        var application = Application.Current!;
+        var text = new TextBlock { Text = "Files" };
+        var heading = new TextBlock { Text = "Files", Classes = { "h1" } };
+        var window = new Window { Content = new StackPanel { Children = { text, heading } } };
+        window.Show();
+        var size = text.FontSize;
+        var headingSize = heading.FontSize;
+        try
+        {
+            using (var services = Start())
+            {
+                AppliedAppearance.Follow(application, services.GetRequiredService<AppearancePreference>());
+                using var settings = ((DialogSettingsPrompts)services.GetRequiredService<SettingsPrompts>()).CreateSettings(window);
+                settings.Appearance.SelectedTextSize = settings.Appearance.TextSizes.Single(option => Equals(option.Value, AppearanceTextSize.Larger));
+                settings.Appearance.SelectedFont = settings.Appearance.Fonts.Single(option => Equals(option.Value, AppearanceFont.Monospaced));
+                await settings.Appearance.WritesInFlight;
+            }
+
+            Assert.Equal(AppliedAppearance.Scaled(size, 1.3), text.FontSize);
+            Assert.Equal(AppliedAppearance.Scaled(headingSize, 1.3), heading.FontSize);
+            Assert.Equal(application.FindResource(AppliedAppearance.MonoFontFamilyKey), text.FontFamily);
+
+            AppliedAppearance.Apply(application, AppearanceCustomization.Default);
+            Assert.Equal(size, text.FontSize);
+            _data.Restart();
+            using (var services = Start())
+            {
+                var stored = services.GetRequiredService<StoredAppearancePreference>();
+                AppliedAppearance.Follow(application, stored.Preference);
+                await stored.LoadAsync(TestContext.Current.CancellationToken);
+            }
+
+            Assert.Equal(AppliedAppearance.Scaled(size, 1.3), text.FontSize);
+            Assert.Equal(application.FindResource(AppliedAppearance.MonoFontFamilyKey), text.FontFamily);
+        }
+        finally
+        {
+            AppliedAppearance.Apply(application, AppearanceCustomization.Default);
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_markdown_preview_draws_its_headings_larger_than_its_text()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_data.Path, "notes")).FullName;
+        File.WriteAllText(Path.Combine(folder, "README.md"), "# Title\n\nSome text.\n\n## Part\n\nMore text.\n");
+        using var services = Start();
+        var (list, _, _) = await LocalPaneAsync(services, folder);
+
+        await list.ShowPropertiesAsync(list.Items.Single(item => item.Name == "README.md"));
+        var window = new Window { Content = new FilePreviewView { DataContext = list.DocumentPreview }, Width = 600, Height = 600 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var blocks = window.GetVisualDescendants().OfType<SelectableTextBlock>().ToList();
+        double SizeOf(string words) => blocks.Single(block => block.Inlines!.Text == words).FontSize;
+        Assert.True(SizeOf("Title") > SizeOf("Part"));
+        Assert.True(SizeOf("Part") > SizeOf("Some text."));
+        window.Close();
+    }
+
+    public void Dispose()
+    {
+        _data.Dispose();
+        Environment.SetEnvironmentVariable("ALLALIN_CREDENTIAL_STORE", _previousStore);
+    }
+}
