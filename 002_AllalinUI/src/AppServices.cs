@@ -149,7 +149,7 @@ public static class AppServices
         services.AddSingleton(provider => new TelemetryCrashHandler(provider.GetRequiredService<TelemetryService>()));
         services.AddSingleton<ITelemetryTransport>(NullTelemetryTransport.Instance);
         services.AddSingleton(provider => new TelemetryOutbox(
-            provider.GetRequiredService<TelemetryPreference>(),
+            provider.GetRequiredService<StoredTelemetryPreference>(),
             provider.GetRequiredService<ITelemetryTransport>(),
             provider.GetRequiredService<TelemetrySessionContext>()));
         services.AddSingleton(_ => UpdateCheckOptions.Default);

@@ -29,6 +29,7 @@ public class StoredTelemetryPreference
 
     private readonly TelemetryPreference _preference;
     private readonly UiStateStore _uiState;
+    private readonly TaskCompletionSource _loaded = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>Creates the store bound to the shared preference and state store.</summary>
     /// <exception cref="ArgumentNullException">A dependency is null.</exception>
@@ -47,6 +48,9 @@ public class StoredTelemetryPreference
     /// <summary>Gets whether statistics are currently turned on.</summary>
     public bool IsEnabled => _preference.IsEnabled;
 
+    /// <summary>Completes once <see cref="LoadAsync"/> has run, whether or not it could read the choice.</summary>
+    public Task Loaded => _loaded.Task;
+
     /// <summary>
     /// Reads the choice made last time, if there is one, and applies it. Nothing
     /// is saved when no choice has been made, so the first session still has no
@@ -54,15 +58,22 @@ public class StoredTelemetryPreference
     /// </summary>
     public virtual async Task<bool> LoadAsync(CancellationToken cancellationToken = default)
     {
-        // Only a value reading "true", ignoring case and spaces, turns statistics on; a missing,
-        // unreadable or "false" value all give off.
-        bool enabled = (await _uiState.LoadAsync(StorageKey, cancellationToken).ConfigureAwait(false)).TryGetValue(StorageKey, out string? stored)
-            && string.Equals(stored.Trim(), EnabledValue, StringComparison.OrdinalIgnoreCase);
+        try
+        {
+            // Only a value reading "true", ignoring case and spaces, turns statistics on; a missing,
+            // unreadable or "false" value all give off.
+            bool enabled = (await _uiState.LoadAsync(StorageKey, cancellationToken).ConfigureAwait(false)).TryGetValue(StorageKey, out string? stored)
+                && string.Equals(stored.Trim(), EnabledValue, StringComparison.OrdinalIgnoreCase);
 
-        // The preference is always set, even to off, so nothing that records an event has to wait
-        // on or ask the store.
-        _preference.Set(enabled);
-        return enabled;
+            // The preference is always set, even to off, so nothing that records an event has to wait
+            // on or ask the store.
+            _preference.Set(enabled);
+            return enabled;
+        }
+        finally
+        {
+            _loaded.TrySetResult();
+        }
     }
 
     /// <summary>Turns statistics on or off and remembers it for the next launch.</summary>

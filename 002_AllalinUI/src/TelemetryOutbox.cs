@@ -10,25 +10,25 @@ namespace Allalin.UI;
 /// </summary>
 /// <remarks>
 /// Opening the outbox runs those deliveries in the background through the transport, each file removed
-/// once sent. While usage statistics are off nothing may leave, so the waiting deliveries are removed
-/// unsent.
+/// once sent, as soon as the stored telemetry choice has been read. While usage statistics are off nothing
+/// may leave, so the waiting deliveries are removed unsent.
 /// </remarks>
 public sealed class TelemetryOutbox
 {
     /// <summary>The outbox folder's name in the application data folder.</summary>
     public const string FolderName = "telemetry-outbox";
 
-    private readonly TelemetryPreference _preference;
+    private readonly StoredTelemetryPreference _preference;
     private readonly ITelemetryTransport _transport;
     private readonly TelemetrySessionContext _session;
 
-    /// <summary>Opens the outbox and starts delivering what waits in it.</summary>
-    public TelemetryOutbox(TelemetryPreference preference, ITelemetryTransport transport, TelemetrySessionContext session)
+    /// <summary>Opens the outbox; what waits in it is delivered once the stored choice has been read.</summary>
+    public TelemetryOutbox(StoredTelemetryPreference preference, ITelemetryTransport transport, TelemetrySessionContext session)
         : this(preference, transport, session, Path.Combine(AppDataPaths.GetApplicationDataDirectory(), FolderName))
     {
     }
 
-    internal TelemetryOutbox(TelemetryPreference preference, ITelemetryTransport transport, TelemetrySessionContext session, string folder)
+    internal TelemetryOutbox(StoredTelemetryPreference preference, ITelemetryTransport transport, TelemetrySessionContext session, string folder)
     {
         ArgumentNullException.ThrowIfNull(preference);
         ArgumentNullException.ThrowIfNull(transport);
@@ -48,6 +48,9 @@ public sealed class TelemetryOutbox
 
     private async Task DeliverAsync()
     {
+        // Opened before Program restores the choice, so the outbox waits for it rather than read
+        // telemetry as off.
+        await _preference.Loaded.ConfigureAwait(false);
         if (!Directory.Exists(Folder))
         {
             return;

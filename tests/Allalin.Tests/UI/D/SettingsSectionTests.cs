@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Allalin.Core;
 using Allalin.Data;
@@ -111,24 +112,30 @@ public sealed class SettingsSectionTests : IDisposable
         Assert.False(telemetry.CanCollect);
     }
 
+    /// <remarks>The outbox is opened before the choice is restored, as Program starts them.</remarks>
     [Fact]
     public async Task A_delivery_waiting_in_the_outbox_leaves_only_while_telemetry_is_on()
     {
         var outbox = Path.Combine(_data.Path, TelemetryOutbox.FolderName);
         var sent = new List<byte[]>();
-        var transport = new RecordingTransport(sent);
-        var session = TelemetryEnvironment.TryStartSession("1.0.0")!;
         Directory.CreateDirectory(outbox);
+        async Task StartAsync()
+        {
+            await using var services = AppServices.AddAllalinServices(new ServiceCollection())
+                .AddSingleton<ITelemetryTransport>(new RecordingTransport(sent)).BuildServiceProvider();
+            var delivered = services.GetRequiredService<TelemetryOutbox>().Delivered;
+            await services.GetRequiredService<StoredTelemetryPreference>().LoadAsync(TestContext.Current.CancellationToken);
+            await delivered;
+        }
 
         File.WriteAllBytes(Path.Combine(outbox, "1.json"), [1]);
-        await new TelemetryOutbox(new TelemetryPreference(), transport, session).Delivered;
+        await StartAsync();
         Assert.Empty(sent);
         Assert.Empty(Directory.GetFiles(outbox));
 
         File.WriteAllBytes(Path.Combine(outbox, "2.json"), [2]);
-        var on = new TelemetryPreference();
-        on.Set(true);
-        await new TelemetryOutbox(on, transport, session).Delivered;
+        await new StoredTelemetryPreference(new TelemetryPreference(), State).SetAsync(true, TestContext.Current.CancellationToken);
+        await StartAsync();
         Assert.Equal([2], Assert.Single(sent));
         Assert.Empty(Directory.GetFiles(outbox));
     }
