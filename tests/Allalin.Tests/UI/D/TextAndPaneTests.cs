@@ -114,6 +114,33 @@ public sealed class TextAndPaneTests : IDisposable
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task A_file_copied_with_ctrl_c_is_pasted_with_ctrl_v_into_an_empty_folder_clicked_in()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_data.Path, "here")).FullName;
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "notes");
+        var empty = Directory.CreateDirectory(Path.Combine(folder, "empty")).FullName;
+        using var services = Start();
+        var (list, content, local) = await LocalPaneAsync(services, folder);
+        var window = new Window { Content = new ContentView { DataContext = content }, Width = 1000, Height = 600 };
+        window.Show();
+        var rows = window.GetVisualDescendants().OfType<ListBox>().Single(box => box.Name == "FileRows");
+        Dispatcher.UIThread.RunJobs();
+
+        rows.SelectedItem = list.Items.Single(item => item.Name == "notes.txt");
+        rows.ContainerFromItem(rows.SelectedItem!)!.Focus();
+        window.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);
+        await list.ShowAsync(local, "empty");
+        Dispatcher.UIThread.RunJobs();
+        var blank = rows.TranslatePoint(new Point(rows.Bounds.Width / 2, rows.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(blank, MouseButton.Left);
+        window.MouseUp(blank, MouseButton.Left);
+        window.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
+
+        await DrawerWindowTests.Until(() => File.Exists(Path.Combine(empty, "notes.txt")));
+        window.Close();
+    }
+
     public void Dispose()
     {
         _data.Dispose();
