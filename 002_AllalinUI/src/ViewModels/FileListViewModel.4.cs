@@ -1187,22 +1187,31 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         }
 
         var queued = 0;
-        using (EnqueueBatch batch = queue.BeginEnqueueBatch(scope.Connection.ConnectionId, edit.Stopping.Token))
+        // A Stop does not break off the part being queued, which the queue may already hold; the part
+        // is recorded and stopped below like the parts before it.
+        using (EnqueueBatch batch = queue.BeginEnqueueBatch(scope.Connection.ConnectionId, _actionCancellation.Token))
         {
             try
             {
                 foreach (var (operation, sourcePath, destPath) in operations)
                 {
+                    edit.Stopping.Token.ThrowIfCancellationRequested();
                     batch.Token.ThrowIfCancellationRequested();
                     TransferStatus status = await queue.EnqueueAsync(
                         scope.Connection.ConnectionId, operation, sourcePath, destPath, batch.Token).ConfigureAwait(true);
+                    bool stopped;
                     lock (_watchLock)
                     {
                         edit.Parts[status.TransferId] = new QueuedEditPart(queued, LastSegmentOf(sourcePath));
                         _queuedEdits[status.TransferId] = edit;
+                        stopped = edit.StopRequested;
                     }
 
                     queued++;
+                    if (stopped)
+                    {
+                        StopPart(edit, status.TransferId, QueuedEditState.Pending);
+                    }
                 }
             }
             catch (TransferQueueUnavailableException exception)

@@ -183,39 +183,43 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         edit.Stopping.Cancel();
         foreach (var (id, state) in parts)
         {
-            if (state == QueuedEditState.RetryScheduled)
-            {
-                // The service is not asked to cancel a waiting retry. Its status is dropped, and
-                // the part is marked stopped here so the edit can finish without waiting for the
-                // next attempt.
-                _transfers!.Forget(id);
-                MarkStopped(edit, id);
-                continue;
-            }
-
-            // Cancel returning false means the service did not take the request. What happens next
-            // depends on whether the transfer is finished or gone.
-            if (!_transfers!.Cancel(id))
-            {
-                // Already settled, or forgotten between the snapshot above
-                // and now.
-                var status = _transfers.GetStatuses().FirstOrDefault(item => item.TransferId == id);
-                if (status?.IsFinished == true)
-                {
-                    UpdateQueuedEdit(status);
-                }
-                else if (status is null)
-                {
-                    // With no status left at all, no report will ever come for this part, so it is
-                    // settled here.
-                    MarkStopped(edit, id);
-                }
-            }
+            StopPart(edit, id, state);
         }
 
         // Progress and the finish check run once after the whole loop rather than after each part.
         ScheduleEditProgress(edit);
         FinishEditIfDone(edit);
+    }
+
+    private void StopPart(QueuedEdit edit, Guid id, QueuedEditState state)
+    {
+        if (state == QueuedEditState.RetryScheduled)
+        {
+            // The service is not asked to cancel a waiting retry. Its status is dropped, and
+            // the part is marked stopped here so the edit can finish without waiting for the
+            // next attempt.
+            _transfers!.Forget(id);
+            MarkStopped(edit, id);
+            return;
+        }
+
+        // Cancel returning false means the service did not take the request. What happens next
+        // depends on whether the transfer is finished or gone.
+        if (!_transfers!.Cancel(id))
+        {
+            // Already settled, or forgotten since its state was read.
+            var status = _transfers.GetStatuses().FirstOrDefault(item => item.TransferId == id);
+            if (status?.IsFinished == true)
+            {
+                UpdateQueuedEdit(status);
+            }
+            else if (status is null)
+            {
+                // With no status left at all, no report will ever come for this part, so it is
+                // settled here.
+                MarkStopped(edit, id);
+            }
+        }
     }
 
     private void MarkStopped(QueuedEdit edit, Guid id)

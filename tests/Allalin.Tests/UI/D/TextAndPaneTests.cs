@@ -141,6 +141,79 @@ public sealed class TextAndPaneTests : IDisposable
         window.Close();
     }
 
+    /// <remarks>
+    /// Four slow uploads take every worker, so the delete's files fill the queue and the next one waits for
+    /// room, as a folder of some thousand files does; Stop is pressed then.
+    /// </remarks>
+    [AvaloniaFact]
+    public async Task A_folder_delete_stopped_while_its_files_are_queued_leaves_nothing_queued_or_to_resume()
+    {
+        const int Files = TransferEngineOptions.DefaultQueueCapacity + 6;
+        var name = "stop-" + Guid.NewGuid().ToString("N")[..10];
+        var disk = Directory.CreateDirectory(Path.Combine("/home/allalintest", name)).FullName;
+        var doomed = Directory.CreateDirectory(Path.Combine(disk, "doomed")).FullName;
+        File.SetUnixFileMode(disk, (UnixFileMode)0x1FF);
+        File.SetUnixFileMode(doomed, (UnixFileMode)0x1FF);
+        for (var index = 0; index < Files; index++)
+        {
+            File.WriteAllText(Path.Combine(doomed, $"{index:D4}.txt"), "x");
+        }
+
+        var (_, connections) = await _data.WorkspaceWithAsync(Connection.Create(ProviderType.Sftp, "vault:sftp", string.Empty));
+        var sftp = new ActiveConnection(connections[0].Id, ProviderType.Sftp, string.Empty, "sftp");
+        var filler = Path.Combine(_data.Path, "filler.bin");
+        File.WriteAllBytes(filler, new byte[1024 * 1024]);
+        try
+        {
+            using (var services = Start())
+            {
+                var line = File.ReadAllText("/tmp/allalin-sshd/host_ed25519.pub").Split(' ');
+                services.GetRequiredService<KnownHostsFile>().Trust(SshHostKey.FromBase64(Pane.SftpHost, Pane.SftpPort, line[0], line[1]));
+                await services.GetRequiredService<ICredentialStore>().SaveAsync(sftp.ConnectionId, new Dictionary<string, string>
+                {
+                    ["Host"] = Pane.SftpHost, ["Port"] = Pane.SftpPort.ToString(), ["Username"] = "allalintest",
+                    ["AuthMethod"] = "Password", ["Password"] = "allalin-test-password",
+                }, TestContext.Current.CancellationToken);
+                var queue = services.GetRequiredService<TransferQueueController>();
+                services.GetRequiredService<TransferBandwidth>().Set(64 * 1024, null);
+                var uploads = new List<Guid>();
+                for (var index = 0; index < 4; index++)
+                {
+                    uploads.Add((await queue.EnqueueAsync(sftp.ConnectionId, TransferOperation.Upload, filler, $"{name}/f{index}.bin")).TransferId);
+                }
+
+                var list = services.GetRequiredService<Func<ContentViewModel>>()().FileList;
+                await list.ShowAsync(sftp, name);
+                var deleting = list.DeleteAsync(list.Items.Single(item => item.Name == "doomed"));
+                await DrawerWindowTests.Until(() => queue.GetStatuses().Count(status => status.Operation == TransferOperation.DeleteRemote) > TransferEngineOptions.DefaultQueueCapacity);
+
+                list.QueuedEdits.Single().StopCommand.Execute(null);
+                uploads.ForEach(upload => queue.Cancel(upload));
+                await deleting;
+                await DrawerWindowTests.Until(() => list.QueuedEdits.Count == 0 && queue.GetStatuses().All(status => status.IsFinished));
+                Assert.Equal(Files, Directory.GetFiles(doomed).Length);
+                // The queue writes each settled state in the background, as a person's next start would find it.
+                var store = services.GetRequiredService<TransferQueueRepository>();
+                for (var wait = 0; wait < 100 && (await store.ListInterruptedAsync(TestContext.Current.CancellationToken)).Count > 0; wait++)
+                {
+                    await Task.Delay(50, TestContext.Current.CancellationToken);
+                }
+
+                await list.DisposeAsync();
+            }
+
+            _data.Restart();
+            using (var nextStart = Start())
+            {
+                Assert.Equal(0, (await nextStart.GetRequiredService<InterruptedTransfersAtStartup>().Prepared).Count);
+            }
+        }
+        finally
+        {
+            Directory.Delete(disk, recursive: true);
+        }
+    }
+
     public void Dispose()
     {
         _data.Dispose();
