@@ -63,8 +63,18 @@ public sealed class VaultConnectionProviderFactory : ConnectionProviderFactory
     {
         ArgumentNullException.ThrowIfNull(connection);
 
-        var values = await _credentials.GetAsync(connection.ConnectionId, cancellationToken).ConfigureAwait(false)
-            ?? throw new ProviderUnavailableException(NoCredentialsMessage);
+        IReadOnlyDictionary<string, string> values;
+        try
+        {
+            values = await _credentials.GetAsync(connection.ConnectionId, cancellationToken).ConfigureAwait(false)
+                ?? throw new ProviderUnavailableException(NoCredentialsMessage);
+        }
+        catch (CredentialVaultUnavailableException exception)
+        {
+            // The vault's own message says why, such as being locked, and where to put it right.
+            throw new ProviderUnavailableException(exception.Message, exception);
+        }
+
         var credentials = ProviderCredentials.Create(connection.ConnectionId, connection.ProviderType, connection.RootPath, values);
 
         try

@@ -214,6 +214,24 @@ public sealed class TextAndPaneTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task A_connection_opened_while_the_vault_is_locked_says_where_to_unlock_it()
+    {
+        using var services = Start();
+        var (_, connections) = await _data.WorkspaceWithAsync(DataFolder.Sftp());
+        var store = (EncryptedFileCredentialStore)services.GetRequiredService<CredentialVault>().Store;
+        using (var pending = await store.PrepareMasterPasswordAsync("correct horse battery", TestContext.Current.CancellationToken))
+        {
+            await store.CommitMasterPasswordAsync(pending, TestContext.Current.CancellationToken);
+        }
+
+        Assert.True(await services.GetRequiredService<VaultIdleLock>().LockNowAsync(TestContext.Current.CancellationToken));
+        var list = services.GetRequiredService<Func<ContentViewModel>>()().FileList;
+        await list.ShowAsync(new ActiveConnection(connections[0].Id, ProviderType.Sftp, "/srv", "sftp"));
+
+        Assert.Equal(EncryptedFileCredentialStore.LockedMessage, list.LoadFailureMessage);
+    }
+
     public void Dispose()
     {
         _data.Dispose();
