@@ -588,8 +588,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             OnPropertyChanged(nameof(CanReopenClosedTab));
         }
 
+        // Asked before the removal: the tab strip, bound both ways, clears the selection as the tab leaves it.
+        var wasSelected = ReferenceEquals(SelectedTab, tab);
         Tabs.RemoveAt(index);
-        if (ReferenceEquals(SelectedTab, tab))
+        if (wasSelected)
         {
             // The neighbour that took the closed tab's place is shown, or the dashboard once none is left.
             SelectedTab = Tabs.Count == 0 ? null : Tabs[Math.Min(index, Tabs.Count - 1)];
@@ -609,7 +611,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             return;
         }
 
+        // The tab strip, bound both ways, drops its selection while a tab moves; the tab on screen stays so.
+        var selected = SelectedTab;
         Tabs.Move(index, target);
+        SelectedTab = selected;
         Renumber();
         SaveSession();
     }

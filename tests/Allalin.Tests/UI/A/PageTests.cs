@@ -95,6 +95,54 @@ public sealed class PageTests : IDisposable
         Assert.True(_shell.ShowsTerminal);
     }
 
+    [AvaloniaFact]
+    public async Task A_tab_moves_left_and_right_from_its_menu()
+    {
+        await _shell.InitializeAsync(TestContext.Current.CancellationToken);
+        await _shell.NewTerminalCommand.ExecuteAsync(null);
+        await _shell.NewTerminalCommand.ExecuteAsync(null);
+        var (first, second) = (_shell.Tabs[0], _shell.Tabs[1]);
+
+        MenuItem(1, 0).Command!.Execute(null);
+        Assert.Equal([second, first], _shell.Tabs);
+        Assert.Same(second, _shell.SelectedTab);
+        MenuItem(0, 1).Command!.Execute(null);
+        Assert.Equal([first, second], _shell.Tabs);
+        Assert.Same(second, _shell.SelectedTab);
+        Assert.Equal(ShellTabViewModel.CloseText, MenuItem(1, 2).Header);
+    }
+
+    /// <summary>The <paramref name="item"/>th entry of the menu the <paramref name="tab"/>th tab opens on a right click.</summary>
+    private MenuItem MenuItem(int tab, int item)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var container = (Control)_window.FindControl<ListBox>("ConnectionTabs")!.ContainerFromIndex(tab)!;
+        var owner = container.GetVisualDescendants().OfType<StackPanel>().First(panel => panel.ContextMenu is not null);
+        owner.ContextMenu!.Open(owner);
+        Dispatcher.UIThread.RunJobs();
+        return (MenuItem)owner.ContextMenu.Items[item]!;
+    }
+
+    [AvaloniaFact]
+    public async Task Closing_the_selected_tab_shows_its_neighbour()
+    {
+        await _shell.InitializeAsync(TestContext.Current.CancellationToken);
+        for (var count = 0; count < 3; count++)
+        {
+            await _shell.NewTerminalCommand.ExecuteAsync(null);
+        }
+
+        var third = _shell.Tabs[2];
+        _shell.SelectedTab = _shell.Tabs[1];
+        Dispatcher.UIThread.RunJobs();
+
+        _shell.SelectedTab.CloseCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Same(third, _shell.SelectedTab);
+        Assert.True(_shell.ShowsTerminal);
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var wait = 0; wait < 400 && !condition(); wait++)
