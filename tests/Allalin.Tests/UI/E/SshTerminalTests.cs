@@ -1,11 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Microsoft.Extensions.Logging.Abstractions;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
 using Allalin.Core;
-using Allalin.Data;
-using Allalin.Providers;
-using Allalin.Security;
 using Allalin.Tests.Data;
 using Allalin.Tests.Providers;
 using Allalin.UI;
@@ -15,75 +13,48 @@ using Xunit;
 namespace Allalin.Tests.UI.E;
 
 /// <summary>
-/// SSH terminals and tunnels on a saved SSH connection to the test sshd (.ci/services/sshd.sh), joined as
-/// AppServices joins them: the connection and its credentials in the vault, the connection service, the
-/// terminal sessions and the tunnel manager.
+/// SSH terminals and tunnels on a saved SSH connection to the test sshd (.ci/services/sshd.sh), as the program joins
+/// them: a terminal opened from the connection's row, and the tunnel manager.
 /// </summary>
 [Collection(DataCollection.Name)]
-public sealed class SshTerminalTests : IAsyncDisposable
+public sealed class SshTerminalTests
 {
     private static CancellationToken Token => TestContext.Current.CancellationToken;
 
-    private readonly DataFolder _data = new();
-    private readonly CredentialVault _vault;
-    private readonly TrustingPrompts _prompts = new();
-    private readonly SshConnectionService _connections;
-    private readonly SshTerminalSessions _sessions;
-
-    public SshTerminalTests()
-    {
-        Environment.SetEnvironmentVariable(CredentialVaultProbe.StoreOverrideVariable, CredentialVaultProbe.EncryptedFileStoreValue);
-        _vault = CredentialVault.Open(Path.Combine(_data.Path, "credentials.vault"), Path.Combine(_data.Path, "credentials.vault.key"));
-        var trust = new SshHostKeyTrust(new KnownHostsFile(Path.Combine(_data.Path, "known_hosts")), _prompts, NullLogger<SshHostKeyTrust>.Instance);
-        _connections = new SshConnectionService(new ConnectionRepository(_data.Contexts), _vault.Store, NullLoggerFactory.Instance, hostKeyTrust: trust);
-        _sessions = new SshTerminalSessions(_connections, NullLogger<SshTerminalSessions>.Instance);
-    }
-
-    public ValueTask DisposeAsync()
-    {
-        _connections.Dispose();
-        _vault.Dispose();
-        _data.Dispose();
-        return ValueTask.CompletedTask;
-    }
-
-    [Fact]
+    [AvaloniaFact]
     public async Task An_ssh_terminal_runs_a_command_and_a_snippet_on_the_server()
     {
-        var connection = await SavedConnectionAsync();
-        using var tab = new TerminalTabViewModel("sshd", "SSH", (columns, rows, token) => _sessions.StartAsync(connection, columns, rows, token),
-            connection, scrollback: 100, new LocalTerminalTests.InlineDispatcher(), _ => { }, _ => { });
+        using var shell = await Shell.StartAsync(services => services.AddSingleton<SnippetPrompts>(new SnippetRunTests.Prompts(confirm: true)));
+        var node = await shell.SshConnectionAsync();
 
-        await tab.StartAsync();
+        await node.OpenTerminalCommand.ExecuteAsync(null);
+        var tab = Assert.IsType<TerminalTabViewModel>(shell.Main.SelectedTab);
 
+        await Shell.Until(() => tab.Output.Length > 0);
         Assert.True(tab.IsLive, tab.Problem);
-        Assert.Single(_prompts.Asked);
-        await LocalTerminalTests.Eventually(() => tab.Output.Length > 0);
         await tab.SendSnippetAsync("whoami", runNow: true, Token);
-        await LocalTerminalTests.Eventually(() => tab.Output.Contains(TestSshServer.User));
+        await Shell.Until(() => tab.Output.Contains(TestSshServer.User));
 
-        var library = new SnippetLibrary(new SnippetRepository(_data.Contexts), NullLogger<SnippetLibrary>.Instance);
-        await library.LoadAsync(Token);
-        var snippet = await library.CreateAsync(new SnippetDraft("Answer", "echo ssh-$((6 * 7))", "", "", [], null, false), Token);
-        var outcome = await new SnippetRunner(library, new SnippetRunTests.Prompts(confirm: true), null, NullLogger.Instance).RunAsync(snippet, tab, Token);
+        var snippet = await shell.Service<SnippetLibrary>().CreateAsync(new SnippetDraft("Answer", "echo ssh-$((6 * 7))", "", "", [], null, false), Token);
+        var outcome = await shell.Service<SnippetRunner>().RunAsync(snippet, tab, Token);
 
         Assert.True(outcome.Succeeded, outcome.Message);
-        await LocalTerminalTests.Eventually(() => tab.Output.Contains("ssh-42"));
+        await Shell.Until(() => tab.Output.Contains("ssh-42"));
     }
 
-    [Theory]
+    [AvaloniaTheory]
     [InlineData(SshTunnelKind.Local)]
     [InlineData(SshTunnelKind.Remote)]
     [InlineData(SshTunnelKind.Dynamic)]
     public async Task A_tunnel_carries_a_connection_and_stops_listening_when_stopped(SshTunnelKind kind)
     {
-        var connection = await SavedConnectionAsync();
+        using var shell = await Shell.StartAsync();
+        var connection = (await shell.SshConnectionAsync()).Id;
         using var echo = new TcpListener(IPAddress.Loopback, 0);
         echo.Start();
         var echoPort = ((IPEndPoint)echo.LocalEndpoint).Port;
         var listenPort = FreePort();
-        await using var tunnels = new SshTunnelManager(new SshTunnelRepository(_data.Contexts), new ConnectionRepository(_data.Contexts),
-            _connections, _sessions, NullLogger<SshTunnelManager>.Instance);
+        var tunnels = shell.Service<SshTunnelManager>();
         await tunnels.LoadAsync(Token);
         var tunnel = await tunnels.AddAsync(new SshTunnelDraft($"{kind} tunnel", connection, kind, "127.0.0.1", listenPort,
             kind is SshTunnelKind.Dynamic ? null : "127.0.0.1", kind is SshTunnelKind.Dynamic ? null : echoPort, false), Token);
@@ -111,16 +82,7 @@ public sealed class SshTerminalTests : IAsyncDisposable
         Assert.True(tunnels.GetTraffic(tunnel.Id).BytesTransferred >= 10);
         await tunnels.StopAsync(tunnel.Id);
         Assert.Equal(SshTunnelState.Stopped, tunnels.GetStatus(tunnel.Id).State);
-        await LocalTerminalTests.Eventually(() => !Listening(listenPort));
-    }
-
-    /// <summary>An SSH connection to the test sshd, saved with its sign-in in the vault.</summary>
-    private async Task<Guid> SavedConnectionAsync()
-    {
-        var saved = Connection.Create(ProviderType.Ssh, "vault:ssh", "/");
-        await _data.WorkspaceWithAsync(saved);
-        await _vault.Store.SaveAsync(saved.Id, TestSshServer.Settings(), Token);
-        return saved.Id;
+        await Shell.Until(() => !Listening(listenPort));
     }
 
     private static async Task EchoOnceAsync(TcpListener listener)
@@ -163,18 +125,6 @@ public sealed class SshTerminalTests : IAsyncDisposable
         catch (SocketException)
         {
             return false;
-        }
-    }
-
-    /// <summary>Trusts the key the server presents the first time, as a person would at the prompt.</summary>
-    private sealed class TrustingPrompts : HostKeyPrompts
-    {
-        public List<SshHostKeyCheck> Asked { get; } = [];
-
-        public override Task<HostKeyDecision> DecideAsync(SshHostKeyCheck check, CancellationToken cancellationToken = default)
-        {
-            Asked.Add(check);
-            return Task.FromResult(HostKeyDecision.Trust);
         }
     }
 }

@@ -1,5 +1,5 @@
-using Microsoft.Extensions.Logging.Abstractions;
-using Allalin.Data;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
 using Allalin.Tests.Data;
 using Allalin.UI;
 using Allalin.UI.Terminal;
@@ -10,20 +10,16 @@ namespace Allalin.Tests.UI.E;
 
 /// <summary>Settings › Terminal: what is chosen applies at once and is there again at the next start.</summary>
 [Collection(DataCollection.Name)]
-public sealed class TerminalSettingsTests : IDisposable
+public sealed class TerminalSettingsTests
 {
-    private readonly DataFolder _data = new();
-
-    public void Dispose() => _data.Dispose();
-
-    [Fact]
+    [AvaloniaFact]
     public async Task Terminal_choices_reach_open_and_new_terminals_and_are_kept_for_the_next_start()
     {
-        var preferences = new TerminalPreferences();
-        var page = new TerminalSettingsViewModel(new StoredTerminalPreferences(preferences, new UiStateStore(_data.Contexts)),
-            NullLogger<TerminalSettingsViewModel>.Instance, [new TerminalShellChoice("/bin/sh", [], "sh")]);
-        using var open = new TerminalTabViewModel("bash", "bash", (_, _, _) => throw new NotSupportedException(), null, 100,
-            new LocalTerminalTests.InlineDispatcher(), _ => { }, _ => { }, preferences: preferences);
+        using var shell = await Shell.StartAsync();
+        using var settings = Assert.IsType<DialogSettingsPrompts>(shell.Service<SettingsPrompts>()).CreateSettings(shell.Window());
+        var page = settings.Terminal!;
+        await shell.Main.NewTerminalCommand.ExecuteAsync(null);
+        var open = Assert.IsType<TerminalTabViewModel>(shell.Main.SelectedTab);
 
         page.SelectedShell = page.Shells.Single(choice => Equals(choice.Value, "/bin/sh"));
         page.SelectedScrollback = page.Scrollbacks.Single(choice => Equals(choice.Value, 1_000));
@@ -32,11 +28,9 @@ public sealed class TerminalSettingsTests : IDisposable
         await page.WritesInFlight;
 
         Assert.Equal(Avalonia.Media.Color.Parse("#1e293b"), open.BackgroundColor);
-
-        Assert.Equal("/bin/sh", new PtyTerminalSessions(preferences, NullLogger<PtyTerminalSessions>.Instance).LaunchForANewTab().App);
-        _data.Restart();
-        var restored = new TerminalPreferences();
-        await new StoredTerminalPreferences(restored, new UiStateStore(_data.Contexts)).LoadAsync();
-        Assert.Equal(new TerminalSettings("/bin/sh", null, 1_000, false, "#1e293b", "#e2e8f0", false), restored.Current);
+        Assert.Equal("/bin/sh", shell.Service<TerminalSessions>().LaunchForANewTab().App);
+        using var nextStart = AppServices.Build();
+        await nextStart.GetRequiredService<StoredTerminalPreferences>().LoadAsync();
+        Assert.Equal(new TerminalSettings("/bin/sh", null, 1_000, false, "#1e293b", "#e2e8f0", false), nextStart.GetRequiredService<TerminalPreferences>().Current);
     }
 }
