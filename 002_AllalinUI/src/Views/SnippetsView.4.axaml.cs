@@ -115,11 +115,15 @@ public partial class SnippetsView : UserControl
         return row;
     }
 
-    private static MenuItem CreateScopeMenuItem(string headerPath, string commandName)
+    /// <summary>
+    /// A menu opens in a popup, outside the view's tree, so its command is read from this view's
+    /// DataContext directly rather than through an ancestor lookup.
+    /// </summary>
+    private MenuItem CreateScopeMenuItem(string headerPath, string commandName)
     {
         var item = new MenuItem();
         item.Bind(MenuItem.HeaderProperty, new Binding(headerPath));
-        item.Bind(MenuItem.CommandProperty, ViewModelBinding(commandName));
+        item.Bind(MenuItem.CommandProperty, new Binding("DataContext." + commandName) { Source = this });
         item.Bind(MenuItem.CommandParameterProperty, new Binding());
         return item;
     }

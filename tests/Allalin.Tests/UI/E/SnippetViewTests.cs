@@ -55,6 +55,25 @@ public sealed class SnippetViewTests
         Assert.Empty(shell.Service<SnippetLibrary>().Snippets);
     }
 
+    [AvaloniaFact]
+    public async Task A_package_is_renamed_and_deleted_from_its_menu()
+    {
+        using var shell = await Shell.StartAsync(services => services.AddSingleton<SnippetPrompts>(new EditingPrompts()));
+        var library = shell.Service<SnippetLibrary>();
+        await library.CreatePackageAsync("Ops");
+        var page = ShowPage(shell);
+
+        var rename = PackageMenuItem(page, 0);
+        Assert.Same(shell.Main.Snippets.RenamePackageCommand, rename.Command);
+        rename.Command.Execute(rename.CommandParameter);
+        await Shell.Until(() => library.Packages.Single().Name == "Tools");
+
+        var delete = PackageMenuItem(page, 1);
+        Assert.Same(shell.Main.Snippets.DeletePackageCommand, delete.Command);
+        delete.Command.Execute(delete.CommandParameter);
+        await Shell.Until(() => library.Packages.Count == 0);
+    }
+
     /// <summary>The snippets page as the window's sidebar shows it.</summary>
     private static SnippetsView ShowPage(Shell shell)
     {
@@ -64,7 +83,19 @@ public sealed class SnippetViewTests
         return window.GetVisualDescendants().OfType<SnippetsView>().Single();
     }
 
-    /// <summary>Fills in the editor dialog and saves it, and confirms deletes.</summary>
+    /// <summary>The <paramref name="item"/>th entry of the menu a package's row opens on a right click.</summary>
+    private static MenuItem PackageMenuItem(SnippetsView page, int item)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var scopes = page.FindControl<ItemsControl>("ScopeList")!;
+        var row = scopes.GetRealizedContainers().Single(container => container.DataContext is SnippetScope { IsPackage: true });
+        var owner = row.GetVisualDescendants().OfType<Button>().First(button => button.ContextMenu is not null);
+        owner.ContextMenu!.Open(owner);
+        Dispatcher.UIThread.RunJobs();
+        return (MenuItem)owner.ContextMenu.Items[item]!;
+    }
+
+    /// <summary>Fills in the editor dialog and saves it, names a package "Tools", and confirms deletes.</summary>
     private sealed class EditingPrompts : SnippetPrompts
     {
         public override async Task<bool> EditSnippetAsync(SnippetEditorViewModel editor, CancellationToken cancellationToken = default)
@@ -82,9 +113,9 @@ public sealed class SnippetViewTests
 
         public override Task<bool> ConfirmSnippetDeleteAsync(string snippetName, CancellationToken cancellationToken = default) => Task.FromResult(true);
 
-        public override Task<string?> AskForPackageNameAsync(FileActionPromptRequest request, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override Task<string?> AskForPackageNameAsync(FileActionPromptRequest request, CancellationToken cancellationToken = default) => Task.FromResult<string?>("Tools");
 
-        public override Task<bool> ConfirmPackageDeleteAsync(string packageName, int snippetCount, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override Task<bool> ConfirmPackageDeleteAsync(string packageName, int snippetCount, CancellationToken cancellationToken = default) => Task.FromResult(true);
 
         public override Task<bool> RunSnippetAsync(RunSnippetViewModel run, CancellationToken cancellationToken = default) => throw new NotSupportedException();
 
