@@ -243,8 +243,11 @@ public sealed class SshSession
 
     /// <summary>Starts a port forward on this session.</summary>
     /// <exception cref="SshForwardException">The forward could not start; its <see cref="SshForwardException.Failure"/> says why.</exception>
-    public Task<SshPortForward> OpenForwardAsync(SshForwardRequest request, CancellationToken cancellationToken = default)
+    public async Task<SshPortForward> OpenForwardAsync(SshForwardRequest request, CancellationToken cancellationToken = default)
     {
+        // The method is async so that every refusal below faults the task it returns rather than
+        // throwing from the call; the forward itself opens at once.
+        await Task.CompletedTask;
         ArgumentNullException.ThrowIfNull(request);
         cancellationToken.ThrowIfCancellationRequested();
         RequireOpen();
@@ -282,7 +285,7 @@ public sealed class SshSession
                 forward.End(connectionLost: true);
             }
 
-            return Task.FromResult(forward);
+            return forward;
         }
         catch (SocketException exception) when (exception.SocketErrorCode == SocketError.AddressAlreadyInUse)
         {

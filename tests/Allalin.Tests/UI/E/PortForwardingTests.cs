@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -13,7 +15,7 @@ using Xunit;
 
 namespace Allalin.Tests.UI.E;
 
-/// <summary>The port forwarding page: a tunnel made in its editor is saved and listed, and deleted once confirmed.</summary>
+/// <summary>The port forwarding page: a tunnel made in its editor is saved, listed and started, and deleted once confirmed.</summary>
 [Collection(DataCollection.Name)]
 public sealed class PortForwardingTests
 {
@@ -31,6 +33,22 @@ public sealed class PortForwardingTests
         await ((IAsyncRelayCommand)page.Cards[0].DeleteCommand).ExecuteAsync(null);
         await Shell.Until(() => page.Cards.Count == 0);
         Assert.Empty(await shell.Service<SshTunnelRepository>().ListAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task A_tunnel_on_a_port_another_program_holds_says_the_port_is_in_use()
+    {
+        using var shell = await Shell.StartAsync();
+        await shell.SshConnectionAsync();
+        using var holder = new TcpListener(IPAddress.Loopback, 0);
+        holder.Start();
+        var page = shell.Main.PortForwarding;
+        await SaveTunnelAsync(shell, ((IPEndPoint)holder.LocalEndpoint).Port);
+
+        await ((IAsyncRelayCommand)page.Cards[0].StartCommand).ExecuteAsync(null);
+
+        await Shell.Until(() => page.Cards[0].IsFailed);
+        Assert.True(page.Cards[0].IsPortConflict, page.Cards[0].StatusMessage);
     }
 
     /// <summary>Shows the page from the sidebar and saves a local tunnel named Web on <paramref name="bindPort"/> through its editor.</summary>
