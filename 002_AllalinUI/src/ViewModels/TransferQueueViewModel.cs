@@ -284,6 +284,12 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         foreach (var status in _controller.GetStatuses().Where(status => !_controller.IsRetired(status.ConnectionId)).OrderBy(status => status.TransferId))
         {
             AddOrUpdate(status);
+            // A failure held before the window exists is an earlier run's, brought back by TransferRecovery: listed,
+            // not announced again, as in RestoreHistoryAsync.
+            if (status.RuntimeState == TransferRuntimeState.Failed)
+            {
+                _acknowledgedFailures.Add(status.TransferId);
+            }
         }
 
         Refresh();
@@ -1154,6 +1160,11 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             foreach (var status in restored.Where(status => !_controller.IsRetired(status.ConnectionId) && !_dismissedIds.Contains(status.TransferId)))
             {
                 AddOrUpdate(status);
+                // Read back from their last run, so not announced again (see RestoreHistoryAsync).
+                if (status.RuntimeState == TransferRuntimeState.Failed)
+                {
+                    _acknowledgedFailures.Add(status.TransferId);
+                }
             }
 
             Refresh();

@@ -156,6 +156,32 @@ public sealed class QueueJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_failure_of_the_last_run_is_in_the_failed_tab_after_a_restart_and_not_announced_again()
+    {
+        await _pane.PutAsync(_sftp, "went.txt", "x");
+        await _pane.FileList.ShowAsync(_sftp, forceRefresh: true);
+        File.Delete(Path.Combine(_disk, "went.txt"));
+        _pane.Prompts.Folders.Enqueue(Path.Combine(_here, "went.txt"));
+        await _pane.FileList.DownloadAsync(Item("went.txt"));
+        await _pane.DrainAsync();
+        Assert.True(_pane.Drawer.HasFailureNotice);
+
+        var data = _pane.Data;
+        await _pane.DisposeAsync();
+        _pane = Pane.Reopen(data);
+        await _pane.Service<InterruptedTransfersAtStartup>().Prepared;
+        // The window's drawer is attached before or after the recovery brings the failure back; both are asked.
+        using var later = _pane.Service<MainViewModel>();
+        foreach (var drawer in new[] { _pane.Drawer, later.TransferQueue })
+        {
+            await drawer.RestoreHistoryAsync();
+            Assert.False(drawer.HasFailureNotice);
+            drawer.ShowTabCommand.Execute(TransferQueueTab.Failed);
+            Assert.Equal("went.txt", Assert.Single(drawer.VisibleItems).DisplayName);
+        }
+    }
+
+    [Fact]
     public async Task The_speed_limit_holds_back_an_upload_and_is_kept_for_the_next_launch()
     {
         await _pane.StoredBandwidth.SetAsync(Slow, null, TestContext.Current.CancellationToken);
