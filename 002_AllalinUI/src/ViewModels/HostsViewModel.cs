@@ -675,7 +675,13 @@ public sealed partial class HostsViewModel : ViewModelBase
                 IsDetailsOpen = true;
             }
             FollowTheSidebar();
-            FollowTheChosenConnection();
+            // While the sidebar reloads, its tree, bound both ways, clears the selection as the old nodes leave it; the
+            // forms and the notice wait for the selection the reload puts back.
+            if (!_sidebar.IsLoading)
+            {
+                FollowTheChosenConnection();
+            }
+
             RefreshTheActions();
         }
         else if (args.PropertyName == nameof(SidebarViewModel.IsChangingAConnection))
@@ -685,6 +691,10 @@ public sealed partial class HostsViewModel : ViewModelBase
         else if (args.PropertyName == nameof(SidebarViewModel.IsLoading))
         {
             OnPropertyChanged(nameof(HasNoGroups));
+            if (!_sidebar.IsLoading)
+            {
+                FollowTheChosenConnection();
+            }
         }
         else if (args.PropertyName == nameof(SidebarViewModel.IsCollapsed))
         {

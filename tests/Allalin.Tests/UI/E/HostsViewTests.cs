@@ -47,9 +47,10 @@ public sealed class HostsViewTests
         Assert.Equal(HostsView.FormPanelWidth, view.FindControl<Border>("DetailsPanel")!.Width);
         hosts.EditScreen!.Name = "Renamed";
         Click(view, "SaveChangesButton");
-        await Shell.Until(() => !hosts.IsEditingInPlace);
+        await Shell.Until(() => hosts.StatusMessage == HostsViewModel.ChangesSavedText);
         await hosts.ReloadInFlight;
         Assert.Equal("Renamed", Assert.Single(shell.Main.Sidebar.AllConnections).DisplayName);
+        Assert.Equal(HostsViewModel.ChangesSavedText, hosts.StatusMessage);
     }
 
     [AvaloniaFact]
