@@ -22,12 +22,14 @@ public sealed class DialogOnboardingPrompts : OnboardingPrompts
     private readonly AddConnectionPrompts _addConnection;
     private readonly ILogger<OnboardingViewModel> _screenLogger;
     private readonly ILogger<DialogOnboardingPrompts> _logger;
+    private readonly SettingsPrompts _changes;
 
     public DialogOnboardingPrompts(
         IWorkspaceManagement workspaces,
         AddConnectionPrompts addConnection,
         ILogger<OnboardingViewModel> screenLogger,
-        ILogger<DialogOnboardingPrompts> logger)
+        ILogger<DialogOnboardingPrompts> logger,
+        SettingsPrompts changes)
     {
         ArgumentNullException.ThrowIfNull(workspaces);
         ArgumentNullException.ThrowIfNull(addConnection);
@@ -38,6 +40,7 @@ public sealed class DialogOnboardingPrompts : OnboardingPrompts
         _addConnection = addConnection;
         _screenLogger = screenLogger;
         _logger = logger;
+        _changes = changes;
     }
 
     public override async Task<OnboardingResult> RunOnboardingAsync(CancellationToken cancellationToken = default)
@@ -60,7 +63,7 @@ public sealed class DialogOnboardingPrompts : OnboardingPrompts
         await WhenOnScreenAsync(owner, cancellationToken);
 
         // A fresh view model each run, so no answer from an earlier run carries over.
-        var viewModel = new OnboardingViewModel(_workspaces, _addConnection, _screenLogger);
+        var viewModel = new OnboardingViewModel(_workspaces, _addConnection, _screenLogger, _changes);
         var window = OnboardingWindow.For(viewModel);
 
         // The window's own return value is not used; the outcome is read from the view model

@@ -97,7 +97,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
         Sidebar.ConnectionOpenRequested += OnConnectionOpenRequested;
         Sidebar.TerminalRequested += OnTerminalRequested;
-        // Connections imported through Settings appear in the tree straight away.
+        // Connections imported through Settings, or saved by the first-run onboarding, appear in the tree straight away.
         _settings.ConnectionsChanged += OnConnectionsChanged;
 
         RedrawWhenTheLanguageChanges();

@@ -22,6 +22,7 @@ public sealed partial class OnboardingViewModel : ViewModelBase
     private readonly IWorkspaceManagement _workspaces;
     private readonly AddConnectionPrompts _addConnection;
     private readonly ILogger<OnboardingViewModel> _logger;
+    private readonly SettingsPrompts? _changes;
 
     /// <summary>Product name shown as the window title.</summary>
     public static string Title => Localized.Of("Welcome to Allalin");
@@ -74,7 +75,8 @@ public sealed partial class OnboardingViewModel : ViewModelBase
     public OnboardingViewModel(
         IWorkspaceManagement workspaces,
         AddConnectionPrompts addConnection,
-        ILogger<OnboardingViewModel> logger)
+        ILogger<OnboardingViewModel> logger,
+        SettingsPrompts? changes = null)
     {
         ArgumentNullException.ThrowIfNull(workspaces);
         ArgumentNullException.ThrowIfNull(addConnection);
@@ -83,6 +85,8 @@ public sealed partial class OnboardingViewModel : ViewModelBase
         _workspaces = workspaces;
         _addConnection = addConnection;
         _logger = logger;
+        // Told of what each step saves, so the sidebar behind the window shows it at once, as the done step says.
+        _changes = changes;
 
         RedrawWhenTheLanguageChanges();
     }
@@ -261,6 +265,7 @@ public sealed partial class OnboardingViewModel : ViewModelBase
             if (result is { Succeeded: true, WorkspaceId: { } workspaceId })
             {
                 CreatedWorkspaceId = workspaceId;
+                _changes?.NotifyConnectionsChanged();
                 Step = OnboardingStep.Connection;
             }
             else
@@ -312,6 +317,7 @@ public sealed partial class OnboardingViewModel : ViewModelBase
             if (connectionId is { } savedId)
             {
                 CreatedConnectionId = savedId;
+                _changes?.NotifyConnectionsChanged();
                 Step = OnboardingStep.Done;
             }
 

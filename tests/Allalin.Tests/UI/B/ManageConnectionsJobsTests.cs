@@ -174,33 +174,55 @@ public sealed class ManageConnectionsJobsTests : IDisposable
         Assert.False(secrets.ContainsKey("Password"));
     }
 
-    [Fact]
-    public async Task First_run_onboarding_creates_the_first_workspace_and_is_not_shown_again()
+    [AvaloniaFact]
+    public async Task First_run_onboarding_creates_the_first_workspace_and_connection_the_sidebar_shows_at_once_and_is_not_shown_again()
     {
-        var onboarding = Service<FirstRunOnboarding>();
+        var main = Service<MainViewModel>();
+        var walk = (WalkingOnboardingPrompts)Service<OnboardingPrompts>();
+        walk.Sidebar = main.Sidebar;
 
-        var first = await onboarding.RunIfRequiredAsync(Token);
-        var second = await onboarding.RunIfRequiredAsync(Token);
+        await main.InitializeAsync(Token);
 
-        Assert.True(first.WasShown);
+        Assert.Equal("Home: First files", walk.ShownBeforeFinishing);
         Assert.Equal("Home", Assert.Single(await Service<ConnectionRepository>().ListWorkspacesAsync(Token)).Name);
-        Assert.False(second.WasShown);
+        Assert.False((await Service<FirstRunOnboarding>().RunIfRequiredAsync(Token)).WasShown);
     }
 
-    /// <summary>The onboarding window walked through as a person would: name the workspace, add a connection later.</summary>
-    private sealed class WalkingOnboardingPrompts(IWorkspaceManagement workspaces, AddConnectionPrompts addConnection) : OnboardingPrompts
+    /// <summary>
+    /// The onboarding window walked through as a person would: name the workspace, add a connection in the wizard, and
+    /// note what the sidebar behind it shows on the done page ("Your connection is in the sidebar").
+    /// </summary>
+    private sealed class WalkingOnboardingPrompts(IWorkspaceManagement workspaces, IConnectionCreation creation, SettingsPrompts changes) : OnboardingPrompts
     {
+        public SidebarViewModel? Sidebar { get; set; }
+
+        public string? ShownBeforeFinishing { get; private set; }
+
         public override async Task<OnboardingResult> RunOnboardingAsync(CancellationToken cancellationToken = default)
         {
-            var window = new OnboardingViewModel(workspaces, addConnection, NullLogger<OnboardingViewModel>.Instance);
+            var window = new OnboardingViewModel(workspaces, new AnsweringWizard(creation), NullLogger<OnboardingViewModel>.Instance, changes);
             await window.PrimaryCommand.ExecuteAsync(null);
             window.WorkspaceName = "Home";
             await window.PrimaryCommand.ExecuteAsync(null);
-            window.SecondaryCommand.Execute(null);
+            await window.PrimaryCommand.ExecuteAsync(null);
+            for (var wait = 0; wait < 200 && Sidebar?.AllConnections.Count == 0; wait++)
+            {
+                await Task.Delay(25, cancellationToken);
+            }
+
+            ShownBeforeFinishing = string.Join(", ", Sidebar?.Workspaces.Select(workspace =>
+                workspace.Name + ": " + string.Join(", ", workspace.Connections.Select(connection => connection.DisplayName))) ?? []);
             await window.PrimaryCommand.ExecuteAsync(null);
             Assert.True(window.IsFinished, window.FailureMessage);
             return window.ToResult();
         }
+    }
+
+    /// <summary>The Add connection wizard, filled in with an FTP server and saved.</summary>
+    private sealed class AnsweringWizard(IConnectionCreation creation) : AddConnectionPrompts
+    {
+        public override async Task<Guid?> AddConnectionAsync(CancellationToken cancellationToken = default) =>
+            (await creation.CreateAsync(Ftp("First files"), cancellationToken)).ConnectionId;
     }
 
     private sealed class ConfirmingWorkspacePrompts : WorkspacePrompts
