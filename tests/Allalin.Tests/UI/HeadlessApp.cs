@@ -11,6 +11,12 @@ namespace Allalin.Tests.UI;
 /// App.axaml gives the real application.</summary>
 public sealed class HeadlessApp : Application
 {
+    /// <summary>The terminals the tests open start /bin/sh rather than the account's login shell, whose rc files
+    /// (pyenv's rehash on the CI image) leave a lock behind when a test closes the terminal at once, and the
+    /// next shell then waits on it.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UsePlainShell() => Environment.SetEnvironmentVariable("SHELL", "/bin/sh");
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<HeadlessApp>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
 
