@@ -283,13 +283,8 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         // Open alongside a running Transfer: draw it before its first progress report arrives.
         foreach (var status in _controller.GetStatuses().Where(status => !_controller.IsRetired(status.ConnectionId)).OrderBy(status => status.TransferId))
         {
-            AddOrUpdate(status);
-            // A failure held before the window exists is an earlier run's, brought back by TransferRecovery: listed,
-            // not announced again, as in RestoreHistoryAsync.
-            if (status.RuntimeState == TransferRuntimeState.Failed)
-            {
-                _acknowledgedFailures.Add(status.TransferId);
-            }
+            // Held before the window exists, so brought back from an earlier run by TransferRecovery.
+            AddBroughtBack(status);
         }
 
         Refresh();
@@ -1159,15 +1154,20 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             // Rows of retired connections and dismissed Transfers stay off the queue.
             foreach (var status in restored.Where(status => !_controller.IsRetired(status.ConnectionId) && !_dismissedIds.Contains(status.TransferId)))
             {
-                AddOrUpdate(status);
-                // Read back from their last run, so not announced again (see RestoreHistoryAsync).
-                if (status.RuntimeState == TransferRuntimeState.Failed)
-                {
-                    _acknowledgedFailures.Add(status.TransferId);
-                }
+                AddBroughtBack(status);
             }
 
             Refresh();
+        }
+    }
+
+    /// <summary>Draws a Transfer brought back from an earlier run: a failure is listed, not announced again, as in RestoreHistoryAsync.</summary>
+    private void AddBroughtBack(TransferStatus status)
+    {
+        AddOrUpdate(status);
+        if (status.RuntimeState == TransferRuntimeState.Failed)
+        {
+            _acknowledgedFailures.Add(status.TransferId);
         }
     }
 
