@@ -131,15 +131,21 @@ public sealed class QueueJobsTests : IAsyncLifetime
         Assert.Empty(_pane.Drawer.Items);
     }
 
+    /// <summary>A download of a file gone from the server behind the pane's back, so it fails.</summary>
+    private async Task FailedDownloadAsync(string name)
+    {
+        await _pane.PutAsync(_sftp, name, "x");
+        await _pane.FileList.ShowAsync(_sftp, forceRefresh: true);
+        File.Delete(Path.Combine(_disk, name));
+        _pane.Prompts.Folders.Enqueue(Path.Combine(_here, name));
+        await _pane.FileList.DownloadAsync(Item(name));
+        await _pane.DrainAsync();
+    }
+
     [Fact]
     public async Task Failed_transfers_are_searched_and_cleared_in_the_failed_tab()
     {
-        await _pane.PutAsync(_sftp, "soon-gone.txt", "x");
-        await _pane.FileList.ShowAsync(_sftp, forceRefresh: true);
-        File.Delete(Path.Combine(_disk, "soon-gone.txt"));
-        _pane.Prompts.Folders.Enqueue(Path.Combine(_here, "soon-gone.txt"));
-        await _pane.FileList.DownloadAsync(Item("soon-gone.txt"));
-        await _pane.DrainAsync();
+        await FailedDownloadAsync("soon-gone.txt");
         _pane.Drawer.ShowTabCommand.Execute(TransferQueueTab.Failed);
         _pane.Drawer.FailedSearchTerm = "gone";
         Assert.Single(_pane.Drawer.VisibleItems);
@@ -158,12 +164,7 @@ public sealed class QueueJobsTests : IAsyncLifetime
     [Fact]
     public async Task A_failure_of_the_last_run_is_in_the_failed_tab_after_a_restart_and_not_announced_again()
     {
-        await _pane.PutAsync(_sftp, "went.txt", "x");
-        await _pane.FileList.ShowAsync(_sftp, forceRefresh: true);
-        File.Delete(Path.Combine(_disk, "went.txt"));
-        _pane.Prompts.Folders.Enqueue(Path.Combine(_here, "went.txt"));
-        await _pane.FileList.DownloadAsync(Item("went.txt"));
-        await _pane.DrainAsync();
+        await FailedDownloadAsync("went.txt");
         Assert.True(_pane.Drawer.HasFailureNotice);
 
         var data = _pane.Data;
