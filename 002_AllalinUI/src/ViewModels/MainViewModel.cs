@@ -701,7 +701,10 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
         _layout = layout;
         if (layout.TransferQueueExpanded is { } expanded)
         {
+            // Adopting the saved drawer saves nothing: the tabs the session holds are not open yet.
+            _restoring = true;
             IsTransferQueueExpanded = expanded;
+            _restoring = false;
         }
 
         OnPropertyChanged(nameof(Layout));

@@ -42,6 +42,20 @@ public sealed class SshTerminalTests
         await Shell.Until(() => tab.Output.Contains("ssh-42"));
     }
 
+    [AvaloniaFact]
+    public async Task An_ssh_terminal_left_open_with_the_drawer_folded_reopens_at_the_next_start()
+    {
+        using var shell = await Shell.StartAsync();
+        var connection = (await shell.SshConnectionAsync()).Id;
+        await shell.Service<ShellSessionStore>().SaveAsync(new ShellSession([], null, ShellLayout.None with { TransferQueueExpanded = false }));
+        await shell.Service<TerminalSessionStore>().SaveAsync(new TerminalSession([RememberedTerminal.Ssh(connection)], 0));
+
+        using var next = shell.Service<MainViewModel>();
+        await next.InitializeAsync(Token);
+
+        Assert.Equal(connection, Assert.IsType<TerminalTabViewModel>(Assert.Single(next.Tabs)).RemoteConnectionId);
+    }
+
     [AvaloniaTheory]
     [InlineData(SshTunnelKind.Local)]
     [InlineData(SshTunnelKind.Remote)]
