@@ -562,10 +562,16 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUpload
         try
         {
             // DeleteIfExists makes deleting a blob that is already gone a success rather than a
-            // NotFound.
-            await container.GetBlobClient(blobName)
+            // NotFound; a name that holds no blob may be a folder made with New folder, whose marker
+            // is deleted instead.
+            if (!(await container.GetBlobClient(blobName)
                 .DeleteIfExistsAsync(cancellationToken: cancellationToken)
-                .ConfigureAwait(false);
+                .ConfigureAwait(false)).Value)
+            {
+                await container.GetBlobClient(ToMarkerName(blobName))
+                    .DeleteIfExistsAsync(cancellationToken: cancellationToken)
+                    .ConfigureAwait(false);
+            }
         }
         catch (Exception exception) when (exception is not OperationCanceledException
                                           || !cancellationToken.IsCancellationRequested)

@@ -334,13 +334,16 @@ public sealed class AzureBlobProviderConfig
     /// <exception cref="ArgumentException">A supplied connection string is not usable.</exception>
     public BlobServiceClient CreateClient()
     {
+        // The SDK would otherwise drop the slash that ends a folder's marker blob ("docs/"), and
+        // write and delete a file of the folder's own name instead.
+        var options = new BlobClientOptions { TrimBlobNameSlashes = false };
         if (UsesConnectionString)
         {
             // Only FormatException is translated; other failures from the SDK constructor
             // propagate as they are.
             try
             {
-                return new BlobServiceClient(ConnectionString!);
+                return new BlobServiceClient(ConnectionString!, options);
             }
             catch (FormatException)
             {
@@ -354,7 +357,7 @@ public sealed class AzureBlobProviderConfig
 
         // Both helpers are reached only after the connection-string branch above, so neither
         // throws its InvalidOperationException here.
-        return new BlobServiceClient(CreateBlobServiceUri(), CreateSharedKeyCredential());
+        return new BlobServiceClient(CreateBlobServiceUri(), CreateSharedKeyCredential(), options);
     }
 
     /// <summary>

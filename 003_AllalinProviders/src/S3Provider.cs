@@ -489,6 +489,12 @@ public sealed partial class S3Provider : ICloudProvider, IResumableUploadProvide
         BucketName = config.Bucket,
         Key = key
       }, cancellationToken).ConfigureAwait(false);
+      // A folder made with New folder is its marker object "key/". S3 answers the delete of a key it does not hold
+      // as a success, so both go.
+      await client.DeleteObjectAsync(new DeleteObjectRequest {
+        BucketName = config.Bucket,
+        Key = key + '/'
+      }, cancellationToken).ConfigureAwait(false);
     } catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested) {
       return Result.Failure(S3ErrorMapping.ToErrorReason(exception), DescribeDeleteFailure(config, key, exception));
     }

@@ -8,7 +8,8 @@ namespace Allalin.Tests.UI.C;
 
 /// <summary>
 /// The rest of the pane's jobs on the local servers: search and sort, files dropped from this computer, rows
-/// dragged out to it, a path copied, a cut pasted into another folder, and a copy made on the server itself.
+/// dragged out to it, a path copied, a cut pasted into another folder, a copy made on the server itself, and a
+/// new folder of a bucket or container deleted.
 /// </summary>
 [Collection(DataCollection.Name)]
 public sealed class MoreFileJobsTests : IAsyncLifetime
@@ -103,6 +104,25 @@ public sealed class MoreFileJobsTests : IAsyncLifetime
         Assert.Equal("notes", await _pane.GetAsync(s3, "notes (copy).txt"));
         await _pane.FileList.ShowAsync(s3, forceRefresh: true);
         Assert.DoesNotContain(_pane.FileList.Items, item => item.Name == "drafts");
+    }
+
+    [Theory]
+    [InlineData(ProviderType.AmazonS3)]
+    [InlineData(ProviderType.AzureBlob)]
+    public async Task A_new_folder_of_a_bucket_that_is_deleted_stays_gone_after_a_refresh(ProviderType kind)
+    {
+        var bucket = await _pane.ConnectionOfAsync(kind);
+        await _pane.FileList.ShowAsync(bucket);
+        _pane.Prompts.Texts.Enqueue("made");
+        await _pane.FileList.NewFolderCommand.ExecuteAsync(null);
+        await _pane.SettleAsync();
+
+        await _pane.FileList.DeleteAsync(Row("made"));
+        await _pane.DrainAsync();
+
+        // The refresh lists the store afresh, where a folder's marker left behind shows as the folder.
+        await _pane.FileList.ShowAsync(bucket, forceRefresh: true);
+        Assert.DoesNotContain(_pane.FileList.Items, item => item.Name == "made");
     }
 
     [Fact]

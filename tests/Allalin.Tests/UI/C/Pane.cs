@@ -252,6 +252,10 @@ internal sealed class Pane : IAsyncDisposable
 
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, Dictionary<string, string>> Buckets = new();
 
+    /// <summary>A Connection of <paramref name="kind"/> to the local servers, with what a person types into the wizard for it.</summary>
+    public async Task<ActiveConnection> ConnectionOfAsync(ProviderType kind) =>
+        await AddAsync(Connection.Create(kind, kind.ToString(), string.Empty), new(await B.AddConnectionJobsTests.ValuesForAsync(kind)));
+
     /// <summary>The multipart uploads the bucket of <paramref name="s3"/> holds open, each with how many parts it has stored.</summary>
     public static async Task<IReadOnlyList<int>> OpenUploadsAsync(ActiveConnection s3)
     {
