@@ -14,4 +14,6 @@ public sealed class AvaloniaUiDispatcher : IUiDispatcher
     public bool IsOnUiThread => Dispatcher.UIThread.CheckAccess();
 
     public void Post(Action action) => Dispatcher.UIThread.Post(action);
+
+    public void PostBehindInput(Action action) => Dispatcher.UIThread.Post(action, DispatcherPriority.Background);
 }

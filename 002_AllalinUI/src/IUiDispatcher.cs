@@ -10,4 +10,7 @@ public interface IUiDispatcher
     /// </summary>
     bool IsOnUiThread { get; }
     void Post(Action action);
+
+    /// <summary>Posts work that waits behind input, such as a redraw that many changes can ask for at once.</summary>
+    void PostBehindInput(Action action) => Post(action);
 }

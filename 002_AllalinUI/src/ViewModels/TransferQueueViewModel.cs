@@ -1085,11 +1085,33 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             return;
         }
 
-        Refresh();
+        RefreshBehindInput();
     }
 
     /// <remarks>How many times the queue has been redrawn; a test observes the count, since nothing repaints without a view present.</remarks>
     internal int RefreshCount { get; private set; }
+
+    private bool _refreshPosted;
+
+    /// <summary>Redraws once the window has handled its input, once for however many reports asked meanwhile.</summary>
+    /// <remarks>A folder delete reports about three changes a file; a full Refresh for each, ahead of input, left the window deaf until the last file was gone.</remarks>
+    private void RefreshBehindInput()
+    {
+        if (_refreshPosted)
+        {
+            return;
+        }
+
+        _refreshPosted = true;
+        _dispatcher.PostBehindInput(() =>
+        {
+            _refreshPosted = false;
+            if (!_disposed)
+            {
+                Refresh();
+            }
+        });
+    }
 
     /// <summary>Takes off the queue every row of the connections that have gone away.</summary>
     private void OnConnectionsRetired(object? sender, IReadOnlyCollection<Guid> connectionIds)
@@ -1254,7 +1276,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         // A row's own change is the only thing that can move its count between tabs.
         if (args.PropertyName == nameof(TransferQueueItemViewModel.RuntimeState))
         {
-            Refresh();
+            RefreshBehindInput();
         }
     }
 

@@ -98,6 +98,45 @@ public sealed class DrawerWindowTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_folder_delete_redraws_the_drawer_once_and_behind_input()
+    {
+        var pane = Pane.Open(AvaloniaUiDispatcher.Instance);
+        try
+        {
+            var (sftp, _) = await pane.SftpFolderAsync();
+            await using (var provider = await pane.Factory.ConnectAsync(sftp))
+            {
+                for (var index = 0; index < 20; index++)
+                {
+                    await provider.Provider.UploadAsync(new MemoryStream([1]), Pane.Below(sftp, $"many/{index}.txt"));
+                }
+            }
+
+            await pane.FileList.ShowAsync(sftp);
+            await pane.FileList.DeleteAsync(Assert.Single(pane.FileList.Items));
+            // The interface thread is held while the deletes run, so their reports pile up for it.
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!pane.Transfers.GetStatuses().All(status => status.IsFinished) && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(20);
+            }
+
+            var before = pane.Drawer.RefreshCount;
+            var redrawsAheadOfInput = -1;
+            Dispatcher.UIThread.Post(() => redrawsAheadOfInput = pane.Drawer.RefreshCount - before, DispatcherPriority.Input);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(0, redrawsAheadOfInput);
+            Assert.Equal(before + 1, pane.Drawer.RefreshCount);
+        }
+        finally
+        {
+            await pane.DisposeAsync();
+            pane.Data.Dispose();
+        }
+    }
+
     /// <summary>Shows the program's own dialog over <paramref name="owner"/> and presses its Resume button.</summary>
     private sealed class ClickingResume(Window owner) : InterruptedTransferPrompts
     {
