@@ -109,8 +109,9 @@ public sealed class ActivityLog : IDisposable
             _lastTicks = occurredAt.UtcTicks;
             var previous = _writes;
             // Each write awaits the one before it, and the chain is swapped inside the lock so no
-            // two calls can link to the same predecessor.
-            _writes = WriteAfterAsync(previous, occurredAt, kind, outcome, message, connectionId, connectionLabel, subject, seen!);
+            // two calls can link to the same predecessor. The write starts on the pool: called
+            // directly, it ran up to its first wait under this lock on the caller's thread.
+            _writes = Task.Run(() => WriteAfterAsync(previous, occurredAt, kind, outcome, message, connectionId, connectionLabel, subject, seen!));
         }
     }
 
