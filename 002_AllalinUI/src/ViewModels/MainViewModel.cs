@@ -66,6 +66,8 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
     {
         Sidebar = sidebar;
         TransferQueue = transferQueue;
+        // The Transfers of a Connection in no Workspace of the sidebar's, one shared with this device, are the window's.
+        TransferQueue.IsInAnyWorkspace = id => Sidebar.AllConnections.Any(connection => connection.Id == id);
         // The drawer follows the queue from the window's first moment; its history comes once the window is up.
         TransferQueue.Attach();
         NotificationCenter = notificationCenter;

@@ -681,10 +681,14 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         };
     }
 
+    /// <summary>Whether a Connection is in any of this device's Workspaces; unset, every Connection counts as in one.</summary>
+    public Func<Guid, bool>? IsInAnyWorkspace { get; set; }
+
     /// <summary>Whether <paramref name="row"/> is a Transfer of the Workspace the window is showing (v0.8 §B.8.3).</summary>
     /// <remarks>
     /// No active Workspace counts as "everything", which is how the window reads before the
-    /// startup resolution has named one.
+    /// startup resolution has named one. A Connection shared with this device is in no Workspace,
+    /// so its Transfers count as every Workspace's.
     /// </remarks>
     public bool IsInActiveWorkspace(TransferQueueItemViewModel? row)
     {
@@ -695,7 +699,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
         var active = _activeContext?.ActiveWorkspace;
         // With no active Workspace every row counts as in it.
-        return active is null || active.Contains(row.ConnectionId);
+        return active is null || active.Contains(row.ConnectionId) || IsInAnyWorkspace?.Invoke(row.ConnectionId) == false;
     }
 
     /// <summary>The sentence a drag or a retry says when it is asked about a Transfer that still needs a decision.</summary>

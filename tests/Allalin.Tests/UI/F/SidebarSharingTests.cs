@@ -100,6 +100,20 @@ public sealed class SidebarSharingTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task A_transfer_on_a_connection_shared_with_this_device_is_in_the_drawer_of_the_active_workspace()
+    {
+        var photos = await DesksPhotosAsync(accepted: true);
+        await _data.WorkspaceWithAsync(DataFolder.Sftp());
+        var shell = _services.GetRequiredService<MainViewModel>();
+        await shell.Sidebar.LoadAsync(Token);
+
+        // The download, trying to reach the desk, is drawn on the Active tab the drawer opens on, as this Workspace's.
+        await _services.GetRequiredService<TransferQueueController>()
+            .EnqueueAsync(photos, TransferOperation.Download, "beach.jpg", Path.Combine(_data.Path, "beach.jpg"), Token);
+        await Until(() => shell.TransferQueue.VisibleItems.Count == 1);
+    }
+
+    [AvaloniaFact]
     public async Task The_shared_with_me_list_follows_the_invitations_without_a_refresh()
     {
         var photos = await DesksPhotosAsync(accepted: false);
