@@ -284,9 +284,10 @@ public sealed class CachedListingService : IDisposable
         {
             var inner = provider.Provider.ListAsync(folder, cancellationToken).GetAsyncEnumerator(cancellationToken);
 
+            // A Connection shared with this device is not cached: the cache keys on this device's own Connections.
             return new FolderListingHandle(
                 FolderListingSource.Provider,
-                cacheWhatIsListed
+                cacheWhatIsListed && provider.Provider is not SharedConnectionClientProvider
                     ? new WriteThroughEnumerator(this, connection.ConnectionId, folder, inner, StampOf(connection.ConnectionId, folder))
                     : inner,
                 provider);

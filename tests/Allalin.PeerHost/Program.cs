@@ -199,15 +199,16 @@ public static class Program
                 }
                 case "list":
                 {
-                    await using var shared = await SharedAsync(arguments[0], token);
-                    var names = new List<string>();
-                    await foreach (var item in shared.Provider.ListAsync(arguments.Length > 1 ? arguments[1] : "", token))
-                        names.Add(item.Name);
-                    return string.Join(',', names);
+                    // As the Connection's tab lists a folder, saying why when it cannot.
+                    var files = Get<FileListViewModel>();
+                    await files.ShowAsync(await SharedAsync(arguments[0], token), arguments.Length > 1 ? arguments[1] : null);
+                    return files.LoadFailureMessage is null
+                        ? string.Join(',', files.Items.Select(item => item.Name))
+                        : throw new IOException(files.LoadFailureMessage);
                 }
                 case "download":
                 {
-                    await using var shared = await SharedAsync(arguments[0], token);
+                    await using var shared = await Get<ConnectionProviderFactory>().ConnectAsync(await SharedAsync(arguments[0], token), token);
                     using var file = new MemoryStream();
                     var received = await shared.Provider.DownloadAsync(arguments[1], file, cancellationToken: token);
                     return received.IsSuccess ? Encoding.UTF8.GetString(file.ToArray()) : throw new IOException(received.ErrorMessage);
@@ -221,15 +222,15 @@ public static class Program
             => (await Get<ConnectionRepository>().ListConnectionsAsync(token)).First(connection => connection.Name == name).Id;
 
         /// <summary>
-        /// A Connection shared with this device, opened as its "Shared with me" entry opens it: through
-        /// the program's own provider factory, which reaches the owner's device.
+        /// A Connection shared with this device, as its "Shared with me" entry opens it: the file list and
+        /// the program's own provider factory reach the owner's device with it.
         /// </summary>
-        private async Task<ConnectionProvider> SharedAsync(string name, CancellationToken token)
+        private async Task<ActiveConnection> SharedAsync(string name, CancellationToken token)
         {
             // The last reference of that name, in whatever state: the owner's device decides what it may still do.
             var reference = (await Get<SharedConnectionReferenceRepository>().ListAsync(token))
                 .Last(reference => reference.Name == name);
-            return await Get<ConnectionProviderFactory>().ConnectAsync(SharedWithMeProviderFactory.ActiveConnectionFor(reference), token);
+            return SharedWithMeProviderFactory.ActiveConnectionFor(reference);
         }
     }
 }

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Allalin.Core;
 using Allalin.Providers;
+using Allalin.Security;
 using Allalin.UI.Previews;
 
 namespace Allalin.UI.ViewModels;
@@ -109,7 +110,9 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         {
             // Walked away, or a newer request took over the pane.
         }
-        catch (ProviderUnavailableException exception)
+        // A device sharing its Connection with this one that refuses the listing says why, as for a refused download.
+        catch (Exception exception) when (exception is ProviderUnavailableException
+                                          or ProviderException { InnerException: DeviceSessionException or SharedConnectionException })
         {
             _logger.LogWarning(
                 exception,

@@ -58,13 +58,16 @@ public sealed class SharingBetweenInstancesTests : IAsyncLifetime
         // Left only browsing, the laptop still lists the files; the desk refuses the download.
         Assert.Equal("delivered", await _desk.AskAsync($"share Reports {_laptop.Name} Custom Browse"));
         Assert.Equal("report.txt", await _laptop.AskAsync($"list Reports {_run}"));
-        Assert.Contains("refused", await _laptop.RefusedAsync($"download Reports {_run}/report.txt"));
+        var refused = await _laptop.RefusedAsync($"download Reports {_run}/report.txt");
+        Assert.Contains("refused", refused);
 
         await _desk.AskAsync($"stop-sharing Reports {_laptop.Name}");
         Assert.Equal(" waiting=0", await _laptop.AskAsync("shared-with-me"));
         Assert.Equal("", await _desk.AskAsync("shared-by-me"));
-        // The desk refuses what the laptop still asks of it.
-        Assert.Contains("refused", await _laptop.RefusedAsync("list Reports"));
+        // The desk refuses what the laptop still asks of it, and the listing says so as the download did.
+        Assert.Equal(refused, await _laptop.RefusedAsync("list Reports"));
+        // What the laptop listed was not cached, since the cache keys on the laptop's own Connections.
+        Assert.DoesNotContain("could not cache", File.ReadAllText(Path.Combine(_laptop.DataFolder, "logs", "peer.log")));
     }
 
     [Fact]
