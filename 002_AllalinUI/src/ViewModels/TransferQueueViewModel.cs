@@ -879,7 +879,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     /// <summary>Cancels, across the passes described on <see cref="CancelAllAsync"/>, the Transfers it was asked about.</summary>
     /// <remarks>
     /// Scoped to one Workspace (v0.8 §B.15): only the Transfers and enqueue batches of its
-    /// connections are stopped. <c>null</c>, when no Workspace is active, stands for every
+    /// connections, and of connections shared with this device, are stopped. <c>null</c>, when no Workspace is active, stands for every
     /// connection still loaded.
     /// </remarks>
     private CancelAllTally CancelEverythingIn(ActiveWorkspace? workspace)
@@ -899,7 +899,8 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
                 // Each pass first stops the batches that are still adding Transfers, so that no
                 // new queued rows appear behind the cancels. Retired connections are excluded.
                 stoppedBatches += _controller.StopEnqueueBatches(connectionId =>
-                    !_controller.IsRetired(connectionId) && (workspace is null || workspace.Contains(connectionId)));
+                    !_controller.IsRetired(connectionId) && (workspace is null || workspace.Contains(connectionId)
+                        || IsInAnyWorkspace?.Invoke(connectionId) == false));
 
                 // `tried` makes every Transfer get only one Cancel call across all passes, even if
                 // a cancel was refused or threw.
@@ -991,7 +992,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     private IEnumerable<TransferStatus> CancellableIn(ActiveWorkspace? workspace) => _controller.GetStatuses()
         .Where(status => !status.IsFinished
             && !_controller.IsRetired(status.ConnectionId)
-            && (workspace is null || workspace.Contains(status.ConnectionId)))
+            && (workspace is null || workspace.Contains(status.ConnectionId) || IsInAnyWorkspace?.Invoke(status.ConnectionId) == false))
         .OrderBy(status => status.RuntimeState switch
         {
             TransferRuntimeState.Active => 0,
