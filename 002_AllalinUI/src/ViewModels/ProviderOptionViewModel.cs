@@ -97,7 +97,7 @@ public sealed class ProviderOptionViewModel : ViewModelBase
     public static ProviderCategory CategoryOf(ProviderType providerType) => providerType switch
     {
         ProviderType.AmazonS3 or ProviderType.AzureBlob or ProviderType.GoogleCloudStorage => ProviderCategory.ObjectStorage,
-        ProviderType.Ftp or ProviderType.Sftp or ProviderType.WebDav => ProviderCategory.RemoteProtocol,
+        ProviderType.Ftp or ProviderType.Sftp or ProviderType.Ssh or ProviderType.WebDav => ProviderCategory.RemoteProtocol,
         _ => ProviderCategory.CloudDrive,
     };
 
