@@ -697,10 +697,12 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             return false;
         }
 
-        var active = _activeContext?.ActiveWorkspace;
-        // With no active Workspace every row counts as in it.
-        return active is null || active.Contains(row.ConnectionId) || IsInAnyWorkspace?.Invoke(row.ConnectionId) == false;
+        return IsOf(_activeContext?.ActiveWorkspace, row.ConnectionId);
     }
+
+    /// <summary>Whether a Connection's Transfers are <paramref name="workspace"/>'s; with no Workspace every Connection's are.</summary>
+    private bool IsOf(ActiveWorkspace? workspace, Guid connectionId) =>
+        workspace is null || workspace.Contains(connectionId) || IsInAnyWorkspace?.Invoke(connectionId) == false;
 
     /// <summary>The sentence a drag or a retry says when it is asked about a Transfer that still needs a decision.</summary>
     public static string AwaitingConflictDecisionText(string name) => $"\"{name}\"{AwaitingConflictDecisionGuidance}";
@@ -879,8 +881,8 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     /// <summary>Cancels, across the passes described on <see cref="CancelAllAsync"/>, the Transfers it was asked about.</summary>
     /// <remarks>
     /// Scoped to one Workspace (v0.8 §B.15): only the Transfers and enqueue batches of its
-    /// connections, and of connections shared with this device, are stopped. <c>null</c>, when no Workspace is active, stands for every
-    /// connection still loaded.
+    /// connections, and of connections shared with this device, are stopped. <c>null</c>, when no
+    /// Workspace is active, stands for every connection still loaded.
     /// </remarks>
     private CancelAllTally CancelEverythingIn(ActiveWorkspace? workspace)
     {
@@ -899,8 +901,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
                 // Each pass first stops the batches that are still adding Transfers, so that no
                 // new queued rows appear behind the cancels. Retired connections are excluded.
                 stoppedBatches += _controller.StopEnqueueBatches(connectionId =>
-                    !_controller.IsRetired(connectionId) && (workspace is null || workspace.Contains(connectionId)
-                        || IsInAnyWorkspace?.Invoke(connectionId) == false));
+                    !_controller.IsRetired(connectionId) && IsOf(workspace, connectionId));
 
                 // `tried` makes every Transfer get only one Cancel call across all passes, even if
                 // a cancel was refused or threw.
@@ -992,7 +993,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     private IEnumerable<TransferStatus> CancellableIn(ActiveWorkspace? workspace) => _controller.GetStatuses()
         .Where(status => !status.IsFinished
             && !_controller.IsRetired(status.ConnectionId)
-            && (workspace is null || workspace.Contains(status.ConnectionId) || IsInAnyWorkspace?.Invoke(status.ConnectionId) == false))
+            && IsOf(workspace, status.ConnectionId))
         .OrderBy(status => status.RuntimeState switch
         {
             TransferRuntimeState.Active => 0,
