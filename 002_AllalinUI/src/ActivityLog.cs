@@ -205,7 +205,15 @@ public sealed class ActivityLog : IDisposable
     /// </summary>
     public void Dispose()
     {
-        lock (_sync) _disposed = true;
+        Task writes;
+        lock (_sync)
+        {
+            _disposed = true;
+            writes = _writes;
+        }
+
+        // The writes run on the pool, so they are waited for here, before the store and its folder go.
+        writes.Wait();
     }
 
     private async Task WriteAfterAsync(
