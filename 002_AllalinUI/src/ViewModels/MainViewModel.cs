@@ -739,15 +739,16 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             {
                 await ReopenAsync(tab, select: false);
             }
+
+            // Selecting the remembered tab is part of the restore: it saves nothing before the SSH terminals are read.
+            if (session.Selected is { } selected && selected < Tabs.Count)
+            {
+                SelectedTab = Tabs[selected];
+            }
         }
         finally
         {
             _restoring = false;
-        }
-
-        if (session.Selected is { } selected && selected < Tabs.Count)
-        {
-            SelectedTab = Tabs[selected];
         }
     }
 

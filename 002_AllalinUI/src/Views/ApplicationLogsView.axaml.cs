@@ -282,6 +282,9 @@ public partial class ApplicationLogsView : UserControl
         {
             RowWidth = fitted;
         }
+
+        // The header spans what a row item does (its 12 padding each side), less its own 21 margins, so it pans as far.
+        LogHeaderColumns.Width = fitted + 24 - 42;
     }
 
     /// <summary>

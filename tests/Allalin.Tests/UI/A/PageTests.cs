@@ -96,6 +96,23 @@ public sealed class PageTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task An_ssh_terminal_comes_back_beside_local_terminals_when_another_tab_was_on_screen()
+    {
+        var repository = _services.GetRequiredService<ConnectionRepository>();
+        var connection = Allalin.Core.Connection.Create(Allalin.Core.ProviderType.Ssh, "vault:ssh", "/");
+        await repository.AddConnectionAsync(await repository.AddWorkspaceAsync("Work", TestContext.Current.CancellationToken), connection, TestContext.Current.CancellationToken);
+        await _services.GetRequiredService<ShellSessionStore>().SaveAsync(
+            new ShellSession([RememberedTab.Terminal, RememberedTab.Terminal], 0, ShellLayout.None), TestContext.Current.CancellationToken);
+        await _services.GetRequiredService<TerminalSessionStore>().SaveAsync(
+            new TerminalSession([RememberedTerminal.Local, RememberedTerminal.Local, RememberedTerminal.Ssh(connection.Id)], 0), TestContext.Current.CancellationToken);
+
+        await _shell.InitializeAsync(TestContext.Current.CancellationToken);
+
+        Assert.Equal([null, null, connection.Id], _shell.Tabs.Cast<TerminalTabViewModel>().Select(tab => tab.RemoteConnectionId));
+        Assert.Same(_shell.Tabs[0], _shell.SelectedTab);
+    }
+
+    [AvaloniaFact]
     public async Task A_tab_moves_left_and_right_from_its_menu()
     {
         await _shell.InitializeAsync(TestContext.Current.CancellationToken);
