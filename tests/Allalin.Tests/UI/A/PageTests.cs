@@ -83,9 +83,7 @@ public sealed class PageTests : IDisposable
     [AvaloniaFact]
     public async Task An_ssh_terminal_left_open_reopens_at_the_next_start()
     {
-        var repository = _services.GetRequiredService<ConnectionRepository>();
-        var connection = Allalin.Core.Connection.Create(Allalin.Core.ProviderType.Ssh, "vault:ssh", "/");
-        await repository.AddConnectionAsync(await repository.AddWorkspaceAsync("Work", TestContext.Current.CancellationToken), connection, TestContext.Current.CancellationToken);
+        var connection = await SshConnectionAsync();
         await _services.GetRequiredService<TerminalSessionStore>().SaveAsync(
             new TerminalSession([RememberedTerminal.Local, RememberedTerminal.Ssh(connection.Id)], 1), TestContext.Current.CancellationToken);
 
@@ -98,9 +96,7 @@ public sealed class PageTests : IDisposable
     [AvaloniaFact]
     public async Task An_ssh_terminal_comes_back_beside_local_terminals_when_another_tab_was_on_screen()
     {
-        var repository = _services.GetRequiredService<ConnectionRepository>();
-        var connection = Allalin.Core.Connection.Create(Allalin.Core.ProviderType.Ssh, "vault:ssh", "/");
-        await repository.AddConnectionAsync(await repository.AddWorkspaceAsync("Work", TestContext.Current.CancellationToken), connection, TestContext.Current.CancellationToken);
+        var connection = await SshConnectionAsync();
         await _services.GetRequiredService<ShellSessionStore>().SaveAsync(
             new ShellSession([RememberedTab.Terminal, RememberedTab.Terminal], 0, ShellLayout.None), TestContext.Current.CancellationToken);
         await _services.GetRequiredService<TerminalSessionStore>().SaveAsync(
@@ -158,6 +154,14 @@ public sealed class PageTests : IDisposable
 
         Assert.Same(third, _shell.SelectedTab);
         Assert.True(_shell.ShowsTerminal);
+    }
+
+    private async Task<Allalin.Core.Connection> SshConnectionAsync()
+    {
+        var repository = _services.GetRequiredService<ConnectionRepository>();
+        var connection = Allalin.Core.Connection.Create(Allalin.Core.ProviderType.Ssh, "vault:ssh", "/");
+        await repository.AddConnectionAsync(await repository.AddWorkspaceAsync("Work", TestContext.Current.CancellationToken), connection, TestContext.Current.CancellationToken);
+        return connection;
     }
 
     private static async Task Until(Func<bool> condition)
