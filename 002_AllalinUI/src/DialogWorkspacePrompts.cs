@@ -153,7 +153,8 @@ public sealed class DialogWorkspacePrompts : WorkspacePrompts
         }
 
         // The active window is preferred so the modal sits over what the person is looking at; the
-        // main window is the fallback when none is active.
-        return lifetime.Windows.FirstOrDefault(window => window.IsActive) ?? lifetime.MainWindow;
+        // main window is the fallback when none is active, provided it is showing.
+        return lifetime.Windows.FirstOrDefault(window => window.IsActive)
+            ?? (lifetime.MainWindow is { IsVisible: true } main ? main : null);
     }
 }
