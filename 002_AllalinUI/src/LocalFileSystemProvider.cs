@@ -358,9 +358,9 @@ public sealed partial class LocalFileSystemProvider : ICloudProvider
 
         string from = RequireItemPath(sourcePath);
         string to = RequireItemPath(destinationPath);
-        // The same comparison used for the root check, so a move between two casings of one name
-        // on a case-insensitive system counts as a move onto itself.
-        if (string.Equals(from, to, PathComparison))
+        // Compared exactly, so a move between two casings of one name on a case-insensitive
+        // system is carried out as a rename rather than counted as a move onto itself.
+        if (string.Equals(from, to, StringComparison.Ordinal))
         {
             // A move onto itself moves nothing and needs nothing, which is what the contract
             // promises rather than an error.
