@@ -215,8 +215,9 @@ internal static class LocalFolderUpload
         var trimmed = whole.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
         // "/" has nothing before the separator, and TrimEnd would take the whole path down
-        // to nothing.
-        return trimmed.Length == 0 ? whole : trimmed;
+        // to nothing; "C:\" would become "C:", which means a different folder. A root is kept whole.
+        var pathRoot = Path.GetPathRoot(whole);
+        return pathRoot is not null && trimmed.Length < pathRoot.Length ? pathRoot : trimmed;
     }
 
     private static StringComparer PathComparer
