@@ -335,15 +335,15 @@ internal static class PresentationPreviewReader
 
     private void Add(Frame frame, IReadOnlyList<PreviewBlock> blocks, byte[]? picture)
     {
-      // Clamps each element to the slide: the origin into the slide, then width and height to what
-      // is left from that origin. An element whose width clamps to zero is dropped, since nothing
-      // of it is on the slide.
+      // Clamps each element to the slide: the origin into the slide, then width and height to the
+      // part of it that lies on the slide. An element whose width, or declared height, clamps to
+      // zero is dropped, since nothing of it is on the slide.
       long x = Math.Clamp(frame.X, 0, slideWidth);
       long y = Math.Clamp(frame.Y, 0, slideHeight);
-      long width = Math.Clamp(frame.Width, 0, slideWidth - x);
-      long height = Math.Clamp(frame.Height, 0, slideHeight - y);
+      long width = Math.Clamp(frame.X + frame.Width, 0, slideWidth) - x;
+      long height = Math.Clamp(frame.Y + frame.Height, 0, slideHeight) - y;
 
-      if (width <= 0)
+      if (width <= 0 || (height <= 0 && frame.Height > 0))
       {
         return;
       }
