@@ -180,10 +180,9 @@ public sealed class SshConnectionService : IDisposable
 			}
 
 			var state = entry.Status.State;
-			// ConnectionLost counts as already settled here, so a connect on a lost connection
-			// reports the loss rather than signing in again; the provider and session were cleared
-			// when it was lost.
-			if (state is SshConnectionState.Connected or SshConnectionState.ConnectionLost)
+			// Only Connected counts as already settled here; a connect on a lost connection signs
+			// in again, since the provider and session were cleared when it was lost.
+			if (state is SshConnectionState.Connected)
 			{
 				return Task.FromResult(entry.Status);
 			}

@@ -43,6 +43,25 @@ public sealed class SshTerminalTests
     }
 
     [AvaloniaFact]
+    public async Task A_new_ssh_terminal_signs_in_again_after_the_connection_was_lost()
+    {
+        using var shell = await Shell.StartAsync();
+        var node = await shell.SshConnectionAsync();
+        await node.OpenTerminalCommand.ExecuteAsync(null);
+        var first = Assert.IsType<TerminalTabViewModel>(shell.Main.SelectedTab);
+        await Shell.Until(() => first.IsLive);
+
+        // The shell ends the server's side of its own connection, as a restarted sshd would.
+        await first.SendSnippetAsync("kill $PPID", runNow: true, Token);
+        await Shell.Until(() => shell.Service<SshConnectionService>().GetStatus(node.Id).State == SshConnectionState.ConnectionLost);
+        await node.OpenTerminalCommand.ExecuteAsync(null);
+        var second = Assert.IsType<TerminalTabViewModel>(shell.Main.SelectedTab);
+
+        await Shell.Until(() => second.IsLive || second.State == TerminalTabState.Failed);
+        Assert.True(second.IsLive, second.Problem);
+    }
+
+    [AvaloniaFact]
     public async Task An_ssh_terminal_left_open_with_the_drawer_folded_reopens_at_the_next_start()
     {
         using var shell = await Shell.StartAsync();
