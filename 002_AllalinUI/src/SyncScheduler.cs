@@ -220,10 +220,10 @@ public sealed class SyncScheduler : IDisposable
                     {
                         await SweepAsync(cancellationToken).ConfigureAwait(false);
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                     {
-                        // Only cancellation ends the loop; any other failure is logged below and
-                        // the loop waits for the next interval.
+                        // Only the loop's own cancellation ends the loop; any other failure is logged
+                        // below and the loop waits for the next interval.
                         return;
                     }
                     catch (Exception exception)

@@ -122,6 +122,37 @@ public sealed class SyncTests : IAsyncDisposable
         Assert.Null(await GetAsync("scratch.tmp"));
     }
 
+    [Fact]
+    public async Task A_scheduled_run_that_times_out_leaves_the_scheduler_sweeping_at_the_next_interval()
+    {
+        await ConnectionAsync();
+        var runs = new FirstRunTimesOut(_services);
+        using var scheduler = new SyncScheduler(runs, Service<ConnectionRepository>(), NullLogger<SyncScheduler>.Instance,
+            SyncScheduleOptions.Create(TimeSpan.FromMilliseconds(100), TimeSpan.Zero));
+        var swept = new TaskCompletionSource();
+        scheduler.SweepCompleted += (_, _) => swept.TrySetResult();
+
+        scheduler.Start();
+
+        await swept.Task.WaitAsync(TimeSpan.FromSeconds(20), Token);
+        Assert.Equal(2, runs.Runs);
+    }
+
+    /// <summary>The program's runs, the first of which stops on a timeout of its own, as a request that never got an answer does.</summary>
+    private sealed class FirstRunTimesOut(IServiceProvider services) : SyncRuns(
+        services.GetRequiredService<ConnectionRepository>(), services.GetRequiredService<ConnectionProviderFactory>(),
+        services.GetRequiredService<SyncSession>(), services.GetRequiredService<TransferQueueController>(),
+        services.GetRequiredService<ConflictResolutions>(), services.GetRequiredService<PendingConflicts>(),
+        new InlineDispatcher(), NullLogger<SyncRuns>.Instance)
+    {
+        public int Runs;
+
+        public override Task<SyncRun> RunAsync(Guid connectionId, CancellationToken cancellationToken = default)
+            => Interlocked.Increment(ref Runs) == 1
+                ? throw new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout.")
+                : base.RunAsync(connectionId, cancellationToken);
+    }
+
     private async Task ConnectionAsync()
     {
         _connection = Connection.Create(ProviderType.AmazonS3, "vault:s3", string.Empty);
