@@ -242,7 +242,18 @@ public sealed class TransferRetryScheduler : IDisposable
 
                 // The wait is read fresh after every sweep, so the next retry is found the moment it
                 // comes due.
-                var delay = await HowLongToWaitAsync(cancellationToken).ConfigureAwait(false);
+                TimeSpan delay;
+                try
+                {
+                    delay = await HowLongToWaitAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A failed read does not end the loop either; it waits the idle bound instead.
+                    _logger.LogError(ex, "Reading the next retry time failed; the next sweep will still be attempted");
+                    delay = _maximumIdleWait;
+                }
+
                 await WaitAsync(delay, cancellationToken).ConfigureAwait(false);
             }
         }
