@@ -552,7 +552,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions
 
             // The download lands in a new folder named after the remote folder, inside the one
             // that was chosen.
-            string root = Path.Combine(destination, item.Name);
+            string root = LocalPathUnder(destination, item.Name);
 
             List<(RemoteFile File, string LocalPath)> downloads = new List<(RemoteFile, string)>(contents.Files.Count);
 

@@ -402,7 +402,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
                 return false;
             }
 
-            string under = Path.Combine(destination, row.Name);
+            string under = LocalPathUnder(destination, row.Name);
             foreach (RemoteFile file in contents.Files)
             {
                 downloads.Add((file, LocalPathUnder(under, file.RelativePath)));

@@ -79,6 +79,21 @@ public sealed class MoreFileJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_folder_named_dot_dot_is_not_downloaded_beside_the_chosen_folder()
+    {
+        var s3 = await _pane.S3Async(versioned: false);
+        await _pane.PutAsync(s3, "../up.txt", "up");
+        await _pane.FileList.ShowAsync(s3);
+        _pane.Prompts.Folders.Enqueue(_here);
+
+        await _pane.FileList.DragOutAsync([Row("..")]);
+        await _pane.DrainAsync();
+
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(_here)!, "up.txt")));
+        Assert.NotNull(_pane.FileList.ActionFailureMessage);
+    }
+
+    [Fact]
     public async Task A_cut_folder_is_pasted_into_another_folder_of_the_bucket_and_a_file_copied_on_the_server()
     {
         var s3 = await _pane.S3Async(versioned: false);
