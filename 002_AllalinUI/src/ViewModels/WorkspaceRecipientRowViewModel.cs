@@ -60,17 +60,14 @@ public sealed class WorkspaceRecipientRowViewModel : ViewModelBase
             // A device with no grant of its own for this connection gets no role and no
             // permissions here, so the row starts unshared rather than copying the device default.
             var grant = recipient.ConnectionGrants.GetValueOrDefault(connection.Id);
-            Connections.Add(SharingScopeRowViewModel.ForWorkspaceConnection(
+            var row = SharingScopeRowViewModel.ForWorkspaceConnection(
                 connection.Id,
                 WorkspaceSharingViewModel.LabelOf(connection),
                 grant?.Role,
-                grant?.Permissions ?? SharingPermissions.None));
+                grant?.Permissions ?? SharingPermissions.None);
+            row.PropertyChanged += (_, _) => OnPropertyChanged(nameof(SharedCountText));
+            Connections.Add(row);
         }
-
-        // Counted once at construction: toggling rows later does not change this text.
-        SharedCountText = WorkspaceSharingText.SharedCountFor(
-            Connections.Count(row => row.IsShared),
-            Connections.Count);
 
         // Both commands pass this row to the owner's callback, so the owner decides how the
         // recipient is saved or removed and when IsBusy is set.
@@ -102,7 +99,10 @@ public sealed class WorkspaceRecipientRowViewModel : ViewModelBase
     // This device's name, or a plain fallback while it is still unnamed.
     public string Name => DevicePairingText.NameOrUnnamed(Recipient.Device.Name);
 
-    public string SharedCountText { get; }
+    // Counted whenever it is read: any change on a connection row raises this text again.
+    public string SharedCountText => WorkspaceSharingText.SharedCountFor(
+        Connections.Count(row => row.IsShared),
+        Connections.Count);
 
     public string ConnectionsHeading => WorkspaceSharingText.ConnectionsHeading;
     public string ConnectionsName => WorkspaceSharingText.ConnectionsNameFor(Name);

@@ -143,6 +143,24 @@ public sealed class SidebarSharingTests : IDisposable
         Assert.Equal(SharingInvitationState.Pending, invitation!.State);
     }
 
+    [AvaloniaFact]
+    public async Task Share_all_on_a_workspace_recipient_updates_its_count_of_shared_connections()
+    {
+        var (reports, laptop) = await ReportsAndLaptopAsync();
+        var workspace = (await _services.GetRequiredService<ConnectionRepository>().ListConnectionsAsync(Token)).Single().WorkspaceId;
+        var sharing = _services.GetRequiredService<WorkspaceSharingService>();
+        await sharing.ShareAsync(workspace, [laptop], SharingRole.ReadOnly, SharingPermissions.None, [new(reports, null)], Token);
+        var screen = new WorkspaceSharingViewModel(workspace, "Work", sharing, _ => Task.FromResult(true),
+            Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+        await screen.LoadAsync(Token);
+        var laptopRow = Assert.Single(screen.Recipients);
+        Assert.Equal(WorkspaceSharingText.SharedCountFor(0, 1), laptopRow.SharedCountText);
+
+        Assert.PropertyChanged(laptopRow, nameof(laptopRow.SharedCountText), () => laptopRow.ShareAllCommand.Execute(null));
+
+        Assert.Equal(WorkspaceSharingText.SharedCountFor(1, 1), laptopRow.SharedCountText);
+    }
+
     /// <summary>The desk's Photos, offered to this device, and accepted when asked; returns the reference's id.</summary>
     private async Task<Guid> DesksPhotosAsync(bool accepted)
     {
