@@ -107,7 +107,11 @@ public partial class ApplicationLogsView : UserControl
 
         // Settle the width once, when the drag ends.
         DetailsSplitter.DragCompleted += (_, _) => OnSplitterReleased();
-        DetailsSplitter.DoubleTapped += (_, _) => DetailsWidth = DefaultDetailsWidth;
+        DetailsSplitter.DoubleTapped += (_, _) =>
+        {
+            DetailsWidth = DefaultDetailsWidth;
+            ArrangeDetails();
+        };
         DetailsSplitter.PointerEntered += (_, _) =>
         {
             if (_followed?.IsInspectorOpen == true)
