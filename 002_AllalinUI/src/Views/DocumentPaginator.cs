@@ -244,8 +244,9 @@ internal static class DocumentPaginator
             {
                 continue;
             }
-            int resume = i;
-            while (resume < text.Length && char.IsWhiteSpace(text[resume]))
+            // Code resumes just past the line break so indentation and blank lines are kept.
+            int resume = atLines ? i + 1 : i;
+            while (!atLines && resume < text.Length && char.IsWhiteSpace(text[resume]))
             {
                 resume++;
             }
