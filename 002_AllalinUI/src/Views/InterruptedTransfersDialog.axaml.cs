@@ -99,14 +99,14 @@ public partial class InterruptedTransfersDialog : Window
 
     private void OnKeyDown(object? sender, KeyEventArgs args)
     {
-        // Every key except Enter passes through untouched.
-        if (args.Key != Key.Enter)
+        // Every key except Enter and Escape passes through untouched.
+        if (args.Key != Key.Enter && args.Key != Key.Escape)
             return;
 
-        // Stopped from reaching whatever asked the question. Enter picks no answer on the
-        // user's behalf: the dialog closes undecided.
+        // Stopped from reaching whatever asked the question. Enter picks the suggested answer,
+        // Resume; Escape dismisses the dialog undecided.
         args.Handled = true;
-        // Enter closes with Undecided, so its result can never be mistaken for Resume or Cancel.
-        Answer(InterruptedTransfersDecision.Undecided);
+        // Escape closes with Undecided, so its result can never be mistaken for Resume or Cancel.
+        Answer(args.Key == Key.Enter ? InterruptedTransfersDecision.Resume : InterruptedTransfersDecision.Undecided);
     }
 }

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Allalin.Core;
 using Allalin.Data;
@@ -84,5 +86,21 @@ public sealed class DialogViewTests : IDisposable
 
         Assert.True(closed);
         Assert.Equal(HostKeyDecision.Trust, question.Decision);
+    }
+
+    [AvaloniaFact]
+    public void The_interrupted_transfers_dialog_closes_undecided_on_escape()
+    {
+        var dialog = InterruptedTransfersDialog.For(new InterruptedTransfers([], []));
+        var closed = false;
+        dialog.Closed += (_, _) => closed = true;
+        dialog.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        dialog.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(closed);
+        Assert.Equal(InterruptedTransfersDecision.Undecided, dialog.Decision);
     }
 }
