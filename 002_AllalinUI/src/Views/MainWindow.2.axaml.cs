@@ -267,7 +267,7 @@ namespace Allalin.UI.Views
             {
                 // Only remember the expanded width once, never while already
                 // animating towards the collapsed one.
-                if (!_expandedSidebarWidth.HasValue || !_sidebarTransition.IsRunning)
+                if (!_expandedSidebarWidth.HasValue)
                     _expandedSidebarWidth = ExpandedSidebarWidthNow();
 
                 // The grip is hidden and its column zeroed so the collapsed strip cannot be
