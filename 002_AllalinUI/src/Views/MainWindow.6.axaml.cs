@@ -42,13 +42,13 @@ public partial class MainWindow : Window
         // Set before the dialog's result is acted on here and by CloseWithConfirmationAsync, so
         // the Close() that follows confirmation passes straight through instead of asking again.
         if (_exitConfirmed) return;
+        // Cancel is set before the await so the window stays open while the dialog is shown; a
+        // confirmed exit closes the window again once cleanup finishes.
+        e.Cancel = true;
         var confirm = new YesNoWindow("Confirm Exit", "Exit Allalin?");
         var confirmed = await confirm.ShowDialog<bool>(this);
-        // Cancel is set only after the awaited dialog returns, past the point where the closing
-        // handler returned to its caller; the code relies on the window still honouring it then.
         if (!confirmed)
         {
-            e.Cancel = true;
             return;
         }
 
@@ -62,6 +62,8 @@ public partial class MainWindow : Window
             vm.SaveLayout();
             await vm.CloseAllTabsAsync();
         }
+
+        Close();
     }
 
     /// <summary>
