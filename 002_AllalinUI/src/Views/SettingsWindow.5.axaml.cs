@@ -116,7 +116,10 @@ public partial class SettingsWindow : Window
         // Selection set from Current by the sync handler already equals Current, so only a
         // user-driven change emits the jump event.
         if (NavListBox.SelectedItem is SettingsViewModel vm && !ReferenceEquals(vm, Settings.Current))
+        {
             AutomationEvents.Emit("search_jump", vm.Title);
+            Settings.Current = vm;
+        }
     }
 
     protected override void OnKeyDown(KeyEventArgs e)
