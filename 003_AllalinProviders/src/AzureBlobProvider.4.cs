@@ -70,6 +70,14 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
                 .ConfigureAwait(false);
 
             await copy.WaitForCompletionAsync(cancellationToken).ConfigureAwait(false);
+            copy.GetRawResponse().Headers.TryGetValue("x-ms-copy-status", out var copyStatus);
+            if (copyStatus != "success")
+            {
+                return Result.Failure(
+                    ErrorReason.Unknown,
+                    $"Restoring a version of '{blobName}' in container '{config.ContainerName}' at " +
+                    $"{EndpointOf(config)} did not complete, so the file was not restored.");
+            }
 
             return Result.Success();
         }

@@ -622,6 +622,14 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUpload
             // Waiting here means a copy that cannot finish surfaces as a failure before the source
             // is touched.
             await copyOperation.WaitForCompletionAsync(cancellationToken).ConfigureAwait(false);
+            copyOperation.GetRawResponse().Headers.TryGetValue("x-ms-copy-status", out var copyStatus);
+            if (copyStatus != "success")
+            {
+                return Result.Failure(
+                    ErrorReason.Unknown,
+                    $"Copying '{sourceName}' to '{destinationName}' in container '{config.ContainerName}' at " +
+                    $"{EndpointOf(config)} did not complete, so the file was not moved and the source was kept.");
+            }
         }
         catch (Exception exception) when (exception is not OperationCanceledException
                                           || !cancellationToken.IsCancellationRequested)
@@ -714,8 +722,19 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUpload
         {
             copy = await destination.StartCopyFromUriAsync(
                     source.Uri,
-                    cancellationToken: cancellationToken)
+                    new BlobCopyFromUriOptions
+                    {
+                        DestinationConditions = overwrite
+                            ? null
+                            : new BlobRequestConditions { IfNoneMatch = ETag.All },
+                    },
+                    cancellationToken)
                 .ConfigureAwait(false);
+        }
+        catch (RequestFailedException exception) when (!overwrite && exception.Status == 409)
+        {
+            // Without overwrite, a destination already there is reported rather than replaced.
+            return CopyResult.DestinationExists();
         }
         catch (Exception exception) when (exception is not OperationCanceledException
                                           || !cancellationToken.IsCancellationRequested)

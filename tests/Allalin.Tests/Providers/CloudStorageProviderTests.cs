@@ -210,6 +210,18 @@ public class AzureBlobProviderTests : ProviderJobTests
     }
 
     [Fact]
+    public async Task A_copy_without_overwrite_leaves_an_existing_destination_as_it_was()
+    {
+        await UploadTextAsync(Folder + "/new.txt", "new");
+        await UploadTextAsync(Folder + "/old.txt", "old");
+
+        var copied = await Provider.CopyAsync(Folder + "/new.txt", Folder + "/old.txt", overwrite: false, Token);
+
+        Assert.Equal(CopyOutcome.DestinationExists, copied.Outcome);
+        Assert.Equal("old", await DownloadTextAsync(Folder + "/old.txt"));
+    }
+
+    [Fact]
     public async Task Version_history_where_the_account_keeps_none_says_so()
     {
         await UploadTextAsync(Folder + "/draft.txt", "first");
