@@ -38,14 +38,14 @@ public static class SftpErrorMapping
 			if (current is SftpOperationTimeoutException)
 			{
 				// This comes before IsTransportFailure because this exception is a
-				// TimeoutException, which would otherwise yield Unknown.
+				// TimeoutException, which that check would also match.
 				return FailureScope.Endpoint;
 			}
 			if (IsTransportFailure(current))
 			{
 				// The first match wins, so an outer transport failure decides the scope even when
 				// an SftpException lies deeper.
-				return FailureScope.Unknown;
+				return FailureScope.Endpoint;
 			}
 			// A dropped channel is a connection-scope event; any other status
 			// answers the operation that asked.
