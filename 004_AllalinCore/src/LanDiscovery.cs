@@ -764,7 +764,7 @@ public sealed partial class LanDiscovery : IDisposable, IAsyncDisposable
 			_phase = AdvertisingPhase.Silent;
 		}
 		using CancellationTokenSource timeout = new(StopTimeout);
-		await SendAllAsync(transport, packets, timeout.Token).ConfigureAwait(false);
+		await IgnoreFailures(SendAllAsync(transport, packets, timeout.Token)).ConfigureAwait(false);
 	}
 
 	/// <summary>Sends every packet independently and tolerates an interface that disappeared between queueing and transmission.</summary>
