@@ -281,6 +281,9 @@ public sealed class LocalTransferFileStore : ITransferFileStore
             ObjectDisposedException.ThrowIf(closed, this);
             cancellationToken.ThrowIfCancellationRequested();
 
+            // Bytes still held in the write stream's buffer go to disk before the read opens.
+            this.stream.Flush();
+
             // FileShare.ReadWrite admits the write stream that is still open, without which
             // this open would throw IOException.
             Stream stream = new FileStream(partialStorePath, new FileStreamOptions
