@@ -161,9 +161,17 @@ internal sealed class UdpMdnsTransport : IMdnsTransport, IAsyncDisposable
                 TaskContinuationOptions.ExecuteSynchronously,
                 TaskScheduler.Default);
 
-        await foreach (MdnsDatagram datagram in received.Reader.ReadAllAsync(both.Token).ConfigureAwait(false))
+        try
         {
-            yield return datagram;
+            await foreach (MdnsDatagram datagram in received.Reader.ReadAllAsync(both.Token).ConfigureAwait(false))
+            {
+                yield return datagram;
+            }
+        }
+        finally
+        {
+            // Ending the enumeration early also stops the pumps.
+            both.Cancel();
         }
     }
 
