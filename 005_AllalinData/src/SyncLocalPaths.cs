@@ -176,7 +176,7 @@ public static class SyncLocalPaths
             var root = Path.GetFullPath(localRoot);
             var full = Path.GetFullPath(localPath);
 
-            return !string.Equals(root, full, rules.Comparison)
+            return !string.Equals(TrimTrailingSeparators(root, rules), TrimTrailingSeparators(full, rules), rules.Comparison)
                 && IsInside(root, full, rules)
                 && StaysInsideThroughLinks(root, full, rules);
         }

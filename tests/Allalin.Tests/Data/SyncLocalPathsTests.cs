@@ -33,4 +33,10 @@ public sealed class SyncLocalPathsTests : IDisposable
             Assert.Equal(Path.Combine(_root, "docs", "a.txt"), resolved);
         }
     }
+
+    [Fact]
+    public void The_synced_folder_itself_is_not_safely_inside_it_when_written_with_a_trailing_separator()
+    {
+        Assert.False(SyncLocalPaths.IsSafelyInside(_root + Path.DirectorySeparatorChar, _root));
+    }
 }
