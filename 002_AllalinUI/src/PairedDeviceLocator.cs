@@ -6,14 +6,13 @@ using Allalin.Security;
 
 namespace Allalin.UI;
 
-/// <summary>Opens Allalin's Ends to paired Machines (work item #100 step 4): the one place that connects "#103
-/// enumerates the Machines on this Network" to the paired-session layer (#099) and, with it, the Owner-end
-/// dispatch surface (Allalin/Allalin.Security/Sharing/OwnerDispatch.cs, #100 steps 1-3).
+/// <summary>Opens Allalin's Ends to paired Machines: the one place that connects the LAN discovery of the
+/// Machines on this Network to the paired-session layer and, with it, the Owner-end dispatch surface.
 ///
-/// A Consumed Connection names the Owner *Device*, with no address (PRD #072, Sharing.cs); LAN discovery
-/// names both, addressing each on its own line, through the same mDNS result (#103). So finding an Owner is
-/// finding a nearby Device whose (compatible) identity record carries the Owner's id -- a value #099 needed
-/// and that record is the only carrier of (Sharing.cs).
+/// A Consumed Connection names the Owner *Device*, with no address; LAN discovery
+/// names both, addressing each on its own line, through the same mDNS result. So finding an Owner is
+/// finding a nearby Device whose (compatible) identity record carries the Owner's id -- a value the
+/// paired-session layer needs and that record is the only carrier of.
 ///
 /// Prefer the paired-session layer's own cached Session when no attempt is needed. After a failed reuse or timeout, try
 /// another advertisement claiming the same paired and compatible Owner through a fresh identity-authenticated Session

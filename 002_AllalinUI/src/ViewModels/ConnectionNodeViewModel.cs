@@ -67,8 +67,8 @@ public sealed partial class ConnectionNodeViewModel : SidebarNodeViewModel
     public string SyncMenuLabel => SyncMenuText;
 
     /// <param name="name">Optional chosen nickname; the label falls back to the root folder name.</param>
-    /// <param name="localFolderPath">Optional local folder to open this connection at (#196).</param>
-    /// <param name="tags">Tags attached to this connection; empty when untagged (#195).</param>
+    /// <param name="localFolderPath">Optional local folder to open this connection at.</param>
+    /// <param name="tags">Tags attached to this connection; empty when untagged.</param>
     /// <param name="sharedWithCount">How many people this saved connection is shared with; zero means not shared.</param>
     public ConnectionNodeViewModel(
         Guid id,
@@ -129,7 +129,7 @@ public sealed partial class ConnectionNodeViewModel : SidebarNodeViewModel
     /// </summary>
     public string? LocalFolderPath { get; }
 
-    /// <summary>Tags attached to this connection; empty when it isn't tagged with anything (#195).</summary>
+    /// <summary>Tags attached to this connection; empty when it isn't tagged with anything.</summary>
     public IReadOnlyList<string> Tags { get; }
 
     /// <summary>True when <see cref="Tags"/> holds at least one tag.</summary>
@@ -152,12 +152,12 @@ public sealed partial class ConnectionNodeViewModel : SidebarNodeViewModel
     /// <summary>True when a row is wired to actions; false for bare test rows. Gates the row commands.</summary>
     public bool CanAct => _actions is not null;
 
-    /// <summary>True when this connection can attach an integrated terminal tab; only SSH (#271).</summary>
+    /// <summary>True when this connection can attach an integrated terminal tab; only SSH.</summary>
     public bool OffersTerminal => ProviderType == ProviderType.Ssh;
 
     /// <summary>
     /// True when this row can open a terminal right now: it is wired to actions and its
-    /// connection offers a terminal (#271).
+    /// connection offers a terminal.
     /// </summary>
     public bool CanOpenTerminal => CanAct && OffersTerminal;
 
@@ -170,7 +170,7 @@ public sealed partial class ConnectionNodeViewModel : SidebarNodeViewModel
         : AccessibleNames.Join(DisplayName, ProviderLabel + AccessibleNames.ConnectionSuffix);
 
     /// <summary>
-    /// The active-connection bar projection of this saved connection (#258).
+    /// The active-connection bar projection of this saved connection.
     /// <see cref="DisplayName"/> is the bar's bookmark label: the nickname when set,
     /// otherwise the root folder name.
     /// </summary>

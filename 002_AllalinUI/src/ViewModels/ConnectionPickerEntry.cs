@@ -7,7 +7,7 @@ using Allalin.UI.Localization;
 namespace Allalin.UI.ViewModels;
 
 /// <summary>
-/// One entry in the Ctrl+K connection picker (#253): a menu action or a saved connection
+/// One entry in the Ctrl+K connection picker: a menu action or a saved connection
 /// with its open action. A <see cref="SeparatorHeader"/> entry marks the list's section
 /// boundary, rendered as a dropdown divider.
 /// </summary>
@@ -126,7 +126,7 @@ public sealed class ConnectionPickerEntry
 
     /// <summary>
     /// Creates an entry for one already grouped saved connection. <paramref name="providerLabel"/>
-    /// is the protocol name that disambiguates two setups of the same connection (#253).
+    /// is the protocol name that disambiguates two setups of the same connection.
     /// </summary>
     public static ConnectionPickerEntry ForConnection(
         string header,

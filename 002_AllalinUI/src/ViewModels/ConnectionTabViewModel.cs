@@ -5,9 +5,9 @@ using Allalin.UI.Localization;
 namespace Allalin.UI.ViewModels;
 
 /// <summary>
-/// #258: a tab folder: one open connection (<see cref="ActiveConnection"/>) and its two owned
+/// A tab folder: one open connection (<see cref="ActiveConnection"/>) and its two owned
 /// panes. The folder owns whole-panes close (closing the folder disposes both panes) and the
-/// split state. The folder's title carries the saved connection's bookmark name (#556).
+/// split state. The folder's title carries the saved connection's bookmark name.
 /// </summary>
 public partial class ConnectionTabViewModel : ShellTabViewModel
 {
@@ -40,12 +40,12 @@ public partial class ConnectionTabViewModel : ShellTabViewModel
         Primary = primary;
         Secondary = secondary;
         // A folder's panes have fixed connections: suppress every pane's follow rebinding so
-        // anything connecting one pane cannot drag the other along with it (#258).
+        // anything connecting one pane cannot drag the other along with it.
         Primary.FollowsActiveConnection = false;
         // Both panes are set explicitly because a pane passed in may have been following the
         // active connection before.
         Secondary.FollowsActiveConnection = false;
-        // The primary pane starts as the active pane (#258).
+        // The primary pane starts as the active pane.
         Primary.IsActivePane = true;
         // Exactly one pane starts active; Secondary is cleared explicitly in case it arrives
         // already marked active.
@@ -77,8 +77,7 @@ public partial class ConnectionTabViewModel : ShellTabViewModel
 
     /// <summary>
     /// Tab title: the saved connection's bookmark line — name, or address when no name
-    /// is set — used by the strip, its accessible name, and the close state notification
-    /// (#556).
+    /// is set — used by the strip, its accessible name, and the close state notification.
     /// </summary>
     public override string Title => Connection.DisplayName;
 

@@ -1182,7 +1182,7 @@ public partial class SidebarViewModel : ViewModelBase, IConnectionNodeActions, I
         // soon as the rows are materialised.
         await using var context = _contextFactory.CreateDbContext();
 
-        // Server-side shaping, in the display order (issue 5.1), projected straight
+        // Server-side shaping, in the display order, projected straight
         // into rows rather than loading whole entities: the receipt then carries
         // only what is drawn.
         return await context.Workspaces
