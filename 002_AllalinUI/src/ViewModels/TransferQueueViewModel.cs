@@ -10,7 +10,7 @@ namespace Allalin.UI.ViewModels;
 /// <summary>The Transfer Queue: every Transfer this session has started, alive or finished.</summary>
 /// <remarks>
 /// It reads the shared <see cref="TransferQueueController"/>, so it draws exactly what the
-/// status-bar summary and the main window's close prompt draw (spec §7.2).
+/// status-bar summary and the main window's close prompt draw.
 /// </remarks>
 public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQueueRowActions, IDisposable
 {
@@ -58,7 +58,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     /// <summary>What the Transfer Queue window is actually drawing: the active tab's rows and nothing else.</summary>
     public ObservableCollection<TransferQueueItemViewModel> VisibleItems { get; } = new();
 
-    /// <summary>Every tab <see cref="VisibleItems"/> can show, in screen order (spec §7.2).</summary>
+    /// <summary>Every tab <see cref="VisibleItems"/> can show, in screen order.</summary>
     public IReadOnlyList<TransferQueueTabViewModel> Tabs { get; } =
     [
         new(TransferQueueTab.Queued),
@@ -124,10 +124,10 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     [NotifyPropertyChangedFor(nameof(HasActionMessage))]
     public partial string? ActionMessage { get; private set; }
 
-    /// <summary>How many Transfers are waiting for their turn (spec §7.2's Queued tab).</summary>
+    /// <summary>How many Transfers are waiting for their turn (the Queued tab).</summary>
     /// <remarks>
     /// Only the rows in the active Workspace: this window says so at the top, and showing
-    /// another connection's Transfers as if they were this one's was the v0.8 §B.8.3 defect.
+    /// another connection's Transfers as if they were this one's would be wrong.
     /// </remarks>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasCancellable))]
@@ -162,7 +162,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     [NotifyPropertyChangedFor(nameof(HasFailureNotice))]
     public partial string? FailureNotice { get; private set; }
 
-    /// <summary>The tab the window is on (spec §7.2), read by the window to select its TabItem.</summary>
+    /// <summary>The tab the window is on, read by the window to select its TabItem.</summary>
     public TransferQueueTab SelectedTab => SelectedTabItem.Tab;
 
     /// <summary>True when <see cref="ActionMessage"/> has something to show. The window binds the bar's visibility to this.</summary>
@@ -196,7 +196,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     private bool CanCancelAll => HasCancellable && !IsCancellingAll;
 
     /// <summary>How many Transfers this window knows have failed or been cancelled, across every Workspace.</summary>
-    /// <remarks>What the status bar's count counts (v0.8 §B.15): the bar below the Queue is this session's, not one Workspace's.</remarks>
+    /// <remarks>What the status bar's count counts: the bar below the Queue is this session's, not one Workspace's.</remarks>
     public int FailureCount => Items.Count(row => row.IsFaulted);
 
     /// <summary><c>"1 Transfer failed"</c>/<c>"{0} Transfers failed"</c> - what the status bar's failure indicator says.</summary>
@@ -210,7 +210,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
     /// <summary>True when the queue has Transfers but every one of them is in a Workspace this window is not on.</summary>
     /// <remarks>
-    /// Distinct from <see cref="IsQueueEmpty"/>, which is false there (v0.8 §B.8.3): a store that
+    /// Distinct from <see cref="IsQueueEmpty"/>, which is false there: a store that
     /// looked empty and one that only had its contents in other Workspaces are different answers.
     /// </remarks>
     public bool HasNothingInTheActiveWorkspace => !Items.Any(IsInActiveWorkspace);
@@ -251,7 +251,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
     /// <summary><c>"{0} active, {1} queued, {2} failed"</c> - this Workspace's counts, or that there are none.</summary>
     /// <remarks>
-    /// It was this session's counts (v0.8 §B.15): a Workspace reading "1 active" said nothing about
+    /// It was this session's counts: a Workspace reading "1 active" said nothing about
     /// that one Workspace, and could not agree with the tab the window was actually showing.
     /// </remarks>
     public string SummaryText => HasNothingInTheActiveWorkspace
@@ -290,7 +290,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         Refresh();
     }
 
-    /// <summary>Reads the Transfer history kept by earlier runs and draws it when it has arrived (spec §11.7.14).</summary>
+    /// <summary>Reads the Transfer history kept by earlier runs and draws it when it has arrived.</summary>
     /// <remarks>
     /// Run it after opening the window, not with it: retrying one of these rows would otherwise have
     /// to wait on a startup read it did not ask for, and the main window's close prompt is looking
@@ -358,13 +358,13 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
                 return;
             }
 
-            // Older than anything already drawn, in the order they happened (§11.7.14).
+            // Older than anything already drawn, in the order they happened.
             var inserted = 0;
             foreach (var status in history)
             {
                 // A Transfer from the session can already be drawn by the time this read returns.
                 // One that belongs to another Workspace is drawn anyway: it is kept, and each
-                // Workspace's tab lists its own through the Workspace filter (v0.8 §B.8.3).
+                // Workspace's tab lists its own through the Workspace filter.
                 if (!_rowsById.ContainsKey(status.TransferId) && !_controller.IsRetired(status.ConnectionId))
                 {
                     var row = new TransferQueueItemViewModel(status, _dispatcher, this, _timeProvider);
@@ -377,7 +377,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
                     // Drawn as a newly failed Transfer, it would raise the main window's warning for
                     // something that failed in an earlier run, and each Workspace switch would raise
-                    // it again. A new failure this session is still announced (spec §7.3).
+                    // it again. A new failure this session is still announced.
                     if (row.IsFaulted)
                     {
                         _acknowledgedFailures.Add(row.TransferId);
@@ -473,7 +473,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
         if (IsAwaitingConflictDecision(row))
         {
-            // Retrying it would replace the conflict card the user still has to answer (§7.3.3).
+            // Retrying it would replace the conflict card the user still has to answer.
             ActionMessage = AwaitingConflictDecisionText(row.DisplayName);
             return;
         }
@@ -542,15 +542,15 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
         ActionMessage = null;
 
-        // A copy Transfer under Dismiss takes its other half with it (v0.8 §B.6.6): the internal
-        // step is an implementation detail the user sees as one card of a Workspace transfer
-        // (§13.1), and clearing a row out from under it would leave the other marching on alone.
+        // A copy Transfer under Dismiss takes its other half with it: the internal
+        // step is an implementation detail the user sees as one card of a Workspace transfer,
+        // and clearing a row out from under it would leave the other marching on alone.
         var removed = RowsOfTheSameCopy(row);
         RemoveDismissed(removed);
         await DismissStoredAsync(removed.Select(gone => gone.TransferId).ToList());
     }
 
-    /// <summary>Removes rows from the queue and remembers them as dismissed (spec §11.7.17).</summary>
+    /// <summary>Removes rows from the queue and remembers them as dismissed.</summary>
     private void RemoveDismissed(IReadOnlyCollection<TransferQueueItemViewModel> rows)
     {
         if (rows.Count == 0)
@@ -561,7 +561,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         foreach (var row in rows)
         {
             // Remembered so that a later progress report from a Transfer still running cannot put
-            // the row back (spec §11.7.17).
+            // the row back.
             _dismissedIds.Add(row.TransferId);
             Detach(row);
         }
@@ -594,7 +594,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         }
     }
 
-    /// <summary>The rows that go with <paramref name="row"/> when it is cleared: itself, plus the other half of a backup-copy pair (§13.1).</summary>
+    /// <summary>The rows that go with <paramref name="row"/> when it is cleared: itself, plus the other half of a backup-copy pair.</summary>
     /// <remarks>
     /// Clearing takes both cards of a backup copy together, and leaving one of them visible
     /// holds the other with it (<c>IsHiddenBehindItsNextStep</c>), so every dismiss and both
@@ -684,7 +684,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     /// <summary>Whether a Connection is in any of this device's Workspaces; unset, every Connection counts as in one.</summary>
     public Func<Guid, bool>? IsInAnyWorkspace { get; set; }
 
-    /// <summary>Whether <paramref name="row"/> is a Transfer of the Workspace the window is showing (v0.8 §B.8.3).</summary>
+    /// <summary>Whether <paramref name="row"/> is a Transfer of the Workspace the window is showing.</summary>
     /// <remarks>
     /// No active Workspace counts as "everything", which is how the window reads before the
     /// startup resolution has named one. A Connection shared with this device is in no Workspace,
@@ -707,7 +707,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     /// <summary>The sentence a drag or a retry says when it is asked about a Transfer that still needs a decision.</summary>
     public static string AwaitingConflictDecisionText(string name) => $"\"{name}\"{AwaitingConflictDecisionGuidance}";
 
-    /// <summary>Opens the window on <paramref name="tab"/> (spec §7.2): what the failure notice's link calls.</summary>
+    /// <summary>Opens the window on <paramref name="tab"/>: what the failure notice's link calls.</summary>
     public void SelectTab(TransferQueueTab tab) => SelectedTabItem = Tabs.Single(candidate => candidate.Tab == tab);
 
     [RelayCommand]
@@ -811,7 +811,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         bool Mentions(string? text) => text is not null && text.Contains(term, StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>Cancels every Transfer not yet finished in this Workspace; completed and already-failed ones are untouched (spec §7.2).</summary>
+    /// <summary>Cancels every Transfer not yet finished in this Workspace; completed and already-failed ones are untouched.</summary>
     /// <remarks>
     /// Each Transfer goes through the same cancel path as its own <see cref="CancelAsync"/>
     /// button. The work runs off the UI thread in passes: cancelling a running Transfer frees
@@ -832,7 +832,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         ActionMessage = null;
 
         // Read once, before the passes start: a Workspace switch while this runs must not leave the
-        // second pass reading a different Workspace than the first (v0.8 §B.16.14).
+        // second pass reading a different Workspace than the first.
         var workspace = _activeContext?.ActiveWorkspace;
 
         CancelAllTally tally;
@@ -871,7 +871,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             };
     }
 
-    /// <summary>What the message says when <c>Cancel all</c> found nothing to cancel, but stopped a backup still being added to the queue (v0.8 §B.16.14).</summary>
+    /// <summary>What the message says when <c>Cancel all</c> found nothing to cancel, but stopped a backup still being added to the queue.</summary>
     /// <remarks>
     /// Distinct from <see cref="NothingToCancelText"/>: that one claims nothing was left to stop,
     /// which is untrue when a batch of files was stopped before any of them was queued.
@@ -880,7 +880,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
     /// <summary>Cancels, across the passes described on <see cref="CancelAllAsync"/>, the Transfers it was asked about.</summary>
     /// <remarks>
-    /// Scoped to one Workspace (v0.8 §B.15): only the Transfers and enqueue batches of its
+    /// Scoped to one Workspace: only the Transfers and enqueue batches of its
     /// connections, and of connections shared with this device, are stopped. <c>null</c>, when no
     /// Workspace is active, stands for every connection still loaded.
     /// </remarks>
@@ -944,7 +944,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     }
 
     /// <summary>
-    /// Redraws the Transfers Cancel all just stopped (v0.8 §B.16.15).
+    /// Redraws the Transfers Cancel all just stopped.
     /// </summary>
     /// <remarks>
     /// Without this a cancelled Transfer could stay <i>Transferring</i> in the list until
@@ -1001,7 +1001,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             _ => 2,
         });
 
-    /// <summary>Switching Workspace re-scopes every count this window shows (§7.2).</summary>
+    /// <summary>Switching Workspace re-scopes every count this window shows.</summary>
     private void OnActiveWorkspaceChanged(object? sender, ActiveWorkspaceChangedEventArgs args)
     {
         if (_disposed)
@@ -1050,7 +1050,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
     private void ApplyChange(TransferStatus status)
     {
-        // Cleared rows stay cleared even though their Transfers carry on to the end (§11.7.17).
+        // Cleared rows stay cleared even though their Transfers carry on to the end.
         if (_dismissedIds.Contains(status.TransferId))
         {
             return;
@@ -1153,7 +1153,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         }
     }
 
-    /// <summary>Merges Transfers the Controller read back from their last run (v0.8 §B.16.7) - off the UI thread.</summary>
+    /// <summary>Merges Transfers the Controller read back from their last run - off the UI thread.</summary>
     private void OnTransfersRestored(object? sender, IReadOnlyList<TransferStatus> restored)
     {
         if (_disposed)
@@ -1231,7 +1231,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         Watch(row);
     }
 
-    /// <summary>Subscribes the row to its Transfer's progress, reporting rather than swallowing a failure (v0.7.1 §C.4).</summary>
+    /// <summary>Subscribes the row to its Transfer's progress, reporting rather than swallowing a failure.</summary>
     /// <returns>False when the Transfer has already gone from the queue.</returns>
     private bool Watch(TransferQueueItemViewModel row)
     {
@@ -1286,7 +1286,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         }
     }
 
-    /// <summary>Marks every row's copy step from the map the backup task registered (§13.1), hiding the internal halves.</summary>
+    /// <summary>Marks every row's copy step from the map the backup task registered, hiding the internal halves.</summary>
     /// <remarks>Does not notify: the rest of <see cref="Refresh"/>, which runs it, does that once for all of it.</remarks>
     private void MarkCopySteps()
     {
@@ -1308,10 +1308,9 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         }
     }
 
-    /// <summary>True when the row is the finished step-1 half of a backup copy whose step 2 is on the queue (§13.1).</summary>
+    /// <summary>True when the row is the finished step-1 half of a backup copy whose step 2 is on the queue.</summary>
     /// <remarks>
-    /// Once the next step has been queued the card would be a second copy of the same files,
-    /// which is what the v0.8 review's FIX 8 caught.
+    /// Once the next step has been queued the card would be a second copy of the same files.
     /// </remarks>
     public bool IsHiddenBehindItsNextStep(TransferQueueItemViewModel? row) =>
         row is { CopyStep: TransferStatus.CopyDownloadStep, IsCompleted: true }
@@ -1338,9 +1337,8 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
             VisibleItems.Add(row);
         }
 
-        // Every count below is this Workspace's: the tabs are titled "… in this Workspace"
-        // (spec §7.2), and counting another Workspace's rows behind that title is the §B.8.3
-        // defect.
+        // Every count below is this Workspace's: the tabs are titled "… in this Workspace",
+        // and counting another Workspace's rows behind that title would be wrong.
         QueuedCount = CountInTheActiveWorkspace(TransferQueueTab.Queued);
         ActiveCount = CountInTheActiveWorkspace(TransferQueueTab.Active);
         CompletedCount = CountInTheActiveWorkspace(TransferQueueTab.Completed);
@@ -1366,10 +1364,10 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         KeepTheCountdownTickingOnlyWhileNeeded();
     }
 
-    /// <summary>Whether the repeat behind the retry countdown is running (§13.9.3).</summary>
+    /// <summary>Whether the repeat behind the retry countdown is running.</summary>
     internal bool IsCountdownTicking => _countdownTicker is not null;
 
-    /// <summary>Runs the countdown on a <see cref="TimeProvider"/> timer, every <see cref="CountdownTickInterval"/>, so tests can drive it (§13.14).</summary>
+    /// <summary>Runs the countdown on a <see cref="TimeProvider"/> timer, every <see cref="CountdownTickInterval"/>, so tests can drive it.</summary>
     /// <remarks>Only while a row is waiting out a retry: Refresh runs on every Transfer's every progress report, and an always-on job per open Transfer Queue has to earn what it costs while idle.</remarks>
     private void KeepTheCountdownTickingOnlyWhileNeeded()
     {
@@ -1427,14 +1425,14 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
     public static readonly TimeSpan CountdownTickInterval = TimeSpan.FromMilliseconds(500);
 
-    /// <summary>How many rows are in this Workspace and on this tab - the §7.2 figures and titles.</summary>
+    /// <summary>How many rows are in this Workspace and on this tab - the tabs' figures and titles.</summary>
     private int CountInTheActiveWorkspace(TransferQueueTab tab) => Items.Count(row => row.Tab == tab
         && IsInActiveWorkspace(row) && !IsHiddenBehindItsNextStep(row));
 
     /// <summary>
     /// Announces this session's failures that the user has not yet seen: one failure here is
     /// named, several are counted, and failures in other Workspaces are counted with a pointer
-    /// to where they are (spec §7.2). Being on the Failed tab counts as having seen this
+    /// to where they are. Being on the Failed tab counts as having seen this
     /// Workspace's failures.
     /// </summary>
     private void RefreshFailureNotice()
@@ -1473,7 +1471,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
         FailureNotice = elsewhere == 0 ? notice : notice is null ? OutsideNoticeFor(elsewhere) : notice + " " + OutsideNoticeFor(elsewhere);
     }
 
-    /// <summary>The OTHER Workspaces' half of the failure notice; switching to one is its way to the failures (v0.8 §B.8.3).</summary>
+    /// <summary>The OTHER Workspaces' half of the failure notice; switching to one is its way to the failures.</summary>
     private static string OutsideNoticeFor(int count) =>
         count == 1
             ? Localized.Of("1 Transfer failed outside this Workspace. Switch Workspace in the sidebar to retry or dismiss.")
@@ -1502,7 +1500,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
 
     partial void OnFailedSearchTermChanged(string? value) => Refresh();
 
-    // Each sentence stays one literal, so each is one extractable string (spec §9.6.3).
+    // Each sentence stays one literal, so each is one extractable string.
     public static string AwaitingConflictDecisionGuidance => Localized.Of(" is waiting for you to resolve a conflict, so Allalin will not run it again until you have chosen which copy to keep. Every other Transfer is unaffected.");
     public static string FailureNoticeGuidance => Localized.Of("in the Failed tab, where you can retry or dismiss");
     public static string ActionFailureText => Localized.Of("Allalin could not carry that out. The details are in the log.");
@@ -1510,7 +1508,7 @@ public sealed partial class TransferQueueViewModel : ViewModelBase, ITransferQue
     public static string PauseRefusedText => Localized.Of("That Transfer could not be held. It has either finished or is already paused.");
     public static string ResumeRefusedText => Localized.Of("That Transfer could not be resumed. It is not paused.");
 
-    // The window's controls' own text and hints (spec §9.6.2): the window overrides the
+    // The window's controls' own text and hints: the window overrides the
     // language on itself, so these localize without reaching into the main window's view model.
     public static string TabsName => Localized.Of("Transfer Queue tabs");
     public static string TransfersName => Localized.Of("Transfers");
