@@ -106,7 +106,7 @@ public static class SignInSelfCheck
 
         // The sign-in flow calls launchBrowser with the authorisation URL it built. That call
         // becomes the probe, in place of opening a browser.
-        BrowserConnectionSignIn sut = new(
+        BrowserConnectionSignIn signIn = new(
             logger,
             launchBrowser: async (authorization, token) =>
             {
@@ -123,7 +123,7 @@ public static class SignInSelfCheck
 
         try
         {
-            ConnectionSignInResult result = await sut.SignInAsync(providerType, new Dictionary<string, string>(), stop.Token);
+            ConnectionSignInResult result = await signIn.SignInAsync(providerType, new Dictionary<string, string>(), stop.Token);
 
             // The flow ended without ever reaching the browser step this check
             // is about.
