@@ -27,16 +27,16 @@ public partial class SnippetsView
     }
 
     /// <summary>The panels and chips the page's lists are drawn with.</summary>
-    private static class XamlClosure_29
+    private static class ListTemplates
     {
         /// <summary>The category chips' panel.</summary>
-        public static Panel Build_5(IServiceProvider _) => new WrapPanel { ItemSpacing = 0, LineSpacing = 0 };
+        public static Panel BuildCategoryChipsPanel(IServiceProvider _) => new WrapPanel { ItemSpacing = 0, LineSpacing = 0 };
 
         /// <summary>A category chip.</summary>
-        public static Control Build_6(IServiceProvider _) => FilterChip("SelectCategoryCommand");
+        public static Control BuildCategoryChip(IServiceProvider _) => FilterChip("SelectCategoryCommand");
 
         /// <summary>A sort choice.</summary>
-        public static Control Build_7(IServiceProvider _)
+        public static Control BuildSortChoice(IServiceProvider _)
         {
             var text = new TextBlock();
             text.Bind(TextBlock.TextProperty, new Binding(nameof(SnippetSortChoice.Label)));
@@ -44,16 +44,16 @@ public partial class SnippetsView
         }
 
         /// <summary>The tag filters' panel.</summary>
-        public static Panel Build_9(IServiceProvider _) => new WrapPanel { ItemSpacing = 0, LineSpacing = 0 };
+        public static Panel BuildTagFiltersPanel(IServiceProvider _) => new WrapPanel { ItemSpacing = 0, LineSpacing = 0 };
 
         /// <summary>A tag filter.</summary>
-        public static Control Build_10(IServiceProvider _) => FilterChip("ToggleTagCommand");
+        public static Control BuildTagFilter(IServiceProvider _) => FilterChip("ToggleTagCommand");
 
         /// <summary>The list layout's panel.</summary>
-        public static Panel Build_11(IServiceProvider _) => new StackPanel { Spacing = 8 };
+        public static Panel BuildListPanel(IServiceProvider _) => new StackPanel { Spacing = 8 };
 
         /// <summary>The grid layout's panel, whose columns follow its width.</summary>
-        public static Panel Build_12(IServiceProvider _) => new CardGrid { Columns = 1, VerticalAlignment = VerticalAlignment.Top };
+        public static Panel BuildGridPanel(IServiceProvider _) => new CardGrid { Columns = 1, VerticalAlignment = VerticalAlignment.Top };
 
         /// <summary>A chip that selects its filter through the page's <paramref name="command"/>.</summary>
         private static Button FilterChip(string command)
