@@ -420,8 +420,8 @@ public partial class SnippetsView : UserControl
         Register(categoryChips, "CategoryChips");
         categoryChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Categories"));
         AutomationProperties.SetName(categoryChips, SnippetsViewModel.CategoriesName);
-        categoryChips.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListTemplates.BuildCategoryChipsPanel(serviceProvider));
-        categoryChips.ItemTemplate = new FuncDataTemplate<SnippetCategoryFilter>((_, _) => (Control)ListTemplates.BuildCategoryChip(serviceProvider));
+        categoryChips.ItemsPanel = new FuncTemplate<Panel?>(() => ListTemplates.BuildCategoryChipsPanel(serviceProvider));
+        categoryChips.ItemTemplate = new FuncDataTemplate<SnippetCategoryFilter>((_, _) => ListTemplates.BuildCategoryChip(serviceProvider));
         toolbar.Children.Add(categoryChips);
 
         var sortGrid = new Grid
@@ -451,7 +451,7 @@ public partial class SnippetsView : UserControl
         // The combo box takes its accessible name from the visible sort label rather than from its
         // own text.
         AutomationProperties.SetLabeledBy(sortBox, sortLabel);
-        sortBox.ItemTemplate = new FuncDataTemplate<SnippetSortChoice>((_, _) => (Control)ListTemplates.BuildSortChoice(serviceProvider));
+        sortBox.ItemTemplate = new FuncDataTemplate<SnippetSortChoice>((_, _) => ListTemplates.BuildSortChoice(serviceProvider));
         sortGrid.Children.Add(sortBox);
 
         var layoutSegments = new Border { Classes = { "segments" } };
@@ -624,8 +624,8 @@ public partial class SnippetsView : UserControl
         Register(tagFilterList, "TagFilterList");
         tagFilterList.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagFilters"));
         AutomationProperties.SetName(tagFilterList, SnippetsViewModel.TagsHeading);
-        tagFilterList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListTemplates.BuildTagFiltersPanel(serviceProvider));
-        tagFilterList.ItemTemplate = new FuncDataTemplate<SnippetTagFilter>((_, _) => (Control)ListTemplates.BuildTagFilter(serviceProvider));
+        tagFilterList.ItemsPanel = new FuncTemplate<Panel?>(() => ListTemplates.BuildTagFiltersPanel(serviceProvider));
+        tagFilterList.ItemTemplate = new FuncDataTemplate<SnippetTagFilter>((_, _) => ListTemplates.BuildTagFilter(serviceProvider));
         tagStack.Children.Add(tagFilterList);
 
         var libraryCard = new Border { Classes = { "sideCard" } };
@@ -747,7 +747,7 @@ public partial class SnippetsView : UserControl
         // The list and grid share the same items source and template; only the layout flags decide
         // which one is visible.
         snippetList.Bind(Visual.IsVisibleProperty, new Binding("IsListLayout"));
-        snippetList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListTemplates.BuildListPanel(serviceProvider));
+        snippetList.ItemsPanel = new FuncTemplate<Panel?>(() => ListTemplates.BuildListPanel(serviceProvider));
         main.Children.Add(snippetList);
 
         var snippetGrid = new ItemsControl();
@@ -756,7 +756,7 @@ public partial class SnippetsView : UserControl
         snippetGrid.ItemTemplate = view.FindResource("SnippetCardTemplate") as IDataTemplate;
         AutomationProperties.SetName(snippetGrid, SnippetsViewModel.SnippetListName);
         snippetGrid.Bind(Visual.IsVisibleProperty, new Binding("IsGridLayout"));
-        snippetGrid.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListTemplates.BuildGridPanel(serviceProvider));
+        snippetGrid.ItemsPanel = new FuncTemplate<Panel?>(() => ListTemplates.BuildGridPanel(serviceProvider));
         // Gives each grid item container right and bottom spacing, which produces the gaps between
         // cards. The list layout has no such margin.
         snippetGrid.Styles.Add(new Style(x => x.OfType<ContentPresenter>())
