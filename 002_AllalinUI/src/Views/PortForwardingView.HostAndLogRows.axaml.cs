@@ -16,9 +16,9 @@ namespace Allalin.UI.Views {
     /// </summary>
     public partial class PortForwardingView : UserControl {
         
-        private partial class XamlClosure_21 {
+        private partial class RowTemplates {
             
-            public static object Build_3(System.IServiceProvider? prov) {
+            public static object BuildHostChoice(System.IServiceProvider? prov) {
                 StackPanel panel = new StackPanel();
                 panel.Orientation = Orientation.Horizontal;
                 panel.Spacing = 6;
@@ -46,7 +46,7 @@ namespace Allalin.UI.Views {
             /// Auto column and the message taking the remaining width, so timestamps of equal
             /// length keep messages aligned.
             /// </summary>
-            public static object Build_4(System.IServiceProvider? prov) {
+            public static object BuildLogRow(System.IServiceProvider? prov) {
                 Border border = new Border();
                 border.Classes.Add("logRow");
 

@@ -19,8 +19,8 @@ public partial class PortForwardingView : UserControl
 	{
 		InitializeComponent();
 		TunnelList.ItemTemplate = CreateTunnelCardTemplate();
-		HostBox.ItemTemplate = new FuncDataTemplate<TunnelHostChoice>((_, _) => (Control)XamlClosure_21.Build_3(null));
-		LogList.ItemTemplate = new FuncDataTemplate<TunnelLogRow>((_, _) => (Control)XamlClosure_21.Build_4(null));
+		HostBox.ItemTemplate = new FuncDataTemplate<TunnelHostChoice>((_, _) => (Control)RowTemplates.BuildHostChoice(null));
+		LogList.ItemTemplate = new FuncDataTemplate<TunnelLogRow>((_, _) => (Control)RowTemplates.BuildLogRow(null));
 		DataContextChanged += OnDataContextChanged;
 	}
 
