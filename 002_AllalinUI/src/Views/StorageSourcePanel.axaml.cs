@@ -15,7 +15,7 @@ namespace Allalin.UI.Views
     public partial class Sidebar : UserControl
     {
         /// <summary>One thing this device shares: the shared-source card, with its recipients.</summary>
-        private static Control BuildSharedByMeEntry() => (Control)XamlClosure_27.Build_6(null!);
+        private static Control BuildSharedByMeEntry() => (Control)SharedCardTemplates.BuildSharedSourceCard(null!);
 
         /// <summary>
         /// A Connection another device shares with this one: whether its owner answers, its kind,
@@ -133,13 +133,13 @@ namespace Allalin.UI.Views
             return dot;
         }
 
-        private partial class XamlClosure_27
+        private partial class SharedCardTemplates
         {
             /// <summary>
             /// Builds one shared-source card. Every binding resolves against the data context the
             /// card inherits, and the root border is returned.
             /// </summary>
-            public static object Build_6(IServiceProvider d)
+            public static object BuildSharedSourceCard(IServiceProvider d)
             {
                 var border = new Border();
                 border.Classes.Add("sharedCard");
@@ -223,9 +223,9 @@ namespace Allalin.UI.Views
                 // text, and the manage button below uses the same value.
                 itemsControl.Margin = new Thickness(20.0, 0.0, 0.0, 0.0);
                 itemsControl.Bind(AutomationProperties.NameProperty, new Binding("RecipientsAccessibleName"));
-                // Each row comes from Build_7 and ignores the item and scope arguments. Row
+                // Each row comes from BuildRecipientRow and ignores the item and scope arguments. Row
                 // bindings take the recipient from the container's data context.
-                itemsControl.ItemTemplate = new FuncDataTemplate<SharedRecipientRowViewModel>((item, scope) => (Control)Build_7(d));
+                itemsControl.ItemTemplate = new FuncDataTemplate<SharedRecipientRowViewModel>((item, scope) => (Control)BuildRecipientRow(d));
 
                 var manageButton = new Button();
                 stackPanel.Children.Add(manageButton);
@@ -245,7 +245,7 @@ namespace Allalin.UI.Views
             /// Builds one recipient line of a shared-source card: the device, what it may do, how the
             /// share stands with it and when it last used it.
             /// </summary>
-            public static object Build_7(IServiceProvider d)
+            public static object BuildRecipientRow(IServiceProvider d)
             {
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
                 row.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
