@@ -9,12 +9,12 @@ namespace Allalin.UI.Views;
 
 public partial class HostsView : UserControl
 {
-    private partial class XamlClosure_15
+    private partial class TagChipTemplates
     {
         /// <summary>
         /// Items panel: a horizontally wrapping panel.
         /// </summary>
-        public static object Build_7(IServiceProvider services)
+        public static object BuildTagsPanel(IServiceProvider services)
         {
             var panel = new WrapPanel();
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -25,7 +25,7 @@ public partial class HostsView : UserControl
         /// Read-only tag chip showing the bound item, trimmed, with the
         /// full text as its tooltip.
         /// </summary>
-        public static object Build_8(IServiceProvider services)
+        public static object BuildTagChip(IServiceProvider services)
         {
             var chip = new Border();
             chip.Classes.Add("tagChip");
