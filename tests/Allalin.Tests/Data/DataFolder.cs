@@ -79,7 +79,17 @@ public sealed class DataFolder : IDisposable
         Services.Dispose();
         SqliteConnection.ClearAllPools();
         Environment.SetEnvironmentVariable(AppDataPaths.ApplicationDataDirectoryVariable, _previous);
-        Directory.Delete(Path, recursive: true);
+        try
+        {
+            Directory.Delete(Path, recursive: true);
+        }
+        catch (IOException)
+        {
+            // A write the test did not wait for (a log line, a pane's last action) can land while the
+            // folder is being removed; it is removed again once that has settled.
+            Thread.Sleep(500);
+            Directory.Delete(Path, recursive: true);
+        }
     }
 }
 
