@@ -16,9 +16,9 @@ namespace Allalin.UI.Views;
 
 public partial class SettingsWindow : Window
 {
-    private partial class XamlClosure_23
+    private partial class RowTemplates
     {
-        public static object Build_52(IServiceProvider serviceProvider)
+        public static object BuildActionRow(IServiceProvider serviceProvider)
         {
             // Only the bottom edge is drawn, giving a divider between stacked rows.
             var border = new Border

@@ -13,9 +13,9 @@ namespace Allalin.UI.Views {
 
     public partial class SettingsWindow : Avalonia.Controls.Window {
 
-        private partial class XamlClosure_23 
+        private partial class RowTemplates 
         {
-            public static System.Object Build_55(global::System.IServiceProvider provider) 
+            public static System.Object BuildSharingScopeGroup(global::System.IServiceProvider provider) 
             {
                 var sharingScopeRows = new StackPanel
                 {
@@ -33,12 +33,12 @@ namespace Allalin.UI.Views {
                 scopesItemsControl.Margin = new Thickness(16d, 0d, 0d, 0d);
                 scopesItemsControl.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("ActionScopes"));
                 scopesItemsControl.Bind(AutomationProperties.NameProperty, new ReflectionBinding("Label"));
-                scopesItemsControl.ItemTemplate = new FuncDataTemplate<SharingScopeRowViewModel>((row, nameScope) => (Control)Build_56(provider));
+                scopesItemsControl.ItemTemplate = new FuncDataTemplate<SharingScopeRowViewModel>((row, nameScope) => (Control)BuildSharingScopeRow(provider));
 
                 return sharingScopeRows;
             }
 
-            public static System.Object Build_56(global::System.IServiceProvider provider) 
+            public static System.Object BuildSharingScopeRow(global::System.IServiceProvider provider) 
             {
                 var rowContent = new ContentControl
                 {
@@ -49,7 +49,7 @@ namespace Allalin.UI.Views {
                 return rowContent;
             }
 
-            public static System.Object Build_57(global::System.IServiceProvider provider) 
+            public static System.Object BuildHintText(global::System.IServiceProvider provider) 
             {
                 var hintText = new TextBlock();
                 hintText.Classes.Add("caption");
@@ -58,7 +58,7 @@ namespace Allalin.UI.Views {
                 return hintText;
             }
 
-            public static System.Object Build_58(global::System.IServiceProvider provider) 
+            public static System.Object BuildSafetyNoteRow(global::System.IServiceProvider provider) 
             {
                 var rowRoot = new Grid
                 {
@@ -80,7 +80,7 @@ namespace Allalin.UI.Views {
                 return rowRoot;
             }
 
-            public static System.Object Build_59(global::System.IServiceProvider provider) 
+            public static System.Object BuildSecondSafetyNoteRow(global::System.IServiceProvider provider) 
             {
                 var rowRoot = new Grid
                 {
