@@ -561,7 +561,7 @@ public sealed class DropboxProvider : OAuthDriveProvider
                 cursor is null ? "files/list_folder" : "files/list_folder/continue",
                 // The two endpoints take different bodies: list_folder the query,
                 // continue nothing but the cursor.
-                cursor is null ? (object)ListArguments(folder) : new { cursor },
+                cursor is null ? ListArguments(folder) : new { cursor },
                 cancellationToken, listing: true).ConfigureAwait(false);
             // A continue request that returns a not-found 409 is a failure instead, and goes
             // through EnsureSuccessAsync.

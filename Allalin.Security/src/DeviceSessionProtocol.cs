@@ -398,7 +398,7 @@ internal static class DeviceSessionProtocol
                 DeviceResponseStatus status = (DeviceResponseStatus)span[1 + RequestIdBytes];
                 // Only status 0 may carry a body; any other status must be exactly the header.
                 if (responseId == Guid.Empty || !Enum.IsDefined(status) ||
-                    ((byte)status != 0 && span.Length != ResponseHeaderBytes) ||
+                    (status != 0 && span.Length != ResponseHeaderBytes) ||
                     span.Length - ResponseHeaderBytes > MaximumBodyBytes)
                 {
                     return false;

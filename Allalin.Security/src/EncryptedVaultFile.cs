@@ -624,7 +624,7 @@ public static partial class EncryptedVaultFile
                 VaultKdfAlgorithm.Pbkdf2HmacSha512 when memory != 0 || parallelism != 1 =>
                     throw MalformedKeyDerivation(field, innerException: null),
                 VaultKdfAlgorithm.Pbkdf2HmacSha512 => VaultKdfParameters.Pbkdf2HmacSha512(salt, checked((int)iterations)),
-                _ => VaultKdfParameters.Argon2id(salt, checked((int)iterations), checked((int)memory), (int)parallelism),
+                _ => VaultKdfParameters.Argon2id(salt, checked((int)iterations), checked((int)memory), parallelism),
             };
         }
         catch (ArgumentException innerException)

@@ -170,7 +170,7 @@ internal sealed class MacKeychain : INativeSecretBackend
             // The bytes are copied out before the release, because the pointer is good only while
             // the CFData lives. A length beyond int.MaxValue throws rather than wrapping.
             return new ReadOnlySpan<byte>(
-                (void*)MacKeychainNativeMethods.CFDataGetBytePtr(result),
+                MacKeychainNativeMethods.CFDataGetBytePtr(result),
                 checked((int)MacKeychainNativeMethods.CFDataGetLength(result))).ToArray();
         }
         finally

@@ -455,7 +455,7 @@ public sealed partial class ConnectionImportSettingsViewModel : ViewModelBase, I
         StopRedrawingWhenTheLanguageChanges();
 
         // Re-evaluates ImportCommand's CanExecute, so a button held on it is disabled now.
-        ((IRelayCommand)ImportCommand).NotifyCanExecuteChanged();
+        ImportCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>Replaces what the tab reports about its last job.</summary>

@@ -151,7 +151,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
                 null,
                 contents.StoppedAtTheItemLimit,
                 [contents.FolderPath, .. contents.Folders, ParentOf(item.Path)],
-                realFolders ? ((Func<CancellationToken, Task<string?>>)((CancellationToken token) => RemoveEmptiedFolderAsync(movedConnection, item.Path, item.Name, token, "deleted"))) : AnnounceRemovedAfter(movedConnection.ConnectionId, item.Path));
+                realFolders ? ((CancellationToken token) => RemoveEmptiedFolderAsync(movedConnection, item.Path, item.Name, token, "deleted")) : AnnounceRemovedAfter(movedConnection.ConnectionId, item.Path));
             return;
         }
 

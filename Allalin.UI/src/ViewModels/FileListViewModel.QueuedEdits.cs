@@ -435,7 +435,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         {
             // If no part failed by name, the failure is attributed to the edited row itself with
             // no message.
-            var (name, failedMessage) = firstFailure ?? (edit.Row.Name, (string?)null);
+            var (name, failedMessage) = firstFailure ?? (edit.Row.Name, null);
             // A single planned file shows its own error text, or the generic action failure text
             // when there is none. It gets no count summary.
             var message = edit.Planned == 1

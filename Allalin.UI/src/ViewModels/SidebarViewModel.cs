@@ -1134,7 +1134,7 @@ public partial class SidebarViewModel : ViewModelBase, IConnectionNodeActions, I
         {
             nameof(SharedResourcesViewModel.IsSharedWithMeExpanded) => (SharedWithMeExpandedKey, sections.IsSharedWithMeExpanded),
             nameof(SharedResourcesViewModel.IsSharedByMeExpanded) => (SharedByMeExpandedKey, sections.IsSharedByMeExpanded),
-            _ => ((string?)null, false)
+            _ => (null, false)
         };
 
         if (key is null) { return; }

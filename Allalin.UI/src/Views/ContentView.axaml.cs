@@ -387,7 +387,7 @@ public partial class ContentView : UserControl
 
         // SelectedItem is the first selected row; with several rows selected the panel opens on
         // that one, and with none nothing happens.
-        if (((Avalonia.Controls.Primitives.SelectingItemsControl)FileRows).SelectedItem is not StorageItemViewModel item ||
+        if (FileRows.SelectedItem is not StorageItemViewModel item ||
             !item.PropertiesCommand.CanExecute(null))
         {
             return;
