@@ -396,9 +396,9 @@ internal static class DeviceSessionProtocol
 
                 Guid responseId = ReadRequestId(span);
                 DeviceResponseStatus status = (DeviceResponseStatus)span[1 + RequestIdBytes];
-                // Only status 0 may carry a body; any other status must be exactly the header.
+                // Only Ok (status 0) may carry a body; any other status must be exactly the header.
                 if (responseId == Guid.Empty || !Enum.IsDefined(status) ||
-                    (status != 0 && span.Length != ResponseHeaderBytes) ||
+                    (status != DeviceResponseStatus.Ok && span.Length != ResponseHeaderBytes) ||
                     span.Length - ResponseHeaderBytes > MaximumBodyBytes)
                 {
                     return false;
