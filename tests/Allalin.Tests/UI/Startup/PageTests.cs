@@ -129,7 +129,7 @@ public sealed class PageTests : IDisposable
     private MenuItem MenuItem(int tab, int item)
     {
         Dispatcher.UIThread.RunJobs();
-        var container = (Control)_window.FindControl<ListBox>("ConnectionTabs")!.ContainerFromIndex(tab)!;
+        var container = _window.FindControl<ListBox>("ConnectionTabs")!.ContainerFromIndex(tab)!;
         var owner = container.GetVisualDescendants().OfType<StackPanel>().First(panel => panel.ContextMenu is not null);
         owner.ContextMenu!.Open(owner);
         Dispatcher.UIThread.RunJobs();

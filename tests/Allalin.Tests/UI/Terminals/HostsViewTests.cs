@@ -30,7 +30,7 @@ public sealed class HostsViewTests
 
         var cards = view.FindControl<ListBox>("ConnectionCards")!;
         Assert.Same(node, Assert.Single(cards.Items));
-        var card = (Control)cards.ContainerFromIndex(0)!;
+        var card = cards.ContainerFromIndex(0)!;
         var owner = card.GetVisualDescendants().OfType<Border>().First(border => border.ContextMenu is not null);
         var menu = owner.ContextMenu!;
         menu.Open(owner);
@@ -40,7 +40,7 @@ public sealed class HostsViewTests
         menu.Close();
 
         hosts.SelectedConnection = node;
-        await ((IAsyncRelayCommand)hosts.EditInPlaceCommand).ExecuteAsync(null);
+        await hosts.EditInPlaceCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
 
         Assert.True(hosts.IsEditingInPlace);
@@ -75,7 +75,7 @@ public sealed class HostsViewTests
 
         async Task Credentials(string password)
         {
-            await ((IAsyncRelayCommand)hosts.ChangeCredentialsInPlaceCommand).ExecuteAsync(null);
+            await hosts.ChangeCredentialsInPlaceCommand.ExecuteAsync(null);
             var screen = hosts.CredentialsScreen!;
             await Shell.Until(() => screen.HasFields);
             screen.Fields.Single(field => field.Key == "Password").Field.Value = password;
@@ -91,7 +91,7 @@ public sealed class HostsViewTests
         await shell.Service<TrustedDeviceStore>().TrustAsync(await new DeviceIdentityStore(laptopVault).GetPublicIdentityAsync(), "Laptop");
         var (hosts, view) = ShowPage(shell);
 
-        await ((IAsyncRelayCommand)node.ShareCommand).ExecuteAsync(null);
+        await node.ShareCommand.ExecuteAsync(null);
         var share = hosts.ShareScreen!;
         await Shell.Until(() => share.VisibleDevices.Count == 1);
         share.VisibleDevices[0].IsSelected = true;
@@ -101,7 +101,7 @@ public sealed class HostsViewTests
         Click(view, "CloseShareButton");
         await hosts.ReloadInFlight;
 
-        await ((IAsyncRelayCommand)hosts.SelectedConnection!.ManageSharingCommand).ExecuteAsync(null);
+        await hosts.SelectedConnection!.ManageSharingCommand.ExecuteAsync(null);
         await Shell.Until(() => hosts.ManageSharingScreen!.Recipients.Count == 1);
         Click(view, "CloseSharingButton");
         Assert.False(hosts.IsShowingAForm);
