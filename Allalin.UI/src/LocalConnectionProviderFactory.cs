@@ -131,7 +131,7 @@ public sealed class LocalConnectionProviderFactory : ConnectionProviderFactory
         // A folder named on the live connection wins. Only a blank one falls back to the folder
         // worked out from the stored connection.
         var folder = string.IsNullOrWhiteSpace(connection.LocalRootFolder)
-            ? LocalBrowsing.BrowsingRootFor(LocalBrowsing.RootFolderFor(stored)).Item1
+            ? LocalBrowsing.BrowsingRootFor(LocalBrowsing.RootFolderFor(stored)).Root
             : connection.LocalRootFolder;
 
         // The worked-out folder can itself come back blank, and a provider rooted at nothing is

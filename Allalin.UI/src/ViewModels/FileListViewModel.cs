@@ -404,7 +404,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         // Each file maps to the same relative path under the destination. Empty subfolders carry
         // no entry here.
         var copies = contents.Files
-            .Select(file => (file.Path, Join(destinationPath, file.RelativePath)))
+            .Select(file => (Source: file.Path, Target: Join(destinationPath, file.RelativePath)))
             .ToList();
         if (!await FolderOverwriteWasAcceptedAsync(provider, copies, destinationPath, scope))
             return false;
@@ -412,7 +412,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         {
             return await QueueEditsAsync(
                 scope, item,
-                [.. copies.Select(copy => (TransferOperation.Copy, copy.Item1, copy.Item2))],
+                [.. copies.Select(copy => (TransferOperation.Copy, copy.Source, copy.Target))],
                 "copied", destinationPath, true,
                 [
                     ParentOf(destinationPath),
@@ -468,7 +468,7 @@ public partial class FileListViewModel : ViewModelBase, IStorageItemActions, IDi
         // With nothing copied there is no landed row to show. The first copy's path stands for the
         // whole folder.
         if (done > 0 && StillShowing(scope))
-            ShowLanded(scope.Connection.ConnectionId, copies[0].Item2, null, false);
+            ShowLanded(scope.Connection.ConnectionId, copies[0].Target, null, false);
         // A partial copy still returns true, so the caller goes on to the next held item.
         return refusal is null;
     }
