@@ -70,8 +70,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IAsyncDisposable
                 .ConfigureAwait(false);
 
             await copy.WaitForCompletionAsync(cancellationToken).ConfigureAwait(false);
-            copy.GetRawResponse().Headers.TryGetValue("x-ms-copy-status", out var copyStatus);
-            if (copyStatus != "success")
+            if (CopyStatusOf(copy) != "success")
             {
                 return Result.Failure(
                     ErrorReason.Unknown,

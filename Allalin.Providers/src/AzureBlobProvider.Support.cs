@@ -258,6 +258,10 @@ public sealed partial class AzureBlobProvider
         Describe(config, exception, $"listing the versions of '{blobName}'",
             $"'{blobName}' was not found in container '{config.ContainerName}' at {EndpointOf(config)}, so it has no versions to show.");
 
+    // The last response of a copy's wait carries the copy's terminal status.
+    private static string? CopyStatusOf(CopyFromUriOperation copy) =>
+        copy.GetRawResponse().Headers.TryGetValue("x-ms-copy-status", out var status) ? status : null;
+
     private static string DescribeRestoreFailure(AzureBlobProviderConfig config, string blobName, Exception exception, bool readingTheVersion) =>
         Describe(config, exception, readingTheVersion ? $"reading the versions of '{blobName}'" : $"restoring a version of '{blobName}'",
             readingTheVersion

@@ -622,8 +622,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUpload
             // Waiting here means a copy that cannot finish surfaces as a failure before the source
             // is touched.
             await copyOperation.WaitForCompletionAsync(cancellationToken).ConfigureAwait(false);
-            copyOperation.GetRawResponse().Headers.TryGetValue("x-ms-copy-status", out var copyStatus);
-            if (copyStatus != "success")
+            if (CopyStatusOf(copyOperation) != "success")
             {
                 return Result.Failure(
                     ErrorReason.Unknown,
@@ -771,9 +770,7 @@ public sealed partial class AzureBlobProvider : ICloudProvider, IResumableUpload
                 DescribeCopyFailure(config, sourceName, destinationName, exception));
         }
 
-        // The last response of the wait carries the copy's terminal status.
-        copy.GetRawResponse().Headers.TryGetValue("x-ms-copy-status", out var copyStatus);
-        switch (copyStatus)
+        switch (CopyStatusOf(copy))
         {
             case "success":
                 // copy.Value is the number of bytes the service reports as copied.
